@@ -1,0 +1,25 @@
+using UnityEngine;
+
+namespace LanlaNia.Hud
+{
+    public struct Mark
+    {
+        /// <summary>
+        /// A and B are two points carried with a value and a hot flag.
+        /// </summary>
+        public Vector2 A, B;
+        public float Value;
+        public bool Hot;
+    }
+
+    public struct Notice
+    {
+        /// <summary>
+        /// Key, Name and Value are strings; Amount and Kind are integers.
+        /// </summary>
+        public string Key, Name, Value;
+        public int Amount;
+        public int Kind;
+        public Sprite Icon;
+    }
+}

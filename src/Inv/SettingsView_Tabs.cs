@@ -1,0 +1,348 @@
+using System;
+using BepInEx.Configuration;
+using TalmeVik.API;
+using UnityEngine;
+using LanlaNia.Components;
+using LanlaNia.Core;
+using LanlaNia.Hud;
+using LanlaNia.Mods;
+using LanlaNia.Theme;
+
+namespace LanlaNia.Inv;
+
+// Settings - the server rules tab, the compendium and mods tabs, and the settings other mods register
+// through the API.
+public sealed partial class SettingsView
+{
+    // A section head: the title in capitals over a fading brass rule, and an optional note below it.
+    void Section(string name, string title, string note, ref float y)
+    {
+        Begin(Kind.Head, title, y, 0);
+        var f = TextStyle.SemiBold(RowPad, Palette.Brass, 3);
+        // The head sits 6 above y and the note starts a full RowH below y, so a head without a
+        // note advances y by RowH only.
+        var g = Deco(Ui.TL(_list.Content, name, RowPad, y + 6f, RowW, 30));
+        // The label's top is shifted so the capitals' baseline lands in a fixed place inside the
+        // card, independent of font size.
+        var t = Ui.Label(g, "t", f, 0, 0, CardPad - f.Size * 1.3f + f.Baseline(1.3f), RowW,
+            TMPro.TextAlignmentOptions.TopLeft);
+        t.fontStyle = TMPro.FontStyles.UpperCase;
+        t.text = title;
+        Ui.Img(Ui.TL(g, "rule", 0, 25, RowW * 0.5f, 1),
+            Skin.HGradient(128, Palette.Brass75, Palette.Clear));
+        if (string.IsNullOrEmpty(note))
+        {
+            y += RowH;
+            return;
+        }
+        // The note is its own block under the head, as tall as its text.
+        var l = Deco(Ui.TL(_list.Content, name + "Note", RowPad, y + RowH, RowW, 10));
+        Para(l, "t", note, TextStyle.Body(13.5f, Palette.Ash), 0, 0, RowW, out var nh);
+        // The note block is resized to its measured text height, and y moves past it plus CardGap.
+        l.sizeDelta = new Vector2(RowW, nh);
+        y += RowH + nh + CardGap;
+    }
+
+    // Whether the server enforces its policy.
+    static bool Enforced() => Net.Policy.Enforce.Value;
+
+    // -- Server: the rules the server enforces, as live config entries.
+    void ServerTab(ref float y)
+    {
+        _indent = 0;
+        // The default reason attached to rows in this tab; it is reset at the end so other tabs
+        // don't inherit it.
+        _defWhy = () => Need(Loc.SrvOptSync);
+        Intro(Loc.SrvTabIntro, ref y);
+
+        Head(Loc.SecSrvRules, ref y);
+        SwitchRow(Loc.SrvOptEnforce, ref y, () => Net.Policy.Enforce.Value,
+            v => Net.Policy.Enforce.Value = v);
+        SliderRow(Loc.SrvOptSlots, ref y, 32, 64, HotbarMap.Text, () => Net.Policy.Hotbar.Value,
+            v => Net.Policy.Hotbar.Value = v, () => Enforced(), whole: true);
+        SwitchRow(Loc.SrvOptCraft, ref y, () => Net.Policy.Workbench.Enabled.Value,
+            v => Net.Policy.Workbench.Enabled.Value = v, gate: () => Enforced());
+        // Range sliders unlock only when enforcement and their own switch are both on.
+        SliderRow(Loc.SrvOptCraftRange, ref y, 1, 100, Range, () => Net.Policy.Workbench.Range.Value,
+            v => Net.Policy.Workbench.Range.Value = v, () => Enforced() && Net.Policy.Workbench.Enabled.Value,
+            null, true);
+        // Attaches a reason to the row just added, naming the switch that must be on for the range
+        // slider to unlock.
+        Why(() => Need(Loc.SrvOptCraft));
+        SwitchRow(Loc.SrvOptBuild, ref y, () => Net.Policy.Build.Enabled.Value,
+            v => Net.Policy.Build.Enabled.Value = v, gate: () => Enforced());
+        SliderRow(Loc.SrvOptBuildRange, ref y, 1, 100, Range, () => Net.Policy.Build.Range.Value,
+            v => Net.Policy.Build.Range.Value = v, () => Enforced() && Net.Policy.Build.Enabled.Value,
+            null, true);
+        Why(() => Need(Loc.SrvOptBuild));
+        SwitchRow(Loc.SrvOptStack, ref y, () => Net.Policy.Stack.Enabled.Value,
+            v => Net.Policy.Stack.Enabled.Value = v, gate: () => Enforced());
+        SliderRow(Loc.SrvOptStackRange, ref y, 1, 100, Range, () => Net.Policy.Stack.Range.Value,
+            v => Net.Policy.Stack.Range.Value = v, () => Enforced() && Net.Policy.Stack.Enabled.Value,
+            null, true);
+        Why(() => Need(Loc.SrvOptStack));
+        SwitchRow(Loc.SrvOptRecipes, ref y, () => Net.Policy.Recipes.Value,
+            v => Net.Policy.Recipes.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptArea, ref y, () => Net.Policy.Area.Value,
+            v => Net.Policy.Area.Value = v, gate: () => Enforced());
+        SliderRow(Loc.SrvOptAreaRange, ref y, 1, 10, Range, () => Net.Policy.AreaRange.Value,
+            v => Net.Policy.AreaRange.Value = v, () => Enforced() && Net.Policy.Area.Value,
+            null, true);
+        Why(() => Need(Loc.SrvOptArea));
+        SliderRow(Loc.SrvOptQuick, ref y, 0, 6, SlotLetter, () => Net.Policy.QuickSlot.Value,
+            v => Net.Policy.QuickSlot.Value = v, () => Enforced(), whole: true);
+        SliderRow(Loc.SrvOptAction, ref y, 0, 6, SlotLetter, () => Net.Policy.ActionSlot.Value,
+            v => Net.Policy.ActionSlot.Value = v, () => Enforced(), whole: true);
+        SwitchRow(Loc.SrvOptKeys, ref y, () => Net.Policy.Keys.Value,
+            v => Net.Policy.Keys.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptWallet, ref y, () => Net.Policy.WalletOn.Value,
+            v => Net.Policy.WalletOn.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptCoinWeight, ref y, () => Net.Policy.CoinNoWeight.Value,
+            v => Net.Policy.CoinNoWeight.Value = v, gate: () => Enforced());
+
+        Head(Loc.SecSrvInfo, ref y);
+        SwitchRow(Loc.SrvOptOre, ref y, () => Net.Policy.Ore.Enabled.Value,
+            v => Net.Policy.Ore.Enabled.Value = v, gate: () => Enforced());
+        SliderRow(Loc.SrvOptOreRange, ref y, 10, 60, Range, () => Net.Policy.Ore.Range.Value,
+            v => Net.Policy.Ore.Range.Value = v, () => Enforced() && Net.Policy.Ore.Enabled.Value,
+            null, true);
+        Why(() => Need(Loc.SrvOptOre));
+        SwitchRow(Loc.SrvOptSmelterAuto, ref y, () => Net.Policy.SmelterAuto.Value,
+            v => Net.Policy.SmelterAuto.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptLiveMarks, ref y, () => Net.Policy.LiveMarks.Value,
+            v => Net.Policy.LiveMarks.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptCoords, ref y, () => Net.Policy.Coords.Value,
+            v => Net.Policy.Coords.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptHealthNumbers, ref y, () => Net.Policy.HealthNumbers.Value,
+            v => Net.Policy.HealthNumbers.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptChestPreview, ref y, () => Net.Policy.ChestPreview.Value,
+            v => Net.Policy.ChestPreview.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptHoverTimers, ref y, () => Net.Policy.HoverTimers.Value,
+            v => Net.Policy.HoverTimers.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptCompass, ref y, () => Net.Policy.Compass.Value,
+            v => Net.Policy.Compass.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptClock, ref y, () => Net.Policy.ClockOn.Value,
+            v => Net.Policy.ClockOn.Value = v, gate: () => Enforced());
+
+        // The recycling rules, unless a module carries its own.
+        if (!Addons.RecycleOwnRules) ServerRecycle(ref y);
+
+        Head(Loc.SecSrvRadar, ref y);
+        SegRow(Loc.SrvOptRadar, ref y,
+            new[] { Loc.SrvRadarOn, Loc.SrvRadarMap, Loc.SrvRadarOff },
+            () => Net.Policy.Radar.Mode.Value, m => Net.Policy.Radar.Mode.Value = m, () => Enforced());
+        SliderRow(Loc.SrvOptRadarRange, ref y, 10, 200, Range, () => Net.Policy.Radar.Range.Value,
+            v => Net.Policy.Radar.Range.Value = v,
+            () => Enforced() && Net.Policy.Radar.Mode.Value != Net.ServerPolicy.RadarOff, null, true);
+        Why(() => Need(Loc.SrvOptRadar));
+        // Unlike the other rows, this switch is gated only on the radar mode, not on enforcement.
+        SwitchRow(Loc.SrvOptRadarMonsters, ref y, () => Net.Policy.Radar.Monsters.Value,
+            v => Net.Policy.Radar.Monsters.Value = v, gate: () => Net.Policy.Radar.Mode.Value != Net.ServerPolicy.RadarOff);
+        Why(() => Need(Loc.SrvOptRadar));
+        // Cleared so later tabs start with no default reason.
+        _defWhy = null;
+    }
+
+    // The server's recycling rules: the on/off, its rate and what it covers.
+    void ServerRecycle(ref float y)
+    {
+        Head(Loc.SecSrvRecycle, ref y);
+        SwitchRow(Loc.SrvOptRecycle, ref y, () => Net.Policy.CfgRecycle.Value,
+            v => Net.Policy.CfgRecycle.Value = v, gate: () => Enforced());
+        // Shows a 0..1 fraction as a whole percent: 0.35 gives "35%".
+        static string pct(float v) => Mathf.RoundToInt(v * 100) + "%";
+        SliderRow(Loc.SrvOptRecycleRate, ref y, 0, 1, pct, () => Net.Policy.CfgRecycleRate.Value,
+            v => Net.Policy.CfgRecycleRate.Value = Mathf.Round(v * 20) / 20f,
+            () => Enforced() && Net.Policy.CfgRecycle.Value, whole: true);
+        // The reason names whichever condition blocks the row first: enforcement, then the
+        // recycling switch.
+        Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
+        SwitchRow(Loc.SrvOptRecycleOwn, ref y, () => Net.Policy.CfgRecycleOwn.Value,
+            v => Net.Policy.CfgRecycleOwn.Value = v, gate: () => Enforced() && Net.Policy.CfgRecycle.Value);
+        Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
+        SwitchRow(Loc.SrvOptRecycleUnknown, ref y, () => Net.Policy.CfgRecycleUnknown.Value,
+            v => Net.Policy.CfgRecycleUnknown.Value = v, gate: () => Enforced() && Net.Policy.CfgRecycle.Value);
+        Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
+    }
+
+    // -- Compendium: the official modules, in list order.
+    void AddonsTab(ref float y)
+    {
+        _indent = 0;
+        Intro(Loc.AddonsIntro, ref y);
+        _order.Clear();
+        // Only official modules are listed; _order is shared scratch and is rebuilt on every call.
+        for (var i = 0; i < Addons.All.Count; i++) if (Addons.All[i].Official) _order.Add(Addons.All[i]);
+        for (var i = 0; i < _order.Count; i++) Card(_order[i], i, false, null, ref y);
+    }
+
+    // -- Third party: what is installed and supported first, then what is missing.
+    void ModsTab(ref float y)
+    {
+        _indent = 0;
+        Intro(Loc.ModsIntro, ref y);
+        _order.Clear();
+        // Installed ones first, then the rest; inside each group the list's own order.
+        for (var pass = 0; pass < 2; pass++)
+            for (var i = 0; i < Supported.All.Count; i++)
+                if (Supported.All[i].Installed == (pass == 0)) _order.Add(Supported.All[i]);
+        var headed = false;
+        for (var i = 0; i < _order.Count; i++)
+        {
+            var a = _order[i];
+            // Only the very first card decides whether the installed head is drawn; when nothing
+            // is installed the list opens straight with the missing section.
+            if (!headed)
+            {
+                headed = true;
+                if (a.Installed) Section("installed", Loc.ModsInstalled, null, ref y);
+            }
+            // The missing head goes before the first missing mod only: either it opens the list,
+            // or the mod before it was installed. Since installed ones are ordered first, this
+            // fires at most once.
+            if (!a.Installed && (i == 0 || _order[i - 1].Installed))
+                Section("missing", Loc.ModsMissing, Loc.ModsMissingNote, ref y);
+            // Only installed mods get option rows; missing ones show their card alone.
+            Card(a, i, true, a.Installed ? ModRows(a) : null, ref y);
+        }
+        // Then the settings other mods registered through the API.
+        ApiMods(ref y);
+    }
+
+    // The owners of the shown API settings: those with key entries, or those with other entries.
+    void ApiGroups(bool keys)
+    {
+        _apiMods.Clear();
+        foreach (var s in ModSettings.All)
+            if (s.Shown && (s.Entry.SettingType == typeof(KeyboardShortcut)) == keys && !_apiMods.Contains(s.Owner))
+                _apiMods.Add(s.Owner);
+    }
+
+    void ApiKeys(ref float y)
+    {
+        ApiGroups(true);
+        foreach (var owner in _apiMods)
+        {
+            // The section head for an owner is drawn just before its first shown key entry.
+            var first = false;
+            foreach (var s in ModSettings.All)
+                if (s.Owner == owner && s.Shown && s.Entry is ConfigEntry<KeyboardShortcut> e)
+                {
+                    if (!first) { first = true; Section("keys-api-" + owner, s.Mod, Loc.KeysModNote, ref y); }
+                    KeyRow(s.Text, ref y, e, null, s.Hold);
+                }
+        }
+    }
+
+    void ApiMods(ref float y)
+    {
+        ApiGroups(false);
+        // With no owners there is no section head at all.
+        if (_apiMods.Count == 0) return;
+        Section("api-mods", Loc.ModsApi, Loc.ModsApiNote, ref y);
+        foreach (var owner in _apiMods)
+        {
+            var first = false;
+            foreach (var s in ModSettings.All)
+                if (s.Owner == owner && s.Shown)
+                {
+                    var e = s.Entry;
+                    var t = e.SettingType;
+                    if (t == typeof(KeyboardShortcut)) continue;     // key entries are listed by ApiKeys
+                    // Entries that are neither bool, enum nor a declared range have no row shape
+                    // here and are skipped; the owner's head is only drawn once a row will follow,
+                    // so an owner with nothing drawable gets no head.
+                    if (t != typeof(bool) && !t.IsEnum && Range(e) == null) continue;
+                    if (!first) { first = true; Head(s.Mod, ref y); }
+                    ApiRow(s, ref y);
+                }
+        }
+    }
+
+    // One requested entry, rendered in the right shape for its type.
+    void ApiRow(ModSetting s, ref float y)
+    {
+        var e = s.Entry;
+        var t = e.SettingType;
+        if (t == typeof(bool))
+        {
+            SwitchRow(s.Text, ref y, () => (bool)e.BoxedValue, v => e.BoxedValue = v);
+            return;
+        }
+        if (t.IsEnum)
+        {
+            var vals = Enum.GetValues(t);
+            // The owner's own names when it supplied them and they match the entry's values in number;
+            // otherwise the raw names
+            string[] labels = null;
+            // The owner's label callback may throw; any failure falls back to the enum's raw
+            // names.
+            try { labels = s.Options?.Invoke(); } catch (Exception) { }
+            // The labels are indexed in step with Enum.GetValues, so a count mismatch would
+            // misalign or overrun them.
+            if (labels == null || labels.Length != vals.Length) labels = Enum.GetNames(t);
+            // The selected index comes from IndexOf over the boxed value; a value outside the
+            // enum's declared members gives -1.
+            SegRow(s.Text, ref y, labels, () => Array.IndexOf(vals, e.BoxedValue), i =>
+                e.BoxedValue = vals.GetValue(i), null);
+            return;
+        }
+        // Only reached for entries ApiMods let through, which had a range, so r is not null here.
+        var r = Range(e);
+        var lo = Convert.ToSingle(r.MinValue);
+        var hi = Convert.ToSingle(r.MaxValue);
+        // Int entries round on write and show whole numbers; other types show "0" when the span
+        // exceeds 20 (0..100 shows "37") and up to two decimals otherwise (0..5 shows "2.35").
+        var whole = t == typeof(int);
+        SliderRow(s.Text, ref y, lo, hi, v => whole ? Mathf.RoundToInt(v).ToString()
+            : (hi - lo > 20 ? v.ToString("0") : v.ToString("0.##")),
+            () => Convert.ToSingle(e.BoxedValue), v =>
+                e.BoxedValue = whole ? Mathf.RoundToInt(v) : t == typeof(float) ? v : Convert.ChangeType(v, t),
+            null, null, true);
+    }
+
+    // The entry's declared range, read without naming the generic type (its bounds come as objects);
+    // null when the owner declared none.
+    sealed class RangeBox { public object MinValue, MaxValue; }
+
+    static RangeBox Range(ConfigEntryBase e)
+    {
+        var v = e.Description?.AcceptableValues;
+        // Only AcceptableValueRange<T> counts; a value list or any other acceptable-values kind
+        // returns null.
+        if (v == null || !v.GetType().IsGenericType || v.GetType().GetGenericTypeDefinition() != typeof(AcceptableValueRange<>))
+            return null;
+        var t = v.GetType();
+        // The bounds are read by reflection because T is not known here; callers convert them with
+        // Convert.ToSingle.
+        return new RangeBox { MinValue = t.GetProperty("MinValue").GetValue(v, null), MaxValue = t.GetProperty("MaxValue").GetValue(v, null) };
+    }
+
+    // The rows an installed, supported mod gets on its card; null when it has none or its support is off.
+    Rows ModRows(Addons.Addon a) => a.Guid switch
+    {
+        "vapok.mods.adventurebackpacks" when Backpacks.On => new Rows(BackpacksSet),
+        "com.bepis.bepinex.configurationmanager" when ModsView.CmPresent => new Rows(CmRow),
+        "Azumatt.AzuExtendedPlayerInventory" when Epi.On => new Rows(EpiSet),
+        "chazman.RunicCrafting" when RunicCrafting.On => new Rows(RunicCraftingSet),
+        "com.maxsch.valheim.vnei" when Vnei.On => new Rows(VneiSet),
+        "potto007.OttoFuel" when OttoFuel.On => new Rows(OttoSet),
+        "chazman.RunicStorage" when RunicStorage.On => new Rows(RunicStorageSet),
+        "com.frenvius.Valharvest" or "advize.PlantEverything" when PlantTimers.Any => new Rows(PlantTimersSet),
+        "advize.PlantEasily" when PlantEasily.On => new Rows(PlantEasilySet),
+        "treextr.pathofvalheiman" when Pov.On => new Rows(Fast),
+        "RustyMods.Seasonality" or "shudnal.Seasons" when Seasons.On || Seasonality.On => new Rows(SeasonsSet),
+        "ishid4.mods.betterarchery" when Quiver.On => new Rows(QuiverSet),
+        "Azumatt.BowsBeforeHoes" when Bbh.On => new Rows(BbhSet),
+        "com.GrindstoneSkills" when Grindstone.On => new Rows(GrindstoneSet),
+        "randyknapp.mods.epicloot" when EpicLoot.On => new Rows(EpicLootSet),
+        "org.bepinex.plugins.jewelcrafting" when Jewels.On => new Rows(JewelsSet),
+        "M2Valheim.SkillsReworked" when Sr.On => new Rows(SrSet),
+        "MidnightsFX.StarLevelSystem" when Sls.On => new Rows(SlsSet),
+        "Dreanegade.Magic_Supremacy" when MagicSupremacy.On => new Rows(MsSet),
+        "Azumatt.Recycle_N_Reclaim" when Rnr.On && Rnr.Rate != null => new Rows(RnrSet),
+        "org.lafchi.plugins.valheim_recycle" when Recycle.On && (Recycle.Share != null || Recycle.Equipped != null) => new Rows(RecycleSet),
+        "kg.ValheimEnchantmentSystem" when Ves.On => new Rows(VesSet),
+        _ => null,
+    };
+}
