@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine type UnityEngine.ColorUtility (not the engine): only what the plug-in uses.
+namespace UnityEngine
+{
+    public static class ColorUtility { }
+}

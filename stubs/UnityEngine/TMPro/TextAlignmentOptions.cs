@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine type TMPro.TextAlignmentOptions (not the engine): only what the plug-in uses.
+namespace TMPro
+{
+    public enum TextAlignmentOptions { }
+}
