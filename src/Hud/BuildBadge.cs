@@ -21,6 +21,14 @@ namespace LanlaNia.Hud
 
         public static string Tag => "1.2.8-release";
 
+        private static BuildBadge _live;
+
+        /// <summary>
+        /// The top of the badge's text above the screen's bottom edge, in canvas units; 0 while no
+        /// text shows.
+        /// </summary>
+        public static float Top => _live && _live._text && _live._text.enabled ? 6f + _live._text.preferredHeight : 0f;
+
         public static void Create()
         {
             if (!Enabled)
@@ -40,7 +48,7 @@ namespace LanlaNia.Hud
             // Match 1 scales by height alone, so the badge keeps its size across aspect ratios at
             // the same vertical resolution.
             scaler.matchWidthOrHeight = 1;
-            go.AddComponent<BuildBadge>();
+            _live = go.AddComponent<BuildBadge>();
         }
 
         private string Compose()

@@ -50,6 +50,16 @@ public sealed class NoticeModal : MonoBehaviour
         _instance.Build();
     }
 
+    /// <summary>
+    /// A notice the player asked for (a click): it opens on the next frame, without the settle
+    /// time that announcements wait for.
+    /// </summary>
+    public static void ShowRequested(string title, string body)
+    {
+        Show(title, body);
+        _readyAt = Time.unscaledTime;
+    }
+
     void Build()
     {
         var c = gameObject.AddComponent<Canvas>();
