@@ -218,7 +218,7 @@ namespace LanlaNia.Mods
             int n = 0;
             foreach (MethodBase m in Harmony.GetAllPatchedMethods())
             {
-                Patches info = Harmony.GetPatchInfo(m);
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(m);
                 if (info == null) continue;
                 n += Gear(info.Prefixes) + Gear(info.Postfixes) + Gear(info.Finalizers);
             }
@@ -302,6 +302,13 @@ namespace LanlaNia.Mods
             if (!Owns || !player || _tickRows == null) return;
             A1[0] = player;
             Call(_tickRows, A1);
+        }
+
+        /// <summary>What lies in the i-th tool cell of the layout.</summary>
+        public static ItemDrop.ItemData ToolItem(Inventory inv, int i)
+        {
+            Vector2i c = AzuModel.CellOfTool(i);
+            return c.x < 0 || inv == null ? null : inv.GetItemAt(c.x, c.y);
         }
 
         /// <summary>The slot had a cell in the last read.</summary>
