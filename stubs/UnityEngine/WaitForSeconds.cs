@@ -1,5 +1,10 @@
-// Stand-in for the Unity engine type UnityEngine.WaitForSeconds (not the engine): only what the plug-in uses.
+// Stand-in for the Unity engine type UnityEngine.WaitForSeconds (not the engine): waits in scaled time.
 namespace UnityEngine
 {
-    public class WaitForSeconds : YieldInstruction { }
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal float m_Seconds;
+
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
 }

@@ -1,5 +1,9 @@
-// Stand-in for the Unity engine type UnityEngine.InputSystem.LowLevel.InputState (not the engine): only what the plug-in uses.
+// Stand-in for the input package type UnityEngine.InputSystem.LowLevel.InputState (not the package):
+// updateCount goes up once per Frames.Tick.
 namespace UnityEngine.InputSystem.LowLevel
 {
-    public static class InputState { }
+    public static class InputState
+    {
+        public static uint updateCount { get; internal set; }
+    }
 }
