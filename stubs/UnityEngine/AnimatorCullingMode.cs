@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine type UnityEngine.AnimatorCullingMode (not the engine): only what the plug-in uses.
+// Stand-in for the Unity engine type UnityEngine.AnimatorCullingMode (not the engine): only what the plug-in uses, with the engine's values.
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine type UnityEngine.AnimatorUpdateMode (not the engine): only what the plug-in uses.
+// Stand-in for the Unity engine type UnityEngine.AnimatorUpdateMode (not the engine): only what the plug-in uses, with the engine's values.
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { }
+    public enum AnimatorUpdateMode { Normal = 0 }
 }

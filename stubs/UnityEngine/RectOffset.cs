@@ -1,5 +1,19 @@
 // Stand-in for the Unity engine type UnityEngine.RectOffset (not the engine): only what the plug-in uses.
 namespace UnityEngine
 {
-    public class RectOffset { }
+    public class RectOffset
+    {
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left; this.right = right; this.top = top; this.bottom = bottom;
+        }
+    }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine type UnityEngine.TextureWrapMode (not the engine): only what the plug-in uses.
 namespace UnityEngine
 {
-    public enum TextureWrapMode { }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 }

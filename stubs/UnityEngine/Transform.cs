@@ -91,6 +91,15 @@ namespace UnityEngine
             return t;
         }
 
+        // All transforms of this transform's root hierarchy.
+        public int hierarchyCount => root.CountTree();
+        int CountTree()
+        {
+            int n = 1;
+            foreach (var c in m_Children) n += c.CountTree();
+            return n;
+        }
+
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         // --- Space -----------------------------------------------------------------------
@@ -115,7 +124,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -128,7 +136,7 @@ namespace UnityEngine
             v = Quaternion.Inverse(m_LocalRotation) * (v - localPosition);
             return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
+
     }
 }

@@ -1,5 +1,19 @@
-// Stand-in for the Unity engine type UnityEngine.InputSystem.Keyboard (not the engine): only what the plug-in uses.
+// Stand-in for the input package type UnityEngine.InputSystem.Keyboard (not the package): the one
+// keyboard, read from the engine stand-in's Input key state.
+using UnityEngine.InputSystem.Controls;
+
 namespace UnityEngine.InputSystem
 {
-    public class Keyboard { }
+    public class Keyboard
+    {
+        public static Keyboard current { get; } = new Keyboard();
+
+        // Any key that is not a mouse or joystick button.
+        public ButtonControl anyKey { get; } = new ButtonControl(() =>
+        {
+            foreach (KeyCode k in System.Enum.GetValues(typeof(KeyCode)))
+                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKey(k)) return true;
+            return false;
+        });
+    }
 }

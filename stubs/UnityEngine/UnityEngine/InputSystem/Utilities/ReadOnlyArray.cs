@@ -1,5 +1,20 @@
-// Stand-in for the Unity engine type UnityEngine.InputSystem.Utilities.ReadOnlyArray (not the engine): only what the plug-in uses.
+// Stand-in for the input package type UnityEngine.InputSystem.Utilities.ReadOnlyArray<T> (not the
+// package): a read-only view of an array.
+using System.Collections;
+using System.Collections.Generic;
+
 namespace UnityEngine.InputSystem.Utilities
 {
-    public struct ReadOnlyArray<T> { }
+    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    {
+        readonly TValue[] m_Array;
+
+        public ReadOnlyArray(TValue[] array) { m_Array = array; }
+
+        public int Count => m_Array?.Length ?? 0;
+        public TValue this[int index] => m_Array[index];
+
+        public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(m_Array ?? new TValue[0])).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }
