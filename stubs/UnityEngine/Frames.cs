@@ -39,6 +39,7 @@ namespace UnityEngine
             Coroutine.RunEndOfFrame();
             Object.ProcessPendingDestroys();
             Input.EndFrame();
+            Object.Compact();
         }
     }
 }

@@ -4,7 +4,7 @@
 // Destroy is carried out at the end of the current Frames.Tick; DestroyImmediate at once.
 // Instantiate clones a GameObject hierarchy: component fields are copied shallowly, fields
 // that point at an Object inside the source hierarchy are pointed into the clone, arrays and
-// List<T> are copied, and UnityEvents start empty (runtime listeners are not copied).
+// List<T>, Dictionary and HashSet are copied, and UnityEvents start empty (runtime listeners are not copied).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -95,17 +95,17 @@ namespace UnityEngine
             else obj.MarkDestroyed();
         }
 
-        internal void MarkDestroyed()
-        {
-            m_Destroyed = true;
-            s_Live.Remove(this);
-        }
+        // The registry drops destroyed objects when it is next searched or at the next frame.
+        internal void MarkDestroyed() => m_Destroyed = true;
+
+        internal static void Compact() => s_Live.RemoveAll(o => o.m_Destroyed);
 
         // --- Find ------------------------------------------------------------------------
 
         internal static List<T> FindAll<T>(Type type, bool includeInactive) where T : class
         {
             var list = new List<T>();
+            Compact();
             foreach (var o in s_Live.ToArray())
             {
                 if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
@@ -164,6 +164,7 @@ namespace UnityEngine
                 var copy = (Object)original.MemberwiseClone();
                 copy.m_InstanceID = ++s_NextId;
                 copy.m_Name = original.m_Name + "(Clone)";
+                Remap(copy, new Dictionary<Object, Object>());
                 s_Live.Add(copy);
                 return copy;
             }
@@ -225,16 +226,18 @@ namespace UnityEngine
                     for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object eo && map.TryGetValue(eo, out var en)) copy.SetValue(en, i);
                 return copy;
             }
-            if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            Type g = v.GetType().IsGenericType ? v.GetType().GetGenericTypeDefinition() : null;
+            if (g == typeof(List<>))
             {
                 var copy = (IList)Activator.CreateInstance(v.GetType(), v);
                 for (int i = 0; i < copy.Count; i++) if (copy[i] is Object eo && map.TryGetValue(eo, out var en)) copy[i] = en;
                 return copy;
             }
+            if (g == typeof(Dictionary<,>) || g == typeof(HashSet<>)) return Activator.CreateInstance(v.GetType(), v);
             return v;
         }
 
-        static void Remap(Component c, Dictionary<Object, Object> map)
+        static void Remap(Object c, Dictionary<Object, Object> map)
         {
             foreach (var fi in FieldsOf(c.GetType()))
             {
