@@ -10,13 +10,11 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name
         {
             get => m_GameObject != null ? m_GameObject.name : base.name;
             set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; }
         }
-        public bool CompareTag(string tag) => m_GameObject.tag == tag;
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
@@ -33,7 +31,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         // A copy made by Instantiate starts with no engine state of its own.
         internal virtual void ResetForClone() { }

@@ -14,7 +14,6 @@ namespace UnityEngine
         bool m_ActiveSelf = true;
 
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -35,7 +34,6 @@ namespace UnityEngine
             name = src.name;
             m_ActiveSelf = src.m_ActiveSelf;
             layer = src.layer;
-            tag = src.tag;
             foreach (var c in src.m_Components)
             {
                 var n = CloneComponent(c, this);
@@ -57,7 +55,6 @@ namespace UnityEngine
                 return p == null || p.m_GameObject.activeInHierarchy;
             }
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -233,16 +230,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                foreach (var c in t.m_GameObject.m_Components) if (c is T x && !c.m_Destroyed) list.Add(x);
-            }
-            return list.ToArray();
         }
 
         // Finds an active object by name, or by a path "a/b" ("/a/b" from a root).

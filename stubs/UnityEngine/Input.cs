@@ -60,7 +60,6 @@ namespace UnityEngine
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;
         public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
         public static string inputString => s_Typed;
 
         // Key names as the engine writes them ("a", "left shift", "1", "mouse 0", "[1]", "enter").

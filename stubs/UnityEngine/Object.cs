@@ -119,23 +119,11 @@ namespace UnityEngine
             return list;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
+        public static T FindAnyObjectByType<T>() where T : Object
         {
-            var l = FindAll<T>(typeof(T), includeInactive);
+            var l = FindAll<T>(typeof(T), false);
             return l.Count > 0 ? l[0] : null;
         }
-        public static Object FindObjectOfType(Type type)
-        {
-            var l = FindAll<Object>(type, false);
-            return l.Count > 0 ? l[0] : null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(typeof(T), false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(typeof(T), includeInactive).ToArray();
-        public static Object[] FindObjectsOfType(Type type) => FindAll<Object>(type, false).ToArray();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(typeof(T), false).ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindAll<Object>(type, false).ToArray();
 
         // --- Instantiate -----------------------------------------------------------------
