@@ -53,9 +53,12 @@ namespace UnityEngine
         public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
         public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => IsHeld(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => s_Down.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => s_Up.Contains(KeyCode.Mouse0 + button);
+
+        // The raw state, for the InputSystem devices: the plug-in's patches on GetKey leave it be.
+        internal static bool IsHeld(KeyCode key) => s_Held.Contains(key);
 
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;

@@ -12,7 +12,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl anyKey { get; } = new ButtonControl(() =>
         {
             foreach (KeyCode k in System.Enum.GetValues(typeof(KeyCode)))
-                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKey(k)) return true;
+                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.IsHeld(k)) return true;
             return false;
         });
     }

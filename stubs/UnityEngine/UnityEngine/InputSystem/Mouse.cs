@@ -10,8 +10,8 @@ namespace UnityEngine.InputSystem
 
         public Vector2Control delta { get; } = new Vector2Control(() => Input.s_MouseDelta);
         public Vector2Control scroll { get; } = new Vector2Control(() => Input.mouseScrollDelta);
-        public ButtonControl leftButton { get; } = new ButtonControl(() => Input.GetKey(KeyCode.Mouse0));
-        public ButtonControl rightButton { get; } = new ButtonControl(() => Input.GetKey(KeyCode.Mouse1));
-        public ButtonControl middleButton { get; } = new ButtonControl(() => Input.GetKey(KeyCode.Mouse2));
+        public ButtonControl leftButton { get; } = new ButtonControl(() => Input.IsHeld(KeyCode.Mouse0));
+        public ButtonControl rightButton { get; } = new ButtonControl(() => Input.IsHeld(KeyCode.Mouse1));
+        public ButtonControl middleButton { get; } = new ButtonControl(() => Input.IsHeld(KeyCode.Mouse2));
     }
 }
