@@ -10,7 +10,6 @@
 //   8. clears the one-frame key edges (Input.Press/Release) and the mouse delta/scroll.
 // Other stand-in-only hooks: Input.Press/Release/MoveMouse/Scroll/Type (keys, mouse, typed text),
 // Screen.SetResolution (screen size), Application.isFocused (settable).
-using System.Collections.Generic;
 using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine type UnityEngine.Object (not the engine): only what the plug-in uses.
-// Every Object is registered while alive (FindObjectOfType, Resources.FindObjectsOfTypeAll).
+// Every Object is registered while alive (FindAnyObjectByType, FindObjectsByType, Resources.FindObjectsOfTypeAll).
 // A destroyed Object compares equal to null and tests false (the engine's null rule).
 // Destroy is carried out at the end of the current Frames.Tick; DestroyImmediate at once.
 // Instantiate clones a GameObject hierarchy: component fields are copied shallowly, fields
