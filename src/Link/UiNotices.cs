@@ -1,5 +1,6 @@
 using TalmeVik.API;
 using LanlaNia.Hud;
+using Notice = TalmeVik.API.Notice;
 
 namespace LanlaNia.Link
 {

@@ -295,14 +295,14 @@ namespace LanlaNia.Patches
         [HarmonyPatch("UpdateUnlockMsg")]
         static bool UpdateUnlockMsg()
         {
-            return !Plugin.Active || HudRoot.Messages == null || !Notices.BridgeEnabled;
+            return !Plugin.Active || HudRoot.Messages == null || !TalmeVik.API.Notices.BridgeEnabled;
         }
 
         [HarmonyPrefix]
         [HarmonyPatch("UpdateBiomeFound")]
         static bool UpdateBiomeFound()
         {
-            return !Plugin.Active || HudRoot.Messages == null || !Notices.BridgeEnabled;
+            return !Plugin.Active || HudRoot.Messages == null || !TalmeVik.API.Notices.BridgeEnabled;
         }
     }
 
