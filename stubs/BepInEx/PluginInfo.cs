@@ -6,7 +6,5 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-
-        public override string ToString() => Metadata == null ? "" : Metadata.Name + " " + Metadata.Version;
     }
 }
