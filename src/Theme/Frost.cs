@@ -33,18 +33,18 @@ namespace LanlaNia.Theme
             if (Time.frameCount <= _frame) return false;
             Pending = false;
             int w = Mathf.Max(1, Screen.width), h = Mathf.Max(1, Screen.height);
-            RenderTexture full = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
+            var full = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32);
             ScreenCapture.CaptureScreenshotIntoRenderTexture(full);
             // Two bilinear halvings to an eighth of the screen; the image stretched back over
             // the box reads as frosted glass.
-            RenderTexture quarter = RenderTexture.GetTemporary(Mathf.Max(1, w / 4), Mathf.Max(1, h / 4), 0, RenderTextureFormat.ARGB32);
-            _tex = RenderTexture.GetTemporary(Mathf.Max(1, w / 8), Mathf.Max(1, h / 8), 0, RenderTextureFormat.ARGB32);
+            var quarter = new RenderTexture(Mathf.Max(1, w / 4), Mathf.Max(1, h / 4), 0, RenderTextureFormat.ARGB32);
+            _tex = new RenderTexture(Mathf.Max(1, w / 8), Mathf.Max(1, h / 8), 0, RenderTextureFormat.ARGB32);
             quarter.filterMode = FilterMode.Bilinear;
             _tex.filterMode = FilterMode.Bilinear;
             Graphics.Blit(full, quarter);
             Graphics.Blit(quarter, _tex);
-            RenderTexture.ReleaseTemporary(full);
-            RenderTexture.ReleaseTemporary(quarter);
+            Free(full);
+            Free(quarter);
             return true;
         }
 
@@ -52,8 +52,14 @@ namespace LanlaNia.Theme
         {
             Pending = false;
             if (_tex == null) return;
-            RenderTexture.ReleaseTemporary(_tex);
+            Free(_tex);
             _tex = null;
+        }
+
+        private static void Free(RenderTexture rt)
+        {
+            rt.Release();
+            Object.Destroy(rt);
         }
     }
 }

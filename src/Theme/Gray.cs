@@ -66,7 +66,7 @@ namespace LanlaNia.Theme
             if (w <= 0 || h <= 0) return null;
             // Game icons sit in textures the CPU can't read, so the sprite's part is copied
             // through the GPU and read back.
-            RenderTexture rt = RenderTexture.GetTemporary(src.width, src.height, 0, RenderTextureFormat.ARGB32);
+            var rt = new RenderTexture(src.width, src.height, 0, RenderTextureFormat.ARGB32);
             RenderTexture before = RenderTexture.active;
             var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "LanlaNia_Gray" };
             try
@@ -78,7 +78,8 @@ namespace LanlaNia.Theme
             finally
             {
                 RenderTexture.active = before;
-                RenderTexture.ReleaseTemporary(rt);
+                rt.Release();
+                Object.Destroy(rt);
             }
             Color32[] px = t.GetPixels32();
             for (int i = 0; i < px.Length; i++)

@@ -18,5 +18,8 @@ namespace UnityEngine
 
         public bool Create() => true;
         public void Release() { }
+
+        // The target that reads (ReadPixels) come from.
+        public static RenderTexture active { get; set; }
     }
 }
