@@ -1,10 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
 using LanlaNia.Hud;
 using LanlaNia.Mods;
 using LanlaNia.Theme;
-using SeneaLAPI;
 using UnityEngine;
 
 namespace LanlaNia.Core;

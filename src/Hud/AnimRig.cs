@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using LanlaNia.Components;
 using LanlaNia.Core;
-using LanlaNia.Core.Prefs;
+using static LanlaNia.Core.Prefs;
 using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;

@@ -11,15 +11,4 @@ namespace LanlaNia.Hud
         public float Value;
         public bool Hot;
     }
-
-    public struct Notice
-    {
-        /// <summary>
-        /// Key, Name and Value are strings; Amount and Kind are integers.
-        /// </summary>
-        public string Key, Name, Value;
-        public int Amount;
-        public int Kind;
-        public Sprite Icon;
-    }
 }

@@ -1,5 +1,6 @@
 namespace LanlaNia.Hud;
 
+using System.Collections.Generic;
 using Core;
 using HarmonyLib;
 using Inv;

@@ -3,6 +3,7 @@ namespace LanlaNia.Hud;
 using Components;
 using Core;
 using Theme;
+using UnityEngine;
 
 /// <summary>
 /// Replacement save indicator that stacks above the ping layers and moves clear of an open menu.

@@ -1,6 +1,7 @@
 namespace LanlaNia.Hud;
 
 using System.Text;
+using System.Collections.Generic;
 using Components;
 using Core;
 using HarmonyLib;

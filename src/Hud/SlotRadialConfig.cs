@@ -1,7 +1,9 @@
 namespace LanlaNia.Hud;
 
+using System.Collections.Generic;
 using LanlaNia.Inv;
 using Valheim.UI;
+using UnityEngine;
 
 /// <summary>
 /// Radial group config for one slot kind; Food picks the quick-slot set, otherwise the action-slot

@@ -9,7 +9,7 @@ using Splatform;
 using LanlaNia.Components;
 using LanlaNia.Theme;
 using LanlaNia.Core;
-using LanlaNia.Mods.Runeforging;
+using static LanlaNia.Mods.Runeforging;
 using Ta = TMPro.TextAlignmentOptions;
 
 namespace LanlaNia.Inv

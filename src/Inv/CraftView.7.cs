@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using LanlaNia.Components;
 using LanlaNia.Core;
-using LanlaNia.Inv.UI;
 using LanlaNia.Mods;
 using LanlaNia.Theme;
 using TMPro;
@@ -13,9 +12,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Splatform;
-using static LanlaNia.Core.Gfx;
 using static LanlaNia.Core.Loc;
-using static LanlaNia.Theme.Sizes;
 
 namespace LanlaNia.Inv
 {
@@ -69,24 +66,6 @@ namespace LanlaNia.Inv
             public string Name, Counted, Search;
             public Color? NameColor;
             public int Cat, Kind, Biome;
-        }
-
-        sealed class RowUi
-        {
-            public RectTransform Root;
-            public Image Bg, Icon, Frame, Star;
-            public RectTransform Rule;
-            public TextMeshProUGUI Name, Sub, Head;
-            public int Index;
-            public bool Hover;
-        }
-
-        sealed class CellUi
-        {
-            public RectTransform Root;
-            public Image Frame, Icon, Star;
-            public int Index;
-            public bool Hover;
         }
 
         sealed class StatUi

@@ -6,9 +6,6 @@ using Splatform;
 using LanlaNia.Components;
 using LanlaNia.Core;
 using TMPro;
-using static LanlaNia.Components.Gui;
-using static LanlaNia.Components.Text;
-using Tex = LanlaNia.Core.Theme;
 namespace LanlaNia.Inv;
 
 public sealed partial class CraftView

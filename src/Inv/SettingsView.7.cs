@@ -371,10 +371,5 @@ namespace LanlaNia.Inv
             /// </summary>
             public int Sig;
         }
-
-        private sealed class RangeBox
-        {
-            public object MinValue, MaxValue;
-        }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using HarmonyLib;
 using LanlaNia.Core;
-using LanlaNia.Sort;
 using UnityEngine;
 
 namespace LanlaNia.Mods
@@ -209,7 +208,7 @@ namespace LanlaNia.Mods
                 // may be built later than ours.
                 if (fc - _nativeFrame < 30) return;
                 _nativeFrame = fc;
-                var hud = Hud.instance;
+                var hud = global::Hud.instance;
                 var panel = hud && hud.m_rootObject
                     ? (Transform)hud.m_rootObject.transform.Find(NativeRoot) : null;
                 if (!panel) return;

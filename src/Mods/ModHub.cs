@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using LanlaNia.Sort;
 using UnityEngine;
 
 namespace LanlaNia.Mods

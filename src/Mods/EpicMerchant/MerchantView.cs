@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using LanlaNia.Components;
 using LanlaNia.Core;
-using LanlaNia.Core.Modding;
 using LanlaNia.Hud;
 using LanlaNia.Theme;
 using TalmeVik.API;
