@@ -117,7 +117,7 @@ public sealed class Dialog
         Close = primaryClose
             ? new GoldButton(Panel, "close", 200f, onClose, 50, false, null)
             : new GoldButton(Panel, "close", 200f, onClose, 50,
-                dark: true, col: TextStyles.BtnDarkText);
+                dark: true, textStyle: TextStyles.BtnDarkText);
         Root.gameObject.SetActive(false);
     }
 

@@ -288,12 +288,12 @@ namespace LanlaNia.Inv
             r.Label.rectTransform.sizeDelta = new Vector2(RowW - 180, r.Label.rectTransform.sizeDelta.y);
             r.Entry = entry;
             Row rr = r;
-            r.Key = new GoldButton(r.Root, "key", 120, () => BeginCapture(rr), 30, centered: true,
-                captionStyle: TextStyles.Key);
+            r.Key = new GoldButton(r.Root, "key", 120, () => BeginCapture(rr), 30, dark: true,
+                textStyle: TextStyles.Key);
             Ui.Place(r.Key.Root, 1, 0.5f, 0, 0, 120, 30);
             // Compact clear button beside the key button, hidden by default
-            r.Clear = new GoldButton(r.Root, "clr", 30, () => { if (Usable) { rr.Entry.Value = KeyboardShortcut.Empty; if (_capture == rr) EndCapture(); } }, 30, centered: true,
-                captionStyle: TextStyles.Key);
+            r.Clear = new GoldButton(r.Root, "clr", 30, () => { if (Usable) { rr.Entry.Value = KeyboardShortcut.Empty; if (_capture == rr) EndCapture(); } }, 30, dark: true,
+                textStyle: TextStyles.Key);
             r.Clear.SetLabel("×");
             Ui.Place(r.Clear.Root, 1, 0.5f, -(120 + 6), 0, 30, 30);
             r.Clear.Root.gameObject.SetActive(false);
@@ -319,7 +319,7 @@ namespace LanlaNia.Inv
         {
             var r = MakeRow(label, ref y);
             r.Label.rectTransform.sizeDelta = new Vector2(RowW - 180, r.Label.rectTransform.sizeDelta.y);
-            var b = new GoldButton(r.Root, "btn", 150, click, 30, centered: true, captionStyle: TextStyles.Key);
+            var b = new GoldButton(r.Root, "btn", 150, click, 30, dark: true, textStyle: TextStyles.Key);
             b.SetLabel(text);
             Ui.Place(b.Root, 1, 0.5f, 0, 0, 150, 30);
             Fit(r, ref y);

@@ -165,7 +165,7 @@ namespace LanlaNia.Mods
             _result.richText = true;
 
             _start = new GoldButton(_panel, "start", W - 2f * PadX - (VesBridge.HasInfo ? 160f : 0f), () => Press());
-            _info = new GoldButton(_panel, "info", InfoW, () => VesBridge.Info(_item), secondary: true, labelStyle: TextStyles.BtnDarkText);
+            _info = new GoldButton(_panel, "info", InfoW, () => VesBridge.Info(_item), dark: true, textStyle: TextStyles.BtnDarkText);
             _info.Root.gameObject.SetActive(VesBridge.HasInfo);
 
             _panel.gameObject.SetActive(false);

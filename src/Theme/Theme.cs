@@ -284,7 +284,7 @@ namespace LanlaNia.Theme
 
         // the label baseline that places THIS face's glyph box centred in a label of
         // `lineHeight`, solved from the face that paints it
-        public float Baseline(float lineHeight) { return ((lineHeight - Asc - Desc) * 0.5f + Asc) * Size; }
+        public float Baseline(float lineHeight = 1.3f) { return ((lineHeight - Asc - Desc) * 0.5f + Asc) * Size; }
         // the same centring measured as a pad from the label's BOTTOM edge
         public float BaselineFromBottom(float lineHeight) { return ((lineHeight - Asc - Desc) * 0.5f + Desc) * Size; }
     }

@@ -114,7 +114,7 @@ namespace LanlaNia.Mods.EpicMerchant
             // shown.
             _again = new GoldButton(_card, "again", ag, () => { Hide(); again(); });
             _again.Root.anchoredPosition = new Vector2(Pad, -(h - Pad - 46f));
-            _close = new GoldButton(_card, "close", rw - ag - 8f, Hide, solid: true, text: global::LanlaNia.Theme.TextStyles.BtnDarkText);
+            _close = new GoldButton(_card, "close", rw - ag - 8f, Hide, dark: true, textStyle: global::LanlaNia.Theme.TextStyles.BtnDarkText);
             _close.Root.anchoredPosition = new Vector2(Pad + ag + 8f, -(h - Pad - 46f));
             _card.gameObject.SetActive(false);
         }
