@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using LanlaNia.Theme;
+using LanlaNia.Core;
 
 namespace LanlaNia.Components
 {

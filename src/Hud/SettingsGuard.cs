@@ -9,6 +9,7 @@ using TMPro;
 using Theme;
 using UnityEngine;
 using UnityEngine.UI;
+using Valheim.SettingsGui;
 
 /// <summary>
 /// Tracks settings controls and key bindings, and asks for confirmation when the settings screen is
