@@ -3,6 +3,7 @@ using LanlaNia.Components;
 using LanlaNia.Core;
 using LanlaNia.Map;
 using LanlaNia.Mods;
+using LanlaNia.Net;
 using LanlaNia.Theme;
 using System;
 using TMPro;
@@ -28,6 +29,7 @@ namespace LanlaNia.Inv
             _gate = null;
             _gateLabel = null;
             _defWhy = null;
+            Bindings b = Bindings.Instance;
             // Tab ids are not in numeric order and some are missing. Any id without a case, such
             // as 8 or anything past 14, falls to the default branch and shows the mods tab.
             switch (id)
@@ -40,9 +42,9 @@ namespace LanlaNia.Inv
                         ref y,
                         0.5f,
                         2f,
-                        null,
-                        () => Theme.Style.UiScale,
-                        v => Theme.Style.UiScale = v,
+                        b.FormatScale,
+                        b.GetScale,
+                        b.SetScale,
                         null,
                         null,
                         true);
@@ -52,8 +54,8 @@ namespace LanlaNia.Inv
                         0.5f,
                         2.5f,
                         v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Modded.UiScale,
-                        v => Modded.UiScale = v,
+                        b.GetModsScale,
+                        b.SetModsScale,
                         null,
                         null,
                         false);
@@ -63,106 +65,104 @@ namespace LanlaNia.Inv
                         0f,
                         0.6f,
                         null,
-                        () => Modded.Opacity,
-                        v => Modded.Opacity = v,
+                        b.GetOpacity,
+                        b.SetOpacity,
                         null,
                         null,
                         false);
                     // The cursor size slider is only live while the mod cursor switch is on. The
                     // note below it says why when it is off.
-                    SwitchRow(Loc.OptModCursor, ref y, () => Plugin.ModCursor.Value, v => Plugin.ModCursor.Value = v, null, null);
-                    // The stored size is an int, and it is clamped on both read and write. A
-                    // stored 80 shows as 64, and dragging to 33.6 stores 34.
+                    SwitchRow(Loc.OptModCursor, ref y, b.GetModCursor, b.SetModCursor, null, null);
+                    // A size under ChipH is stored as 0, the system cursor; others snap to a
+                    // multiple of 4.
                     SliderRow(
                         Loc.OptCursorSize,
                         ref y,
                         20f,
                         64f,
-                        v => Mathf.RoundToInt(v) + "px",
-                        () => Mathf.Clamp((float)Plugin.CursorSize.Value, 20f, 64f),
-                        v => Plugin.CursorSize.Value = Mathf.Clamp(Mathf.RoundToInt(v), 20, 64),
-                        () => Plugin.ModCursor.Value,
+                        b.FormatCursorSize,
+                        b.GetCursorSize,
+                        b.SetCursorSize,
+                        b.CursorSizeUsable,
                         null,
                         false);
                     // Each Why note belongs to the row built just before it. Returning null hides
                     // the note, and returning text explains why that row is off or limited.
-                    Why(() => Plugin.ModCursor.Value ? null : Loc.WhyNeedModCursor);
-                    // The rarity style is stored as a string. Only "outline" maps to index 1, and
-                    // any other stored text reads as gradient.
-                    SegRow(Loc.OptRarityLook, ref y, new[] { Loc.RarityGradient, Loc.RarityOutline }, () => Plugin.RarityStyle.Value == "outline" ? 1 : 0, i => Plugin.RarityStyle.Value = i == 1 ? "outline" : "gradient");
-                    Sub(() => Plugin.RarityStyle.Value == "outline");
-                    // Height and strength only take effect with the outline style, so both rows
+                    Why(b.CursorSizeWhy);
+                    SegRow(Loc.OptRarityLook, ref y, new[] { Loc.RarityGradient, Loc.RarityOutline }, b.GetRarityLook, b.SetRarityLook);
+                    Sub(b.RarityGradientOn);
+                    // Height and strength only take effect with the gradient style, so both rows
                     // are gated on it.
                     SliderRow(
                         Loc.OptRarityHeight,
                         ref y,
                         0.2f,
                         1f,
-                        v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Plugin.RarityHeight.Value,
-                        v => Plugin.RarityHeight.Value = v,
-                        () => Plugin.RarityStyle.Value == "outline",
+                        b.FormatRarityHeight,
+                        b.GetRarityHeight,
+                        b.SetRarityHeight,
+                        b.RarityHeightUsable,
                         null,
                         false);
-                    Why(() => Plugin.RarityStyle.Value == "outline" ? null : Loc.WhyNeedOutline);
+                    Why(b.RarityHeightWhy);
                     SliderRow(
                         Loc.OptRarityStrength,
                         ref y,
                         0f,
                         2f,
-                        v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Plugin.RarityStrength.Value,
-                        v => Plugin.RarityStrength.Value = v,
-                        () => Plugin.RarityStyle.Value == "outline",
+                        b.FormatRarityStrength,
+                        b.GetRarityStrength,
+                        b.SetRarityStrength,
+                        b.RarityStrengthUsable,
                         null,
                         false);
-                    Why(() => Plugin.RarityStyle.Value == "outline" ? null : Loc.WhyNeedOutline);
-                    SwitchRow(Loc.OptHideRarityNames, ref y, () => Plugin.HideItemNames.Value, v => Plugin.HideItemNames.Value = v, null, null);
+                    Why(b.RarityStrengthWhy);
+                    SwitchRow(Loc.OptHideRarityNames, ref y, b.GetHideRarityNames, b.SetHideRarityNames, null, null);
                     Head(Loc.SecLayout, ref y);
-                    SwitchRow(Loc.OptCenterWindows, ref y, () => Modded.CenterWindows, v => Modded.CenterWindows = v, null, null);
-                    SwitchRow(Loc.OptMenuClick, ref y, () => Plugin.MenuClickHandle.Value, v => Plugin.MenuClickHandle.Value = v, null, null);
+                    SwitchRow(Loc.OptCenterWindows, ref y, b.GetCenterWindows, b.SetCenterWindows, null, null);
+                    SwitchRow(Loc.OptMenuClick, ref y, b.GetMenuClickClose, b.SetMenuClickClose, null, null);
                     // Index 2 of the main menu layout is the vanilla layout. The logo and middle
                     // switches below are gated off while it is selected.
-                    SegRow(Loc.OptMainMenuLayout, ref y, new[] { Loc.MenuLayCenter, Loc.MenuLayLeft, Loc.MenuLayVanilla }, () => Plugin.MainMenuLayout.Value, v => Plugin.MainMenuLayout.Value = v);
+                    SegRow(Loc.OptMainMenuLayout, ref y, new[] { Loc.MenuLayCenter, Loc.MenuLayLeft, Loc.MenuLayVanilla }, b.GetMainMenuLayout, b.SetMainMenuLayout);
                     SwitchRow(
                         Loc.OptMenuLogo,
                         ref y,
-                        () => Plugin.MainMenuLogo.Value,
-                        v => Plugin.MainMenuLogo.Value = v,
+                        b.GetMenuLogo,
+                        b.SetMenuLogo,
                         null,
-                        () => Plugin.MainMenuLayout.Value == 2);
-                    Why(() => Plugin.MainMenuLayout.Value != 2 ? null : Loc.WhyLayoutVanilla);
+                        b.MenuLogoUsable);
+                    Why(b.MenuLogoWhy);
                     SwitchRow(
                         Loc.OptMenuMiddle,
                         ref y,
-                        () => Plugin.MainMenuMiddle.Value,
-                        v => Plugin.MainMenuMiddle.Value = v,
+                        b.GetMenuMiddle,
+                        b.SetMenuMiddle,
                         null,
-                        () => Plugin.MainMenuLayout.Value == 2);
-                    Why(() => Plugin.MainMenuLayout.Value != 2 ? null : Loc.WhyLayoutVanilla);
-                    SwitchRow(Loc.OptMenuModExtras, ref y, () => Plugin.MainMenuModExtras.Value, v => Plugin.MainMenuModExtras.Value = v, null, null);
-                    // Whatever range the slider offers, the stored gap is always clamped to 0..160
-                    // and rounded to whole pixels. It is only live while windows are centered.
+                        b.MenuMiddleUsable);
+                    Why(b.MenuMiddleWhy);
+                    SwitchRow(Loc.OptMenuModExtras, ref y, b.GetMenuModExtras, b.SetMenuModExtras, null, null);
+                    // The gap is stored in whole pixels, up to the inventory's widest gap. It is
+                    // only live while windows are centered.
                     SliderRow(
                         Loc.OptWindowGap,
                         ref y,
                         0f,
                         LinkW,
-                        v => Mathf.RoundToInt(v) + "px",
-                        () => Mathf.Clamp((float)Plugin.WindowGap.Value, 0f, 160f),
-                        v => Plugin.WindowGap.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 160),
-                        () => Modded.CenterWindows,
-                        () => Centered() ? 110f : 160f,
+                        b.FormatWindowGap,
+                        b.GetWindowGap,
+                        b.SetWindowGap,
+                        b.WindowGapUsable,
+                        b.WindowGapMax,
                         false);
-                    Why(() => Modded.CenterWindows ? null : Loc.WhyNeedCenter);
+                    Why(b.WindowGapWhy);
                     break;
                 // Tab 11: debug switches, with no gates or notes.
                 case 11:
                     Head(Loc.SecDebug, ref y);
-                    SwitchRow(Loc.OptProfile, ref y, () => Plugin.Profile.Value, v => Plugin.Profile.Value = v, null, null);
-                    SwitchRow(Loc.OptCellNumbers, ref y, () => Plugin.CellNumbers.Value, v => Plugin.CellNumbers.Value = v, null, null);
-                    SwitchRow(Loc.OptDebugLog, ref y, () => Plugin.DebugLog.Value, v => Plugin.DebugLog.Value = v, null, null);
-                    SwitchRow(Loc.OptNoCostStations, ref y, () => Plugin.NoCostStations.Value, v => Plugin.NoCostStations.Value = v, null, null);
+                    SwitchRow(Loc.OptProfile, ref y, b.GetProfile, b.SetProfile, null, null);
+                    SwitchRow(Loc.OptCellNumbers, ref y, b.GetCellNumbers, b.SetCellNumbers, null, null);
+                    SwitchRow(Loc.OptDebugLog, ref y, b.GetDebugLog, b.SetDebugLog, null, null);
+                    SwitchRow(Loc.OptNoCostStations, ref y, b.GetNoCostStations, b.SetNoCostStations, null, null);
                     break;
                 // Tab 1: a chip bar with one chip per language plus Auto, and a rich-text info
                 // label underneath.
@@ -180,9 +180,9 @@ namespace LanlaNia.Inv
                         names[i + 1] = langs[i].Name;
                     }
 
-                    // Chip i stands for language i - 1. The Auto chip at index 0 therefore calls
-                    // Loc.Select(-1).
-                    _langBar = new ChipBar(_list.Content, "lang", flags, false, i => Loc.Select(i - 1));
+                    // Chip i stands for language i - 1. The Auto chip at index 0 stores an empty
+                    // code.
+                    _langBar = new ChipBar(_list.Content, "lang", flags, false, b.SetLanguage);
                     _langBar.MaxWidth = _innerW;
                     _langBar.SetLabels(names);
                     // Rows are laid out downward, so the positive y becomes a negative anchored
@@ -193,8 +193,8 @@ namespace LanlaNia.Inv
                     TextStyle style = TextStyle.Body(15f, Palette.Linen);
                     _langInfo = LanlaNia.Components.Ui.Label(_list.Content, "langinfo", style, 0f, 0f, y + style.Baseline(1.3f), _innerW, TextAlignmentOptions.TopLeft);
                     _langInfo.richText = true;
-                    // -2 is lower than every index passed to Loc.Select, which starts at -1 for
-                    // Auto. It therefore matches no selection.
+                    // -2 is lower than every language index, which starts at -1 for no current
+                    // language. It therefore matches no selection.
                     _langInfoOn = -2;
                     // One line at 1.3 line spacing plus an 8 gap. At size 15 that is 15 * 1.3 + 8
                     // = 27.5.
@@ -204,62 +204,54 @@ namespace LanlaNia.Inv
                 // notices and chat.
                 case 2:
                     Head(Loc.SecHudLayout, ref y);
-                    ButtonRow(Loc.OptHudEdit, Loc.HudEditBtn, ref y, delegate { Hud.StartEdit(); });
+                    ButtonRow(Loc.OptHudEdit, Loc.HudEditBtn, ref y, td);
                     Head(Loc.SecHudSlots, ref y);
                     // Quick slots depend on Free(), the same gate used by many inventory rows.
                     // WhyEaqs supplies the matching note.
-                    SwitchRow(Loc.OptQuickSlots, ref y, () => Plugin.QuickSlots.Value, v => Plugin.QuickSlots.Value = v, null, Free);
+                    SwitchRow(Loc.OptQuickSlots, ref y, b.GetHudQuickSlots, b.SetHudQuickSlots, null, Free);
                     Why(WhyEaqs);
-                    // Action slots are only available while quick slots are on.
-                    SwitchRow(Loc.OptActionSlots, ref y, () => Plugin.ActionSlots.Value, v => Plugin.ActionSlots.Value = v, null, () => Plugin.QuickSlots.Value);
-                    Why(() => Plugin.QuickSlots.Value ? null : Loc.WhyNeedSlots);
-                    SwitchRow(Loc.OptHideEmpty, ref y, () => Plugin.HideEmptySlots.Value, v => Plugin.HideEmptySlots.Value = v, null, null);
-                    // This note shows when the option is on rather than off, to explain its
-                    // effect.
-                    Why(() => Plugin.HideEmptySlots.Value ? Loc.WhyHideEmpty : null);
-                    SwitchRow(Loc.OptRadialSlots, ref y, () => Plugin.RadialSlots.Value, v => Plugin.RadialSlots.Value = v, null, () => Plugin.QuickSlots.Value);
-                    Why(() => Plugin.RadialSlots.Value ? Loc.WhyRadialSlots : null);
+                    SwitchRow(Loc.OptActionSlots, ref y, b.GetHudActionSlots, b.SetHudActionSlots, null, b.HudActionSlotsUsable);
+                    Why(b.HudActionSlotsWhy);
+                    SwitchRow(Loc.OptHideEmpty, ref y, b.GetHudHideEmpty, b.SetHudHideEmpty, null, null);
+                    Why(b.HudHideEmptyWhy);
+                    SwitchRow(Loc.OptRadialSlots, ref y, b.GetRadialSlots, b.SetRadialSlots, null, b.RadialSlotsUsable);
+                    Why(b.RadialSlotsWhy);
                     Head(Loc.SecHudStatus, ref y);
-                    SwitchRow(Loc.OptStatusRight, ref y, () => Plugin.StatusRight.Value, v => Plugin.StatusRight.Value = v, null, null);
-                    SwitchRow(Loc.OptStatusSplit, ref y, () => Plugin.StatusSplit.Value, v => Plugin.StatusSplit.Value = v, null, null);
-                    SegRow(Loc.OptStatusTimers, ref y, new[] { Loc.TimersMixed, Loc.TimersTop, Loc.TimersBottom }, () => Plugin.StatusOtherTimers.Value, v => Plugin.StatusOtherTimers.Value = v);
-                    SwitchRow(Loc.OptStatusIcons, ref y, () => Plugin.StatusIcons.Value, v => Plugin.StatusIcons.Value = v, null, null);
-                    SwitchRow(Loc.OptStatusIconNames, ref y, () => Plugin.StatusNames.Value, v => Plugin.StatusNames.Value = v, null, () => Plugin.StatusIcons.Value);
-                    Why(() => Plugin.StatusNames.Value ? Loc.WhyStatusNames : null);
-                    // The icon size is an int, clamped 20..72 on read and write, and only live
-                    // while status icons are on.
+                    SwitchRow(Loc.OptStatusRight, ref y, b.GetStatusRight, b.SetStatusRight, null, null);
+                    SwitchRow(Loc.OptStatusSplit, ref y, b.GetStatusSplit, b.SetStatusSplit, null, null);
+                    SegRow(Loc.OptStatusTimers, ref y, new[] { Loc.TimersMixed, Loc.TimersTop, Loc.TimersBottom }, b.GetStatusTimers, b.SetStatusTimers);
+                    SwitchRow(Loc.OptStatusIcons, ref y, b.GetStatusIcons, b.SetStatusIcons, null, null);
+                    SwitchRow(Loc.OptStatusIconNames, ref y, b.GetStatusIconNames, b.SetStatusIconNames, null, b.StatusIconNamesUsable);
+                    Why(b.StatusIconNamesWhy);
+                    // The icon size is whole pixels, only live while status icons are on.
                     SliderRow(
                         Loc.OptStatusIconSize,
                         ref y,
                         20f,
                         72f,
-                        v => Mathf.RoundToInt(v) + "px",
-                        () => Mathf.Clamp((float)Plugin.StatusIconSize.Value, 20f, 72f),
-                        v => Plugin.StatusIconSize.Value = Mathf.Clamp(Mathf.RoundToInt(v), 20, 72),
-                        () => Plugin.StatusIcons.Value,
+                        b.FormatStatusIconSize,
+                        b.GetStatusIconSize,
+                        b.SetStatusIconSize,
+                        b.StatusIconSizeUsable,
                         null,
                         false);
-                    // The size note appears when icons are laid out as a column, which is
-                    // direction 0.
-                    Why(() => Plugin.StatusIconDir.Value == 0 ? Loc.WhyStatusIconSize : null);
-                    // Any stored direction other than 1 reads as column, and a write only ever
-                    // stores 0 or 1.
+                    Why(b.StatusIconSizeWhy);
+                    // Column is 0 and row is 1.
                     SegRow(
                         Loc.OptStatusIconDir,
                         ref y,
                         new[] { Loc.DirColumn, Loc.DirRow },
-                        () => Plugin.StatusIconDir.Value == 1 ? 1 : 0,
-                        i => Plugin.StatusIconDir.Value = i == 1 ? 1 : 0,
-                        () => Plugin.StatusIcons.Value);
-                    Why(() => Plugin.StatusIconDir.Value == 1 ? Loc.WhyStatusIconDir : null);
-                    SwitchRow(Loc.OptHealthCapacity, ref y, () => Plugin.HealthCapacity.Value, v => Plugin.HealthCapacity.Value = v, null, null);
-                    Sub(() => Plugin.HealthCapacity.Value);
-                    SwitchRow(Loc.OptHealthKeepSpace, ref y, () => Plugin.HealthKeepSpace.Value, v => Plugin.HealthKeepSpace.Value = v, null, null);
-                    SwitchRow(Loc.OptStaminaCapacity, ref y, () => Plugin.StaminaCapacity.Value, v => Plugin.StaminaCapacity.Value = v, null, null);
-                    SwitchRow(Loc.OptEitrCapacity, ref y, () => Plugin.EitrCapacity.Value, v => Plugin.EitrCapacity.Value = v, null, null);
-                    // The edge style is a string. "shadow" is 1 and "outline" is 2, and anything
-                    // else, including unknown text, reads as off (0) and is written back as "off".
-                    SegRow(Loc.OptTextEdge, ref y, new[] { Loc.TextEdgeOff, Loc.TextEdgeShadow, Loc.TextEdgeOutline }, () => Plugin.TextEdge.Value == "shadow" ? 1 : Plugin.TextEdge.Value == "outline" ? 2 : 0, i => Plugin.TextEdge.Value = i == 1 ? "shadow" : i == 2 ? "outline" : "off");
+                        b.GetStatusIconsWide,
+                        b.SetStatusIconsWide,
+                        b.StatusIconsWideUsable);
+                    Why(b.StatusIconsWideWhy);
+                    SwitchRow(Loc.OptHealthCapacity, ref y, b.GetHealthCapacity, b.SetHealthCapacity, null, null);
+                    SwitchRow(Loc.OptHealthKeepSpace, ref y, b.GetHealthKeepSpace, b.SetHealthKeepSpace, null, b.HealthKeepSpaceUsable);
+                    Why(() => Need(Loc.OptHealthCapacity));
+                    SwitchRow(Loc.OptStaminaCapacity, ref y, b.GetStaminaCapacity, b.SetStaminaCapacity, null, null);
+                    SwitchRow(Loc.OptEitrCapacity, ref y, b.GetEitrCapacity, b.SetEitrCapacity, null, null);
+                    // The edge style: 0 off, 1 shadow, 2 outline.
+                    SegRow(Loc.OptTextEdge, ref y, new[] { Loc.TextEdgeOff, Loc.TextEdgeShadow, Loc.TextEdgeOutline }, b.GetTextEdge, b.SetTextEdge);
                     // Edge size, alpha and the window switch all need an edge style other than
                     // off.
                     SliderRow(
@@ -267,143 +259,143 @@ namespace LanlaNia.Inv
                         ref y,
                         0.5f,
                         2f,
-                        v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Plugin.TextEdgeSize.Value,
-                        v => Plugin.TextEdgeSize.Value = v,
-                        () => Plugin.TextEdge.Value != "off",
+                        b.FormatTextEdgeSize,
+                        b.GetTextEdgeSize,
+                        b.SetTextEdgeSize,
+                        b.TextEdgeSizeUsable,
                         null,
                         false);
-                    Why(() => Plugin.TextEdge.Value == "off" ? Loc.WhyNeedTextEdge : null);
+                    Why(b.TextEdgeSizeWhy);
                     SliderRow(
                         Loc.OptTextEdgeAlpha,
                         ref y,
                         0.3f,
                         1f,
-                        v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Plugin.TextEdgeAlpha.Value,
-                        v => Plugin.TextEdgeAlpha.Value = v,
-                        () => Plugin.TextEdge.Value != "off",
+                        b.FormatTextEdgeAlpha,
+                        b.GetTextEdgeAlpha,
+                        b.SetTextEdgeAlpha,
+                        b.TextEdgeAlphaUsable,
                         null,
                         false);
-                    Why(() => Plugin.TextEdge.Value == "off" ? Loc.WhyNeedTextEdge : null);
-                    SwitchRow(Loc.OptTextEdgeWindows, ref y, () => Plugin.TextEdgeWindows.Value, v => Plugin.TextEdgeWindows.Value = v, null, () => Plugin.TextEdge.Value != "off");
-                    Why(() => Plugin.TextEdge.Value == "off" ? Loc.WhyNeedTextEdge : null);
-                    SwitchRow(Loc.OptAlertFlash, ref y, () => Plugin.StatusAlerts.Value, v => Plugin.StatusAlerts.Value = v, null, null);
+                    Why(b.TextEdgeAlphaWhy);
+                    SwitchRow(Loc.OptTextEdgeWindows, ref y, b.GetWindowTextEdge, b.SetWindowTextEdge, null, b.WindowTextEdgeUsable);
+                    Why(b.WindowTextEdgeWhy);
+                    SwitchRow(Loc.OptAlertFlash, ref y, b.GetAlertFlash, b.SetAlertFlash, null, null);
                     Head(Loc.SecHudPanels, ref y);
-                    SwitchRow(Loc.OptHoverPanel, ref y, () => Plugin.HoverPanel.Value, v => Plugin.HoverPanel.Value = v, null, null);
-                    SegRow(Loc.OptBuilderLook, ref y, new[] { Loc.BuilderGame, Loc.BuilderMod, Loc.BuilderOff }, () => Plugin.BuilderStyle.Value, v => Plugin.BuilderStyle.Value = v, () => Free());
-                    Why(() => Free() ? Loc.WhyEaqsKey : null);
-                    SegRow(Loc.OptTimerStyle, ref y, new[] { Loc.TimerBoth, Loc.TimerTime, Loc.TimerPct, Loc.TimerPctFirst }, () => Mathf.Clamp(Plugin.TimerStyle.Value, 0, 3), i => Plugin.TimerStyle.Value = i);
-                    SwitchRow(Loc.OptHideMinimap, ref y, () => Plugin.HideBuiltinHud.Value, v => Plugin.HideBuiltinHud.Value = v, null, null);
+                    SwitchRow(Loc.OptHoverPanel, ref y, b.GetHoverPanel, b.SetHoverPanel, null, null);
+                    SegRow(Loc.OptBuilderLook, ref y, new[] { Loc.BuilderGame, Loc.BuilderMod, Loc.BuilderOff }, b.GetBuilderLook, b.SetBuilderLook, b.BuilderLookUsable);
+                    Why(b.BuilderLookWhy);
+                    SegRow(Loc.OptTimerStyle, ref y, new[] { Loc.TimerBoth, Loc.TimerTime, Loc.TimerPct, Loc.TimerPctFirst }, b.GetTimerStyle, b.SetTimerStyle);
+                    SwitchRow(Loc.OptHideMinimap, ref y, b.GetHideMinimap, b.SetHideMinimap, null, null);
                     Head(Loc.SecHudBosses, ref y);
                     // Boss and enemy health readouts depend on a server-side policy. WhyPolicy
                     // supplies the note when the policy turns them off.
-                    SegRow(Loc.OptBossHealth, ref y, new[] { Loc.BossHpHidden, Loc.BossHpValues, Loc.BossHpPercent }, () => Mathf.Clamp(Plugin.BossHealth.Value, 0, 2), i => Plugin.BossHealth.Value = i, () => Policy.On(Optional.BossBars));
+                    SegRow(Loc.OptBossHealth, ref y, new[] { Loc.BossHpHidden, Loc.BossHpValues, Loc.BossHpPercent }, b.GetBossHealth, b.SetBossHealth, b.BossHealthUsable);
                     Why(WhyPolicy);
-                    // A write always stores a value clamped to 1..10, rounded to a whole star.
+                    // A write stores a whole star count.
                     SliderRow(
                         Loc.OptMaxStars,
                         ref y,
                         1f,
                         8f,
-                        v => Mathf.RoundToInt(v) + "",
-                        () => Mathf.Clamp(Plugin.BossMaxStars.Value, 1, 10),
-                        v => Plugin.BossMaxStars.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 10),
+                        b.FormatBossMaxStars,
+                        b.GetBossMaxStars,
+                        b.SetBossMaxStars,
                         null,
                         null,
                         false);
                     Head(Loc.SecHudEnemies, ref y);
-                    SwitchRow(Loc.OptTargetHealth, ref y, () => Plugin.TargetHealth.Value, v => Plugin.TargetHealth.Value = v, null, () => Policy.On(Optional.EnemyBars));
+                    SwitchRow(Loc.OptTargetHealth, ref y, b.GetTargetHealth, b.SetTargetHealth, null, b.TargetHealthUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptEnemyNames, ref y, () => Plugin.EnemyNames.Value, v => Plugin.EnemyNames.Value = v, null, null);
+                    SwitchRow(Loc.OptEnemyNames, ref y, b.GetEnemyNames, b.SetEnemyNames, null, null);
                     SliderRow(
                         Loc.OptEnemyNameScale,
                         ref y,
                         0.6f,
                         2f,
-                        v => Mathf.RoundToInt(v * 100f) + "%",
-                        () => Plugin.EnemyNameScale.Value,
-                        v => Plugin.EnemyNameScale.Value = v,
+                        b.FormatEnemyNameScale,
+                        b.GetEnemyNameScale,
+                        b.SetEnemyNameScale,
                         null,
                         null,
                         false);
-                    SwitchRow(Loc.OptEnemyNameBack, ref y, () => Plugin.EnemyNameBackground.Value, v => Plugin.EnemyNameBackground.Value = v, null, () => Plugin.EnemyNames.Value);
-                    Why(() => Plugin.EnemyNames.Value ? null : Loc.WhyNeedNames);
-                    SwitchRow(Loc.OptEnemyNameDecor, ref y, () => Plugin.EnemyNameDecor.Value, v => Plugin.EnemyNameDecor.Value = v, null, () => Plugin.EnemyNames.Value);
-                    Why(() => Plugin.EnemyNames.Value ? null : Loc.WhyNeedNames);
-                    SegRow(Loc.OptEnemyHealth, ref y, new[] { Loc.BossHpHidden, Loc.BossHpValues, Loc.BossHpPercent }, () => Mathf.Clamp(Plugin.EnemyHealth.Value, 0, 2), i => Plugin.EnemyHealth.Value = i, () => Policy.On(Optional.EnemyBars));
+                    SwitchRow(Loc.OptEnemyNameBack, ref y, b.GetEnemyNameBack, b.SetEnemyNameBack, null, b.EnemyNameBackUsable);
+                    Why(b.EnemyNameBackWhy);
+                    SwitchRow(Loc.OptEnemyNameDecor, ref y, b.GetEnemyNameDecor, b.SetEnemyNameDecor, null, b.EnemyNameDecorUsable);
+                    Why(b.EnemyNameDecorWhy);
+                    SegRow(Loc.OptEnemyHealth, ref y, new[] { Loc.BossHpHidden, Loc.BossHpValues, Loc.BossHpPercent }, b.GetEnemyHealth, b.SetEnemyHealth, b.EnemyHealthUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptHealthInside, ref y, () => Plugin.HealthInside.Value, v => Plugin.HealthInside.Value = v, null, null);
-                    SwitchRow(Loc.OptEnemyCompact, ref y, () => Plugin.EnemyCompact.Value, v => Plugin.EnemyCompact.Value = v, null, null);
+                    SwitchRow(Loc.OptHealthInside, ref y, b.GetHealthInside, b.SetHealthInside, null, null);
+                    SwitchRow(Loc.OptEnemyCompact, ref y, b.GetEnemyCompact, b.SetEnemyCompact, null, null);
                     SliderRow(
                         Loc.OptMaxStars,
                         ref y,
                         1f,
                         8f,
-                        v => Mathf.RoundToInt(v) + "",
-                        () => Mathf.Clamp(Plugin.EnemyMaxStars.Value, 1, 10),
-                        v => Plugin.EnemyMaxStars.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 10),
+                        b.FormatMaxStars,
+                        b.GetMaxStars,
+                        b.SetMaxStars,
                         null,
                         null,
                         false);
-                    SegRow(Loc.OptStarAlign, ref y, new[] { Loc.AlignLeft, Loc.AlignCenter, Loc.AlignRight }, () => Mathf.Clamp(Plugin.StarAlign.Value, 0, 2), i => Plugin.StarAlign.Value = i);
-                    SwitchRow(Loc.OptPlayerBars, ref y, () => Plugin.PlayerBars.Value, v => Plugin.PlayerBars.Value = v, null, null);
-                    Sub(() => Plugin.PlayerBars.Value);
-                    SwitchRow(Loc.OptPlayerPvp, ref y, () => Plugin.PlayerPvp.Value, v => Plugin.PlayerPvp.Value = v, null, null);
+                    SegRow(Loc.OptStarAlign, ref y, new[] { Loc.AlignLeft, Loc.AlignCenter, Loc.AlignRight }, b.GetEnemyStarAlign, b.SetEnemyStarAlign);
+                    SwitchRow(Loc.OptPlayerBars, ref y, b.GetPlayerBars, b.SetPlayerBars, null, null);
+                    Sub(b.PlayerPvpColorsUsable);
+                    SwitchRow(Loc.OptPlayerPvp, ref y, b.GetPlayerPvpColors, b.SetPlayerPvpColors, null, null);
                     Head(Loc.SecNotices, ref y);
-                    ChoiceRow(Loc.OptNotices, ref y, new[] { Loc.NoticeCapsule, Loc.NoticeFeed, Loc.NoticeLine }, () => Mathf.Clamp(Plugin.NoticeStyle.Value, 0, 2), i => Plugin.NoticeStyle.Value = i);
-                    // Shared by every list-style notice row. Style 2, the single line, has no
-                    // list, so count, hold time and the filters go inactive with it.
-                    Func<bool> nListOn = () => Plugin.NoticeStyle.Value != 2;
-                    // The stored count is an int clamped to 1..12.
+                    ChoiceRow(Loc.OptNotices, ref y, new[] { Loc.NoticeCapsule, Loc.NoticeFeed, Loc.NoticeLine }, b.GetNotices, b.SetNotices);
+                    // Shared by every list-style notice row. The single line has no list, so
+                    // count, hold time and the filters go inactive with it.
+                    Func<bool> nListOn = b.NoticeMaxUsable;
+                    // The stored count is a whole number.
                     SliderRow(
                         Loc.OptNoticeMax,
                         ref y,
                         1f,
                         LinkGap,
-                        v => Mathf.RoundToInt(v) + "",
-                        () => Mathf.Clamp(Plugin.NoticeMax.Value, 1, 12),
-                        v => Plugin.NoticeMax.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 12),
+                        b.FormatNoticeMax,
+                        b.GetNoticeMax,
+                        b.SetNoticeMax,
                         nListOn,
                         null,
                         false);
-                    // The hold time is stored as whole seconds clamped to 1..12. 4.6 stores 5.
+                    // The hold time is stored in half seconds. 4.6 stores 4.5.
                     SliderRow(
                         Loc.OptNoticeHold,
                         ref y,
                         1f,
                         LinkGap,
-                        v => Mathf.RoundToInt(v) + "s",
-                        () => Mathf.Clamp((float)Plugin.NoticeHold.Value, 1f, 12f),
-                        v => Plugin.NoticeHold.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 12),
+                        b.FormatNoticeHold,
+                        b.GetNoticeHold,
+                        b.SetNoticeHold,
                         nListOn,
                         null,
                         false);
-                    SwitchRow(Loc.OptNoticeSkills, ref y, () => Plugin.NoticeSkills.Value, v => Plugin.NoticeSkills.Value = v, null, nListOn);
-                    SwitchRow(Loc.OptNoticeStates, ref y, () => Plugin.NoticeStates.Value, v => Plugin.NoticeStates.Value = v, null, nListOn);
-                    SwitchRow(Loc.OptNoticeUnlocks, ref y, () => Plugin.NoticeAchieve.Value, v => Plugin.NoticeAchieve.Value = v, null, nListOn);
-                    SwitchRow(Loc.OptCenterToFeed, ref y, () => Plugin.CenterToFeed.Value, v => Plugin.CenterToFeed.Value = v, null, nListOn);
+                    SwitchRow(Loc.OptNoticeSkills, ref y, b.GetNoticeSkills, b.SetNoticeSkills, null, nListOn);
+                    SwitchRow(Loc.OptNoticeStates, ref y, b.GetNoticeStates, b.SetNoticeStates, null, nListOn);
+                    SwitchRow(Loc.OptNoticeUnlocks, ref y, b.GetNoticeUnlocks, b.SetNoticeUnlocks, null, nListOn);
+                    SwitchRow(Loc.OptCenterToFeed, ref y, b.GetCenterToFeed, b.SetCenterToFeed, null, nListOn);
                     Head(Loc.SecChat, ref y);
-                    SwitchRow(Loc.OptChatStyle, ref y, () => Plugin.ChatStyle.Value, v => Plugin.ChatStyle.Value = v, null, null);
-                    Sub(() => Plugin.ChatStyle.Value);
-                    // Chat lines are clamped to 4..30 and only apply with the mod chat style.
+                    SwitchRow(Loc.OptChatStyle, ref y, b.GetChatStyle, b.SetChatStyle, null, null);
+                    Sub(b.ChatStyleOn);
+                    // Chat lines are whole lines and only apply with the mod chat style.
                     SliderRow(
                         Loc.OptChatLines,
                         ref y,
                         4f,
                         30f,
-                        v => Mathf.RoundToInt(v) + "",
-                        () => Mathf.Clamp(Plugin.ChatLines.Value, 4, 30),
-                        v => Plugin.ChatLines.Value = Mathf.Clamp(Mathf.RoundToInt(v), 4, 30),
-                        () => Plugin.ChatStyle.Value,
+                        b.FormatChatLines,
+                        b.GetChatLines,
+                        b.SetChatLines,
+                        b.ChatLinesUsable,
                         null,
                         false);
-                    Why(() => Plugin.ChatStyle.Value ? Loc.WhyChatLines : null);
-                    SwitchRow(Loc.OptChatCursor, ref y, () => Plugin.ChatCursor.Value, v => Plugin.ChatCursor.Value = v, null, () => Plugin.ChatStyle.Value);
-                    Why(() => Plugin.ChatStyle.Value ? null : Loc.WhyNeedChat);
+                    Why(b.ChatLinesWhy);
+                    SwitchRow(Loc.OptChatCursor, ref y, b.GetChatCursor, b.SetChatCursor, null, b.ChatCursorUsable);
+                    Why(b.ChatCursorWhy);
                     Head(Loc.SecHud, ref y);
                     // The HUD tab lists only the prefs marked Hud that are also Available.
-                    foreach (Pref pref in Prefs.All)
+                    foreach (Prefs.Elem pref in Prefs.All)
                     {
                         if (pref.Hud && pref.Available)
                             ElemRow(pref, ref y);
@@ -412,11 +404,11 @@ namespace LanlaNia.Inv
                 // Tab 3: window options plus every pref not marked Hud.
                 case 3:
                     Head(Loc.SecWindows, ref y);
-                    SwitchRow(Loc.OptTabHideHud, ref y, () => Plugin.HideHudWithTab.Value, v => Plugin.HideHudWithTab.Value = v, null, null);
-                    SwitchRow(Loc.OptChestWithTab, ref y, () => Plugin.ChestWithTab.Value, v => Plugin.ChestWithTab.Value = v, null, null);
+                    SwitchRow(Loc.OptTabHideHud, ref y, b.GetTabHideHud, b.SetTabHideHud, null, null);
+                    SwitchRow(Loc.OptChestWithTab, ref y, b.GetChestWithTab, b.SetChestWithTab, null, null);
                     // Only the Hud flag is checked here, so non-HUD prefs are listed whether or
                     // not they are Available.
-                    foreach (Pref pref in Prefs.All)
+                    foreach (Prefs.Elem pref in Prefs.All)
                     {
                         if (!pref.Hud)
                             ElemRow(pref, ref y);
@@ -425,53 +417,48 @@ namespace LanlaNia.Inv
                 // Tab 4: map, pins, ore scouting, coordinates, minimap and compass.
                 case 4:
                     Head(Loc.SecMapPart, ref y);
-                    ChoiceRow(Loc.OptMapZoom, ref y, new[] { Loc.ZoomSmooth, Loc.ZoomFast, Loc.ZoomInstant }, () => Plugin.ZoomStyle.Value, v => Plugin.ZoomStyle.Value = v);
-                    // Zoom is snapped to tenths before display and before storing. 2.34 becomes
-                    // 23.4, rounds to 23, and is stored as 2.3 and shown as "2.3 x".
-                    SliderRow(Loc.OptMapZoomIn, ref y, 1f, 4f, v => (Mathf.RoundToInt(v * 10f) / 10f).ToString("0.0") + " x", () => Plugin.MapZoomIn.Value, v => Plugin.MapZoomIn.Value = Mathf.Clamp(Mathf.RoundToInt(v * 10f) / 10f, 1f, 4f), null, null, false);
-                    // Ping time is a float clamped to 5..30 seconds and is not rounded when
-                    // stored.
-                    SliderRow(Loc.OptPingTime, ref y, 5f, 30f, v => Mathf.RoundToInt(v) + "s", () => Mathf.Clamp(Plugin.PingTime.Value, 5f, 30f), v => Plugin.PingTime.Value = Mathf.Clamp(v, 5f, 30f), null, null, false);
+                    ChoiceRow(Loc.OptMapZoom, ref y, new[] { Loc.ZoomSmooth, Loc.ZoomFast, Loc.ZoomInstant }, b.GetMapZoom, b.SetMapZoom);
+                    // Zoom is snapped to halves before storing. 1.7 becomes 3.4, rounds to 3,
+                    // and is stored as 1.5 and shown as "×1.5".
+                    SliderRow(Loc.OptMapZoomIn, ref y, 1f, 4f, b.FormatMapZoomIn, b.GetMapZoomIn, b.SetMapZoomIn, null, null, false);
+                    // Ping time is stored in whole seconds.
+                    SliderRow(Loc.OptPingTime, ref y, 5f, 30f, b.FormatPingTime, b.GetPingTime, b.SetPingTime, null, null, false);
                     Head(Loc.SecMapPins, ref y);
-                    SegRow(Loc.OptMapPinStyle, ref y, new[] { Loc.PinStyleIcon, Loc.PinStylePlate }, () => Plugin.PinStyle.Value, v => Plugin.PinStyle.Value = v);
-                    SliderRow(Loc.OptMapPinScale, ref y, 0.5f, 1.5f, v => Mathf.RoundToInt(v * 100f) + "%", () => Mathf.Clamp(Plugin.PinScale.Value, 0.5f, 1.5f), v => Plugin.PinScale.Value = Mathf.Clamp(v, 0.5f, 1.5f), null, null, false);
-                    SliderRow(Loc.OptMapNameScale, ref y, 0.5f, 1.5f, v => Mathf.RoundToInt(v * 100f) + "%", () => Mathf.Clamp(Plugin.MapNameScale.Value, 0.5f, 1.5f), v => Plugin.MapNameScale.Value = Mathf.Clamp(v, 0.5f, 1.5f), null, null, false);
-                    SwitchRow(Loc.OptMapClusters, ref y, () => Plugin.MapClusters.Value, v => Plugin.MapClusters.Value = v, null, null);
-                    SwitchRow(Loc.OptMapNameOverlap, ref y, () => Plugin.MapNameOverlap.Value, v => Plugin.MapNameOverlap.Value = v, null, null);
-                    SwitchRow(Loc.OptMapShips, ref y, () => Plugin.MapShips.Value, v => Plugin.MapShips.Value = v, null, () => Policy.On(Optional.MapTrackers));
+                    SegRow(Loc.OptMapPinStyle, ref y, new[] { Loc.PinStyleIcon, Loc.PinStylePlate }, b.GetMapPinStyle, b.SetMapPinStyle);
+                    SliderRow(Loc.OptMapPinScale, ref y, 0.5f, 1.5f, b.FormatMapPinScale, b.GetMapPinScale, b.SetMapPinScale, null, null, false);
+                    SliderRow(Loc.OptMapNameScale, ref y, 0.5f, 1.5f, b.FormatMapNameScale, b.GetMapNameScale, b.SetMapNameScale, null, null, false);
+                    SwitchRow(Loc.OptMapClusters, ref y, b.GetMapClusters, b.SetMapClusters, null, null);
+                    SwitchRow(Loc.OptMapNameOverlap, ref y, b.GetMapNameOverlap, b.SetMapNameOverlap, null, null);
+                    SwitchRow(Loc.OptMapShips, ref y, b.GetMapShips, b.SetMapShips, null, b.MapShipsUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptMapCarts, ref y, () => Plugin.MapCarts.Value, v => Plugin.MapCarts.Value = v, null, () => Policy.On(Optional.MapCarts));
+                    SwitchRow(Loc.OptMapCarts, ref y, b.GetMapCarts, b.SetMapCarts, null, b.MapCartsUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptMapPortals, ref y, () => Plugin.MapPortals.Value, v => Plugin.MapPortals.Value = v, null, () => Policy.On(Optional.MapPortals));
+                    SwitchRow(Loc.OptMapPortals, ref y, b.GetMapPortals, b.SetMapPortals, null, b.MapPortalsUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptMapPortalLinks, ref y, () => Plugin.MapPortalLinks.Value, v => Plugin.MapPortalLinks.Value = v, null, () => Policy.On(Optional.MapPortalLink));
-                    // This note always shows: an explanation while the policy allows links, and
-                    // the policy note otherwise.
-                    Why(() => Policy.On(Optional.MapPortalLink) ? Loc.WhyPortalLinks : Loc.PolicyWhyOff);
-                    // Link time is stored as whole seconds in 1..15, gated on the same portal link
-                    // policy.
+                    SwitchRow(Loc.OptMapPortalLinks, ref y, b.GetMapPortalLinks, b.SetMapPortalLinks, null, b.MapPortalLinksUsable);
+                    Why(b.MapPortalLinksWhy);
+                    // Link time is stored as whole seconds, gated on portals and their links.
                     SliderRow(
                         Loc.OptMapPortalLinkTime,
                         ref y,
                         1f,
                         15f,
-                        v => Mathf.RoundToInt(v) + "s",
-                        () => Mathf.Clamp((float)Plugin.MapPortalLinkSeconds.Value, 1f, 15f),
-                        v => Plugin.MapPortalLinkSeconds.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 15),
-                        () => Policy.On(Optional.MapPortalLink),
+                        b.FormatMapPortalLinkTime,
+                        b.GetMapPortalLinkTime,
+                        b.SetMapPortalLinkTime,
+                        b.MapPortalLinkTimeUsable,
                         null,
                         false);
-                    Why(() => Policy.On(Optional.MapPortalLink) ? Loc.WhyPortalLinkTime : Loc.PolicyWhyOff);
+                    Why(b.MapPortalLinkTimeWhy);
                     Head(Loc.SecMapOre, ref y);
-                    SwitchRow(Loc.OptOreDetect, ref y, () => Plugin.OreDetect.Value, v => Plugin.OreDetect.Value = v, null, () => Policy.On(Optional.OreScout));
+                    SwitchRow(Loc.OptOreDetect, ref y, b.GetOreDetect, b.SetOreDetect, null, b.OreDetectUsable);
                     Why(WhyPolicy);
                     // Every ore row below is live only when the player switch and the server
                     // policy are both on.
-                    Func<bool> fPingOn = () => Plugin.OreDetect.Value && Policy.On(Optional.OreScout);
-                    // Whatever the slider bounds, the stored radius is clamped to 50..600 and
-                    // rounded. It is shown as a square, for example 120 as "120x120".
-                    SliderRow(Loc.OptOreRadius, ref y, LinkGap, 60f, v => Mathf.RoundToInt(v) + "x" + Mathf.RoundToInt(v), () => Mathf.Clamp(Plugin.OreRadius.Value, 50f, 600f), v => Plugin.OreRadius.Value = Mathf.Clamp(Mathf.RoundToInt(v), 50, 600), fPingOn, () => Plugin.PingTime.Value, false);
-                    Why(() => Policy.On(Optional.OreScout) ? null : Loc.PolicyWhyOff);
+                    Func<bool> fPingOn = b.OreRadiusUsable;
+                    // The radius is stored in whole metres, up to the server's ore range.
+                    SliderRow(Loc.OptOreRadius, ref y, LinkGap, 60f, b.FormatOreRadius, b.GetOreRadius, b.SetOreRadius, fPingOn, b.OreRadiusMax, false);
+                    Why(b.OreRadiusWhy);
                     foreach (string[] kv in OreScout.Types)
                     {
                         // The key is copied into a local so each switch's lambdas keep their own
@@ -481,45 +468,41 @@ namespace LanlaNia.Inv
                         // name, the "dungeon" key gets its own label and every other key gets the
                         // generic one.
                         string label = kv[1] != null ? Loc.Item(kv[1]) : key == "dungeon" ? Loc.OreDungeon : Loc.OreOther;
-                        // The switch reads its state through OreScout.Allowed but writes straight
-                        // into Plugin.OreTypes[key]. Every key in OreScout.Types must therefore
-                        // also exist in OreTypes, or the indexer throws on the first toggle.
-                        SwitchRow(label, ref y, () => OreScout.Allowed(key), v => Plugin.OreTypes[key].Value = v, null, fPingOn);
+                        // The switch reads and writes the ore's place in the skip list.
+                        SwitchRow(label, ref y, () => OreScout.Wanted(key), v => OreScout.Want(key, v), null, fPingOn);
                     }
-                    SwitchRow(Loc.OptOrePin, ref y, () => Plugin.OrePin.Value, v => Plugin.OrePin.Value = v, null, fPingOn);
-                    SwitchRow(Loc.OptOrePing, ref y, () => Plugin.OrePing.Value, v => Plugin.OrePing.Value = v, null, fPingOn);
-                    SwitchRow(Loc.OptOreUpdate, ref y, () => Plugin.OreUpdate.Value, v => Plugin.OreUpdate.Value = v, null, fPingOn);
-                    // The threshold is a whole percentage clamped to 0..100.
-                    SliderRow(Loc.OptOreThreshold, ref y, 0f, LinkH, v => Mathf.RoundToInt(v) + "%", () => Mathf.Clamp(Plugin.OreThreshold.Value, 0, 100), v => Plugin.OreThreshold.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 100), fPingOn, null, false);
-                    // The note changes meaning with the gate: one message while scouting runs,
-                    // another while it is off.
-                    Why(() => Plugin.OreDetect.Value && Policy.On(Optional.OreScout) ? Loc.WhyWrecks : Loc.WhyOreOff);
+                    SwitchRow(Loc.OptOrePin, ref y, b.GetOrePin, b.SetOrePin, null, fPingOn);
+                    SwitchRow(Loc.OptOrePing, ref y, b.GetOrePing, b.SetOrePing, null, fPingOn);
+                    SwitchRow(Loc.OptOreUpdate, ref y, b.GetOreUpdate, b.SetOreUpdate, null, fPingOn);
+                    // The threshold is a whole percentage, live while ore updates are on.
+                    SliderRow(Loc.OptOreThreshold, ref y, 0f, LinkH, b.FormatOreThreshold, b.GetOreThreshold, b.SetOreThreshold, b.OreThresholdUsable, null, false);
+                    Why(b.OreThresholdWhy);
                     Head(Loc.SecMapCoords, ref y);
-                    SwitchRow(Loc.OptMapCoords, ref y, () => Plugin.MapCoords.Value, v => Plugin.MapCoords.Value = v, null, () => Policy.On(Optional.Coords));
+                    SwitchRow(Loc.OptMapCoords, ref y, b.GetMapCoords, b.SetMapCoords, null, b.MapCoordsUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptMapPlayerCoords, ref y, () => Plugin.MapPlayerCoords.Value, v => Plugin.MapPlayerCoords.Value = v, null, () => Policy.On(Optional.MapPlayerCoords));
+                    SwitchRow(Loc.OptMapPlayerCoords, ref y, b.GetMapPlayerCoords, b.SetMapPlayerCoords, null, b.MapPlayerCoordsUsable);
                     Why(WhyPolicy);
-                    SwitchRow(Loc.OptMinimapCoords, ref y, () => Plugin.MiniMapCoords.Value, v => Plugin.MiniMapCoords.Value = v, null, () => Policy.On(Optional.MiniMapCoords));
+                    SwitchRow(Loc.OptMinimapCoords, ref y, b.GetMinimapCoords, b.SetMinimapCoords, null, b.MinimapCoordsUsable);
                     Why(WhyPolicy);
                     Head(Loc.SecMinimap, ref y);
-                    // The shape index is clamped to 0..3 to match the four labels, so an
-                    // out-of-range stored value still selects a segment.
-                    SegRow(Loc.OptMinimapShape, ref y, new[] { Loc.ShapeRound, Loc.ShapeSquare, Loc.ShapeSoft, Loc.ShapeSharp }, () => Mathf.Clamp(Plugin.MiniMapShape.Value, 0, 3), v => Plugin.MiniMapShape.Value = v);
-                    SwitchRow(Loc.OptWindRelative, ref y, () => Plugin.MiniMapWindRelative.Value, v => Plugin.MiniMapWindRelative.Value = v, null, null);
-                    SwitchRow(Loc.OptMinimapCone, ref y, () => Plugin.MiniMapCone.Value, v => Plugin.MiniMapCone.Value = v, null, null);
+                    // The segment index is cast straight to and from MinimapLook, so the four
+                    // labels follow the enum's order.
+                    SegRow(Loc.OptMinimapShape, ref y, new[] { Loc.ShapeRound, Loc.ShapeSquare, Loc.ShapeSoft, Loc.ShapeSharp }, () => (int)Plugin.MinimapShape.Value, v => Plugin.MinimapShape.Value = (Plugin.MinimapLook)v);
+                    SwitchRow(Loc.OptWindRelative, ref y, () => Plugin.WindRelative.Value, v => Plugin.WindRelative.Value = v, null, null);
+                    SwitchRow(Loc.OptMinimapCone, ref y, () => Plugin.MinimapCone.Value, v => Plugin.MinimapCone.Value = v, null, null);
                     SwitchRow(Loc.OptMapCone, ref y, () => Plugin.MapCone.Value, v => Plugin.MapCone.Value = v, null, null);
-                    SwitchRow(Loc.OptMarkerByView, ref y, () => Plugin.MiniMapMarkersWithView.Value, v => Plugin.MiniMapMarkersWithView.Value = v, null, null);
-                    SegRow(Loc.OptRealClock, ref y, new[] { Loc.ClockOff, Loc.Clock24, Loc.Clock12 }, () => Mathf.Clamp(Plugin.RealClockStyle.Value, 0, 2), v => Plugin.RealClockStyle.Value = v, null);
-                    SegRow(Loc.OptMinimapAnim, ref y, new[] { Loc.AnimIris, Loc.AnimFade, Loc.AnimSlide }, () => Mathf.Clamp(Plugin.MiniMapOpenAnim.Value, 0, 2), v => Plugin.MiniMapOpenAnim.Value = v, null);
+                    SwitchRow(Loc.OptMarkerByView, ref y, () => Plugin.MarkerByView.Value, v => Plugin.MarkerByView.Value = v, null, null);
+                    SegRow(Loc.OptRealClock, ref y, new[] { Loc.ClockOff, Loc.Clock24, Loc.Clock12 }, () => (int)Plugin.RealClock.Value, v => Plugin.RealClock.Value = (Plugin.ClockMode)v, null);
+                    SegRow(Loc.OptMinimapAnim, ref y, new[] { Loc.AnimIris, Loc.AnimFade, Loc.AnimSlide }, () => (int)Plugin.MinimapAnim.Value, v => Plugin.MinimapAnim.Value = (Plugin.MinimapMotion)v, null);
                     Head(Loc.SecCompass, ref y);
-                    ChoiceRow(Loc.OptCompassPins, ref y, new[] { Loc.PinsAll, Loc.PinsMarked, Loc.PinsNone }, () => Plugin.CompassPins.Value, v => Plugin.CompassPins.Value = v);
+                    ChoiceRow(Loc.OptCompassPins, ref y, new[] { Loc.PinsAll, Loc.PinsMarked, Loc.PinsNone }, () => (int)Plugin.CompassPins.Value, v => Plugin.CompassPins.Value = (Plugin.PinMode)v);
                     SwitchRow(Loc.OptCompassNames, ref y, () => Plugin.CompassNames.Value, v => Plugin.CompassNames.Value = v, null, null);
                     SwitchRow(Loc.OptCompassChecked, ref y, () => Plugin.CompassChecked.Value, v => Plugin.CompassChecked.Value = v, null, null);
                     // Range is whole metres clamped to 100..3000.
                     SliderRow(Loc.OptCompassRange, ref y, 100f, 3000f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp((float)Plugin.CompassRange.Value, 100f, 3000f), v => Plugin.CompassRange.Value = Mathf.Clamp(Mathf.RoundToInt(v), 100, 3000), null, null, false);
                     // Pin size snaps to steps of 0.05. 1.23 * 20 = 24.6 rounds to 25 and is stored
                     // as 1.25, shown "1.25 x".
-                    SliderRow(Loc.OptCompassPinSize, ref y, 0.6f, 2.5f, v => (Mathf.RoundToInt(v * 20f) / 20f).ToString("0.00") + " x", () => Mathf.Clamp(Plugin.CompassPinScale.Value, 0.6f, 2.5f), v => Plugin.CompassPinScale.Value = Mathf.Clamp(Mathf.RoundToInt(v * 20f) / 20f, 0.6f, 2.5f), null, null, false);
+                    SliderRow(Loc.OptCompassPinSize, ref y, 0.6f, 2.5f, v => (Mathf.RoundToInt(v * 20f) / 20f).ToString("0.00") + " x", () => Mathf.Clamp(Plugin.CompassPinSize.Value, 0.6f, 2.5f), v => Plugin.CompassPinSize.Value = Mathf.Clamp(Mathf.RoundToInt(v * 20f) / 20f, 0.6f, 2.5f), null, null, false);
                     SwitchRow(Loc.OptCompassPinGrow, ref y, () => Plugin.CompassPinGrow.Value, v => Plugin.CompassPinGrow.Value = v, null, null);
                     break;
                 // Tab 12 is the overview, built entirely by OverviewTab.
@@ -531,27 +514,26 @@ namespace LanlaNia.Inv
                 case 5:
                     PolicyNote(ref y);
                     Head(Loc.SecInvSlots, ref y);
-                    // Slot size is a whole pixel value clamped to 32..64, adjustable only while
-                    // Panels.Own is false. The note explains the vanilla case.
-                    SliderRow(Loc.OptRows, ref y, 32f, 64f, v => Mathf.RoundToInt(v) + "px", () => Mathf.Clamp((float)Plugin.SlotBase.Value, 32f, 64f), v => Plugin.SlotBase.Value = Mathf.Clamp(Mathf.RoundToInt(v), 32, 64), () => !Panels.Own, () => Plugin.SlotBase.Value, false);
-                    Why(() => !Panels.Own ? Loc.WhyVanillaSlots : null);
-                    // Quick slot count is clamped to 0..6. Its note takes three forms: own slots,
-                    // nothing when getSecSkip is set, or a prompt to turn slots on.
-                    SliderRow(Loc.OptQuickCount, ref y, 0f, 6f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.QuickCount.Value, 0, 6), v => Plugin.QuickCount.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 6), () => OwnQuick(), () => Plugin.QuickKeys.Length, false);
-                    Why(() => OwnQuick() ? Loc.WhyOwnSlots : getSecSkip ? null : Loc.WhyNeedSlots);
-                    SliderRow(Loc.OptActionCount, ref y, 0f, 6f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.ActionCount.Value, 0, 6), v => Plugin.ActionCount.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 6), () => OwnActions(), () => Plugin.ActionKeys.Length, false);
-                    Why(() => OwnActions() ? Loc.WhyOwnActionSlots : Loc.WhyNeedActionSlots);
-                    // Key slots clamp to 0..2. The gate reads the stored value, so the row is
-                    // inactive whenever the count is 0.
-                    SliderRow(Loc.OptKeySlots, ref y, 0f, 2f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.KeySlots.Value, 0, 2), v => Plugin.KeySlots.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 2), () => Plugin.KeySlots.Value > 0, () => 2f, false);
-                    Why(() => getSecSkip ? getKeyWhy() : Loc.WhyKeySlots);
-                    // The wallet switch is gated by QSlots.CanWallet(). Its note comes from
-                    // getWalletWhy when getSecSkip is set.
-                    SwitchRow(Loc.OptWallet, ref y, () => Plugin.WalletSlot.Value, v => Plugin.WalletSlot.Value = v, null, () => QSlots.CanWallet());
-                    Why(() => getSecSkip ? getWalletWhy() : Loc.WhyWallet);
+                    // The main inventory's slot count, 32..64, up to the server's limit, adjustable
+                    // only while the mod draws the rows. The note says who owns them otherwise.
+                    SliderRow(Loc.OptRows, ref y, 32f, 64f, v => Loc.SlotsCount(Mathf.RoundToInt(v)), () => Prefs.Slots.Value, v => Prefs.Slots.Value = Mathf.Clamp(Mathf.RoundToInt(v), 32, 64), OwnRows, () => Policy.MaxSlots, false);
+                    Why(WhyRows);
+                    // Quick slot count is clamped to 0..6. Its note names the owner of the slots
+                    // while they are not the mod's.
+                    SliderRow(Loc.OptQuickCount, ref y, 0f, 6f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.QuickSlotCount.Value, 0, 6), v => Plugin.QuickSlotCount.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 6), () => OwnQuick(), () => Plugin.QuickKeys.Length, false);
+                    Why(WhyRows);
+                    SliderRow(Loc.OptActionCount, ref y, 0f, 6f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.ActionSlotCount.Value, 0, 6), v => Plugin.ActionSlotCount.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 6), () => Own(), () => Plugin.ActionKeys.Length, false);
+                    Why(WhyModel);
+                    // Key slots clamp to 0..2, live while the mod draws the rows and the server
+                    // allows them.
+                    SliderRow(Loc.OptKeySlots, ref y, 0f, 2f, v => Mathf.RoundToInt(v) + "", () => Mathf.Clamp(Plugin.KeySlotCount.Value, 0, 2), v => Plugin.KeySlotCount.Value = Mathf.Clamp(Mathf.RoundToInt(v), 0, 2), () => Own() && Policy.CanKeySlots, () => 2f, false);
+                    Why(() => !Own() ? WhyModel() : WhyPolicy());
+                    // The wallet switch follows the same two conditions as the key slots.
+                    SwitchRow(Loc.OptWallet, ref y, () => Plugin.Wallet.Value, v => Plugin.Wallet.Value = v, null, () => Own() && Policy.CanWallet);
+                    Why(() => !Own() ? WhyModel() : WhyPolicy());
                     // The coin weight is cast to int and clamped to 0..3 to index the options from
                     // CoinOptions().
-                    SegRow(Loc.OptCoinWeight, ref y, CoinOptions(), () => Mathf.Clamp((int)Plugin.CoinWeight.Value, 0, 3), i => Plugin.CoinWeight.Value = i, () => Panels.Own);
+                    SegRow(Loc.OptCoinWeight, ref y, CoinOptions(), () => Mathf.Clamp((int)Plugin.CoinWeight.Value, 0, 3), i => Plugin.CoinWeight.Value = (Plugin.CoinMode)i, () => Policy.CanCoinWeight);
                     Why(WhyPolicy);
                     SwitchRow(Loc.OptStackMax, ref y, () => Plugin.StackMax.Value, v => Plugin.StackMax.Value = v, null, () => Free());
                     Why(WhyEaqs);
@@ -563,7 +545,7 @@ namespace LanlaNia.Inv
                         if (Backpacks.On)
                         {
                             SwitchRow(Loc.OptSlotBackpack, ref y, () => Plugin.SlotBackpack.Value, v => Plugin.SlotBackpack.Value = v, null, null);
-                            SegRow(Loc.OptBackpackClick, ref y, new[] { Loc.BackpackClickMove, Loc.BackpackClickDrop }, () => Plugin.BackpackClick.Value, v => Plugin.BackpackClick.Value = v);
+                            SegRow(Loc.OptBackpackClick, ref y, new[] { Loc.BackpackClickMove, Loc.BackpackClickDrop }, () => (int)Plugin.BackpackCtrlClick.Value, v => Plugin.BackpackCtrlClick.Value = (Plugin.BackpackClick)v);
                         }
 
                         // The quiver rows serve both Quiver and Bbh, so either one being present
@@ -571,7 +553,7 @@ namespace LanlaNia.Inv
                         if (Quiver.On || Bbh.On)
                         {
                             SwitchRow(Loc.OptSlotQuiver, ref y, () => Plugin.SlotQuiver.Value, v => Plugin.SlotQuiver.Value = v, null, null);
-                            SwitchRow(Loc.OptHudQuiver, ref y, () => Plugin.QuiverOnHud.Value, v => Plugin.QuiverOnHud.Value = v, null, null);
+                            SwitchRow(Loc.OptHudQuiver, ref y, () => Plugin.HudQuiver.Value || Plugin.HudBbhQuiver.Value, v => { Plugin.HudQuiver.Value = v; Plugin.HudBbhQuiver.Value = v; }, null, null);
                         }
 
                         if (Rings.On)
@@ -591,46 +573,46 @@ namespace LanlaNia.Inv
                     SwitchRow(Loc.OptTransferQuick, ref y, () => Plugin.TransferQuick.Value, v => Plugin.TransferQuick.Value = v, null, () => Free());
                     Why(WhyEaqs);
                     Head(Loc.SecInvLook, ref y);
-                    SwitchRow(Loc.OptSlotKeys, ref y, () => Plugin.SlotKeyLabels.Value, v => Plugin.SlotKeyLabels.Value = v, null, () => Free());
+                    SwitchRow(Loc.OptSlotKeys, ref y, () => Plugin.SlotKeys.Value, v => Plugin.SlotKeys.Value = v, null, () => Free());
                     Why(WhyEaqs);
                     SwitchRow(Loc.OptSlotLabels, ref y, () => Plugin.SlotLabels.Value, v => Plugin.SlotLabels.Value = v, null, () => Free());
                     Why(WhyEaqs);
-                    SwitchRow(Loc.OptEquipment, ref y, () => Plugin.EquipmentDoll.Value, v => Plugin.EquipmentDoll.Value = v, null, () => Free());
+                    SwitchRow(Loc.OptEquipment, ref y, () => Plugin.Equipment.Value, v => Plugin.Equipment.Value = v, null, () => Free());
                     Why(WhyEaqs);
-                    // ModSlotPlace is used both as a getter and as a setter here, choosing between
-                    // the three placements.
-                    ChoiceRow(Loc.OptModSlotsPlace, ref y, new[] { Loc.ModPlaceMod, Loc.ModPlaceRow, Loc.ModPlaceDoll }, () => ModSlotPlace(), v => ModSlotPlace(v));
+                    // The index is cast straight to and from ModSlotPlace, so the three labels
+                    // (the slot's own place, row, doll) follow the enum's order.
+                    ChoiceRow(Loc.OptModSlotsPlace, ref y, new[] { Loc.ModPlaceMod, Loc.ModPlaceRow, Loc.ModPlaceDoll }, () => (int)Plugin.ModSlotsPlace.Value, v => Plugin.ModSlotsPlace.Value = (Plugin.ModSlotPlace)v);
                     SwitchRow(Loc.OptWeightMax, ref y, () => Plugin.WeightMax.Value, v => Plugin.WeightMax.Value = v, null, null);
-                    SwitchRow(Loc.OptUseOnTarget, ref y, () => Plugin.UseOnTarget.Value, v => Plugin.UseOnTarget.Value = v, null, () => Policy.On(Optional.UseOnTarget));
-                    Why(() => Policy.On(Optional.UseOnTarget) ? null : Loc.WhyUseOnTarget);
+                    SwitchRow(Loc.OptUseOnTarget, ref y, () => Plugin.UseOnTarget.Value, v => Plugin.UseOnTarget.Value = v, null, () => !ZenUse.On);
+                    Why(() => Loc.WhyZenUse);
                     Head(Loc.SecInvTooltips, ref y);
                     SwitchRow(Loc.OptTipKeys, ref y, () => Plugin.TooltipKeys.Value, v => Plugin.TooltipKeys.Value = v, null, null);
                     SwitchRow(Loc.OptTipIcon, ref y, () => Plugin.TooltipIcon.Value, v => Plugin.TooltipIcon.Value = v, null, null);
                     SwitchRow(Loc.OptTipExtra, ref y, () => Plugin.TooltipExtra.Value, v => Plugin.TooltipExtra.Value = v, null, null);
                     SwitchRow(Loc.OptTipPlates, ref y, () => Plugin.TooltipPlates.Value, v => Plugin.TooltipPlates.Value = v, null, null);
-                    SwitchRow(Loc.OptSlotForeign, ref y, () => Plugin.SlotForeignMods.Value, v => Plugin.SlotForeignMods.Value = v, null, null);
+                    SwitchRow(Loc.OptSlotForeign, ref y, () => Plugin.SlotForeign.Value, v => Plugin.SlotForeign.Value = v, null, null);
                     SwitchRow(Loc.OptTipCards, ref y, () => Plugin.TooltipCards.Value, v => Plugin.TooltipCards.Value = v, null, null);
                     Sub(() => Plugin.TooltipCards.Value);
                     SwitchRow(Loc.OptTipCardTint, ref y, () => Plugin.TooltipCardTint.Value, v => Plugin.TooltipCardTint.Value = v, null, () => Plugin.TooltipCards.Value);
-                    Why(() => Plugin.TooltipCards.Value ? null : Loc.WhyNeedCards);
+                    Why(() => Need(Loc.OptTipCards));
                     Head(Loc.SecInvTrash, ref y);
-                    SwitchRow(Loc.OptTrash, ref y, () => Plugin.TrashEnable.Value, v => Plugin.TrashEnable.Value = v, null, () => Free());
+                    SwitchRow(Loc.OptTrash, ref y, () => Plugin.Trash.Value, v => Plugin.Trash.Value = v, null, () => Free());
                     Why(WhyEaqs);
                     // Confirm only matters while trash is enabled and Free() holds. Sub and the
                     // row gate both use the same pair.
-                    Sub(() => Plugin.TrashEnable.Value && Free());
-                    SwitchRow(Loc.OptConfirmTrash, ref y, () => Plugin.TrashConfirm.Value, v => Plugin.TrashConfirm.Value = v, null, () => Plugin.TrashEnable.Value && Free());
-                    Why(() => Plugin.TrashEnable.Value && Free() ? null : Loc.WhyTrashKey);
+                    Sub(() => Plugin.Trash.Value && Free());
+                    SwitchRow(Loc.OptConfirmTrash, ref y, () => Plugin.ConfirmTrash.Value, v => Plugin.ConfirmTrash.Value = v, null, () => Plugin.Trash.Value && Free());
+                    Why(() => Free() ? Loc.WhyTrashOff : WhyEaqs());
                     Head(Loc.SecInvPickup, ref y);
                     // The pickup order is clamped to 0..2 to match its three labels.
-                    ChoiceRow(Loc.OptPickupOrder, ref y, new[] { Loc.PickupVanilla, Loc.PickupTopDown, Loc.PickupUnderHotbar }, () => Mathf.Clamp(Plugin.PickupOrder.Value, 0, 2), i => Plugin.PickupOrder.Value = i);
+                    ChoiceRow(Loc.OptPickupOrder, ref y, new[] { Loc.PickupVanilla, Loc.PickupTopDown, Loc.PickupUnderHotbar }, () => Mathf.Clamp((int)Plugin.PickupOrder.Value, 0, 2), i => Plugin.PickupOrder.Value = (Plugin.PickupMode)i);
                     SwitchRow(Loc.OptShiftSelect, ref y, () => Plugin.ShiftSelect.Value, v => Plugin.ShiftSelect.Value = v, null, () => Free());
                     Why(WhyEaqs);
                     // Gather selection sits under shift-select. Its note asks for shift-select
                     // whenever that or Free() is off.
                     Sub(() => Free() && Plugin.ShiftSelect.Value);
                     SwitchRow(Loc.OptSelectGather, ref y, () => Plugin.SelectGather.Value, v => Plugin.SelectGather.Value = v, null, () => Free());
-                    Why(() => Free() && Plugin.ShiftSelect.Value ? null : Loc.WhyNeedShiftC);
+                    Why(() => Free() && Plugin.ShiftSelect.Value ? null : Need(Loc.OptShiftSelect));
                     Head(Loc.SecInvPad, ref y);
                     // The highlight floor is 0.15, so the pad highlight never drops to invisible.
                     // Glow can go to 0.
@@ -641,40 +623,39 @@ namespace LanlaNia.Inv
                 case 13:
                     PolicyNote(ref y);
                     Head(Loc.SecFeatChestCraft, ref y);
-                    // Crafting from chests needs the ChestDeposit policy. The range row below
-                    // needs both the switch and the policy.
-                    SwitchRow(Loc.OptFromChests, ref y, () => ModRegistry.BuildFromChests.Value, v => ModRegistry.BuildFromChests.Value = v, null, () => Policy.On(Optional.ChestDeposit));
+                    // Crafting from chests needs the server's consent and no other mod owning it.
+                    // The range row below needs both the switch and that consent.
+                    SwitchRow(Loc.OptFromChests, ref y, () => Plugin.FromChests.Value, v => Plugin.FromChests.Value = v, null, () => Policy.CanFromChests);
                     Why(WhyChests);
-                    Sub(() => ModRegistry.BuildFromChests.Value);
+                    Sub(() => Plugin.FromChests.Value);
                     // Range is a float clamped to 1..100 metres and not rounded, unlike the area
                     // pickup radius.
-                    SliderRow(Loc.OptChestRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(ModRegistry.BuildRange.Value, 1f, 100f), v => ModRegistry.BuildRange.Value = Mathf.Clamp(v, 1f, 100f), () => ModRegistry.BuildFromChests.Value && Policy.On(Optional.ChestDeposit), () => 100f, false);
-                    Why(() => ModRegistry.BuildFromChests.Value && Policy.On(Optional.ChestDeposit) ? null : Loc.WhyChestCraft);
-                    SwitchRow(Loc.OptChestLinks, ref y, () => ModRegistry.ChestLinks.Value, v => ModRegistry.ChestLinks.Value = v, null, null);
-                    Head(Loc.SecFeatChestBuild, ref y);
-                    // Building from chests is gated on ModRegistry.BuildChests.On rather than on a
-                    // policy.
-                    SwitchRow(Loc.OptBuildFromChests, ref y, () => ModRegistry.BuildChestUse.Value, v => ModRegistry.BuildChestUse.Value = v, null, () => ModRegistry.BuildChests.On);
+                    SliderRow(Loc.OptChestRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.ChestRange.Value, 1f, 100f), v => Plugin.ChestRange.Value = Mathf.Clamp(v, 1f, 100f), () => Plugin.FromChests.Value && Policy.CanFromChests, () => 100f, false);
                     Why(WhyChests);
-                    Sub(() => ModRegistry.BuildChestUse.Value);
-                    SliderRow(Loc.OptBuildRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(ModRegistry.BuildChestRange.Value, 1f, 100f), v => ModRegistry.BuildChestRange.Value = Mathf.Clamp(v, 1f, 100f), () => ModRegistry.BuildChests.On, () => 100f, false);
-                    Why(() => ModRegistry.BuildChestUse.Value && ModRegistry.BuildChests.On ? null : Loc.WhyBuildChests);
+                    SwitchRow(Loc.OptChestLinks, ref y, () => Plugin.ChestLinks.Value, v => Plugin.ChestLinks.Value = v, null, null);
+                    Head(Loc.SecFeatChestBuild, ref y);
+                    // Building from chests is gated the same way, on its own server switch.
+                    SwitchRow(Loc.OptBuildFromChests, ref y, () => Plugin.BuildFromChests.Value, v => Plugin.BuildFromChests.Value = v, null, () => Policy.CanBuildFromChests);
+                    Why(WhyChests);
+                    Sub(() => Plugin.BuildFromChests.Value);
+                    SliderRow(Loc.OptBuildRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.BuildRange.Value, 1f, 100f), v => Plugin.BuildRange.Value = Mathf.Clamp(v, 1f, 100f), () => Policy.CanBuildFromChests, () => 100f, false);
+                    Why(WhyChests);
                     Head(Loc.SecFeatQuickStack, ref y);
-                    SwitchRow(Loc.OptQuickStack, ref y, () => Plugin.QuickStack.Value, v => Plugin.QuickStack.Value = v, null, () => Policy.On(Optional.QuickStack));
+                    SwitchRow(Loc.OptQuickStack, ref y, () => Plugin.QuickStack.Value, v => Plugin.QuickStack.Value = v, null, () => Policy.CanQuickStack);
                     Why(WhyStack);
                     Sub(() => Plugin.QuickStack.Value);
-                    // Stack range is a float clamped to 1..100 metres and only live under the
-                    // QuickStack policy.
-                    SliderRow(Loc.OptStackRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.StackRange.Value, 1f, 100f), v => Plugin.StackRange.Value = Mathf.Clamp(v, 1f, 100f), () => Policy.On(Optional.QuickStack), () => 100f, false);
+                    // Stack range is a float clamped to 1..100 metres and only live while the
+                    // server allows quick stacking.
+                    SliderRow(Loc.OptStackRange, ref y, 1f, 100f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.StackRange.Value, 1f, 100f), v => Plugin.StackRange.Value = Mathf.Clamp(v, 1f, 100f), () => Policy.CanQuickStack, () => 100f, false);
                     Why(WhyStack);
                     break;
                 // Tab 14: smelters and area pickup.
                 case 14:
                     PolicyNote(ref y);
                     Head(Loc.SecFeatSmelters, ref y);
-                    SwitchRow(Loc.OptSmelters, ref y, () => ModRegistry.Smelters.Value, v => ModRegistry.Smelters.Value = v, null, null);
-                    Sub(() => ModRegistry.Smelters.Value);
-                    SwitchRow(Loc.OptSmelterAuto, ref y, () => Plugin.SmelterAuto.Value, v => Plugin.SmelterAuto.Value = v, null, () => Policy.On(Optional.Smelters));
+                    SwitchRow(Loc.OptSmelters, ref y, () => Plugin.Smelters.Value, v => Plugin.Smelters.Value = v, null, null);
+                    Sub(() => Plugin.Smelters.Value);
+                    SwitchRow(Loc.OptSmelterAuto, ref y, () => Plugin.SmelterAuto.Value, v => Plugin.SmelterAuto.Value = v, null, () => Policy.CanSmelterAuto);
                     Why(WhyPolicy);
                     SwitchRow(Loc.OptSmelterMenu, ref y, () => Plugin.SmelterMenu.Value, v => Plugin.SmelterMenu.Value = v, null, null);
                     SwitchRow(Loc.OptSmelterShowAll, ref y, () => Plugin.SmelterShowAll.Value, v => Plugin.SmelterShowAll.Value = v, null, null);
@@ -682,32 +663,29 @@ namespace LanlaNia.Inv
                     // The same smelter key entry is shown again in the key tab. A change in either
                     // place changes the other.
                     KeyRow(Loc.KeySmelterMenu, ref y, Plugin.SmelterKey, () => Plugin.SmelterMenu.Value, true);
-                    // Nested notes: none when the menu and the use key are both on, one when only
-                    // the use key is off, and another when the menu is off.
-                    Why(() => Plugin.SmelterMenu.Value ? Plugin.SmelterUseKey.Value ? null : Loc.WhySmelterNoR : Loc.WhySmelterMenu);
+                    // The key is live while the smelter menu is on.
+                    Why(() => Need(Loc.OptSmelterMenu));
                     Head(Loc.SecFeatArea, ref y);
-                    SwitchRow(Loc.OptAreaPickup, ref y, () => Plugin.AreaPickup.Value, v => Plugin.AreaPickup.Value = v, null, () => Policy.On(Optional.AreaPickup));
-                    Why(WhyPolicy);
+                    SwitchRow(Loc.OptAreaPickup, ref y, () => Plugin.AreaPickup.Value, v => Plugin.AreaPickup.Value = v, null, () => Policy.CanAreaPickup);
+                    Why(WhyPickup);
                     Sub(() => Plugin.AreaPickup.Value);
                     // The radius is stored as whole metres clamped to 1..100.
-                    SliderRow(Loc.OptAreaRadius, ref y, 1f, LinkGap, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.AreaRadius.Value, 1f, 100f), v => Plugin.AreaRadius.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 100), () => Policy.On(Optional.AreaPickup), () => LinkGap, false);
-                    // This note is always shown and built each time from the current key label for
-                    // scrolling down.
-                    Why(() => "Same-name " + Loc.Key("key/down", "scroll down") + " = " + Loc.AreaPickupR + ".");
-                    SwitchRow(Loc.OptAreaSame, ref y, () => Plugin.AreaSameItem.Value, v => Plugin.AreaSameItem.Value = v, null, () => Policy.On(Optional.AreaSame));
-                    Why(() => Policy.On(Optional.AreaSame) ? Loc.WhyAreaSame : Loc.PolicyWhyOff);
+                    SliderRow(Loc.OptAreaRadius, ref y, 1f, LinkGap, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.AreaRadius.Value, 1f, 100f), v => Plugin.AreaRadius.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 100), () => Policy.CanAreaPickup, () => LinkGap, false);
+                    Why(WhyPickup);
+                    SwitchRow(Loc.OptAreaSame, ref y, () => Plugin.AreaSame.Value, v => Plugin.AreaSame.Value = v, null, () => Policy.CanAreaPickup);
+                    Why(WhyPickup);
                     KeyRow(Loc.KeyAreaPickup, ref y, Plugin.AreaKey, () => Plugin.AreaPickup.Value, true);
-                    Why(() => Plugin.AreaPickup.Value ? null : Loc.WhyAreaPickup);
+                    Why(() => Need(Loc.OptAreaPickup));
                     break;
                 // Tab 6: crafting view and queue options and building highlight.
                 case 6:
                     PolicyNote(ref y);
                     Head(Loc.SecCrafting, ref y);
-                    SwitchRow(Loc.OptShowAll, ref y, () => Plugin.ShowAllRecipes.Value, v => Plugin.ShowAllRecipes.Value = v, null, () => Policy.On(Optional.CraftFilter));
+                    SwitchRow(Loc.OptShowAll, ref y, () => Plugin.ShowAllRecipes.Value, v => Plugin.ShowAllRecipes.Value = v, null, () => Policy.CanShowAll);
                     Why(WhyPolicy);
-                    ChoiceRow(Loc.OptCraftView, ref y, new[] { Loc.CraftViewList, Loc.CraftViewGrid }, () => Plugin.CraftView.Value, v => Plugin.CraftView.Value = v);
-                    SwitchRow(Loc.OptCraftQueue, ref y, () => Plugin.CraftQueue.Value, v => Plugin.CraftQueue.Value = v, null, null);
-                    SwitchRow(Loc.OptConfirmQueueExit, ref y, () => Plugin.CraftQueueConfirm.Value, v => Plugin.CraftQueueConfirm.Value = v, null, null);
+                    ChoiceRow(Loc.OptCraftView, ref y, new[] { Loc.CraftViewList, Loc.CraftViewGrid }, () => Plugin.CraftGrid.Value ? 1 : 0, v => Plugin.CraftGrid.Value = v == 1);
+                    SwitchRow(Loc.OptCraftQueue, ref y, () => Plugin.CraftQueueOn.Value, v => Plugin.CraftQueueOn.Value = v, null, null);
+                    SwitchRow(Loc.OptConfirmQueueExit, ref y, () => Plugin.ConfirmQueueExit.Value, v => Plugin.ConfirmQueueExit.Value = v, null, null);
                     SwitchRow(Loc.OptModTabSkin, ref y, () => Plugin.ModTabSkin.Value, v => Plugin.ModTabSkin.Value = v, null, null);
                     Head(Loc.SecBuilding, ref y);
                     SwitchRow(Loc.OptBuildHighlight, ref y, () => Plugin.BuildHighlight.Value, v => Plugin.BuildHighlight.Value = v, null, null);
@@ -722,11 +700,10 @@ namespace LanlaNia.Inv
                         // closure made in the loop. Without the copy, every gate would see the
                         // final value 6 and all six rows would read as disabled.
                         int qi = i;
-                        // QuickKeys[i] is indexed while the row is built, before the gate ever
-                        // checks Length. QuickKeys must hold at least six entries or this line
-                        // throws.
-                        KeyRow(string.Format(Loc.KeyQuick, i + 1), ref y, Plugin.QuickKeys[i], () => qi < Plugin.QuickKeys.Length, false);
-                        Why(() => OwnQuick() ? Loc.WhyOwnSlots : getSecSkip ? null : Loc.WhyNeedSlots);
+                        // QuickKeys[i] is indexed while the row is built, so QuickKeys must hold
+                        // at least six entries or this line throws.
+                        KeyRow(string.Format(Loc.KeyQuick, i + 1), ref y, Plugin.QuickKeys[i], () => qi < Slots.QuickCount, false);
+                        Why(() => OwnQuick() ? Loc.WhyQuickCount : WhyRows());
                     }
 
                     // The toggle for quick slots follows the same Free() gate as the inventory
@@ -738,16 +715,16 @@ namespace LanlaNia.Inv
                     {
                         int ai = i;
                         // The same rule applies here: ActionKeys needs at least six entries,
-                        // because it is indexed directly while the gate is only evaluated later.
-                        KeyRow(string.Format(Loc.ActionSlot, i + 1), ref y, Plugin.ActionKeys[i], () => ai < Plugin.ActionKeys.Length, false);
-                        Why(() => OwnActions() ? Loc.WhyOwnActionSlots : Loc.WhyNeedActionSlots);
+                        // because it is indexed directly while the row is built.
+                        KeyRow(string.Format(Loc.ActionSlot, i + 1), ref y, Plugin.ActionKeys[i], () => ai < Slots.ActionCount, false);
+                        Why(() => Own() ? Loc.WhyActionOff : WhyModel());
                     }
 
                     Head(Loc.SecInventory, ref y);
                     KeyRow(Loc.KeyLock, ref y, Plugin.LockKey, () => Free(), true);
                     Why(WhyEaqs);
-                    KeyRow(Loc.KeyUseOnTarget, ref y, Plugin.UseOnTargetKey, () => Policy.On(Optional.UseOnTarget), true);
-                    Why(() => Policy.On(Optional.UseOnTarget) ? null : Loc.WhyUseOnTarget);
+                    KeyRow(Loc.KeyUseOnTarget, ref y, Plugin.UseOnTargetKey, () => !ZenUse.On, true);
+                    Why(() => Loc.WhyZenUse);
                     KeyRow(Loc.KeySearch, ref y, Plugin.SearchKey, null, false);
                     KeyRow(Loc.KeyTrash, ref y, Plugin.TrashKey, () => Free(), false);
                     Why(WhyEaqs);
@@ -767,8 +744,8 @@ namespace LanlaNia.Inv
                     {
                         // Index 0 is sort by name, 1 by weight and 2 by category. SortKeys must
                         // hold at least three entries.
-                        KeyRow(i == 0 ? Loc.SortName : i == 1 ? Loc.SortWeight : Loc.SortCategory, ref y, Plugin.SortKeys[i], () => QSlots.CanRows(), false);
-                        Why(() => getSecSkip ? null : Loc.WhyNeedSlots);
+                        KeyRow(i == 0 ? Loc.SortName : i == 1 ? Loc.SortWeight : Loc.SortCategory, ref y, Plugin.SortKeys[i], () => OwnRows() && !Pov.SortLocked, false);
+                        Why(() => OwnRows() ? Loc.WhyPovSort : WhyRows());
                     }
 
                     Head(Loc.KeysSortChest, ref y);
@@ -783,9 +760,9 @@ namespace LanlaNia.Inv
                     Head(Loc.SecStacking, ref y);
                     // Stack keys 0..2 are quick stack, restock and consolidate. Each has its own
                     // gate.
-                    KeyRow(Loc.RsQuickStack, ref y, Plugin.StackKeys[0], () => Policy.On(Optional.QuickStack), false);
+                    KeyRow(Loc.RsQuickStack, ref y, Plugin.StackKeys[0], () => Policy.CanQuickStack, false);
                     Why(WhyStack);
-                    KeyRow(Loc.RsRestock, ref y, Plugin.StackKeys[1], () => Policy.On(Optional.Restock), false);
+                    KeyRow(Loc.RsRestock, ref y, Plugin.StackKeys[1], () => Policy.CanQuickStack, false);
                     Why(WhyStack);
                     KeyRow(Loc.RsConsolidate, ref y, Plugin.StackKeys[2], () => Free(), false);
                     Why(WhyEaqs);
@@ -793,9 +770,9 @@ namespace LanlaNia.Inv
                     // This is the same entry and the same note as on the smelter tab, repeated
                     // here so all keys appear in one place.
                     KeyRow(Loc.KeySmelterMenu, ref y, Plugin.SmelterKey, () => Plugin.SmelterMenu.Value, true);
-                    Why(() => Plugin.SmelterMenu.Value ? Plugin.SmelterUseKey.Value ? null : Loc.WhySmelterNoR : Loc.WhySmelterMenu);
+                    Why(() => Need(Loc.OptSmelterMenu));
                     KeyRow(Loc.KeyAreaPickup, ref y, Plugin.AreaKey, () => Plugin.AreaPickup.Value, true);
-                    Why(() => Plugin.AreaPickup.Value ? null : Loc.WhyAreaPickup);
+                    Why(() => Need(Loc.OptAreaPickup));
                     // The modifier entry can be null even while the mod is present. It is checked
                     // so no row is built around a null entry.
                     if (Bbh.On && Bbh.Modifier != null)

@@ -10,6 +10,8 @@ namespace LanlaNia.Inv
     {
         private sealed partial class Bindings
         {
+            public static readonly Bindings Instance = new Bindings();
+
             /// <summary>
             /// The Bindings hold the get, set, label, usable and reason callbacks for each settings
             /// row. Values go straight to config entries, and usable checks read the entries at

@@ -531,6 +531,6 @@ namespace LanlaNia.Inv
         /// Row width is reduced by the legend column and by the current indent on both sides.
         /// </summary>
         private float RowW { get { return _innerW - LegendH - _indent * 2f; } }
-        private static readonly RadarMode[] RadarOrder = { RadarMode.Off, RadarMode.Players, RadarMode.Danger, RadarMode.PlayersAndDanger, RadarMode.All };
+        private static readonly RadarMode[] RadarOrder = { RadarMode.On, RadarMode.MinimapOnly, RadarMode.Off };
     }
 }

@@ -50,95 +50,98 @@ public sealed partial class SettingsView
     void ServerTab(ref float y)
     {
         _indent = 0;
+        var s = ServerOptions.Instance;
+        var b = Bindings.Instance;
         // The default reason attached to rows in this tab; it is reset at the end so other tabs
         // don't inherit it.
-        _defWhy = () => Need(Loc.SrvOptSync);
+        _defWhy = s.EnforceHint;
         Intro(Loc.SrvTabIntro, ref y);
 
         Head(Loc.SecSrvRules, ref y);
-        SwitchRow(Loc.SrvOptEnforce, ref y, () => Net.Policy.Enforce.Value,
-            v => Net.Policy.Enforce.Value = v);
-        SliderRow(Loc.SrvOptSlots, ref y, 32, 64, HotbarMap.Text, () => Net.Policy.Hotbar.Value,
-            v => Net.Policy.Hotbar.Value = v, () => Enforced(), whole: true);
-        SwitchRow(Loc.SrvOptCraft, ref y, () => Net.Policy.Workbench.Enabled.Value,
-            v => Net.Policy.Workbench.Enabled.Value = v, gate: () => Enforced());
+        SwitchRow(Loc.SrvOptEnforce, ref y, s.GetEnforce,
+            s.SetEnforce);
+        SliderRow(Loc.SrvOptSlots, ref y, 32, 64, s.FormatSlots, s.GetSlots,
+            s.SetSlots, () => Enforced(), deferred: true);
+        SwitchRow(Loc.SrvOptCraft, ref y, s.GetFromChests,
+            s.SetFromChests, enabled: () => Enforced());
         // Range sliders unlock only when enforcement and their own switch are both on.
-        SliderRow(Loc.SrvOptCraftRange, ref y, 1, 100, Range, () => Net.Policy.Workbench.Range.Value,
-            v => Net.Policy.Workbench.Range.Value = v, () => Enforced() && Net.Policy.Workbench.Enabled.Value,
+        SliderRow(Loc.SrvOptCraftRange, ref y, 1, 100, s.FormatChestRange, s.GetChestRange,
+            s.SetChestRange, s.ChestRangeEnabled,
             null, true);
-        // Attaches a reason to the row just added, naming the switch that must be on for the range
-        // slider to unlock.
-        Why(() => Need(Loc.SrvOptCraft));
-        SwitchRow(Loc.SrvOptBuild, ref y, () => Net.Policy.Build.Enabled.Value,
-            v => Net.Policy.Build.Enabled.Value = v, gate: () => Enforced());
-        SliderRow(Loc.SrvOptBuildRange, ref y, 1, 100, Range, () => Net.Policy.Build.Range.Value,
-            v => Net.Policy.Build.Range.Value = v, () => Enforced() && Net.Policy.Build.Enabled.Value,
+        // Attaches a reason to the row just added, naming what must be on for the range slider
+        // to unlock.
+        Why(s.ChestRangeHint);
+        SwitchRow(Loc.SrvOptBuild, ref y, s.GetBuildFromChests,
+            s.SetBuildFromChests, enabled: () => Enforced());
+        SliderRow(Loc.SrvOptBuildRange, ref y, 1, 100, s.FormatBuildRange, s.GetBuildRange,
+            s.SetBuildRange, s.BuildRangeEnabled,
             null, true);
-        Why(() => Need(Loc.SrvOptBuild));
-        SwitchRow(Loc.SrvOptStack, ref y, () => Net.Policy.Stack.Enabled.Value,
-            v => Net.Policy.Stack.Enabled.Value = v, gate: () => Enforced());
-        SliderRow(Loc.SrvOptStackRange, ref y, 1, 100, Range, () => Net.Policy.Stack.Range.Value,
-            v => Net.Policy.Stack.Range.Value = v, () => Enforced() && Net.Policy.Stack.Enabled.Value,
+        Why(s.BuildRangeHint);
+        SwitchRow(Loc.SrvOptStack, ref y, s.GetQuickStack,
+            s.SetQuickStack, enabled: () => Enforced());
+        SliderRow(Loc.SrvOptStackRange, ref y, 1, 100, s.FormatStackRange, s.GetStackRange,
+            s.SetStackRange, s.StackRangeEnabled,
             null, true);
-        Why(() => Need(Loc.SrvOptStack));
-        SwitchRow(Loc.SrvOptRecipes, ref y, () => Net.Policy.Recipes.Value,
-            v => Net.Policy.Recipes.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptArea, ref y, () => Net.Policy.Area.Value,
-            v => Net.Policy.Area.Value = v, gate: () => Enforced());
-        SliderRow(Loc.SrvOptAreaRange, ref y, 1, 10, Range, () => Net.Policy.AreaRange.Value,
-            v => Net.Policy.AreaRange.Value = v, () => Enforced() && Net.Policy.Area.Value,
+        Why(s.StackRangeHint);
+        SwitchRow(Loc.SrvOptRecipes, ref y, s.GetShowAll,
+            s.SetShowAll, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptArea, ref y, s.GetAreaPickup,
+            s.SetAreaPickup, enabled: () => Enforced());
+        SliderRow(Loc.SrvOptAreaRange, ref y, 1, 10, s.FormatAreaRange, s.GetAreaRange,
+            s.SetAreaRange, s.AreaRangeEnabled,
             null, true);
-        Why(() => Need(Loc.SrvOptArea));
-        SliderRow(Loc.SrvOptQuick, ref y, 0, 6, SlotLetter, () => Net.Policy.QuickSlot.Value,
-            v => Net.Policy.QuickSlot.Value = v, () => Enforced(), whole: true);
-        SliderRow(Loc.SrvOptAction, ref y, 0, 6, SlotLetter, () => Net.Policy.ActionSlot.Value,
-            v => Net.Policy.ActionSlot.Value = v, () => Enforced(), whole: true);
-        SwitchRow(Loc.SrvOptKeys, ref y, () => Net.Policy.Keys.Value,
-            v => Net.Policy.Keys.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptWallet, ref y, () => Net.Policy.WalletOn.Value,
-            v => Net.Policy.WalletOn.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptCoinWeight, ref y, () => Net.Policy.CoinNoWeight.Value,
-            v => Net.Policy.CoinNoWeight.Value = v, gate: () => Enforced());
+        Why(s.AreaRangeHint);
+        SliderRow(Loc.SrvOptQuick, ref y, 0, 6, s.FormatQuickSlots, s.GetQuickSlots,
+            s.SetQuickSlots, () => Enforced(), deferred: true);
+        SliderRow(Loc.SrvOptAction, ref y, 0, 6, s.FormatActionSlots, s.GetActionSlots,
+            s.SetActionSlots, () => Enforced(), deferred: true);
+        SwitchRow(Loc.SrvOptKeys, ref y, s.GetKeySlots,
+            s.SetKeySlots, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptWallet, ref y, s.GetWallet,
+            s.SetWallet, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptCoinWeight, ref y, s.GetCoinWeight,
+            s.SetCoinWeight, enabled: () => Enforced());
 
         Head(Loc.SecSrvInfo, ref y);
-        SwitchRow(Loc.SrvOptOre, ref y, () => Net.Policy.Ore.Enabled.Value,
-            v => Net.Policy.Ore.Enabled.Value = v, gate: () => Enforced());
-        SliderRow(Loc.SrvOptOreRange, ref y, 10, 60, Range, () => Net.Policy.Ore.Range.Value,
-            v => Net.Policy.Ore.Range.Value = v, () => Enforced() && Net.Policy.Ore.Enabled.Value,
+        SwitchRow(Loc.SrvOptOre, ref y, s.GetOreDetect,
+            s.SetOreDetect, enabled: () => Enforced());
+        SliderRow(Loc.SrvOptOreRange, ref y, 10, 60, b.FormatOreRange, b.GetOreRange,
+            b.SetOreRange, b.OreRangeUsable,
             null, true);
-        Why(() => Need(Loc.SrvOptOre));
-        SwitchRow(Loc.SrvOptSmelterAuto, ref y, () => Net.Policy.SmelterAuto.Value,
-            v => Net.Policy.SmelterAuto.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptLiveMarks, ref y, () => Net.Policy.LiveMarks.Value,
-            v => Net.Policy.LiveMarks.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptCoords, ref y, () => Net.Policy.Coords.Value,
-            v => Net.Policy.Coords.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptHealthNumbers, ref y, () => Net.Policy.HealthNumbers.Value,
-            v => Net.Policy.HealthNumbers.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptChestPreview, ref y, () => Net.Policy.ChestPreview.Value,
-            v => Net.Policy.ChestPreview.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptHoverTimers, ref y, () => Net.Policy.HoverTimers.Value,
-            v => Net.Policy.HoverTimers.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptCompass, ref y, () => Net.Policy.Compass.Value,
-            v => Net.Policy.Compass.Value = v, gate: () => Enforced());
-        SwitchRow(Loc.SrvOptClock, ref y, () => Net.Policy.ClockOn.Value,
-            v => Net.Policy.ClockOn.Value = v, gate: () => Enforced());
+        Why(b.OreRangeWhy);
+        SwitchRow(Loc.SrvOptSmelterAuto, ref y, b.GetSmelterAuto,
+            b.SetSmelterAuto, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptLiveMarks, ref y, b.GetLiveMarks,
+            b.SetLiveMarks, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptCoords, ref y, b.GetCoordinates,
+            b.SetCoordinates, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptHealthNumbers, ref y, b.GetHealthNumbers,
+            b.SetHealthNumbers, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptChestPreview, ref y, b.GetChestPreview,
+            b.SetChestPreview, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptHoverTimers, ref y, b.GetHoverTimers,
+            b.SetHoverTimers, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptCompass, ref y, b.GetCompass,
+            b.SetCompass, enabled: () => Enforced());
+        SwitchRow(Loc.SrvOptClock, ref y, b.GetClock,
+            b.SetClock, enabled: () => Enforced());
 
         // The recycling rules, unless a module carries its own.
         if (!Addons.RecycleOwnRules) ServerRecycle(ref y);
 
         Head(Loc.SecSrvRadar, ref y);
+        // The options follow RadarOrder.
         SegRow(Loc.SrvOptRadar, ref y,
             new[] { Loc.SrvRadarOn, Loc.SrvRadarMap, Loc.SrvRadarOff },
-            () => Net.Policy.Radar.Mode.Value, m => Net.Policy.Radar.Mode.Value = m, () => Enforced());
-        SliderRow(Loc.SrvOptRadarRange, ref y, 10, 200, Range, () => Net.Policy.Radar.Range.Value,
-            v => Net.Policy.Radar.Range.Value = v,
-            () => Enforced() && Net.Policy.Radar.Mode.Value != Net.ServerPolicy.RadarOff, null, true);
-        Why(() => Need(Loc.SrvOptRadar));
-        // Unlike the other rows, this switch is gated only on the radar mode, not on enforcement.
-        SwitchRow(Loc.SrvOptRadarMonsters, ref y, () => Net.Policy.Radar.Monsters.Value,
-            v => Net.Policy.Radar.Monsters.Value = v, gate: () => Net.Policy.Radar.Mode.Value != Net.ServerPolicy.RadarOff);
-        Why(() => Need(Loc.SrvOptRadar));
+            b.GetRadarIndex, b.SetRadarIndex, () => Enforced());
+        SliderRow(Loc.SrvOptRadarRange, ref y, 10, 200, b.FormatRadarRange, b.GetRadarRange,
+            b.SetRadarRange,
+            b.RadarRangeUsable, null, true);
+        Why(b.RadarRangeWhy);
+        // This switch needs enforcement and a radar mode other than off.
+        SwitchRow(Loc.SrvOptRadarMonsters, ref y, b.GetRadarMonsters,
+            b.SetRadarMonsters, enabled: b.RadarMonstersUsable);
+        Why(b.RadarMonstersWhy);
         // Cleared so later tabs start with no default reason.
         _defWhy = null;
     }
@@ -148,20 +151,20 @@ public sealed partial class SettingsView
     {
         Head(Loc.SecSrvRecycle, ref y);
         SwitchRow(Loc.SrvOptRecycle, ref y, () => Net.Policy.CfgRecycle.Value,
-            v => Net.Policy.CfgRecycle.Value = v, gate: () => Enforced());
+            v => Net.Policy.CfgRecycle.Value = v, enabled: () => Enforced());
         // Shows a 0..1 fraction as a whole percent: 0.35 gives "35%".
         static string pct(float v) => Mathf.RoundToInt(v * 100) + "%";
         SliderRow(Loc.SrvOptRecycleRate, ref y, 0, 1, pct, () => Net.Policy.CfgRecycleRate.Value,
             v => Net.Policy.CfgRecycleRate.Value = Mathf.Round(v * 20) / 20f,
-            () => Enforced() && Net.Policy.CfgRecycle.Value, whole: true);
+            () => Enforced() && Net.Policy.CfgRecycle.Value, deferred: true);
         // The reason names whichever condition blocks the row first: enforcement, then the
         // recycling switch.
         Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
         SwitchRow(Loc.SrvOptRecycleOwn, ref y, () => Net.Policy.CfgRecycleOwn.Value,
-            v => Net.Policy.CfgRecycleOwn.Value = v, gate: () => Enforced() && Net.Policy.CfgRecycle.Value);
+            v => Net.Policy.CfgRecycleOwn.Value = v, enabled: () => Enforced() && Net.Policy.CfgRecycle.Value);
         Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
         SwitchRow(Loc.SrvOptRecycleUnknown, ref y, () => Net.Policy.CfgRecycleUnknown.Value,
-            v => Net.Policy.CfgRecycleUnknown.Value = v, gate: () => Enforced() && Net.Policy.CfgRecycle.Value);
+            v => Net.Policy.CfgRecycleUnknown.Value = v, enabled: () => Enforced() && Net.Policy.CfgRecycle.Value);
         Why(() => !Enforced() ? Need(Loc.SrvOptEnforce) : Need(Loc.SrvOptRecycle));
     }
 
@@ -321,28 +324,28 @@ public sealed partial class SettingsView
     // The rows an installed, supported mod gets on its card; null when it has none or its support is off.
     Rows ModRows(Addons.Addon a) => a.Guid switch
     {
-        "vapok.mods.adventurebackpacks" when Backpacks.On => new Rows(BackpacksSet),
-        "com.bepis.bepinex.configurationmanager" when ModsView.CmPresent => new Rows(CmRow),
-        "Azumatt.AzuExtendedPlayerInventory" when Epi.On => new Rows(EpiSet),
-        "chazman.RunicCrafting" when RunicCrafting.On => new Rows(RunicCraftingSet),
-        "com.maxsch.valheim.vnei" when Vnei.On => new Rows(VneiSet),
-        "potto007.OttoFuel" when OttoFuel.On => new Rows(OttoSet),
-        "chazman.RunicStorage" when RunicStorage.On => new Rows(RunicStorageSet),
-        "com.frenvius.Valharvest" or "advize.PlantEverything" when PlantTimers.Any => new Rows(PlantTimersSet),
-        "advize.PlantEasily" when PlantEasily.On => new Rows(PlantEasilySet),
-        "treextr.pathofvalheiman" when Pov.On => new Rows(Fast),
-        "RustyMods.Seasonality" or "shudnal.Seasons" when Seasons.On || Seasonality.On => new Rows(SeasonsSet),
-        "ishid4.mods.betterarchery" when Quiver.On => new Rows(QuiverSet),
-        "Azumatt.BowsBeforeHoes" when Bbh.On => new Rows(BbhSet),
-        "com.GrindstoneSkills" when Grindstone.On => new Rows(GrindstoneSet),
-        "randyknapp.mods.epicloot" when EpicLoot.On => new Rows(EpicLootSet),
-        "org.bepinex.plugins.jewelcrafting" when Jewels.On => new Rows(JewelsSet),
-        "M2Valheim.SkillsReworked" when Sr.On => new Rows(SrSet),
-        "MidnightsFX.StarLevelSystem" when Sls.On => new Rows(SlsSet),
-        "Dreanegade.Magic_Supremacy" when MagicSupremacy.On => new Rows(MsSet),
-        "Azumatt.Recycle_N_Reclaim" when Rnr.On && Rnr.Rate != null => new Rows(RnrSet),
-        "org.lafchi.plugins.valheim_recycle" when Recycle.On && (Recycle.Share != null || Recycle.Equipped != null) => new Rows(RecycleSet),
-        "kg.ValheimEnchantmentSystem" when Ves.On => new Rows(VesSet),
+        "vapok.mods.adventurebackpacks" when Backpacks.On => new Rows(BackpackRows),
+        "com.bepis.bepinex.configurationmanager" when ModsView.CmPresent => new Rows(ConfigManagerRow),
+        "Azumatt.AzuExtendedPlayerInventory" when Epi.On => new Rows(EpiRow),
+        "chazman.RunicCrafting" when RunicCrafting.On => new Rows(RunicCraftingRows),
+        "com.maxsch.valheim.vnei" when Vnei.On => new Rows(VneiRow),
+        "potto007.OttoFuel" when OttoFuel.On => new Rows(OttoFuelRow),
+        "chazman.RunicStorage" when RunicStorage.On => new Rows(RunicStorageRow),
+        "com.frenvius.Valharvest" or "advize.PlantEverything" when PlantTimers.Any => new Rows(PlantTimersRow),
+        "advize.PlantEasily" when PlantEasily.On => new Rows(sj),
+        "treextr.pathofvalheiman" when Pov.On => new Rows(sk),
+        "RustyMods.Seasonality" or "shudnal.Seasons" when Seasons.On || Seasonality.On => new Rows(sl),
+        "ishid4.mods.betterarchery" when Quiver.On => new Rows(sm),
+        "Azumatt.BowsBeforeHoes" when Bbh.On => new Rows(sn),
+        "com.GrindstoneSkills" when Grindstone.On => new Rows(so),
+        "randyknapp.mods.epicloot" when EpicLoot.On => new Rows(sq),
+        "org.bepinex.plugins.jewelcrafting" when Jewels.On => new Rows(ss),
+        "M2Valheim.SkillsReworked" when Sr.On => new Rows(su),
+        "MidnightsFX.StarLevelSystem" when Sls.On => new Rows(sv),
+        "Dreanegade.Magic_Supremacy" when MagicSupremacy.On => new Rows(sx),
+        "Azumatt.Recycle_N_Reclaim" when Rnr.On && Rnr.Rate != null => new Rows(sy),
+        "org.lafchi.plugins.valheim_recycle" when Recycle.On && (Recycle.Share != null || Recycle.Equipped != null) => new Rows(sz),
+        "kg.ValheimEnchantmentSystem" when Ves.On => new Rows(ta),
         _ => null,
     };
 }
