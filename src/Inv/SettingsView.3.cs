@@ -150,7 +150,7 @@ namespace LanlaNia.Inv
             int row = 0;
             for (int i = 0; i < a.Legend.Count; i++)
             {
-                Mark m = a.Legend[i];
+                Addons.Mark m = a.Legend[i];
                 string lt = m.Label != null ? m.Label() : "";
                 RectTransform h = Ui.TL(lr, "m" + i, 0f, 0f, LinkGap, LegendH);  // Item width set once measured
                 RectTransform sw = Ui.Place(Ui.Node(h, "mk"), 0f, .5f, 0f, 0f, ChipH, ChipH);

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using LanlaNia.Components;
 using LanlaNia.Core;
-using LanlaNia.Features;
 using LanlaNia.Hud;
 using LanlaNia.Map;
 using LanlaNia.Net;

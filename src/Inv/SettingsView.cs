@@ -5,11 +5,7 @@ using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using LanlaNia.Components;
 using LanlaNia.Core;
-using LanlaNia.Debugging;
 using LanlaNia.Hud;
-using LanlaNia.Interop;
-using LanlaNia.Inv.Dialogs;
-using LanlaNia.Inv.Sections;
 using LanlaNia.Net;
 using LanlaNia.Net.Policy;
 using LanlaNia.Theme;
@@ -45,8 +41,8 @@ namespace LanlaNia.Inv
         public static bool Capturing;
         private float _indent; private Func<bool> _gate;
         private static Sprite _linkOff, _linkOn;
-        private static readonly WhatsNew.Entry[] NewThisVersion;
-        private static readonly Feat[] Feats;
+        private static readonly WhatsNew.Entry[] NewThisVersion = new WhatsNew.Entry[0];
+        private static readonly Feat[] Feats = new Feat[0];
         private string _goSec;
 
         static LanlaNia.Theme.TextStyle HintStyle { get {
@@ -434,7 +430,7 @@ namespace LanlaNia.Inv
         private readonly StringBuilder _secKey = new StringBuilder(128);
         private string _secSig = "";
 
-        private Item Begin(Kind kind, string text, float y, float lead)
+        private Item Begin(Kind kind, string text, float y, float lead = 0f)
         {
             // Closes the previous item at this item's top, which sets that item's height and
             // collects its UI parts. The order matters: End has to run before this item is
