@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using LanlaNia.Components;
 using LanlaNia.Core;
+using LanlaNia.Features;
 using LanlaNia.Hud;
 using LanlaNia.Map;
 using LanlaNia.Net;
