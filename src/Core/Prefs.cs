@@ -524,7 +524,7 @@ namespace LanlaNia.Core
             public bool OnHelm { get { return Key == "ShipHud" && GlueTo != null && (GlueTo.Value == Helm || (GlueTo.Value.Length == 0 && !Placed)); } }
             public bool Resolve(out Vector2 px) { return Resolve(out px, 0); }
             // Empty cells fade out: the global setting or the element's own.
-            public bool HideEmpty { get { return LanlaNia.Core.Plugin.HudHideEmpty.Value || (HideEmptyK != null && HideEmptyK.Value); } }
+            public bool HideEmpty { get { return Plugin.HudHideEmpty.Value || (HideEmptyK != null && HideEmptyK.Value); } }
             // Whether root is up the anchor chain from here.
             public bool Under(Elem root)
             {
@@ -689,7 +689,7 @@ namespace LanlaNia.Core
             public bool Hidden { get { return Hide != null && Hide.Value; } }
             // The TalmeVik interface is on, this element is chosen, and the vanilla screen is
             // not borrowed by another mod's screen (in which case the other mod owns it).
-            public bool Active { get { return LanlaNia.Core.Plugin.Active && On.Value && (!Screen || !LanlaNia.Mods.Foreign.Inventory); } }
+            public bool Active { get { return Plugin.Active && On.Value && (!Screen || !LanlaNia.Mods.Foreign.Inventory); } }
             public bool Screen; // belongs to an inventory/chest screen (yields to an inventory mod)
         }
     }

@@ -11,7 +11,7 @@ using AccessTools = HarmonyLib.AccessTools;
 using TMPro;
 using Net;
 using Components;
-using static Core.Plugin;
+using static LanlaNia.Plugin;
 using Color = UnityEngine.Color;
 
 public sealed class CompassView {

@@ -106,7 +106,7 @@ namespace LanlaNia.Hud
 
             Sprite icon = null; string mocap = null; string text = null;
             /* Only the card placement shows a season: Seasons first, Seasonality as the fallback. */
-            if (Plugin.SeasonPlace.Value == Plugin.SeasonPlacement.Card && !Seasons.Sample(out icon, out mocap, out text))
+            if (Plugin.SeasonPlace.Value == Plugin.SeasonSpot.Card && !Seasons.Sample(out icon, out mocap, out text))
                 Seasonality.Sample(out icon, out mocap, out text);
             _card.SetSeason(icon, mocap, text);
         }

@@ -337,7 +337,7 @@ namespace LanlaNia.Hud
                 if (se.NameHash() == Pov.TreeSe) continue;
                 if (LanlaNia.Mods.MagicSupremacy.IsInspiration(se)) continue;
                 bool season = Seasons.IsSeason(se);
-                if ((season || Seasonality.IsSeason(se)) && Plugin.SeasonPlace.Value == SeasonLine.Where.Classic) continue;
+                if ((season || Seasonality.IsSeason(se)) && Plugin.SeasonPlace.Value == Plugin.SeasonSpot.Card) continue;
                 // With split off the states view draws nothing and the normal view draws
                 // everything. With split on, each side skips what the other side draws.
                 if (_states ? (!split || !IsState(se)) : (split && IsState(se))) continue;   // one mat, drawn once either side

@@ -21,12 +21,12 @@ namespace LanlaNia.Inv
         }
 
         /// <summary>
-        /// The toggle maps to a two-value setting: on selects TalmeVik, off selects Cm, so any
+        /// The toggle maps to a two-value setting: on selects TalmeVik, off selects ConfigurationManager, so any
         /// other ModsKind value reads as off.
         /// </summary>
         private void ConfigManagerRow(ref float y) => OwnerRow(Loc.OptOverrideCm, ref y,
             () => Plugin.ModsWindow.Value == Plugin.ModsKind.TalmeVik,
-            v => Plugin.ModsWindow.Value = v ? Plugin.ModsKind.TalmeVik : Plugin.ModsKind.Cm,
+            v => Plugin.ModsWindow.Value = v ? Plugin.ModsKind.TalmeVik : Plugin.ModsKind.ConfigurationManager,
             "Configuration Manager", Loc.OptOverrideCm, Loc.OptOverrideCmOn, Loc.OptOverrideCmOff);
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace LanlaNia.Mods
                 }
                 _state = 1;
                 Plugin.Log.LogInfo("Seasonality found: the current season and the time left show in " +
-                    ((Plugin.SeasonPlace?.Value ?? Plugin.Place.Starting) == Plugin.Place.Starting
+                    ((Plugin.SeasonPlace?.Value ?? Plugin.SeasonSpot.Card) == Plugin.SeasonSpot.Card
                         ? "the time card" : "the status effects") + " ([Mods] SeasonPlace).");
                 return true;
             }

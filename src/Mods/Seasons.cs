@@ -55,7 +55,7 @@ namespace LanlaNia.Mods
                 }
                 _state = 1;
                 Plugin.Log.LogInfo("Seasons found: the current season and the days left show in " +
-                    ((Plugin.SeasonPlace?.Value ?? Plugin.Place.Starting) == Plugin.Place.Starting
+                    ((Plugin.SeasonPlace?.Value ?? Plugin.SeasonSpot.Card) == Plugin.SeasonSpot.Card
                         ? "the time card" : "the status effects") + " ([Mods] SeasonPlace).");
                 return true;
             }

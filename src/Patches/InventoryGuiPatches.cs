@@ -741,7 +741,7 @@ namespace LanlaNia.Patches
                 Inventory from = grid.GetInventory();
                 // The game draws the backpack in both grids and moves it on its own.
                 if (me && !active && from != null && Mods.Backpacks.On
-                    && Plugin.BackpackCtrlClick.Value == Plugin.BackpackTransfer.Off
+                    && Plugin.BackpackCtrlClick.Value == Plugin.BackpackClick.Off
                     && !item.m_shared.m_questItem && !Mods.Backpacks.IsBackpack(item))
                 {
                     Inventory belt = Mods.Backpacks.Inventory(me);
