@@ -177,7 +177,6 @@ namespace LanlaNia
             VanillaCheck.Start();
             LanlaNia.Hud.FaultBadge.Create();
             Active = true;
-            Log.LogInfo("TalmeVik UI 1.2.8 started" + (Dedicated ? " (dedicated server)." : "."));
         }
 
         private void OnDestroy()
