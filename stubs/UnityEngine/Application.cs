@@ -8,5 +8,7 @@ namespace UnityEngine
         public static string unityVersion => "6000.0.0f1";
 
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
+        // True for a headless (dedicated server) run; the host sets it.
+        public static bool isBatchMode { get; set; }
     }
 }
