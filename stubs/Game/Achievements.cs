@@ -1,2 +1,9 @@
-// Stand-in for the game's Achievements (not the game): only what the plug-in uses.
-public static class Achievements { }
+// Stand-in for the game's Achievements (not the game): whether the player's profile has used cheats.
+public static class Achievements
+{
+    public static bool IsCheatedAtAll()
+    {
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        return profile != null && profile.m_playerStats[0][PlayerStatType.Cheats] > 0f;
+    }
+}

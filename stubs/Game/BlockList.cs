@@ -1,2 +1,5 @@
-// Stand-in for the game's BlockList (not the game): only what the plug-in uses.
-public static class BlockList { }
+// Stand-in for the game's BlockList (not the game): the users this player blocked.
+public class BlockList : UserManagement.PlayerListManagement
+{
+    public static BlockList Instance { get; } = new BlockList();
+}

@@ -1,2 +1,103 @@
-// Stand-in for the game's Character (not the game): only what the plug-in uses.
-public class Character : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's Character (not the game): a living thing in the world with health, a faction and
+// status effects. Not rebuilt: movement physics, animation, AI and combat.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Character : MonoBehaviour, Hoverable
+{
+    public enum Faction
+    {
+        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
+        MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy,
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public bool m_hideHud;
+    public bool m_tamed;
+    public float m_health = 10f;
+    public float m_walkSpeed = 2f;
+    public float m_runSpeed = 6f;
+
+    protected ZNetView m_nview;
+    protected SEMan m_seman;
+    protected Vector3 m_currentVel;
+    protected Vector3 m_moveDir;
+    protected bool m_dead;
+    private float m_swimTimer = 999f;
+
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_seman = new SEMan(this, m_nview);
+        if (m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f)
+            m_nview.GetZDO().Set(ZDOVars.s_health, GetMaxHealth());
+    }
+
+    protected virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public SEMan GetSEMan() => m_seman;
+    public virtual Skills GetSkills() => null;
+    public float GetSkillLevel(Skills.SkillType skill) => GetSkills() ? GetSkills().GetSkillLevel(skill) : 0f;
+
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetHeadPoint() => transform.position + Vector3.up * 1.8f;
+    public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
+    public Vector3 GetVelocity() => m_currentVel;
+
+    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
+
+    public void SetHealth(float health)
+    {
+        health = Mathf.Clamp(health, 0f, GetMaxHealth());
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        else m_health = health;
+    }
+
+    public virtual float GetMaxHealth() => m_health;
+    public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
+
+    public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
+    public void SetLevel(int level)
+    {
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+    }
+
+    public bool IsBoss() => m_boss;
+    public bool IsTamed() => m_tamed;
+    public virtual bool IsDead() => m_dead;
+    public virtual bool IsPVPEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool("pvp");
+    public bool IsSwimming() => m_swimTimer < 0.5f;
+
+    public virtual bool InAttack() => false;
+    public virtual bool InDodge() => false;
+    public virtual bool IsBlocking() => false;
+
+    public virtual string GetHoverText() => Localization.instance.Localize(m_name);
+    public virtual string GetHoverName() => Localization.instance.Localize(m_name);
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true) { }
+
+    // Takes hit damage off health; at zero the character dies.
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        SetHealth(GetHealth() - hit.GetTotalDamage());
+        if (GetHealth() <= 0f) OnDeath();
+    }
+
+    protected virtual void OnDeath()
+    {
+        m_dead = true;
+    }
+}

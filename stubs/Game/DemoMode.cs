@@ -1,2 +1,5 @@
-// Stand-in for the game's DemoMode (not the game): only what the plug-in uses.
-public static class DemoMode { }
+// Stand-in for the game's DemoMode (not the game): the stand-in is never a demo build.
+public static class DemoMode
+{
+    public static bool Disabled => true;
+}

@@ -1,2 +1,7 @@
-// Stand-in for the game's DropOnDestroyed (not the game): only what the plug-in uses.
-public class DropOnDestroyed : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's DropOnDestroyed (not the game): the drop table of a destructible thing.
+using UnityEngine;
+
+public class DropOnDestroyed : MonoBehaviour
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}

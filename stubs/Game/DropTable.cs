@@ -1,2 +1,20 @@
-// Stand-in for the game's DropTable (not the game): only what the plug-in uses.
-public class DropTable { }
+// Stand-in for the game's DropTable (not the game): what something drops when destroyed.
+using System.Collections.Generic;
+using UnityEngine;
+
+[System.Serializable]
+public class DropTable
+{
+    [System.Serializable]
+    public struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+}

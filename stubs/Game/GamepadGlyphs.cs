@@ -1,2 +1,2 @@
-// Stand-in for the game's GamepadGlyphs (not the game): only what the plug-in uses.
-public static class GamepadGlyphs { }
+// Stand-in for the game's GamepadGlyphs (not the game): which gamepad's button pictures to show.
+public enum GamepadGlyphs { Auto, Xbox, PS, Switch }

@@ -1,2 +1,6 @@
-// Stand-in for the game's Hoverable (not the game): only what the plug-in uses.
-public interface Hoverable { }
+// Stand-in for the game's Hoverable (not the game): something that shows a text when hovered.
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}

@@ -1,2 +1,8 @@
-// Stand-in for the game's LocalizationSettings (not the game): only what the plug-in uses.
-public class LocalizationSettings : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's LocalizationSettings (not the game): the CSV files the words are read from.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class LocalizationSettings : ScriptableObject
+{
+    public List<TextAsset> Localizations = new List<TextAsset>();
+}

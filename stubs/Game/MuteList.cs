@@ -1,2 +1,5 @@
-// Stand-in for the game's MuteList (not the game): only what the plug-in uses.
-public static class MuteList { }
+// Stand-in for the game's MuteList (not the game): the users this player muted.
+public class MuteList : UserManagement.PlayerListManagement
+{
+    public static MuteList Instance { get; } = new MuteList();
+}

@@ -1,2 +1,14 @@
-// Stand-in for the game's TreeBase (not the game): only what the plug-in uses.
-public class TreeBase : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's TreeBase (not the game): a standing tree with health (s_health in its ZDO).
+using UnityEngine;
+
+public class TreeBase : MonoBehaviour
+{
+    public float m_health = 1f;
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+}

@@ -1,2 +1,2 @@
-// Stand-in for the game's UGCType (not the game): only what the plug-in uses.
-public enum UGCType { }
+// Stand-in for the game's UGCType (not the game): kinds of user-made text.
+public enum UGCType { Text, CharacterName, ServerName, WorldName, Chat }

@@ -1,2 +1,4 @@
-// Stand-in for the game's Vagon (not the game): only what the plug-in uses.
-public class Vagon : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's Vagon (not the game): a cart. Not rebuilt: its physics.
+using UnityEngine;
+
+public class Vagon : MonoBehaviour { }

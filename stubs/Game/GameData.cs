@@ -1,0 +1,254 @@
+// Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
+// content. It makes the prefabs once, as templates under an inactive object: items of several kinds
+// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy), their
+// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter), the player and its
+// grave; and the words of the localization (English and German).
+using System.Collections.Generic;
+using UnityEngine;
+
+internal static class GameData
+{
+    private static GameObject s_root;
+    private static readonly List<GameObject> s_items = new List<GameObject>();
+    private static readonly List<GameObject> s_pieces = new List<GameObject>();
+    private static readonly List<Recipe> s_recipes = new List<Recipe>();
+    private static GameObject s_player;
+    private static Sprite s_icon;
+
+    // What a new character starts with.
+    internal static readonly KeyValuePair<string, int>[] StartItems =
+    {
+        new KeyValuePair<string, int>("Wood", 30), new KeyValuePair<string, int>("Stone", 20),
+        new KeyValuePair<string, int>("Raspberry", 10), new KeyValuePair<string, int>("AxeStone", 1),
+        new KeyValuePair<string, int>("Hammer", 1), new KeyValuePair<string, int>("ArmorLeatherChest", 1),
+        new KeyValuePair<string, int>("ArrowWood", 40), new KeyValuePair<string, int>("Coins", 120),
+    };
+
+    internal static void Fill(ZNetScene scene, ObjectDB db, Game game)
+    {
+        Build();
+        scene.m_prefabs.AddRange(s_items);
+        scene.m_prefabs.AddRange(s_pieces);
+        scene.m_prefabs.Add(s_player);
+        scene.m_prefabs.Add(s_player.GetComponent<Player>().m_tombstone);
+        db.m_items.AddRange(s_items);
+        db.m_recipes.AddRange(s_recipes);
+        game.m_playerPrefab = s_player;
+        game.m_startItems.AddRange(StartItems);
+    }
+
+    private static void Build()
+    {
+        if (s_root) return;
+        s_root = new GameObject("_Prefabs");
+        s_root.SetActive(false);
+        Object.DontDestroyOnLoad(s_root);
+        s_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+
+        ItemDrop wood = Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        ItemDrop stone = Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        ItemDrop coal = Item("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        ItemDrop ore = Item("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
+        ItemDrop copper = Item("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, 30, 12f);
+        ItemDrop hide = Item("DeerHide", "$item_deerhide", ItemDrop.ItemData.ItemType.Material, 50, 1f);
+        ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.01f);
+        coins.m_itemData.m_shared.m_value = 1;
+        ItemDrop trophy = Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 0.5f);
+        trophy.m_itemData.m_shared.m_value = 5;
+
+        ItemDrop berry = Item("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f);
+        ItemDrop.ItemData.SharedData food = berry.m_itemData.m_shared;
+        food.m_food = 7f;
+        food.m_foodStamina = 20f;
+        food.m_foodBurnTime = 600f;
+
+        ItemDrop axe = Item("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
+        Durable(axe, Skills.SkillType.Axes);
+        ItemDrop arrow = Item("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f);
+        arrow.m_itemData.m_shared.m_ammoType = "$ammo_arrows";
+        ItemDrop shield = Item("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1, 4f);
+        Durable(shield, Skills.SkillType.Blocking);
+        ItemDrop chest = Item("ArmorLeatherChest", "$item_chest_leather", ItemDrop.ItemData.ItemType.Chest, 1, 5f);
+        Durable(chest, Skills.SkillType.None);
+        chest.m_itemData.m_shared.m_armor = 4f;
+        chest.m_itemData.m_shared.m_maxQuality = 4;
+        ItemDrop hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
+        Durable(hammer, Skills.SkillType.None);
+
+        CraftingStation workbench = Piece("piece_workbench", "$piece_workbench", global::Piece.PieceCategory.Crafting, null, (wood, 10))
+            .gameObject.AddComponent<CraftingStation>();
+        workbench.m_name = "$piece_workbench";
+        workbench.m_icon = s_icon;
+        Piece wall = Piece("wood_wall", "$piece_woodwall", global::Piece.PieceCategory.BuildingWorkbench, workbench, (wood, 2));
+        wall.gameObject.AddComponent<WearNTear>();
+        Container box = Piece("piece_chest_wood", "$piece_chestwood", global::Piece.PieceCategory.Furniture, workbench, (wood, 10))
+            .gameObject.AddComponent<Container>();
+        box.m_name = "$piece_chestwood";
+        box.m_width = 5;
+        box.m_height = 2;
+        Fireplace fire = Piece("fire_pit", "$piece_firepit", global::Piece.PieceCategory.Misc, null, (stone, 5), (wood, 2))
+            .gameObject.AddComponent<Fireplace>();
+        fire.m_name = "$piece_firepit";
+        fire.m_fuelItem = wood;
+        Smelter smelter = Piece("smelter", "$piece_smelter", global::Piece.PieceCategory.Crafting, workbench, (stone, 20))
+            .gameObject.AddComponent<Smelter>();
+        smelter.m_name = "$piece_smelter";
+        smelter.m_fuelItem = coal;
+        smelter.m_fuelPerProduct = 1;
+        smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = copper });
+
+        PieceTable tools = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
+        tools.transform.SetParent(s_root.transform, false);
+        foreach (GameObject p in s_pieces) tools.m_pieces.Add(p);
+        hammer.m_itemData.m_shared.m_buildPieces = tools;
+
+        Recipe("Recipe_AxeStone", axe, 1, null, (wood, 5), (stone, 4));
+        Recipe("Recipe_Hammer", hammer, 1, null, (wood, 3), (stone, 2));
+        Recipe("Recipe_ShieldWood", shield, 1, workbench, (wood, 10));
+        Recipe("Recipe_ArmorLeatherChest", chest, 1, workbench, (hide, 6));
+        Recipe("Recipe_ArrowWood", arrow, 20, workbench, (wood, 8));
+
+        s_player = Prefab("Player");
+        s_player.AddComponent<Skills>().m_skills.AddRange(new[]
+        {
+            new Skills.SkillDef { m_skill = Skills.SkillType.Axes, m_icon = s_icon, m_description = "$skill_axes_description" },
+            new Skills.SkillDef { m_skill = Skills.SkillType.Blocking, m_icon = s_icon, m_description = "$skill_shields_description" },
+            new Skills.SkillDef { m_skill = Skills.SkillType.Crafting, m_icon = s_icon, m_description = "$skill_crafting_description" },
+        });
+        s_player.AddComponent<VisEquipment>().m_isPlayer = true;
+        Player player = s_player.AddComponent<Player>();
+        player.m_name = "Human";
+        s_player.AddComponent<PlayerController>();
+        GameObject grave = Prefab("Player_tombstone");
+        Container graveBox = grave.AddComponent<Container>();
+        graveBox.m_name = "$piece_tombstone";
+        graveBox.m_width = 8;
+        graveBox.m_height = 4;
+        grave.AddComponent<TombStone>();
+        player.m_tombstone = grave;
+    }
+
+    private static GameObject Prefab(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_root.transform, false);
+        go.AddComponent<ZNetView>().m_persistent = true;
+        return go;
+    }
+
+    private static ItemDrop Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack, float weight)
+    {
+        GameObject go = Prefab(name);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
+        s.m_name = token;
+        s.m_description = token + "_description";
+        s.m_itemType = type;
+        s.m_maxStackSize = stack;
+        s.m_weight = weight;
+        s.m_icons = new[] { s_icon };
+        s.m_equipDuration = type == ItemDrop.ItemData.ItemType.Chest ? 1f : 0f;
+        drop.m_itemData.m_dropPrefab = go;
+        s_items.Add(go);
+        return drop;
+    }
+
+    private static void Durable(ItemDrop drop, Skills.SkillType skill)
+    {
+        ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
+        s.m_useDurability = true;
+        s.m_maxDurability = 100f;
+        s.m_skillType = skill;
+        drop.m_itemData.m_durability = 100f;
+    }
+
+    private static Piece Piece(string name, string token, Piece.PieceCategory category, CraftingStation station, params (ItemDrop item, int amount)[] needs)
+    {
+        GameObject go = Prefab(name);
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = token;
+        piece.m_description = token + "_description";
+        piece.m_icon = s_icon;
+        piece.m_category = category;
+        piece.m_craftingStation = station;
+        piece.m_resources = Needs(needs);
+        s_pieces.Add(go);
+        return piece;
+    }
+
+    private static void Recipe(string name, ItemDrop item, int amount, CraftingStation station, params (ItemDrop item, int amount)[] needs)
+    {
+        Recipe r = new Recipe();
+        r.name = name;
+        r.m_item = item;
+        r.m_amount = amount;
+        r.m_craftingStation = station;
+        r.m_resources = Needs(needs);
+        s_recipes.Add(r);
+    }
+
+    private static Piece.Requirement[] Needs((ItemDrop item, int amount)[] needs)
+    {
+        Piece.Requirement[] reqs = new Piece.Requirement[needs.Length];
+        for (int i = 0; i < needs.Length; i++)
+            reqs[i] = new Piece.Requirement { m_resItem = needs[i].item, m_amount = needs[i].amount, m_amountPerLevel = Mathf.Max(1, needs[i].amount / 2) };
+        return reqs;
+    }
+
+    internal static LocalizationSettings LocalizationSettings()
+    {
+        LocalizationSettings settings = new LocalizationSettings();
+        settings.Localizations.Add(new TextAsset(Words));
+        return settings;
+    }
+
+    private const string Words =
+        "Key,English,German\n" +
+        "language_english,English,Englisch\n" +
+        "language_german,German,Deutsch\n" +
+        "item_wood,Wood,Holz\n" +
+        "item_stone,Stone,Stein\n" +
+        "item_coal,Coal,Kohle\n" +
+        "item_copperore,Copper ore,Kupfererz\n" +
+        "item_copper,Copper,Kupfer\n" +
+        "item_deerhide,Deer hide,Hirschleder\n" +
+        "item_coins,Coins,Münzen\n" +
+        "item_trophy_deer,Deer trophy,Hirschtrophäe\n" +
+        "item_raspberries,Raspberries,Himbeeren\n" +
+        "item_axe_stone,Stone axe,Steinaxt\n" +
+        "item_arrow_wood,Wood arrow,Holzpfeil\n" +
+        "item_shield_wood,Wood shield,Holzschild\n" +
+        "item_chest_leather,Leather tunic,Lederwams\n" +
+        "item_hammer,Hammer,Hammer\n" +
+        "piece_workbench,Workbench,Werkbank\n" +
+        "piece_woodwall,Wood wall,Holzwand\n" +
+        "piece_chestwood,Chest,Truhe\n" +
+        "piece_firepit,Campfire,Lagerfeuer\n" +
+        "piece_smelter,Smelter,Schmelzofen\n" +
+        "piece_tombstone,Tombstone,Grabstein\n" +
+        "piece_use,Use,Benutzen\n" +
+        "piece_container_open,Open,Öffnen\n" +
+        "piece_container_empty,Empty,Leer\n" +
+        "inventory_pickup,Pick up,Aufheben\n" +
+        "msg_added,Added,Hinzugefügt\n" +
+        "msg_dropped,Dropped,Fallen gelassen\n" +
+        "msg_newitem,New item,Neuer Gegenstand\n" +
+        "msg_newrecipe,New recipe,Neues Rezept\n" +
+        "msg_newpiece,New piece,Neues Bauteil\n" +
+        "msg_noroom,No room,Kein Platz\n" +
+        "msg_itsfull,It's full,Es ist voll\n" +
+        "msg_inuse,In use,Wird benutzt\n" +
+        "msg_stackall,Stacked,Gestapelt\n" +
+        "msg_stackall_none,Nothing to stack,Nichts zu stapeln\n" +
+        "msg_missingrequirement,Missing requirements,Fehlende Anforderungen\n" +
+        "msg_broke,$1 broke,$1 ist kaputt\n" +
+        "msg_cantaddmore,Can't add more $1,Kann nicht mehr $1 hinzufügen\n" +
+        "msg_fireadding,Adding $1,Füge $1 hinzu\n" +
+        "hud_equipping,Equipping,Ausrüsten\n" +
+        "hud_unequipping,Unequipping,Ablegen\n" +
+        "skill_axes,Axes,Äxte\n" +
+        "skill_blocking,Blocking,Blocken\n" +
+        "skill_crafting,Crafting,Handwerk\n" +
+        "biome_meadows,Meadows,Wiesen\n" +
+        "biome_blackforest,Black forest,Schwarzwald\n";
+}
