@@ -147,12 +147,13 @@ public class Player : Humanoid
         GameObject best = null;
         Piece bestPiece = null;
         float bestDist = m_maxInteractDistance;
-        foreach (MonoBehaviour mb in Object.FindObjectsByType(typeof(MonoBehaviour), FindObjectsSortMode.None))
-        {
-            if (!(mb is Hoverable) || mb.gameObject == gameObject) continue;
-            float d = Vector3.Distance(mb.transform.position, transform.position);
-            if (d < bestDist) { bestDist = d; best = mb.gameObject; bestPiece = mb.GetComponentInParent<Piece>(); }
-        }
+        if (ZNetScene.instance)
+            foreach (ZNetView view in ZNetScene.instance.Instances())
+            {
+                if (!view || view.gameObject == gameObject || view.GetComponentInChildren<Hoverable>() == null) continue;
+                float d = Vector3.Distance(view.transform.position, transform.position);
+                if (d < bestDist) { bestDist = d; best = view.gameObject; bestPiece = view.GetComponent<Piece>(); }
+            }
         m_hovering = best;
         m_hoveringPiece = bestPiece;
     }

@@ -94,7 +94,7 @@ public class ZNet : MonoBehaviour
 
     private void Start()
     {
-        if (Game.instance != null && Game.instance.GetPlayerProfile() != null)
+        if (m_playerName.Length == 0 && Game.instance != null && Game.instance.GetPlayerProfile() != null)
             m_playerName = Game.instance.GetPlayerProfile().GetName();
         if (m_isServer) UpdatePlayerList();
     }

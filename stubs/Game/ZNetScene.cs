@@ -40,6 +40,8 @@ public class ZNetScene : MonoBehaviour
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
+    internal IEnumerable<ZNetView> Instances() => m_instances.Values;
+
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
 
     public GameObject FindInstance(ZDOID id)
