@@ -23,6 +23,7 @@ public class Game : MonoBehaviour
     public float m_worldLevelMineHPMultiplier = 1f;
     public Vector3 m_spawnPoint = Vector3.zero;
     public List<KeyValuePair<string, int>> m_startItems = new List<KeyValuePair<string, int>>();
+    public List<KeyValuePair<GameObject, Vector3>> m_worldObjects = new List<KeyValuePair<GameObject, Vector3>>();
 
     private static PlayerProfile s_profile;
     private PlayerProfile m_playerProfile;
@@ -65,6 +66,7 @@ public class Game : MonoBehaviour
 
     private void Start()
     {
+        foreach (KeyValuePair<GameObject, Vector3> o in m_worldObjects) Instantiate(o.Key, m_spawnPoint + o.Value, Quaternion.identity);
         SpawnPlayer(m_spawnPoint);
     }
 

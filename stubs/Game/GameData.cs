@@ -1,8 +1,8 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy), their
-// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter), the player and its
-// grave; and the words of the localization (English and German).
+// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
+// bushes to pick, the player and its grave; and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -12,6 +12,7 @@ internal static class GameData
     private static readonly List<GameObject> s_items = new List<GameObject>();
     private static readonly List<GameObject> s_pieces = new List<GameObject>();
     private static readonly List<Recipe> s_recipes = new List<Recipe>();
+    private static readonly List<GameObject> s_world = new List<GameObject>();
     private static GameObject s_player;
     private static Sprite s_icon;
 
@@ -29,12 +30,15 @@ internal static class GameData
         Build();
         scene.m_prefabs.AddRange(s_items);
         scene.m_prefabs.AddRange(s_pieces);
+        scene.m_prefabs.AddRange(s_world);
         scene.m_prefabs.Add(s_player);
         scene.m_prefabs.Add(s_player.GetComponent<Player>().m_tombstone);
         db.m_items.AddRange(s_items);
         db.m_recipes.AddRange(s_recipes);
         game.m_playerPrefab = s_player;
         game.m_startItems.AddRange(StartItems);
+        // A few raspberry bushes stand around the spawn point.
+        for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
     }
 
     private static void Build()
@@ -61,6 +65,11 @@ internal static class GameData
         food.m_food = 7f;
         food.m_foodStamina = 20f;
         food.m_foodBurnTime = 600f;
+
+        ItemDrop honey = Item("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Consumable, 50, 0.2f);
+        honey.m_itemData.m_shared.m_food = 8f;
+        honey.m_itemData.m_shared.m_foodStamina = 35f;
+        honey.m_itemData.m_shared.m_foodBurnTime = 900f;
 
         ItemDrop axe = Item("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
         Durable(axe, Skills.SkillType.Axes);
@@ -96,6 +105,18 @@ internal static class GameData
         smelter.m_fuelItem = coal;
         smelter.m_fuelPerProduct = 1;
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = copper });
+
+        Beehive hive = Piece("piece_beehive", "$piece_beehive", global::Piece.PieceCategory.Misc, workbench, (wood, 10))
+            .gameObject.AddComponent<Beehive>();
+        hive.m_honeyItem = honey;
+        hive.gameObject.AddComponent<Collider>();
+
+        GameObject bush = Prefab("RaspberryBush");
+        Pickable pick = bush.AddComponent<Pickable>();
+        pick.m_itemPrefab = berry.gameObject;
+        pick.m_respawnTimeMinutes = 300f;
+        bush.AddComponent<Collider>();
+        s_world.Add(bush);
 
         PieceTable tools = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         tools.transform.SetParent(s_root.transform, false);
@@ -220,6 +241,9 @@ internal static class GameData
         "item_shield_wood,Wood shield,Holzschild\n" +
         "item_chest_leather,Leather tunic,Lederwams\n" +
         "item_hammer,Hammer,Hammer\n" +
+        "item_honey,Honey,Honig\n" +
+        "piece_beehive,Beehive,Bienenstock\n" +
+        "piece_beehive_extract,Extract honey,Honig entnehmen\n" +
         "piece_workbench,Workbench,Werkbank\n" +
         "piece_woodwall,Wood wall,Holzwand\n" +
         "piece_chestwood,Chest,Truhe\n" +

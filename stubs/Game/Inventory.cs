@@ -182,7 +182,10 @@ public class Inventory
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
-        int room = item.m_shared.m_maxStackSize > 1 ? FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) : 0;
+        int room = 0;
+        foreach (ItemDrop.ItemData it in m_inventory)
+            if (it.m_shared.m_name == item.m_shared.m_name && it.m_worldLevel == item.m_worldLevel && it.m_quality == item.m_quality)
+                room += Mathf.Max(0, it.m_shared.m_maxStackSize - it.m_stack);
         room += GetEmptySlots() * item.m_shared.m_maxStackSize;
         return room >= stack;
     }
