@@ -19,13 +19,10 @@ public class Character : MonoBehaviour, Hoverable
     public bool m_hideHud;
     public bool m_tamed;
     public float m_health = 10f;
-    public float m_walkSpeed = 2f;
-    public float m_runSpeed = 6f;
 
     protected ZNetView m_nview;
     protected SEMan m_seman;
     protected Vector3 m_currentVel;
-    protected Vector3 m_moveDir;
     protected bool m_dead;
     private float m_swimTimer = 999f;
 
@@ -68,16 +65,11 @@ public class Character : MonoBehaviour, Hoverable
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
 
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
-    public void SetLevel(int level)
-    {
-        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
-    }
 
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
     public virtual bool IsDead() => m_dead;
     public virtual bool IsPVPEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool("pvp");
-    public bool IsSwimming() => m_swimTimer < 0.5f;
 
     public virtual bool InAttack() => false;
     public virtual bool InDodge() => false;

@@ -8,9 +8,6 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
     }
 
     public List<Drop> m_drops = new List<Drop>();

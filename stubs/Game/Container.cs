@@ -13,8 +13,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
-    public EffectList m_openEffects = new EffectList();
-    public EffectList m_closeEffects = new EffectList();
 
     private ZNetView m_nview;
     private Inventory m_inventory;

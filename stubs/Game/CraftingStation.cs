@@ -7,17 +7,11 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
     public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
     public bool m_upgrader;
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
-    public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
 
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     private List<StationExtension> m_attachedExtensions = new List<StationExtension>();
@@ -64,13 +58,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
             if (d <= range && d < bestDist) { best = st; bestDist = d; }
         }
         return best;
-    }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation st in m_allStations)
-            if (st && Vector3.Distance(st.transform.position, point) <= st.m_rangeBuild) return st;
-        return null;
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");

@@ -9,12 +9,7 @@ public class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
 }

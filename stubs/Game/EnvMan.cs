@@ -25,8 +25,6 @@ public class EnvMan : MonoBehaviour
 
     private void Update() => m_totalSeconds += Time.deltaTime;
 
-    public double GetTotalSeconds() => m_totalSeconds;
-    public void SetTotalSeconds(double seconds) => m_totalSeconds = seconds;
     public int GetDay() => (int)(m_totalSeconds / m_dayLengthSec);
     public float GetDayFraction() => (float)(m_totalSeconds % m_dayLengthSec / m_dayLengthSec);
     public Vector3 GetWindDir() => m_windDir.normalized;

@@ -45,7 +45,6 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     private bool IsOn() => !m_canTurnOff || m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) != 0;
 
-    public bool IsBurning() => m_infiniteFuel || (m_nview && m_nview.IsValid() && IsOn() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f);
 
     public string GetHoverName() => m_name;
 

@@ -7,7 +7,6 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
 
     public float m_distance = 4f;
-    public float m_fov = 65f;
 
     private Camera m_camera;
     private bool m_freeFly;
@@ -44,7 +43,6 @@ public class GameCamera : MonoBehaviour
 
     public static bool InFreeFly() => instance && instance.m_freeFly;
 
-    public void ToggleFreeFly() => m_freeFly = !m_freeFly;
 
     public Camera GetCamera() => m_camera;
 }

@@ -8,7 +8,6 @@ public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public float m_equipStaminaDrain;
 
     protected Inventory m_inventory;
     protected ItemDrop.ItemData m_rightItem;
@@ -34,11 +33,8 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public ItemDrop.ItemData RightItem => m_rightItem;
-    public ItemDrop.ItemData LeftItem => m_leftItem;
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {

@@ -27,10 +27,8 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public void SetWidth(int width) { m_width = width; Changed(false, false); }
     public void SetHeight(int height) { m_height = height; Changed(false, false); }
     public float GetTotalWeight() => m_totalWeight;
     public int NrOfItems() => m_inventory.Count;
@@ -48,13 +46,6 @@ public class Inventory
     {
         foreach (ItemDrop.ItemData it in m_inventory)
             if (it.m_shared.m_value > 0) items.Add(it);
-    }
-
-    public List<ItemDrop.ItemData> GetEquippedItems()
-    {
-        List<ItemDrop.ItemData> list = new List<ItemDrop.ItemData>();
-        foreach (ItemDrop.ItemData it in m_inventory) if (it.m_equipped) list.Add(it);
-        return list;
     }
 
     // The items on the hotbar row (row 0, first eight cells), left to right.
@@ -363,12 +354,6 @@ public class Inventory
             amount -= n;
             if (it.m_stack <= 0) m_inventory.Remove(it);
         }
-        Changed(false, false);
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
         Changed(false, false);
     }
 

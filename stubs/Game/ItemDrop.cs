@@ -8,7 +8,6 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     private ZNetView m_nview;
 
@@ -134,7 +133,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos = Vector2i.zero;
         public bool m_equipped;
         public bool m_pickedUp;
-        public float m_lastAttackTime;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
@@ -234,12 +232,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
@@ -248,7 +243,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_variants;
             public Vector2Int m_trophyPos;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -262,14 +256,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
             public float m_durabilityDrain;
             public int m_toolTier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public Skills.SkillType m_skillType = Skills.SkillType.None;
             public string m_ammoType = "";
             public bool m_appendToolTip;

@@ -107,9 +107,7 @@ public class Localization
         return cells;
     }
 
-    public void AddWord(string key, string text) => m_translations[key] = text;
 
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word, out translated);
 
     // Every "$token" is replaced by its word; "$KEY_<button>" by the key the button is bound to.
     public string Localize(string text)

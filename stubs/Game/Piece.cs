@@ -19,7 +19,6 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
 
         // Quality 1 (or 0, a build) needs m_amount; each level above needs m_amountPerLevel.

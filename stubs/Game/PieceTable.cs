@@ -7,7 +7,6 @@ public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
     public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public bool m_hideAdvancedMenu;
     public List<List<Piece>> m_availablePieces = new List<List<Piece>>();
     public Piece.PieceCategory m_selectedCategory;
@@ -52,10 +51,4 @@ public class PieceTable : MonoBehaviour
 
     public Vector2Int GetSelectedIndex() => m_selectedPiece[(int)m_selectedCategory];
 
-    public void SetSelected(Vector2Int p) => m_selectedPiece[(int)m_selectedCategory] = p;
-
-    public void SetCategory(int index)
-    {
-        if (index >= 0 && index < (int)Piece.PieceCategory.Max) m_selectedCategory = (Piece.PieceCategory)index;
-    }
 }

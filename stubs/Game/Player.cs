@@ -20,9 +20,6 @@ public class Player : Humanoid
         public float m_time;
         public float m_duration;
         public string m_animation = "";
-        public string m_doneAnimation = "";
-        public float m_staminaDrain;
-        public float m_eitrDrain;
         public EffectList m_startEffect;
     }
 
@@ -264,8 +261,6 @@ public class Player : Humanoid
     public string GetHair() => m_hair;
     public string GetBeard() => m_beard;
     public Vector3 GetHairColor() => m_hairColor;
-    public void SetHairColor(Vector3 color) => m_hairColor = color;
-    public void SetSkinColor(Vector3 color) => m_skinColor = color;
     public int GetPlayerModel() => m_modelIndex;
     public void SetPlayerModel(int index) => m_modelIndex = index;
 

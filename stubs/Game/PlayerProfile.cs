@@ -38,7 +38,6 @@ public class PlayerProfile
 
     public string GetFilename() => m_filename;
     public string GetName() => m_playerName;
-    public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
 
     public void IncrementStat(PlayerStatType stat, float amount = 1f) => m_playerStats[0][stat] += amount;

@@ -1,5 +1,5 @@
-// Stand-in for the game's RandEventSystem (not the game): the raid running now, if any; it ends after its
-// duration.
+// Stand-in for the game's RandEventSystem (not the game): the raid running now, if any (the stand-in's
+// world starts none).
 using UnityEngine;
 
 public class RandEventSystem : MonoBehaviour
@@ -13,19 +13,6 @@ public class RandEventSystem : MonoBehaviour
     private void OnDestroy()
     {
         if (instance == this) instance = null;
-    }
-
-    private void Update()
-    {
-        if (m_activeEvent == null) return;
-        m_activeEvent.m_time += Time.deltaTime;
-        if (m_activeEvent.m_time > m_activeEvent.m_duration) m_activeEvent = null;
-    }
-
-    public void SetActiveEvent(RandomEvent ev)
-    {
-        m_activeEvent = ev;
-        if (ev != null) ev.m_time = 0f;
     }
 
     public RandomEvent GetActiveEvent() => m_activeEvent;

@@ -6,7 +6,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;

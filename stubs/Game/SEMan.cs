@@ -52,8 +52,6 @@ public class SEMan
         return null;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
     // The effects shown on the HUD: those with an icon.
     public void GetHUDStatusEffects(List<StatusEffect> effects)
     {

@@ -8,7 +8,6 @@ public class SapCollector : MonoBehaviour, Hoverable
     public string m_name = "$piece_sapcollector";
     public float m_secPerUnit = 600f;
     public int m_maxLevel = 10;
-    public ItemDrop m_spawnItem;
 
     private ZNetView m_nview;
     private ResourceRoot m_root;

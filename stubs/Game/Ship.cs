@@ -13,7 +13,6 @@ public class Ship : MonoBehaviour
     private float m_rudderValue;
 
     public Speed GetSpeedSetting() => m_speed;
-    public void SetSpeed(Speed speed) => m_speed = speed;
     public float GetRudder() => m_rudder;
     public float GetRudderValue() => m_rudderValue;
 

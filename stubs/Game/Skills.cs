@@ -1,4 +1,4 @@
-// Stand-in for the game's Skills (not the game): the player's skills and their levels (0..100), raised by use.
+// Stand-in for the game's Skills (not the game): the player's skills and their levels (0..100).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,7 +17,6 @@ public class Skills : MonoBehaviour
         public SkillType m_skill = SkillType.Swords;
         public Sprite m_icon;
         public string m_description = "";
-        public float m_increseStep = 1f;
     }
 
     public class Skill
@@ -33,15 +32,6 @@ public class Skills : MonoBehaviour
 
         public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
 
-        public bool Raise(float factor)
-        {
-            if (m_level >= 100f) return false;
-            m_accumulator += m_info.m_increseStep * factor;
-            if (m_accumulator < GetNextLevelRequirement()) return false;
-            m_level = Mathf.Clamp(m_level + 1f, 0f, 100f);
-            m_accumulator = 0f;
-            return true;
-        }
     }
 
     public const float c_maxLevel = 100f;
@@ -85,24 +75,6 @@ public class Skills : MonoBehaviour
     }
 
     public float GetTotalSkillCap() => m_skills.Count * c_maxLevel;
-
-    public void RaiseSkill(SkillType type, float factor = 1f)
-    {
-        Skill s = GetSkill(type);
-        if (s == null || !s.Raise(factor)) return;
-        Player player = GetComponent<Player>();
-        if (player) player.Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + type.ToString().ToLower() + ": " + (int)s.m_level, 0, s.m_info.m_icon);
-    }
-
-    public void CheatRaiseSkill(string name, float value)
-    {
-        foreach (SkillDef def in m_skills)
-            if (def.m_skill.ToString().ToLower() == name.ToLower())
-            {
-                Skill s = GetSkill(def.m_skill);
-                s.m_level = Mathf.Clamp(s.m_level + value, 0f, c_maxLevel);
-            }
-    }
 
     public void Save(ZPackage pkg)
     {

@@ -20,7 +20,6 @@ public class Smelter : MonoBehaviour, Hoverable, Interactable
     public int m_maxFuel = 10;
     public int m_fuelPerProduct = 2;
     public float m_secPerProduct = 30f;
-    public bool m_spawnStack;
     public Windmill m_windmill;
     public Transform m_outputPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();

@@ -16,6 +16,4 @@ public class StationExtension : MonoBehaviour
         CraftingStation station = CraftingStation.FindClosestStationInRange(m_craftingStation ? m_craftingStation.m_name : "", transform.position, m_maxStationDistance);
         if (station) station.AddExtension(this);
     }
-
-    public string GetExtensionName() => m_piece ? m_piece.m_name : name;
 }

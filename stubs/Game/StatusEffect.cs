@@ -12,7 +12,6 @@ public class StatusEffect : ScriptableObject
     public string m_tooltip = "";
     public float m_ttl;
     public float m_cooldown;
-    public EffectList m_startEffects = new EffectList();
     public string m_startMessage = "";
     public string m_stopMessage = "";
 
@@ -47,7 +46,6 @@ public class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
 
     // Minutes left while above a minute, else seconds; nothing for a lasting effect.
     public virtual string GetIconText()

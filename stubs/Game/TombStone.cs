@@ -22,7 +22,6 @@ public class TombStone : MonoBehaviour
         if (m_container) m_container.m_name = ownerName;
     }
 
-    public string GetOwnerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName") : "";
 
     private bool IsOwner()
     {

@@ -32,7 +32,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 
     public void OnSold() { }
 
-    public void OnBought(TradeItem item) { }
 
     public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");

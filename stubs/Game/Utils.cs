@@ -13,7 +13,6 @@ public static class Utils
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
 
     // A clone's name without the "(Clone)" the engine appends.
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
@@ -36,7 +35,6 @@ public static class Utils
     }
 
     public static Color Vec3ToColor(Vector3 c) => new Color(c.x, c.y, c.z);
-    public static Vector3 ColorToVec3(Color c) => new Vector3(c.r, c.g, c.b);
 
     // "NoBuildCost" -> "No Build Cost".
     public static string CamelCaseToSpaces(string s)

@@ -38,10 +38,8 @@ public class ZDO
         m_position = pos;
         if (ZDOMan.instance != null) ZDOMan.instance.Relocate(this);
     }
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
 
     private void Changed() => DataRevision++;
 

@@ -5,7 +5,6 @@ public struct ZDOID : System.IEquatable<ZDOID>
     public long UserID { get; private set; }
     public uint ID { get; private set; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;

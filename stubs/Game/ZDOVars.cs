@@ -17,7 +17,6 @@ public static class ZDOVars
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();

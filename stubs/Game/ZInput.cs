@@ -126,16 +126,6 @@ public class ZInput
 
     public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out ButtonDef b) ? b : null;
 
-    // Binds a button to another key (as a rebinding does) and tells the listeners.
-    public void Setbutton(string name, KeyCode key)
-    {
-        ButtonDef b = GetButtonDef(name);
-        if (b == null) return;
-        b.m_key = key;
-        b.ButtonAction.ApplyBindingOverride(0, KeyCodeToPath(key));
-        OnInputLayoutChanged?.Invoke();
-    }
-
     public static bool GetButton(string name) => instance != null && instance.GetButtonDef(name) is ButtonDef b && b.Held;
     public static bool GetButtonDown(string name) => instance != null && instance.GetButtonDef(name) is ButtonDef b && b.Pressed;
     public static bool GetButtonUp(string name) => instance != null && instance.GetButtonDef(name) is ButtonDef b && b.Released;

@@ -31,7 +31,6 @@ public class ZNet : MonoBehaviour
         public string m_host;
         public ZDOID m_characterID;
         public UserInfo m_userInfo;
-        public bool m_publicPosition;
         public Vector3 m_position;
     }
 
@@ -313,7 +312,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public static bool IsSinglePlayer => instance != null && instance.m_isServer && !instance.m_openServer;
     public static long GetUID() => instance != null ? instance.m_uid : 0L;
     public static ConnectionStatus GetConnectionStatus() => instance != null ? instance.m_connectionStatus : ConnectionStatus.None;
@@ -342,7 +340,6 @@ public class ZNet : MonoBehaviour
     // Whether this player's position is shared with the others (on the map).
     public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
-    public World GetWorld() => m_world;
     public int GetHostPort() => m_hostPort;
 
     // The network time: the host's clock when it started, advanced by the frames since.

@@ -8,8 +8,6 @@ public class ZNetPeer : System.IDisposable
     public ISocket m_socket;
     public long m_uid;
     public bool m_server;
-    public Vector3 m_refPos = Vector3.zero;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     public UserInfo m_userInfo = new UserInfo();

@@ -62,8 +62,6 @@ public class ZPackage
     public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
@@ -102,8 +100,6 @@ public class ZPackage
     public char ReadChar() => m_reader.ReadChar();
     public byte ReadByte() => m_reader.ReadByte();
     public sbyte ReadSByte() => m_reader.ReadSByte();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -142,7 +138,6 @@ public class ZPackage
     }
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size()
     {
         m_writer.Flush();

@@ -21,7 +21,6 @@ public class ZRpc : IDisposable
 
     public void Dispose() { m_socket?.Close(); }
 
-    public ISocket GetSocket() => m_socket;
 
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
 

@@ -44,7 +44,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     public void RegisterLocation(string prefabName, Vector3 position)
     {
@@ -57,5 +56,4 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString().ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
