@@ -1,6 +1,7 @@
 namespace LanlaNia.Hud;
 
 using System.Text;
+using System.Collections.Generic;
 using Components;
 using Core;
 using HarmonyLib;
@@ -8,6 +9,7 @@ using TMPro;
 using Theme;
 using UnityEngine;
 using UnityEngine.UI;
+using Valheim.SettingsGui;
 
 /// <summary>
 /// Tracks settings controls and key bindings, and asks for confirmation when the settings screen is
