@@ -117,7 +117,6 @@ public class Game : MonoBehaviour
     {
         if (save) SavePlayerProfile(true);
         if (ZNet.instance) ZNet.instance.Shutdown();
-        if (Player.m_localPlayer) Destroy(Player.m_localPlayer.gameObject);
         Destroy(transform.root.gameObject);
     }
 

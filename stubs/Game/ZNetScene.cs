@@ -22,8 +22,12 @@ public class ZNetScene : MonoBehaviour
             if (go) m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }
 
+    // Leaving the world removes its objects, as unloading the game's scene does.
     private void OnDestroy()
     {
+        foreach (ZNetView view in new List<ZNetView>(m_instances.Values))
+            if (view) Object.Destroy(view.gameObject);
+        m_instances.Clear();
         if (instance == this) instance = null;
     }
 
