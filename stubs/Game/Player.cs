@@ -118,6 +118,8 @@ public class Player : Humanoid
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             if (m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         }
+        if (m_currentStation && Vector3.Distance(m_currentStation.transform.position, transform.position) > m_currentStation.m_rangeBuild)
+            SetCraftingStation(null);
         PieceTable tool = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
         if (tool != m_buildPieces) SetPlaceMode(tool);
         UpdatePlacement(takeInput, dt);
