@@ -153,7 +153,7 @@ internal static class GameData
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(s_root.transform, false);
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();
         return go;
     }
 

@@ -6,21 +6,15 @@ using UnityEngine;
 public class ZDO
 {
     public ZDOID m_uid = ZDOID.None;
-    public bool m_persistent;
-    public bool m_distant;
     public long m_owner;
     public int m_prefab;
     public Vector3 m_position;
-    public Quaternion m_rotation = Quaternion.identity;
     public int m_sector = -1;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
     public uint DataRevision;
@@ -38,7 +32,6 @@ public class ZDO
         m_position = pos;
         if (ZDOMan.instance != null) ZDOMan.instance.Relocate(this);
     }
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
     public int GetPrefab() => m_prefab;
 
     private void Changed() => DataRevision++;
@@ -53,12 +46,6 @@ public class ZDO
     public void Set(int hash, long value) { m_longs[hash] = value; Changed(); }
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) { m_strings[hash] = value; Changed(); }
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) { m_vec3[hash] = value; Changed(); }
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; Changed(); }
-    public void Set(string name, byte[] bytes) => Set(name.GetStableHashCode(), bytes);
-    public void Set(int hash, byte[] bytes) { m_byteArrays[hash] = bytes; Changed(); }
     public void Set(string name, ZDOID id)
     {
         // An id is kept as two longs under "<name>_u" and "<name>_i".
@@ -76,12 +63,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public ZDOID GetZDOID(string name)
     {

@@ -6,8 +6,6 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent;
-    public bool m_distant;
 
     private ZDO m_zdo;
     private readonly Dictionary<int, Handler> m_functions = new Dictionary<int, Handler>();
@@ -22,9 +20,6 @@ public class ZNetView : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.m_persistent = m_persistent;
-        m_zdo.m_distant = m_distant;
-        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -47,8 +42,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f, typeof(T));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(B));
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     private void Add(string name, Delegate f, params Type[] args)

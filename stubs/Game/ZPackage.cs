@@ -56,16 +56,11 @@ public class ZPackage
         m_writer.Write(array);
     }
 
-    public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
     public void Write(ZDOID id)
@@ -87,29 +82,15 @@ public class ZPackage
         m_writer.Write(v2.y);
     }
 
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public bool ReadBool() => m_reader.ReadBoolean();
-    public char ReadChar() => m_reader.ReadChar();
-    public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public ZPackage ReadPackage()
     {

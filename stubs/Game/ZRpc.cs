@@ -26,9 +26,6 @@ public class ZRpc : IDisposable
 
     public void Register(string name, Action<ZRpc> f) => Add(name, f);
     public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, f, typeof(T));
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, f, typeof(T), typeof(U));
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, f, typeof(T), typeof(U), typeof(V));
-    public void Register<T, U, V, B>(string name, Action<ZRpc, T, U, V, B> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(B));
 
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
@@ -85,27 +82,15 @@ public class ZRpc : IDisposable
             case int v: pkg.Write(v); break;
             case uint v: pkg.Write(v); break;
             case long v: pkg.Write(v); break;
-            case ulong v: pkg.Write(v); break;
             case float v: pkg.Write(v); break;
-            case double v: pkg.Write(v); break;
             case bool v: pkg.Write(v); break;
-            case byte v: pkg.Write(v); break;
             case string v: pkg.Write(v); break;
             case byte[] v: pkg.Write(v); break;
             case ZPackage v: pkg.Write(v); break;
             case Vector3 v: pkg.Write(v); break;
-            case Quaternion v: pkg.Write(v); break;
             case Vector2i v: pkg.Write(v); break;
             case ZDOID v: pkg.Write(v); break;
             case UserInfo v: v.Serialize(ref pkg); break;
-            case string[] v:
-                pkg.Write(v.Length);
-                foreach (string s in v) pkg.Write(s);
-                break;
-            case List<string> v:
-                pkg.Write(v.Count);
-                foreach (string s in v) pkg.Write(s);
-                break;
             default: throw new ArgumentException("ZRpc: can't send a " + (p == null ? "null" : p.GetType().Name));
         }
     }
@@ -115,26 +100,15 @@ public class ZRpc : IDisposable
         if (t == typeof(int)) return pkg.ReadInt();
         if (t == typeof(uint)) return pkg.ReadUInt();
         if (t == typeof(long)) return pkg.ReadLong();
-        if (t == typeof(ulong)) return pkg.ReadULong();
         if (t == typeof(float)) return pkg.ReadSingle();
-        if (t == typeof(double)) return pkg.ReadDouble();
         if (t == typeof(bool)) return pkg.ReadBool();
-        if (t == typeof(byte)) return pkg.ReadByte();
         if (t == typeof(string)) return pkg.ReadString();
         if (t == typeof(byte[])) return pkg.ReadByteArray();
         if (t == typeof(ZPackage)) return pkg.ReadPackage();
         if (t == typeof(Vector3)) return pkg.ReadVector3();
-        if (t == typeof(Quaternion)) return pkg.ReadQuaternion();
         if (t == typeof(Vector2i)) return pkg.ReadVector2i();
         if (t == typeof(ZDOID)) return pkg.ReadZDOID();
         if (t == typeof(UserInfo)) { UserInfo u = new UserInfo(); u.Deserialize(ref pkg); return u; }
-        if (t == typeof(string[]) || t == typeof(List<string>))
-        {
-            int n = pkg.ReadInt();
-            List<string> l = new List<string>(n);
-            for (int i = 0; i < n; i++) l.Add(pkg.ReadString());
-            return t == typeof(string[]) ? l.ToArray() : (object)l;
-        }
         throw new ArgumentException("ZRpc: can't read a " + t.Name);
     }
 }

@@ -53,7 +53,4 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString().ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
 }
