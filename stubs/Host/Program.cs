@@ -1,8 +1,74 @@
-// The host example: stands in for the mod loader and the game's start (not the loader, not the game).
+// The host example: stands in for the mod loader's start and the game's main loop (not the loader,
+// not the game). It sets the loader's paths under a folder (first argument, default "game" beside
+// the host), registers and creates the plug-in as the loader does, starts the game's main menu
+// (or, with --world, enters a world), runs frames, writes the log to standard output and hands
+// each line typed on standard input to the game's console. --frames N stops after N frames;
+// otherwise it runs until standard input ends.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
 namespace Host
 {
+    public static class Boot
+    {
+        // What the loader does: its paths, the plug-in registered under its GUID, then added to
+        // the manager object so that its Awake runs.
+        public static LanlaNia.Plugin Start(string root)
+        {
+            BepInEx.Paths.Set(root);
+            Chainloader.Register(typeof(LanlaNia.Plugin));
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            return manager.AddComponent<LanlaNia.Plugin>();
+        }
+
+        public static void Run(int frames)
+        {
+            for (int i = 0; i < frames; i++) Frames.Tick();
+        }
+    }
+
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        public static int Main(string[] args)
+        {
+            string root = Path.Combine(AppContext.BaseDirectory, "game");
+            bool world = false;
+            int frames = -1;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--world") world = true;
+                else if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
+                else root = Path.GetFullPath(args[i]);
+            }
+            BepInEx.Logging.Logger.Listeners.Add(BepInEx.Logging.Logger.Console);
+            System.Console.WriteLine("[Host] loader paths under " + root);
+            Boot.Start(root);
+            FejdStartup.CreateMainMenu();
+            Boot.Run(1);
+            if (world) FejdStartup.StartWorld();
+
+            var lines = new ConcurrentQueue<string>();
+            bool ended = false;
+            new Thread(() => { string l; while ((l = System.Console.In.ReadLine()) != null) lines.Enqueue(l); ended = true; }) { IsBackground = true }.Start();
+            for (int n = 1; frames < 0 || n <= frames; n++)
+            {
+                while (lines.TryDequeue(out string line))
+                {
+                    System.Console.WriteLine("[Host] console> " + line);
+                    global::Console.instance.RunLine(line);
+                }
+                Frames.Tick();
+                if (n % 60 == 0) System.Console.WriteLine("[Host] frame " + Time.frameCount + (world ? " in the world" : " on the main menu"));
+                if (ended && lines.IsEmpty && frames < 0) break;
+                Thread.Sleep(16);
+            }
+            return 0;
+        }
     }
 }
