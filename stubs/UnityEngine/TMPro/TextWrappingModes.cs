@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine type TMPro.TextWrappingModes (not the engine): only what the plug-in uses.
 namespace TMPro
 {
-    public enum TextWrappingModes { }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 }

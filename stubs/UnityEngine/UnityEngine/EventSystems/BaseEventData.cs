@@ -1,5 +1,9 @@
 // Stand-in for the Unity engine type UnityEngine.EventSystems.BaseEventData (not the engine): only what the plug-in uses.
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData { }
+    public class BaseEventData
+    {
+        protected readonly EventSystem m_EventSystem;
+        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+    }
 }

@@ -1,5 +1,31 @@
 // Stand-in for the Unity engine type UnityEngine.EventSystems.EventSystem (not the engine): only what the plug-in uses.
+// The first enabled one is current; it holds the selected object (no input module: pointer events reach handlers
+// through ExecuteEvents).
 namespace UnityEngine.EventSystems
 {
-    public class EventSystem : UIBehaviour { }
+    public class EventSystem : UIBehaviour
+    {
+        static readonly System.Collections.Generic.List<EventSystem> m_EventSystems = new System.Collections.Generic.List<EventSystem>();
+
+        public static EventSystem current { get { return m_EventSystems.Count > 0 ? m_EventSystems[0] : null; } }
+
+        public bool sendNavigationEvents = true;
+
+        GameObject m_CurrentSelected;
+        public GameObject currentSelectedGameObject { get { return m_CurrentSelected; } }
+
+        public void SetSelectedGameObject(GameObject selected) { m_CurrentSelected = selected; }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            m_EventSystems.Add(this);
+        }
+
+        protected override void OnDisable()
+        {
+            m_EventSystems.Remove(this);
+            base.OnDisable();
+        }
+    }
 }

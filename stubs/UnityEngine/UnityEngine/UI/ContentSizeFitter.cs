@@ -1,5 +1,11 @@
 // Stand-in for the Unity engine type UnityEngine.UI.ContentSizeFitter (not the engine): only what the plug-in uses.
 namespace UnityEngine.UI
 {
-    public class ContentSizeFitter : UnityEngine.EventSystems.UIBehaviour { }
+    public class ContentSizeFitter : UnityEngine.EventSystems.UIBehaviour
+    {
+        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
+
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
 }

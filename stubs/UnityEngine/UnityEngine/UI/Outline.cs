@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine type UnityEngine.UI.Outline (not the engine): only what the plug-in uses.
 namespace UnityEngine.UI
 {
-    public class Outline : UnityEngine.EventSystems.UIBehaviour { }
+    public class Outline : Shadow { }
 }
