@@ -1,14 +1,16 @@
 // Stand-in for the Unity engine type TMPro.TMP_InputField (not the engine): only what the plug-in uses.
 // Holds the text (cut to characterLimit) and shows it in its text component (masked for passwords, placeholder while
 // empty); a change invokes onValueChanged. ActivateInputField gives it focus, DeactivateInputField takes it away and
-// invokes onEndEdit. While focused it takes the text typed each frame (Input.inputString) at the caret.
+// invokes onEndEdit; it is focused while selected in the EventSystem. While focused it takes the text typed each frame
+// (Input.inputString) at the caret.
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler
     {
         public enum ContentType { Standard = 0, Password = 7 }
         public enum CharacterValidation { None = 0, Digit = 1, Integer = 2, Name = 5 }
@@ -113,6 +115,7 @@ namespace TMPro
             m_AllowInput = true;
             m_StringPosition = m_Text.Length;
             m_StringSelectPosition = onFocusSelectAll ? 0 : m_StringPosition;
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
         public void DeactivateInputField(bool clearSelection = false)
@@ -162,6 +165,10 @@ namespace TMPro
             m_StringPosition = m_StringSelectPosition = from + with.Length;
             SetText(t);
         }
+
+        public void OnSelect(BaseEventData eventData) { ActivateInputField(); }
+
+        public void OnDeselect(BaseEventData eventData) { DeactivateInputField(); }
 
         protected override void OnDisable()
         {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine type UnityEngine.EventSystems.EventSystem (not the engine): only what the plug-in uses.
-// The first enabled one is current; it holds the selected object (no input module: pointer events reach handlers
-// through ExecuteEvents).
+// The first enabled one is current; it holds the selected object and tells the old one it is deselected and the new
+// one it is selected (no input module: pointer events reach handlers through ExecuteEvents).
 namespace UnityEngine.EventSystems
 {
     public class EventSystem : UIBehaviour
@@ -12,9 +12,19 @@ namespace UnityEngine.EventSystems
         public bool sendNavigationEvents = true;
 
         GameObject m_CurrentSelected;
+        bool m_SelectionGuard;
         public GameObject currentSelectedGameObject { get { return m_CurrentSelected; } }
 
-        public void SetSelectedGameObject(GameObject selected) { m_CurrentSelected = selected; }
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            if (m_SelectionGuard || selected == m_CurrentSelected) return;
+            m_SelectionGuard = true;
+            BaseEventData data = new BaseEventData(this);
+            ExecuteEvents.Execute<IDeselectHandler>(m_CurrentSelected, data, (h, d) => h.OnDeselect(d));
+            m_CurrentSelected = selected;
+            ExecuteEvents.Execute<ISelectHandler>(m_CurrentSelected, data, (h, d) => h.OnSelect(d));
+            m_SelectionGuard = false;
+        }
 
         protected override void OnEnable()
         {

@@ -16,16 +16,20 @@ namespace UnityEngine.UI
 
         public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
 
-        // Interactable, and no CanvasGroup above says otherwise.
+        // Interactable, and no enabled CanvasGroup above (up to one that ignores its parents) says otherwise.
         public virtual bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
+            {
+                bool stop = false;
                 foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
                 {
                     if (g.enabled && !g.interactable) return false;
-                    if (g.enabled && g.ignoreParentGroups) return true;
+                    stop |= g.ignoreParentGroups;
                 }
+                if (stop) break;
+            }
             return true;
         }
 
