@@ -18,6 +18,8 @@ namespace UnityEngine.UI
 
         public bool isOn { get { return m_IsOn; } set { Set(value, true); } }
 
+        public void SetIsOnWithoutNotify(bool value) { Set(value, false); }
+
         void Set(bool value, bool sendCallback)
         {
             if (m_IsOn == value) return;
