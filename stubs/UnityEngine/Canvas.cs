@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine type UnityEngine.Canvas (not the engine): only what the plug-in uses.
 // A root canvas in screen-space overlay is scaled by its scale factor (a root RectTransform covers the screen, so its
-// rect is the screen size over that factor). ForceUpdateCanvases rebuilds the graphics whose meshes went stale.
+// rect is the screen size over that factor). ForceUpdateCanvases runs the UI layouts and rebuilds the graphics whose
+// meshes went stale.
 namespace UnityEngine
 {
     [RequireComponent(typeof(RectTransform))]
@@ -44,6 +45,7 @@ namespace UnityEngine
         public static void ForceUpdateCanvases()
         {
             foreach (Canvas c in FindObjectsByType(typeof(Canvas), FindObjectsSortMode.None)) c.Drive();
+            UI.LayoutPass.RunAll();
             foreach (UI.Graphic g in new System.Collections.Generic.List<UI.Graphic>(UI.Graphic.Dirty))
                 if (g != null) g.UpdateGeometry();
         }
