@@ -41,8 +41,8 @@ namespace LanlaNia.Inv
         public static bool Capturing;
         private float _indent; private Func<bool> _gate;
         private static Sprite _linkOff, _linkOn;
-        private static readonly WhatsNew.Entry[] NewThisVersion;
-        private static readonly Feat[] Feats;
+        private static readonly WhatsNew.Entry[] NewThisVersion = new WhatsNew.Entry[0];
+        private static readonly Feat[] Feats = new Feat[0];
         private string _goSec;
 
         static LanlaNia.Theme.TextStyle HintStyle { get {
@@ -430,7 +430,7 @@ namespace LanlaNia.Inv
         private readonly StringBuilder _secKey = new StringBuilder(128);
         private string _secSig = "";
 
-        private Item Begin(Kind kind, string text, float y, float lead)
+        private Item Begin(Kind kind, string text, float y, float lead = 0f)
         {
             // Closes the previous item at this item's top, which sets that item's height and
             // collects its UI parts. The order matters: End has to run before this item is
@@ -527,6 +527,6 @@ namespace LanlaNia.Inv
         /// Row width is reduced by the legend column and by the current indent on both sides.
         /// </summary>
         private float RowW { get { return _innerW - LegendH - _indent * 2f; } }
-        private static readonly RadarMode[] RadarOrder = { RadarMode.Off, RadarMode.Players, RadarMode.Danger, RadarMode.PlayersAndDanger, RadarMode.All };
+        private static readonly RadarMode[] RadarOrder = { RadarMode.On, RadarMode.MinimapOnly, RadarMode.Off };
     }
 }
