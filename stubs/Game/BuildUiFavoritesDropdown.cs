@@ -1,2 +1,8 @@
-// Stand-in for the game's BuildUiFavoritesDropdown (not the game): only what the plug-in uses.
-public class BuildUiFavoritesDropdown : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's BuildUiFavoritesDropdown (not the game): the drop-down that assigns a
+// piece to favourite tags; open while its object is shown.
+using UnityEngine;
+
+public class BuildUiFavoritesDropdown : MonoBehaviour
+{
+    public bool IsOpen() => gameObject.activeSelf;
+}

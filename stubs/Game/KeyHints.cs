@@ -1,2 +1,46 @@
-// Stand-in for the game's KeyHints (not the game): only what the plug-in uses.
-public class KeyHints : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's KeyHints (not the game): the key hint panels of the HUD; Update shows the
+// one for what the player is doing (building, inventory, barber, combat).
+using UnityEngine;
+
+public class KeyHints : MonoBehaviour
+{
+    static KeyHints m_instance;
+    public static KeyHints instance => m_instance;
+
+    public GameObject m_buildHints;
+    public GameObject m_combatHints;
+    public GameObject m_inventoryHints;
+    public GameObject m_inventoryWithContainerHints;
+    public GameObject m_fishingHints;
+    public GameObject m_barberHints;
+
+    void Awake()
+    {
+        m_instance = this;
+        m_buildHints = GuiParts.Node(transform, "BuildHints", false);
+        m_combatHints = GuiParts.Node(transform, "CombatHints", false);
+        m_inventoryHints = GuiParts.Node(transform, "InventoryHints", false);
+        m_inventoryWithContainerHints = GuiParts.Node(transform, "InventoryWithContainerHints", false);
+        m_fishingHints = GuiParts.Node(transform, "FishingHints", false);
+        m_barberHints = GuiParts.Node(transform, "BarberHints", false);
+    }
+
+    void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    void Update()
+    {
+        Player player = Player.m_localPlayer;
+        bool inventory = InventoryGui.IsVisible();
+        bool container = inventory && InventoryGui.instance.IsContainerOpen();
+        bool barber = PlayerCustomizaton.IsBarberGuiVisible();
+        bool build = player && player.InPlaceMode() && !inventory && !barber;
+        m_buildHints.SetActive(build);
+        m_inventoryHints.SetActive(inventory && !container);
+        m_inventoryWithContainerHints.SetActive(container);
+        m_barberHints.SetActive(barber);
+        m_combatHints.SetActive(player && !build && !inventory && !barber && !Menu.IsVisible());
+    }
+}

@@ -854,4 +854,10 @@ public class Player : Humanoid
         int n = pkg.ReadInt();
         for (int i = 0; i < n; i++) set.Add(pkg.ReadString());
     }
+
+    // Added by game-screens for the console's cheat commands (nocost, fly, ghost, god) until game-world has them.
+    public bool ToggleNoPlacementCost() { m_noPlacementCost = !m_noPlacementCost; UpdateAvailablePiecesList(); return m_noPlacementCost; }
+    public bool ToggleDebugFly() { m_debugFly = !m_debugFly; return m_debugFly; }
+    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
+    public void SetGodMode(bool godMode) => m_godMode = godMode;
 }

@@ -1,2 +1,3 @@
-// Stand-in for the game's WorldPresets (not the game): only what the plug-in uses.
-public class WorldPresets : UnityEngine.MonoBehaviour { }
+// Stand-in for the game's WorldPresets (not the game): the preset world settings of the server
+// options.
+public enum WorldPresets { Default, Custom, Easy, Hard, Hardcore, Casual, Hammer, Immersive }

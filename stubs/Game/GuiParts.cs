@@ -1,0 +1,43 @@
+// Stand-in only, no game type: builds the child objects that the game's screens carry in their
+// prefabs (plain GameObjects with a RectTransform under a parent), so each screen can make them in Awake.
+using UnityEngine;
+
+internal static class GuiParts
+{
+    public static GameObject Node(Transform parent, string name, bool active = true)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        if (!active) go.SetActive(false);
+        if (parent) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    public static RectTransform Rect(Transform parent, string name, bool active = true) => (RectTransform)Node(parent, name, active).transform;
+
+    public static T Add<T>(Transform parent, string name, bool active = true) where T : Component => Node(parent, name, active).AddComponent<T>();
+
+    public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text = "")
+    {
+        var t = Add<TMPro.TextMeshProUGUI>(parent, name);
+        t.text = text;
+        return t;
+    }
+
+    public static UnityEngine.UI.Button Button(Transform parent, string name, UnityEngine.Events.UnityAction onClick)
+    {
+        var b = Add<UnityEngine.UI.Button>(parent, name);
+        b.targetGraphic = b.gameObject.AddComponent<UnityEngine.UI.Image>();
+        Text(b.transform, "Text", name);
+        if (onClick != null) b.onClick.AddListener(onClick);
+        return b;
+    }
+
+    // A prefab stands outside every scene: inactive, so nothing on it wakes until it is cloned.
+    public static GameObject Prefab(string name)
+    {
+        var go = Node(null, name, false);
+        Object.DontDestroyOnLoad(go);
+        return go;
+    }
+}
