@@ -139,7 +139,15 @@ public class Hud : MonoBehaviour
         UpdateEitr(player, dt);
         UpdateActionProgress(player);
         UpdateCrosshair(player);
+        UpdateEvent();
         TryShowBuildPieceAuthorInfo(player);
+    }
+
+    void UpdateEvent()
+    {
+        RandomEvent ev = RandEventSystem.instance ? RandEventSystem.instance.GetActiveEvent() : null;
+        m_eventBar.SetActive(ev != null);
+        if (ev != null) m_eventName.text = Localization.instance.Localize(ev.m_name);
     }
 
     public static bool IsUserHidden() => m_instance && m_instance.m_userHidden;

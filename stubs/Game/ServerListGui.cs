@@ -1,6 +1,7 @@
 // Stand-in for the game's ServerListGui (not the game): the join tab of the start game panel. It
-// keeps the known servers (added by address through the add-server dialog), filters them by the
-// filter text, shows one row per server and selects the clicked one as the server to join.
+// keeps the known servers (added by address through the add-server dialog, moved and removed with
+// its buttons), filters them by the filter text, shows one row per server and selects the clicked
+// one as the server to join.
 using System.Collections.Generic;
 using GUIFramework;
 using TMPro;
@@ -22,6 +23,9 @@ public class ServerListGui : MonoBehaviour
     public TMP_Text m_serverCount;
     public TabHandler m_serverListTabHandler;
 
+    Button m_upButton;
+    Button m_downButton;
+    Button m_removeButton;
     readonly List<ServerListEntryData> m_serverList = new List<ServerListEntryData>();
     List<ServerListEntryData> m_filteredList = new List<ServerListEntryData>();
     bool m_filteredListOutdated;
@@ -43,6 +47,9 @@ public class ServerListGui : MonoBehaviour
         m_joinGameButton = GuiParts.Button(transform, "Join", OnJoinGame);
         m_serverRefreshButton = GuiParts.Button(transform, "Refresh", () => m_filteredListOutdated = true);
         m_addServerButton = GuiParts.Button(transform, "AddServer", () => m_addServerPanel.SetActive(true));
+        m_upButton = GuiParts.Button(transform, "Up", () => MoveSelected(-1));
+        m_downButton = GuiParts.Button(transform, "Down", () => MoveSelected(1));
+        m_removeButton = GuiParts.Button(transform, "Remove", () => MoveSelected(0));
         m_addServerPanel = GuiParts.Node(transform, "AddServerPanel", false);
         m_addServerTextInput = GuiParts.Add<GuiInputField>(m_addServerPanel.transform, "Address");
         m_addServerTextInput.placeholder = GuiParts.Text(m_addServerTextInput.transform, "Placeholder");
@@ -108,6 +115,19 @@ public class ServerListGui : MonoBehaviour
         m_serverList.Add(new ServerListEntryData(address, new ServerJoinData(address)));
         m_addServerTextInput.text = "";
         m_addServerPanel.SetActive(false);
+        m_filteredListOutdated = true;
+    }
+
+    // Moves the selected server up (-1) or down (1) in the list, or removes it (0).
+    void MoveSelected(int step)
+    {
+        ServerJoinData selected = FejdStartup.instance ? FejdStartup.instance.GetServerToJoin() : null;
+        int i = m_serverList.FindIndex(e => e.m_joinData.Equals(selected));
+        if (i < 0) return;
+        ServerListEntryData entry = m_serverList[i];
+        m_serverList.RemoveAt(i);
+        if (step != 0) m_serverList.Insert(Mathf.Clamp(i + step, 0, m_serverList.Count), entry);
+        else FejdStartup.instance.SetServerToJoin(null);
         m_filteredListOutdated = true;
     }
 
