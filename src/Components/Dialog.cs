@@ -74,7 +74,8 @@ public sealed class Dialog
     static int _stamp;
 
     public Dialog(Transform parent, string name, float w, float h, Action onClose,
-        bool primaryClose = false, bool dimClose = true)
+        bool primaryClose = false, bool dimClose = true, bool noPanel = false, bool focusable = true,
+        bool contentCanvas = false)
     {
         _w = w;
         _h = h;
@@ -90,9 +91,12 @@ public sealed class Dialog
         _group = Root.gameObject.AddComponent<CanvasGroup>();
 
         Panel = Ui.Center(Root, "panel", 0, 0, w, h);
-        Ui.Panel(Panel, Skin.Sliced(64, Styles.Panel), Styles.Panel);
-        Ui.Img(Ui.Stretch(Panel, "inner", -5f), Skin.Sliced(48, Styles.PanelInner),
+        // noPanel leaves out the frame and its inner edge; the panel rect still holds the content.
+        if (!noPanel) Ui.Panel(Panel, Skin.Sliced(64, Styles.Panel), Styles.Panel);
+        if (!noPanel) Ui.Img(Ui.Stretch(Panel, "inner", -5f), Skin.Sliced(48, Styles.PanelInner),
             Color.white).type = Image.Type.Sliced;
+        // A content canvas of its own, with a raycaster so its children still take clicks.
+        if (contentCanvas) { Panel.gameObject.AddComponent<Canvas>(); Panel.gameObject.AddComponent<GraphicRaycaster>(); }
         // A transparent raycast target over the panel, with its own handler, keeps clicks on the
         // panel from reaching the dim backdrop's close handler.
         Ui.Img(Panel, color: Palette.Clear).raycastTarget = true;
@@ -118,6 +122,8 @@ public sealed class Dialog
             ? new GoldButton(Panel, "close", 200f, onClose, 50, false, null)
             : new GoldButton(Panel, "close", 200f, onClose, 50,
                 dark: true, textStyle: TextStyles.BtnDarkText);
+        // A dialog that is not focusable leaves gamepad navigation to its owner.
+        PadManual = !focusable;
         Root.gameObject.SetActive(false);
     }
 
@@ -171,7 +177,7 @@ public sealed class Dialog
     GoldButton _extra, _middle;
     float _extraGap;
 
-    public void LayoutFooter(GoldButton extra, float gap)
+    public void LayoutFooter(GoldButton extra, float gap = 16f)
     {
         _extra = extra;
         _middle = null;

@@ -60,9 +60,9 @@ namespace LanlaNia.Components
             _w0 = new float[n];
 
             Root = Ui.TL(parent, name, 0, 0, 10, H);
-            Ui.Skinned(Root, _track, Styles.ChipOff.Pad, raycast: true);
+            Ui.Skinned(Root, _track, Styles.ChipOff.Pad, sliced: true);
             _fillRt = Ui.Place(Ui.Node(Root, "f"), 0, 0.5f, 0, 0, 10, H);
-            Ui.Skinned(_fillRt, _fillSprite, Styles.Chip.Pad, raycast: true);
+            Ui.Skinned(_fillRt, _fillSprite, Styles.Chip.Pad, sliced: true);
 
             // preferred width first to decide internal padding; shrinking the
             // font is the last resort since it changes how the view feels, not

@@ -69,7 +69,7 @@ public sealed class ReqChip
         // A compact chip gets a transparent full-size hit area so the whole chip takes taps.
         if (compact) Ui.Img(Ui.Stretch(Root, "hit"), null, Palette.Clear).raycastTarget = true;
         _slot = Ui.Place(Ui.Node(Root, "slot"), 0f, .5f, compact ? 5 : 6, 0, _slotSize, _slotSize);
-        Ui.Skinned(_slot, Theme.Skin.Box((int)_slotSize, (int)_slotSize, Theme.Styles.ReqSlot), Theme.Styles.ReqSlot.Pad, ray: false);
+        Ui.Skinned(_slot, Theme.Skin.Box((int)_slotSize, (int)_slotSize, Theme.Styles.ReqSlot), Theme.Styles.ReqSlot.Pad, sliced: false);
         _icon = Ui.Icon(_slot, "icon", null, Color.white, .5f, .5f, 0, 0, _iconSize);
         _icon.preserveAspect = true;
         var nameStyle  = compact ? Theme.TextStyles.ReqNameSmall  : Theme.TextStyles.ReqName;

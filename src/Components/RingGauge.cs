@@ -48,7 +48,7 @@ public sealed class RingGauge
         _thick = thickness;
 
         // The disk carries the border and the face.
-        _disk = Ui.Skinned(Root, Theme.Skin.Circle(d, Theme.Styles.Circ), Theme.Styles.Circ.Pad, ray: false);
+        _disk = Ui.Skinned(Root, Theme.Skin.Circle(d, Theme.Styles.Circ), Theme.Styles.Circ.Pad, sliced: false);
         Ui.Register(_disk, Root, Theme.Styles.Circ);
         // The dark track is a full ring; ghost and fill are drawn over it, fill last so it sits on
         // top.

@@ -149,7 +149,7 @@ namespace LanlaNia.Components
             }
         }
 
-        public void SetLabels(string[] labels, bool iconOnly)
+        public void SetLabels(string[] labels, bool iconOnly = false)
         {
             _iconOnly = iconOnly;
             for (int n = 0; n < _items.Length; n++) {

@@ -96,7 +96,7 @@ namespace LanlaNia.Components
         /// <param name="number">Key hint, drawn top-left. Pass null for none (the paper doll).</param>
         /// <param name="dimEmpty">Fade the whole cell when it holds nothing.</param>
         public Slot(Transform parent, string name, float left, float top,
-                    int size, int iconSize, string number, bool dimEmpty = true)
+                    int size, int iconSize, string number = null, bool dimEmpty = true)
             : this(Ui.TL(parent, name, left, top, size, size), size, iconSize, number, true, dimEmpty, true) { }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace LanlaNia.Components
         /// the host itself; otherwise the well and the overlay go into two stretched
         /// children of it and no icon is made.
         /// </summary>
-        public Slot(RectTransform host, int size, int iconSize, string number,
-                    bool ownIcon, bool dimEmpty, bool showMax)
+        public Slot(RectTransform host, int size, int iconSize, string number = null,
+                    bool ownIcon = true, bool dimEmpty = true, bool showMax = true)
         {
             Root = host;
             _size = size;

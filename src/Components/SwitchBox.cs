@@ -88,8 +88,8 @@ public sealed class SwitchBox
 
     private bool _enabled = true;
 
-    /// <summary>Sets the value; the first call places the knob without gliding.</summary>
-    public void Set(bool on, bool notify = false)
+    /// <summary>Sets the value; the first call, or one with animate off, places the knob without gliding.</summary>
+    public void Set(bool on, bool notify = false, bool animate = true)
     {
         // Before the first Set the switch has no value shown, so even a call matching the default
         // value must run.
@@ -97,7 +97,7 @@ public sealed class SwitchBox
         _value  = on;
         // Knob x runs from 3 (off) to 40 - 16 - 3 = 21 (on).
         _target = on ? W - Knob - Inset : Inset;
-        if (!_init) { _init = true; _x = _target; Paint(); }
+        if (!_init || !animate) { _init = true; _x = _target; Paint(); }
         if (notify) _onChange?.Invoke(on);
     }
 

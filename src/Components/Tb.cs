@@ -86,7 +86,7 @@ public sealed class Tb
         _icon.color = on ? Palette.Gold : Palette.Brass;
     }
 
-    public void SetIcon(string name, bool warn)
+    public void SetIcon(string name, bool warn = false)
     {
         _icon.sprite = Icons.Get(name);
         // Warning tints the icon; SetLit later overwrites this colour with gold or brass.

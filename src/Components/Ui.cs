@@ -110,12 +110,12 @@ namespace LanlaNia.Components
 
         // A plain Image. Raycasts off: lower rects must keep receiving
         // clicks and drags that land on their chrome.
-        public static Image Img(RectTransform rt, Sprite sprite, Color color)
+        public static Image Img(RectTransform rt, Sprite sprite = null, Color? color = null)
         {
             Image img = rt.gameObject.AddComponent<Image>();
 
             img.sprite = sprite;
-            img.color = color;
+            img.color = color ?? Color.white;
             img.raycastTarget = false;
             img.preserveAspect = false;
             return img;
@@ -124,7 +124,7 @@ namespace LanlaNia.Components
         // A full-bleed sprite grown outward by `pad`.
         // `sliced` nine-slices the sprite instead of stretching it.
         public static Image Skinned(RectTransform host, Sprite sprite,
-            int pad, bool sliced = false)
+            int pad = 0, bool sliced = false)
         {
             Image img = Img(Stretch(host, "bg", pad), sprite, Color.white);
 
@@ -446,7 +446,7 @@ namespace LanlaNia.Components
         private static TextMeshProUGUI _ruler;
 
         // One text recipe: single line, no wrapping, rich text, no raycasts.
-        public static TextMeshProUGUI Text(RectTransform rt, TextStyle style, TextAlignmentOptions align)
+        public static TextMeshProUGUI Text(RectTransform rt, TextStyle style, TextAlignmentOptions align = TextAlignmentOptions.Left)
         {
             TextMeshProUGUI tmp = Tmp(rt.gameObject, style.Font);
 
@@ -468,14 +468,16 @@ namespace LanlaNia.Components
         // A label top-anchored on its baseline, in a row twice the font
         // size tall. baselineTop is down-positive from the parent top.
         public static TextMeshProUGUI Label(Transform parent, string name, TextStyle style,
-            float ax, float x, float baselineTop, float width, TextAlignmentOptions align)
+            float ax, float x, float baselineTop, float width, TextAlignmentOptions? align = null)
         {
             float boxH = style.Size * 2f;
             // Asc and Desc are fractions of the font size; the row top sits Asc times Size above
             // the baseline.
             float y = baselineTop - style.Asc * style.Size;
 
-            return Text(Place(Node(parent, name), ax, 1f, x, -y, width, boxH), style, align);
+            // Without an alignment the text follows its anchor: left, centred or right.
+            return Text(Place(Node(parent, name), ax, 1f, x, -y, width, boxH), style, align
+                ?? (ax == 0f ? TextAlignmentOptions.TopLeft : ax == 1f ? TextAlignmentOptions.TopRight : TextAlignmentOptions.Top));
         }
 
         // Baseline measured up from the parent's bottom edge.
@@ -575,7 +577,7 @@ namespace LanlaNia.Components
         public static Vector2 Measure(TextMeshProUGUI t, string s)
             { return Measure(t, s, 0f, 0f, false); }
 
-        public static Vector2 Measure(TextMeshProUGUI t, string s, float width, float height)
+        public static Vector2 Measure(TextMeshProUGUI t, string s, float width, float height = 0f)
             { return Measure(t, s, width, height, true); }
 
         // Bounded preferred size: wraps at `width`, caps at `height`.

@@ -88,6 +88,6 @@ namespace LanlaNia.Core
         static readonly bool Linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
 
         /// <summary>Colour from bytes.</summary>
-        public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
+        public static Color Rgba(int r, int g, int b, float a = 1f) => new Color(r / 255f, g / 255f, b / 255f, a);
     }
 }

@@ -224,7 +224,7 @@ namespace LanlaNia.Core
         /// </summary>
         static bool Replaced(MethodBase m)
         {
-            Patches p = Harmony.GetPatchInfo(m);
+            HarmonyLib.Patches p = Harmony.GetPatchInfo(m);
             if (p == null) return false;
             foreach (Patch x in p.Prefixes)
             {

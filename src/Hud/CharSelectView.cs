@@ -74,16 +74,16 @@ namespace LanlaNia.Hud
             MainMenuView.Ornament(_stack, out _orn);
             _orn.anchorMin = _orn.anchorMax = _orn.pivot = new Vector2(0.5f, 0f);
 
-            // One row per arrow, without keycap.
-            _left = new MenuRow(_stack, "left", () => Press(f.m_csLeftButton), keycap: false);
-            _right = new MenuRow(_stack, "right", () => Press(f.m_csRightButton), keycap: false);
+            // One row per arrow, without the hover rule.
+            _left = new MenuRow(_stack, "left", () => Press(f.m_csLeftButton), line: false);
+            _right = new MenuRow(_stack, "right", () => Press(f.m_csRightButton), line: false);
             _left.Set("‹", 34f, Palette.Parchment, 48f);
             _right.Set("›", 34f, Palette.Parchment, 48f);
 
             for (int i = 0; i < Max; i++)
             {
                 int idx = i;
-                _rows[i] = new MenuRow(_stack, "r" + i, () => Press(_src[idx]), keycap: true);
+                _rows[i] = new MenuRow(_stack, "r" + i, () => Press(_src[idx]), line: true);
                 _rows[i].Root.gameObject.SetActive(false);
             }
         }

@@ -231,7 +231,7 @@ public sealed class MenuDialogs
             _seed.Changed += v => { if (!_sync && _f.m_newWorldSeed) _f.m_newWorldSeed.text = v ?? ""; };
 
             // Pressing the die rolls a seed through the game's own generator.
-            _dice = new Tb(_dlg.Panel, "dice", "reset", Random, hint: null, onSpace: null);
+            _dice = new Tb(_dlg.Panel, "dice", "reset", Random, tip: null, onRight: null);
             _dice.SetLabel(null);
             _dice.Root.sizeDelta = new Vector2(dice, dice);
             _dice.Root.anchoredPosition = new Vector2(28f + w - dice, -(y - 2f));
@@ -898,13 +898,13 @@ public sealed class MenuDialogs
             for (int i = 0; i < _tabs.Length; i++)
             {
                 int idx = i;
-                _tabs[i] = new MenuRow(_dlg.Panel, "tab" + i, () => Tab(idx), noBackdrop: true);
+                _tabs[i] = new MenuRow(_dlg.Panel, "tab" + i, () => Tab(idx), line: true);
             }
 
             _listW = _dlg.InnerW - 14f;
             // The list is 14 narrower than the content, which leaves room for the scrollbar.
             _list = new ScrollBox(_dlg.Panel, "list", _listW, 402, RowH * 2f);
-            _list.Place(28f, ListTop, _listW, 402, rowEach: 8f);
+            _list.Place(28f, ListTop, _listW, 402, barGap: 8f);
 
             _empty = Ui.Text(Ui.TL(_dlg.Panel, "empty", 28f, 168f, _dlg.InnerW, 30f),
                              TextStyle.Medium(16f, Palette.Ash), TextAlignmentOptions.Center);

@@ -301,7 +301,7 @@ namespace LanlaNia.Hud
                 // Badge shown while there are unseen what's-new entries.
                 TextStyle f12 = TextStyle.Bold(12f, Palette.Hex(0x241B12, 1f));
                 e.Chip = Ui.TL(e.Root, "new", 0, 12f, 60f, 20f);
-                Ui.Skinned(e.Chip, Skin.Sliced(20, Styles.BadgeAmber, dim: -1), Styles.BadgeAmber.Pad, childAlpha: true);
+                Ui.Skinned(e.Chip, Skin.Sliced(20, Styles.BadgeAmber, pad: -1), Styles.BadgeAmber.Pad, sliced: true);
                 e.ChipText = Ui.Label(e.Chip, "t", f12, 0.5f, 0f, (20f - f12.Size * 1.3f) * 0.5f + f12.Baseline(1.3f), 80f, TextAlignmentOptions.Top);
                 e.ChipText.fontStyle = FontStyles.UpperCase;
                 e.Chip.gameObject.SetActive(false);

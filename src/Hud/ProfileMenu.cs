@@ -431,8 +431,8 @@ namespace LanlaNia.Hud {
             }
 
             if (!_open) return;
-            _name.Tick();
-            _author.Tick();
+            _name.Tick(true);
+            _author.Tick(true);
             _scroll.Tick(owner);
 
             // A click on the button is the toggle's to handle, not a dismiss here.

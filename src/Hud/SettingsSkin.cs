@@ -8,6 +8,7 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = UnityEngine.UI.Shadow;
 
 namespace LanlaNia.Hud
 {

@@ -72,7 +72,7 @@ namespace LanlaNia.Hud
                 if (a * ((vx[i] + vx[j]) * 0.5f - cx) + b * ((vy[i] + vy[j]) * 0.5f - cy) < 0) { a = -a; b = -b; }
                 nx[i] = a; ny[i] = b; ox[i] = vx[i]; oy[i] = vy[i];
             }
-            var dim = new Color(1f, 0.953f, 0.839f, 1), rim = new Color(0.04f, 0.035f, 0.027f, 1);
+            Color dim = new Color(1f, 0.953f, 0.839f, 1), rim = new Color(0.04f, 0.035f, 0.027f, 1);
             var px = new Color[W * H];
             for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
             {
@@ -513,7 +513,7 @@ namespace LanlaNia.Hud
         {
             // The ruler always runs from the earlier box to the later one, drawn across the middle
             // of their shared span on the cross axis.
-            var f = before ? b : a, l = before ? a : b;
+            Rect f = before ? b : a, l = before ? a : b;
             float lo = Mathf.Max(CLo(f, h), CLo(l, h)), hi = Mathf.Min(CHi(f, h), CHi(l, h));
             float m = (lo + hi) * 0.5f, p = Hi(f, h), q = Lo(l, h);
             if (q - p < 1) return;

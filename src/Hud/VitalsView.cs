@@ -139,12 +139,12 @@ namespace LanlaNia.Hud
 
             _health = new Meter(_root, "health", 24, 170, Styles.TrackTall, 2, 9,
                 Core.Palette.Hex(14837596), Core.Palette.Hex(10693927),
-                new Color(1f, 1f, 1f, 0.25f), 4f, slope: true);
+                new Color(1f, 1f, 1f, 0.25f), 4f, vertical: true);
             Ui.Place(_health.Root, 0, 0, 0, FoodPad, 24, 170);
 
             // Same badge as packGauge's right-hand number, so the two sit on a single line.
             _badge = new Badge(_root, "hp", Styles.BadgeBlood, TextStyles.BadgeLight);
-            var readStyle = TextStyle.SemiBold(13f, Core.Palette.Parchment, shadow: 0f)
+            var readStyle = TextStyle.SemiBold(13f, Core.Palette.Parchment)
                 .Shadow(new Color(0f, 0f, 0f, 0.95f), 0f, 3f, 0.3f);
             var read = Ui.Node(_health.Root, "read");
             read.anchorMin = read.anchorMax = read.pivot = new Vector2(0.5f, 0.5f);
@@ -170,7 +170,7 @@ namespace LanlaNia.Hud
             for (int i = 0; i < 3; i++)
             {
                 _food[i] = new Circ(_foodCol, "food" + i, 32, Styles.Circ, forkIcon,
-                    Core.Palette.Brass55, iconSize: 16, ring: 22, ringFirst: false, ringColor: Core.Palette.Moss);
+                    Core.Palette.Brass55, placeholderSize: 16, iconSize: 22, ring: Core.Palette.Moss);
                 Ui.Place(_food[i].Root, 0, 0, 0, (2 - i) * 40f, 32, 32);
 
                 var ft = ftStyle.Size * 2f;
@@ -189,7 +189,7 @@ namespace LanlaNia.Hud
 
                 // The doubling card sits on the icon's top-right corner.
                 _dbl[i] = Ui.Place(Ui.Node(_food[i].Root, "x2"), 1, 1, 32 - 15, 8, 22, ColGap);
-                Ui.Skinned(_dbl[i], Skin.Sliced(14, Styles.CheatMark), Styles.CheatMark.Pad, graphic: true);
+                Ui.Skinned(_dbl[i], Skin.Sliced(14, Styles.CheatMark), Styles.CheatMark.Pad, sliced: true);
                 var x2 = TextStyle.Bold(10.5f, Core.Palette.Hex(0x2A1F0A));   // dark on gold
                 Ui.Label(_dbl[i], "t", x2, 0.5f, 0f, (ColGap - x2.Size * 1.2f) * 0.5f + x2.Baseline(1.2f), 22f,
                     TextAlignmentOptions.Top).text = "×2";
@@ -198,7 +198,7 @@ namespace LanlaNia.Hud
 
             _gpCol = Ui.BL(_rootGp, "gp", 0, FoodPad, 44f, 70f);
             _gp = new Circ(_gpCol, "power", 44, GpStyle, Icons.Get("knot"),
-                Core.Palette.Brass50, iconSize: 24, ring: 30);
+                Core.Palette.Brass50, placeholderSize: 24, iconSize: 30, overlay: true);
             Ui.Place(_gp.Root, 0.5f, 0, 0, 26, 44, 44);
             var stStyle = TextStyle.Display(ColGap, Core.Palette.Parchment)
                 .Shadow(new Color(0f, 0f, 0f, 0.85f), 1f, 1f, 0f);
@@ -216,7 +216,7 @@ namespace LanlaNia.Hud
             {
                 _ppCol[i] = Ui.BL(_rootGp, "gp" + i, 0, FoodPad, 44f, 70f);
                 _pp[i] = new Circ(_ppCol[i], "power", 44, GpStyle, Icons.Get("knot"),
-                    Core.Palette.Brass50, iconSize: 24, ring: 30);
+                    Core.Palette.Brass50, placeholderSize: 24, iconSize: 30, overlay: true);
                 Ui.Place(_pp[i].Root, 0.5f, 0, 0, 26, 44, 44);
                 _ppTime[i] = Ui.Label(_pp[i].Root, "cd", stStyle, 0.5f, 0f, (44 - stStyle.Size * 1.2f) * 0.5f + stStyle.Baseline(), 44,
                     TextAlignmentOptions.Top);
@@ -233,7 +233,7 @@ namespace LanlaNia.Hud
             {
                 _abCol[i] = Ui.BL(_rootAb, "ability" + i, 0, FoodPad, 44f, 70f);
                 _ab[i] = new Circ(_abCol[i], "power", 44, GpStyle, Icons.Get("spark"),
-                    Core.Palette.Brass50, iconSize: 24, ring: 30);
+                    Core.Palette.Brass50, placeholderSize: 24, iconSize: 30, overlay: true);
                 _ab[i].Clip(38, 52f);
                 Ui.Place(_ab[i].Root, 0.5f, 0, 0, 26, 44, 44);
                 _abTime[i] = Ui.Label(_ab[i].Root, "cd", stStyle, 0.5f, 0f, (44 - stStyle.Size * 1.2f) * 0.5f + stStyle.Baseline(), 44,
@@ -250,7 +250,7 @@ namespace LanlaNia.Hud
             // Fourth gauge: an ability-shaped bezel, gold ring, the spend-to-stock count beneath.
             _insCol = Ui.BL(_rootAb, "inspiration", 0f, FoodPad, 44f, 70f);
             _ins = new Circ(_insCol, "inspiration", 44, GpStyle, Icons.Get("spark"),
-                Core.Palette.Brass50, iconSize: 24, ring: 30, ringFirst: false, ringColor: Core.Palette.Gold);
+                Core.Palette.Brass50, placeholderSize: 24, iconSize: 30, ring: Core.Palette.Gold);
             Ui.Place(_ins.Root, 0.5f, 0, 0, 26, 44, 44);
             _insKey = new Keycap(_insCol, "count", 20, 22, 6, Styles.Key, TextStyles.KeySmall);
             Ui.Place(_insKey.Root, 0.5f, 0, 0, 0, 22, BarBase);

@@ -50,8 +50,8 @@ namespace LanlaNia.Inv
             // Seven columns share the inner width less the 12-unit scroll margin and six gaps;
             // with an inner width of 1200 that is (1188 - 60) / 7, about 161 per card.
             _cardW = (_dlg.InnerW - 12f - (Cols - 1f) * CardGap) / Cols;
-            _card = Skin.Sliced(Theme.Styles.SkillRow.Art, Theme.Styles.SkillRow.Slice);
-            _cardHover = Skin.Sliced(Theme.Styles.RowHover.Art, Theme.Styles.RowHover.Slice);
+            _card = Skin.Sliced(48, Theme.Styles.SkillRow);
+            _cardHover = Skin.Sliced(48, Theme.Styles.RowHover);
             float gh = _dlg.ContentH - 34f;
             _grid = new ScrollBox(_dlg.Panel, "grid", _dlg.InnerW - 12f, gh, CardH + CardGap);
             _grid.Place(30f, _dlg.ContentTop, _dlg.InnerW - 12f, gh, 6f);

@@ -195,7 +195,7 @@ namespace LanlaNia.Inv
                 if (pov && s.Pov >= 0 && PovGear.IsStorage(s.Pov)) continue;
                 ItemDrop.ItemData it = inv.GetItemAt(s.Grid.x, s.Grid.y);
                 if (it == null || it.m_equipped || player.IsItemEquiped(it)) continue;
-                Vector2i c = Slots.Find(inv, true, MainRows(inv));
+                Vector2i c = Slots.Find(inv, true, MainRows(inv), Slots.LocksOf(inv));
                 // When the main grid is full the pass stops, and the item stays until a cell frees
                 // up.
                 if (c.x < 0) return;

@@ -173,7 +173,7 @@ public sealed class GridSkin {
       sel.sprite = _selected; sel.color = Color.white;
       sel.rectTransform.offsetMin = new Vector2(-pad, -pad); sel.rectTransform.offsetMax = new Vector2(pad, pad);
     }
-    Slot slot = new Slot(rt, Cell, 38, cornerNumber: p.Number, cornerNote: false, cornerQuality: true);
+    Slot slot = new Slot(rt, Cell, 38, number: p.Number, ownIcon: false, dimEmpty: false, showMax: true);
     if (p.Food) slot.EnableFood();
     slot.NoMax = p.NoMax;
     if (p.GhostSprite) slot.SetGhost(p.GhostSprite, p.GhostSize, Palette.Brass30);

@@ -265,7 +265,7 @@ namespace LanlaNia.Inv
                 // while "Weight: " falls through to the next rules.
                 if (sep > 0 && sep < line.Length - 2) tip.AddRow(line.Substring(0, sep), line.Substring(sep + 2).Trim());
                 else if (stat.Success) tip.AddRow(stat.Groups[1].Value, stat.Groups[2].Value);
-                else tip.AddRow(line, "", shade: line.Length < 24);
+                else tip.AddRow(line, "", null, null, null, line.Length < 24);
             }
         }
 

@@ -80,7 +80,7 @@ namespace LanlaNia.Inv
             if (Dialog.AnyOpen) return true;
             if ((Settings != null && Settings.Wanted) || (Trash != null && Trash.Shown)
                 || (Split != null && Split.Shown)) return true;
-            if ((Unlocks != null && Unlocks.Shown) || (Variants != null && Variants.Shown)) return true;
+            if ((LanlaNia.Patches.InventoryGuiPatches.Unlocks != null && LanlaNia.Patches.InventoryGuiPatches.Unlocks.Shown) || (Variants != null && Variants.Shown)) return true;
             if ((Recycles != null && Recycles.Shown) || (Enchant != null && Enchant.Shown)) return true;
             return gui.m_trophiesPanel.activeSelf || gui.m_achievementsPanel.gameObject.activeSelf
                 || gui.m_skillsDialog.gameObject.activeSelf || gui.m_textsDialog.gameObject.activeSelf;

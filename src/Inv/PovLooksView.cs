@@ -108,11 +108,11 @@ namespace LanlaNia.Inv
     {
       // Registered before any widget is built, so Toggle works as soon as construction returns.
       _i = this;
-      _dlg = new Gui(parent, "povlooks", W, H, Close, sheen: true);
+      _dlg = new Gui(parent, "povlooks", W, H, Close);
       var root = _dlg.Panel;
       var top = _dlg.ContentTop;
 
-      var frame = A.TL(root, "portframe", Gui.Pad, top, PortW, PortH);
+      var frame = A.TL(root, "portframe", Gui.PadX, top, PortW, PortH);
       var bg = A.Stretch(frame, "bg");
       A.Img(bg, Skin.Sliced(48, Styles.PanelInner, -1), Color.white).type = Image.Type.Sliced;
       var shotRect = A.Stretch(frame, "shot", 3f);
@@ -121,7 +121,7 @@ namespace LanlaNia.Inv
       _shot.raycastTarget = true;
       var name = TextStyles.CardLabel;
       var small = TextStyles.Legend;
-      _hint = A.Label(root, "hint", small, 0, Gui.Pad, top + PortH + 10f + small.Baseline(), PortW, TextAlignmentOptions.Top);
+      _hint = A.Label(root, "hint", small, 0, Gui.PadX, top + PortH + 10f + small.Baseline(), PortW, TextAlignmentOptions.Top);
       _hint.textWrappingMode = TextWrappingModes.Normal;
 
       _gearLabel = A.Label(root, "gl", name, 0, RightX, top + name.Baseline(), RightW, TextAlignmentOptions.TopLeft);
@@ -146,7 +146,7 @@ namespace LanlaNia.Inv
       _next = new Tb(root, "next", "chevr", () => Page(1));
       _prev.Root.anchoredPosition = new Vector2(840f, -y);
       _next.Root.anchoredPosition = new Vector2(
-        W - Gui.Pad - _next.Root.sizeDelta.x, -y);
+        W - Gui.PadX - _next.Root.sizeDelta.x, -y);
       _page = A.Label(root, "page", name, 0, 840f + _prev.Root.sizeDelta.x, y + (36f - name.Size * 1.3f) * 0.5f + name.Baseline(),
         132f - _prev.Root.sizeDelta.x - _next.Root.sizeDelta.x, TextAlignmentOptions.Top);
 
@@ -158,7 +158,7 @@ namespace LanlaNia.Inv
         // Copied into a local so each click and tooltip closure keeps its own cell index rather
         // than the loop variable.
         var idx = i;
-        var c = new Slot(root, "s" + i, RightX + (i % Cols) * Step, gy + (i / Cols) * Step, Cell, cost: null);
+        var c = new Slot(root, "s" + i, RightX + (i % Cols) * Step, gy + (i / Cols) * Step, Cell, 40, number: null);
         var hit = A.Img(c.Root, null, Palette.Clear);
         hit.raycastTarget = true;
         var h = c.Root.gameObject.AddComponent<UIInputHandler>();
@@ -178,7 +178,7 @@ namespace LanlaNia.Inv
 
     private Slot Cellv(RectTransform p, string name, float x, float y, int target, string ghost)
     {
-      var c = new Slot(p, name, x, y, Cell, cost: null);
+      var c = new Slot(p, name, x, y, Cell, 40, number: null);
       c.SetGhost(Icons.Get(ghost), 24f, Palette.Brass30);
       var hit = A.Img(c.Root, null, Palette.Clear);
       hit.raycastTarget = true;

@@ -40,9 +40,9 @@ namespace LanlaNia.Inv
 
     public QueueExitView(Transform parent)
     {
-      _dlg = new Gui(parent, "qexit", W, H, Cancel, sheen: true);
+      _dlg = new Gui(parent, "qexit", W, H, Cancel);
       var body = TextStyle.Body(16f, Palette.Linen);
-      _body = A.Label(_dlg.Panel, "body", body, 0, Gui.Pad, _dlg.ContentTop + body.Baseline(1.4f), _dlg.InnerW,
+      _body = A.Label(_dlg.Panel, "body", body, 0, Gui.PadX, _dlg.ContentTop + body.Baseline(1.4f), _dlg.InnerW,
         TextAlignmentOptions.TopLeft);
       _body.textWrappingMode = TextWrappingModes.Normal;
       _body.rectTransform.sizeDelta = new Vector2(_dlg.InnerW, 80f);
@@ -50,9 +50,9 @@ namespace LanlaNia.Inv
       var ay = _dlg.ContentTop + 88f;
       // The switch shows "don't ask", so it stores the inverse of the setting.
       _ask = new LanlaNia.Components.SwitchBox(_dlg.Panel, "ask", v => Plugin.ConfirmQueueExit.Value = !v);
-      A.Place(_ask.Root, 0, 1, Gui.Pad, -ay, 40, 22);
+      A.Place(_ask.Root, 0, 1, Gui.PadX, -ay, 40, 22);
       var askStyle = TextStyles.SkillName;
-      _askLabel = A.Label(_dlg.Panel, "askl", askStyle, 0, Gui.Pad + 40 + 12, ay + (22 - askStyle.Size * 1.3f) * 0.5f + askStyle.Baseline(),
+      _askLabel = A.Label(_dlg.Panel, "askl", askStyle, 0, Gui.PadX + 40 + 12, ay + (22 - askStyle.Size * 1.3f) * 0.5f + askStyle.Baseline(),
         _dlg.InnerW - 40 - 12, TextAlignmentOptions.TopLeft);
       _reset = new GoldButton(_dlg.Panel, "reset", 200, Confirm);
       _dlg.PadDefault = _reset.Root;

@@ -127,7 +127,7 @@ public sealed class TextInputView
     // The dialog is shown in this same tick, so focus waits until its panel is active in the
     // hierarchy, which may be a frame after opening.
     if (_focus && _dlg.Panel.gameObject.activeInHierarchy) { _focus = false; _input.Focus (); }  // focus a frame late: the panel was inactive when we ticked
-    _input.Tick ();
+    _input.Tick (false);
 
     // Probe is raised only around these key reads, so CraftView can tell these checks apart from
     // its own.

@@ -25,7 +25,7 @@ public sealed class TextsView
     private const float W = 1100;
     private const float H = 660;
     private const float ListW = 300;
-    private const float RowH = 40;
+    private const int RowH = 40;
     private const float RowGap = 4;
     private const float SearchW = 230;
 

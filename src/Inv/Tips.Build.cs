@@ -7,8 +7,8 @@ using LanlaNia.Mods;
 
 namespace LanlaNia.Inv {
   public static partial class Tips {
-    public static Tip ForItem(ItemDrop.ItemData item, int ctx,
-        bool locked, int quickIndex = 0) {
+    public static Tip ForItem(ItemDrop.ItemData item, int ctx = Info,
+        bool locked = false, int quickIndex = 0) {
       // Signature of everything the tip shows; on a match the cached ItemTip is returned
       // untouched. Fields are mixed with *31 so their order counts.
       int h = item.GetHashCode();

@@ -97,7 +97,7 @@ namespace LanlaNia.Inv {
 
     // Title and sub line from another handler, cached on a content hash.
     public static Tip Text(Tip cache,
-        string title, string body) {
+        string title, string body = null) {
       // Not mixed with the language stamp; strings that are already localized change the hash when
       // the language does.
       int h = title.GetHashCode() * 31 +

@@ -264,7 +264,7 @@ public sealed class MapView
             h.m_onPointerEnter = _ => { t.Hover = true; PaintTool(t); };
             h.m_onPointerExit = _ => { t.Hover = false; PaintTool(t); };
             h.m_onLeftClick = _ => OnTool(idx);
-            LanlaNia.Components.Tooltip.Bind(h, t.Root, () => ToolTip(idx), tap: true);
+            LanlaNia.Components.Tooltip.Bind(h, t.Root, () => ToolTip(idx), left: true);
             t.Icon = Ui.Icon(t.Root, "i", Icons.Get(ToolIcons[i]), Palette.Brass, 0.5f, 0.5f, 0, 0, 22);
             t.Icon.preserveAspect = true;
             _tools[i] = t;

@@ -6,6 +6,7 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = UnityEngine.UI.Shadow;
 
 namespace LanlaNia.Mods
 {

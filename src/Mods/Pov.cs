@@ -1441,7 +1441,7 @@ namespace LanlaNia.Mods
                 Plugin.Log.LogInfo("Path of Valheiman: its own slot rarity frames restored.");
                 return;
             }
-            Patches info = update != null ? Harmony.GetPatchInfo(update) : null;
+            HarmonyLib.Patches info = update != null ? Harmony.GetPatchInfo(update) : null;
             if (info != null)
             {
                 // The patch list is copied before any Unpatch. Unpatching changes the patch info
@@ -1477,7 +1477,7 @@ namespace LanlaNia.Mods
                 return;
             }
             MethodInfo update = AccessTools.Method(typeof(InventoryGui), "UpdateRecipeList");
-            Patches info = update != null ? Harmony.GetPatchInfo(update) : null;
+            HarmonyLib.Patches info = update != null ? Harmony.GetPatchInfo(update) : null;
             if (info == null) return;
             List<Patch> postfixes = new List<Patch>(info.Postfixes);
             for (int i = 0; i < postfixes.Count; i++)
@@ -1694,7 +1694,7 @@ namespace LanlaNia.Mods
             for (int i = 0; i < originals.Length; i++)
             {
                 MethodBase original = originals[i];
-                Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
+                HarmonyLib.Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
                 if (info == null) continue;
                 // Prefixes and postfixes are taken separately so each is restored with its own
                 // patch type.

@@ -20,7 +20,7 @@ namespace LanlaNia.Mods
             On = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("chazman.RunicCrafting");
             if (!On) return;
             // this mod's HUD draws the selected build piece panel itself
-            ModHub.Strip(AccessTools.Method(typeof(Hud), "SetupPieceInfo"),
+            ModHub.Strip(AccessTools.Method(typeof(global::Hud), "SetupPieceInfo"),
                 "RunicCrafting",
                 "this mod's HUD always draws the selected build piece panel itself; this is not affected by the Runic Crafting override setting.",
                 "RunicCrafting.Hud");

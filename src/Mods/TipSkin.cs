@@ -106,7 +106,7 @@ namespace LanlaNia.Mods {
       bool tabbed = btn || tog;
       // Titles and label buttons: the forum serif owns metrics and color.
       bool title = t.name == "Title";
-      bool label = btn && btn.Kind == ButtonSkin.CellKind.Label;
+      bool label = btn && btn.Kind == ButtonSkin.TextTab;
       _auto = false;
       _fixedSize = 0f;
       if (_badge) {

@@ -33,6 +33,9 @@ namespace LanlaNia.Theme
         public BoxStyle(float radius, Color fill, Color border, float borderW = 1f)
         { Radius = radius; FillTop = FillBottom = fill; Border = border; BorderW = borderW; Shadows = Empty; }
 
+        /// <summary>A plain fill with no border.</summary>
+        public BoxStyle(float radius, Color fill) : this(radius, fill, fill, 0f) { }
+
         public BoxStyle(float radius, Color fillTop, Color fillBottom, Color border, float borderW = 1f)
         { Radius = radius; FillTop = fillTop; FillBottom = fillBottom; Border = border; BorderW = borderW; Shadows = Empty; }
 

@@ -9,6 +9,8 @@ namespace LanlaNia.Theme
 // Sprite cache.
 public static class Skin
 {
+    // Shape kinds a meter's track is cut to; 0 is the plain rounded bar.
+    public enum Shape { Rounded, Circle, Diamond, Tab }
     static readonly Dictionary<string, Sprite> Cache = HotReload.Store<Sprite>("skin");
     static float _ppu = 100f;
     // Supersampling factor for Box/Sliced/SlicedV renders.
@@ -92,7 +94,7 @@ public static class Skin
     public static Sprite Circle(int d, BoxStyle s, int pad = -1) { s.Radius = d * 0.5f; return Box(d, d, s, pad); }
 
     // Anti-aliased dashed ring with a stroke of `width` px.
-    public static Sprite DashedCircle(int d, float width, Color color, float dash, float gap)
+    public static Sprite DashedCircle(int d, float width, Color color, float dash, float gap = 0f)
     {
         string k = $"dc{d}|{width}|{(Color32)color}|{dash}|{gap}";
         if (Cache.TryGetValue(k, out var cached)) return cached;
@@ -299,7 +301,7 @@ public static class Skin
 
     // ---- Crack ----
     // White mask: solid core of `width` along the path plus (glow>0) a Gaussian halo, clipped to a circle.
-    public static Sprite Crack(string id, int d, Vector2[] path, float width, float glow)
+    public static Sprite Crack(string id, int d, Vector2[] path, float width, float glow = 0f)
     {
         string k = $"crack{id}{d}|{width}|{glow}";
         if (Cache.TryGetValue(k, out var cached)) return cached;
@@ -327,8 +329,8 @@ public static class Skin
                 float halo = glow > 0f ? Mathf.Exp(-dp * dp / (glow * glow)) : 0f;
                 float cx = x + .5f - d * .5f, cy = sy - d * .5f;
                 // The circle clip sits 1.5 px inside the texture edge, with a 1 px soft rim.
-                float a = Mathf.Max(core, halo) * Sat(d * .5f - 1.5f - Mathf.Sqrt(cx * cx + cy * cy));
-                px[y * d + x] = new Color32(255, 255, 255, (byte)(a * 255f));
+                float alpha = Mathf.Max(core, halo) * Sat(d * .5f - 1.5f - Mathf.Sqrt(cx * cx + cy * cy));
+                px[y * d + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
             }
         }
         return Make(k, d, px);
@@ -413,7 +415,7 @@ public static class Skin
     }
 
     // 1×W linear gradient along X.
-    public static Sprite HGradient(int w, Color from, Color to)
+    public static Sprite HGradient(int w, Color from, Color to = default)
     {
         string k = $"hg{w}|{(Color32)from}|{(Color32)to}";
         if (Cache.TryGetValue(k, out var cached)) return cached;

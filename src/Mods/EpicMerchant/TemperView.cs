@@ -143,7 +143,7 @@ namespace LanlaNia.Mods.EpicMerchant
             const float well = 316;
             Ui.Skinned(Ui.TL(_root, "sbox", sx - 4, BodyTop - 6, well, BodyH + 12),
                 Skin.Sliced(40, new BoxStyle(10, new Color(0, 0, 0, 0.2f),
-                    Palette.Rgba(214, 178, 110, 0.08f))), raycast: true);
+                    Palette.Rgba(214, 178, 110, 0.08f))), sliced: true);
 
             _side = new ScrollBox(_root, "side", C3 - 14, BodyH, 40);
             _side.Place(sx + 2, BodyTop, C3 - 14, BodyH);
@@ -206,7 +206,7 @@ namespace LanlaNia.Mods.EpicMerchant
             // A frame behind every column.
             Ui.Skinned(Ui.TL(_root, "cbox", x - 4, BodyTop - 6, w + 8, BodyH + 12),
                 Skin.Sliced(40, new BoxStyle(10, new Color(0, 0, 0, 0.26f),
-                    Palette.Rgba(214, 178, 110, 0.1f))), raycast: true);
+                    Palette.Rgba(214, 178, 110, 0.1f))), sliced: true);
             var b = new ScrollBox(_root, "col", w - 10, BodyH, 128);
             b.Place(x, BodyTop, w - 10, BodyH);
             return b;
