@@ -2543,44 +2543,6 @@ namespace LanlaNia.Core
 		public static string OptTextEdgeAlpha => T("OptTextEdgeAlpha");
 		public static string OptTextEdgeWindows => T("OptTextEdgeWindows");
 		public static string OptStatusIconNames => T("OptStatusIconNames");
-		public static string AreaPickupR => T("AreaPickupR");
-		public static string PolicyWhyOff => T("PolicyWhyOff");
-		public static string SrvOptSync => T("SrvOptSync");
-		public static string WhyAreaPickup => T("WhyAreaPickup");
-		public static string WhyAreaSame => T("WhyAreaSame");
-		public static string WhyBuildChests => T("WhyBuildChests");
-		public static string WhyChatLines => T("WhyChatLines");
-		public static string WhyChestCraft => T("WhyChestCraft");
-		public static string WhyEaqsKey => T("WhyEaqsKey");
-		public static string WhyHideEmpty => T("WhyHideEmpty");
-		public static string WhyKeySlots => T("WhyKeySlots");
-		public static string WhyLayoutVanilla => T("WhyLayoutVanilla");
-		public static string WhyNeedActionSlots => T("WhyNeedActionSlots");
-		public static string WhyNeedCards => T("WhyNeedCards");
-		public static string WhyNeedCenter => T("WhyNeedCenter");
-		public static string WhyNeedChat => T("WhyNeedChat");
-		public static string WhyNeedModCursor => T("WhyNeedModCursor");
-		public static string WhyNeedNames => T("WhyNeedNames");
-		public static string WhyNeedOutline => T("WhyNeedOutline");
-		public static string WhyNeedShiftC => T("WhyNeedShiftC");
-		public static string WhyNeedSlots => T("WhyNeedSlots");
-		public static string WhyNeedTextEdge => T("WhyNeedTextEdge");
-		public static string WhyOreOff => T("WhyOreOff");
-		public static string WhyOwnActionSlots => T("WhyOwnActionSlots");
-		public static string WhyOwnSlots => T("WhyOwnSlots");
-		public static string WhyPortalLinkTime => T("WhyPortalLinkTime");
-		public static string WhyPortalLinks => T("WhyPortalLinks");
-		public static string WhyRadialSlots => T("WhyRadialSlots");
-		public static string WhySmelterMenu => T("WhySmelterMenu");
-		public static string WhySmelterNoR => T("WhySmelterNoR");
-		public static string WhyStatusIconDir => T("WhyStatusIconDir");
-		public static string WhyStatusIconSize => T("WhyStatusIconSize");
-		public static string WhyStatusNames => T("WhyStatusNames");
-		public static string WhyTrashKey => T("WhyTrashKey");
-		public static string WhyUseOnTarget => T("WhyUseOnTarget");
-		public static string WhyVanillaSlots => T("WhyVanillaSlots");
-		public static string WhyWallet => T("WhyWallet");
-		public static string WhyWrecks => T("WhyWrecks");
 
 		/// <summary>
 		/// One cached item name: text with tags removed and the colour of its first colour tag, if

@@ -3,6 +3,7 @@ using LanlaNia.Core;
 using LanlaNia.Theme;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = LanlaNia.Theme.Shadow;
 
 namespace LanlaNia.Hud
 {

@@ -4,6 +4,7 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = LanlaNia.Theme.Shadow;
 namespace LanlaNia.Hud {
 	// The map's info box as a card: rounded glass with a gold hairline, an
 	// icon per row, the wind as an arrow and a short strength strip.

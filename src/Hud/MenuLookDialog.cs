@@ -74,7 +74,7 @@ public sealed class MenuLookDialog
     /// <summary>
     /// Moving to last sibling draws the dialog above any other panel under the same parent.
     /// </summary>
-    public void Show(bool on) { if (on) _dlg.Root.SetAsLastSibling(); _dlg.Show(on); }
+    public void Show(bool on = true) { if (on) _dlg.Root.SetAsLastSibling(); _dlg.Show(on); }
 
     public void Tick()
     {

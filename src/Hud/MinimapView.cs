@@ -7,6 +7,7 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = LanlaNia.Theme.Shadow;
 
 namespace LanlaNia.Hud
 {

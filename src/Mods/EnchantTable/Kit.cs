@@ -1,6 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Shadow = LanlaNia.Theme.Shadow;
 using LanlaNia.Components;
 using LanlaNia.Core;
 using LanlaNia.Theme;
