@@ -596,7 +596,7 @@ namespace LanlaNia.Patches
                 || __instance.m_skillsDialog.gameObject.activeSelf
                 || __instance.m_trophiesPanel.activeSelf
                 || __instance.m_achievementsPanel.gameObject.activeSelf
-                || Settings.Shown || EnchantTable.TableView.Active || GuideView.Visible)
+                || Settings.Shown || Mods.EnchantTable.TableView.Active || GuideView.Visible)
                 || Settings.Shown);
             Perf.End(13, _p);
             Perf.End(3, _wp);
