@@ -290,10 +290,10 @@ namespace LanlaNia.Mods
                 var h = OwnerOf(s.Owner);
                 switch (s.Type)
                 {
-                    case HarmonyPatchType.Prefix: h.Patch(s.Original, hm, null, null, null, null); break;
-                    case HarmonyPatchType.Postfix: h.Patch(s.Original, null, hm, null, null, null); break;
-                    case HarmonyPatchType.Finalizer: h.Patch(s.Original, null, null, null, hm, null); break;
-                    case HarmonyPatchType.Transpiler: h.Patch(s.Original, null, null, hm, null, null); break;
+                    case HarmonyPatchType.Prefix: h.Patch(s.Original, hm, null, null, null); break;
+                    case HarmonyPatchType.Postfix: h.Patch(s.Original, null, hm, null, null); break;
+                    case HarmonyPatchType.Finalizer: h.Patch(s.Original, null, null, null, hm); break;
+                    case HarmonyPatchType.Transpiler: h.Patch(s.Original, null, null, hm, null); break;
                 }
                 // Only small groups log each restore, so a big group does not flood the log.
                 if (list.Count < 8)
