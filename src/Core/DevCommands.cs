@@ -62,7 +62,7 @@ namespace LanlaNia.Core
 
             // The diagnostic patch is removed first, so a reload does not patch twice.
             {
-                Harmony.UnpatchID("talmevik.dev.diag");
+                new Harmony("talmevik.dev.diag").UnpatchAll("talmevik.dev.diag");
                 var diag = new Harmony("talmevik.dev.diag");
 
                 diag.Patch(AccessTools.Method(typeof(InventoryGui), "SetActiveGroup",

@@ -55,7 +55,7 @@ namespace LanlaNia.Mods
             if (Chainloader.PluginInfos.ContainsKey(Bridge))
             {
                 // Removes every patch registered under the bridge's Harmony id.
-                Harmony.UnpatchID(Bridge);
+                new Harmony(Bridge).UnpatchAll(Bridge);
                 Plugin.Log.LogInfo("Passive Powers: the PassivePowers TalmeVik UI bridge is switched off, the mod draws the powers itself.");
             }
             Plugin.Log.LogInfo("Passive Powers found: every selected boss power is shown in the Guardian power element with its key and the shared cooldown.");

@@ -217,7 +217,6 @@ namespace LanlaNia.Net
                 Owners(info.Postfixes, own, found);
                 Owners(info.Transpilers, own, found);
                 Owners(info.Finalizers, own, found);
-                Owners(info.ILManipulators, own, found);
             }
             return string.Join(",", found);
         }
