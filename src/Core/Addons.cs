@@ -218,7 +218,7 @@ public static class Addons
     /// seen.
     /// </summary>
     public static bool RecycleOwnRules => _recycleRules >= 0 ? _recycleRules == 1
-        : (_recycleRules = Chainloader.PluginInfos.TryGetValue(RecycleGuid, out var r) && r.Metadata.Version >= new Version(1, 1, 0) ? 1 : 0) == 1;
+        : (_recycleRules = Chainloader.PluginInfos.TryGetValue(RecycleGuid, out var r) && r.Metadata.Version >= new System.Version(1, 1, 0) ? 1 : 0) == 1;
 
     public static int Stamp { get; private set; }
 

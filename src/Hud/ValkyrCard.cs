@@ -33,10 +33,10 @@ namespace LanlaNia.Hud
 
         public ValkyrCard( RectTransform root, float top )
         {
-            _card = root.TR( "valkyr", 48f, top, W, 200f );
+            _card = Ui.TR(root, "valkyr", 48f, top, W, 200f );
             Ui.Panel( _card, Skin.Sliced( 48, Styles.Glass78, -1 ), Styles.Glass78, false );
             _title = Ui.Text(
-                _card.TL( "t", Pad, 18f, Inner, 30f ),
+                Ui.TL(_card, "t", Pad, 18f, Inner, 30f ),
                 TextStyle.Display( Pad, Palette.Gold, 3f ) );
             _title.textWrappingMode = TextWrappingModes.NoWrap;
             _card.gameObject.SetActive( false );
@@ -320,18 +320,18 @@ namespace LanlaNia.Hud
                     {
                         top += 8f; // an extra breath before a new group; the heading itself sits close to its controls
                     }
-                    row.Root = _card.TL( "h" + i, Pad, top, Inner, Pad );
-                    row.Label = Ui.Text( row.Root.Stretch( "t", 0f ), label );
+                    row.Root = Ui.TL(_card, "h" + i, Pad, top, Inner, Pad );
+                    row.Label = Ui.Text( Ui.Stretch(row.Root, "t", 0f ), label );
                     row.Label.text = ( it.Text ? it.Text.text : "" ).ToUpperInvariant();
                     if( it.Swatch )
                     {
                         // small colour chip just after the centred heading
-                        float tw = row.Label.Measure( row.Label.text ).x;
+                        float tw = Ui.Measure( row.Label, row.Label.text ).x;
                         // 148 is half of Inner, so the chip starts 10 units right of the centred
                         // heading's end.
-                        RectTransform chip = row.Root.TL( "sw", 148f + tw * 0.5f + 10f, 3f, 16f, 16f );
+                        RectTransform chip = Ui.TL(row.Root, "sw", 148f + tw * 0.5f + 10f, 3f, 16f, 16f );
                         Ui.Img( chip, null, Palette.Brass55 );
-                        row.Swatch = Ui.Img( chip.Stretch( "c", -2f ), null, it.Swatch.color );
+                        row.Swatch = Ui.Img( Ui.Stretch(chip, "c", -2f ), null, it.Swatch.color );
                         row.NativeSwatch = it.Swatch;
                     }
                     top += 28f;
@@ -339,8 +339,8 @@ namespace LanlaNia.Hud
                 else
                 {
                     Slider native = it.Slider;
-                    row.Root = _card.TL( "r" + i, Pad, top, Inner, 46f );
-                    row.Label = Ui.Text( row.Root.TL( "l", 0f, 0f, Inner, 20f ), value, TextAlignmentOptions.Left );
+                    row.Root = Ui.TL(_card, "r" + i, Pad, top, Inner, 46f );
+                    row.Label = Ui.Text( Ui.TL(row.Root, "l", 0f, 0f, Inner, 20f ), value, TextAlignmentOptions.Left );
                     row.Label.text = it.Text ? it.Text.text : "";
                     row.Native = native;
                     row.Bar = new SliderBar(

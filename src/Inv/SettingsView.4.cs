@@ -163,6 +163,13 @@ namespace LanlaNia.Inv
                     SwitchRow(Loc.OptCellNumbers, ref y, b.GetCellNumbers, b.SetCellNumbers, null, null);
                     SwitchRow(Loc.OptDebugLog, ref y, b.GetDebugLog, b.SetDebugLog, null, null);
                     SwitchRow(Loc.OptNoCostStations, ref y, b.GetNoCostStations, b.SetNoCostStations, null, null);
+                    // The fault log, where the fault badge's click leads.
+                    Head(Loc.SecFaults, ref y);
+                    TextStyle logStyle = TextStyle.Body(15f, Palette.Linen);
+                    TextMeshProUGUI faults = LanlaNia.Components.Ui.Label(_list.Content, "faults", logStyle, 0f, 0f, y + logStyle.Baseline(1.3f), _innerW, TextAlignmentOptions.TopLeft);
+                    faults.richText = true;
+                    faults.text = LanlaNia.Hud.FaultBadge.Short(50);
+                    y += faults.preferredHeight + 8f;
                     break;
                 // Tab 1: a chip bar with one chip per language plus Auto, and a rich-text info
                 // label underneath.

@@ -312,6 +312,9 @@ namespace LanlaNia.Inv
             if (!Game.IsPaused()) { _paused = true; Game.Pause(); }
         }
 
+        // Opens the window on the fault log, the last section of the debug tab.
+        public void OpenLog() { OpenAlone(); GoTo(11, Loc.SecFaults); }
+
         public void Toggle()
         {
             if (_want) { Close(); return; }

@@ -40,12 +40,16 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public bool CheckUsable(Player player, bool showMessage) => true;
 
-    public static bool HaveBuildStationInRange(string name, Vector3 point)
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (CraftingStation st in m_allStations)
-            if (st && st.m_name == name && Vector3.Distance(st.transform.position, point) <= st.m_rangeBuild) return true;
-        return false;
+            if (st && st.m_name == name && Vector3.Distance(st.transform.position, point) <= st.m_rangeBuild) return st;
+        return null;
     }
+
+    // The build range ring shows for a moment (it is not drawn here).
+    public float m_areaMarkerUntil;
+    public void ShowAreaMarker() => m_areaMarkerUntil = Time.time + 0.5f;
 
     public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
     {

@@ -12,7 +12,7 @@ public class TextsDialog : MonoBehaviour
         public string m_topic;
         public string m_text;
         public GameObject m_listElement;
-        public Image m_selected;
+        public GameObject m_selected;
 
         public TextInfo(string topic, string text)
         {
@@ -52,8 +52,8 @@ public class TextsDialog : MonoBehaviour
             Button b = GuiParts.Button(m_listRoot, "TextElement", () => OnSelectText(info));
             b.GetComponentInChildren<TMP_Text>().text = t.m_topic;
             t.m_listElement = b.gameObject;
-            t.m_selected = GuiParts.Add<Image>(b.transform, "selected");
-            t.m_selected.gameObject.SetActive(false);
+            t.m_selected = GuiParts.Add<Image>(b.transform, "selected").gameObject;
+            t.m_selected.SetActive(false);
         }
     }
 
@@ -92,8 +92,8 @@ public class TextsDialog : MonoBehaviour
 
     void OnSelectText(TextInfo text)
     {
-        foreach (TextInfo t in m_texts) if (t.m_selected) t.m_selected.gameObject.SetActive(false);
-        if (text.m_selected) text.m_selected.gameObject.SetActive(true);
+        foreach (TextInfo t in m_texts) if (t.m_selected) t.m_selected.SetActive(false);
+        if (text.m_selected) text.m_selected.SetActive(true);
         m_textAreaTopic.text = Localization.instance.Localize(text.m_topic);
         m_textArea.text = Localization.instance.Localize(text.m_text);
     }

@@ -140,7 +140,7 @@ public class ZInput
     public static bool GetMouseButtonDown(int button) => UnityEngine.Input.GetMouseButtonDown(button);
     public static bool GetMouseButtonUp(int button) => UnityEngine.Input.GetMouseButtonUp(button);
     public static float GetMouseScrollWheel() => UnityEngine.Input.mouseScrollDelta.y;
-    public static Vector2 pointerPosition => UnityEngine.Input.mousePosition;
+    public static Vector3 pointerPosition => UnityEngine.Input.mousePosition;
 
     public static bool IsGamepadActive() => false;
     public static bool IsMouseActive() => true;

@@ -162,6 +162,11 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
+        public Component GetComponent(string type)
+        {
+            foreach (var c in m_Components) if (c.GetType().Name == type && !c.m_Destroyed) return c;
+            return null;
+        }
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -177,6 +182,11 @@ namespace UnityEngine
         {
             results.Clear();
             foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
+        }
+        public void GetComponents(Type type, List<Component> results)
+        {
+            results.Clear();
+            results.AddRange(GetComponents(type));
         }
         public Component[] GetComponents(Type type)
         {
@@ -201,6 +211,12 @@ namespace UnityEngine
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+        {
+            var list = new List<Component>();
+            CollectInChildren(includeInactive, list);
+            return list.FindAll(type.IsInstanceOfType).ToArray();
+        }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -221,15 +237,16 @@ namespace UnityEngine
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentInParent(typeof(T), includeInactive) is T t ? t : default;
+        public Component GetComponentInParent(Type type, bool includeInactive = false)
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
             {
                 if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                var c = t.m_GameObject.GetComponent<T>();
+                var c = t.m_GameObject.GetComponent(type);
                 if (c != null) return c;
             }
-            return default;
+            return null;
         }
 
         // Finds an active object by name, or by a path "a/b" ("/a/b" from a root).

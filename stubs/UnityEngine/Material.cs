@@ -50,6 +50,7 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out var t) ? t : null;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
     }
