@@ -61,7 +61,11 @@ namespace Host
                 while (lines.TryDequeue(out string line))
                 {
                     System.Console.WriteLine("[Host] console> " + line);
+                    string before = global::Console.instance.m_output.text;
                     global::Console.instance.RunLine(line);
+                    Frames.Tick();
+                    foreach (string shown in Added(before, global::Console.instance.m_output.text))
+                        System.Console.WriteLine("[Host] console: " + shown);
                 }
                 Frames.Tick();
                 if (n % 60 == 0) System.Console.WriteLine("[Host] frame " + Time.frameCount + (world ? " in the world" : " on the main menu"));
@@ -69,6 +73,22 @@ namespace Host
                 Thread.Sleep(16);
             }
             return 0;
+        }
+
+        // The lines the console's output gained: what follows the longest tail of the old text
+        // that the new text starts with (the output keeps only its last lines).
+        static string[] Added(string before, string after)
+        {
+            string[] a = before.TrimEnd('\n').Split('\n'), b = after.TrimEnd('\n').Split('\n');
+            for (int skip = 0; skip < a.Length; skip++)
+            {
+                int n = a.Length - skip;
+                if (n > b.Length) continue;
+                bool same = true;
+                for (int i = 0; i < n && same; i++) same = a[skip + i] == b[i];
+                if (same) return b[n..];
+            }
+            return b;
         }
     }
 }

@@ -1,0 +1,50 @@
+// Starts the real plug-in once for every test, as the host example does (loader paths, registry,
+// the manager object, the main menu), and collects its log and the engine's error output.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TalmeVikUI.Tests
+{
+    public sealed class GameFixture
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "talmevik-ui-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly List<string> Log = new List<string>();
+        public readonly StringWriter Errors = new StringWriter();
+        public readonly LanlaNia.Plugin Plugin;
+
+        public GameFixture()
+        {
+            System.Console.SetError(Errors);
+            BepInEx.Logging.Logger.Listeners.Add((level, source, text) => { lock (Log) Log.Add(level + ": " + text); });
+            Plugin = Host.Boot.Start(Root);
+            FejdStartup.CreateMainMenu();
+            Host.Boot.Run(3);
+        }
+
+        public string ConfigFile(string name) => Path.Combine(Root, "config", name);
+
+        // Enters a world with the local player as the main menu's start does, once.
+        public Player EnterWorld()
+        {
+            if (!Player.m_localPlayer)
+            {
+                FejdStartup.StartWorld();
+                Host.Boot.Run(5);
+            }
+            return Player.m_localPlayer;
+        }
+
+        public string[] LogSince(int mark) { lock (Log) return Log.Skip(mark).ToArray(); }
+        public int LogMark { get { lock (Log) return Log.Count; } }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+}

@@ -1,0 +1,50 @@
+// The plug-in starts as in the host example: no error in its log, its config files are written with
+// the bound entries, and every patch it declares is applied to the game stand-in.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class StartTests
+    {
+        readonly GameFixture _game;
+        public StartTests(GameFixture game) { _game = game; }
+
+        [Fact]
+        public void StartsCleanWritesConfigAndAppliesEveryPatch()
+        {
+            Assert.True(LanlaNia.Plugin.Active);
+            Assert.DoesNotContain(_game.LogSince(0), l => l.StartsWith("Error") || l.StartsWith("Fatal"));
+            Assert.DoesNotContain("Exception", _game.Errors.ToString());
+
+            string cfg = File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.cfg"));
+            Assert.Contains("[Interface]", cfg);
+            Assert.Contains("QuickSlot1 = Z", cfg);
+            string server = File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.server.cfg"));
+            Assert.Contains("[Server]", server);
+
+            var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+                .Select(p => p.PatchMethod.DeclaringType).ToHashSet();
+            var declared = typeof(LanlaNia.Plugin).Assembly.GetTypes()
+                .Where(t => t.GetCustomAttributes<HarmonyPatch>().Any() && Wanted(t)).ToList();
+            Assert.NotEmpty(declared);
+            Assert.Empty(declared.Where(t => !applied.Contains(t)).Select(t => t.FullName));
+        }
+
+        // A patch class whose Prepare answers false is left out by design (another mod absent).
+        static bool Wanted(Type t)
+        {
+            MethodInfo prepare = t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == "Prepare" || m.GetCustomAttributes<HarmonyPrepare>().Any());
+            if (prepare == null || prepare.ReturnType != typeof(bool)) return true;
+            object[] args = prepare.GetParameters().Select(p => p.ParameterType == typeof(MethodBase) ? null : (object)null).ToArray();
+            return (bool)prepare.Invoke(null, args);
+        }
+    }
+}
