@@ -41,6 +41,20 @@ namespace TalmeVikUI.Tests
             return Player.m_localPlayer;
         }
 
+        // Runs frames as the game's loop does.
+        public void Tick(int frames = 1) => Host.Boot.Run(frames);
+
+        // Presses a key with its modifiers held for one frame, then lets go.
+        public void Press(KeyCode key, params KeyCode[] mods)
+        {
+            foreach (KeyCode m in mods) Input.Press(m);
+            Input.Press(key);
+            Tick();
+            Input.Release(key);
+            foreach (KeyCode m in mods) Input.Release(m);
+            Tick();
+        }
+
         public string[] LogSince(int mark) { lock (Log) return Log.Skip(mark).ToArray(); }
         public int LogMark { get { lock (Log) return Log.Count; } }
     }
