@@ -74,6 +74,7 @@ public class FejdStartup : MonoBehaviour
     public ServerOptionsGUI m_serverOptions;
 
     GameObject m_settingsPopup;
+    GameObject m_newWorldNameTip;
     GameObject m_playerInstance;
     readonly List<PlayerProfile> m_profiles = new List<PlayerProfile>();
     int m_profileIndex;
@@ -150,6 +151,7 @@ public class FejdStartup : MonoBehaviour
         Transform t = transform;
         m_mainCamera = GuiParts.Node(t, "Main Camera");
         m_mainCamera.AddComponent<Camera>();
+        m_playerPrefab = GameData.PlayerPrefab();
         m_characterPreviewPoint = GuiParts.Node(t, "CharacterPreviewPoint").transform;
         m_versionLabel = GuiParts.Text(t, "Version", "stand-in");
         m_ndaPanel = GuiParts.Node(t, "NDA", false);
@@ -164,7 +166,7 @@ public class FejdStartup : MonoBehaviour
         m_mainMenu = GuiParts.Node(t, "MainMenu", false);
         Transform main = m_mainMenu.transform;
         m_menuList = GuiParts.Node(main, "MenuList");
-        GuiParts.Button(m_menuList.transform, "StartGame", OnStartGame);
+        GuiParts.Button(m_menuList.transform, "Start game", OnStartGame);
         GuiParts.Button(m_menuList.transform, "Settings", OnButtonSettings);
         GuiParts.Button(m_menuList.transform, "Credits", OnCredits);
         m_cinematicsMenuList = GuiParts.Node(main, "CinematicsMenuList", false);
@@ -197,11 +199,14 @@ public class FejdStartup : MonoBehaviour
 
         m_startGamePanel = GuiParts.Node(t, "StartGame", false);
         Transform sg = m_startGamePanel.transform;
+        TabHandler tabs = GuiParts.Add<TabHandler>(sg, "Tabs");
         m_worldListPanel = GuiParts.Node(sg, "WorldList");
         m_worldListRoot = GuiParts.Rect(m_worldListPanel.transform, "List");
         m_worldStart = GuiParts.Button(m_worldListPanel.transform, "Start", OnWorldStart);
-        GuiParts.Button(m_worldListPanel.transform, "New", OnWorldNew);
+        GuiParts.Button(m_worldListPanel.transform, "New world", OnWorldNew);
         GuiParts.Button(m_worldListPanel.transform, "Remove", OnWorldRemove);
+        GuiParts.Button(m_worldListPanel.transform, "ManageSaves", () => m_manageSavesMenu.gameObject.SetActive(true));
+        GuiParts.Button(m_worldListPanel.transform, "Back", OnStartGameBack);
         m_openServerToggle = GuiParts.Add<Toggle>(m_worldListPanel.transform, "OpenServer");
         m_publicServerToggle = GuiParts.Add<Toggle>(m_worldListPanel.transform, "PublicServer");
         m_crossplayServerToggle = GuiParts.Add<Toggle>(m_worldListPanel.transform, "Crossplay");
@@ -214,12 +219,21 @@ public class FejdStartup : MonoBehaviour
         GuiParts.Button(m_removeWorldDialog.transform, "No", OnButtonRemoveWorldNo);
         m_serverListPanel = GuiParts.Node(sg, "ServerList", false);
         GuiParts.Add<ServerListGui>(m_serverListPanel.transform, "ServerListGui");
+        GuiParts.Button(m_serverListPanel.transform, "Back", OnStartGameBack);
+        tabs.m_tabs.Add(new TabHandler.Tab { m_button = GuiParts.Button(tabs.transform, "$menu_start", null), m_page = (RectTransform)m_worldListPanel.transform });
+        tabs.m_tabs.Add(new TabHandler.Tab { m_button = GuiParts.Button(tabs.transform, "$menu_join", null), m_page = (RectTransform)m_serverListPanel.transform });
         m_createWorldPanel = GuiParts.Node(t, "CreateWorld", false);
-        m_newWorldName = GuiParts.Add<GuiInputField>(m_createWorldPanel.transform, "Name");
+        Transform cw = GuiParts.Rect(m_createWorldPanel.transform, "panel");
+        GuiParts.Text(cw, "topic", "$menu_newworld");
+        GuiParts.Text(cw, "name", "$menu_worldname");
+        m_newWorldName = GuiParts.Add<GuiInputField>(cw, "Name");
         m_newWorldName.placeholder = GuiParts.Text(m_newWorldName.transform, "Placeholder");
-        m_newWorldSeed = GuiParts.Add<GuiInputField>(m_createWorldPanel.transform, "Seed");
-        m_newWorldDone = GuiParts.Button(m_createWorldPanel.transform, "Done", OnNewWorldDone);
-        GuiParts.Button(m_createWorldPanel.transform, "Back", OnNewWorldBack);
+        m_newWorldNameTip = GuiParts.Node(cw, "name_tip");
+        GuiParts.Text(m_newWorldNameTip.transform, "Text", "$menu_needname");
+        GuiParts.Text(cw, "seed", "$menu_seed");
+        m_newWorldSeed = GuiParts.Add<GuiInputField>(cw, "Seed");
+        m_newWorldDone = GuiParts.Button(cw, "Done", OnNewWorldDone);
+        GuiParts.Button(cw, "Cancel", OnNewWorldBack);
         m_serverOptions = GuiParts.Add<ServerOptionsGUI>(t, "ServerOptions");
         m_serverOptions.gameObject.SetActive(false);
 
@@ -246,6 +260,7 @@ public class FejdStartup : MonoBehaviour
         if (m_characterSelectScreen.activeSelf) UpdateCharacterList();
         m_worldStart.interactable = m_world != null;
         m_newWorldDone.interactable = m_newWorldName.text.Trim().Length >= 5;
+        m_newWorldNameTip.SetActive(!m_newWorldDone.interactable);
         m_csNewCharacterDone.interactable = m_csNewCharacterName.text.Trim().Length >= 3;
         if (ZInput.GetKeyDown(KeyCode.Escape))
         {
@@ -340,11 +355,15 @@ public class FejdStartup : MonoBehaviour
     void UpdateWorldList()
     {
         for (int i = m_worldListRoot.childCount - 1; i >= 0; i--) Destroy(m_worldListRoot.GetChild(i).gameObject);
-        foreach (World w in m_worlds)
+        // One row per world, top to bottom: its name, its seed and a mark on the selected one.
+        for (int i = 0; i < m_worlds.Count; i++)
         {
-            World world = w;
-            Button b = GuiParts.Button(m_worldListRoot, "WorldElement", () => m_world = world);
-            b.GetComponentInChildren<TMP_Text>().text = w.m_name;
+            World world = m_worlds[i];
+            Button b = GuiParts.Button(m_worldListRoot, "WorldElement", () => { m_world = world; UpdateWorldList(); });
+            ((RectTransform)b.transform).anchoredPosition = new Vector2(0f, -40f * i);
+            GuiParts.Text(b.transform, "name", world.m_name);
+            GuiParts.Text(b.transform, "seed", world.m_seedName);
+            GuiParts.Node(b.transform, "selected", world == m_world);
         }
     }
 

@@ -41,6 +41,13 @@ internal static class GameData
         for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
     }
 
+    // The player prefab, for the main menu's preview character.
+    internal static GameObject PlayerPrefab()
+    {
+        Build();
+        return s_player;
+    }
+
     private static void Build()
     {
         if (s_root) return;

@@ -4,8 +4,8 @@ namespace UnityEngine.Events
 {
     public class UnityEvent : UnityEventBase
     {
-        public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke()
         {
             foreach (UnityAction a in Snapshot()) a();
@@ -14,8 +14,8 @@ namespace UnityEngine.Events
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> a in Snapshot()) a(arg0);
