@@ -6,7 +6,7 @@
 //     builds the world's main scene (network, prefabs, items and recipes, zones, time of day, camera,
 //     the game session) under one root object, lets addToScene add more to the root (the screens),
 //     then wakes it; on the next frame the local player spawns holding items. Game.instance.Logout()
-//     leaves the world again.
+//     leaves the world again and brings the main menu back.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +26,7 @@ public class Game : MonoBehaviour
     public List<KeyValuePair<GameObject, Vector3>> m_worldObjects = new List<KeyValuePair<GameObject, Vector3>>();
 
     private static PlayerProfile s_profile;
+    private static readonly Dictionary<string, PlayerProfile> s_profiles = new Dictionary<string, PlayerProfile>();
     private PlayerProfile m_playerProfile;
 
     public static Game StartWorld(string playerName = "Player", string worldName = "World", bool openServer = false, string password = "",
@@ -35,7 +36,10 @@ public class Game : MonoBehaviour
         World world = new World(worldName, "");
         ZNet.SetServer(true, openServer, password, world);
         new WorldGenerator(world);
-        s_profile = new PlayerProfile(playerName, playerName, playerName.GetStableHashCode() & 0x7fffffffL);
+        // A character played before comes back with what was saved when it left (the game's
+        // profile files; the stand-in keeps them in memory by name).
+        if (!s_profiles.TryGetValue(playerName, out s_profile))
+            s_profiles[playerName] = s_profile = new PlayerProfile(playerName, playerName, playerName.GetStableHashCode() & 0x7fffffffL);
 
         GameObject root = new GameObject("_GameMain");
         root.SetActive(false);
@@ -112,12 +116,14 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer) m_playerProfile.SavePlayerData(Player.m_localPlayer);
     }
 
-    // Leaves the world: saves, ends the network session and removes the world's objects.
+    // Leaves the world: saves, ends the network session, removes the world's objects and, as the
+    // game loads its start scene, brings the main menu back.
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save) SavePlayerProfile(true);
         if (ZNet.instance) ZNet.instance.Shutdown();
         Destroy(transform.root.gameObject);
+        if (changeToStartScene) FejdStartup.CreateMainMenu();
     }
 
     public static bool IsPaused() => Time.timeScale == 0f;

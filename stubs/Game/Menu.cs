@@ -138,11 +138,12 @@ public class Menu : MonoBehaviour
         m_menuDialog.gameObject.SetActive(false);
     }
 
-    // Leaving the game: the world is saved and left (the stand-in has no application to end).
+    // Leaving the game: the world is saved and left, with no start scene after it (the stand-in
+    // has no application to end).
     public void OnQuitYes()
     {
         Hide();
-        if (Game.instance != null) Game.instance.Logout();
+        if (Game.instance != null) Game.instance.Logout(true, false);
     }
 
     public void OnQuitNo()
