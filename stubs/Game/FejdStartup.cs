@@ -75,6 +75,7 @@ public class FejdStartup : MonoBehaviour
 
     GameObject m_settingsPopup;
     GameObject m_newWorldNameTip;
+    Button m_csNewButton;
     GameObject m_playerInstance;
     readonly List<PlayerProfile> m_profiles = new List<PlayerProfile>();
     int m_profileIndex;
@@ -185,6 +186,7 @@ public class FejdStartup : MonoBehaviour
         m_csRightButton = GuiParts.Button(sel, "Right", OnCharacterRight);
         m_csStartButton = GuiParts.Button(sel, "Start", OnCharacterStart);
         m_csNewBigButton = GuiParts.Button(sel, "NewBig", OnCharacterNew);
+        m_csNewButton = GuiParts.Button(sel, "New", OnCharacterNew);
         GuiParts.Button(sel, "Back", OnSelectCharacterBack);
         m_removeCharacterDialog = GuiParts.Node(sel, "RemoveCharacterDialog", false);
         m_newCharacterPanel = GuiParts.Node(cs, "NewCharacter", false);
@@ -289,6 +291,7 @@ public class FejdStartup : MonoBehaviour
         bool any = m_profiles.Count > 0;
         m_csStartButton.gameObject.SetActive(any);
         m_csNewBigButton.gameObject.SetActive(!any);
+        m_csNewButton.gameObject.SetActive(any);
         m_csLeftButton.interactable = m_profileIndex > 0;
         m_csRightButton.interactable = m_profileIndex < m_profiles.Count - 1;
         m_csName.text = any ? m_profiles[m_profileIndex].GetName() : "";
