@@ -10,8 +10,9 @@ public class EulaWindow : MonoBehaviour
     void Awake()
     {
         m_window = GuiParts.Node(transform, "Window", false);
+        GuiParts.Art(m_window, "woodpanel");
         GuiParts.Text(m_window.transform, "Text", "$eula_text");
-        GuiParts.Button(m_window.transform, "Accept", OnAccept);
+        GuiParts.Art(GuiParts.Button(m_window.transform, "Accept", OnAccept).gameObject, "button");
     }
 
     public void Open()

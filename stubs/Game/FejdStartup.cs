@@ -160,9 +160,14 @@ public class FejdStartup : MonoBehaviour
         m_connectionFailedPanel = GuiParts.Node(t, "ConnectionFailed", false);
         m_moddedText = GuiParts.Node(t, "Modded", false);
         m_changeLog = GuiParts.Node(t, "Changelog", false);
-        GuiParts.Text(m_changeLog.transform, "Text");
+        GuiParts.Art(m_changeLog, "woodpanel");
+        GuiParts.Text(m_changeLog.transform, "Topic", "$menu_changelog");
+        GuiParts.Text(GuiParts.Rect(m_changeLog.transform, "PatchlogScroll"), "Text");
         m_creditsPanel = GuiParts.Node(t, "Credits", false);
+        GuiParts.Art(m_creditsPanel, "woodpanel");
+        GuiParts.Text(m_creditsPanel.transform, "Title", "$menu_credits").fontSize = 60f;
         GuiParts.Text(m_creditsPanel.transform, "Text");
+        GuiParts.Art(GuiParts.Button(m_creditsPanel.transform, "Back", OnCreditsBack).gameObject, "button");
 
         m_mainMenu = GuiParts.Node(t, "MainMenu", false);
         Transform main = m_mainMenu.transform;

@@ -1,6 +1,6 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
-// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy), their
+// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
 // bushes to pick, the player and its grave; and the words of the localization (English and German).
 using System.Collections.Generic;
@@ -65,6 +65,9 @@ internal static class GameData
         ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.01f);
         coins.m_itemData.m_shared.m_value = 1;
         ItemDrop trophy = Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 0.5f);
+        // The looks the barber and the new character page offer.
+        foreach (string look in new[] { "Hair1", "Hair2", "Beard1", "Beard2" })
+            Item(look, "$customization_" + look.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Customization, 1, 0f);
         trophy.m_itemData.m_shared.m_value = 5;
 
         ItemDrop berry = Item("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f);
@@ -143,7 +146,21 @@ internal static class GameData
             new Skills.SkillDef { m_skill = Skills.SkillType.Blocking, m_icon = s_icon, m_description = "$skill_shields_description" },
             new Skills.SkillDef { m_skill = Skills.SkillType.Crafting, m_icon = s_icon, m_description = "$skill_crafting_description" },
         });
-        s_player.AddComponent<VisEquipment>().m_isPlayer = true;
+        VisEquipment vis = s_player.AddComponent<VisEquipment>();
+        vis.m_isPlayer = true;
+        // The body model under Visual, with its helmet joint, and the two body models to wear.
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(s_player.transform, false);
+        GameObject body = new GameObject("body");
+        body.transform.SetParent(visual.transform, false);
+        vis.m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
+        vis.m_helmet = new GameObject("Helmet_attach").transform;
+        vis.m_helmet.SetParent(visual.transform, false);
+        vis.m_models = new[]
+        {
+            new VisEquipment.PlayerModel { m_mesh = new Mesh(), m_baseMaterial = new Material(Shader.Find("Standard")) },
+            new VisEquipment.PlayerModel { m_mesh = new Mesh(), m_baseMaterial = new Material(Shader.Find("Standard")) },
+        };
         Player player = s_player.AddComponent<Player>();
         player.m_name = "Human";
         s_player.AddComponent<PlayerController>();

@@ -33,6 +33,15 @@ internal static class GuiParts
         return b;
     }
 
+    // A blank placeholder for a piece of the game's art, under the name the game gives it.
+    public static UnityEngine.UI.Image Art(GameObject go, string sprite)
+    {
+        var img = go.GetComponent<UnityEngine.UI.Image>() ?? go.AddComponent<UnityEngine.UI.Image>();
+        img.sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        img.sprite.name = sprite;
+        return img;
+    }
+
     // A prefab stands outside every scene: inactive, so nothing on it wakes until it is cloned.
     public static GameObject Prefab(string name)
     {

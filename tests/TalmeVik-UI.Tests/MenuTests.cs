@@ -13,6 +13,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using LanlaNia;
 using LanlaNia.Core;
+using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -402,6 +403,215 @@ namespace TalmeVikUI.Tests
             _game.Tick(20);
             Assert.False(Servers(f).m_addServerPanel.activeSelf);
             Assert.Equal("home.example:2456", Screens.Text(Screens.Deep(view, "join/jlist/content/s0/n")));
+        }
+
+        [Fact]
+        public void PauseMenuColumnActsThroughTheGameMenuAndLogsOut()
+        {
+            Player player = _game.EnterWorld();
+            _game.Press(KeyCode.Escape);
+            _game.Tick(30);
+            global::Menu menu = global::Menu.instance;
+            Assert.True(menu.m_root.gameObject.activeSelf);
+            Transform view = menu.transform.Find("LanlaNia_Menu/pause");
+            Assert.True(view.gameObject.activeSelf);
+            Assert.Equal(Vector3.zero, menu.m_menuDialog.localScale);
+            Transform col = view.Find("col");
+            Assert.Equal(Loc.MenuContinue, Screens.Text(col.Find("continue")));
+
+            // Save goes through the game's manual save, whose time shows under the column.
+            Screens.Click(col.Find("save"));
+            _game.Tick(5);
+            Assert.True(menu.lastSaveText.gameObject.activeSelf);
+            Assert.Equal(menu.lastSaveText.text, col.Find("saved").GetComponent<TMP_Text>().text);
+
+            // The players page lists the session's players from the game's list.
+            Screens.Click(col.Find("players"));
+            _game.Tick(30);
+            Transform players = view.Find("players");
+            Assert.True(Screens.Alpha(players.gameObject) > 0.9f);
+            Assert.Contains(players.GetComponentsInChildren<TMP_Text>(), t => t.text == player.GetPlayerName());
+            Screens.Click(players.Find("back"));
+            _game.Tick(30);
+            Assert.False(HarmonyLib.Traverse.Create(menu).Field("m_currentPlayersInstance").GetValue<GameObject>());
+            Assert.True(menu.m_root.gameObject.activeSelf);
+
+            // Log out asks first; no goes back, yes leaves the world for the main menu.
+            Screens.Click(col.Find("logout"));
+            _game.Tick(20);
+            Transform ask = view.Find("ask");
+            Assert.True(ask.gameObject.activeSelf);
+            Assert.True(menu.m_logoutDialog.gameObject.activeSelf);
+            Screens.Click(ask.Find("no"));
+            _game.Tick(20);
+            Assert.False(menu.m_logoutDialog.gameObject.activeSelf);
+            Screens.Click(col.Find("logout"));
+            _game.Tick(20);
+            Screens.Click(ask.Find("yes"));
+            _game.Tick(5);
+            Assert.False(Player.m_localPlayer);
+            Assert.True(FejdStartup.instance);
+
+            // Entering again brings the same character back as it was saved.
+            Player again = _game.EnterWorld();
+            Assert.Equal(player.GetPlayerName(), again.GetPlayerName());
+            Assert.Equal(player.GetInventory().NrOfItems(), again.GetInventory().NrOfItems());
+        }
+
+        // Opens the settings from the pause menu's column, as the player does.
+        Valheim.SettingsGui.Settings PauseSettings()
+        {
+            _game.EnterWorld();
+            if (!global::Menu.IsVisible()) _game.Press(KeyCode.Escape);
+            _game.Tick(30);
+            Screens.Click(global::Menu.instance.transform.Find("LanlaNia_Menu/pause/col/settings"));
+            _game.Tick(3);
+            return global::Menu.instance.GetComponentInChildren<Valheim.SettingsGui.Settings>();
+        }
+
+        // Drags the GUI scale slider with the mouse held, then lets go.
+        void DragScale(Valheim.SettingsGui.Settings s, float percent)
+        {
+            s.GetComponentsInChildren<Button>(true).First(b => b.name == "Accessibility").onClick.Invoke();
+            _game.Tick();
+            Slider slider = Screens.Deep(s.transform, "GuiScale").GetComponent<Slider>();
+            Input.Press(KeyCode.Mouse0);
+            _game.Tick();
+            slider.value = percent;
+            _game.Tick();
+            Assert.Equal(1f, GuiScaler.m_largeGuiScale);
+            Input.Release(KeyCode.Mouse0);
+            _game.Tick(2);
+        }
+
+        [Fact]
+        public void SettingsAreSkinnedAndLeavingWithChangesAsksToSaveOrDiscard()
+        {
+            Valheim.SettingsGui.Settings s = PauseSettings();
+            Assert.NotNull(s.GetComponent<LanlaNia.Hud.SettingsSkin>());
+            Assert.True(s.gameObject.activeInHierarchy);
+            try
+            {
+                // The scale waits for the mouse to be let go, then applies.
+                DragScale(s, 120f);
+                Assert.Equal(1.2f, GuiScaler.m_largeGuiScale, 3);
+
+                // Back with a change asks; keep editing stays, discard leaves and puts the scale back.
+                _game.Press(KeyCode.Escape);
+                _game.Tick(30);
+                Transform ask = GameObject.Find("LanlaNia_unsaved").transform;
+                Assert.True(ask.gameObject.activeSelf);
+                Assert.True(s);
+                Screens.Click(Screens.Deep(ask, "box/e2"));
+                _game.Tick(30);
+                Assert.False(ask.gameObject.activeSelf);
+                Assert.True(s);
+                _game.Press(KeyCode.Escape);
+                _game.Tick(30);
+                Screens.Click(Screens.Deep(ask, "box/e1"));
+                _game.Tick(2);
+                Assert.False(s);
+                Assert.Equal(1f, GuiScaler.m_largeGuiScale);
+
+                // Save keeps the change through the game's Ok; with nothing changed Back just leaves.
+                s = PauseSettings();
+                DragScale(s, 110f);
+                _game.Press(KeyCode.Escape);
+                _game.Tick(30);
+                Screens.Click(Screens.Deep(GameObject.Find("LanlaNia_unsaved").transform, "box/e0"));
+                _game.Tick(2);
+                Assert.False(s);
+                Assert.Equal(1.1f, GuiScaler.m_largeGuiScale, 3);
+                s = PauseSettings();
+                _game.Press(KeyCode.Escape);
+                _game.Tick(2);
+                Assert.False(s);
+            }
+            finally
+            {
+                GuiScaler.SetScale(1f);
+                if (global::Menu.instance.m_root.gameObject.activeSelf) global::Menu.instance.OnClose();
+            }
+        }
+
+        [Fact]
+        public void MainMenuPanelsAreReskinnedCreditsChangelogEulaAndSettings()
+        {
+            FejdStartup f = Menu();
+            Transform view = Screens.Deep(f.transform, "LanlaNia_MainMenu");
+
+            // The licence window got the mod's panel and buttons when the menu opened it.
+            Assert.NotEqual("woodpanel", f.m_eulaWindow.m_window.GetComponent<Image>().sprite.name);
+            Assert.Equal(Selectable.Transition.SpriteSwap, f.m_eulaWindow.m_window.GetComponentInChildren<Button>(true).transition);
+
+            // Credits: headings gold and spaced, the rest parchment with its orange turned gold.
+            TMP_Text text = f.m_creditsPanel.transform.Find("Text").GetComponent<TMP_Text>();
+            text.text = "Made by <color=orange>many</color>";
+            Screens.Click(Row(view.Find("stack"), "Credits"));
+            _game.Tick(2);
+            Assert.True(f.m_creditsPanel.activeSelf);
+            TMP_Text title = f.m_creditsPanel.transform.Find("Title").GetComponent<TMP_Text>();
+            Assert.Equal(Palette.Gold, title.color);
+            Assert.Equal(6f, title.characterSpacing);
+            Assert.Equal(Palette.Parchment, text.color);
+            Assert.Equal("Made by <color=#D9B76D>many</color>", text.text);
+            Assert.Equal(Selectable.Transition.SpriteSwap, f.m_creditsPanel.GetComponentInChildren<Button>().transition);
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.False(f.m_creditsPanel.activeSelf);
+
+            // The change log opens from its footer link in the mod's glass panel, with a close row.
+            Screens.Click(Screens.Deep(view, "links/l0"));
+            _game.Tick(5);
+            Assert.True(f.m_changeLog.activeSelf);
+            Transform close = f.m_changeLog.transform.Find("LanlaNia_close");
+            Assert.NotNull(f.m_changeLog.transform.Find("LanlaNia_panel"));
+            Screens.Click(close);
+            _game.Tick(20);
+            Assert.False(f.m_changeLog.activeSelf);
+
+            // The game's settings from the main menu wear the mod's skin.
+            Screens.Click(Row(view.Find("stack"), "Settings"));
+            _game.Tick(3);
+            Valheim.SettingsGui.Settings settings = f.GetComponentInChildren<Valheim.SettingsGui.Settings>();
+            Assert.NotNull(settings.GetComponent<LanlaNia.Hud.SettingsSkin>());
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.False(settings);
+            Assert.Equal(1f, Screens.Alpha(view.gameObject), 2);
+        }
+
+        [Fact]
+        public void BarberScreenPicksLooksAndAppliesThroughTheGamePanel()
+        {
+            Player player = _game.EnterWorld();
+            PlayerCustomizaton pc = PlayerCustomizaton.m_barberInstance;
+            string hair = player.GetHair();
+            // The barber's chair shows the game's panel; the mod's card takes its place.
+            pc.m_rootPanel.SetActive(true);
+            _game.Tick(30);
+            Transform view = pc.transform.Find("LanlaNia_Barber");
+            try
+            {
+                Assert.True(Screens.Alpha(view.gameObject) > 0.9f);
+                Assert.Equal(0f, Screens.Alpha(pc.m_rootPanel));
+                Transform grid = Screens.Deep(view, "grid/content");
+                Assert.True(grid.Find("t1").gameObject.activeSelf);
+                Screens.Click(grid.Find("t1"));
+                Assert.Equal("Hair2", player.GetHair());
+                Screens.Deep(view, "card/level").GetComponent<Slider>().value = 0.5f;
+                Assert.Equal(Mathf.Lerp(pc.m_hairLevel.minValue, pc.m_hairLevel.maxValue, 0.5f), pc.m_hairLevel.value, 3);
+
+                Screens.Click(Screens.Deep(view, "card/apply"));
+                _game.Tick(2);
+                Assert.False(pc.m_rootPanel.activeSelf);
+                Assert.Equal(0f, Screens.Alpha(view.gameObject));
+            }
+            finally
+            {
+                pc.m_rootPanel.SetActive(false);
+                player.SetHair(hair);
+            }
         }
     }
 }

@@ -10,11 +10,13 @@ namespace Valheim.SettingsGui
     {
         static GameObject s_prefab;
 
-        // Stand-in only: the window's prefab, shared by the pause menu and the main menu.
+        // Stand-in only: the window's prefab, shared by the pause menu and the main menu. Like a
+        // prefab asset it is active itself and sleeps in an inactive holder, so a clone wakes as
+        // soon as it stands under an active parent.
         internal static GameObject Prefab()
         {
             if (s_prefab) return s_prefab;
-            s_prefab = GuiParts.Prefab("Settings");
+            s_prefab = GuiParts.Node(GuiParts.Prefab("SettingsPrefab").transform, "Settings");
             s_prefab.AddComponent<Settings>();
             return s_prefab;
         }
