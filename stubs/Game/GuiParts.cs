@@ -33,6 +33,16 @@ internal static class GuiParts
         return b;
     }
 
+    // Fills its parent, as a full-screen panel does.
+    public static RectTransform Stretch(RectTransform rt)
+    {
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
+        rt.anchoredPosition = Vector2.zero;
+        return rt;
+    }
+
     // A blank placeholder for a piece of the game's art, under the name the game gives it.
     public static UnityEngine.UI.Image Art(GameObject go, string sprite)
     {

@@ -108,7 +108,9 @@ public class Minimap : MonoBehaviour
         m_windMarker = GuiParts.Rect(m_smallRoot.transform, "WindIndicator");
         m_biomeNameSmall = GuiParts.Text(m_smallRoot.transform, "biome");
 
+        GuiParts.Stretch((RectTransform)transform);
         m_largeRoot = GuiParts.Node(transform, "large", false);
+        GuiParts.Stretch((RectTransform)m_largeRoot.transform);
         m_mapImageLarge = GuiParts.Add<RawImage>(m_largeRoot.transform, "map");
         ((RectTransform)m_mapImageLarge.transform).sizeDelta = new Vector2(1000f, 1000f);
         m_pinRootLarge = GuiParts.Rect(m_mapImageLarge.transform, "pin_root");

@@ -1,0 +1,199 @@
+// The world map overlay, its pins, dialogs and lists, the live marks, portal links, the ore scout
+// and pings, driven in the world through the game's map as the player uses it. Every test enters
+// the world through the fixture and leaves the map closed, its pins and filters as it found them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using LanlaNia;
+using LanlaNia.Map;
+using LanlaNia.Patches;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class MapTests : IDisposable
+    {
+        readonly GameFixture _game;
+        readonly int _log, _errors;
+        readonly Player _player;
+        readonly Minimap _mm;
+        readonly List<Minimap.PinData> _before;
+
+        public MapTests(GameFixture game)
+        {
+            _game = game;
+            _player = game.EnterWorld();
+            _mm = Minimap.instance;
+            _log = game.LogMark;
+            _errors = game.Errors.ToString().Length;
+            _before = Pins().ToList();
+        }
+
+        public void Dispose()
+        {
+            if (_mm.m_mode == Minimap.MapMode.Large) Close();
+            foreach (Minimap.PinData pin in Pins().Except(_before).ToList()) _mm.RemovePin(pin);
+            _game.Tick(2);
+            Assert.DoesNotContain(_game.LogSince(_log), l => l.StartsWith("Error"));
+            Assert.Equal("", _game.Errors.ToString().Substring(_errors));
+        }
+
+        List<Minimap.PinData> Pins() => Traverse.Create(_mm).Field("m_pins").GetValue<List<Minimap.PinData>>();
+
+        bool[] Visible() => Traverse.Create(_mm).Field("m_visibleIconTypes").GetValue<bool[]>();
+
+        MapView Open()
+        {
+            _game.Press(KeyCode.M);
+            _game.Tick(40);
+            Assert.Equal(Minimap.MapMode.Large, _mm.m_mode);
+            return MapPatches.View;
+        }
+
+        void Close()
+        {
+            _game.Press(KeyCode.M);
+            _game.Tick(40);
+        }
+
+        // Where a world point shows on the screen over the open map.
+        static Vector2 ScreenOf(MapView view, Vector3 world) =>
+            RectTransformUtility.WorldToScreenPoint(null, view.MapRect.TransformPoint(view.WorldToLocal(world)));
+
+        Minimap.PinData AddPin(Vector3 offset, Minimap.PinType type, string name) =>
+            _mm.AddPin(_player.transform.position + offset, type, name, true, false);
+
+        [Fact]
+        public void MapOverlayCountsAndFiltersPinsAndClosesWithItsFade()
+        {
+            AddPin(new Vector3(60, 0, 0), Minimap.PinType.Icon0, "Camp");
+            AddPin(new Vector3(-60, 0, 40), Minimap.PinType.Icon0, "");
+            MapView view = Open();
+            Transform root = view.Root;
+            Assert.True(root.gameObject.activeSelf);
+            Assert.Equal(1f, root.GetComponent<CanvasGroup>().alpha, 2);
+            Assert.Equal(0f, Screens.Alpha(_mm.m_biomeNameLarge.gameObject));
+            Transform chip = Screens.Deep(root, "overlay/chip0");
+            Assert.Equal("2", chip.GetComponentsInChildren<TMP_Text>().Last().text);
+            Assert.StartsWith(LanlaNia.Core.Loc.Day + " ", root.GetComponentsInChildren<TMP_Text>().Select(t => t.text).First(t => t.Contains(" · ")));
+
+            // A chip hides its pin type through the game's filter and keeps the choice in the config.
+            try
+            {
+                Screens.Click(chip);
+                _game.Tick(2);
+                Assert.False(Visible()[(int)Minimap.PinType.Icon0]);
+                Assert.Equal("0", Plugin.MapFilters.Value);
+                Screens.Click(chip);
+                _game.Tick(2);
+                Assert.True(Visible()[(int)Minimap.PinType.Icon0]);
+                Assert.Equal("", Plugin.MapFilters.Value);
+            }
+            finally { Plugin.MapFilters.Value = ""; }
+
+            // The map key closes it after the fade, not at once.
+            _game.Press(KeyCode.M);
+            Assert.Equal(Minimap.MapMode.Large, _mm.m_mode);
+            Assert.True(view.Closing);
+            _game.Tick(30);
+            Assert.Equal(Minimap.MapMode.Small, _mm.m_mode);
+        }
+
+        // Two clicks on the map image in the same moment, as a double-click.
+        void DoubleClickMap(MapView view, Vector3 world)
+        {
+            Input.MoveMouse(ScreenOf(view, world));
+            _game.Tick();
+            Screens.Click(_mm.m_mapImageLarge.transform);
+            Screens.Click(_mm.m_mapImageLarge.transform);
+            _game.Tick(2);
+        }
+
+        [Fact]
+        public void PinDialogAddsAndEditsAPinWithItsIconColourAndCompassFlag()
+        {
+            MapView view = Open();
+            Vector3 spot = _player.transform.position + new Vector3(80f, 0f, 50f);
+            DoubleClickMap(view, spot);
+            Transform dlg = Screens.Deep(view.Root, "pindlg");
+            Assert.True(dlg.gameObject.activeSelf);
+            Assert.Equal(LanlaNia.Core.Loc.NewPin, dlg.Find("t").GetComponent<TMP_Text>().text);
+
+            Screens.Type(dlg.Find("name"), "Copper <b>$ridge</b>");
+            Screens.Click(dlg.Find("ic5"));
+            Screens.Click(dlg.Find("sw3"));
+            Screens.Click(dlg.Find("cmp"));
+            Screens.Click(dlg.Find("save"));
+            _game.Tick(3);
+            Assert.False(dlg.gameObject.activeSelf);
+            Minimap.PinData pin = Pins().Single(p => p.m_name.StartsWith("Copper"));
+            Assert.Equal("Copper  b  ridge /b ", pin.m_name);
+            Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
+            Assert.True(pin.m_save);
+            Assert.True(Vector3.Distance(spot, pin.m_pos) < 5f);
+            Assert.Equal(1, MapPins.CustomOf(pin.m_pos));
+            Assert.Equal(3, MapPins.ColorOf(pin.m_pos));
+            Assert.True(MapPins.OnCompass(pin.m_pos));
+            Assert.Contains(":1:", _player.m_customData[MapPins.Key]);
+            // Drawn by the mod: the game's icon off, the mod's icon in the chosen colour.
+            _game.Tick(3);
+            Assert.False(pin.m_iconElement.enabled);
+            Assert.Equal(MapPins.PinColors[3], Screens.Deep(pin.m_uiElement, "sl/i").GetComponent<UnityEngine.UI.Image>().color);
+
+            // A double-click on it edits it; the colour goes back to the kind's.
+            DoubleClickMap(view, pin.m_pos);
+            Assert.Equal(LanlaNia.Core.Loc.EditPin, dlg.Find("t").GetComponent<TMP_Text>().text);
+            Assert.Equal(pin.m_name, dlg.Find("name").GetComponent<TMP_InputField>().text);
+            Screens.Click(dlg.Find("sw0"));
+            Screens.Click(dlg.Find("save"));
+            _game.Tick(3);
+            Assert.Equal(0, MapPins.ColorOf(pin.m_pos));
+            Assert.Single(Pins(), p => p.m_name.StartsWith("Copper"));
+
+            // Removing the pin drops what the mod kept for it.
+            _mm.RemovePin(pin);
+            Assert.Equal(0, MapPins.CustomOf(pin.m_pos));
+            Assert.False(MapPins.OnCompass(pin.m_pos) && MapPins.IsMarked(pin.m_pos));
+        }
+
+        [Fact]
+        public void CloseByPinsFoldIntoAClusterWhoseListFliesToOrRemovesAPin()
+        {
+            Vector3 at = _player.transform.position + new Vector3(120f, 0f, -90f);
+            Minimap.PinData near = _mm.AddPin(at, Minimap.PinType.Icon1, "Hall", true, false);
+            _mm.AddPin(at + new Vector3(2f, 0f, 1f), Minimap.PinType.Icon2, "Forge", true, false);
+            _mm.AddPin(at + new Vector3(-1f, 0f, 3f), Minimap.PinType.Icon0, "Hearth", true, false);
+            MapView view = Open();
+            _game.Tick(60);
+            Assert.Equal(1, MapPins.ClusterCount);
+            Assert.Equal(3, MapPins.ClusterAt(0).Pins.Count);
+
+            // A click on the pile lists its pins nearest first.
+            Input.MoveMouse(ScreenOf(view, at));
+            _game.Tick();
+            Screens.Click(_mm.m_mapImageLarge.transform);
+            _game.Tick(2);
+            Transform list = Screens.Deep(view.Root, "pinlist");
+            Assert.True(list.gameObject.activeSelf);
+            Transform rows = Screens.Deep(list, "rows/content");
+            string[] names = Enumerable.Range(0, 3).Select(i => rows.Find("r" + i).GetComponentInChildren<TMP_Text>().text).ToArray();
+            Assert.Equal(new[] { "Hall", "Forge", "Hearth" }.OrderBy(n => n), names.OrderBy(n => n));
+
+            // Right-click forgets one; left-click flies the map to another and closes the list.
+            Screens.Click(rows.Find("r2"), PointerEventData.InputButton.Right);
+            _game.Tick(2);
+            Assert.Equal(2, Pins().Count(p => p.m_name == "Hall" || p.m_name == "Forge" || p.m_name == "Hearth"));
+            Screens.Click(rows.Find("r0"));
+            _game.Tick(60);
+            Assert.False(list.gameObject.activeSelf);
+            Vector3 offset = Traverse.Create(_mm).Field("m_mapOffset").GetValue<Vector3>();
+            Assert.True(Vector3.Distance(offset, at - _player.transform.position) < 5f);
+        }
+    }
+}
