@@ -2,7 +2,7 @@
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
-// bushes to pick, the player and its grave; and the words of the localization (English and German).
+// bushes to pick, a boat, a cart and a portal, the player and its grave; and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -127,6 +127,15 @@ internal static class GameData
         pick.m_respawnTimeMinutes = 300f;
         bush.AddComponent<Collider>();
         s_world.Add(bush);
+        // A boat, a cart and a portal, as the world holds them once built.
+        foreach ((string name, string token, System.Type kind) in new[]
+            { ("Karve", "$ship_karve", typeof(Ship)), ("Cart", "$tool_cart", typeof(Vagon)), ("portal_wood", "$piece_portal", typeof(TeleportWorld)) })
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<Piece>().m_name = token;
+            go.AddComponent(kind);
+            s_world.Add(go);
+        }
 
         PieceTable tools = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         tools.transform.SetParent(s_root.transform, false);

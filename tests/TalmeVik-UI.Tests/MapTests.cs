@@ -195,5 +195,116 @@ namespace TalmeVikUI.Tests
             Vector3 offset = Traverse.Create(_mm).Field("m_mapOffset").GetValue<Vector3>();
             Assert.True(Vector3.Distance(offset, at - _player.transform.position) < 5f);
         }
+
+        [Fact]
+        public void LiveMarksFollowShipsAndPortalsHideOnClickAndLinkPortalPairs()
+        {
+            ZNetScene scene = ZNetScene.instance;
+            Vector3 at = _player.transform.position;
+            GameObject ship = Object.Instantiate(scene.GetPrefab("Karve"), at + new Vector3(40f, 0f, 10f), Quaternion.identity);
+            GameObject home = Object.Instantiate(scene.GetPrefab("portal_wood"), at + new Vector3(-50f, 0f, 20f), Quaternion.identity);
+            GameObject away = Object.Instantiate(scene.GetPrefab("portal_wood"), at + new Vector3(-50f, 0f, -150f), Quaternion.identity);
+            foreach (GameObject portal in new[] { home, away }) portal.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tag, "hearth");
+            try
+            {
+                _game.Tick(200);
+                Minimap.PinData shipPin = Pins().Single(p => p.m_type == LiveMarks.PinShip);
+                Assert.Equal(Localization.instance.Localize("$ship_karve"), shipPin.m_name);
+                Assert.Equal(2, Pins().Count(p => p.m_type == LiveMarks.PinPortal && p.m_name == "hearth"));
+                ship.transform.position += new Vector3(20f, 0f, 0f);
+                _game.Tick(40);
+                Assert.Equal(ship.transform.position, shipPin.m_pos);
+
+                // Pointing at a portal draws the line to its pair.
+                MapView view = Open();
+                Input.MoveMouse(ScreenOf(view, home.transform.position));
+                _game.Tick(20);
+                Transform line = Screens.Deep(view.Root, "portallinks/l0");
+                Assert.True(line && line.gameObject.activeSelf);
+
+                // A click on the ship's pin hides it for this character; the hidden chip's list
+                // brings it back.
+                Input.MoveMouse(ScreenOf(view, shipPin.m_pos));
+                _game.Tick(2);
+                Screens.Click(_mm.m_mapImageLarge.transform);
+                _game.Tick(2);
+                Assert.DoesNotContain(Pins(), p => p.m_type == LiveMarks.PinShip);
+                Assert.StartsWith("s", _player.m_customData[LiveMarks.HideKey]);
+                Screens.Click(Screens.Deep(view.Root, "overlay/chip11"), PointerEventData.InputButton.Right);
+                _game.Tick(2);
+                Transform rows = Screens.Deep(view.Root, "pinlist/rows/content");
+                Assert.Equal(Localization.instance.Localize("$ship_karve"), rows.Find("r0").GetComponentInChildren<TMP_Text>().text);
+                Screens.Click(rows.Find("r0"), PointerEventData.InputButton.Right);
+                _game.Tick(200);
+                Assert.False(_player.m_customData.ContainsKey(LiveMarks.HideKey));
+                Assert.Single(Pins(), p => p.m_type == LiveMarks.PinShip);
+            }
+            finally
+            {
+                foreach (GameObject go in new[] { ship, home, away }) scene.Destroy(go);
+                _player.m_customData.Remove(LiveMarks.HideKey);
+                _game.Tick(200);
+            }
+            Assert.DoesNotContain(Pins(), p => LiveMarks.IsPin(p));
+        }
+
+        [Fact]
+        public void OreScoutPinsAVeinInRangePingsItAndForgetsItOnAClick()
+        {
+            Plugin.OreDetect.Value = true;
+            GameObject rock = new GameObject("rock4_copper");
+            rock.transform.position = _player.transform.position + new Vector3(12f, 0f, 6f);
+            rock.AddComponent<ZNetView>();
+            rock.AddComponent<MineRock5>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("CopperOre") });
+            try
+            {
+                _game.Tick(120);
+                string ore = LanlaNia.Core.Loc.Item("$item_copperore");
+                Minimap.PinData pin = Pins().Single(p => p.m_type == MapPins.Ore);
+                Assert.Equal(ore + " 100%", pin.m_name);
+                Assert.Contains("|" + ore + "|0|", _player.m_customData["TalmeVik.Ores"]);
+
+                // The find is pinged at the vein with the ore's name on the marker.
+                Chat.WorldTextInstance ping = Chat.instance.WorldTexts.Single(w => w.m_type == Talker.Type.Ping);
+                Assert.Contains(ping.m_gui.GetComponent<LanlaNia.Hud.PingMarker>().GetComponentsInChildren<TMP_Text>(), t => t.text.StartsWith("<b>" + ore + "</b>"));
+
+                // A click on its map pin forgets the vein for good.
+                MapView view = Open();
+                Input.MoveMouse(ScreenOf(view, pin.m_pos));
+                _game.Tick(2);
+                Screens.Click(_mm.m_mapImageLarge.transform);
+                _game.Tick(120);
+                Assert.DoesNotContain(Pins(), p => p.m_type == MapPins.Ore);
+                Assert.Contains("|" + ore + "|1|", _player.m_customData["TalmeVik.Ores"]);
+            }
+            finally
+            {
+                Plugin.OreDetect.Value = false;
+                ZNetScene.instance.Destroy(rock);
+                _player.m_customData.Remove("TalmeVik.Ores");
+                _player.m_customData.Remove("TalmeVik.Ores.World");
+            }
+        }
+
+        [Fact]
+        public void PingsLiveForThePingTimeAndSinkWhileTheyShow()
+        {
+            Plugin.PingTime.Value = 10f;
+            Vector3 at = _player.transform.position + new Vector3(5f, 1f, 5f);
+            try
+            {
+                Chat.instance.OnNewChatMessage(null, 77L, at, Talker.Type.Ping, UserInfo.GetLocalUser(), "");
+                _game.Tick();
+                Chat.WorldTextInstance ping = Chat.instance.WorldTexts.Single(w => w.m_talkerID == 77L);
+                Assert.NotNull(ping.m_gui.GetComponent<LanlaNia.Hud.PingMarker>());
+                Assert.False(ping.m_textMeshField.enabled);
+                _game.Tick(60 * 8);
+                Assert.Contains(ping, Chat.instance.WorldTexts);
+                Assert.Equal(at.y - 8f * 0.15f, ping.m_position.y, 1);
+                _game.Tick(60 * 3);
+                Assert.DoesNotContain(ping, Chat.instance.WorldTexts);
+            }
+            finally { Plugin.PingTime.Value = 5f; }
+        }
     }
 }
