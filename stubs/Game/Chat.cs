@@ -1,7 +1,7 @@
 // Stand-in for the game's Chat (not the game): the chat window (a Terminal) and the texts shown in
 // the world over the talkers (shouts, pings). Enter opens the input; a typed line is sent to
 // everybody through the routed RPC "ChatMessage" (a line starting with '/' runs as a command).
-// Received messages go to the chat log and become world texts that live m_worldTextTTL seconds.
+// Received messages go to the chat log (the sender's name in orange) and become world texts that live m_worldTextTTL seconds.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -106,7 +106,7 @@ public class Chat : Terminal
     {
         if (type != Talker.Type.Ping)
         {
-            AddString(user.GetDisplayName() + ": " + text);
+            AddString("<color=orange>" + user.GetDisplayName() + "</color>: " + text);
             m_hideTimer = 0f;
         }
         AddInworldText(go, senderID, pos, type, user, text);
