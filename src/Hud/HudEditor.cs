@@ -661,8 +661,11 @@ namespace LanlaNia.Hud
 
         void TickChrome()
         {
-            // No preview while typing or while a menu is open.
+            // No preview while typing or while a menu is open. The open editor mutes the game's
+            // keys, so the key is read under the probe, as EscDown does.
+            CraftView.Probe = true;
             _peek = !_insp.Typing && !_profiles.Open && !_objects.Open && Plugin.Held(Plugin.HudPreviewKey.Value);
+            CraftView.Probe = false;
             bool v = Viewing;
             if (v != _viewShown)
             {
