@@ -1,0 +1,200 @@
+// The HUD editor as the player reaches it (pause menu, own settings, "Edit HUD"), its layout
+// profiles menu, and the mod settings window (its hotkey and the pause-menu entry).
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using LanlaNia;
+using LanlaNia.Core;
+using LanlaNia.Hud;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class EditorTests
+    {
+        readonly GameFixture _game;
+        public EditorTests(GameFixture game) { _game = game; _game.EnterWorld(); }
+
+        Transform Host => GameObject.Find("LanlaNia_HudEditor").transform.Find("host");
+
+        // Esc, the pause menu's entry for this mod's settings, then the overview's "Edit HUD".
+        void OpenEditor()
+        {
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.True(Menu.IsVisible());
+            Pointer.Click(Pointer.Find(Menu.instance.transform, "col/own"));
+            _game.Tick(20);
+            Assert.NotNull(Pointer.Find(InventoryGui.instance.transform, "hudedit/btn"));
+            Pointer.Click(Pointer.Find(InventoryGui.instance.transform, "hudedit/btn"));
+            _game.Tick(20);
+            Assert.True(HudEditor.Open);
+        }
+
+        void CloseEditor()
+        {
+            for (int i = 0; i < 4 && HudEditor.Open; i++) { _game.Press(KeyCode.Escape); _game.Tick(3); }
+            Assert.False(HudEditor.Open);
+            Assert.False(Menu.IsVisible());
+        }
+
+        [Fact]
+        public void EditorDragsAnElementWithUndoRedoPreviewAndEscape()
+        {
+            OpenEditor();
+            try
+            {
+                Prefs.Elem map = Prefs.Minimap;
+                float x0 = map.PosX.Value, y0 = map.PosY.Value;
+                string file0 = File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.cfg"));
+                Rect f = HudEditor.Targets[0].Frame();
+                Vector2 c = HudEditor.Targets[0].Center();
+                Input.Press(KeyCode.LeftControl); // a free move, without snapping
+                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center + new Vector2(-150f, -100f));
+                Input.Release(KeyCode.LeftControl);
+                _game.Tick(2);
+                Assert.Equal((c.x - 150f) / Screen.width, map.PosX.Value, 4);
+                Assert.Equal((c.y - 100f) / Screen.height, map.PosY.Value, 4);
+                Assert.NotEqual(file0, File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.cfg")));
+
+                _game.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(x0, map.PosX.Value);
+                Assert.Equal(y0, map.PosY.Value);
+                _game.Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal((c.x - 150f) / Screen.width, map.PosX.Value, 4);
+                _game.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(x0, map.PosX.Value);
+
+                Input.Press(Plugin.HudPreviewKey.Value.MainKey);
+                _game.Tick(2);
+                Assert.False(Host.Find("frame0").gameObject.activeSelf);
+                Input.Release(Plugin.HudPreviewKey.Value.MainKey);
+                _game.Tick(2);
+                Assert.True(Host.Find("frame0").gameObject.activeSelf);
+            }
+            finally { CloseEditor(); }
+        }
+
+        [Fact]
+        public void ResizeKeepsTheScaleBetweenHalfAndDouble()
+        {
+            OpenEditor();
+            try
+            {
+                Prefs.Elem map = Prefs.Minimap;
+                float s0 = map.Size.Value;
+                Pointer.Click(Host.Find("bar/objb").gameObject);
+                _game.Tick(10);
+                Pointer.Click(Host.Find("objects").GetComponentsInChildren<Transform>().First(t => t.name == "r").gameObject);
+                _game.Tick(2);
+                Rect f = HudEditor.Targets[0].Frame();
+                GameObject corner = Host.Find("handle0_2").gameObject; // top right; bottom left stays
+                Assert.True(corner.activeSelf);
+                Pointer.Drag(corner, new Vector2(f.xMax, f.yMax), new Vector2(f.xMin - 400f, f.yMin - 400f));
+                _game.Tick(2);
+                Assert.Equal(0.5f * s0, map.Size.Value, 3);
+                _game.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(s0, map.Size.Value);
+            }
+            finally { CloseEditor(); }
+        }
+
+        [Fact]
+        public void ProfilesApplyAPresetRevertItAndSaveThenDeleteALayout()
+        {
+            OpenEditor();
+            string active = Prefs.ActiveProfile.Value;
+            var before = Profiles.Capture();
+            try
+            {
+                Pointer.Click(Host.Find("bar/prof").gameObject);
+                _game.Tick(10);
+                Transform pop = Host.Find("profiles");
+                Assert.True(pop.gameObject.activeSelf);
+                Transform list = pop.Find("list");
+                // The rows follow the built-in head: the second preset is "saga".
+                var rows = list.GetComponentsInChildren<Transform>().Where(t => t.name == "r").ToList();
+                Pointer.Click(rows[1].gameObject);
+                _game.Tick(2);
+                Assert.Equal(Profiles.Title("saga"), Prefs.ActiveProfile.Value);
+                Assert.NotEqual(before.OrderBy(k => k.Key), Profiles.Capture().OrderBy(k => k.Key));
+
+                Pointer.Click(pop.Find("revert").gameObject);
+                _game.Tick(2);
+                Assert.Equal(before.OrderBy(k => k.Key), Profiles.Capture().OrderBy(k => k.Key));
+
+                pop.Find("name").GetComponentInChildren<TMP_InputField>().text = "Test layout";
+                Pointer.Click(pop.Find("save").gameObject);
+                _game.Tick(2);
+                string path = Directory.GetFiles(Profiles.Dir).Single(p => Path.GetFileNameWithoutExtension(p) == "Test layout");
+                Transform row = list.GetComponentsInChildren<Transform>().Where(t => t.name == "r")
+                    .First(r => r.Find("t").GetComponent<TextMeshProUGUI>().text == "Test layout");
+                Pointer.Click(row.Find("x").gameObject);
+                _game.Tick(1);
+                Assert.True(File.Exists(path)); // the first click only arms the delete
+                row = list.GetComponentsInChildren<Transform>().Where(t => t.name == "r")
+                    .First(r => r.Find("t").GetComponent<TextMeshProUGUI>().text == "Test layout");
+                Pointer.Click(row.Find("x").gameObject);
+                _game.Tick(1);
+                Assert.False(File.Exists(path));
+            }
+            finally
+            {
+                Profiles.Apply(before, false);
+                Prefs.ActiveProfile.Value = active;
+                CloseEditor();
+            }
+        }
+
+        [Fact]
+        public void ModSettingsOpenOnTheirKeyAndEditAnotherSetting()
+        {
+            // The window is made by its prewarm, six seconds into the world.
+            for (int i = 0; i < 600 && ModsView.Instance == null; i++) _game.Tick();
+            _game.Tick(30);
+            _game.Press(Plugin.ModsKey.Value.MainKey);
+            _game.Tick(10);
+            Assert.True(ModsView.Open);
+            ModsView mods = ModsView.Instance;
+            Assert.Equal("talmeVik.valheim.ui", mods.Selected);
+            Assert.Equal(Chainloader.PluginInfos.Count, mods.PluginCount);
+            mods.Finish();
+            _game.Tick(2);
+
+            bool was = Plugin.ChatCursor.Value;
+            try
+            {
+                Transform row = mods.Panel.GetComponentsInChildren<Transform>()
+                    .First(t => t.name.StartsWith("r") && t.Find("l") && t.Find("l").GetComponent<TextMeshProUGUI>().text == "ChatCursor");
+                Pointer.Click(row.Find("sw").gameObject);
+                _game.Tick(2);
+                Assert.Equal(!was, Plugin.ChatCursor.Value);
+                Pointer.Click(row.Find("rs").gameObject);
+                _game.Tick(2);
+                Assert.True(Plugin.ChatCursor.Value);
+            }
+            finally { Plugin.ChatCursor.Value = was; }
+
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.False(ModsView.Open);
+            Assert.False(Menu.IsVisible());
+
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Pointer.Click(Pointer.Find(Menu.instance.transform, "col/mods"));
+            _game.Tick(10);
+            Assert.True(ModsView.Open);
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.False(ModsView.Open);
+            Assert.True(Menu.IsVisible()); // back on the pause menu it was opened from
+            _game.Press(KeyCode.Escape);
+            _game.Tick(20);
+            Assert.False(Menu.IsVisible());
+        }
+    }
+}
