@@ -95,6 +95,8 @@ public class StoreGui : MonoBehaviour
         foreach (GameObject go in m_itemList) Destroy(go);
         m_itemList.Clear();
         List<Trader.TradeItem> items = m_trader.GetAvailableItems();
+        // The chosen item stays chosen through a refill (after a buy); else the first one.
+        int keep = m_selectedItem != null ? Mathf.Max(0, items.IndexOf(m_selectedItem)) : 0;
         for (int i = 0; i < items.Count; i++)
         {
             int index = i;
@@ -103,7 +105,7 @@ public class StoreGui : MonoBehaviour
             GuiParts.Node(row.transform, "selected", false);
             m_itemList.Add(row.gameObject);
         }
-        SelectItem(items.Count > 0 ? 0 : -1, false);
+        SelectItem(items.Count > 0 ? keep : -1, false);
     }
 
     void SelectItem(int index, bool center)
