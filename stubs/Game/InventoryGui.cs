@@ -182,7 +182,7 @@ public class InventoryGui : MonoBehaviour
             }
         }
         else if ((ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonY")) && !Console.IsVisible() && !TextInput.IsVisible()
-            && !Chat.instance.HasFocus() && !Menu.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible())
+            && !Chat.instance.HasFocus() && !Menu.IsVisible() && !Minimap.IsOpen())
         {
             ZInput.ResetButtonStatus("Inventory");
             Show(null);
