@@ -102,6 +102,169 @@ namespace TalmeVikUI.Tests
             finally { CloseEditor(); }
         }
 
+        // Picks an element through the editor's objects list, which also focuses it.
+        void Pick(int target)
+        {
+            Pointer.Click(Host.Find("bar/objb").gameObject);
+            _game.Tick(10);
+            var rows = Host.Find("objects").GetComponentsInChildren<Transform>().Where(t => t.name == "r").ToList();
+            Pointer.Click(rows.First(r => r.Find("t").GetComponent<TextMeshProUGUI>().text == HudEditor.Targets[target].Name).gameObject);
+            _game.Tick(5);
+        }
+
+        static GameObject PopupButton(string name) =>
+            GameObject.Find("LanlaNia_Popups").transform.Find("ask/panel/" + name).gameObject;
+
+        [Fact]
+        public void LimitsKeepADraggedElementInTheSafeZoneUntilLifted()
+        {
+            OpenEditor();
+            Prefs.Elem map = Prefs.Minimap;
+            float x0 = map.PosX.Value, y0 = map.PosY.Value;
+            try
+            {
+                Rect f = HudEditor.Targets[0].Frame();
+                Vector2 c = HudEditor.Targets[0].Center();
+                float safe = Screen.width - Mathf.Round(32f * HudRoot.Root.lossyScale.x) - 5f;
+                Input.Press(KeyCode.LeftControl);
+                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center + new Vector2(5000f, 0f));
+                Input.Release(KeyCode.LeftControl);
+                Assert.Equal((c.x + safe - f.xMax) / Screen.width, map.PosX.Value, 4);
+
+                Pointer.Click(Host.Find("bar/limb").gameObject);
+                _game.Tick(10);
+                Assert.False(Plugin.HudNoLimits.Value); // asked first
+                Pointer.Click(PopupButton("ok"));
+                _game.Tick(10);
+                Assert.True(Plugin.HudNoLimits.Value);
+
+                f = HudEditor.Targets[0].Frame();
+                c = HudEditor.Targets[0].Center();
+                Input.Press(KeyCode.LeftControl);
+                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center + new Vector2(5000f, 0f));
+                Input.Release(KeyCode.LeftControl);
+                Assert.Equal((c.x + Screen.width - f.xMax) / Screen.width, map.PosX.Value, 4);
+
+                Pointer.Click(Host.Find("bar/limb").gameObject); // back on without asking
+                _game.Tick(2);
+                Assert.False(Plugin.HudNoLimits.Value);
+            }
+            finally
+            {
+                Plugin.HudNoLimits.Value = false;
+                map.PosX.Value = x0; map.PosY.Value = y0;
+                CloseEditor();
+            }
+        }
+
+        [Fact]
+        public void TabModeOpensTheInventoryToMoveItsWindowAndClosesItAgain()
+        {
+            OpenEditor();
+            Prefs.Elem win = Prefs.Inventory;
+            float x0 = win.PosX.Value, y0 = win.PosY.Value;
+            try
+            {
+                Assert.False(InventoryGui.IsVisible());
+                Pointer.Click(Host.Find("bar/mode/t1").gameObject);
+                _game.Tick(20);
+                Assert.True(HudEditor.TabMode);
+                Assert.True(InventoryGui.IsVisible());
+                int t = System.Array.FindIndex(HudEditor.Targets, e => e.E == win);
+                Assert.Same(HudEditor.Targets[t], HudEditor.Selected);
+                Assert.False(Host.Find("frame0").gameObject.activeSelf); // the HUD's frames step aside
+
+                Rect f = HudEditor.Targets[t].Frame();
+                Vector2 c = HudEditor.Targets[t].Center();
+                Input.Press(KeyCode.LeftControl);
+                Pointer.Drag(Host.Find("frame" + t).gameObject, f.center, f.center + new Vector2(60f, -40f));
+                Input.Release(KeyCode.LeftControl);
+                Assert.Equal((c.x + 60f) / Screen.width, win.PosX.Value, 4);
+                Assert.Equal((c.y - 40f) / Screen.height, win.PosY.Value, 4);
+
+                Pointer.Click(Host.Find("bar/mode/t0").gameObject);
+                _game.Tick(20);
+                Assert.False(HudEditor.TabMode);
+                Assert.False(InventoryGui.IsVisible());
+            }
+            finally
+            {
+                win.PosX.Value = x0; win.PosY.Value = y0;
+                CloseEditor();
+            }
+        }
+
+        [Fact]
+        public void InspectorRestylesTheElementArrowsNudgeItAndResetRestoresIt()
+        {
+            OpenEditor();
+            Prefs.Elem map = Prefs.Minimap;
+            var shape = Plugin.MinimapShape.Value;
+            float x0 = map.PosX.Value, y0 = map.PosY.Value;
+            try
+            {
+                Pick(0);
+                Transform insp = Host.Find("inspector");
+                Assert.True(insp.gameObject.activeSelf);
+                Pointer.Click(insp.Find("scroll/content").GetComponentsInChildren<Transform>().First(t => t.name == "c1").gameObject);
+                _game.Tick(2);
+                Assert.Equal(Plugin.MinimapLook.Square, Plugin.MinimapShape.Value);
+
+                Vector2 c = HudEditor.Targets[0].Center();
+                _game.Press(KeyCode.RightArrow);
+                _game.Press(KeyCode.UpArrow, KeyCode.LeftShift);
+                Assert.Equal((c.x + 1f) / Screen.width, map.PosX.Value, 4);
+                Assert.Equal((c.y + 10f) / Screen.height, map.PosY.Value, 4);
+
+                Pointer.Click(insp.Find("head/reset").gameObject);
+                _game.Tick(2);
+                Assert.Equal(Plugin.MinimapLook.Round, Plugin.MinimapShape.Value);
+                Assert.Equal(-1f, map.PosX.Value);
+            }
+            finally
+            {
+                Plugin.MinimapShape.Value = shape;
+                map.PosX.Value = x0; map.PosY.Value = y0;
+                CloseEditor();
+            }
+        }
+
+        [Fact]
+        public void ProfileImportAsksBeforeLiftingLimitsAndRefusesWhatIsNoCode()
+        {
+            OpenEditor();
+            int saved = Profiles.Saved().Count;
+            try
+            {
+                Pointer.Click(Host.Find("bar/prof").gameObject);
+                _game.Tick(10);
+                Transform pop = Host.Find("profiles");
+                Plugin.HudNoLimits.Value = true;
+                Pointer.Click(pop.Find("export").gameObject);
+                Plugin.HudNoLimits.Value = false;
+                Assert.NotEmpty(GUIUtility.systemCopyBuffer);
+
+                Pointer.Click(pop.Find("import").gameObject);
+                _game.Tick(10);
+                Pointer.Click(PopupButton("close")); // declined
+                _game.Tick(10);
+                Assert.False(Plugin.HudNoLimits.Value);
+                Assert.Equal(saved, Profiles.Saved().Count);
+                Assert.Equal(Loc.HudProfLimitsNo, Host.Find("hintbox/t").GetComponent<TextMeshProUGUI>().text);
+
+                GUIUtility.systemCopyBuffer = "not a layout";
+                Pointer.Click(pop.Find("import").gameObject);
+                _game.Tick(2);
+                Assert.Equal(saved, Profiles.Saved().Count);
+                Assert.Equal(Loc.HudProfNoCode, Host.Find("hintbox/t").GetComponent<TextMeshProUGUI>().text);
+            }
+            finally
+            {
+                Plugin.HudNoLimits.Value = false;
+                CloseEditor();
+            }
+        }
+
         [Fact]
         public void ProfilesApplyAPresetRevertItAndSaveThenDeleteALayout()
         {

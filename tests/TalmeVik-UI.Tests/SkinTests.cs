@@ -191,6 +191,88 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void StoreDoubleClickBuysOneCapsTheQuantityByCoinsAndClosesOnTheInventoryKey()
+        {
+            Player player = _game.EnterWorld();
+            Inventory inv = player.GetInventory();
+            var go = new GameObject("Trader");
+            go.transform.position = player.transform.position + Vector3.forward;
+            Trader trader = go.AddComponent<Trader>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>(), m_price = 30 });
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>(), m_stack = 20, m_price = 40 });
+            int coins = inv.CountItems("$item_coins"), arrows = inv.CountItems("$item_arrow_wood");
+            inv.RemoveItem("$item_coins", coins);
+            inv.AddItem("Coins", 120, 1, 0, 0L, "");
+            try
+            {
+                trader.Interact(player, false, false);
+                _game.Tick(20);
+                Transform root = StoreGui.instance.transform.Find("LanlaNia_Store");
+                GameObject shield = Pointer.Find(root, "r0");
+                Pointer.Click(shield);
+                Assert.False(root.Find("qty").gameObject.activeSelf); // a single item has no quantity
+                Pointer.Click(shield);
+                _game.Tick(15);
+                Assert.Equal(90, inv.CountItems("$item_coins"));
+                Assert.Equal(1, inv.CountItems("$item_shield_wood"));
+
+                Pointer.Click(Pointer.Find(root, "r1"));
+                _game.Tick(2);
+                Pointer.Click(root.Find("qty/x").gameObject);
+                Pointer.Click(root.Find("qty/p").gameObject);
+                _game.Tick(2);
+                Assert.Equal("2", root.Find("qty/plate/v").GetComponent<TextMeshProUGUI>().text);
+                Pointer.Click(root.Find("buy").gameObject);
+                _game.Tick(15);
+                Assert.Equal(10, inv.CountItems("$item_coins"));
+                Assert.Equal(arrows + 40, inv.CountItems("$item_arrow_wood"));
+                Pointer.Click(Pointer.Find(root, "r1"));
+                Pointer.Click(root.Find("buy").gameObject); // not affordable any more
+                _game.Tick(15);
+                Assert.Equal(10, inv.CountItems("$item_coins"));
+
+                _game.Press(KeyCode.Tab);
+                _game.Tick(3);
+                Assert.False(StoreView.Open);
+                Assert.False(InventoryGui.IsVisible());
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                Object.Destroy(go);
+                inv.RemoveItem("$item_arrow_wood", inv.CountItems("$item_arrow_wood") - arrows);
+                inv.RemoveItem("$item_shield_wood", inv.CountItems("$item_shield_wood"));
+                inv.RemoveItem("$item_coins", inv.CountItems("$item_coins"));
+                inv.AddItem("Coins", coins, 1, 0, 0L, "");
+                _game.Tick(2);
+            }
+        }
+
+        [Fact]
+        public void ChatKeepsToItsLineBudgetAndScrollsBackAnEntryAWheelNotch()
+        {
+            var chat = Chat.instance;
+            int lines = LanlaNia.Plugin.ChatLines.Value;
+            LanlaNia.Plugin.ChatLines.Value = 2;
+            try
+            {
+                for (int i = 1; i <= 4; i++) chat.SendText(Talker.Type.Normal, "line " + i);
+                _game.Tick(2);
+                Assert.DoesNotContain("line 2", chat.m_output.text);
+                Assert.Contains("line 3", chat.m_output.text);
+                Assert.Contains("line 4", chat.m_output.text);
+
+                _game.Press(KeyCode.Return);
+                Input.Scroll(Vector2.up);
+                _game.Tick(2);
+                Assert.Contains("line 2", chat.m_output.text);
+                Assert.DoesNotContain("line 4", chat.m_output.text);
+                _game.Press(KeyCode.Return);
+            }
+            finally { LanlaNia.Plugin.ChatLines.Value = lines; }
+        }
+
+        [Fact]
         public void RadialIsRestyledAndGainsQuickAndActionSlotGroups()
         {
             var hud = global::Hud.instance;
