@@ -359,5 +359,49 @@ namespace TalmeVikUI.Tests
             _game.Tick(20);
             Assert.False(Menu.IsVisible());
         }
+
+        [Fact]
+        public void ModSettingsSearchNarrowsTheRowsAndCaptureTakesANewKey()
+        {
+            for (int i = 0; i < 600 && ModsView.Instance == null; i++) _game.Tick();
+            _game.Tick(30);
+            _game.Press(Plugin.ModsKey.Value.MainKey);
+            _game.Tick(10);
+            ModsView mods = ModsView.Instance;
+            var key = Plugin.ModsKey.Value;
+            try
+            {
+                mods.Search("chatcursor");
+                Assert.Equal(1, mods.RowCount);
+                mods.Search("");
+                Assert.True(mods.RowCount > 100);
+
+                Transform row = mods.Panel.GetComponentsInChildren<Transform>()
+                    .First(t => t.name.StartsWith("r") && t.Find("l") && t.Find("l").GetComponent<TextMeshProUGUI>().text == "ModSettingsKey");
+                Pointer.Click(row.Find("key").gameObject);
+                Assert.True(ModsView.Capturing);
+                _game.Press(KeyCode.Escape); // ends the capture only
+                _game.Tick(2);
+                Assert.False(ModsView.Capturing);
+                Assert.True(ModsView.Open);
+                Assert.Equal(KeyCode.F8, Plugin.ModsKey.Value.MainKey);
+
+                Pointer.Click(row.Find("key").gameObject);
+                _game.Press(KeyCode.F9, KeyCode.LeftShift);
+                Assert.Equal(KeyCode.F9, Plugin.ModsKey.Value.MainKey);
+                Assert.Equal(new[] { KeyCode.LeftShift }, Plugin.ModsKey.Value.Modifiers);
+                Assert.Equal("Shift+F9", row.Find("key/t").GetComponent<TextMeshProUGUI>().text);
+                _game.Tick(2);
+                _game.Press(KeyCode.F9, KeyCode.LeftShift); // the new key closes the window
+                _game.Tick(20);
+                Assert.False(ModsView.Open);
+            }
+            finally
+            {
+                Plugin.ModsKey.Value = key;
+                if (ModsView.Open) ModsView.Hide();
+                _game.Tick(20);
+            }
+        }
     }
 }

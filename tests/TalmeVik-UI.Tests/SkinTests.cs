@@ -117,6 +117,18 @@ namespace TalmeVikUI.Tests
             Assert.Contains("<color=#E6C77C>", chat.m_output.text);
             Assert.Contains("hello there", chat.m_output.text);
             Assert.DoesNotContain("<color=orange>", chat.m_output.text);
+
+            LanlaNia.Plugin.ChatStyle.Value = false; // the game's own chat again
+            try
+            {
+                _game.Tick(2);
+                Assert.False(ChatSkin.Applied);
+                Assert.Null(chat.m_chatWindow.Find("LanlaNia_chat"));
+                chat.SendText(Talker.Type.Normal, "plain again");
+                Assert.Contains("<color=orange>", chat.m_output.text);
+            }
+            finally { LanlaNia.Plugin.ChatStyle.Value = true; _game.Tick(2); }
+            Assert.True(ChatSkin.Applied);
         }
 
         [Fact]
@@ -129,6 +141,7 @@ namespace TalmeVikUI.Tests
             Transform body = panel.transform.parent.GetComponentsInChildren<Transform>(true).First(t => t.name == "TalmeVikUI_stats");
             Assert.True(body.gameObject.activeSelf);
             Assert.Equal("60.0", body.Find("content/row/v").GetComponent<TextMeshProUGUI>().text);
+            Assert.StartsWith(Game.instance.GetPlayerProfile().GetName(), body.Find("content").GetComponentsInChildren<TextMeshProUGUI>().Last(t => t.name == "block").text);
 
             _game.Press(KeyCode.Escape);
             _game.Tick(15);
