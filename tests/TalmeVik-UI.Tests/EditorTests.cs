@@ -79,23 +79,20 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void ResizeKeepsTheScaleBetweenHalfAndDouble()
+        public void ResizeByACornerStopsAtHalfTheScaleAndUndoes()
         {
             OpenEditor();
             try
             {
                 Prefs.Elem map = Prefs.Minimap;
                 float s0 = map.Size.Value;
-                Pointer.Click(Host.Find("bar/objb").gameObject);
-                _game.Tick(10);
-                Pointer.Click(Host.Find("objects").GetComponentsInChildren<Transform>().First(t => t.name == "r").gameObject);
-                _game.Tick(2);
+                Pick(0);
                 Rect f = HudEditor.Targets[0].Frame();
-                GameObject corner = Host.Find("handle0_2").gameObject; // top right; bottom left stays
+                GameObject corner = Host.Find("handle0_2").gameObject; // top right
                 Assert.True(corner.activeSelf);
                 Pointer.Drag(corner, new Vector2(f.xMax, f.yMax), new Vector2(f.xMin - 400f, f.yMin - 400f));
                 _game.Tick(2);
-                Assert.Equal(0.5f * s0, map.Size.Value, 3);
+                Assert.Equal(0.5f, map.Size.Value, 3);
                 _game.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(s0, map.Size.Value);
             }
