@@ -177,6 +177,10 @@ namespace LanlaNia
             VanillaCheck.Start();
             LanlaNia.Hud.FaultBadge.Create();
             Active = true;
+            // The custom cursor follows its two settings; nothing else applies it.
+            LanlaNia.Hud.CursorSkin.Apply();
+            CursorStyle.SettingChanged += (_, __) => LanlaNia.Hud.CursorSkin.Apply();
+            CursorSize.SettingChanged += (_, __) => LanlaNia.Hud.CursorSkin.Apply();
         }
 
         private void OnDestroy()
