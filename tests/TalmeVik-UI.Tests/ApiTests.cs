@@ -1,0 +1,83 @@
+// The shared API as another mod calls it: each call reaches the plug-in's provider and shows the
+// plug-in's own view.
+using System.Linq;
+using TalmeVik.API;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class ApiTests
+    {
+        const string Mod = "other.mod";
+        readonly GameFixture _game;
+        public ApiTests(GameFixture game) { _game = game; }
+
+        static bool Shows(string text) =>
+            Object.FindObjectsByType(typeof(TextMeshProUGUI), FindObjectsSortMode.None).Cast<TextMeshProUGUI>()
+                .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(text));
+
+        [Fact]
+        public void ConfirmShowsThePopupAndEscapeAnswersNo()
+        {
+            _game.EnterWorld();
+            int yes = 0, no = 0;
+            var d = Dialogs.Confirm("Delete the world?", "It cannot be undone.", () => yes++, () => no++);
+            Assert.True(d.IsOpen);
+            _game.Tick(3);
+            Assert.True(Shows("Delete the world?"));
+            Assert.True(Shows("It cannot be undone."));
+            _game.Press(KeyCode.Escape);
+            _game.Tick(10);
+            Assert.False(d.IsOpen);
+            Assert.Equal((0, 1), (yes, no));
+            Assert.False(Shows("Delete the world?"));
+        }
+
+        [Fact]
+        public void NoticeGoesIntoTheFeed()
+        {
+            _game.EnterWorld();
+            Assert.True(Notices.Show(new TalmeVik.API.Notice { Kind = NoticeKind.Log, Raw = "A mod says hello" }));
+            _game.Tick(5);
+            Assert.True(Shows("A mod says hello"));
+        }
+
+        [Fact]
+        public void HudElementBecomesAnEditableElement()
+        {
+            _game.EnterWorld();
+            var rect = new GameObject("mod panel", typeof(RectTransform)).GetComponent<RectTransform>();
+            var e = HudElements.Add(Mod, "panel", "Mod panel", rect);
+            _game.Tick(2);
+            Assert.Contains(LanlaNia.Hud.ExtElements.Targets(), t => t.Name.Contains("Mod panel"));
+            HudElements.Remove(e);
+            _game.Tick(2);
+            Assert.DoesNotContain(LanlaNia.Hud.ExtElements.Targets(), t => t.Name.Contains("Mod panel"));
+            Object.Destroy(rect.gameObject);
+        }
+
+        [Fact]
+        public void GaugeIsDrawnOnTheHud()
+        {
+            _game.EnterWorld();
+            var g = new HudGauge("mana", "Mana") { Value = 30, Max = 100 };
+            Assert.True(HudGauges.Add(Mod, g));
+            _game.Tick(3);
+            Assert.Equal(1, LanlaNia.Hud.GaugeViews.Count);
+            Assert.True(Shows("30"));
+            HudGauges.Remove(g);
+            Assert.Equal(0, LanlaNia.Hud.GaugeViews.Count);
+        }
+
+        [Fact]
+        public void ThemeLendsTheUiLook()
+        {
+            Assert.NotNull(Themes.Sprite(ThemePart.Panel));
+            Assert.True(Themes.TryColor(ThemeColor.Accent, out Color c));
+            Assert.Equal(LanlaNia.Core.Palette.Gold, c);
+        }
+    }
+}

@@ -1,0 +1,106 @@
+// Server rules and the build check: a client joining a host, both in this process (the game's
+// in-memory sockets). The local side (ZNet.instance) is the host or the client; the other ZNet
+// stands for the other machine, running the same plug-in.
+using System;
+using System.Linq;
+using LanlaNia.Net;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class NetTests
+    {
+        readonly GameFixture _game;
+        public NetTests(GameFixture game) { _game = game; }
+
+        // A host and a client ZNet; the world's own ZNet (if any) steps aside until Dispose.
+        sealed class Session : IDisposable
+        {
+            public readonly ZNet Host, Client;
+            readonly ZNet _was = ZNet.instance;
+            readonly ZRoutedRpc _wasRouted = ZRoutedRpc.instance;
+            readonly GameFixture _game;
+
+            public Session(GameFixture game, bool localHost)
+            {
+                _game = game;
+                ZNet.instance = null;
+                if (localHost) { Host = Make(true); Client = Make(false); }
+                else { Client = Make(false); Host = Make(true); }
+                game.Tick();
+            }
+
+            static ZNet Make(bool server)
+            {
+                ZNet.SetServer(server, server, "", null);
+                return new GameObject(server ? "test host" : "test client").AddComponent<ZNet>();
+            }
+
+            public ZNetPeer Join() { var p = Client.Connect(Host, "Bob"); return p; }
+
+            public void Dispose()
+            {
+                Client.Shutdown();
+                Host.Shutdown();
+                UnityEngine.Object.Destroy(Client.gameObject);
+                UnityEngine.Object.Destroy(Host.gameObject);
+                _game.Tick();
+                ZNet.instance = _was;
+                ZRoutedRpc.instance = _wasRouted;
+            }
+        }
+
+        static string NoticeTitle()
+        {
+            var go = GameObject.Find("LanlaNia_Notice");
+            return go && LanlaNia.Hud.NoticeModal.Open ? go.transform.Find("root/box/title").GetComponent<TextMeshProUGUI>().text : null;
+        }
+
+        [Fact]
+        public void HostPushesItsRulesToAJoiningClientAndAgainOnChange()
+        {
+            int mark = _game.LogMark;
+            using (var s = new Session(_game, localHost: true))
+            {
+                s.Join();
+                _game.Tick(4);
+                string[] log = _game.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("hosting with server rules"));
+                Assert.Contains(log, l => l.Contains("server rules applied - slots " + Policy.CfgSlots.Value));
+                Assert.Contains(log, l => l.Contains("passed the build check"));
+                int was = Policy.CfgSlots.Value;
+                mark = _game.LogMark;
+                Policy.CfgSlots.Value = 48;
+                _game.Tick(2);
+                Policy.CfgSlots.Value = was;
+                Assert.Contains(_game.LogSince(mark), l => l.Contains("server rules applied - slots 48"));
+            }
+            Assert.Equal("", _game.Errors.ToString());
+        }
+
+        [Fact]
+        public void ClientWaitsThenFollowsTheServerAndShowsTheRulesOnce()
+        {
+            _game.EnterWorld();
+            using (var s = new Session(_game, localHost: false))
+            {
+                s.Join();
+                Assert.Equal(Policy.Mode.Waiting, Policy.State);
+                Assert.Equal(64, Policy.MaxSlots);
+                Assert.False(Policy.CanFromChests);
+                _game.Tick(4);
+                Assert.Equal(Policy.Mode.Server, Policy.State);
+                Assert.Equal(Policy.CfgSlots.Value, Policy.MaxSlots);
+                for (int i = 0; i < 200 && NoticeTitle() == null; i++) _game.Tick();
+                Assert.Equal(LanlaNia.Core.Loc.SrvRulesTitle, NoticeTitle());
+                _game.Press(KeyCode.Escape);
+                _game.Tick(30);
+                Assert.Null(NoticeTitle());
+            }
+            Assert.Equal("", _game.Errors.ToString());
+        }
+    }
+}
