@@ -79,5 +79,58 @@ namespace TalmeVikUI.Tests
             Assert.True(Themes.TryColor(ThemeColor.Accent, out Color c));
             Assert.Equal(LanlaNia.Core.Palette.Gold, c);
         }
+
+        [Fact]
+        public void CustomSlotKeepsTheItemItIsGiven()
+        {
+            var player = _game.EnterWorld();
+            // The character comes back from its save, as on every login.
+            var save = new ZPackage();
+            player.Save(save);
+            player.Load(new ZPackage(save.GetArray()));
+            var belt = player.GetInventory().AddItem("TrophyDeer", 1, 1, 0, 0L, "");
+            var def = CustomSlots.Add(Mod, new SlotDef("belt") { Title = "Belt", Accepts = it => it.m_shared.m_name == belt.m_shared.m_name });
+            try
+            {
+                Assert.Contains(def, LanlaNia.Inv.CustomStore.Shown);
+                Assert.True(CustomSlots.Set(Mod, "belt", belt));
+                Assert.Same(belt, CustomSlots.Get(Mod, "belt"));
+                Assert.False(player.GetInventory().ContainsItem(belt));
+                Assert.True(CustomSlots.Set(Mod, "belt", null));
+                Assert.True(player.GetInventory().ContainsItem(belt));
+            }
+            finally
+            {
+                CustomSlots.RemoveAll(Mod);
+                player.GetInventory().RemoveItem(belt);
+            }
+            Assert.DoesNotContain(def, LanlaNia.Inv.CustomStore.Shown);
+        }
+
+        [Fact]
+        public void CharacterTabShowsInTheInventory()
+        {
+            _game.EnterWorld();
+            int clicks = 0;
+            CharacterTabs.Add(Mod, "quests", () => "Quest log", () => clicks++);
+            try
+            {
+                _game.Press(KeyCode.Tab);
+                _game.Tick(20);
+                Assert.True(InventoryGui.IsVisible());
+                var tab = Object.FindObjectsByType(typeof(RectTransform), FindObjectsSortMode.None).Cast<RectTransform>()
+                    .Where(r => r.name == "tabs").SelectMany(r => r.GetComponentsInChildren<TextMeshProUGUI>(true))
+                    .Single(t => t.text == "Quest log").transform.parent;
+                Assert.True(tab.gameObject.activeInHierarchy);
+                tab.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+                Assert.Equal(1, clicks);
+            }
+            finally
+            {
+                CharacterTabs.RemoveAll(Mod);
+                if (InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
+                _game.Tick(3);
+            }
+        }
     }
 }

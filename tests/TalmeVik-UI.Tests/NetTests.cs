@@ -102,5 +102,113 @@ namespace TalmeVikUI.Tests
             }
             Assert.Equal("", _game.Errors.ToString());
         }
+
+        // The "nonce" pair of a rules package, read from a copy.
+        static string NonceIn(ZPackage pkg)
+        {
+            var p = new ZPackage(pkg.GetArray());
+            if (p.Size() == 0) return null;
+            p.ReadInt(); p.ReadString();
+            for (int n = p.ReadInt(), i = 0; i < n; i++)
+            {
+                string k = p.ReadString(), v = p.ReadString();
+                if (k == "nonce") return v;
+            }
+            return null;
+        }
+
+        // Runs seconds of game time in long frames.
+        void Wait(float seconds) { for (float t = 0; t < seconds; t += 0.5f) Frames.Tick(0.5f); }
+
+        [Fact]
+        public void ServerWithoutTheModFallsBackToVanillaLimitsAfterFiveSeconds()
+        {
+            _game.EnterWorld();
+            int mark = _game.LogMark;
+            using (var s = new Session(_game, localHost: false))
+            {
+                s.Join();
+                s.Host.GetPeers()[0].m_rpc.Unregister(Policy.RpcName);
+                Wait(4f);
+                Assert.Equal(Policy.Mode.Waiting, Policy.State);
+                Wait(1.5f);
+                Assert.Equal(Policy.Mode.NoMod, Policy.State);
+                Assert.Equal(32, Policy.MaxSlots);
+                Assert.False(Policy.CanQuickStack);
+                Assert.Contains(_game.LogSince(mark), l => l.Contains("the server did not answer"));
+                for (int i = 0; i < 200 && NoticeTitle() == null; i++) _game.Tick();
+                Assert.Equal(LanlaNia.Core.Loc.SrvNoModTitle, NoticeTitle());
+                _game.Press(KeyCode.Escape);
+            }
+            Assert.Equal(Policy.Mode.Own, Policy.State);
+        }
+
+        [Fact]
+        public void HostThatDoesNotEnforceLeavesClientsTheirOwnSettings()
+        {
+            Policy.Enforce.Value = false;
+            int mark = _game.LogMark;
+            try
+            {
+                using (var s = new Session(_game, localHost: false))
+                {
+                    s.Join();
+                    _game.Tick(4);
+                    Assert.Equal(Policy.Mode.Own, Policy.State);
+                    Assert.Null(Policy.Cur);
+                    Assert.Contains(_game.LogSince(mark), l => l.Contains("enforces nothing"));
+                }
+            }
+            finally { Policy.Enforce.Value = true; }
+        }
+
+        [Fact]
+        public void ClientWithAChangedBuildGetsLockedVanillaLimits()
+        {
+            _game.EnterWorld();
+            int mark = _game.LogMark;
+            using (var s = new Session(_game, localHost: false))
+            {
+                var toHost = s.Join();
+                // A build that signs with something else than the number the server sent.
+                toHost.m_rpc.Register<ZPackage>(Policy.RpcName, (rpc, pkg) =>
+                {
+                    string nonce = NonceIn(pkg);
+                    if (nonce != null) Integrity.Answer(rpc, nonce + "0");
+                    else Policy.Handle(rpc, pkg);
+                });
+                _game.Tick(6);
+                string[] log = _game.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("wrong signature - vanilla limits applied"));
+                Assert.Contains(log, l => l.Contains("did not accept this TalmeVik UI build"));
+                Assert.True(Policy.Cur.Locked);
+                Assert.Equal(32, Policy.MaxSlots);
+                for (int i = 0; i < 200 && NoticeTitle() == null; i++) _game.Tick();
+                Assert.Equal(LanlaNia.Core.Loc.SrvLockedTitle, NoticeTitle());
+                _game.Press(KeyCode.Escape);
+            }
+        }
+
+        [Fact]
+        public void SilentClientIsDisconnectedAfterFifteenSecondsWhenKicking()
+        {
+            Integrity.Verify.Value = Integrity.Action.Kick;
+            int mark = _game.LogMark;
+            try
+            {
+                using (var s = new Session(_game, localHost: true))
+                {
+                    var toHost = s.Join();
+                    toHost.m_rpc.Register<ZPackage>(Policy.RpcName, (rpc, pkg) => { });
+                    _game.Tick(4);
+                    Assert.Single(s.Host.GetPeers());
+                    Wait(16f);
+                    Assert.Empty(s.Host.GetPeers());
+                    Assert.Contains(_game.LogSince(mark), l => l.Contains("did not answer the build check in 15 s") && l.Contains("disconnected"));
+                    Assert.Empty(s.Client.GetPeers());
+                }
+            }
+            finally { Integrity.Verify.Value = Integrity.Action.Restrict; }
+        }
     }
 }
