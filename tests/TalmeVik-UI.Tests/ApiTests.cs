@@ -41,8 +41,11 @@ namespace TalmeVikUI.Tests
         {
             _game.EnterWorld();
             Assert.True(Notices.Show(new TalmeVik.API.Notice { Kind = NoticeKind.Log, Raw = "A mod says hello" }));
+            // The game's own unlock message takes the same way.
+            MessageHud.instance.QueueUnlockMsg(null, "New recipe", "Bone club");
             _game.Tick(5);
             Assert.True(Shows("A mod says hello"));
+            Assert.True(Shows("Bone club"));
         }
 
         [Fact]
@@ -51,8 +54,16 @@ namespace TalmeVikUI.Tests
             _game.EnterWorld();
             var rect = new GameObject("mod panel", typeof(RectTransform)).GetComponent<RectTransform>();
             var e = HudElements.Add(Mod, "panel", "Mod panel", rect);
+            var big = e.AddToggle("big", () => "Big", false);
             _game.Tick(2);
             Assert.Contains(LanlaNia.Hud.ExtElements.Targets(), t => t.Name.Contains("Mod panel"));
+            // Its option is a setting of the UI, kept in step both ways.
+            var entry = (BepInEx.Configuration.ConfigEntry<string>)LanlaNia.Core.Prefs.Cfg
+                .Single(kv => kv.Key.Section == "ModLook" && kv.Key.Key.EndsWith(Mod + ".panel.big")).Value;
+            entry.Value = "true";
+            Assert.True(big.Bool);
+            big.Set("false");
+            Assert.Equal("false", entry.Value);
             HudElements.Remove(e);
             _game.Tick(2);
             Assert.DoesNotContain(LanlaNia.Hud.ExtElements.Targets(), t => t.Name.Contains("Mod panel"));
@@ -131,6 +142,58 @@ namespace TalmeVikUI.Tests
                 if (InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
                 _game.Tick(3);
             }
+        }
+
+        [Fact]
+        public void DockedContainerShowsUnderTheModsTitle()
+        {
+            var player = _game.EnterWorld();
+            var chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), player.transform.position + Vector3.forward,
+                Quaternion.identity).GetComponent<Container>();
+            ContainerDocks.Add(Mod, c => c == chest, c => "Mod satchel");
+            try
+            {
+                InventoryGui.instance.Show(chest);
+                _game.Tick(10);
+                Assert.True(Shows("Mod satchel"));
+            }
+            finally
+            {
+                ContainerDocks.RemoveAll(Mod);
+                InventoryGui.instance.Hide();
+                _game.Tick(3);
+                Object.Destroy(chest.gameObject);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void DialogsKeepTheirOwnRules()
+        {
+            _game.EnterWorld();
+            // A choice needs two or three answers; with one the caller keeps its own window.
+            Assert.False(Dialogs.Choice("One", "", null, new ChoiceButton("Only", null)).IsOpen);
+            string cancelled = null;
+            var choice = Dialogs.Choice("Pick", "", () => cancelled = "cancel",
+                new ChoiceButton("A", () => cancelled = "A"), new ChoiceButton("B", () => cancelled = "B"), new ChoiceButton("C", () => cancelled = "C"));
+            _game.Tick(2);
+            Assert.Equal(3, LanlaNia.Hud.PopupView.Buttons);
+            _game.Press(KeyCode.Return);
+            Assert.True(choice.IsOpen);
+            _game.Press(KeyCode.Escape);
+            Assert.Equal("cancel", cancelled);
+            string typed = null;
+            var input = Dialogs.Input("Name", "", v => typed = v, null, 8, v => v.Length >= 3);
+            _game.Tick(3);
+            Input.Type("ab");
+            _game.Tick();
+            _game.Press(KeyCode.Return);
+            Assert.True(input.IsOpen);
+            Input.Type("cdefghijk");
+            _game.Tick();
+            _game.Press(KeyCode.Return);
+            Assert.Equal("abcdefgh", typed);
+            Assert.False(LanlaNia.Hud.PopupView.Open);
         }
     }
 }

@@ -24,18 +24,18 @@ namespace TalmeVikUI.Tests
             readonly ZRoutedRpc _wasRouted = ZRoutedRpc.instance;
             readonly GameFixture _game;
 
-            public Session(GameFixture game, bool localHost)
+            public Session(GameFixture game, bool localHost, string password = "")
             {
                 _game = game;
                 ZNet.instance = null;
-                if (localHost) { Host = Make(true); Client = Make(false); }
-                else { Client = Make(false); Host = Make(true); }
+                if (localHost) { Host = Make(true, password); Client = Make(false, ""); }
+                else { Client = Make(false, ""); Host = Make(true, password); }
                 game.Tick();
             }
 
-            static ZNet Make(bool server)
+            static ZNet Make(bool server, string password)
             {
-                ZNet.SetServer(server, server, "", null);
+                ZNet.SetServer(server, server, password, null);
                 return new GameObject(server ? "test host" : "test client").AddComponent<ZNet>();
             }
 
@@ -209,6 +209,27 @@ namespace TalmeVikUI.Tests
                 }
             }
             finally { Integrity.Verify.Value = Integrity.Action.Restrict; }
+        }
+
+        [Fact]
+        public void ServerPasswordIsAskedInThePopupAndSent()
+        {
+            _game.EnterWorld();
+            using (var s = new Session(_game, localHost: false, password: "secret"))
+            {
+                s.Join();
+                _game.Tick(3);
+                Assert.True(LanlaNia.Hud.PopupView.Typing);
+                Assert.True(LanlaNia.Patches.PasswordPatches.Shown);
+                Assert.Empty(s.Host.GetConnectedPeers());
+                Input.Type("secret");
+                _game.Tick(2);
+                _game.Press(KeyCode.Return);
+                _game.Tick(4);
+                Assert.False(LanlaNia.Patches.PasswordPatches.Shown);
+                Assert.Single(s.Host.GetConnectedPeers());
+                Assert.Equal(ZNet.ConnectionStatus.Connected, ZNet.GetConnectionStatus());
+            }
         }
     }
 }
