@@ -3,6 +3,7 @@
 // stands for the other machine, running the same plug-in.
 using System;
 using System.Linq;
+using BepInEx.Configuration;
 using LanlaNia.Net;
 using TMPro;
 using UnityEngine;
@@ -50,6 +51,12 @@ namespace TalmeVikUI.Tests
                 _game.Tick();
                 ZNet.instance = _was;
                 ZRoutedRpc.instance = _wasRouted;
+                // The notices the session queued are read and put away, none is left for later.
+                for (int i = 0; i < 10; i++)
+                {
+                    Frames.Tick(0.5f);
+                    if (LanlaNia.Hud.NoticeModal.Open) _game.Press(KeyCode.Escape);
+                }
             }
         }
 
@@ -229,6 +236,90 @@ namespace TalmeVikUI.Tests
                 Assert.False(LanlaNia.Patches.PasswordPatches.Shown);
                 Assert.Single(s.Host.GetConnectedPeers());
                 Assert.Equal(ZNet.ConnectionStatus.Connected, ZNet.GetConnectionStatus());
+            }
+        }
+
+        static void Pairs(ZPackage p, params string[] kv)
+        {
+            p.Write(kv.Length / 2);
+            for (int i = 0; i < kv.Length; i++) p.Write(kv[i]);
+        }
+
+        [Fact]
+        public void RulesOffTheWireAreClampedAndClientsCannotPushThem()
+        {
+            int mark = _game.LogMark;
+            using (var s = new Session(_game, localHost: false))
+            {
+                var toHost = s.Join();
+                _game.Tick(4);
+                toHost.m_rpc.Invoke(Policy.RpcName, Policy.Build());
+                // A host of another build: values out of range, a key this build doesn't know,
+                // and the keys it leaves out.
+                var pkg = new ZPackage();
+                pkg.Write(7);
+                pkg.Write("9.9");
+                Pairs(pkg, "slots", "99", "chestrange", "1000", "radar", "7", "recyclerate", "2.5", "future", "1", "wallet", "yes");
+                var fromHost = s.Host.GetPeers()[0].m_rpc;
+                fromHost.Invoke(Policy.RpcName, pkg);
+                _game.Tick(3);
+                string[] log = _game.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("a client tried to push server rules, ignored"));
+                Assert.Contains(log, l => l.Contains("the server runs version 9.9"));
+                Assert.Equal((64, 100f, Policy.RadarMode.On, 1f), (Policy.MaxSlots, Policy.Cur.ChestRange, Policy.Radar, Policy.MaxRecycleRate));
+                Assert.Equal((false, false, true), (Policy.CanWallet, Policy.CanKeySlots, Policy.CanShowAll));
+                // A format it can't read, or a package shorter than its count, leaves the rules in force.
+                pkg = new ZPackage();
+                pkg.Write(0);
+                fromHost.Invoke(Policy.RpcName, pkg);
+                pkg = new ZPackage();
+                pkg.Write(1);
+                pkg.Write("1.2.8");
+                pkg.Write(3);
+                pkg.Write("slots");
+                pkg.Write("40");
+                fromHost.Invoke(Policy.RpcName, pkg);
+                _game.Tick(3);
+                log = _game.LogSince(mark);
+                Assert.Contains(log, l => l.Contains("unknown server rules format 0"));
+                Assert.Contains(log, l => l.Contains("could not read the server rules"));
+                Assert.Equal((Policy.Mode.Server, 64), (Policy.State, Policy.MaxSlots));
+            }
+        }
+
+        static ConfigEntry<T> Server<T>(string key) =>
+            (ConfigEntry<T>)LanlaNia.Plugin.ServerConfig[new ConfigDefinition("Server", key)];
+
+        [Fact]
+        public void BuildCheckTakesListedBuildsAndJudgesAddons()
+        {
+            string other = new string('c', 64);
+            Assert.True(Integrity.Allowed(Integrity.SelfHex.ToUpperInvariant()));
+            Assert.False(Integrity.Allowed(other));
+            var allowed = Server<string>("AllowedBuilds");
+            var denied = Server<string>("DeniedAddons");
+            var addonBuilds = Server<string>("AllowedAddonBuilds");
+            BepInEx.Bootstrap.Chainloader.Register(typeof(DataTests.TestAddon));
+            try
+            {
+                allowed.Value = "abc, " + other.ToUpperInvariant();
+                Assert.True(Integrity.Allowed(other));
+                Assert.False(Integrity.Allowed("abc"));
+                var addon = LanlaNia.Core.Addons.Register("test.addon", "Test Addon");
+                string mine = "test.addon@1.0.0#" + addon.Hash, changed = "test.addon@1.0.0#" + other;
+                Assert.Null(Integrity.AddonProblem(mine));
+                Assert.Null(Integrity.AddonProblem(null));
+                Assert.Contains("runs another build of the add-on test.addon", Integrity.AddonProblem(changed));
+                addonBuilds.Value = other;
+                Assert.Null(Integrity.AddonProblem(changed));
+                denied.Value = "x.y, test.addon";
+                Assert.Contains("does not allow", Integrity.AddonProblem(mine));
+            }
+            finally
+            {
+                allowed.Value = denied.Value = addonBuilds.Value = "";
+                LanlaNia.Core.Addons.All.RemoveAll(x => x.Guid == "test.addon");
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.addon");
             }
         }
     }
