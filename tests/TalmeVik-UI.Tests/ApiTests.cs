@@ -87,6 +87,8 @@ namespace TalmeVikUI.Tests
         public void ThemeLendsTheUiLook()
         {
             Assert.NotNull(Themes.Sprite(ThemePart.Panel));
+            Assert.Equal("LanlaNia Forum.ttf", Themes.Font(ThemeFont.Display).name);
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(BepInEx.Paths.CachePath, "LanlaNia", "Forum.ttf")));
             Assert.True(Themes.TryColor(ThemeColor.Accent, out Color c));
             Assert.Equal(LanlaNia.Core.Palette.Gold, c);
         }
@@ -171,6 +173,10 @@ namespace TalmeVikUI.Tests
         public void DialogsKeepTheirOwnRules()
         {
             _game.EnterWorld();
+            // With the UI's dialogs off, the caller keeps its own window.
+            LanlaNia.Core.Prefs.Dialogs.On.Value = false;
+            Assert.False(Dialogs.Message("Off", "").IsOpen);
+            LanlaNia.Core.Prefs.Dialogs.On.Value = true;
             // A choice needs two or three answers; with one the caller keeps its own window.
             Assert.False(Dialogs.Choice("One", "", null, new ChoiceButton("Only", null)).IsOpen);
             string cancelled = null;

@@ -69,7 +69,16 @@ namespace TalmeVikUI.Tests
                 Assert.Contains("Scale = 1", File.ReadAllText(Path.Combine(dir, "old.1.1.9.bak")));
                 Assert.True(File.Exists(Path.Combine(dir, "old.layout.bak")));
                 Assert.Equal((4, 1), (ConfigMigration.Moved, ConfigMigration.Merged));
-                Assert.True(ConfigMigration.Pending);
+                // The main menu shows what changed, once.
+                _game.EnterWorld();
+                ConfigMigration.ShowPending();
+                Assert.False(ConfigMigration.Pending);
+                for (int i = 0; i < 200 && !LanlaNia.Hud.NoticeModal.Open; i++) _game.Tick();
+                Assert.Equal(Loc.ConfigRebuiltTitle, GameObject.Find("LanlaNia_Notice").transform.Find("root/box/title")
+                    .GetComponent<TMPro.TextMeshProUGUI>().text);
+                _game.Press(KeyCode.Escape);
+                _game.Tick(20);
+                Assert.False(LanlaNia.Hud.NoticeModal.Open);
             }
             finally { ConfigMigration.Reset(); }
         }
@@ -125,6 +134,17 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(("https://thunderstore.io/c/valheim/p/x/", null), (a.Thunderstore, a.Nexus));
                 Assert.Same(a, Addons.Register("test.addon", "Test Addon"));
                 Assert.Empty(a.Options);
+                // Map hovers: the first that gives a mark and a tip wins; one that throws is dropped.
+                var mark2 = new GameObject("mark", typeof(RectTransform)).GetComponent<RectTransform>();
+                Addons.MapHoverFn broken = (Vector2 at, out System.Func<LanlaNia.Components.Tip> tip) => throw new System.Exception("bad");
+                Addons.MapHoverFn good = (Vector2 at, out System.Func<LanlaNia.Components.Tip> tip) => { tip = () => null; return at.x > 0 ? mark2 : null; };
+                Addons.OnMapHover(broken);
+                Addons.OnMapHover(good);
+                Assert.Same(mark2, Addons.MapHover(Vector2.one, out var got));
+                Assert.NotNull(got);
+                Assert.Null(Addons.MapHover(-Vector2.one, out got));
+                Assert.Null(got);
+                Assert.Single(_game.LogSince(mark), l => l.Contains("map hover failed"));
                 Assert.Equal("test.addon@1.0.0#" + a.Hash, Addons.Report());
             }
             finally

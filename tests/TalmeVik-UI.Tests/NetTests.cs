@@ -104,7 +104,9 @@ namespace TalmeVikUI.Tests
                 for (int i = 0; i < 200 && NoticeTitle() == null; i++) _game.Tick();
                 Assert.Equal(LanlaNia.Core.Loc.SrvRulesTitle, NoticeTitle());
                 _game.Press(KeyCode.Escape);
-                _game.Tick(30);
+                // Once per server: rules the host pushes later bring no second notice.
+                s.Host.GetPeers()[0].m_rpc.Invoke(Policy.RpcName, Policy.Build());
+                for (int i = 0; i < 6; i++) Frames.Tick(0.5f);
                 Assert.Null(NoticeTitle());
             }
             Assert.Equal("", _game.Errors.ToString());
