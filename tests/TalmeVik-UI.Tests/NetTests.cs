@@ -324,5 +324,42 @@ namespace TalmeVikUI.Tests
                 BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.addon");
             }
         }
+
+        static void Compat(ref string __result) { }
+
+        [Fact]
+        public void AnotherModPatchingTheUiFailsTheCheckWhereNotAllowed()
+        {
+            var other = new HarmonyLib.Harmony("other.mod.compat");
+            other.Patch(HarmonyLib.AccessTools.Method(typeof(LanlaNia.Core.Loc), "Dist"),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(NetTests), nameof(Compat)));
+            var foreign = Server<bool>("AllowForeignPatches");
+            int mark = _game.LogMark;
+            try
+            {
+                Assert.Equal("other.mod.compat", Integrity.Foreign());
+                using (var s = new Session(_game, localHost: true))
+                {
+                    s.Join();
+                    _game.Tick(4);
+                }
+                Assert.Contains(_game.LogSince(mark), l => l.Contains("has other mods patching TalmeVik UI: other.mod.compat"));
+                Assert.Contains(_game.LogSince(mark), l => l.Contains("passed the build check"));
+                foreign.Value = false;
+                mark = _game.LogMark;
+                using (var s = new Session(_game, localHost: true))
+                {
+                    s.Join();
+                    _game.Tick(4);
+                }
+                Assert.Contains(_game.LogSince(mark), l => l.Contains("has other mods patching TalmeVik UI: other.mod.compat - vanilla limits applied"));
+            }
+            finally
+            {
+                foreign.Value = true;
+                other.UnpatchAll("other.mod.compat");
+            }
+            Assert.Equal("", Integrity.Foreign());
+        }
     }
 }
