@@ -126,6 +126,9 @@ namespace TalmeVikUI.Tests
             Assert.Contains(_game.LogSince(mark), l => l.Contains("registration for \"" + Addons.RadarGuid + "\"") && l.Contains("ignored"));
             // Loaded as a plug-in of its own, this assembly registers its own id.
             BepInEx.Bootstrap.Chainloader.Register(typeof(TestAddon));
+            // Its map hover answers only while it is loaded: the UI keeps hovers for the session.
+            bool live = true;
+            var spot = new GameObject("mark", typeof(RectTransform)).GetComponent<RectTransform>();
             try
             {
                 var a = Addons.Register("test.addon", "Test Addon", () => "desc", "https://thunderstore.io/c/valheim/p/x/", "https://example.com/x");
@@ -135,12 +138,15 @@ namespace TalmeVikUI.Tests
                 Assert.Same(a, Addons.Register("test.addon", "Test Addon"));
                 Assert.Empty(a.Options);
                 // Map hovers: the first that gives a mark and a tip wins; one that throws is dropped.
-                var mark2 = new GameObject("mark", typeof(RectTransform)).GetComponent<RectTransform>();
                 Addons.MapHoverFn broken = (Vector2 at, out System.Func<LanlaNia.Components.Tip> tip) => throw new System.Exception("bad");
-                Addons.MapHoverFn good = (Vector2 at, out System.Func<LanlaNia.Components.Tip> tip) => { tip = () => null; return at.x > 0 ? mark2 : null; };
+                Addons.MapHoverFn good = (Vector2 at, out System.Func<LanlaNia.Components.Tip> tip) =>
+                {
+                    tip = live ? () => null : null;
+                    return live && at.x > 0 ? spot : null;
+                };
                 Addons.OnMapHover(broken);
                 Addons.OnMapHover(good);
-                Assert.Same(mark2, Addons.MapHover(Vector2.one, out var got));
+                Assert.Same(spot, Addons.MapHover(Vector2.one, out var got));
                 Assert.NotNull(got);
                 Assert.Null(Addons.MapHover(-Vector2.one, out got));
                 Assert.Null(got);
@@ -149,6 +155,8 @@ namespace TalmeVikUI.Tests
             }
             finally
             {
+                live = false;
+                Object.Destroy(spot.gameObject);
                 Addons.All.RemoveAll(x => x.Guid == "test.addon");
                 BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.addon");
             }
