@@ -94,9 +94,12 @@ namespace TalmeVikUI.Tests
             {
                 Loc.Load(dir);
                 Assert.Equal("Deutsch", Loc.Find("de").Name);
+                Assert.Equal("Wood", Loc.Item("$item_wood"));
                 Localization.instance.SetLanguage("German");
                 _game.Tick();
                 Assert.Equal("Verstanden", Loc.NoticeOk);
+                // Names cached in the old language go with it.
+                Assert.Equal("Holz", Loc.Item("$item_wood"));
                 Assert.Equal("Cancel", Loc.Cancel);
                 Loc.Setting.Value = "en";
                 Assert.Equal("NoticeOk", Loc.NoticeOk);
