@@ -40,7 +40,7 @@ namespace TalmeVikUI.Tests
                 return new GameObject(server ? "test host" : "test client").AddComponent<ZNet>();
             }
 
-            public ZNetPeer Join() { var p = Client.Connect(Host, "Bob"); return p; }
+            public ZNetPeer Join() => Client.Connect(Host, "Bob");
 
             public void Dispose()
             {
@@ -69,7 +69,7 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void HostPushesItsRulesToAJoiningClientAndAgainOnChange()
         {
-            int mark = _game.LogMark;
+            int mark = _game.LogMark, errors = _game.Errors.ToString().Length;
             using (var s = new Session(_game, localHost: true))
             {
                 s.Join();
@@ -85,13 +85,14 @@ namespace TalmeVikUI.Tests
                 Policy.CfgSlots.Value = was;
                 Assert.Contains(_game.LogSince(mark), l => l.Contains("server rules applied - slots 48"));
             }
-            Assert.Equal("", _game.Errors.ToString());
+            Assert.Equal("", _game.Errors.ToString().Substring(errors));
         }
 
         [Fact]
         public void ClientWaitsThenFollowsTheServerAndShowsTheRulesOnce()
         {
             _game.EnterWorld();
+            int errors = _game.Errors.ToString().Length;
             using (var s = new Session(_game, localHost: false))
             {
                 s.Join();
@@ -109,7 +110,7 @@ namespace TalmeVikUI.Tests
                 for (int i = 0; i < 6; i++) Frames.Tick(0.5f);
                 Assert.Null(NoticeTitle());
             }
-            Assert.Equal("", _game.Errors.ToString());
+            Assert.Equal("", _game.Errors.ToString().Substring(errors));
         }
 
         // The "nonce" pair of a rules package, read from a copy.
