@@ -31,7 +31,10 @@ public sealed class NoticeModal : MonoBehaviour
     bool _open;
     float _anim;
 
-    public static bool Open => _instance && _instance._open;
+    // Also true for the rest of the frame the notice closed in, so the key that closed it does not
+    // reach the game as well.
+    public static bool Open => _instance && (_instance._open || _instance._closedFrame == Time.frameCount);
+    int _closedFrame = -1;
 
     public static void Show(string title, string body)
     {
@@ -192,7 +195,7 @@ public sealed class NoticeModal : MonoBehaviour
         _group.alpha = 0;
     }
 
-    void Close() { _open = false; }
+    void Close() { _open = false; _closedFrame = Time.frameCount; }
 
     float _k = -1f;
     PadScope _pad;

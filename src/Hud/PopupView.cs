@@ -30,7 +30,10 @@ namespace LanlaNia.Hud
         /// <summary>Input dialogs that asked for a password box.</summary>
         private static readonly HashSet<Dialog> Masked = new HashSet<Dialog>();
 
-        public static bool Open => Stack.Count > 0;
+        /// <summary>Also true for the rest of the frame a dialog closed in, so the key that closed
+        /// it does not reach the game as well.</summary>
+        public static bool Open => Stack.Count > 0 || _closedFrame == Time.frameCount;
+        private static int _closedFrame = -1;
         /// <summary>An input dialog is showing.</summary>
         public static bool Typing => _i != null && _i._cur != null && _i._cur.Kind == DialogKind.Input;
         public static int Buttons => _i != null && _i._cur is ChoiceDialog ch ? ch.Buttons.Count : 0;
@@ -63,6 +66,7 @@ namespace LanlaNia.Hud
             Stack.Remove(d);
             // Also drops the password flag, so the set never keeps dialogs that have been closed.
             Masked.Remove(d);
+            _closedFrame = Time.frameCount;
         }
 
         /// <summary>

@@ -436,6 +436,14 @@ namespace TalmeVikUI.Tests
             Assert.False(HarmonyLib.Traverse.Create(menu).Field("m_currentPlayersInstance").GetValue<GameObject>());
             Assert.True(menu.m_root.gameObject.activeSelf);
 
+            // A mod's question or notice answered with Esc takes that Esc for itself, before and
+            // after the world is left and entered again.
+            Screens.Click(col.Find("continue"));
+            _game.Tick(20);
+            AnswerWithEscape();
+            _game.Press(KeyCode.Escape);
+            _game.Tick(30);
+
             // Log out asks first; no goes back, yes leaves the world for the main menu.
             Screens.Click(col.Find("logout"));
             _game.Tick(20);
@@ -456,6 +464,25 @@ namespace TalmeVikUI.Tests
             Player again = _game.EnterWorld();
             Assert.Equal(player.GetPlayerName(), again.GetPlayerName());
             Assert.Equal(player.GetInventory().NrOfItems(), again.GetInventory().NrOfItems());
+            AnswerWithEscape();
+        }
+
+        void AnswerWithEscape()
+        {
+            TalmeVik.API.ConfirmDialog ask = TalmeVik.API.Dialogs.Confirm("Leave the raft?", "", null);
+            _game.Tick(3);
+            Assert.True(ask.IsOpen);
+            _game.Press(KeyCode.Escape);
+            _game.Tick(3);
+            Assert.False(ask.IsOpen);
+            Assert.False(global::Menu.IsVisible());
+            LanlaNia.Hud.NoticeModal.Show("Rules of the road", "Be kind.");
+            _game.Tick(120);
+            Assert.True(LanlaNia.Hud.NoticeModal.Open);
+            _game.Press(KeyCode.Escape);
+            _game.Tick(3);
+            Assert.False(LanlaNia.Hud.NoticeModal.Open);
+            Assert.False(global::Menu.IsVisible());
         }
 
         // Opens the settings from the pause menu's column, as the player does.
@@ -531,6 +558,7 @@ namespace TalmeVikUI.Tests
             {
                 GuiScaler.SetScale(1f);
                 if (global::Menu.instance.m_root.gameObject.activeSelf) global::Menu.instance.OnClose();
+                _game.Tick(5);
             }
         }
 
