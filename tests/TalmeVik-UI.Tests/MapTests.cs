@@ -37,6 +37,7 @@ namespace TalmeVikUI.Tests
 
         public void Dispose()
         {
+            if (Minimap.instance != _mm) return;
             if (_mm.m_mode == Minimap.MapMode.Large) Close();
             foreach (Minimap.PinData pin in Pins().Except(_before).ToList()) _mm.RemovePin(pin);
             _game.Tick(2);
@@ -256,17 +257,25 @@ namespace TalmeVikUI.Tests
             rock.transform.position = _player.transform.position + new Vector3(12f, 0f, 6f);
             rock.AddComponent<ZNetView>();
             rock.AddComponent<MineRock5>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("CopperOre") });
+            GameObject crypt = new GameObject("Crypt2");
+            crypt.SetActive(false);
+            crypt.transform.position = _player.transform.position + new Vector3(-30f, 0f, 10f);
+            crypt.AddComponent<Location>().m_hasInterior = true;
+            crypt.SetActive(true);
             try
             {
                 _game.Tick(120);
+                Minimap.PinData entrance = Pins().Single(p => p.m_type == MapPins.Dungeon);
+                Assert.Equal(crypt.transform.position, entrance.m_pos);
                 string ore = LanlaNia.Core.Loc.Item("$item_copperore");
                 Minimap.PinData pin = Pins().Single(p => p.m_type == MapPins.Ore);
                 Assert.Equal(ore + " 100%", pin.m_name);
                 Assert.Contains("|" + ore + "|0|", _player.m_customData["TalmeVik.Ores"]);
 
-                // The find is pinged at the vein with the ore's name on the marker.
+                // Each find is pinged with its name on the marker; the entrance, found last, holds it.
                 Chat.WorldTextInstance ping = Chat.instance.WorldTexts.Single(w => w.m_type == Talker.Type.Ping);
-                Assert.Contains(ping.m_gui.GetComponent<LanlaNia.Hud.PingMarker>().GetComponentsInChildren<TMP_Text>(), t => t.text.StartsWith("<b>" + ore + "</b>"));
+                Assert.Equal(0f, Utils.DistanceXZ(entrance.m_pos, ping.m_position), 3);
+                Assert.Contains(ping.m_gui.GetComponent<LanlaNia.Hud.PingMarker>().GetComponentsInChildren<TMP_Text>(), t => t.text.StartsWith("<b>" + entrance.m_name + "</b>"));
 
                 // A click on its map pin forgets the vein for good.
                 MapView view = Open();
@@ -281,6 +290,7 @@ namespace TalmeVikUI.Tests
             {
                 Plugin.OreDetect.Value = false;
                 ZNetScene.instance.Destroy(rock);
+                Object.Destroy(crypt);
                 _player.m_customData.Remove("TalmeVik.Ores");
                 _player.m_customData.Remove("TalmeVik.Ores.World");
             }
@@ -305,6 +315,33 @@ namespace TalmeVikUI.Tests
                 Assert.DoesNotContain(ping, Chat.instance.WorldTexts);
             }
             finally { Plugin.PingTime.Value = 5f; }
+        }
+
+        [Fact]
+        public void CustomPinLooksComeBackWithTheCharacterAndBadEntriesAreSkipped()
+        {
+            // Icon 2 with colour 5 and the compass mark (flags 21), a broken entry, an icon out of
+            // range whose flags still count (hidden from the compass, flags 2).
+            _player.m_customData[MapPins.Key] = "100:-200:2:21;oops;7:8;300:400:9:2";
+            Game.instance.Logout();
+            _game.Tick(3);
+            Player again = _game.EnterWorld();
+            try
+            {
+                Assert.Equal(2, MapPins.CustomOf(new Vector3(100f, 0f, -200f)));
+                Assert.Equal(5, MapPins.ColorOf(new Vector3(100.3f, 0f, -199.8f)));
+                Assert.True(MapPins.IsMarked(new Vector3(100f, 0f, -200f)));
+                Assert.Equal(0, MapPins.CustomOf(new Vector3(300f, 0f, 400f)));
+                Assert.True(MapPins.IsHidden(new Vector3(300f, 0f, 400f)));
+                // The next change writes the set back without the broken entries.
+                MapPins.SetColor(again, new Vector3(100f, 0f, -200f), 0);
+                Assert.Equal("100:-200:2:1;300:400:0:2", again.m_customData[MapPins.Key]);
+            }
+            finally
+            {
+                again.m_customData.Remove(MapPins.Key);
+                MapPins.Load(again);
+            }
         }
     }
 }

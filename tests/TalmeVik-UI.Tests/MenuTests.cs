@@ -641,5 +641,40 @@ namespace TalmeVikUI.Tests
                 player.SetHair(hair);
             }
         }
+
+        [Fact]
+        public void PauseMenuMirrorsTheButtonsOtherModsPutOnIt()
+        {
+            _game.EnterWorld();
+            global::Menu menu = global::Menu.instance;
+            Button Extra(string label, bool on)
+            {
+                Button b = Object.Instantiate(menu.m_saveButton, menu.m_menuDialog);
+                b.name = label;
+                b.GetComponentInChildren<TMP_Text>(true).text = label;
+                b.interactable = on;
+                return b;
+            }
+            Button runes = Extra("Rune log", true), dead = Extra("Broken", false);
+            int clicked = 0;
+            runes.onClick.AddListener(() => clicked++);
+            try
+            {
+                _game.Press(KeyCode.Escape);
+                _game.Tick(30);
+                Transform col = menu.transform.Find("LanlaNia_Menu/pause/col");
+                Assert.Equal("Rune log", Screens.Text(col.Find("ext0")));
+                Assert.False(col.Find("ext1").gameObject.activeSelf);
+                Screens.Click(col.Find("ext0"));
+                Assert.Equal(1, clicked);
+            }
+            finally
+            {
+                Object.Destroy(runes.gameObject);
+                Object.Destroy(dead.gameObject);
+                if (menu.m_root.gameObject.activeSelf) menu.OnClose();
+                _game.Tick(5);
+            }
+        }
     }
 }
