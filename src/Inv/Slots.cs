@@ -469,7 +469,8 @@ public static class Slots {
         var inv = player.GetInventory(); int hOld = inv.GetHeight();
         int cap_old = _capOld, extra = 5;
         if (!_established) {
-            cap_old = player.m_customData.TryGetValue(SlotsKey, out var s) && int.TryParse(s, out int v) ? v : Cap;
+            // With no saved cap, a drawn grid's own main rows are the old layout.
+            cap_old = player.m_customData.TryGetValue(SlotsKey, out var s) && int.TryParse(s, out int v) ? v : Ready(inv) ? (hOld - 5 - Tail) * Width : Cap;
             extra = player.m_customData.TryGetValue(ExtraKey, out var s2) && int.TryParse(s2, out int v2) ? v2
                 : player.m_customData.ContainsKey(SlotsKey) ? OldExtra : 5;    // keys from the version with the smaller extra rows
             // Example: a saved cap of 30 with 5 extra rows and Tail 0 gives 4 + 5 = 9 as the old
