@@ -52,7 +52,7 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void ChestKeysPutAllAndTakeAllAndTheHammerSealsTheChestForCrafting()
+        public void ChestKeysPutAllPastALockedCellAndTakeAllAndTheHammerSealsTheChest()
         {
             var chest = Place();
             var cells = Inv.GetAllItems().ToDictionary(i => i, i => i.m_gridPos);
@@ -61,14 +61,19 @@ namespace TalmeVikUI.Tests
             Bind(Plugin.ChestKeys[2], KeyCode.F10);
             try
             {
+                var zdo = chest.GetComponent<ZNetView>().GetZDO();
+                Lock(Gui.ContainerGrid, new Vector2i(0, 0));
+                Assert.Equal("0.0", zdo.GetString(Slots.LockKey));
                 _g.Press(KeyCode.F9);
+                Assert.Null(chest.GetInventory().GetItemAt(0, 0));       // a locked chest cell takes nothing
                 // the main rows below the hotbar went; the hotbar and the reserved rows stay
                 Assert.All(cells.Keys, i => Assert.Equal(cells[i].y == 0 || cells[i].y >= Slots.MainRows(Inv), Inv.ContainsItem(i)));
                 Assert.Equal(cells.Keys.Count(i => !Inv.ContainsItem(i)), chest.GetInventory().NrOfItems());
                 _g.Press(KeyCode.F10);
                 Assert.Equal(0, chest.GetInventory().NrOfItems());
                 Assert.Equal(cells.Count, Inv.NrOfItems());
-                var zdo = chest.GetComponent<ZNetView>().GetZDO();
+                Lock(Gui.ContainerGrid, new Vector2i(0, 0));
+                Assert.Equal("", zdo.GetString(Slots.LockKey));
                 ClickNamed(LanlaNia.Patches.InventoryGuiPatches.Chest.Panel, "craft");
                 Assert.True(LanlaNia.Core.Stock.Blocked(chest));
                 Assert.Equal("1", zdo.GetString("talmevik.nocraft"));
@@ -94,6 +99,7 @@ namespace TalmeVikUI.Tests
             var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
             int n = wood.m_stack;
             Bind(Plugin.StackKeys[0], KeyCode.F6);
+            Open();                                                   // the stack keys work with the bag open too
             try
             {
                 _g.Press(KeyCode.F6);
@@ -104,6 +110,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Unbind(Plugin.StackKeys[0]);
+                Close();
                 Inv.AddItem("Wood", n, 1, 0, 0L, "").m_gridPos = new Vector2i(0, 1);
                 Remove(near); Remove(far);
             }

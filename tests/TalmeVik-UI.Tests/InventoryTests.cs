@@ -67,7 +67,7 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void QuickAndActionKeysUseTheirCellsAndTheActionKeyHidesTheHotbarDigit()
+        public void QuickActionAndToggleKeysUseTheirCellsAndTheActionKeyHidesTheHotbarDigit()
         {
             var honey = Add("Honey", 5);
             Put(honey, 0, Slots.QuickRow(Inv));
@@ -86,6 +86,15 @@ namespace TalmeVikUI.Tests
             Put(hammer, home.x, home.y);
             Inv.RemoveItem(honey);
             Foods().Clear();
+            LanlaNia.Plugin.ToggleQuickSlots.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F11);
+            try
+            {
+                _g.Press(KeyCode.F11);
+                Assert.False(LanlaNia.Plugin.HudQuickSlots.Value);
+                _g.Press(KeyCode.F11);
+                Assert.True(LanlaNia.Plugin.HudQuickSlots.Value);
+            }
+            finally { LanlaNia.Plugin.ToggleQuickSlots.Value = BepInEx.Configuration.KeyboardShortcut.Empty; }
         }
 
         [Fact]
@@ -362,6 +371,69 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        [Fact]
+        public void ReservedCellsRefuseWhatDoesNotFitAndTheDragStays()
+        {
+            Open();
+            var axe = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axe_stone");
+            Vector2i home = axe.m_gridPos;
+            Click(Gui.m_playerGrid, home);
+            Click(Gui.m_playerGrid, new Vector2i(0, Slots.QuickRow(Inv)));            // food only
+            Click(Gui.m_playerGrid, new Vector2i(Slots.Chest, Slots.EqRow(Inv)));      // the chest piece's cell
+            Assert.Equal(home, axe.m_gridPos);
+            Assert.NotNull(Dragged());
+            Click(Gui.m_playerGrid, new Vector2i(1, Slots.ActionRow(Inv)));           // anything but coins
+            Assert.Equal(new Vector2i(1, Slots.ActionRow(Inv)), axe.m_gridPos);
+            Assert.Null(Dragged());
+            Click(Gui.m_playerGrid, axe.m_gridPos);
+            Click(Gui.m_playerGrid, home);
+            Assert.Equal(home, axe.m_gridPos);
+            Close();
+        }
+
+        [Fact]
+        public void PuttingOnAPieceFromTheBagSendsTheWornOneToItsOldCell()
+        {
+            var worn = Wear("$item_chest_leather");
+            var other = Own(Inv, "ArmorLeatherChest", 1, 5, 2);
+            _p.UseItem(null, other, true);
+            _g.Tick(70);
+            Assert.True(other.m_equipped);
+            Assert.Equal(new Vector2i(Slots.Chest, Slots.EqRow(Inv)), other.m_gridPos);
+            Assert.False(worn.m_equipped);
+            Assert.Equal(new Vector2i(5, 2), worn.m_gridPos);
+            _p.UnequipItem(other);
+            Inv.RemoveItem(other);
+        }
+
+        [Fact]
+        public void FewerQuickSlotsOrNoWalletMoveTheirItemsOutAndTheWalletTakesCoinsBack()
+        {
+            var honey = Own(Inv, "Honey", 3, 2, Slots.QuickRow(Inv));
+            var coins = Slots.WalletItem(Inv);
+            Vector2i wallet = coins.m_gridPos;
+            try
+            {
+                LanlaNia.Plugin.QuickSlotCount.Value = 2;
+                _g.Tick(2);
+                Assert.Equal(new Vector2i(0, Slots.QuickRow(Inv)), honey.m_gridPos);   // into a quick cell left
+                LanlaNia.Plugin.Wallet.Value = false;
+                _g.Tick(2);
+                Assert.True(coins.m_gridPos.y < Slots.MainRows(Inv));
+                coins.m_gridPos = new Vector2i(6, 3);
+                LanlaNia.Plugin.Wallet.Value = true;
+                _g.Tick(2);
+                Assert.Equal(wallet, Slots.WalletItem(Inv).m_gridPos);
+            }
+            finally
+            {
+                LanlaNia.Plugin.QuickSlotCount.Value = 3;
+                LanlaNia.Plugin.Wallet.Value = true;
+                _g.Tick(2);
+                Inv.RemoveItem(honey);
+            }
+        }
+
         // ---- helpers ----
         void Open() { if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(2); Assert.True(InventoryGui.IsVisible()); }
         void Close() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(3); }
@@ -386,6 +458,9 @@ namespace TalmeVikUI.Tests
 
         SEMan Seman() => HarmonyLib.Traverse.Create(_p).Field<SEMan>("m_seman").Value;
         System.Collections.IList Foods() => HarmonyLib.Traverse.Create(_p).Field("m_foods").GetValue<System.Collections.IList>();
+
+        static ItemDrop.ItemData Dragged() =>
+            HarmonyLib.Traverse.Create(Gui).Field<GameObject>("m_dragGo").Value ? HarmonyLib.Traverse.Create(Gui).Field<ItemDrop.ItemData>("m_dragItem").Value : null;
 
         // The named item worn from its own cell, as a right click in the bag does.
         ItemDrop.ItemData Wear(string name)
