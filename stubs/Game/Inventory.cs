@@ -366,24 +366,16 @@ public class Inventory
         return true;
     }
 
-    // Moves amount of the item to the cell x,y: into an empty cell, or onto the same kind there.
+    // Moves amount of the item to the cell x,y: into an empty cell, or onto the same kind there. The
+    // cell takes it through AddItem(item, amount, x, y), as a copy; the source gives up the amount.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
         amount = Mathf.Min(amount, item.m_stack);
         ItemDrop.ItemData at = GetItemAt(x, y);
         if (at == item) return true;
-        if (at == null && amount == item.m_stack)
-        {
-            // The whole stack moves as it is.
-            if (fromInventory != this) { fromInventory.m_inventory.Remove(item); m_inventory.Add(item); }
-            item.m_gridPos = new Vector2i(x, y);
-        }
-        else
-        {
-            if (!AddItem(item, amount, x, y)) return false;
-            fromInventory.RemoveItem(item, amount);
-        }
+        if (!AddItem(item, amount, x, y)) return false;
+        fromInventory.RemoveItem(item, amount);
         fromInventory.Changed(false, false);
         Changed(false, false);
         return true;
