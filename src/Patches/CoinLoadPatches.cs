@@ -14,9 +14,11 @@ namespace LanlaNia.Patches
         static readonly List<int> Stacks = new(4);
         static int _depth;
 
+        // Both overloads: a second [HarmonyPatch] on one method is merged into the first, not added.
+        static IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
+            AccessTools.GetDeclaredMethods(typeof(Inventory)).FindAll(m => m.Name == nameof(Inventory.Load));
+
         [HarmonyPrefix]
-        [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load), typeof(ZPackage))]
-        [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load), typeof(ZPackage), typeof(bool))]
         static void LoadPre()
         {
             // A counter rather than a flag, so nested loads keep the recording on until the
@@ -27,8 +29,6 @@ namespace LanlaNia.Patches
         }
 
         [HarmonyFinalizer]
-        [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load), typeof(ZPackage))]
-        [HarmonyPatch(typeof(Inventory), nameof(Inventory.Load), typeof(ZPackage), typeof(bool))]
         static void LoadPost(Inventory __instance)
         {
             // Runs even when Load throws, so the counter always returns to balance.
