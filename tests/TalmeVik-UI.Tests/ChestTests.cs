@@ -175,6 +175,23 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        [Fact]
+        public void AChestFillsFromTheTopAndKeepsACoinPileAboveTheStackCapThroughALoad()
+        {
+            var chest = Place();
+            try
+            {
+                var inv = chest.GetInventory();
+                Assert.Equal(new Vector2i(0, 0), inv.AddItem("Wood", 5, 1, 0, 0L, "").m_gridPos);
+                Own(inv, "Coins", 1500, 4, 1);
+                var pkg = new ZPackage();
+                inv.Save(pkg);
+                inv.Load(new ZPackage(pkg.GetArray()));
+                Assert.Equal(1500, inv.GetItemAt(4, 1).m_stack);
+            }
+            finally { Remove(chest); }
+        }
+
         // ---- helpers ----
         // A ctrl-held press and release on the item's cell, as the player marks it.
         void Mark(ItemDrop.ItemData it)

@@ -382,12 +382,14 @@ namespace TalmeVikUI.Tests
             Click(Gui.m_playerGrid, new Vector2i(Slots.Chest, Slots.EqRow(Inv)));      // the chest piece's cell
             Assert.Equal(home, axe.m_gridPos);
             Assert.NotNull(Dragged());
-            Click(Gui.m_playerGrid, new Vector2i(1, Slots.ActionRow(Inv)));           // anything but coins
-            Assert.Equal(new Vector2i(1, Slots.ActionRow(Inv)), axe.m_gridPos);
+            var action = new Vector2i(1, Slots.ActionRow(Inv));
+            Click(Gui.m_playerGrid, action);                                          // anything but coins
+            Assert.Equal("$item_axe_stone", Inv.GetItemAt(action.x, action.y).m_shared.m_name);
+            Assert.Null(Inv.GetItemAt(home.x, home.y));
             Assert.Null(Dragged());
-            Click(Gui.m_playerGrid, axe.m_gridPos);
+            Click(Gui.m_playerGrid, action);
             Click(Gui.m_playerGrid, home);
-            Assert.Equal(home, axe.m_gridPos);
+            Assert.Equal("$item_axe_stone", Inv.GetItemAt(home.x, home.y).m_shared.m_name);
             Close();
         }
 
@@ -432,6 +434,29 @@ namespace TalmeVikUI.Tests
                 _g.Tick(2);
                 Inv.RemoveItem(honey);
             }
+        }
+
+        [Fact]
+        public void APartialLastRowHasDeadCellsThatNothingEnters()
+        {
+            Open();
+            try
+            {
+                LanlaNia.Core.Prefs.Slots.Value = 36;
+                _g.Tick(30);
+                Assert.Equal(5 + 5, Inv.GetHeight());
+                Assert.True(Slots.Dead(Inv, 4, 4) && !Slots.Dead(Inv, 3, 4));
+                int free = Slots.FreeMain(Inv);
+                Assert.Equal(36 - Inv.GetAllItems().Count(i => i.m_gridPos.y < 5), free);
+                var axe = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axe_stone");
+                Vector2i home = axe.m_gridPos;
+                Click(Gui.m_playerGrid, home);
+                Click(Gui.m_playerGrid, new Vector2i(6, 4));
+                Assert.Equal(home, axe.m_gridPos);
+                Click(Gui.m_playerGrid, home);
+                Assert.False(Inv.AddItem(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone(), 1, 5, 4));
+            }
+            finally { LanlaNia.Core.Prefs.Slots.Value = 32; _g.Tick(30); Close(); }
         }
 
         // ---- helpers ----
