@@ -156,7 +156,7 @@ namespace TalmeVikUI.Tests
             Open(chest);
             try
             {
-                Mark(wood); Mark(stone);
+                Mark(_g, wood); Mark(_g, stone);
                 Assert.Equal(2, Selection.Count);
                 Click(Gui.m_playerGrid, w);                           // picks the group up
                 Assert.True(Selection.Group);
@@ -192,19 +192,26 @@ namespace TalmeVikUI.Tests
             finally { Remove(chest); }
         }
 
-        // ---- helpers ----
-        // A ctrl-held press and release on the item's cell, as the player marks it.
-        void Mark(ItemDrop.ItemData it)
+        [Fact]
+        public void ACtrlClickLetGoAtOnceStillMovesTheItemIntoTheChest()
         {
-            Input.Press(KeyCode.LeftControl);
-            Input.Press(KeyCode.Mouse0);
-            Click(Gui.m_playerGrid, it.m_gridPos);
-            _g.Tick(20);
-            Input.Release(KeyCode.Mouse0);
-            Input.Release(KeyCode.LeftControl);
-            _g.Tick(2);
+            var chest = Place();
+            var shield = Own(Inv, "ShieldWood", 1, 6, 2);
+            Open(chest);
+            try
+            {
+                Input.Press(KeyCode.LeftControl);
+                Click(Gui.m_playerGrid, shield.m_gridPos);
+                Input.Release(KeyCode.LeftControl);
+                _g.Tick(2);
+                Assert.False(Inv.ContainsItem(shield));
+                Assert.Equal(1, chest.GetInventory().CountItems("$item_shield_wood"));
+                Assert.Equal(0, Selection.Count);
+            }
+            finally { Close(); Inv.RemoveItem(shield); Remove(chest); }
         }
 
+        // ---- helpers ----
         Container Place(float dist = 1.5f)
         {
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _p.transform.position + new Vector3(dist, 0f, 0f), Quaternion.identity);

@@ -115,6 +115,7 @@ namespace TalmeVikUI.Tests
             Assert.True(Seman().HaveStatusEffect(se.NameHash()));
             _p.UnequipItem(belt);                                    // the game recounts worn effects
             Assert.True(Seman().HaveStatusEffect(se.NameHash()));
+            Assert.True(belt.m_gridPos.y < Slots.MainRows(Inv));    // taken off, it leaves the worn cell
             _p.UseItem(null, wisp2, true);
             Assert.True(wisp2.m_equipped && bone.m_equipped);
             Assert.False(wisp.m_equipped);
@@ -459,6 +460,56 @@ namespace TalmeVikUI.Tests
             finally { LanlaNia.Core.Prefs.Slots.Value = 32; _g.Tick(30); Close(); }
         }
 
+        [Fact]
+        public void AMarkedGroupIsTrashedWithOneConfirm()
+        {
+            Open();
+            var a = Add("ShieldWood");
+            var b = Add("AxeStone");
+            Mark(_g, a); Mark(_g, b);
+            Assert.Equal(2, Selection.Count);
+            Hover(Gui.m_playerGrid, a.m_gridPos);
+            _g.Press(KeyCode.Delete);
+            _g.Tick(20);
+            Assert.True(Inv.ContainsItem(a) && Inv.ContainsItem(b));
+            ClickNamed(Gui.transform, "del");
+            Assert.False(Inv.ContainsItem(a) || Inv.ContainsItem(b));
+            Close();
+        }
+
+        [Fact]
+        public void PickupsGoUnderTheHotbarOrFromTheTopAsSetAndWeaponsToTheTop()
+        {
+            var coal = Add("Coal");
+            Assert.Equal(1, coal.m_gridPos.y);
+            var shield = Add("ShieldWood");
+            Assert.Equal(0, shield.m_gridPos.y);
+            Inv.RemoveItem(coal);
+            LanlaNia.Plugin.PickupOrder.Value = LanlaNia.Plugin.PickupMode.TopDown;
+            try { coal = Add("Coal"); Assert.Equal(0, coal.m_gridPos.y); }
+            finally { LanlaNia.Plugin.PickupOrder.Value = LanlaNia.Plugin.PickupMode.UnderHotbar; }
+            Inv.RemoveItem(coal); Inv.RemoveItem(shield);
+        }
+
+        [Fact]
+        public void GearMarkedWornAtDeathIsPutOnOnceItCanBe()
+        {
+            var chest = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_chest_leather");
+            chest.m_durability = 0f;
+            chest.m_customData["talmevik.eq"] = "1";
+            try
+            {
+                _g.Tick(6 * 60);                                    // found by the scan, but it cannot go on
+                Assert.False(chest.m_equipped);
+                chest.m_durability = chest.GetMaxDurability();
+                _g.Tick(40);
+                Assert.True(chest.m_equipped && _p.IsItemEquiped(chest));
+                Assert.False(chest.m_customData.ContainsKey("talmevik.eq"));
+            }
+            finally { chest.m_durability = chest.GetMaxDurability(); chest.m_customData.Remove("talmevik.eq"); }
+            Unwear(chest);
+        }
+
         // ---- helpers ----
         void Open() { if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(2); Assert.True(InventoryGui.IsVisible()); }
         void Close() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(3); }
@@ -483,6 +534,18 @@ namespace TalmeVikUI.Tests
 
         SEMan Seman() => HarmonyLib.Traverse.Create(_p).Field<SEMan>("m_seman").Value;
         System.Collections.IList Foods() => HarmonyLib.Traverse.Create(_p).Field("m_foods").GetValue<System.Collections.IList>();
+
+        // A ctrl-held press and release on the item's cell, as the player marks it.
+        internal static void Mark(GameFixture g, ItemDrop.ItemData it)
+        {
+            Input.Press(KeyCode.LeftControl);
+            Input.Press(KeyCode.Mouse0);
+            Click(Gui.m_playerGrid, it.m_gridPos);
+            g.Tick(20);
+            Input.Release(KeyCode.Mouse0);
+            Input.Release(KeyCode.LeftControl);
+            g.Tick(2);
+        }
 
         static ItemDrop.ItemData Dragged() =>
             HarmonyLib.Traverse.Create(Gui).Field<GameObject>("m_dragGo").Value ? HarmonyLib.Traverse.Create(Gui).Field<ItemDrop.ItemData>("m_dragItem").Value : null;
