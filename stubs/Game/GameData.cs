@@ -111,12 +111,18 @@ internal static class GameData
         hive.m_honeyItem = honey;
         hive.gameObject.AddComponent<Collider>();
 
+        // A gate that only its key opens (the world has none placed; the key finds it among the prefabs).
+        ItemDrop cryptKey = Item("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0.1f);
+        GameObject gate = Prefab("dungeon_sunkencrypt_irongate");
+        gate.AddComponent<Door>().m_keyItem = cryptKey;
+
         GameObject bush = Prefab("RaspberryBush");
         Pickable pick = bush.AddComponent<Pickable>();
         pick.m_itemPrefab = berry.gameObject;
         pick.m_respawnTimeMinutes = 300f;
         bush.AddComponent<Collider>();
         s_world.Add(bush);
+        s_world.Add(gate);
 
         PieceTable tools = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         tools.transform.SetParent(s_root.transform, false);
