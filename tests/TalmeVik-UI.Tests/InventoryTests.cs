@@ -510,6 +510,17 @@ namespace TalmeVikUI.Tests
             Unwear(chest);
         }
 
+        [Fact]
+        public void DoorKeysTakeTheKeyCellsUntilTheyAreFull()
+        {
+            var keys = Enumerable.Range(0, 3).Select(_ => Add("CryptKey")).ToList();
+            int row = Slots.PouchRow(Inv);
+            Assert.Equal(new Vector2i(0, row), keys[0].m_gridPos);
+            Assert.Equal(new Vector2i(1, row), keys[1].m_gridPos);
+            Assert.True(keys[2].m_gridPos.y < Slots.MainRows(Inv));
+            foreach (var k in keys) Inv.RemoveItem(k);
+        }
+
         // ---- helpers ----
         void Open() { if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(2); Assert.True(InventoryGui.IsVisible()); }
         void Close() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(3); }
