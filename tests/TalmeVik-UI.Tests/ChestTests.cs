@@ -211,6 +211,58 @@ namespace TalmeVikUI.Tests
             finally { Close(); Inv.RemoveItem(shield); Remove(chest); }
         }
 
+        [Fact]
+        public void RestockTopsUpFromANearbyChestAndConsolidateMergesTheBagButNotTheReservedRows()
+        {
+            var near = Place();
+            Own(near.GetInventory(), "Wood", 40, 0, 0);
+            var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
+            Bind(Plugin.StackKeys[1], KeyCode.F9);
+            Bind(Plugin.StackKeys[2], KeyCode.F10);
+            ItemDrop.ItemData loose = null, parked = null;
+            try
+            {
+                _g.Press(KeyCode.F9);
+                Assert.Equal(50, wood.m_stack);
+                Assert.Equal(20, near.GetInventory().CountItems("$item_wood"));
+                wood.m_stack = 20;
+                loose = Own(Inv, "Wood", 15, 5, 2);
+                parked = Own(Inv, "Wood", 10, 1, Slots.ActionRow(Inv));
+                _g.Press(KeyCode.F10);
+                Assert.Equal(35, wood.m_stack);
+                Assert.False(Inv.ContainsItem(loose));
+                Assert.Equal(10, parked.m_stack);
+            }
+            finally
+            {
+                Unbind(Plugin.StackKeys[1]); Unbind(Plugin.StackKeys[2]);
+                wood.m_stack = 30;
+                Inv.RemoveItem(loose); Inv.RemoveItem(parked);
+                Remove(near);
+            }
+        }
+
+        [Fact]
+        public void ChestSortKeyOrdersTheWholeChestAndLeavesItsLockedCells()
+        {
+            var chest = Place();
+            var inv = chest.GetInventory();
+            var stone = Own(inv, "Stone", 5, 0, 0);
+            Own(inv, "Wood", 5, 4, 1); Own(inv, "Coal", 5, 2, 1); Own(inv, "Wood", 7, 3, 0);
+            Open(chest);
+            Lock(Gui.ContainerGrid, new Vector2i(0, 0));
+            Bind(Plugin.ChestSortKeys[0], KeyCode.F4);
+            try
+            {
+                _g.Press(KeyCode.F4);
+                Assert.Equal(new Vector2i(0, 0), stone.m_gridPos);
+                Assert.Equal("$item_coal", inv.GetItemAt(1, 0).m_shared.m_name);
+                Assert.Equal(12, inv.GetItemAt(2, 0).m_stack);           // both wood piles as one
+                Assert.Equal(3, inv.NrOfItems());
+            }
+            finally { Unbind(Plugin.ChestSortKeys[0]); Lock(Gui.ContainerGrid, new Vector2i(0, 0)); Close(); Remove(chest); }
+        }
+
         // ---- helpers ----
         Container Place(float dist = 1.5f)
         {
