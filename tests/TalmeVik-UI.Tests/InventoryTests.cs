@@ -262,10 +262,13 @@ namespace TalmeVikUI.Tests
         public void OwnGraveIsLootedIntoTheSameCellsAndWornGearIsWornAgain()
         {
             var chest = Wear("$item_chest_leather");
+            var wisp = Make("$item_demister", ItemDrop.ItemData.ItemType.Utility);
+            _p.UseItem(null, wisp, true);
             var cells = Inv.GetAllItems().ToDictionary(i => i.m_shared.m_name, i => i.m_gridPos);
             int coins = Slots.WalletItem(Inv).m_stack;
             HarmonyLib.Traverse.Create(_p).Method("CreateTombStone").GetValue();
             Assert.Equal(0, Inv.NrOfItems());
+            Assert.False(wisp.m_equipped);                              // everything comes off, the charm too
             var grave = UnityEngine.Object.FindObjectsByType(typeof(TombStone), FindObjectsSortMode.None).Cast<TombStone>().Single().GetComponent<Container>();
             Assert.Equal("1", grave.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_chest_leather").m_customData["talmevik.eq"]);
             try
@@ -277,8 +280,11 @@ namespace TalmeVikUI.Tests
                 chest = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_chest_leather");
                 Assert.True(chest.m_equipped && _p.IsItemEquiped(chest));
                 Assert.False(chest.m_customData.ContainsKey("talmevik.eq"));
+                wisp = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_demister");
+                Assert.True(wisp.m_equipped && _p.IsItemEquiped(wisp));
             }
             finally { ZNetScene.instance.Destroy(grave.gameObject); _g.Tick(); }
+            _p.UnequipItem(wisp); Inv.RemoveItem(wisp);
             Unwear(chest);
         }
 
@@ -321,7 +327,7 @@ namespace TalmeVikUI.Tests
             Gui.GetComponent<UIInputHandler>().OnPointerDown(Left());
             Assert.False(Inv.ContainsItem(shield));
             Close();
-            foreach (var d in UnityEngine.Object.FindObjectsByType(typeof(ItemDrop), FindObjectsSortMode.None).Cast<ItemDrop>()) if (d.m_itemData.m_shared.m_name == "$item_shield_wood") ZNetScene.instance.Destroy(d.gameObject);
+            foreach (var d in Drops()) ZNetScene.instance.Destroy(d.gameObject);
         }
 
         [Fact]
@@ -521,6 +527,33 @@ namespace TalmeVikUI.Tests
             foreach (var k in keys) Inv.RemoveItem(k);
         }
 
+        [Fact]
+        public void FewerSlotsDropWhatNoLongerFitsInFrontOfThePlayer()
+        {
+            var filler = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            ItemDrop.ItemData cut = null;
+            try
+            {
+                LanlaNia.Core.Prefs.Slots.Value = 40;
+                _g.Tick(30);
+                for (int y = 0; y < 5; y++)
+                    for (int x = 0; x < 8; x++)
+                        if (Inv.GetItemAt(x, y) == null) filler.Add(Own(Inv, "ShieldWood", 1, x, y));
+                cut = filler.Last();
+                LanlaNia.Core.Prefs.Slots.Value = 32;
+                _g.Tick(30);
+                Assert.False(Inv.ContainsItem(cut));
+                Assert.Contains(Drops(), d => d.m_itemData.m_shared.m_name == "$item_shield_wood");
+            }
+            finally
+            {
+                foreach (var it in filler) Inv.RemoveItem(it);
+                LanlaNia.Core.Prefs.Slots.Value = 32; _g.Tick(30);
+                foreach (var d in Drops()) ZNetScene.instance.Destroy(d.gameObject);
+                _g.Tick();
+            }
+        }
+
         // ---- helpers ----
         void Open() { if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(2); Assert.True(InventoryGui.IsVisible()); }
         void Close() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Tab); _g.Tick(3); }
@@ -557,6 +590,10 @@ namespace TalmeVikUI.Tests
             Input.Release(KeyCode.LeftControl);
             g.Tick(2);
         }
+
+        // Items lying in the world (prefabs aside).
+        static System.Collections.Generic.List<ItemDrop> Drops() =>
+            UnityEngine.Object.FindObjectsByType(typeof(ItemDrop), FindObjectsSortMode.None).Cast<ItemDrop>().Where(d => d.gameObject.activeInHierarchy).ToList();
 
         static ItemDrop.ItemData Dragged() =>
             HarmonyLib.Traverse.Create(Gui).Field<GameObject>("m_dragGo").Value ? HarmonyLib.Traverse.Create(Gui).Field<ItemDrop.ItemData>("m_dragItem").Value : null;
