@@ -291,6 +291,7 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_isfull");
             return false;
         }
+        float hp = GetMaxHealth(), st = GetMaxStamina(), eitr = GetMaxEitr();
         m_foods.Add(new Food
         {
             m_name = item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name,
@@ -301,6 +302,13 @@ public class Player : Humanoid
             m_eitr = item.m_shared.m_foodEitr,
         });
         if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.FoodEaten, 1f);
+        // The bars whose maximum the food raised flash.
+        if (Hud.instance && this == m_localPlayer)
+        {
+            if (GetMaxHealth() > hp) Hud.instance.FlashHealthBar();
+            if (GetMaxStamina() > st) Hud.instance.StaminaBarUppgradeFlash();
+            if (GetMaxEitr() > eitr) Hud.instance.EitrBarUppgradeFlash();
+        }
         return true;
     }
 
