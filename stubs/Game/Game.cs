@@ -107,8 +107,12 @@ public class Game : MonoBehaviour
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.IncrementStat(stat, amount);
 
+    // When the last save was made: the HUD shows its save icon for a moment after.
+    internal float m_lastSaveTime = -100f;
+
     public void SavePlayerProfile(bool setLogoutPoint)
     {
+        m_lastSaveTime = Time.unscaledTime;
         if (Player.m_localPlayer) m_playerProfile.SavePlayerData(Player.m_localPlayer);
     }
 

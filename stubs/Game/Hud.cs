@@ -2,7 +2,8 @@
 // m_rootObject (health, stamina, eitr, adrenaline, action bar, guardian power, status effects,
 // crosshair and hover text, build panel with the piece selection, event bar, save icon, ship and
 // mount panels, piece author window, hotkey bar). Update feeds them from the local player each
-// frame through the Update* methods; Ctrl+F3 hides the HUD (IsUserHidden).
+// frame through the Update* methods; Ctrl+F3 hides the HUD (IsUserHidden); the save icon pulses for a
+// moment after each save.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -126,6 +127,10 @@ public class Hud : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (ZInput.GetKeyDown(KeyCode.F3) && ZInput.GetKey(KeyCode.LeftControl)) m_userHidden = !m_userHidden;
         m_rootObject.SetActive(!m_userHidden && player);
+        // The save icon pulses for two seconds after a save.
+        bool saving = Game.instance && Time.unscaledTime - Game.instance.m_lastSaveTime < 2f;
+        m_saveIcon.SetActive(saving);
+        if (saving) m_saveIconImage.color = new Color(1f, 1f, 1f, 0.6f + 0.4f * Mathf.Sin(Time.unscaledTime * 8f));
         if (!player) return;
         if (ZInput.GetButtonDown("OpenRadial") && !InRadial() && !InventoryGui.IsVisible() && !Menu.IsVisible()) m_radialMenu.Open(m_radialConfig);
         float dt = Time.deltaTime;
