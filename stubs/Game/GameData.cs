@@ -259,6 +259,8 @@ internal static class GameData
         "msg_newitem,New item,Neuer Gegenstand\n" +
         "msg_newrecipe,New recipe,Neues Rezept\n" +
         "msg_newpiece,New piece,Neues Bauteil\n" +
+        "msg_newmaterial,New material,Neues Material\n" +
+        "msg_newtrophy,New trophy,Neue Trophäe\n" +
         "msg_noroom,No room,Kein Platz\n" +
         "msg_itsfull,It's full,Es ist voll\n" +
         "msg_inuse,In use,Wird benutzt\n" +

@@ -1,6 +1,7 @@
 // Stand-in for the game's MessageHud (not the game): the top-left message feed, the centre
 // message, the unlock card queue and the biome banner (its stinger is a sound, not played), plus the message log. Update shows one
-// queued top-left message per second, one unlock card per 4 s and one biome banner per 4 s.
+// queued top-left message per second, one unlock card per 4 s and one biome banner per 4 s; a shown
+// message text is drawn at alpha 1, a cleared one at 0.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -42,6 +43,10 @@ public class MessageHud : MonoBehaviour
         GuiParts.Text(m_unlockMsg.transform, "Description");
         m_biomeFoundName = GuiParts.Text(transform, "BiomeFound");
         m_biomeFoundStinger = GuiParts.Prefab("sfx_biome_found");
+        // Nothing shows until a message comes: the texts are drawn at alpha 0.
+        m_messageText.canvasRenderer.SetAlpha(0f);
+        m_messageIcon.canvasRenderer.SetAlpha(0f);
+        m_messageCenterText.canvasRenderer.SetAlpha(0f);
     }
 
     void OnDestroy()
@@ -69,6 +74,7 @@ public class MessageHud : MonoBehaviour
         else if (type == MessageType.Center)
         {
             m_messageCenterText.text = text;
+            m_messageCenterText.canvasRenderer.SetAlpha(1f);
             m_centerTimer = 4f;
         }
     }
@@ -77,16 +83,23 @@ public class MessageHud : MonoBehaviour
     {
         m_msgQueueTimer += dt;
         m_centerTimer -= dt;
-        if (m_centerTimer <= 0f) m_messageCenterText.text = "";
+        if (m_centerTimer <= 0f) { m_messageCenterText.text = ""; m_messageCenterText.canvasRenderer.SetAlpha(0f); }
         if (m_msgQeue.Count > 0 && m_msgQueueTimer >= 1f)
         {
             MsgData msg = m_msgQeue.Dequeue();
             m_messageText.text = msg.m_amount > 1 ? msg.m_text + " x" + msg.m_amount : msg.m_text;
             m_messageIcon.sprite = msg.m_icon;
             m_messageIcon.enabled = msg.m_icon;
+            m_messageText.canvasRenderer.SetAlpha(1f);
+            m_messageIcon.canvasRenderer.SetAlpha(msg.m_icon ? 1f : 0f);
             m_msgQueueTimer = 0f;
         }
-        else if (m_msgQueueTimer > 4f) m_messageText.text = "";
+        else if (m_msgQueueTimer > 4f)
+        {
+            m_messageText.text = "";
+            m_messageText.canvasRenderer.SetAlpha(0f);
+            m_messageIcon.canvasRenderer.SetAlpha(0f);
+        }
     }
 
     public void QueueUnlockMsg(Sprite icon, string topic, string description)

@@ -1,5 +1,5 @@
 // Stand-in for the game's Player (not the game): the player character. It holds the inventory and what
-// the player knows (recipes, pieces, stations, materials), eats food, equips through a timed action
+// the player knows (recipes, pieces, stations, materials, biomes; what is new is announced), eats food, equips through a timed action
 // queue, crafts and builds from requirements taken from the inventory, and saves itself into a ZPackage.
 // Not rebuilt: movement physics, combat, animation and the placement ghost's look.
 using System.Collections.Generic;
@@ -87,6 +87,7 @@ public class Player : Humanoid
     private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly HashSet<string> m_trophies = new HashSet<string>();
+    private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
     private readonly Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
 
     protected override void Awake()
@@ -125,6 +126,7 @@ public class Player : Humanoid
         UpdatePlacement(takeInput, dt);
         UpdateActionQueue(dt);
         UpdateFood(dt, false);
+        UpdateBiome();
         UpdateEquipment(dt);
         UpdateModifiers();
         m_seman.Update(dt);
@@ -526,21 +528,35 @@ public class Player : Humanoid
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) m_trophies.Add(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name);
         if (m_knownMaterial.Add(item.m_shared.m_name))
         {
-            if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newitem", 0, item.GetIcon());
+            if (!m_isLoading && MessageHud.instance)
+            {
+                ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+                string topic = type == ItemDrop.ItemData.ItemType.Material ? "$msg_newmaterial" : type == ItemDrop.ItemData.ItemType.Trophy ? "$msg_newtrophy" : "$msg_newitem";
+                MessageHud.instance.QueueUnlockMsg(item.GetIcon(), topic, item.m_shared.m_name);
+            }
             UpdateKnownRecipesList();
         }
+    }
+
+    // A biome the player stands in for the first time is announced.
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.None;
+        if (biome == Heightmap.Biome.None || !m_knownBiome.Add(biome)) return;
+        if (MessageHud.instance) MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLower(), true);
     }
 
     private void AddKnownRecipe(Recipe recipe)
     {
         if (!m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name)) return;
-        if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newrecipe", 0, recipe.m_item.m_itemData.GetIcon());
+        if (!m_isLoading && MessageHud.instance)
+            MessageHud.instance.QueueUnlockMsg(recipe.m_item.m_itemData.GetIcon(), "$msg_newrecipe", recipe.m_item.m_itemData.m_shared.m_name);
     }
 
     private void AddKnownPiece(Piece piece)
     {
         if (!m_knownRecipes.Add(piece.m_name)) return;
-        if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newpiece", 0, piece.m_icon);
+        if (!m_isLoading && MessageHud.instance) MessageHud.instance.QueueUnlockMsg(piece.m_icon, "$msg_newpiece", piece.m_name);
     }
 
     private void AddKnownStation(CraftingStation station)

@@ -54,15 +54,18 @@ namespace TalmeVik.API
 
         static bool UnlockPrefix(MessageHud __instance, Sprite __0, string __1, string __2)
         {
-            var n = new Notice { Kind = NoticeKind.Unlock, Icon = __0, Title = __1, Text = __2, Vanilla = true };
+            var n = new Notice { Kind = NoticeKind.Unlock, Icon = __0, Title = Localize(__1), Text = Localize(__2), Vanilla = true };
             return !Take(__instance, n, __1 + ": " + __2);
         }
 
         static bool BiomePrefix(MessageHud __instance, string __0, bool __1)
         {
-            var n = new Notice { Kind = NoticeKind.Biome, Text = __0, Stinger = __1, Vanilla = true, Log = false };
+            var n = new Notice { Kind = NoticeKind.Biome, Text = Localize(__0), Stinger = __1, Vanilla = true, Log = false };
             return !Take(__instance, n, __0);
         }
+
+        // Title and Text reach the provider translated, as the game would show them.
+        static string Localize(string s) => Localization.instance != null && s != null ? Localization.instance.Localize(s) : s;
 
         // True when the provider showed it; the log line follows unless the provider cleared Log.
         static bool Take(MessageHud mh, Notice n, string line)
