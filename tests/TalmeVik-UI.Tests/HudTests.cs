@@ -1,0 +1,224 @@
+// The in-game HUD: Hud.Awake builds the own HUD under the game's HUD root, Hud.Update drives every
+// element from the local player, and the game's own panels stay hidden behind it.
+using System.Linq;
+using HarmonyLib;
+using LanlaNia.Hud;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using P = LanlaNia.Core.Prefs;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class HudTests
+    {
+        readonly GameFixture _game;
+        readonly Player _player;
+        public HudTests(GameFixture game) { _game = game; _player = game.EnterWorld(); }
+
+        // The first shown text under the HUD element's layer that contains the words.
+        static TMP_Text Shown(string layer, string words) =>
+            HudRoot.Root.GetComponentsInChildren<Transform>(true).Where(t => t.name == layer && t.gameObject.activeInHierarchy)
+                .SelectMany(t => t.GetComponentsInChildren<TMP_Text>()).FirstOrDefault(x => x.text.Contains(words));
+
+
+        [Fact]
+        public void HudStandsInForTheGamesPanelsAndHidesWithTheMapAndTheUser()
+        {
+            _game.Tick(2);
+            Hud hud = Hud.instance;
+            Assert.True(HudRoot.Built);
+            Assert.Same(hud.m_rootObject.transform, HudRoot.Root.parent);
+            Assert.False(hud.m_healthPanel.gameObject.activeSelf);
+            Assert.False(hud.m_staminaBar2Root.gameObject.activeSelf);
+            Assert.False(hud.GetComponentInChildren<HotkeyBar>(true).gameObject.activeSelf);
+            Assert.Equal(HudRoot.Scale, HudRoot.Root.localScale.x);
+            var group = HudRoot.Root.GetComponent<CanvasGroup>();
+            Assert.Equal(1f, group.alpha);
+
+            _game.Press(KeyCode.M);
+            Assert.True(Minimap.IsOpen());
+            Assert.Equal(0f, group.alpha);
+            _game.Press(KeyCode.M);
+            _game.Tick(3);
+            Assert.False(Minimap.IsOpen());
+            Assert.Equal(1f, group.alpha);
+
+            // An element switched off gives the game its own panel back.
+            P.Vitals.On.Value = false;
+            _game.Tick();
+            Assert.True(hud.m_healthPanel.gameObject.activeSelf);
+            Assert.False(HudRoot.RigVitals.Inner.gameObject.activeInHierarchy);
+            P.Vitals.On.Value = true;
+            _game.Tick();
+            Assert.False(hud.m_healthPanel.gameObject.activeSelf);
+            Assert.True(HudRoot.RigVitals.Inner.gameObject.activeInHierarchy);
+
+            // The size setting scales the element's layer.
+            P.Vitals.Size.Value = 1.5f;
+            _game.Tick();
+            Assert.Equal(1.5f / P.Global, HudRoot.RigVitals.Inner.parent.localScale.x, 2);
+            P.Vitals.Size.Value = (float)P.Vitals.Size.DefaultValue;
+            _game.Tick();
+            Assert.DoesNotContain("Exception", _game.Errors.ToString());
+        }
+
+        static T Field<T>(object o, string name) => Traverse.Create(o).Field(name).GetValue<T>();
+        static T Static<T>(string name) => Traverse.Create(typeof(HudRoot)).Field(name).GetValue<T>();
+
+        ItemDrop.ItemData Berries() => _player.GetInventory().GetItem("$item_raspberries");
+
+        // Eaten food is taken back off, and the berries given back.
+        void Uneat(int had)
+        {
+            _player.GetFoods().Clear();
+            int now = _player.GetInventory().CountItems("$item_raspberries");
+            if (now < had) Berries().m_stack += had - now;
+            _game.Tick();
+        }
+
+        [Fact]
+        public void HotbarShowsTheBoundItemsAndItsKeyUsesThem()
+        {
+            _game.Tick();
+            ItemDrop.ItemData berries = Berries();
+            int had = berries.m_stack;
+            Assert.Equal(0, berries.m_gridPos.y);
+            Transform slot = HudRoot.RigHotbar.Inner.Find("slot" + (berries.m_gridPos.x + 1));
+            Assert.Equal(had.ToString(), slot.Find("c").GetComponent<TMP_Text>().text);
+
+            _game.Press(KeyCode.Alpha1 + berries.m_gridPos.x);
+            Assert.Equal(had - 1, berries.m_stack);
+            Assert.Equal((had - 1).ToString(), slot.Find("c").GetComponent<TMP_Text>().text);
+            Uneat(had);
+
+            // The toggle beside the quick slots folds them into a pill, and back.
+            var toggle = HudRoot.RigHbFood.Inner.Find("qhide").GetComponent<UIInputHandler>();
+            bool quick = LanlaNia.Plugin.HudQuickSlots.Value;
+            toggle.m_onLeftClick(toggle);
+            _game.Tick();
+            Assert.True(HudRoot.RigHbFood.Inner.Find("qpill").gameObject.activeSelf);
+            Assert.False(HudRoot.RigHbFood.Inner.Find("quick1").gameObject.activeSelf);
+            LanlaNia.Plugin.HudQuickSlots.Value = quick;
+            _game.Tick();
+            Assert.True(HudRoot.RigHbFood.Inner.Find("quick1").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void EatingShowsTheFoodAndFlashesTheBarsItRaised()
+        {
+            _game.Tick();
+            ItemDrop.ItemData berries = Berries();
+            int had = berries.m_stack;
+            Assert.True(_player.EatFood(berries));
+            _game.Tick();
+            object vitals = Static<object>("_vitals"), stamina = Field<object>(Static<object>("_stamina"), "_stamina");
+            Assert.True(Field<float>(vitals, "_upgrade") < 1.2f);
+            Assert.True(Field<float>(stamina, "Upgrade") < 1.2f);
+            Assert.True(Field<CanvasGroup>(stamina, "Group").alpha > 0f);
+            Transform food = HudRoot.RigFood.Inner.Find("vitals/food");
+            Assert.Same(berries.GetIcon(), food.Find("food0/icon").GetComponent<UnityEngine.UI.Image>().sprite);
+            Assert.Equal("10m", food.Find("time0").GetComponent<TMP_Text>().text);
+            Assert.Equal("25", HudRoot.RigVitals.Inner.Find("vitals/hp/text").GetComponent<TMP_Text>().text);
+
+            // A guardian power on cooldown shows its time.
+            var power = ScriptableObject.CreateInstance<StatusEffect>();
+            power.name = "GP_Test"; power.m_icon = berries.GetIcon(); power.m_cooldown = 600f;
+            Traverse.Create(_player).Field("m_guardianSE").SetValue(power);
+            _player.m_guardianPowerCooldown = 90f;
+            _game.Tick();
+            Assert.Equal("2m", HudRoot.RigPower.Inner.Find("vitals/gp/power").GetComponentInChildren<TMP_Text>().text);
+            Traverse.Create(_player).Field("m_guardianSE").SetValue(null);
+            _player.m_guardianPowerCooldown = 0f;
+            Uneat(had);
+        }
+
+        [Fact]
+        public void StatusEffectsListTheEffectsOnThePlayer()
+        {
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "SE_HudTest"; se.m_name = "Soaked through"; se.m_icon = Berries().GetIcon(); se.m_ttl = 30f;
+            _player.GetSEMan().AddStatusEffect(se);
+            _game.Tick(2);
+            Assert.NotNull(Shown("StatusEffects", "Soaked through"));
+            Assert.NotNull(Shown("StatusEffects", "30"));
+            Assert.False(Hud.instance.m_statusEffectListRoot.gameObject.activeSelf);
+
+            // The right-hand column takes them when asked.
+            LanlaNia.Plugin.StatusRight.Value = true;
+            _game.Tick(2);
+            Assert.NotNull(Shown("StatusEffects2", "Soaked through"));
+            LanlaNia.Plugin.StatusRight.Value = false;
+            _player.GetSEMan().RemoveStatusEffect(se.NameHash());
+            _game.Tick(60);
+            Assert.Null(Shown("StatusEffects", "Soaked through"));
+        }
+
+        [Fact]
+        public void CarryWeightReadsTheLoadAndTheLimit()
+        {
+            P.Weight.On.Value = true;
+            _game.Tick();
+            int w = Mathf.CeilToInt(_player.GetInventory().GetTotalWeight());
+            Assert.NotNull(Shown("Weight", w + "/" + Mathf.CeilToInt(_player.GetMaxCarryWeight())));
+            P.Weight.Readout.Value = 2;
+            _game.Tick();
+            Assert.NotNull(Shown("Weight", Mathf.RoundToInt(100f * w / _player.GetMaxCarryWeight()) + "%"));
+            P.Weight.Readout.Value = (int)P.Weight.Readout.DefaultValue;
+            P.Weight.On.Value = false;
+            _game.Tick();
+            Assert.False(HudRoot.RigWeight.Inner.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void CheatLineShowsTheCheatsThatAreOn()
+        {
+            Console.instance.RunLine("devcommands");
+            Console.instance.RunLine("god");
+            _game.Tick();
+            var items = Field<RectTransform[]>(Static<object>("_debug"), "_items");
+            Assert.True(HudRoot.RigDebug.Inner.gameObject.activeInHierarchy);
+            Assert.Equal(new[] { true, false, false, false, false, true }, items.Select(i => i.gameObject.activeSelf));
+            Console.instance.RunLine("god");
+            Console.instance.RunLine("devcommands");
+            _game.Tick();
+            Assert.False(Terminal.m_cheat);
+            Assert.False(HudRoot.RigDebug.Inner.Find("debug").gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void SaveMarkStandsInForTheGamesSaveIcon()
+        {
+            Game.instance.SavePlayerProfile(false);
+            _game.Tick();
+            Hud hud = Hud.instance;
+            Assert.True(hud.m_saveIcon.activeSelf);
+            Assert.False(hud.m_saveIconImage.enabled);
+            Transform mark = HudRoot.Root.Find("LanlaNia_Save");
+            Assert.True(mark.gameObject.activeSelf);
+            Assert.Equal(hud.m_saveIconImage.color.a, mark.GetComponent<CanvasGroup>().alpha);
+            _game.Tick(150);
+            Assert.False(mark.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void CrosshairTakesTheChosenShapeAndGivesTheGamesBackWhenOff()
+        {
+            Hud hud = Hud.instance;
+            Sprite vanilla = Field<Sprite>(Static<object>("_crosshair"), "_sprite");
+            P.Crosshair.Variant.Value = 3;
+            _game.Tick();
+            Sprite ring = hud.m_crosshair.sprite;
+            Assert.NotSame(vanilla, ring);
+            Assert.Equal(64, ring.texture.width);
+            P.Crosshair.On.Value = false;
+            _game.Tick();
+            Assert.Same(vanilla, hud.m_crosshair.sprite);
+            P.Crosshair.On.Value = true;
+            P.Crosshair.Variant.Value = (int)P.Crosshair.Variant.DefaultValue;
+            _game.Tick();
+            Assert.NotSame(ring, hud.m_crosshair.sprite);
+        }
+    }
+}
