@@ -44,6 +44,7 @@ public class Game : MonoBehaviour
         ObjectDB db = root.AddComponent<ObjectDB>();
         root.AddComponent<ZoneSystem>();
         root.AddComponent<EnvMan>();
+        root.AddComponent<RandEventSystem>();
         Game game = root.AddComponent<Game>();
         GameData.Fill(scene, db, game);
 
