@@ -220,5 +220,162 @@ namespace TalmeVikUI.Tests
             _game.Tick();
             Assert.NotSame(ring, hud.m_crosshair.sprite);
         }
+
+        // A creature standing at the offset from the player.
+        Character Creature(string name, Vector3 offset, float health, bool boss = false)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = _player.transform.position + offset;
+            go.AddComponent<ZNetView>();
+            var c = go.AddComponent<Character>();
+            c.m_name = name; c.m_health = health; c.m_boss = boss; c.m_faction = Character.Faction.ForestMonsters;
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void MinimapWrapsTheGamesMapWithBiomeAndCoordinates()
+        {
+            Minimap mm = Minimap.instance;
+            _game.Tick();
+            Transform ours = HudRoot.MinimapRect;
+            Assert.True(mm.m_smallRoot.transform.IsChildOf(ours));
+            Assert.NotNull(Shown("Minimap", "Meadows"));
+
+            Vector3 home = _player.transform.position;
+            LanlaNia.Plugin.MinimapCoords.Value = true;
+            _player.transform.position = new Vector3(2000f, 0f, 12f);
+            try
+            {
+                _game.Tick(20);
+                Assert.NotNull(Shown("Minimap", "Black forest"));
+                Assert.NotNull(Shown("Minimap", "2000, 12"));
+            }
+            finally
+            {
+                LanlaNia.Plugin.MinimapCoords.Value = false;
+                _player.transform.position = home;
+                _game.Tick(20);
+            }
+
+            // Switched off, the game's map goes back where it was.
+            Transform parent = Field<Transform>(Static<object>("_minimap"), "_smallParent");
+            P.Minimap.On.Value = false;
+            _game.Tick();
+            Assert.Same(parent, mm.m_smallRoot.transform.parent);
+            P.Minimap.On.Value = true;
+            _game.Tick();
+            Assert.True(mm.m_smallRoot.transform.IsChildOf(ours));
+        }
+
+        [Fact]
+        public void InfoCardShowsDayClockAndWind()
+        {
+            _game.Tick();
+            TMP_Text hour = HudRoot.Root.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "hour" && t.transform.parent.name == "info");
+            int minute = Mathf.FloorToInt(EnvMan.instance.GetDayFraction() * 1440f);
+            Assert.Equal((minute / 60).ToString("00") + ":" + (minute % 60).ToString("00"), hour.text);
+            Assert.NotNull(Shown("WorldInfo", "Day " + EnvMan.instance.GetDay()));
+            _game.Tick(60);
+            Assert.NotEqual((minute / 60).ToString("00") + ":" + (minute % 60).ToString("00"), hour.text);
+
+            Transform arrow = hour.transform.parent.Find("arrow");
+            Vector3 wind = EnvMan.instance.m_windDir;
+            EnvMan.instance.m_windDir = new Vector3(0f, 0f, 1f);
+            _game.Tick();
+            Assert.Equal(90f, arrow.localEulerAngles.z, 1);
+            EnvMan.instance.m_windDir = wind;
+            _game.Tick();
+            Assert.Equal(0f, Mathf.DeltaAngle(0f, arrow.localEulerAngles.z), 1);
+        }
+
+        [Fact]
+        public void CompassShowsNearPinsWithTheirDistance()
+        {
+            LanlaNia.Plugin.CompassNames.Value = true;
+            Vector3 at = _player.transform.position + new Vector3(0f, 0f, 120f);
+            Minimap.PinData pin = Minimap.instance.AddPin(at, Minimap.PinType.Icon0, "Camp", true, false);
+            try
+            {
+                _game.Tick(20);
+                Assert.NotNull(Shown("Compass", "Camp · 120"));
+            }
+            finally
+            {
+                Minimap.instance.RemovePin(pin);
+                LanlaNia.Plugin.CompassNames.Value = false;
+                _game.Tick(20);
+            }
+            Assert.Null(Shown("Compass", "Camp"));
+        }
+
+        [Fact]
+        public void RaidShowsItsBannerWithTheTimeLeft()
+        {
+            var raid = new RandomEvent { m_name = "army_eikthyr", m_startMessage = "The forest is moving", m_duration = 100f, m_time = 0f };
+            Traverse.Create(RandEventSystem.instance).Field("m_activeEvent").SetValue(raid);
+            try
+            {
+                _game.Tick(300);
+                Assert.NotNull(Shown("Compass", "The forest is moving"));
+                var ev = HudRoot.Event;
+                Assert.True(ev.Shown);
+                float left = Field<float>(ev, "_left");
+                Assert.Equal(1f - raid.m_time / raid.m_duration, left, 2);
+            }
+            finally
+            {
+                Traverse.Create(RandEventSystem.instance).Field("m_activeEvent").SetValue(null);
+                _game.Tick(60);
+            }
+            Assert.False(HudRoot.Event.Shown);
+        }
+
+        [Fact]
+        public void BossNearShowsABarWithItsHealth()
+        {
+            Character boss = Creature("The Elder", new Vector3(0f, 0f, 30f), 400f, boss: true);
+            try
+            {
+                _game.Tick(20);
+                Assert.NotNull(Shown("BossBars", "The Elder"));
+                Assert.NotNull(Shown("BossBars", "100%"));
+                boss.SetHealth(100f);
+                _game.Tick(20);
+                Assert.NotNull(Shown("BossBars", "25%"));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(boss.gameObject);
+                _game.Tick(90);
+            }
+            Assert.False(HudRoot.RigBosses.Inner.Find("bosses").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void EnemyCardsAreRestyledWithTheirHealth()
+        {
+            LanlaNia.Plugin.EnemyHealth.Value = LanlaNia.Plugin.BossHpMode.Values;
+            Character mob = Creature("Greyling", new Vector3(3f, 0f, 0f), 20f);
+            try
+            {
+                _game.Tick(3);
+                Transform card = EnemyHud.instance.m_hudRoot.transform.Cast<Transform>().Single();
+                Assert.Equal("20 / 20", card.Find("Health/shp").GetComponent<TMP_Text>().text);
+                mob.SetHealth(7.5f);
+                _game.Tick();
+                Assert.Equal("8 / 20", card.Find("Health/shp").GetComponent<TMP_Text>().text);
+                LanlaNia.Plugin.EnemyHealth.Value = LanlaNia.Plugin.BossHpMode.Percent;
+                _game.Tick();
+                Assert.Equal("38%", card.Find("Health/shp").GetComponent<TMP_Text>().text);
+            }
+            finally
+            {
+                LanlaNia.Plugin.EnemyHealth.Value = LanlaNia.Plugin.BossHpMode.Hidden;
+                UnityEngine.Object.Destroy(mob.gameObject);
+                _game.Tick(2);
+            }
+        }
     }
 }
