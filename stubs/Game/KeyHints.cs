@@ -1,5 +1,6 @@
-// Stand-in for the game's KeyHints (not the game): the key hint panels of the HUD; Update shows the
-// one for what the player is doing (building, inventory, barber, combat).
+// Stand-in for the game's KeyHints (not the game): the key hint panels of the HUD, each a bar of
+// labelled key caps; Update shows the one for what the player is doing (building, inventory, barber,
+// combat).
 using UnityEngine;
 
 public class KeyHints : MonoBehaviour
@@ -23,6 +24,24 @@ public class KeyHints : MonoBehaviour
         m_inventoryWithContainerHints = GuiParts.Node(transform, "InventoryWithContainerHints", false);
         m_fishingHints = GuiParts.Node(transform, "FishingHints", false);
         m_barberHints = GuiParts.Node(transform, "BarberHints", false);
+        Hints(m_buildHints, "Place", "Mouse0", "Remove", "Mouse2", "Build menu", "Mouse1");
+        Hints(m_combatHints, "Attack", "Mouse0", "Block", "Mouse1");
+        Hints(m_inventoryHints, "Split stack", "LeftShift");
+        Hints(m_inventoryWithContainerHints, "Take all", "R");
+        Hints(m_fishingHints, "Reel", "Mouse1");
+        Hints(m_barberHints, "Rotate", "Mouse1");
+    }
+
+    // A panel's bar of hints: each a label ("Text") and its key cap ("key_bkg/Key").
+    static void Hints(GameObject panel, params string[] pairs)
+    {
+        Transform bar = GuiParts.Node(panel.transform, "Keyboard").transform;
+        for (int i = 0; i < pairs.Length; i += 2)
+        {
+            Transform hint = GuiParts.Node(bar, "Hint").transform;
+            GuiParts.Text(hint, "Text", pairs[i]);
+            GuiParts.Text(GuiParts.Node(hint, "key_bkg").transform, "Key", pairs[i + 1]);
+        }
     }
 
     void OnDestroy()

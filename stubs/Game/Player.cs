@@ -1,6 +1,7 @@
 // Stand-in for the game's Player (not the game): the player character. It holds the inventory and what
 // the player knows (recipes, pieces, stations, materials, biomes; what is new is announced), eats food, equips through a timed action
-// queue, crafts and builds from requirements taken from the inventory, and saves itself into a ZPackage.
+// queue, crafts and builds (marking itself the builder) from requirements taken from the inventory, sets the sail of a
+// ship it took the helm of, and saves itself into a ZPackage.
 // Not rebuilt: movement physics, combat, animation and the placement ghost's look.
 using System.Collections.Generic;
 using System.Reflection;
@@ -79,6 +80,7 @@ public class Player : Humanoid
     private Piece m_hoveringPiece;
     private GameObject m_placementGhost;
     private PieceTable m_buildPieces;
+    private Ship m_shipControl;
     private CraftingStation m_currentStation;
     private readonly List<Food> m_foods = new List<Food>();
     private List<MinorActionData> m_actionQueue = new List<MinorActionData>();
@@ -118,6 +120,9 @@ public class Player : Humanoid
             for (int i = 1; i <= 8; i++)
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             if (m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+            // At the helm the forward and backward keys set the sail.
+            if (m_shipControl && ZInput.GetButtonDown("Forward")) m_shipControl.Forward();
+            if (m_shipControl && ZInput.GetButtonDown("Backward")) m_shipControl.Backward();
         }
         if (m_currentStation && Vector3.Distance(m_currentStation.transform.position, transform.position) > m_currentStation.m_rangeBuild)
             SetCraftingStation(null);
@@ -242,7 +247,9 @@ public class Player : Humanoid
     public bool NoCostCheat() => m_noPlacementCost;
     public bool PlacementCostDisabled => m_noPlacementCost || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost));
     public bool AlternativePlacementActive => ZInput.GetButton("AltPlace");
-    public Ship GetControlledShip() => null;
+    public Ship GetControlledShip() => m_shipControl;
+    public void StartShipControl(Ship ship) => m_shipControl = ship;
+    public void StopShipControl() => m_shipControl = null;
     public Ship GetStandingOnShip() => null;
     public BiomeSector GetCurrentBiomeData() => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiomeSector(transform.position, false) : null;
 
@@ -767,6 +774,9 @@ public class Player : Humanoid
             return false;
         }
         GameObject go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
+        // The builder is written on the new piece.
+        ZNetView nview = go.GetComponent<ZNetView>();
+        if (nview && nview.IsValid()) nview.GetZDO().Set(ZDOVars.s_creator, GetPlayerID());
         if (!PlacementCostDisabled) ConsumeResources(piece.m_resources, 0, -1);
         return go;
     }

@@ -1,8 +1,8 @@
-// Stand-in for the game's Ship (not the game): a boat's sail setting, rudder and the wind on it. Not
-// rebuilt: sailing physics.
+// Stand-in for the game's Ship (not the game): a boat's sail setting, rudder and the wind on it; using
+// it takes (or leaves) the helm. Not rebuilt: sailing physics.
 using UnityEngine;
 
-public class Ship : MonoBehaviour
+public class Ship : MonoBehaviour, Hoverable, Interactable
 {
     public enum Speed { Stop, Back, Slow, Half, Full }
 
@@ -15,6 +15,23 @@ public class Ship : MonoBehaviour
     public Speed GetSpeedSetting() => m_speed;
     public float GetRudder() => m_rudder;
     public float GetRudderValue() => m_rudderValue;
+
+    // The sail setting, one step up or down (stop lies between backward and slow).
+    public void Forward() => m_speed = m_speed == Speed.Back ? Speed.Stop : m_speed == Speed.Stop ? Speed.Slow : m_speed == Speed.Full ? Speed.Full : m_speed + 1;
+    public void Backward() => m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed == Speed.Stop || m_speed == Speed.Back ? Speed.Back : m_speed - 1;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        if (hold || !player) return false;
+        if (player.GetControlledShip() == this) player.StopShipControl();
+        else player.StartShipControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
+    public string GetHoverName() => name;
 
     // The wind's angle to the ship's heading, in degrees.
     public float GetWindAngle()
