@@ -377,5 +377,124 @@ namespace TalmeVikUI.Tests
                 _game.Tick(2);
             }
         }
+
+        // A thing of the world with its network view, built before it wakes.
+        static T Place<T>(string name, Vector3 at, System.Action<T> setup = null) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            T c = go.AddComponent<T>();
+            setup?.Invoke(c);
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void TargetPlateShowsTheHealthOfTheTreeAimedAt()
+        {
+            LanlaNia.Plugin.TargetHealth.Value = true;
+            TreeBase tree = Place<TreeBase>("Beech1", _player.transform.position + _player.transform.forward * 6f, t => t.m_health = 60f);
+            tree.gameObject.AddComponent<Collider>();
+            tree.transform.localScale = new Vector3(1f, 10f, 1f);
+            try
+            {
+                tree.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 29.5f);
+                _game.Tick(20);
+                Assert.NotNull(Shown("Crosshair", "30 / 60"));
+                LanlaNia.Plugin.TargetHealth.Value = false;
+                _game.Tick();
+                Assert.Null(Shown("Crosshair", "30 / 60"));
+            }
+            finally
+            {
+                LanlaNia.Plugin.TargetHealth.Value = false;
+                UnityEngine.Object.Destroy(tree.gameObject);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void BuilderCardNamesWhoBuiltTheHoveredPiece()
+        {
+            Inventory inv = _player.GetInventory();
+            ItemDrop.ItemData hammer = inv.GetItem("$item_hammer");
+            int wood = inv.CountItems("$item_wood");
+            _player.EquipItem(hammer);
+            _game.Tick(5);
+            Assert.True(_player.InPlaceMode());
+            _game.Press(KeyCode.Mouse0);
+            _game.Tick(5);
+            Piece built = _player.GetHoveringPiece();
+            try
+            {
+                Assert.NotNull(built);
+                Assert.True(Hud.instance.m_hoveredPieceAuthorWindow.activeSelf);
+                Assert.Equal(Vector3.zero, Hud.instance.m_hoveredPieceAuthorWindow.transform.localScale);
+                Assert.NotNull(Shown("Crosshair", _player.GetPlayerName()));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(built.gameObject);
+                _player.UnequipItem(hammer);
+                if (inv.CountItems("$item_wood") < wood) inv.AddItem("Wood", wood - inv.CountItems("$item_wood"), 1, 0, 0L, "");
+                _game.Tick(15);
+            }
+            Assert.Null(Shown("Crosshair", _player.GetPlayerName()));
+        }
+
+        [Fact]
+        public void KeyHintsRedrawTheGamesHintsForWhatThePlayerDoes()
+        {
+            _game.Tick(2);
+            Assert.Equal(0f, KeyHints.instance.GetComponent<CanvasGroup>().alpha);
+            Assert.NotNull(Shown("KeyHints", "Attack"));
+            Assert.NotNull(Shown("KeyHints", "Block"));
+            Assert.Null(Shown("KeyHints", "Place"));
+
+            ItemDrop.ItemData hammer = _player.GetInventory().GetItem("$item_hammer");
+            _player.EquipItem(hammer);
+            _game.Tick(5);
+            Assert.NotNull(Shown("KeyHints", "Place"));
+            Assert.Null(Shown("KeyHints", "Attack"));
+            _player.UnequipItem(hammer);
+            _game.Tick(5);
+
+            // Off, the game's own hints come back.
+            P.Hints.On.Value = false;
+            _game.Tick();
+            Assert.Equal(1f, KeyHints.instance.GetComponent<CanvasGroup>().alpha);
+            P.Hints.On.Value = true;
+            _game.Tick();
+        }
+
+        [Fact]
+        public void ShipControlShowsTheSailSetting()
+        {
+            Ship ship = Place<Ship>("Karve", _player.transform.position + new Vector3(1.5f, 0f, 0f));
+            ship.m_controlGuiPos = ship.transform;
+            try
+            {
+                _game.Tick();
+                _game.Press(KeyCode.E);
+                Assert.Same(ship, _player.GetControlledShip());
+                _game.Press(KeyCode.W);
+                _game.Press(KeyCode.W);
+                Assert.Equal(Ship.Speed.Half, ship.GetSpeedSetting());
+                Assert.True(HudRoot.Ship.CtrlShown);
+                var chev = Field<UnityEngine.UI.Image[]>(HudRoot.Ship, "_chev");
+                Assert.Equal(new[] { true, true, false }, chev.Select(c => c.gameObject.activeSelf));
+                _game.Press(KeyCode.E);
+                Assert.Null(_player.GetControlledShip());
+                Assert.False(HudRoot.Ship.CtrlShown);
+            }
+            finally
+            {
+                _player.StopShipControl();
+                UnityEngine.Object.Destroy(ship.gameObject);
+                _game.Tick();
+            }
+        }
     }
 }
