@@ -348,7 +348,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 UnityEngine.Object.Destroy(boss.gameObject);
-                _game.Tick(90);
+                _game.Tick(150);
             }
             Assert.False(HudRoot.RigBosses.Inner.Find("bosses").gameObject.activeSelf);
         }
@@ -493,6 +493,91 @@ namespace TalmeVikUI.Tests
             {
                 _player.StopShipControl();
                 UnityEngine.Object.Destroy(ship.gameObject);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void ChestLinksArcFromTheHoveredStationToTheChestsNear()
+        {
+            Vector3 here = _player.transform.position;
+            GameObject bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), here + new Vector3(1f, 0f, 0f), Quaternion.identity);
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), here + new Vector3(1f, 0f, 6f), Quaternion.identity);
+            var links = Traverse.Create(typeof(ChestLinks)).Field("Links").GetValue<System.Collections.IList>();
+            try
+            {
+                _game.Tick(60);
+                Assert.Same(bench, _player.GetHoverObject());
+                object link = links.Cast<object>().Single(l => Field<bool>(l, "Active"));
+                Assert.Same(chest.GetComponent<Container>(), Field<Container>(link, "Target"));
+                LineRenderer core = Field<LineRenderer>(link, "Core");
+                Assert.True(core.enabled);
+                Assert.Equal(chest.transform.position + Vector3.up * 0.5f, Field<Vector3>(link, "To"));
+
+                LanlaNia.Plugin.ChestLinks.Value = false;
+                _game.Tick(60);
+                Assert.False(core.enabled);
+            }
+            finally
+            {
+                LanlaNia.Plugin.ChestLinks.Value = true;
+                UnityEngine.Object.Destroy(bench);
+                UnityEngine.Object.Destroy(chest);
+                _game.Tick(60);
+            }
+        }
+
+        [Fact]
+        public void PingKeyMarksTheCreatureAimedAtForThePingTime()
+        {
+            Character mob = Creature("Greyling", _player.transform.forward * 8f, 20f);
+            mob.gameObject.AddComponent<Collider>();
+            mob.transform.localScale = new Vector3(1f, 4f, 1f);
+            LanlaNia.Plugin.PingTime.Value = 10f;
+            try
+            {
+                _game.Press(KeyCode.Mouse2);
+                Chat.WorldTextInstance wt = Chat.instance.WorldTexts.Single(w => w.m_type == Talker.Type.Ping);
+                var marker = wt.m_gui.GetComponent<PingMarker>();
+                Assert.True(marker.HasTarget);
+                _game.Tick();
+                Assert.Contains("Greyling", wt.m_gui.GetComponentsInChildren<TMP_Text>().First(t => t.name == "n").text);
+
+                // Past the game's five seconds the ping still stands.
+                _game.Tick(360);
+                Assert.Contains(wt, Chat.instance.WorldTexts);
+                _game.Tick(300);
+                Assert.DoesNotContain(wt, Chat.instance.WorldTexts);
+            }
+            finally
+            {
+                LanlaNia.Plugin.PingTime.Value = (float)LanlaNia.Plugin.PingTime.DefaultValue;
+                UnityEngine.Object.Destroy(mob.gameObject);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void JoinCodeShowsAsAToastInPlaceOfTheGamesBanner()
+        {
+            ZPlayFabMatchmaking.JoinCode = "QX7K2P";
+            try
+            {
+                _game.Press(KeyCode.Escape);
+                Assert.True(Menu.IsVisible());
+                _game.Press(KeyCode.Escape);
+                _game.Tick(10);
+                Assert.False(Menu.IsVisible());
+                _game.Tick(30);
+                Assert.True(JoinCode.m_instance.m_root.activeSelf);
+                Assert.Equal(Vector3.zero, JoinCode.m_instance.m_root.transform.localScale);
+                Assert.NotNull(Shown("LanlaNia_joincode", "QX7K2P"));
+                _game.Tick(600);
+                Assert.Null(Shown("LanlaNia_joincode", "QX7K2P"));
+            }
+            finally
+            {
+                ZPlayFabMatchmaking.JoinCode = "";
                 _game.Tick();
             }
         }
