@@ -80,11 +80,13 @@ public class Character : MonoBehaviour, Hoverable
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true) { }
 
-    // Takes hit damage off health; at zero the character dies.
+    // Takes hit damage off health and shows the number; at zero the character dies.
     public void Damage(HitData hit)
     {
         if (IsDead()) return;
         SetHealth(GetHealth() - hit.GetTotalDamage());
+        // The number floats up over the one hit.
+        if (DamageText.instance) DamageText.instance.ShowText(DamageText.TextType.Normal, GetCenterPoint(), hit.GetTotalDamage(), this == Player.m_localPlayer);
         if (GetHealth() <= 0f) OnDeath();
     }
 
