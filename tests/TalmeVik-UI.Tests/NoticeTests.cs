@@ -125,5 +125,53 @@ namespace TalmeVikUI.Tests
                 _game.Tick();
             }
         }
+
+        // The first notice line drawn with the words, with its icon.
+        static UnityEngine.UI.Image LineIcon(string words)
+        {
+            foreach (TMP_Text t in HudRoot.Root.GetComponentsInChildren<TMP_Text>())
+                if (t.text.Contains(words))
+                    foreach (UnityEngine.UI.Image i in t.transform.parent.GetComponentsInChildren<UnityEngine.UI.Image>())
+                        if (i.name == "icon" || i.name == "i") return i;
+            return null;
+        }
+
+        [Fact]
+        public void EffectAndOutOfAmmoMessagesCarryTheirIconAndItemName()
+        {
+            var rested = ScriptableObject.CreateInstance<StatusEffect>();
+            rested.name = "SE_NoticeTest"; rested.m_icon = Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), Vector2.zero);
+            rested.m_startMessage = "You feel at ease";
+            _player.GetSEMan().AddStatusEffect(rested);
+            try
+            {
+                Assert.True(Until(() => Shows("You feel at ease"), 30));
+                Assert.Same(rested.m_icon, LineIcon("You feel at ease").sprite);
+
+                // A bare item name in the out-of-ammo line becomes the item's own word.
+                _player.Message(MessageHud.MessageType.Center, "$msg_outof Arrow_Wood");
+                Assert.True(Until(() => Shows("Wood arrow"), 30));
+            }
+            finally
+            {
+                _player.GetSEMan().RemoveStatusEffect(rested.NameHash(), true);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void DamageNumbersTakeTheHudFont()
+        {
+            float hp = _player.GetHealth();
+            var hit = new HitData();
+            hit.m_damage.m_damage = 3f;
+            _player.Damage(hit);
+            TMP_Text shown = DamageText.instance.transform.GetChild(DamageText.instance.transform.childCount - 1).GetComponent<TMP_Text>();
+            Assert.Equal("3", shown.text);
+            Assert.NotNull(shown.font);
+            Assert.Same(LanlaNia.Theme.Fonts.Bold ?? LanlaNia.Theme.Fonts.SemiBold, shown.font);
+            _player.SetHealth(hp);
+            _game.Tick();
+        }
     }
 }
