@@ -45,6 +45,24 @@ namespace TalmeVikUI.Tests
             Assert.False(Minimap.IsOpen());
             Assert.Equal(1f, group.alpha);
 
+            // The open inventory fades the HUD out, and it comes back when closed.
+            var fade = HudRoot.Root.Find("menuFade").GetComponent<CanvasGroup>();
+            _game.Press(KeyCode.Tab);
+            _game.Tick(30);
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(0f, fade.alpha);
+            _game.Press(KeyCode.Tab);
+            _game.Tick(30);
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Equal(1f, fade.alpha);
+
+            // Ctrl+F3 hides the game's HUD and ours with it.
+            _game.Press(KeyCode.F3, KeyCode.LeftControl);
+            Assert.True(Hud.IsUserHidden());
+            Assert.Equal(0f, group.alpha);
+            _game.Press(KeyCode.F3, KeyCode.LeftControl);
+            Assert.Equal(1f, group.alpha);
+
             // An element switched off gives the game its own panel back.
             P.Vitals.On.Value = false;
             _game.Tick();
@@ -411,6 +429,46 @@ namespace TalmeVikUI.Tests
             {
                 LanlaNia.Plugin.TargetHealth.Value = false;
                 UnityEngine.Object.Destroy(tree.gameObject);
+                _game.Tick();
+            }
+        }
+
+        [Fact]
+        public void TargetPlateSumsARocksAreasAndNamesThingsByTheirKind()
+        {
+            LanlaNia.Plugin.TargetHealth.Value = true;
+            Vector3 at = _player.transform.position + _player.transform.forward * 6f;
+            MineRock5 rock = Place<MineRock5>("rock4_copper", at, r => r.m_health = 10f);
+            rock.gameObject.AddComponent<Collider>();
+            rock.transform.localScale = new Vector3(2f, 10f, 2f);
+            var areas = new ZPackage();
+            areas.Write(3); areas.Write(10f); areas.Write(5f); areas.Write(-2f);
+            Destructible stump = null;
+            try
+            {
+                rock.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, areas.GetBase64());
+                _game.Tick(20);
+                Assert.NotNull(Shown("Crosshair", "15 / 30"));
+
+                // A record that can't be read shows no plate.
+                rock.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, "AAAA#");
+                _game.Tick(20);
+                Assert.Null(Shown("Crosshair", "/ 30"));
+                UnityEngine.Object.Destroy(rock.gameObject);
+
+                // Something without a name of its own is named from its prefab.
+                stump = Place<Destructible>("SwampTree2", at, d => d.m_health = 40f);
+                stump.gameObject.AddComponent<Collider>();
+                stump.transform.localScale = new Vector3(2f, 10f, 2f);
+                _game.Tick(20);
+                Assert.NotNull(Shown("Crosshair", "40 / 40"));
+                Assert.NotNull(Shown("Crosshair", "Swamp Tree"));
+            }
+            finally
+            {
+                LanlaNia.Plugin.TargetHealth.Value = false;
+                if (rock) UnityEngine.Object.Destroy(rock.gameObject);
+                if (stump) UnityEngine.Object.Destroy(stump.gameObject);
                 _game.Tick();
             }
         }

@@ -173,5 +173,46 @@ namespace TalmeVikUI.Tests
             _player.SetHealth(hp);
             _game.Tick();
         }
+
+        // The capsule line whose name holds the words: its value text.
+        static string LineValue(string name)
+        {
+            foreach (TMP_Text t in HudRoot.Root.GetComponentsInChildren<TMP_Text>())
+                if (t.name == "n" && t.text.Contains(name) && t.transform.parent.name == "l") return t.transform.parent.Find("v").GetComponent<TMP_Text>().text;
+            return null;
+        }
+
+        [Fact]
+        public void RepeatedPickupsAndDropsCollapseAndOddSkillLinesStayTheGames()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("Coal");
+            Inventory inv = _player.GetInventory();
+            try
+            {
+                _player.PickupPrefab(prefab, 3);
+                _player.PickupPrefab(prefab, 2);
+                Assert.True(Until(() => LineValue("Coal") == "+5", 30));
+                Assert.Single(HudRoot.Root.GetComponentsInChildren<TMP_Text>(), t => t.name == "n" && t.text.Contains("Coal"));
+
+                ItemDrop.ItemData coal = inv.GetItem("$item_coal");
+                _player.DropItem(inv, coal, 2);
+                _player.DropItem(inv, coal, 3);
+                Assert.True(Until(() => HudRoot.Root.GetComponentsInChildren<TMP_Text>().Any(t => t.name == "v" && t.text == "×5"), 30));
+
+                // A skill-up is a line of its own; one the game words oddly is left to the game.
+                _player.Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_axes: 12");
+                Assert.True(Until(() => LineValue("Axes") != null, 30));
+                _player.Message(MessageHud.MessageType.TopLeft, "$msg_skillup Axes");
+                Assert.True(Until(() => MessageHud.instance.m_messageText.text.Contains("Axes"), 120));
+                Assert.Null(LineValue("$msg_skillup"));
+            }
+            finally
+            {
+                foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType(typeof(ItemDrop), FindObjectsSortMode.None).Cast<ItemDrop>())
+                    if (d.m_itemData.m_shared.m_name == "$item_coal") UnityEngine.Object.Destroy(d.gameObject);
+                TakeBack("$item_coal", 0);
+                _game.Tick();
+            }
+        }
     }
 }
