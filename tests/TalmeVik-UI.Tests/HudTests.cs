@@ -171,6 +171,21 @@ namespace TalmeVikUI.Tests
             _player.GetSEMan().RemoveStatusEffect(se.NameHash());
             _game.Tick(60);
             Assert.Null(Shown("StatusEffects", "Soaked through"));
+
+            // Two lasting copies of one effect fold into one row that counts them.
+            var copies = new[] { "SE_HudTestA", "SE_HudTestB" }.Select(n =>
+            {
+                var c = ScriptableObject.CreateInstance<StatusEffect>();
+                c.name = n; c.m_name = "Sheltered"; c.m_icon = se.m_icon;
+                _player.GetSEMan().AddStatusEffect(c);
+                return c;
+            }).ToList();
+            _game.Tick(2);
+            var rows = HudRoot.Root.GetComponentsInChildren<TMP_Text>().Where(t => t.name == "n" && t.text == "Sheltered").ToList();
+            Assert.Single(rows);
+            Assert.Equal("2", rows[0].transform.parent.Find("t").GetComponent<TMP_Text>().text);
+            foreach (var c in copies) _player.GetSEMan().RemoveStatusEffect(c.NameHash());
+            _game.Tick(60);
         }
 
         [Fact]
@@ -638,6 +653,52 @@ namespace TalmeVikUI.Tests
                 ZPlayFabMatchmaking.JoinCode = "";
                 _game.Tick();
             }
+        }
+
+        [Fact]
+        public void CompassKeepsOneOfTwoPinsSideBySideAndLeavesCheckedOnesOut()
+        {
+            Vector3 p = _player.transform.position;
+            var near = Minimap.instance.AddPin(p + new Vector3(0f, 0f, 100f), Minimap.PinType.Icon1, "Near", true, false);
+            var far = Minimap.instance.AddPin(p + new Vector3(1f, 0f, 200f), Minimap.PinType.Icon1, "Far", true, false);
+            var done = Minimap.instance.AddPin(p + new Vector3(-60f, 0f, 60f), Minimap.PinType.Icon2, "Done", true, true);
+            LanlaNia.Plugin.CompassNames.Value = true;
+            LanlaNia.Plugin.CompassChecked.Value = false;
+            try
+            {
+                _game.Tick(20);
+                Assert.NotNull(Shown("Compass", "Near"));
+                Assert.Null(Shown("Compass", "Far"));
+                Assert.Null(Shown("Compass", "Done"));
+                LanlaNia.Plugin.CompassChecked.Value = true;
+                _game.Tick(20);
+                Assert.NotNull(Shown("Compass", "Done"));
+            }
+            finally
+            {
+                LanlaNia.Plugin.CompassChecked.Value = (bool)LanlaNia.Plugin.CompassChecked.DefaultValue;
+                LanlaNia.Plugin.CompassNames.Value = false;
+                foreach (var pin in new[] { near, far, done }) Minimap.instance.RemovePin(pin);
+                _game.Tick(20);
+            }
+        }
+
+        [Fact]
+        public void OrePingsNameTheOreAndBadTargetsPointNowhere()
+        {
+            Vector3 at = _player.transform.position + new Vector3(0f, 0f, 20f);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", at, (int)Talker.Type.Ping, UserInfo.GetLocalUser(), "SNO|Copper");
+            _game.Tick();
+            var wt = Chat.instance.WorldTexts.Single(w => w.m_type == Talker.Type.Ping);
+            var marker = wt.m_gui.GetComponent<PingMarker>();
+            Assert.False(marker.HasTarget);
+            Assert.Contains("Copper", wt.m_gui.GetComponentsInChildren<TMP_Text>().First(t => t.name == "n").text);
+
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", at, (int)Talker.Type.Ping, UserInfo.GetLocalUser(), "SNP|x:1|Greyling");
+            _game.Tick();
+            Assert.False(marker.HasTarget);
+            Assert.DoesNotContain("Copper", wt.m_gui.GetComponentsInChildren<TMP_Text>().First(t => t.name == "n").text);
+            _game.Tick(700);
         }
     }
 }

@@ -99,6 +99,10 @@ namespace TalmeVikUI.Tests
 
                 Game.instance.SavePlayerProfile(false);
                 Assert.True(File.Exists(Unlocks.StorePath));
+                // Read back, the history is the same.
+                var kept = Unlocks.All.Select(e => e.Kind + e.Key + e.Cause + e.Station).ToList();
+                Unlocks.Reload();
+                Assert.Equal(kept, Unlocks.All.Select(e => e.Kind + e.Key + e.Cause + e.Station));
             }
             finally
             {
