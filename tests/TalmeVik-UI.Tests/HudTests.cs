@@ -700,5 +700,23 @@ namespace TalmeVikUI.Tests
             Assert.DoesNotContain("Copper", wt.m_gui.GetComponentsInChildren<TMP_Text>().First(t => t.name == "n").text);
             _game.Tick(700);
         }
+
+        [Fact]
+        public void ActionBarShowsATimedEquipInPlaceOfTheGames()
+        {
+            Inventory inv = _player.GetInventory();
+            ItemDrop.ItemData tunic = inv.GetItem("$item_chest_leather");
+            bool worn = tunic.m_equipped;
+            _player.UseItem(inv, tunic, false);
+            _game.Tick(15);
+            Assert.NotNull(Shown("ActionBar", worn ? "Unequipping" : "Equipping"));
+            Assert.False(Hud.instance.m_actionBarRoot.activeSelf);
+            _game.Tick(90);
+            Assert.NotEqual(worn, tunic.m_equipped);
+            Assert.Equal(0f, Field<CanvasGroup>(Static<object>("_stamina"), "_actionGroup").alpha);
+            _player.UseItem(inv, tunic, false);
+            _game.Tick(90);
+            Assert.Equal(worn, tunic.m_equipped);
+        }
     }
 }
