@@ -105,6 +105,8 @@ public class Minimap : MonoBehaviour
         m_pinRootSmall = GuiParts.Rect(m_mapImageSmall.transform, "pin_root");
         m_smallMarker = GuiParts.Rect(m_mapImageSmall.transform, "player_marker");
         m_smallShipMarker = GuiParts.Rect(m_mapImageSmall.transform, "ship_marker", false);
+        m_smallMarker.gameObject.AddComponent<Image>();
+        m_smallShipMarker.gameObject.AddComponent<Image>();
         m_windMarker = GuiParts.Rect(m_smallRoot.transform, "WindIndicator");
         m_biomeNameSmall = GuiParts.Text(m_smallRoot.transform, "biome");
 
@@ -116,6 +118,7 @@ public class Minimap : MonoBehaviour
         m_largeMarker = GuiParts.Rect(m_mapImageLarge.transform, "player_marker");
         m_largeMarker.gameObject.AddComponent<Image>();
         m_largeShipMarker = GuiParts.Rect(m_mapImageLarge.transform, "ship_marker", false);
+        m_largeShipMarker.gameObject.AddComponent<Image>();
         m_biomeNameLarge = GuiParts.Text(m_largeRoot.transform, "biome");
         m_sharedMapHint = GuiParts.Node(m_largeRoot.transform, "SharedPanel", false);
         m_nameInput = GuiParts.Add<TMP_InputField>(m_largeRoot.transform, "NameInput");
