@@ -558,6 +558,14 @@ namespace TalmeVikUI.Tests
                 Assert.True(HudRoot.Ship.CtrlShown);
                 var chev = Field<UnityEngine.UI.Image[]>(HudRoot.Ship, "_chev");
                 Assert.Equal(new[] { true, true, false }, chev.Select(c => c.gameObject.activeSelf));
+
+                // On the minimap the ship is drawn upright under the player's marker.
+                ship.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+                _game.Tick(2);
+                RectTransform marker = Minimap.instance.m_smallShipMarker;
+                Assert.True(marker.gameObject.activeSelf);
+                Assert.Equal(Quaternion.identity, marker.rotation);
+                Assert.Equal(Minimap.instance.m_smallMarker.anchoredPosition, marker.anchoredPosition);
                 _game.Press(KeyCode.E);
                 Assert.Null(_player.GetControlledShip());
                 Assert.False(HudRoot.Ship.CtrlShown);
