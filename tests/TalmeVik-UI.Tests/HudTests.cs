@@ -129,12 +129,19 @@ namespace TalmeVikUI.Tests
             _game.Tick();
             ItemDrop.ItemData berries = Berries();
             int had = berries.m_stack;
-            Assert.True(_player.EatFood(berries));
+            berries.m_shared.m_foodEitr = 12f;
+            try { Assert.True(_player.EatFood(berries)); }
+            finally { berries.m_shared.m_foodEitr = 0f; }
             _game.Tick();
-            object vitals = Static<object>("_vitals"), stamina = Field<object>(Static<object>("_stamina"), "_stamina");
+            object vitals = Static<object>("_vitals"), stamina = Field<object>(Static<object>("_stamina"), "_stamina"),
+                eitr = Field<object>(Static<object>("_stamina"), "_eitr");
             Assert.True(Field<float>(vitals, "_upgrade") < 1.2f);
             Assert.True(Field<float>(stamina, "Upgrade") < 1.2f);
+            Assert.True(Field<float>(eitr, "Upgrade") < 1.2f);
             Assert.True(Field<CanvasGroup>(stamina, "Group").alpha > 0f);
+            _game.Tick(10);
+            Assert.True(Field<CanvasGroup>(eitr, "Group").alpha > 0f);
+            Assert.False(Hud.instance.m_eitrBarRoot.gameObject.activeSelf);
             Transform food = HudRoot.RigFood.Inner.Find("vitals/food");
             Assert.Same(berries.GetIcon(), food.Find("food0/icon").GetComponent<UnityEngine.UI.Image>().sprite);
             Assert.Equal("10m", food.Find("time0").GetComponent<TMP_Text>().text);
