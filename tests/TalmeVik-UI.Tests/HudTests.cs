@@ -538,6 +538,9 @@ namespace TalmeVikUI.Tests
             _game.Tick(5);
             Assert.NotNull(Shown("KeyHints", "Place"));
             Assert.Null(Shown("KeyHints", "Attack"));
+            // The game's piece text stays empty while the build panel is ours.
+            Assert.True(Hud.instance.m_buildHud.activeSelf);
+            Assert.Equal("", Hud.instance.m_pieceDescription.text);
             _player.UnequipItem(hammer);
             _game.Tick(5);
 
