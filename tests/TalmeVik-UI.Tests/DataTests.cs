@@ -102,7 +102,7 @@ namespace TalmeVikUI.Tests
                 Assert.Equal("Holz", Loc.Item("$item_wood"));
                 Assert.Equal("Cancel", Loc.Cancel);
                 Loc.Setting.Value = "en";
-                Assert.Equal("NoticeOk", Loc.NoticeOk);
+                Assert.Equal(Loc.Find("en").Map["NoticeOk"], Loc.NoticeOk);
             }
             finally
             {

@@ -203,7 +203,7 @@ namespace TalmeVikUI.Tests
                 Pick(0);
                 Transform insp = Host.Find("inspector");
                 Assert.True(insp.gameObject.activeSelf);
-                Pointer.Click(insp.Find("scroll/content").GetComponentsInChildren<Transform>().First(t => t.name == "c1").gameObject);
+                Pointer.Click(insp.Find("scroll/content").GetComponentsInChildren<Transform>().First(t => t.name == "c1" || t.name == "t1" && t.parent.name == "s").gameObject);
                 _game.Tick(2);
                 Assert.Equal(Plugin.MinimapLook.Square, Plugin.MinimapShape.Value);
 
