@@ -284,4 +284,6 @@ public class Hud : MonoBehaviour
     public void AdrenalineBarFlash() { }
     public void FlashHealthBar() => m_healthFlash = 1f;
     public void StaggerBarFlash() => m_staggerAnimator.SetBool("flash", true);
+
+    private static Color s_whiteHalfAlpha = new Color(1f, 1f, 1f, 0.5f);
 }
