@@ -568,7 +568,8 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = m_selectedRecipe.Recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftVariant = m_selectedVariant;
-        m_multiCrafting = m_multiCraftAmount > 1 || m_touchMultiCrafting;
+        // Holding the alternative key (or the left stick) crafts a batch of m_multiCraftAmount.
+        m_multiCrafting = ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyLStick") || m_touchMultiCrafting;
         m_craftTimer = 0f;
     }
 
