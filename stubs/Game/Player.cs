@@ -140,18 +140,21 @@ public class Player : Humanoid
                !GameCamera.InFreeFly() && !PlayerCustomizaton.IsBarberGuiVisible();
     }
 
-    // The nearest interactable thing in reach is what the player hovers.
+    // The nearest interactable thing in reach is what the player hovers; the nearest built piece in
+    // reach is the hovered piece (shown in place mode).
     private void UpdateHover()
     {
         GameObject best = null;
         Piece bestPiece = null;
-        float bestDist = m_maxInteractDistance;
+        float bestDist = m_maxInteractDistance, pieceDist = m_maxInteractDistance;
         if (ZNetScene.instance)
             foreach (ZNetView view in ZNetScene.instance.Instances())
             {
-                if (!view || view.gameObject == gameObject || view.GetComponentInChildren<Hoverable>() == null) continue;
+                if (!view || view.gameObject == gameObject) continue;
                 float d = Vector3.Distance(view.transform.position, transform.position);
-                if (d < bestDist) { bestDist = d; best = view.gameObject; bestPiece = view.GetComponent<Piece>(); }
+                Piece piece = view.GetComponent<Piece>();
+                if (piece && d < pieceDist) { pieceDist = d; bestPiece = piece; }
+                if (view.GetComponentInChildren<Hoverable>() != null && d < bestDist) { bestDist = d; best = view.gameObject; }
             }
         m_hovering = best;
         m_hoveringPiece = bestPiece;
