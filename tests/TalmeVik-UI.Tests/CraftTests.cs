@@ -275,7 +275,7 @@ namespace TalmeVikUI.Tests
                 for (; diff > 0; diff -= 50) inv.AddItem(name, Math.Min(diff, 50), 1, 0, 0, "");
             }
             Player.transform.position = _home;
-            Tick(2);
+            Tick(40);   // lets key gates and grace times run out
         }
 
         public static IEnumerable<Transform> All(Transform t)
