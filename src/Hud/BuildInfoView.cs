@@ -237,7 +237,7 @@ namespace LanlaNia.Hud
                 ZoneSystem zone = ZoneSystem.instance;
                 // With either world key set, every resource chip counts as met whatever the player
                 // holds.
-                bool key = piece.FreeBuildKey() == GlobalKeys.NoWorkbench || (zone && zone.GetGlobalKey(GlobalKeys.AllPiecesUnlocked));
+                bool key = zone && (zone.GetGlobalKey(piece.FreeBuildKey()) || zone.GetGlobalKey(GlobalKeys.AllPiecesUnlocked));
                 // Toggles about 3.2 times per second; chips use it to blink.
                 bool blink = Mathf.Sin(Time.time * 10) > 0;
                 var reqs = piece.m_resources;
