@@ -70,7 +70,8 @@ public class Smelter : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => m_name;
 
-    public string GetHoverText() => Localization.instance.Localize(m_name) + "\n" + OnHoverAddOre() + "\n" + (m_fuelItem ? OnHoverAddFuel() : "");
+    public string GetHoverText() => !m_nview || !m_nview.IsValid() ? "" :
+        Localization.instance.Localize(m_name) + "\n" + OnHoverAddOre() + "\n" + (m_fuelItem ? OnHoverAddFuel() : "");
 
     private string OnHoverAddOre()
     {
