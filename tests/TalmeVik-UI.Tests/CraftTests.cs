@@ -231,6 +231,7 @@ namespace TalmeVikUI.Tests
         readonly Vector3 _home;
         readonly List<GameObject> _made = new List<GameObject>();
         readonly Dictionary<string, int> _had;
+        readonly int _errors;
         public readonly Player Player;
         public readonly Vector3 At;
 
@@ -242,6 +243,7 @@ namespace TalmeVikUI.Tests
             At = new Vector3(x, 0, 0);
             Player.transform.position = At;
             _had = Counts();
+            _errors = game.Errors.ToString().Length;
         }
 
         Dictionary<string, int> Counts() => Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab)
@@ -276,6 +278,7 @@ namespace TalmeVikUI.Tests
             }
             Player.transform.position = _home;
             Tick(40);   // lets key gates and grace times run out
+            Assert.DoesNotContain("Exception", _game.Errors.ToString().Substring(_errors));
         }
 
         public static IEnumerable<Transform> All(Transform t)
@@ -293,8 +296,8 @@ namespace TalmeVikUI.Tests
         public static void Down(Component c) => ExecuteEvents.Execute<IPointerDownHandler>(c.gameObject,
             new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, (h, d) => h.OnPointerDown((PointerEventData)d));
 
-        // A left click, as the event system hands it to the object's handlers.
-        public static void Click(Component c) => ExecuteEvents.Execute<IPointerClickHandler>(c.gameObject,
-            new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, (h, d) => h.OnPointerClick((PointerEventData)d));
+        // A click (left unless told), as the event system hands it to the object's handlers.
+        public static void Click(Component c, PointerEventData.InputButton button = PointerEventData.InputButton.Left) => ExecuteEvents.Execute<IPointerClickHandler>(c.gameObject,
+            new PointerEventData(EventSystem.current) { button = button }, (h, d) => h.OnPointerClick((PointerEventData)d));
     }
 }

@@ -44,6 +44,11 @@ namespace TalmeVikUI.Tests
             Spot.Click(Spot.Find(dlg, "r0/on"));
             Spot.Click(Spot.Find(dlg, "r1/on"));
             Assert.Equal("=+CopperOre,+Coal", zdo.GetString("talmevik_smelter"));
+            // The gear opens the ore's rules; plus raises "keep" 1, 2, 3 and minus takes one back.
+            Spot.Click(Spot.Find(dlg, "r0/rules"));
+            for (int i = 0; i < 3; i++) Spot.Click(Spot.Find(dlg, "det/l0/p"));
+            Spot.Click(Spot.Find(dlg, "det/l0/m"));
+            Assert.Equal("=+CopperOre|k2,+Coal", zdo.GetString("talmevik_smelter"));
             Spot.Click(Spot.Find(dlg, "close"));
             s.Tick(40);
             Assert.False(SmelterView.IsOpen);
