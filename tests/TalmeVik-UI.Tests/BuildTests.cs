@@ -110,6 +110,10 @@ namespace TalmeVikUI.Tests
                 s.Tick(3);
                 Piece piece = hammer.m_shared.m_buildPieces.m_availablePieces.SelectMany(c => c).Single(p => bui.IsFavoritePiece(p));
                 Spot.Click(Spot.Find(Menu, "tagdlg/box/r0/sw"));
+                // Escape closes the popover first and leaves the menu open.
+                s.Press(KeyCode.Escape);
+                Assert.False(Spot.Find(Menu, "tagdlg").gameObject.activeSelf);
+                Assert.True(Hud.IsPieceSelectionVisible());
                 var inTag = new List<Piece>();
                 fav.GetAvailablePiecesWithTag(0, hammer.m_shared.m_buildPieces, inTag);
                 Assert.Equal(new[] { piece }, inTag);

@@ -9,10 +9,12 @@ using Xunit;
 namespace TalmeVikUI.Tests
 {
     [Collection("game")]
-    public class StationTests
+    public class StationTests : IDisposable
     {
         readonly GameFixture _game;
-        public StationTests(GameFixture game) { _game = game; }
+        // Auto-fill is off except in its own test, so it doesn't load stations under the others.
+        public StationTests(GameFixture game) { _game = game; LanlaNia.Plugin.SmelterAuto.Value = false; }
+        public void Dispose() => LanlaNia.Plugin.SmelterAuto.Value = true;
 
         // A smelter 2 m ahead and a chest 8 m behind holding copper ore and coal; the player has
         // seen copper ore before (so the window lists it) but carries none.
@@ -66,6 +68,7 @@ namespace TalmeVikUI.Tests
         public void AutoFillLoadsStationsWithRulesFromChestsWithin40mNeverFromTheBag()
         {
             using var s = new Spot(_game, 1100);
+            LanlaNia.Plugin.SmelterAuto.Value = true;
             var (smelter, zdo, chest) = Furnace(s);
             var far = s.Spawn<Smelter>("smelter", 0, 41);
             var farChest = s.Spawn<Container>("piece_chest_wood", 0, 45);
@@ -122,6 +125,13 @@ namespace TalmeVikUI.Tests
             Assert.Equal(0, zdo.GetInt(ZDOVars.s_queued));
             ItemDrop dropped = Drops(s, "$item_copperore").Single();
             Assert.Equal(3, dropped.m_itemData.m_stack);
+            // Fuel comes out in whole units only.
+            zdo.Set(ZDOVars.s_fuel, 2.6f);
+            s.Tick(30);
+            Spot.Click(Spot.Find(dlg, "r1/eject"));
+            s.Tick(2);
+            Assert.Equal(0.6f, zdo.GetFloat(ZDOVars.s_fuel), 3);
+            Assert.Equal(2, Drops(s, "$item_coal").Single().m_itemData.m_stack);
             Spot.Click(Spot.Find(dlg, "close"));
         }
 
@@ -209,6 +219,12 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(2, Drops(s, "$item_axe_stone").Length);
                 Assert.Equal(4, Drops(s, "$item_wood").Length);
                 Assert.All(Drops(s, "$item_wood"), d => Assert.True(d.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_cheated)));
+                // "p" picks the stacks up.
+                int carried = s.Player.GetInventory().CountItems("$item_wood");
+                global::Console.instance.RunLine("spawn Wood 60 1 0.5 p");
+                s.Tick(2);
+                Assert.Equal(carried + 60, s.Player.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(4, Drops(s, "$item_wood").Length);
             }
         }
 
