@@ -47,6 +47,11 @@ namespace TalmeVikUI.Tests
             var list = CraftState.Available(InventoryGui.instance).Cast<object>().ToList();
             Assert.True(CraftState.CanOf(list.First(x => CraftState.RecipeOf(x) == shield)));
 
+            // The search (Ctrl+F, typing) narrows the list.
+            s.Press(KeyCode.F, KeyCode.LeftControl);
+            Input.Type("shield");
+            s.Tick(3);
+            Assert.Contains("Wood shield", Assert.Single(Rows()).Find("n").GetComponent<TMP_Text>().text);
             Spot.Click(Row("Wood shield"));
             Assert.Equal(shield, CraftState.RecipeOf(CraftState.Selected(InventoryGui.instance)));
             Spot.Click(Spot.Find(InventoryGui.instance.transform, "craft/craft"));
@@ -219,8 +224,9 @@ namespace TalmeVikUI.Tests
             .First(e => e.Position.x == pos.x && e.Position.y == pos.y);
 
         // The recipe row of the plug-in's list whose name reads so.
-        static Component Row(string name) => Spot.All(InventoryGui.instance.transform)
-            .First(t => t.name.StartsWith("row") && t.gameObject.activeInHierarchy && t.Find("n") && t.Find("n").GetComponent<TMP_Text>().text.Contains(name));
+        static Component Row(string name) => Rows().First(t => t.Find("n").GetComponent<TMP_Text>().text.Contains(name));
+        static IEnumerable<Transform> Rows() => Spot.All(InventoryGui.instance.transform)
+            .Where(t => t.name.StartsWith("row") && t.gameObject.activeInHierarchy && t.Find("n") && t.Find("n").gameObject.activeSelf);
     }
 
     // A place of its own in the world for one test: the player stands there; what the test spawns,
