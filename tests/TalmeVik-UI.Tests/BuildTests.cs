@@ -221,7 +221,7 @@ namespace TalmeVikUI.Tests
             Transform card = Spot.Find(Hud.instance.transform, "hudroot").GetComponentsInChildren<Transform>(true).First(t => t.name == "hover");
             string Text() => string.Join("\n", card.GetComponentsInChildren<TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text));
             Assert.True(card.gameObject.activeInHierarchy);
-            Assert.Contains(LanlaNia.Core.Loc.HvSmeltNow, Text());
+            Assert.Contains(", 1 queued", Text());   // the smelter's timer line
             Assert.True(Spot.Find(card, "prev").gameObject.activeSelf);   // the queued ore
 
             smelter.transform.position += new Vector3(0, 0, 20);
@@ -231,7 +231,7 @@ namespace TalmeVikUI.Tests
             Transform prev = Spot.Find(card, "prev");
             Assert.True(prev.gameObject.activeSelf);
             Assert.Contains(prev.GetComponentsInChildren<TMP_Text>(), t => t.gameObject.activeInHierarchy && t.text == "7");
-            Assert.DoesNotContain(LanlaNia.Core.Loc.HvSmeltNow, Text());
+            Assert.DoesNotContain("queued", Text());
         }
     }
 }
