@@ -28,6 +28,7 @@ namespace TalmeVikUI.Tests
             chest.GetInventory().AddItem("Stone", 1, 1, 0, 0L, "");
             var free = Slots.FindMain(Inv, false);
             var row = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_stone");
+            int n = row.m_stack;
             var hot = Own(Inv, "Stone", 5, 6, 0);
             var locked = Own(Inv, "Stone", 7, free.x, free.y);
             Open(chest);
@@ -38,7 +39,7 @@ namespace TalmeVikUI.Tests
                 Gui.m_stackAllButton.onClick.Invoke();
                 Assert.False(Inv.ContainsItem(row));
                 Assert.True(Inv.ContainsItem(hot) && Inv.ContainsItem(locked));
-                Assert.Equal(1 + 20, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(1 + n, chest.GetInventory().CountItems("$item_stone"));
                 Assert.Equal(stacks + 1, Stat(PlayerStatType.PlaceStacks));
             }
             finally
@@ -46,7 +47,7 @@ namespace TalmeVikUI.Tests
                 Lock(Gui.m_playerGrid, free);
                 Close();
                 Inv.RemoveItem(hot); Inv.RemoveItem(locked);
-                Inv.AddItem("Stone", 20, 1, 0, 0L, "");
+                Inv.AddItem("Stone", n, 1, 0, 0L, "");
                 Remove(chest);
             }
         }
@@ -97,7 +98,7 @@ namespace TalmeVikUI.Tests
             near.GetInventory().AddItem("Wood", 1, 1, 0, 0L, "");
             far.GetInventory().AddItem("Stone", 1, 1, 0, 0L, "");
             var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
-            int n = wood.m_stack;
+            int n = wood.m_stack, stone = Inv.CountItems("$item_stone");
             Bind(Plugin.StackKeys[0], KeyCode.F6);
             Open();                                                   // the stack keys work with the bag open too
             try
@@ -105,7 +106,7 @@ namespace TalmeVikUI.Tests
                 _g.Press(KeyCode.F6);
                 Assert.False(Inv.ContainsItem(wood));
                 Assert.Equal(1 + n, near.GetInventory().CountItems("$item_wood"));
-                Assert.Equal(20, Inv.CountItems("$item_stone"));   // the far chest is out of range
+                Assert.Equal(stone, Inv.CountItems("$item_stone"));   // the far chest is out of range
             }
             finally
             {
@@ -153,6 +154,7 @@ namespace TalmeVikUI.Tests
             var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
             var stone = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_stone");
             Vector2i w = wood.m_gridPos, s = stone.m_gridPos;
+            int nw = wood.m_stack, ns = stone.m_stack;
             Open(chest);
             try
             {
@@ -163,14 +165,14 @@ namespace TalmeVikUI.Tests
                 Click(Gui.ContainerGrid, new Vector2i(0, 0));
                 _g.Tick(30);
                 Assert.False(Inv.ContainsItem(wood) || Inv.ContainsItem(stone));
-                Assert.Equal(30, chest.GetInventory().CountItems("$item_wood"));
-                Assert.Equal(20, chest.GetInventory().CountItems("$item_stone"));
+                Assert.Equal(nw, chest.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(ns, chest.GetInventory().CountItems("$item_stone"));
             }
             finally
             {
                 Close();
-                Inv.AddItem("Wood", 30, 1, 0, 0L, "").m_gridPos = w;
-                Inv.AddItem("Stone", 20, 1, 0, 0L, "").m_gridPos = s;
+                Inv.AddItem("Wood", nw, 1, 0, 0L, "").m_gridPos = w;
+                Inv.AddItem("Stone", ns, 1, 0, 0L, "").m_gridPos = s;
                 Remove(chest);
             }
         }
@@ -217,6 +219,7 @@ namespace TalmeVikUI.Tests
             var near = Place();
             Own(near.GetInventory(), "Wood", 40, 0, 0);
             var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
+            int n = wood.m_stack;
             Bind(Plugin.StackKeys[1], KeyCode.F9);
             Bind(Plugin.StackKeys[2], KeyCode.F10);
             ItemDrop.ItemData loose = null, parked = null;
@@ -224,7 +227,7 @@ namespace TalmeVikUI.Tests
             {
                 _g.Press(KeyCode.F9);
                 Assert.Equal(50, wood.m_stack);
-                Assert.Equal(20, near.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(40 - (50 - n), near.GetInventory().CountItems("$item_wood"));
                 wood.m_stack = 20;
                 loose = Own(Inv, "Wood", 15, 5, 2);
                 parked = Own(Inv, "Wood", 10, 1, Slots.ActionRow(Inv));
@@ -236,7 +239,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Unbind(Plugin.StackKeys[1]); Unbind(Plugin.StackKeys[2]);
-                wood.m_stack = 30;
+                wood.m_stack = n;
                 Inv.RemoveItem(loose); Inv.RemoveItem(parked);
                 Remove(near);
             }
