@@ -382,7 +382,7 @@ namespace LanlaNia
             }
             ToggleQuickSlots = Key(K, "ToggleQuickSlots", KeyboardShortcut.Empty, "Shows or hides the food quick slots.");
             LockKey = Key(K, "Lock", new KeyboardShortcut(KeyCode.LeftAlt), "Hold and click a slot to lock it.");
-            UseOnTargetKey = Key(K, "UseOnTarget", new KeyboardShortcut(KeyCode.LeftAlt), "Hold and right click an item to use it on what you look at.");
+            UseOnTargetKey = Key(K, "UseOnTarget", new KeyboardShortcut(KeyCode.LeftShift), "Hold and right click an item to use it on what you look at.");
             SearchKey = Key(K, "Search", new KeyboardShortcut(KeyCode.F, KeyCode.LeftControl), "Focuses the search field.");
             TrashKey = Key(K, "Trash", new KeyboardShortcut(KeyCode.Delete), "Trashes the item under the cursor.");
             ChestKeys = Keys(K, "PutAll", "PutSimilar", "TakeAll", "TakeSimilar");
