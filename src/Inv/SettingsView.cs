@@ -509,17 +509,11 @@ namespace LanlaNia.Inv
             KeyCode.LeftAlt, KeyCode.RightAlt,
         };
         private static readonly string OnColor = "#95d273", OffColor = "#e39a92";
+        // The sidebar's groups, in the order GroupName names them: interface, game, mods.
         static readonly int[][] Groups = {
-            new[] { 10, 11 },
-            new[] { 35, 120, 121, 122, 123, 124 },
-            new[] { 30, 51, 52, 53, 54 },
-            new[] { 40, 42 },
-            new[] { 43, 44, 45, 46 },
-            new[] { 103, 105, 104, 106 },
-            new[] { 63, 64 },
-            new[] { 25, 26, 71, 72, 73, 74, 80, 81 },
-            new[] { 90, 91, 92, 93, 94 },
-            new[] { 21, 22, 23 },
+            new[] { TabOverview, TabGeneral, TabLanguage, TabHud, TabWindows, TabMap },
+            new[] { TabInventory, TabCraft, TabChests, TabAuto, TabKeys, TabServer },
+            new[] { TabMods, TabAddons, TabDebug },
         };
 
         /// <summary>
