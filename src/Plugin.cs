@@ -442,6 +442,8 @@ namespace LanlaNia
             foreach (var e in new[] { ToggleQuickSlots, LockKey, UseOnTargetKey, SearchKey, TrashKey, AreaKey, SmelterKey, HudPreviewKey, PingKey, ModsKey })
                 e.SettingChanged += Rekey;
             SlotKeys.SettingChanged += Rekey;
+            // The key hints show the trash key only while the trash is on.
+            Trash.SettingChanged += Rekey;
         }
 
         private static void Rekey(object sender, System.EventArgs e) { KeyVersion++; }
