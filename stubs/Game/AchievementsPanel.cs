@@ -9,5 +9,5 @@ public class AchievementsPanel : MonoBehaviour
     public GameObject m_achievementDetails;
     public List<GameObject> m_achievementsList = new List<GameObject>();
 
-    void Awake() => m_achievementDetails = GuiParts.Node(transform, "AchievementDetails", false);
+    void Awake() => m_achievementDetails = GuiParts.Node(transform, "AchDetails", false);
 }
