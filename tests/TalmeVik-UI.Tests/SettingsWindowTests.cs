@@ -199,12 +199,7 @@ namespace TalmeVikUI.Tests
                 field.text = "";
                 _game.Tick(2);
                 Assert.Throws<InvalidOperationException>(() => Row(Loc.KeyTrash));
-                // A click elsewhere leaves the field.
-                Input.Press(KeyCode.Mouse0);
-                EventSystem.current.SetSelectedGameObject(null);
-                _game.Tick();
-                Input.Release(KeyCode.Mouse0);
-                _game.Tick();
+                WindowTests.LeaveField(_game);
                 Assert.False(LanlaNia.Inv.SettingsView.Capturing);
             }
             finally { CloseAll(); }
