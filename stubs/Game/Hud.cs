@@ -14,7 +14,6 @@ public class Hud : MonoBehaviour
     static Hud m_instance;
     public static Hud instance => m_instance;
     public static bool s_showBuildPieceAuthor = true;
-    static Color s_whiteHalfAlpha = new Color(1f, 1f, 1f, 0.5f);
 
     public GameObject m_rootObject;
     public RectTransform m_healthPanel;
