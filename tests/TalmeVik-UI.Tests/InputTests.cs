@@ -154,6 +154,8 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Plugin.ToggleQuickSlots.Value = was;
+                Click(panel.Find("sidelist/content/tab12"));
+                _game.Tick();
                 Click(panel.Find("close"));
                 _game.Tick(20);
                 if (InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);

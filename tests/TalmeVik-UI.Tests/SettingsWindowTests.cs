@@ -54,10 +54,13 @@ namespace TalmeVikUI.Tests
 
         void Tab(int id) { Assert.True(Click(Panel.Find("sidelist/content/tab" + id))); _game.Tick(2); }
 
-        // The window's close button, then the Inventory key.
+        // Back to the overview, where the window opened; the window's close button, then the Inventory key.
         void CloseAll()
         {
-            if (InventoryGuiPatches.Settings.Wanted) Click(Panel.Find("close"));
+            if (!InventoryGuiPatches.Settings.Wanted) OpenInInventory();
+            Click(Panel.Find("sidelist/content/tab12"));
+            _game.Tick();
+            Click(Panel.Find("close"));
             _game.Tick(20);
             Assert.False(InventoryGuiPatches.Settings.Shown);
             if (InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
