@@ -225,6 +225,13 @@ namespace TalmeVikUI.Tests
                 CharacterTab(0);
                 Transform texts = Dialogs.Find("texts");
                 Assert.Contains(Loc.T("StatGroupGeneral"), Texts(texts));
+                // Another topic from the list: the game selects it and its text replaces the stats.
+                string logs = Localization.instance.Localize("$inventory_logs");
+                Assert.True(Click(texts.Find("panel/list/content").Cast<Transform>().First(r => Texts(r).Contains(logs))));
+                _game.Tick(2);
+                Assert.Equal(logs, texts.Find("panel/topic").GetComponent<TextMeshProUGUI>().text);
+                Assert.Equal(InventoryGui.instance.m_textsDialog.m_textArea.text, texts.Find("panel/body/content/t").GetComponent<TextMeshProUGUI>().text);
+                Assert.DoesNotContain(Loc.T("StatGroupGeneral"), Texts(texts));
                 Game.instance.SavePlayerProfile(false);
                 string file = Path.Combine(_game.Root, "config", "TalmeVik-UI", "stats", Game.instance.GetPlayerProfile().GetFilename() + ".dat");
                 Assert.Equal(0x53545348, BitConverter.ToInt32(File.ReadAllBytes(file), 0));     // "STSH"
