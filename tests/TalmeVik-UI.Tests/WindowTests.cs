@@ -290,6 +290,17 @@ namespace TalmeVikUI.Tests
                 _game.Tick(2);
                 Assert.False(tip.gameObject.activeSelf);
 
+                // The stack count with its maximum beside it while StackMax is on.
+                TextMeshProUGUI count = cell.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name == "c");
+                Transform max = cell.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "cm").transform;
+                Assert.Equal(wood.m_stack.ToString(), count.text);
+                Assert.Equal("/" + wood.m_shared.m_maxStackSize, max.GetComponent<TextMeshProUGUI>().text);
+                Assert.True(max.gameObject.activeSelf);
+                Plugin.StackMax.Value = false;
+                _game.Tick();
+                Assert.False(max.gameObject.activeSelf);
+                Plugin.StackMax.Value = true;
+
                 Plugin.CellNumbers.Value = true;
                 _game.Tick();
                 Assert.Equal(wood.m_gridPos.x + "," + wood.m_gridPos.y, cell.transform.Find("dbgnum").GetComponent<TextMeshProUGUI>().text.Split('\n')[0]);
@@ -297,7 +308,7 @@ namespace TalmeVikUI.Tests
                 _game.Tick();
                 Assert.False(cell.transform.Find("dbgnum").gameObject.activeSelf);
             }
-            finally { Plugin.CellNumbers.Value = false; CloseInventory(); }
+            finally { Plugin.CellNumbers.Value = false; Plugin.StackMax.Value = true; CloseInventory(); }
         }
     }
 }
