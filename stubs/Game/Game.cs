@@ -44,6 +44,7 @@ public class Game : MonoBehaviour
         ObjectDB db = root.AddComponent<ObjectDB>();
         root.AddComponent<ZoneSystem>();
         root.AddComponent<EnvMan>();
+        root.AddComponent<RandEventSystem>();
         Game game = root.AddComponent<Game>();
         GameData.Fill(scene, db, game);
 
@@ -107,8 +108,12 @@ public class Game : MonoBehaviour
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.IncrementStat(stat, amount);
 
+    // When the last save was made: the HUD shows its save icon for a moment after.
+    internal float m_lastSaveTime = -100f;
+
     public void SavePlayerProfile(bool setLogoutPoint)
     {
+        m_lastSaveTime = Time.unscaledTime;
         if (Player.m_localPlayer) m_playerProfile.SavePlayerData(Player.m_localPlayer);
     }
 
