@@ -190,22 +190,27 @@ namespace TalmeVikUI.Tests
             {
                 var field = Panel.Find("side/q").GetComponentInChildren<TMP_InputField>();
                 field.OnSelect(null);
-                Input.Type("trash");
+                Input.Type("food quick");
                 _game.Tick(20);     // the query settles after 0.14 s
                 // Rows from the inventory and the keys tab together, each tab counted in the sidebar.
-                Assert.NotNull(Row(Loc.OptTrash));
-                Assert.NotNull(Row(Loc.KeyTrash));
+                Assert.NotNull(Row(Loc.OptQuickCount));
+                Assert.NotNull(Row(Loc.KeyToggleQuick));
                 string count(int id) => Panel.Find("sidelist/content/tab" + id + "/c").GetComponent<TextMeshProUGUI>().text;
                 Assert.NotEqual("", count(5));
                 Assert.NotEqual("", count(7));
                 Assert.Equal("", count(4));
                 field.text = "";
                 _game.Tick(2);
-                Assert.Throws<InvalidOperationException>(() => Row(Loc.KeyTrash));
+                Assert.Throws<InvalidOperationException>(() => Row(Loc.KeyToggleQuick));
                 WindowTests.LeaveField(_game);
                 Assert.False(LanlaNia.Inv.SettingsView.Capturing);
             }
-            finally { CloseAll(); }
+            finally
+            {
+                Panel.Find("side/q").GetComponentInChildren<TMP_InputField>().text = "";
+                if (LanlaNia.Inv.SettingsView.Capturing) WindowTests.LeaveField(_game);
+                CloseAll();
+            }
             Assert.Equal("", _game.Errors.ToString());
         }
 
