@@ -121,12 +121,18 @@ internal static class GameData
         hive.m_honeyItem = honey;
         hive.gameObject.AddComponent<Collider>();
 
+        // A gate that only its key opens (the world has none placed; the key finds it among the prefabs).
+        ItemDrop cryptKey = Item("CryptKey", "$item_cryptkey", ItemDrop.ItemData.ItemType.Misc, 1, 0.1f);
+        GameObject gate = Prefab("dungeon_sunkencrypt_irongate");
+        gate.AddComponent<Door>().m_keyItem = cryptKey;
+
         GameObject bush = Prefab("RaspberryBush");
         Pickable pick = bush.AddComponent<Pickable>();
         pick.m_itemPrefab = berry.gameObject;
         pick.m_respawnTimeMinutes = 300f;
         bush.AddComponent<Collider>();
         s_world.Add(bush);
+        s_world.Add(gate);
         // A boat, a cart and a portal, as the world holds them once built.
         foreach ((string name, string token, System.Type kind) in new[]
             { ("Karve", "$ship_karve", typeof(Ship)), ("Cart", "$tool_cart", typeof(Vagon)), ("portal_wood", "$piece_portal", typeof(TeleportWorld)) })
@@ -292,6 +298,8 @@ internal static class GameData
         "msg_newitem,New item,Neuer Gegenstand\n" +
         "msg_newrecipe,New recipe,Neues Rezept\n" +
         "msg_newpiece,New piece,Neues Bauteil\n" +
+        "msg_newmaterial,New material,Neues Material\n" +
+        "msg_newtrophy,New trophy,Neue Trophäe\n" +
         "msg_noroom,No room,Kein Platz\n" +
         "msg_itsfull,It's full,Es ist voll\n" +
         "msg_inuse,In use,Wird benutzt\n" +

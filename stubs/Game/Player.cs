@@ -1,6 +1,7 @@
 // Stand-in for the game's Player (not the game): the player character. It holds the inventory and what
-// the player knows (recipes, pieces, stations, materials), eats food, equips through a timed action
-// queue, crafts and builds from requirements taken from the inventory, and saves itself into a ZPackage.
+// the player knows (recipes, pieces, stations, materials, biomes; what is new is announced), eats food, equips through a timed action
+// queue, crafts and builds (marking itself the builder) from requirements taken from the inventory, sets the sail of a
+// ship it took the helm of, and saves itself into a ZPackage.
 // Not rebuilt: movement physics, combat, animation and the placement ghost's look.
 using System.Collections.Generic;
 using System.Reflection;
@@ -79,6 +80,7 @@ public class Player : Humanoid
     private Piece m_hoveringPiece;
     private GameObject m_placementGhost;
     private PieceTable m_buildPieces;
+    private Ship m_shipControl;
     private CraftingStation m_currentStation;
     private readonly List<Food> m_foods = new List<Food>();
     private List<MinorActionData> m_actionQueue = new List<MinorActionData>();
@@ -87,6 +89,7 @@ public class Player : Humanoid
     private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly HashSet<string> m_trophies = new HashSet<string>();
+    private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
     private readonly Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
 
     protected override void Awake()
@@ -117,6 +120,9 @@ public class Player : Humanoid
             for (int i = 1; i <= 8; i++)
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             if (m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+            // At the helm the forward and backward keys set the sail.
+            if (m_shipControl && ZInput.GetButtonDown("Forward")) m_shipControl.Forward();
+            if (m_shipControl && ZInput.GetButtonDown("Backward")) m_shipControl.Backward();
         }
         if (m_currentStation && Vector3.Distance(m_currentStation.transform.position, transform.position) > m_currentStation.m_rangeBuild)
             SetCraftingStation(null);
@@ -125,6 +131,7 @@ public class Player : Humanoid
         UpdatePlacement(takeInput, dt);
         UpdateActionQueue(dt);
         UpdateFood(dt, false);
+        UpdateBiome();
         UpdateEquipment(dt);
         UpdateModifiers();
         m_seman.Update(dt);
@@ -140,18 +147,21 @@ public class Player : Humanoid
                !GameCamera.InFreeFly() && !PlayerCustomizaton.IsBarberGuiVisible();
     }
 
-    // The nearest interactable thing in reach is what the player hovers.
+    // The nearest interactable thing in reach is what the player hovers; the nearest built piece in
+    // reach is the hovered piece (shown in place mode).
     private void UpdateHover()
     {
         GameObject best = null;
         Piece bestPiece = null;
-        float bestDist = m_maxInteractDistance;
+        float bestDist = m_maxInteractDistance, pieceDist = m_maxInteractDistance;
         if (ZNetScene.instance)
             foreach (ZNetView view in ZNetScene.instance.Instances())
             {
-                if (!view || view.gameObject == gameObject || view.GetComponentInChildren<Hoverable>() == null) continue;
+                if (!view || view.gameObject == gameObject) continue;
                 float d = Vector3.Distance(view.transform.position, transform.position);
-                if (d < bestDist) { bestDist = d; best = view.gameObject; bestPiece = view.GetComponent<Piece>(); }
+                Piece piece = view.GetComponent<Piece>();
+                if (piece && d < pieceDist) { pieceDist = d; bestPiece = piece; }
+                if (view.GetComponentInChildren<Hoverable>() != null && d < bestDist) { bestDist = d; best = view.gameObject; }
             }
         m_hovering = best;
         m_hoveringPiece = bestPiece;
@@ -240,7 +250,9 @@ public class Player : Humanoid
     public bool NoCostCheat() => m_noPlacementCost;
     public bool PlacementCostDisabled => m_noPlacementCost || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost));
     public bool AlternativePlacementActive => ZInput.GetButton("AltPlace");
-    public Ship GetControlledShip() => null;
+    public Ship GetControlledShip() => m_shipControl;
+    public void StartShipControl(Ship ship) => m_shipControl = ship;
+    public void StopShipControl() => m_shipControl = null;
     public Ship GetStandingOnShip() => null;
     public BiomeSector GetCurrentBiomeData() => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiomeSector(transform.position, false) : null;
 
@@ -291,6 +303,7 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_isfull");
             return false;
         }
+        float hp = GetMaxHealth(), st = GetMaxStamina(), eitr = GetMaxEitr();
         m_foods.Add(new Food
         {
             m_name = item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name,
@@ -301,6 +314,13 @@ public class Player : Humanoid
             m_eitr = item.m_shared.m_foodEitr,
         });
         if (Game.instance != null) Game.instance.IncrementPlayerStat(PlayerStatType.FoodEaten, 1f);
+        // The bars whose maximum the food raised flash.
+        if (Hud.instance && this == m_localPlayer)
+        {
+            if (GetMaxHealth() > hp) Hud.instance.FlashHealthBar();
+            if (GetMaxStamina() > st) Hud.instance.StaminaBarUppgradeFlash();
+            if (GetMaxEitr() > eitr) Hud.instance.EitrBarUppgradeFlash();
+        }
         return true;
     }
 
@@ -518,21 +538,35 @@ public class Player : Humanoid
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) m_trophies.Add(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name);
         if (m_knownMaterial.Add(item.m_shared.m_name))
         {
-            if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newitem", 0, item.GetIcon());
+            if (!m_isLoading && MessageHud.instance)
+            {
+                ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+                string topic = type == ItemDrop.ItemData.ItemType.Material ? "$msg_newmaterial" : type == ItemDrop.ItemData.ItemType.Trophy ? "$msg_newtrophy" : "$msg_newitem";
+                MessageHud.instance.QueueUnlockMsg(item.GetIcon(), topic, item.m_shared.m_name);
+            }
             UpdateKnownRecipesList();
         }
+    }
+
+    // A biome the player stands in for the first time is announced.
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.None;
+        if (biome == Heightmap.Biome.None || !m_knownBiome.Add(biome)) return;
+        if (MessageHud.instance) MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLower(), true);
     }
 
     private void AddKnownRecipe(Recipe recipe)
     {
         if (!m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name)) return;
-        if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newrecipe", 0, recipe.m_item.m_itemData.GetIcon());
+        if (!m_isLoading && MessageHud.instance)
+            MessageHud.instance.QueueUnlockMsg(recipe.m_item.m_itemData.GetIcon(), "$msg_newrecipe", recipe.m_item.m_itemData.m_shared.m_name);
     }
 
     private void AddKnownPiece(Piece piece)
     {
         if (!m_knownRecipes.Add(piece.m_name)) return;
-        if (!m_isLoading) Message(MessageHud.MessageType.TopLeft, "$msg_newpiece", 0, piece.m_icon);
+        if (!m_isLoading && MessageHud.instance) MessageHud.instance.QueueUnlockMsg(piece.m_icon, "$msg_newpiece", piece.m_name);
     }
 
     private void AddKnownStation(CraftingStation station)
@@ -743,6 +777,9 @@ public class Player : Humanoid
             return false;
         }
         GameObject go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
+        // The builder is written on the new piece.
+        ZNetView nview = go.GetComponent<ZNetView>();
+        if (nview && nview.IsValid()) nview.GetZDO().Set(ZDOVars.s_creator, GetPlayerID());
         if (!PlacementCostDisabled) ConsumeResources(piece.m_resources, 0, -1);
         return go;
     }
