@@ -183,7 +183,7 @@ public sealed class GridSkin {
     // "VES_Combine" (Virtual Extra Slots) goes on top of our slot.
     if (Ves.On) { Transform vesCombine = ((Transform)rt).Find("VES_Combine"); if (vesCombine) vesCombine.SetAsLastSibling(); }
     if (e.m_tooltip) { e.m_tooltip.m_text = ""; e.m_tooltip.m_topic = ""; }
-    UIInputHandler ih = e.GetComponentInChildren<UIInputHandler>();
+    UIInputHandler ih = e.GetComponentInChildren<UIInputHandler>(true);
     if (ih) {
       // The slot and cell are copied into locals so each handler closes over its own cell, not the
       // loop's.

@@ -465,6 +465,16 @@ namespace TalmeVikUI.Tests
             Assert.Equal(player.GetPlayerName(), again.GetPlayerName());
             Assert.Equal(player.GetInventory().NrOfItems(), again.GetInventory().NrOfItems());
             AnswerWithEscape();
+
+            // The inventory grid, rebuilt for the loaded character while closed, still answers the pointer.
+            _game.Press(KeyCode.Tab);
+            _game.Tick(2);
+            InventoryElement cell = InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>().First(e => e.Position.x == 0 && e.Position.y == 0);
+            cell.GetComponent<UIInputHandler>().OnPointerEnter(new PointerEventData(EventSystem.current));
+            Assert.Same(cell, LanlaNia.Inv.GridSkin.HoverCell?.El);
+            cell.GetComponent<UIInputHandler>().OnPointerExit(new PointerEventData(EventSystem.current));
+            _game.Press(KeyCode.Tab);
+            _game.Tick(3);
         }
 
         void AnswerWithEscape()
