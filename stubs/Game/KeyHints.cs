@@ -1,6 +1,6 @@
 // Stand-in for the game's KeyHints (not the game): the key hint panels of the HUD, each a bar of
-// labelled key caps; Update shows the one for what the player is doing (building, inventory, barber,
-// combat).
+// labelled key caps, a "Keyboard" bar and a "Gamepad" bar whose caps are pad sprites; Update shows the
+// panel for what the player is doing (building, inventory, barber, combat) and the bar of the device in use.
 using UnityEngine;
 
 public class KeyHints : MonoBehaviour
@@ -30,12 +30,16 @@ public class KeyHints : MonoBehaviour
         Hints(m_inventoryWithContainerHints, "Take all", "R");
         Hints(m_fishingHints, "Reel", "Mouse1");
         Hints(m_barberHints, "Rotate", "Mouse1");
+        Bar(m_combatHints, "Gamepad", "Attack", "<sprite name=\"xbox_rb\">", "Block", "<sprite name=\"xbox_lb\">");
+        Bar(m_inventoryHints, "Gamepad", "Split stack", "<sprite name=\"xbox_lt\"> <sprite name=\"xbox_a\">");
     }
 
     // A panel's bar of hints: each a label ("Text") and its key cap ("key_bkg/Key").
-    static void Hints(GameObject panel, params string[] pairs)
+    static void Hints(GameObject panel, params string[] pairs) => Bar(panel, "Keyboard", pairs);
+
+    static void Bar(GameObject panel, string device, params string[] pairs)
     {
-        Transform bar = GuiParts.Node(panel.transform, "Keyboard").transform;
+        Transform bar = GuiParts.Node(panel.transform, device).transform;
         for (int i = 0; i < pairs.Length; i += 2)
         {
             Transform hint = GuiParts.Node(bar, "Hint").transform;
@@ -61,5 +65,8 @@ public class KeyHints : MonoBehaviour
         m_inventoryWithContainerHints.SetActive(container);
         m_barberHints.SetActive(barber);
         m_combatHints.SetActive(player && !build && !inventory && !barber && !Menu.IsVisible());
+        bool pad = ZInput.IsGamepadActive();
+        foreach (Transform bar in GetComponentsInChildren<Transform>(true))
+            if (bar.name == "Keyboard" || bar.name == "Gamepad") bar.gameObject.SetActive(bar.name == "Gamepad" == pad);
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the game's ZInput (not the game): named buttons read from the engine stand-in's keys. Each
-// button is bound to a KeyCode (table below; gamepad buttons have none, the stand-in has no gamepad).
-// Update polls every button once a frame; GetButton/GetButtonDown/GetButtonUp read the polled state.
+// keyboard/mouse button is bound to a KeyCode, each gamepad button to a pad control path (table below),
+// which the engine stand-in reads from its joystick keys (JoystickButton0..19). Update polls every
+// button once a frame; GetButton/GetButtonDown/GetButtonUp read the polled state. The gamepad is the
+// active device from a pad press until the next key press or mouse input.
 // Initialize makes the instance and a small object that calls Update each frame.
 using System;
 using System.Collections.Generic;
@@ -15,9 +17,19 @@ public class ZInput
     public static bool SwapTriggers { get; private set; }
     public static GamepadGlyphs CurrentGlyph { get; private set; } = GamepadGlyphs.Auto;
 
+    static bool s_gamepadActive;
+
+    // Per pad control ('_' for '/'), its sprite in each glyph family.
     private static Dictionary<string, Dictionary<string, string>> s_gamepadSpriteMap = new Dictionary<string, Dictionary<string, string>>
     {
-        { "xbox", new Dictionary<string, string> { { "buttonSouth", "xbox_a" }, { "buttonEast", "xbox_b" }, { "buttonWest", "xbox_x" }, { "buttonNorth", "xbox_y" } } },
+        { "buttonSouth", new Dictionary<string, string> { { "xbox", "xbox_a" }, { "ps", "ps_cross" } } },
+        { "buttonEast", new Dictionary<string, string> { { "xbox", "xbox_b" }, { "ps", "ps_circle" } } },
+        { "buttonWest", new Dictionary<string, string> { { "xbox", "xbox_x" }, { "ps", "ps_square" } } },
+        { "buttonNorth", new Dictionary<string, string> { { "xbox", "xbox_y" }, { "ps", "ps_triangle" } } },
+        { "leftShoulder", new Dictionary<string, string> { { "xbox", "xbox_lb" }, { "ps", "ps_l1" } } },
+        { "rightShoulder", new Dictionary<string, string> { { "xbox", "xbox_rb" }, { "ps", "ps_r1" } } },
+        { "leftTrigger", new Dictionary<string, string> { { "xbox", "xbox_lt" }, { "ps", "ps_l2" } } },
+        { "rightTrigger", new Dictionary<string, string> { { "xbox", "xbox_rt" }, { "ps", "ps_r2" } } },
     };
 
     // The keyboard and mouse binding of each button.
@@ -34,12 +46,19 @@ public class ZInput
         ("Hotbar7", KeyCode.Alpha7), ("Hotbar8", KeyCode.Alpha8),
     };
 
-    private static readonly string[] s_joyButtons =
+    // The gamepad binding of each pad button: the control it reads.
+    private static readonly (string name, string control)[] s_joyButtons =
     {
-        "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLBumper", "JoyRBumper", "JoyLTrigger", "JoyRTrigger",
-        "JoyLStick", "JoyRStick", "JoyBack", "JoyStart", "JoyMenu", "JoyDPadUp", "JoyDPadDown", "JoyDPadLeft", "JoyDPadRight",
-        "JoyLStickUp", "JoyLStickDown", "JoyLStickLeft", "JoyLStickRight", "JoyUse", "JoyInventory", "JoyAltKeys", "JoyChat",
-        "JoyTabLeft", "JoyTabRight", "JoyHotbarUse", "JoyHotbarLeft", "JoyHotbarRight",
+        ("JoyButtonA", "buttonSouth"), ("JoyButtonB", "buttonEast"), ("JoyButtonX", "buttonWest"), ("JoyButtonY", "buttonNorth"),
+        ("JoyLBumper", "leftShoulder"), ("JoyRBumper", "rightShoulder"), ("JoyLTrigger", "leftTrigger"), ("JoyRTrigger", "rightTrigger"),
+        ("JoyLStick", "leftStickPress"), ("JoyRStick", "rightStickPress"), ("JoyBack", "select"), ("JoyStart", "start"),
+        ("JoyMenu", "start"), ("JoyDPadUp", "dpad/up"), ("JoyDPadDown", "dpad/down"), ("JoyDPadLeft", "dpad/left"),
+        ("JoyDPadRight", "dpad/right"), ("JoyLStickUp", "leftStick/up"), ("JoyLStickDown", "leftStick/down"),
+        ("JoyLStickLeft", "leftStick/left"), ("JoyLStickRight", "leftStick/right"), ("JoyUse", "buttonWest"),
+        ("JoyInventory", "buttonNorth"), ("JoyAltKeys", "leftTrigger"), ("JoyChat", "select"), ("JoyTabLeft", "leftShoulder"),
+        ("JoyTabRight", "rightShoulder"), ("JoyHotbarUse", "dpad/up"), ("JoyHotbarLeft", "dpad/left"),
+        ("JoyHotbarRight", "dpad/right"), ("JoyGP", "dpad/down"), ("JoyMapZoomIn", "rightTrigger"),
+        ("JoyMapZoomOut", "leftTrigger"), ("OpenRadial", "leftShoulder"),
     };
 
     public class ButtonDef
@@ -55,14 +74,13 @@ public class ZInput
         public bool Released;
         public float m_pressedTimer;
 
-        public ButtonDef(string name, KeyCode key, bool gamepad)
+        public ButtonDef(string name, KeyCode key, string padPath = null)
         {
             Name = name;
             m_key = key;
             Source = key;
-            m_gamepad = gamepad;
-            string path = gamepad ? null : KeyCodeToPath(key);
-            ButtonAction = new InputAction(name, path);
+            m_gamepad = padPath != null;
+            ButtonAction = new InputAction(name, padPath ?? KeyCodeToPath(key));
         }
 
         // The binding's control path, "<Keyboard>/e"; effective: with a rebinding applied.
@@ -82,14 +100,9 @@ public class ZInput
 
         public void Poll(float dt)
         {
-            if (m_gamepad)
-            {
-                ResetState();
-                return;
-            }
-            Pressed = UnityEngine.Input.GetKeyDown(m_key);
-            Released = UnityEngine.Input.GetKeyUp(m_key);
-            Held = UnityEngine.Input.GetKey(m_key);
+            Pressed = m_gamepad ? ButtonAction.WasPressedThisFrame() : UnityEngine.Input.GetKeyDown(m_key);
+            Released = m_gamepad ? ButtonAction.WasReleasedThisFrame() : UnityEngine.Input.GetKeyUp(m_key);
+            Held = m_gamepad ? ButtonAction.IsPressed() : UnityEngine.Input.GetKey(m_key);
             m_pressedTimer = Held ? m_pressedTimer + dt : 0f;
         }
     }
@@ -115,13 +128,23 @@ public class ZInput
     public void Reset()
     {
         m_buttons.Clear();
-        foreach ((string name, KeyCode key) in s_defaults) m_buttons[name] = new ButtonDef(name, key, false);
-        foreach (string name in s_joyButtons) m_buttons[name] = new ButtonDef(name, KeyCode.None, true);
+        foreach ((string name, KeyCode key) in s_defaults) m_buttons[name] = new ButtonDef(name, key);
+        foreach ((string name, string control) in s_joyButtons) m_buttons[name] = new ButtonDef(name, KeyCode.None, "<Gamepad>/" + control);
     }
 
     public void Update(float dt)
     {
-        foreach (ButtonDef b in m_buttons.Values) b.Poll(dt);
+        bool pad = false;
+        foreach (ButtonDef b in m_buttons.Values)
+        {
+            b.Poll(dt);
+            pad |= b.m_gamepad && b.Held;
+        }
+        // A pad press makes the pad the device in use; a key press or mouse input makes it the keyboard and mouse.
+        Mouse m = Mouse.current;
+        if (pad) s_gamepadActive = true;
+        else if (Keyboard.current.anyKey.isPressed || m.delta.ReadValue() != Vector2.zero || m.scroll.ReadValue() != Vector2.zero
+            || m.leftButton.isPressed || m.rightButton.isPressed || m.middleButton.isPressed) s_gamepadActive = false;
     }
 
     public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out ButtonDef b) ? b : null;
@@ -142,8 +165,8 @@ public class ZInput
     public static float GetMouseScrollWheel() => UnityEngine.Input.mouseScrollDelta.y;
     public static Vector3 pointerPosition => UnityEngine.Input.mousePosition;
 
-    public static bool IsGamepadActive() => false;
-    public static bool IsMouseActive() => true;
+    public static bool IsGamepadActive() => s_gamepadActive;
+    public static bool IsMouseActive() => !s_gamepadActive;
     public static float GetJoyRightStickY(bool smooth = true) => 0f;
     public static GamepadGlyphs ConnectedGamepadTypeGlyphs() => GamepadGlyphs.Xbox;
 

@@ -59,6 +59,8 @@ namespace UnityEngine
 
         // The raw state, for the InputSystem devices: the plug-in's patches on GetKey leave it be.
         internal static bool IsHeld(KeyCode key) => s_Held.Contains(key);
+        internal static bool WasDown(KeyCode key) => s_Down.Contains(key);
+        internal static bool WasUp(KeyCode key) => s_Up.Contains(key);
 
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;
