@@ -96,7 +96,8 @@ public class InventoryGui : MonoBehaviour
         m_instance = this;
         m_animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
         gameObject.AddComponent<UIInputHandler>().m_onLeftDown = _ => OnDropOutside();
-        m_inventoryRoot = GuiParts.Rect(transform, "root");
+        GuiParts.Stretch((RectTransform)transform);
+        m_inventoryRoot = GuiParts.Stretch(GuiParts.Rect(transform, "root"));
 
         m_player = GuiParts.Rect(m_inventoryRoot, "Player");
         m_playerGrid = GuiParts.Add<InventoryGrid>(m_player, "PlayerGrid");
@@ -148,7 +149,8 @@ public class InventoryGui : MonoBehaviour
         GuiParts.Text(m_dragItemPrefab.transform, "name");
         GuiParts.Text(m_dragItemPrefab.transform, "amount");
 
-        m_uiGroups = new[] { m_crafting.gameObject.AddComponent<UIGroupHandler>(), m_playerGrid.m_uiGroup, m_containerGrid.m_uiGroup };
+        // Pad navigation groups: container grid, player grid, info buttons, recipe list.
+        m_uiGroups = new[] { m_containerGrid.m_uiGroup, m_playerGrid.m_uiGroup, m_info.gameObject.AddComponent<UIGroupHandler>(), m_crafting.gameObject.AddComponent<UIGroupHandler>() };
         m_playerGrid.m_onSelected = OnSelectedItem;
         m_playerGrid.m_onRightClick = OnRightClickItem;
         m_containerGrid.m_onSelected = OnSelectedItem;
@@ -556,7 +558,7 @@ public class InventoryGui : MonoBehaviour
 
     void UpdateRecipeGamepadInput()
     {
-        if (m_activeGroup != 0 || m_availableRecipes.Count == 0) return;
+        if (m_activeGroup != 3 || m_availableRecipes.Count == 0) return;
         int index = GetSelectedRecipeIndex();
         if (ZInput.GetButtonDown("JoyLStickDown") || ZInput.GetButtonDown("JoyDPadDown")) SetRecipe(Mathf.Min(m_availableRecipes.Count - 1, index + 1), true);
         if (ZInput.GetButtonDown("JoyLStickUp") || ZInput.GetButtonDown("JoyDPadUp")) SetRecipe(Mathf.Max(0, index - 1), true);

@@ -58,7 +58,7 @@ public class ZInput
         ("JoyInventory", "buttonNorth"), ("JoyAltKeys", "leftTrigger"), ("JoyChat", "select"), ("JoyTabLeft", "leftShoulder"),
         ("JoyTabRight", "rightShoulder"), ("JoyHotbarUse", "dpad/up"), ("JoyHotbarLeft", "dpad/left"),
         ("JoyHotbarRight", "dpad/right"), ("JoyGP", "dpad/down"), ("JoyMapZoomIn", "rightTrigger"),
-        ("JoyMapZoomOut", "leftTrigger"), ("OpenRadial", "leftShoulder"),
+        ("JoyMapZoomOut", "leftTrigger"), ("OpenRadial", "rightShoulder"),
     };
 
     public class ButtonDef
