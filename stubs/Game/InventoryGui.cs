@@ -396,10 +396,13 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    int m_splitFrame = -1;
+
     void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromInventory)
     {
         m_splitItem = item;
         m_splitInventory = fromInventory;
+        m_splitFrame = Time.frameCount;
         m_splitDialog.Setup(item, OnSplitOk, () => { m_splitItem = null; m_splitInventory = null; });
     }
 
@@ -412,7 +415,8 @@ public class InventoryGui : MonoBehaviour
 
     void UpdateSplitDialog()
     {
-        if (!m_splitDialog.IsActive) return;
+        // The press that opened the dialog is not also read as its answer.
+        if (!m_splitDialog.IsActive || m_splitFrame == Time.frameCount) return;
         if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter) || ZInput.GetButtonDown("JoyButtonA")) m_splitDialog.SplitOk();
         else if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) m_splitDialog.SplitCancel();
         else if (ZInput.GetKeyDown(KeyCode.LeftArrow) || ZInput.GetButtonDown("JoyLStickLeft")) m_splitDialog.SliderValue = Mathf.Max(1f, m_splitDialog.SliderValue - 1f);

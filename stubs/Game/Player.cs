@@ -119,7 +119,7 @@ public class Player : Humanoid
         {
             for (int i = 1; i <= 8; i++)
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
-            if (m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+            if (m_hovering && (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse"))) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
             // At the helm the forward and backward keys set the sail.
             if (m_shipControl && ZInput.GetButtonDown("Forward")) m_shipControl.Forward();
             if (m_shipControl && ZInput.GetButtonDown("Backward")) m_shipControl.Backward();

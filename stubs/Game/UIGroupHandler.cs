@@ -1,5 +1,5 @@
 // Stand-in for the game's UIGroupHandler (not the game): one gamepad navigation group of a screen;
-// its outline shows while the group is active and a gamepad is in use.
+// its outline (a child of its own) shows while the group is active and a gamepad is in use.
 using UnityEngine;
 
 public class UIGroupHandler : MonoBehaviour
@@ -8,6 +8,11 @@ public class UIGroupHandler : MonoBehaviour
     bool m_active;
 
     public bool IsActive => m_active;
+
+    void Awake()
+    {
+        if (!m_enableWhenActiveAndGamepad) m_enableWhenActiveAndGamepad = GuiParts.Node(transform, "selected_frame", false);
+    }
 
     public void SetActive(bool active) => m_active = active;
 
