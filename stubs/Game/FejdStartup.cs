@@ -105,8 +105,8 @@ public class FejdStartup : MonoBehaviour
         GameObject root = new GameObject("_Console");
         DontDestroyOnLoad(root);
         Transform gui = GuiRoot(root.transform).transform;
-        GuiParts.Add<UnifiedPopup>(gui, "UnifiedPopup");
-        return GuiParts.Add<Console>(gui, "Console");
+        GuiParts.FullScreen<UnifiedPopup>(gui, "UnifiedPopup");
+        return GuiParts.FullScreen<Console>(gui, "Console");
     }
 
     // A canvas under the scene root; an event system comes along while there is none.
@@ -128,20 +128,20 @@ public class FejdStartup : MonoBehaviour
     static void AddScreens(GameObject sceneRoot)
     {
         Transform gui = GuiRoot(sceneRoot.transform).transform;
-        GuiParts.Add<Hud>(gui, "Hud");
-        GuiParts.Add<MessageHud>(gui, "MessageHud");
-        GuiParts.Add<EnemyHud>(gui, "EnemyHud");
-        GuiParts.Add<DamageText>(gui, "DamageText");
-        GuiParts.Add<Minimap>(gui, "Minimap");
-        GuiParts.Add<KeyHints>(gui, "KeyHints");
-        GuiParts.Add<InventoryGui>(gui, "Inventory_screen");
-        GuiParts.Add<StoreGui>(gui, "Store_Screen");
-        GuiParts.Add<PlayerCustomizaton>(gui, "BarberGui");
-        GuiParts.Add<Chat>(gui, "Chat");
-        GuiParts.Add<TextInput>(gui, "TextInput");
-        GuiParts.Add<ConnectPanel>(gui, "ConnectPanel");
-        GuiParts.Add<JoinCode>(gui, "JoinCode");
-        GuiParts.Add<Menu>(gui, "Menu");
+        GuiParts.FullScreen<Hud>(gui, "Hud");
+        GuiParts.FullScreen<MessageHud>(gui, "MessageHud");
+        GuiParts.FullScreen<EnemyHud>(gui, "EnemyHud");
+        GuiParts.FullScreen<DamageText>(gui, "DamageText");
+        GuiParts.FullScreen<Minimap>(gui, "Minimap");
+        GuiParts.FullScreen<KeyHints>(gui, "KeyHints");
+        GuiParts.FullScreen<InventoryGui>(gui, "Inventory_screen");
+        GuiParts.FullScreen<StoreGui>(gui, "Store_Screen");
+        GuiParts.FullScreen<PlayerCustomizaton>(gui, "BarberGui");
+        GuiParts.FullScreen<Chat>(gui, "Chat");
+        GuiParts.FullScreen<TextInput>(gui, "TextInput");
+        GuiParts.FullScreen<ConnectPanel>(gui, "ConnectPanel");
+        GuiParts.FullScreen<JoinCode>(gui, "JoinCode");
+        GuiParts.FullScreen<Menu>(gui, "Menu");
     }
 
     // The game ------------------------------------------------------------------------------

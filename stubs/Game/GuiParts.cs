@@ -43,6 +43,14 @@ internal static class GuiParts
         return rt;
     }
 
+    // A screen of the game's GUI: it fills the canvas before it wakes, as the game's screen prefabs do.
+    public static T FullScreen<T>(Transform gui, string name) where T : Component
+    {
+        GameObject go = Node(gui, name);
+        Stretch((RectTransform)go.transform);
+        return go.AddComponent<T>();
+    }
+
     // A blank placeholder for a piece of the game's art, under the name the game gives it.
     public static UnityEngine.UI.Image Art(GameObject go, string sprite)
     {

@@ -63,7 +63,7 @@ public class Hud : MonoBehaviour
     void Awake()
     {
         m_instance = this;
-        m_rootObject = GuiParts.Node(transform, "hudroot");
+        m_rootObject = GuiParts.Stretch(GuiParts.Rect(transform, "hudroot")).gameObject;
         Transform root = m_rootObject.transform;
         m_healthPanel = GuiParts.Rect(root, "healthpanel");
         m_healthBar = GuiParts.Add<GuiBar>(m_healthPanel, "HealthBar");

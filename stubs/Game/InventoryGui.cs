@@ -96,7 +96,7 @@ public class InventoryGui : MonoBehaviour
         m_instance = this;
         m_animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
         gameObject.AddComponent<UIInputHandler>().m_onLeftDown = _ => OnDropOutside();
-        m_inventoryRoot = GuiParts.Rect(transform, "root");
+        m_inventoryRoot = GuiParts.Stretch(GuiParts.Rect(transform, "root"));
 
         m_player = GuiParts.Rect(m_inventoryRoot, "Player");
         m_playerGrid = GuiParts.Add<InventoryGrid>(m_player, "PlayerGrid");
