@@ -122,11 +122,12 @@ namespace TalmeVikUI.Tests
             {
                 Rect f = HudEditor.Targets[0].Frame();
                 Vector2 c = HudEditor.Targets[0].Center();
-                float safe = Screen.width - Mathf.Round(32f * HudRoot.Root.lossyScale.x) - 5f;
+                // The minimap's home at the top-right edge widens the limit there, so it is dragged left.
+                float safe = Mathf.Round(32f * HudRoot.Root.lossyScale.x) + 5f;
                 Input.Press(KeyCode.LeftControl);
-                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center + new Vector2(5000f, 0f));
+                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center - new Vector2(5000f, 0f));
                 Input.Release(KeyCode.LeftControl);
-                Assert.Equal((c.x + safe - f.xMax) / Screen.width, map.PosX.Value, 4);
+                Assert.Equal((c.x + safe - f.xMin) / Screen.width, map.PosX.Value, 4);
 
                 Pointer.Click(Host.Find("bar/limb").gameObject);
                 _game.Tick(10);
@@ -138,9 +139,9 @@ namespace TalmeVikUI.Tests
                 f = HudEditor.Targets[0].Frame();
                 c = HudEditor.Targets[0].Center();
                 Input.Press(KeyCode.LeftControl);
-                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center + new Vector2(5000f, 0f));
+                Pointer.Drag(Host.Find("frame0").gameObject, f.center, f.center - new Vector2(5000f, 0f));
                 Input.Release(KeyCode.LeftControl);
-                Assert.Equal((c.x + Screen.width - f.xMax) / Screen.width, map.PosX.Value, 4);
+                Assert.Equal((c.x - f.xMin) / Screen.width, map.PosX.Value, 4);
 
                 Pointer.Click(Host.Find("bar/limb").gameObject); // back on without asking
                 _game.Tick(2);
@@ -208,10 +209,10 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(Plugin.MinimapLook.Square, Plugin.MinimapShape.Value);
 
                 Vector2 c = HudEditor.Targets[0].Center();
-                _game.Press(KeyCode.RightArrow);
-                _game.Press(KeyCode.UpArrow, KeyCode.LeftShift);
-                Assert.Equal((c.x + 1f) / Screen.width, map.PosX.Value, 4);
-                Assert.Equal((c.y + 10f) / Screen.height, map.PosY.Value, 4);
+                _game.Press(KeyCode.LeftArrow);
+                _game.Press(KeyCode.DownArrow, KeyCode.LeftShift);
+                Assert.Equal((c.x - 1f) / Screen.width, map.PosX.Value, 4);
+                Assert.Equal((c.y - 10f) / Screen.height, map.PosY.Value, 4);
 
                 Pointer.Click(insp.Find("head/reset").gameObject);
                 _game.Tick(2);
