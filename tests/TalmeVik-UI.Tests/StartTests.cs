@@ -27,6 +27,11 @@ namespace TalmeVikUI.Tests
             Assert.Contains("QuickSlot1 = Z", cfg);
             string server = File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.server.cfg"));
             Assert.Contains("[Server]", server);
+            // A setting changed in game is written to the file at once.
+            int lines = LanlaNia.Plugin.ChatLines.Value;
+            LanlaNia.Plugin.ChatLines.Value = lines + 3;
+            Assert.Contains("ChatLines = " + (lines + 3), File.ReadAllText(_game.ConfigFile("talmeVik.valheim.ui.cfg")));
+            LanlaNia.Plugin.ChatLines.Value = lines;
 
             var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
                 .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
