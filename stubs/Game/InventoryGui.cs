@@ -96,7 +96,6 @@ public class InventoryGui : MonoBehaviour
         m_instance = this;
         m_animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
         gameObject.AddComponent<UIInputHandler>().m_onLeftDown = _ => OnDropOutside();
-        GuiParts.Stretch((RectTransform)transform);
         m_inventoryRoot = GuiParts.Stretch(GuiParts.Rect(transform, "root"));
 
         m_player = GuiParts.Rect(m_inventoryRoot, "Player");
