@@ -32,6 +32,7 @@ namespace TalmeVikUI.Tests
         {
             if (InventoryGui.IsVisible()) Gui.Hide();
             _g.Press(KeyCode.RightShift);
+            _g.EnterWorld();
             _g.Tick(20);
             Assert.False(ZInput.IsGamepadActive());
             Assert.DoesNotContain("Exception", _g.Errors.ToString().Substring(_errors));
@@ -159,6 +160,9 @@ namespace TalmeVikUI.Tests
                 Press(X);
                 s.Tick();
                 Assert.True(Gui.IsContainerOpen());
+                Press(RB, LT);                                 // LT with a bumper runs the chest's tools (take all), no group switch
+                Assert.Equal(1, Gui.ActiveGroup);
+                Assert.Equal(0, chest.GetInventory().CountItems("$item_coal"));
                 Press(Right);
                 Press(LB);                                     // group 0: the chest, on its cell nearest the focus
                 Assert.Equal(0, Gui.ActiveGroup);
@@ -259,6 +263,26 @@ namespace TalmeVikUI.Tests
             _g.Tick(2);
             Assert.DoesNotContain(Caps(), t => t.text == "RB");
             Assert.Contains(Caps(), t => t.text == "Attack");
+        }
+
+        [Fact]
+        public void TitleMenuStepsAsideForTheGamesOwnWhileThePadIsInUse()
+        {
+            Game.instance.Logout();
+            _g.Tick(2);
+            FejdStartup f = FejdStartup.instance;
+            if (f.m_eulaWindow.m_window.activeSelf) f.m_eulaWindow.m_window.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            _g.Tick(20);
+            Transform view = Screens.Deep(f.transform.parent, "LanlaNia_MainMenu");
+            Assert.Equal(1f, Screens.Alpha(view.gameObject));
+            Press(Down);
+            _g.Tick(20);
+            Assert.Equal(0f, Screens.Alpha(view.gameObject));
+            Assert.Equal(1f, Screens.Alpha(f.m_menuList));
+            _g.Press(KeyCode.RightShift);
+            _g.Tick(20);
+            Assert.Equal(1f, Screens.Alpha(view.gameObject));
+            Assert.Equal(0f, Screens.Alpha(f.m_menuList));
         }
     }
 }
