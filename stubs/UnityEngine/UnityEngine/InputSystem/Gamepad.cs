@@ -1,14 +1,14 @@
-// Stand-in for the input package type UnityEngine.InputSystem.Gamepad (not the package): no pad device
-// is made, so current is null; the controls are those the plug-in reads. A binding path on a pad
-// control ("<Gamepad>/buttonSouth") reads the joystick key of the same index (JoystickButton0..19)
-// that the host or a test presses with Input.Press.
+// Stand-in for the input package type UnityEngine.InputSystem.Gamepad (not the package): the one pad,
+// whose controls (those the plug-in reads) and binding paths ("<Gamepad>/buttonSouth") read the
+// joystick key of the control's index below (JoystickButton0..19), which the host or a test presses
+// with Input.Press. The sticks and the d-pad are read as four buttons each; the right stick rests.
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
     public class Gamepad
     {
-        public static Gamepad current => null;
+        public static Gamepad current { get; } = new Gamepad();
 
         static readonly string[] s_Controls =
         {
@@ -24,16 +24,20 @@ namespace UnityEngine.InputSystem
             return i < 0 ? KeyCode.None : KeyCode.JoystickButton0 + i;
         }
 
-        public Vector2Control leftStick { get; } = new Vector2Control(() => Vector2.zero);
+        static bool Held(string control) => Input.IsHeld(KeyOf("<Gamepad>/" + control));
+        static float Axis(string control) => Held(control) ? 1f : 0f;
+        static Vector2 Dir(string c) => new Vector2(Axis(c + "/right") - Axis(c + "/left"), Axis(c + "/up") - Axis(c + "/down"));
+
+        public Vector2Control leftStick { get; } = new Vector2Control(() => Dir("leftStick"));
         public Vector2Control rightStick { get; } = new Vector2Control(() => Vector2.zero);
-        public Vector2Control dpad { get; } = new Vector2Control(() => Vector2.zero);
-        public AxisControl leftTrigger { get; } = new AxisControl(() => 0f);
-        public AxisControl rightTrigger { get; } = new AxisControl(() => 0f);
-        public ButtonControl buttonSouth { get; } = new ButtonControl(() => false);
-        public ButtonControl buttonEast { get; } = new ButtonControl(() => false);
-        public ButtonControl buttonWest { get; } = new ButtonControl(() => false);
-        public ButtonControl buttonNorth { get; } = new ButtonControl(() => false);
-        public ButtonControl leftShoulder { get; } = new ButtonControl(() => false);
-        public ButtonControl rightShoulder { get; } = new ButtonControl(() => false);
+        public Vector2Control dpad { get; } = new Vector2Control(() => Dir("dpad"));
+        public AxisControl leftTrigger { get; } = new AxisControl(() => Axis("leftTrigger"));
+        public AxisControl rightTrigger { get; } = new AxisControl(() => Axis("rightTrigger"));
+        public ButtonControl buttonSouth { get; } = new ButtonControl(() => Held("buttonSouth"));
+        public ButtonControl buttonEast { get; } = new ButtonControl(() => Held("buttonEast"));
+        public ButtonControl buttonWest { get; } = new ButtonControl(() => Held("buttonWest"));
+        public ButtonControl buttonNorth { get; } = new ButtonControl(() => Held("buttonNorth"));
+        public ButtonControl leftShoulder { get; } = new ButtonControl(() => Held("leftShoulder"));
+        public ButtonControl rightShoulder { get; } = new ButtonControl(() => Held("rightShoulder"));
     }
 }
