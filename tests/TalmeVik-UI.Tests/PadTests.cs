@@ -22,11 +22,11 @@ namespace TalmeVikUI.Tests
 
         readonly GameFixture _g;
         readonly Player _p;
-        readonly int _errors;
+        readonly int _errors, _log;
         static InventoryGui Gui => InventoryGui.instance;
         Inventory Inv => _p.GetInventory();
 
-        public PadTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); _errors = g.Errors.ToString().Length; }
+        public PadTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); _errors = g.Errors.ToString().Length; _log = g.LogMark; }
 
         public void Dispose()
         {
@@ -36,6 +36,7 @@ namespace TalmeVikUI.Tests
             _g.Tick(20);
             Assert.False(ZInput.IsGamepadActive());
             Assert.DoesNotContain("Exception", _g.Errors.ToString().Substring(_errors));
+            Assert.DoesNotContain(_g.LogSince(_log), l => l.StartsWith("Error") || l.Contains("gamepad navigation failed"));
         }
 
         void RemoveCoal() { foreach (var it in Inv.GetAllItems().Where(i => i.m_shared.m_name == "$item_coal").ToList()) Inv.RemoveItem(it); }
@@ -283,6 +284,25 @@ namespace TalmeVikUI.Tests
             _g.Tick(20);
             Assert.Equal(1f, Screens.Alpha(view.gameObject));
             Assert.Equal(0f, Screens.Alpha(f.m_menuList));
+        }
+
+        [Fact]
+        public void AwayHideCountsThePadAsInput()
+        {
+            var e = Prefs.Vitals;
+            bool was = e.AfkHide.Value;
+            float secs = e.AfkSecs.Value;
+            e.AfkHide.Value = true;
+            e.AfkSecs.Value = 5f;
+            try
+            {
+                _g.Tick(6 * 60);
+                Assert.Equal(0f, LanlaNia.Hud.HudRoot.RigVitals.Alpha);
+                Press(Left);
+                _g.Tick(30);
+                Assert.Equal(1f, LanlaNia.Hud.HudRoot.RigVitals.Alpha);
+            }
+            finally { e.AfkHide.Value = was; e.AfkSecs.Value = secs; }
         }
     }
 }
