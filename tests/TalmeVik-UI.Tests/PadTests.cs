@@ -213,6 +213,33 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void BuildMenuTakesThePadAndAPicksTheFocusedPiece()
+        {
+            using var s = new Spot(_g, 3200);
+            var hammer = Inv.GetItem("$item_hammer");
+            _p.EquipItem(hammer);
+            s.Tick(2);
+            try
+            {
+                _g.Press(KeyCode.Mouse1);
+                Press(Down);
+                Assert.True(global::Hud.IsPieceSelectionVisible() && LanlaNia.Hud.BuildMenuView.PadOwns);
+                var lists = HarmonyLib.Traverse.Create(global::Hud.instance.m_buildUi).Field<int>("m_currentPieceList");
+                int list = lists.Value;
+                Press(RB);                                     // the game's own build navigation is skipped
+                Assert.Equal(list, lists.Value);
+                Press(Right);
+                var focused = HarmonyLib.Traverse.Create(typeof(LanlaNia.Hud.BuildMenuView)).Field("_instance").Field<Piece>("_padPiece").Value;
+                Assert.NotNull(focused);
+                Press(A);
+                Assert.False(global::Hud.IsPieceSelectionVisible());
+                _p.GetBuildSelection(out Piece picked, out _, out _, out _, out _);
+                Assert.Same(focused, picked);
+            }
+            finally { _p.UnequipItem(hammer); }
+        }
+
+        [Fact]
         public void StationWindowOpensOnAltKeysAndUseAndBClosesIt()
         {
             using var s = new Spot(_g, 3100);
