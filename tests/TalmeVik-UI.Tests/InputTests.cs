@@ -1,6 +1,6 @@
 // Keys: while a field of the mod has the keyboard the game and other mods read no keys; a held chord
 // keeps its main key from the game's buttons; key labels show the key's own character; the settings
-// warn when a key is taken. (Gamepad navigation needs a pad: the game stand-in has none.)
+// warn when a key is taken.
 using System.Linq;
 using BepInEx.Configuration;
 using LanlaNia;
