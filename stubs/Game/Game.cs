@@ -88,11 +88,6 @@ public class Game : MonoBehaviour
         WorldGenerator.Deinitialize();
     }
 
-    private void OnApplicationQuit()
-    {
-        if (Player.m_localPlayer) SavePlayerProfile(true);
-    }
-
     // Makes the local player; a new character gets the starting items.
     private Player SpawnPlayer(Vector3 spawnPoint)
     {

@@ -98,8 +98,6 @@ public abstract class Terminal : MonoBehaviour
 
         public bool IsValid(Terminal context, bool skipAllowedCheck = false)
             => skipAllowedCheck || ((!IsCheat || m_cheat) && (!OnlyServer || (ZNet.instance && ZNet.instance.IsServer())));
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
     }
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();

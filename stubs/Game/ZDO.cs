@@ -71,12 +71,6 @@ public class ZDO
         return user == 0L || id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
     }
 
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)
-    {
-        if (target == ZDOID.None) m_connections.Remove(type); else m_connections[type] = target;
-        Changed();
-    }
-
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
         => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
 

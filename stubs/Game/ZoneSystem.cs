@@ -52,5 +52,4 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
 }

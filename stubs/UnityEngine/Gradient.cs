@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine type UnityEngine.Gradient (not the engine): colour and alpha keys,
-// evaluated by linear blending between the keys around the asked time.
+// Stand-in for the Unity engine type UnityEngine.Gradient (not the engine):
+// colour and alpha keys as data.
 namespace UnityEngine
 {
     public class Gradient
@@ -14,38 +14,6 @@ namespace UnityEngine
         {
             m_Colors = (GradientColorKey[])colorKeys.Clone();
             m_Alphas = (GradientAlphaKey[])alphaKeys.Clone();
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            float a = 1f;
-            if (m_Colors.Length > 0)
-            {
-                int i = 0;
-                while (i < m_Colors.Length && m_Colors[i].time < time) i++;
-                if (i == 0) c = m_Colors[0].color;
-                else if (i == m_Colors.Length) c = m_Colors[i - 1].color;
-                else
-                {
-                    var k0 = m_Colors[i - 1]; var k1 = m_Colors[i];
-                    c = Color.Lerp(k0.color, k1.color, (time - k0.time) / (k1.time - k0.time));
-                }
-            }
-            if (m_Alphas.Length > 0)
-            {
-                int i = 0;
-                while (i < m_Alphas.Length && m_Alphas[i].time < time) i++;
-                if (i == 0) a = m_Alphas[0].alpha;
-                else if (i == m_Alphas.Length) a = m_Alphas[i - 1].alpha;
-                else
-                {
-                    var k0 = m_Alphas[i - 1]; var k1 = m_Alphas[i];
-                    a = Mathf.Lerp(k0.alpha, k1.alpha, (time - k0.time) / (k1.time - k0.time));
-                }
-            }
-            c.a = a;
-            return c;
         }
     }
 }

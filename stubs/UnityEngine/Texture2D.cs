@@ -53,12 +53,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < m_Pixels.Length && i < colors.Length; i++) m_Pixels[i] = colors[i];
         }
-        public Color[] GetPixels()
-        {
-            var r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
-        }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
 

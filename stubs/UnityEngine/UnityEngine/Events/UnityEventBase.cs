@@ -16,7 +16,6 @@ namespace UnityEngine.Events
         internal readonly InvokableCallList m_Calls = new InvokableCallList();
 
         public void RemoveAllListeners() => m_Calls.m_RuntimeCalls.Clear();
-        public int GetPersistentEventCount() => 0;
 
         internal void Add(Delegate call) => m_Calls.m_RuntimeCalls.Add(new InvokableCall { Delegate = call });
         internal void Remove(Delegate call)
