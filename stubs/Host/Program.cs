@@ -3,10 +3,13 @@
 // the host), registers and creates the plug-in as the loader does, starts the game's main menu
 // (or, with --world, enters a world), runs frames, writes the log to standard output and hands
 // each line typed on standard input to the game's console. --frames N stops after N frames;
-// otherwise it runs until standard input ends.
+// otherwise it runs until standard input ends. --mods a,b loads those mod stand-ins (stubs/Mods/,
+// by their dll's name) before the plug-in, as the loader loads the plug-ins it finds.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -16,15 +19,30 @@ namespace Host
 {
     public static class Boot
     {
-        // What the loader does: its paths, the plug-in registered under its GUID, then added to
-        // the manager object so that its Awake runs.
-        public static LanlaNia.Plugin Start(string root)
+        // What the loader does: its paths, each plug-in registered under its GUID, then added to
+        // the manager object so that its Awake runs; the other mods first, then this plug-in.
+        public static LanlaNia.Plugin Start(string root, params string[] mods)
         {
             BepInEx.Paths.Set(root);
-            Chainloader.Register(typeof(LanlaNia.Plugin));
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
+            foreach (string mod in mods)
+                foreach (Type t in LoadMod(mod).GetTypes().Where(t => t.IsSubclassOf(typeof(BepInEx.BaseUnityPlugin)) && t.IsDefined(typeof(BepInEx.BepInPlugin), false)).OrderBy(t => t.FullName))
+                {
+                    Chainloader.Register(t);
+                    manager.AddComponent(t);
+                }
+            Chainloader.Register(typeof(LanlaNia.Plugin));
             return manager.AddComponent<LanlaNia.Plugin>();
+        }
+
+        // A mod stand-in's assembly by its dll's name, any case, from beside the host.
+        static Assembly LoadMod(string name)
+        {
+            string file = Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
+                .FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase));
+            if (file == null) throw new ArgumentException("no mod stand-in named " + name);
+            return Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(file)));
         }
 
         public static void Run(int frames)
@@ -40,15 +58,17 @@ namespace Host
             string root = Path.Combine(AppContext.BaseDirectory, "game");
             bool world = false;
             int frames = -1;
+            string[] mods = Array.Empty<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--world") world = true;
                 else if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
+                else if (args[i] == "--mods" && i + 1 < args.Length) mods = args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries);
                 else root = Path.GetFullPath(args[i]);
             }
             BepInEx.Logging.Logger.Listeners.Add(BepInEx.Logging.Logger.Console);
             System.Console.WriteLine("[Host] loader paths under " + root);
-            Boot.Start(root);
+            Boot.Start(root, mods);
             FejdStartup.CreateMainMenu();
             Boot.Run(1);
             if (world) FejdStartup.StartWorld();

@@ -1,5 +1,7 @@
 // Starts the real plug-in once for every test, as the host example does (loader paths, registry,
-// the manager object, the main menu), and collects its log and the engine's error output.
+// the manager object, the main menu), and collects its log and the engine's error output. A test
+// project of other mods names their stand-ins in its assembly metadata "mods" (a,b), and they
+// are loaded before the plug-in as the host's --mods does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +25,9 @@ namespace TalmeVikUI.Tests
         {
             System.Console.SetError(Errors);
             BepInEx.Logging.Logger.Listeners.Add((level, source, text) => { lock (Log) Log.Add(level + ": " + text); });
-            Plugin = Host.Boot.Start(Root);
+            string mods = typeof(GameFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+                .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "mods")?.Value ?? "";
+            Plugin = Host.Boot.Start(Root, mods.Split(',', StringSplitOptions.RemoveEmptyEntries));
             FejdStartup.CreateMainMenu();
             Host.Boot.Run(3);
         }
