@@ -1,0 +1,70 @@
+// Stand-in for Path of Valheiman's PassiveTree.Plugin (not the mod): the loader's plug-in class. Its
+// settings are static fields; Awake binds them and applies its own Harmony patches under its GUID;
+// Update runs its ticks (the shield's refill, its rune item, its HUD parts, the extra rows, its tidy
+// keys).
+using System;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace PassiveTree
+{
+    [BepInPlugin(Guid, "Path of Valheiman", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "treextr.pathofvalheiman";
+
+        public enum Corner { TopLeft, LeftOfMinimap }
+
+        public static ConfigEntry<bool> ShieldEnabled;
+        public static ConfigEntry<Corner> HudCorner;
+        public static ConfigEntry<Vector2> HudOffset;
+        public static ConfigEntry<float> HudScale;
+        public static ConfigEntry<bool> DisableVanillaSkills;
+        public static ConfigEntry<KeyboardShortcut> QuickStackKey;
+        public static ConfigEntry<KeyboardShortcut> SortBagKey;
+        public static ConfigEntry<KeyboardShortcut> ArrowKey;
+        public static ConfigEntry<KeyboardShortcut>[] ToolKeys;
+
+        private void Awake()
+        {
+            ShieldEnabled = Config.Bind("Hud", "ShieldEnabled", true, "The energy shield over health.");
+            HudCorner = Config.Bind("Hud", "HudCorner", Corner.LeftOfMinimap, "Where its badges sit.");
+            HudOffset = Config.Bind("Hud", "HudOffset", Vector2.zero, "Offset of its badges.");
+            HudScale = Config.Bind("Hud", "HudScale", 1f, "Scale of its badges.");
+            DisableVanillaSkills = Config.Bind("Skills", "DisableVanillaSkills", false, "The tree replaces the game's skills.");
+            QuickStackKey = Config.Bind("Keys", "QuickStack", new KeyboardShortcut(KeyCode.K), "Stacks the pack into nearby chests.");
+            SortBagKey = Config.Bind("Keys", "SortBag", new KeyboardShortcut(KeyCode.J), "Sorts the pack.");
+            ArrowKey = Config.Bind("Keys", "NextArrows", new KeyboardShortcut(KeyCode.B), "Takes the next arrow cell.");
+            ToolKeys = new ConfigEntry<KeyboardShortcut>[Gear.State.Tools];
+            for (int i = 0; i < ToolKeys.Length; i++)
+                ToolKeys[i] = Config.Bind("Keys", "Tool" + (i + 1), new KeyboardShortcut(KeyCode.F5 + i), "Uses tool cell " + (i + 1) + ".");
+
+            var harmony = new Harmony(Guid);
+            foreach (Type patch in new[]
+            {
+                typeof(Conveniences.Player_HaveRequirementItems), typeof(Conveniences.Player_HaveRequirements_Piece),
+                typeof(Equipment.Humanoid_EquipItem), typeof(Equipment.Humanoid_UnequipItem),
+                typeof(Trinkets.Humanoid_EquipItem), typeof(Trinkets.Humanoid_UnequipItem),
+                typeof(UI.InventorySlotSkin), typeof(UI.GameLogo.FejdStartup_Start), typeof(Gear.Patches),
+            })
+                harmony.CreateClassProcessor(patch).Patch();
+        }
+
+        private void Update()
+        {
+            EnergyShield.Tick(Time.deltaTime);
+            if (ObjectDB.instance && !ObjectDB.instance.GetItemPrefab(Gear.State.RunePrefab)) Gear.State.AddRune(ObjectDB.instance);
+            UI.HudWidget.Ensure();
+            UI.TreeWindow.Ensure();
+            UI.MonolithGuardBar.Ensure();
+            UI.AilmentHudBridge.Tick();
+            Player player = Player.m_localPlayer;
+            if (!player) return;
+            // Its rows follow its talents twice a second.
+            if (Time.frameCount % 30 == 0) TradeMechanics.TickRows(player);
+            QuickStack.Tick(player);
+        }
+    }
+}
