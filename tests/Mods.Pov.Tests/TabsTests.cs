@@ -1,0 +1,76 @@
+// Path of Valheiman's extra trinket seats, shown as custom slots of the doll as far as its seat talent
+// goes, each with the trinket that sits there; its loot filter window, opened from a character tab.
+using System.Linq;
+using LanlaNia.Inv;
+using PassiveTree;
+using PassiveTree.UI;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class PovTabsTests
+    {
+        readonly GameFixture _game;
+        public PovTabsTests(GameFixture game) { _game = game; }
+
+        static ItemDrop.ItemData Trinket(Inventory inv, string name)
+        {
+            var t = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = ItemDrop.ItemData.ItemType.Trinket, m_maxStackSize = 1, m_icons = new[] { inv.GetAllItems()[0].GetIcon() } } };
+            Assert.True(inv.AddItem(t));
+            return t;
+        }
+
+        [Fact]
+        public void ItsTrinketSeatsAreCustomSlotsAndItsLootFilterACharacterTab()
+        {
+            Player me = _game.EnterWorld();
+            Inventory inv = me.GetInventory();
+            StatSet stats = Progress.Current.Stats;
+            ItemDrop.ItemData main = Trinket(inv, "$pt_test_trinket_a"), more = Trinket(inv, "$pt_test_trinket_b");
+            try
+            {
+                _game.Tick(2);
+                string[] Seats() => CustomStore.Shown.Where(d => d.Id.StartsWith("trinket")).Select(d => d.Id).ToArray();
+                Assert.Empty(Seats());
+                stats.Set(PassiveTree.Stat.TrinketSeats, 2f);
+                _game.Tick(2);
+                Assert.Equal(new[] { "trinket1", "trinket2" }, Seats());
+
+                me.EquipItem(main);
+                me.EquipItem(more);
+                _game.Tick(2);
+                Assert.Equal(new[] { more }, Trinkets.extra);
+                TalmeVik.API.SlotDef seat = CustomStore.Shown.First(d => d.Id == "trinket1");
+                Assert.Same(more, seat.Source(me));
+                Assert.Null(CustomStore.Shown.First(d => d.Id == "trinket2").Source(me));
+
+                // The loot filter tab opens and closes its window and shows it open.
+                _game.Press(KeyCode.Tab);
+                _game.Tick(20);
+                var tab = Object.FindObjectsByType(typeof(RectTransform), FindObjectsSortMode.None).Cast<RectTransform>()
+                    .Where(r => r.name == "tabs").SelectMany(r => r.GetComponentsInChildren<TextMeshProUGUI>(true))
+                    .Single(t => t.text == "Loot Filter").transform.parent;
+                Assert.True(tab.gameObject.activeInHierarchy);
+                tab.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+                _game.Tick(2);
+                Assert.True(LootFilterWindow.IsOpen);
+                tab.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+                _game.Tick(2);
+                Assert.False(LootFilterWindow.IsOpen);
+            }
+            finally
+            {
+                if (InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
+                me.UnequipItem(more);
+                me.UnequipItem(main);
+                inv.RemoveItem(main);
+                inv.RemoveItem(more);
+                stats.Set(PassiveTree.Stat.TrinketSeats, 0f);
+                _game.Tick(20);
+            }
+        }
+    }
+}
