@@ -1,0 +1,83 @@
+// Path of Valheiman's HUD parts: its widget faded with the plug-in's HUD and its badges placed left of
+// the minimap by its corner setting, its parts registered as movable HUD elements, its creature bars
+// and quick stack given way to the plug-in's, its tree window built once while hidden.
+using System.Linq;
+using LanlaNia.Hud;
+using PassiveTree;
+using PassiveTree.UI;
+using TalmeVik.API;
+using UnityEngine;
+using Xunit;
+using Plugin = LanlaNia.Plugin;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class PovHudTests
+    {
+        readonly GameFixture _game;
+        public PovHudTests(GameFixture game) { _game = game; }
+
+        [Fact]
+        public void ItsHudPartsFollowThePlugInsHud()
+        {
+            _game.EnterWorld();
+            StatSet stats = Progress.Current.Stats;
+            // Its tree window waits two seconds after it is ready, is built hidden for a frame and
+            // put away again.
+            _game.Tick(200);
+            GameObject tree = TreeWindow.Instance.root;
+            Assert.False(tree.activeSelf);
+            Assert.True(tree.transform.childCount > 0);
+            Assert.Null(tree.GetComponent<CanvasGroup>());
+            try
+            {
+                // Faded with the HUD: the open inventory fades it out.
+                CanvasGroup group = HudWidget.Instance.GetComponent<CanvasGroup>();
+                Assert.Equal(1f, group.alpha);
+                _game.Press(KeyCode.Tab);
+                _game.Tick(30);
+                Assert.Equal(0f, group.alpha);
+                Assert.False(group.blocksRaycasts);
+                _game.Press(KeyCode.Tab);
+                _game.Tick(30);
+                Assert.Equal(1f, group.alpha);
+
+                // Left of the minimap the plug-in places its badges; in the other corner they keep
+                // their own place.
+                RectTransform badges = HudWidget.Instance.panel;
+                Assert.NotEqual(new Vector2(-250f, -20f), badges.anchoredPosition);
+                PassiveTree.Plugin.HudCorner.Value = PassiveTree.Plugin.Corner.TopLeft;
+                _game.Tick(2);
+                Assert.Equal(new Vector2(20f, -20f), badges.anchoredPosition);
+
+                // Its badges, tasks, monolith bar and buff strip are movable HUD elements.
+                string[] ids = HudElements.Snapshot().Where(e => e.Owner == "talmeVik.valheim.ui").Select(e => e.Id).ToArray();
+                Assert.Contains("pov.badges", ids);
+                Assert.Contains("pov.tasks", ids);
+                Assert.Contains("pov.monolith", ids);
+                Assert.Contains("pov.pt_buffstrip", ids);
+
+                // Its creature bars give way to the plug-in's, its own with the override off.
+                Transform Bars() => EnemyHud.instance.transform.Find("PT_AilmentBars");
+                Assert.True(Bars() == null || !Bars().gameObject.activeSelf);
+                Plugin.OverridePovBars.Value = false;
+                _game.Tick(2);
+                Assert.True(Bars().gameObject.activeSelf);
+
+                // Its quick stack is handled by the plug-in while the plug-in is on.
+                stats.Set(PassiveTree.Stat.TidyPack, 1f);
+                _game.Tick();
+                Assert.False(QuickStack.Has);
+                Assert.True(LanlaNia.Mods.Pov.TidyTaken);
+            }
+            finally
+            {
+                PassiveTree.Plugin.HudCorner.Value = PassiveTree.Plugin.Corner.LeftOfMinimap;
+                Plugin.OverridePovBars.Value = true;
+                stats.Set(PassiveTree.Stat.TidyPack, 0f);
+                _game.Tick(3);
+            }
+        }
+    }
+}
