@@ -55,5 +55,35 @@ namespace TalmeVikUI.Tests
                 _game.Tick(20);
             }
         }
+
+        // Its doubled food: marked on the plug-in's food card; its own mark on the game's health panel
+        // only while that panel shows.
+        [Fact]
+        public void ItsDoubledFoodIsMarkedOnThePlugInsFoodAndItsOwnMarkWaitsForTheGamesPanel()
+        {
+            Player me = _game.EnterWorld();
+            StatSet stats = Progress.Current.Stats;
+            ItemDrop.ItemData berry = me.GetInventory().GetItem("$item_raspberries");
+            Transform Own() => Hud.instance.m_healthPanel.Find("PT_FoodDouble");
+            try
+            {
+                stats.Set(Stat.FoodDouble, 1f);
+                Assert.True(me.EatFood(berry));
+                _game.Tick(25);
+                Assert.True(Part("x2").gameObject.activeInHierarchy);
+                Assert.True(Own() == null || !Own().gameObject.activeSelf);
+
+                LanlaNia.Core.Prefs.Vitals.On.Value = false;
+                _game.Tick(3);
+                Assert.True(Own().gameObject.activeSelf);
+            }
+            finally
+            {
+                LanlaNia.Core.Prefs.Vitals.On.Value = true;
+                stats.Set(Stat.FoodDouble, 0f);
+                me.GetFoods().Clear();
+                _game.Tick(25);
+            }
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace PassiveTree
         public static Progress Current => Player.m_localPlayer ? Of(Player.m_localPlayer) : null;
 
         // One session a living player; those of destroyed players are let go.
-        public static Progress Of(Player player)
+        internal static Progress Of(Player player)
         {
             if (!player) return null;
             if (Sessions.TryGetValue(player, out Progress p)) return p;

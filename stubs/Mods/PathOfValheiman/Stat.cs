@@ -17,5 +17,6 @@ namespace PassiveTree
         TidyPack,
         SecondBelt,
         TrinketSeats,
+        FoodDouble,
     }
 }
