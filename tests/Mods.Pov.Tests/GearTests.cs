@@ -26,14 +26,19 @@ namespace TalmeVikUI.Tests
 
         // Leaves the world, starts the main menu once the world is gone (the stand-in's logout brings
         // its menu up before the world's objects are destroyed) and comes back.
-        Player Relog()
+        internal static void MainMenu(GameFixture game)
         {
             Game.instance.Logout();
-            _game.Tick(3);
+            game.Tick(3);
             Object.Destroy(FejdStartup.instance.transform.root.gameObject);
-            _game.Tick();
+            game.Tick();
             FejdStartup.CreateMainMenu();
-            _game.Tick(2);
+            game.Tick(2);
+        }
+
+        Player Relog()
+        {
+            MainMenu(_game);
             return _game.EnterWorld();
         }
 

@@ -2,6 +2,7 @@
 // the minimap by its corner setting, its parts registered as movable HUD elements, its creature bars
 // and quick stack given way to the plug-in's, its tree window built once while hidden.
 using System.Linq;
+using HarmonyLib;
 using LanlaNia.Hud;
 using PassiveTree;
 using PassiveTree.UI;
@@ -77,6 +78,71 @@ namespace TalmeVikUI.Tests
                 Plugin.OverridePovBars.Value = true;
                 stats.Set(PassiveTree.Stat.TidyPack, 0f);
                 _game.Tick(3);
+            }
+        }
+
+        // An element given a place of its own, as the HUD editor saves it.
+        static LanlaNia.Core.Prefs.Elem Elem(string id) => LanlaNia.Core.Prefs.All.First(e => e.Key == "x.talmeVik.valheim.ui." + id);
+
+        // Placed through the plug-in, its monolith bar only fades (its own SetAlpha no longer puts it
+        // back) and its dodge badge stops following the stamina.
+        [Fact]
+        public void ItsPartsPlacedThroughThePlugInAreLeftWhereTheyAre()
+        {
+            Player me = _game.EnterWorld();
+            _game.Tick(40);
+            RectTransform root = (RectTransform)GameObject.Find("PT_MonolithGuardBar").transform.Find("Root");
+            GameObject dodge = HudWidget.Instance.panel.Find("PT_Dodge").gameObject;
+            try
+            {
+                root.anchoredPosition = new Vector2(77f, 77f);
+                _game.Tick();
+                Assert.Equal(new Vector2(0f, -90f), root.anchoredPosition);
+                Assert.True(dodge.activeSelf);
+
+                Elem("pov.monolith").PosX.Value = 0.5f;
+                Elem("pov.monolith").PosY.Value = 0.5f;
+                Elem("pov.badges").PosX.Value = 0.5f;
+                Elem("pov.badges").PosY.Value = 0.5f;
+                _game.Tick();
+                root.anchoredPosition = new Vector2(77f, 77f);
+                Traverse.Create(me).Field("m_stamina").SetValue(0f);
+                _game.Tick();
+                Assert.Equal(new Vector2(77f, 77f), root.anchoredPosition);
+                Assert.Equal(1f, root.parent.GetComponent<CanvasGroup>().alpha);
+                Assert.True(dodge.activeSelf);
+            }
+            finally
+            {
+                foreach (string id in new[] { "pov.monolith", "pov.badges" })
+                {
+                    Elem(id).PosX.Value = -1f;
+                    Elem(id).PosY.Value = -1f;
+                }
+                _game.Tick(3);
+            }
+        }
+
+        // Its logo goes on the main menu only while the plug-in's menu extras are on.
+        [Fact]
+        public void ItsLogoFollowsTheMenuExtrasOption()
+        {
+            _game.EnterWorld();
+            bool Logo() => FejdStartup.instance.m_mainMenu.transform.Find("PT_Logo") != null;
+            try
+            {
+                Plugin.MenuModExtras.Value = false;
+                PovGearTests.MainMenu(_game);
+                Assert.False(Logo());
+                _game.EnterWorld();
+                Plugin.MenuModExtras.Value = true;
+                PovGearTests.MainMenu(_game);
+                Assert.True(Logo());
+            }
+            finally
+            {
+                Plugin.MenuModExtras.Value = true;
+                _game.EnterWorld();
             }
         }
     }

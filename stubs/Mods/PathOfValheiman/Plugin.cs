@@ -33,6 +33,9 @@ namespace PassiveTree
             HudCorner = Config.Bind("Hud", "HudCorner", Corner.LeftOfMinimap, "Where its badges sit.");
             HudOffset = Config.Bind("Hud", "HudOffset", Vector2.zero, "Offset of its badges.");
             HudScale = Config.Bind("Hud", "HudScale", 1f, "Scale of its badges.");
+            HudCorner.SettingChanged += (s, e) => UI.HudWidget.Replace();
+            HudOffset.SettingChanged += (s, e) => UI.HudWidget.Replace();
+            HudScale.SettingChanged += (s, e) => UI.HudWidget.Replace();
             DisableVanillaSkills = Config.Bind("Skills", "DisableVanillaSkills", false, "The tree replaces the game's skills.");
             QuickStackKey = Config.Bind("Keys", "QuickStack", new KeyboardShortcut(KeyCode.K), "Stacks the pack into nearby chests.");
             SortBagKey = Config.Bind("Keys", "SortBag", new KeyboardShortcut(KeyCode.J), "Sorts the pack.");

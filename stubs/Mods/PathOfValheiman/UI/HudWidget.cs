@@ -36,8 +36,12 @@ namespace PassiveTree.UI
             Node(root, "FollowedProfessions", new Vector2(220f, 120f)).gameObject.AddComponent<CanvasGroup>();
             Instance = widget;
             widget.Corner();
-            Plugin.HudCorner.SettingChanged += (s, e) => { if (Instance) Instance.Corner(); };
-            Plugin.HudOffset.SettingChanged += (s, e) => { if (Instance) Instance.Corner(); };
+        }
+
+        // Its corner settings changed.
+        internal static void Replace()
+        {
+            if (Instance) Instance.Corner();
         }
 
         private static RectTransform Node(Transform parent, string name, Vector2 size)

@@ -1,6 +1,6 @@
-// Stand-in for Path of Valheiman's PassiveTree.UI.TreeWindow (not the mod): its passive tree window,
-// made hidden on the game's HUD once a HUD is up. Ready once the local player's tree is known; the
-// first time its root is shown it lays out one node a talent (the costly build).
+// Stand-in for Path of Valheiman's PassiveTree.UI.TreeWindow (not the mod): its passive tree window, its
+// own canvas kept across worlds, made hidden when the first HUD is up. Ready once the local player's
+// tree is known; the first time its root is shown it lays out one node a talent (the costly build).
 using System;
 using UnityEngine;
 
@@ -20,9 +20,9 @@ namespace PassiveTree.UI
         {
             Hud hud = Hud.instance;
             if (Instance || !hud) return;
-            var go = new GameObject("PT_TreeWindow", typeof(RectTransform));
+            var go = new GameObject("PT_TreeWindow", typeof(RectTransform), typeof(Canvas));
             go.SetActive(false);
-            go.transform.SetParent(hud.transform, false);
+            DontDestroyOnLoad(go);
             Instance = go.AddComponent<TreeWindow>();
             Instance.root = go;
         }
