@@ -50,7 +50,7 @@ namespace PassiveTree
                 typeof(Conveniences.Player_HaveRequirementItems), typeof(Conveniences.Player_HaveRequirements_Piece),
                 typeof(Equipment.Humanoid_EquipItem), typeof(Equipment.Humanoid_UnequipItem),
                 typeof(Trinkets.Humanoid_EquipItem), typeof(Trinkets.Humanoid_UnequipItem),
-                typeof(FoodDouble.Hud_UpdateFood), typeof(UI.InventorySlotSkin), typeof(UI.GameLogo.FejdStartup_Start), typeof(Gear.Patches),
+                typeof(FoodDouble.Hud_UpdateFood), typeof(UI.InventorySlotSkin), typeof(UI.CraftCategories), typeof(UI.GameLogo.FejdStartup_Start), typeof(Gear.Patches),
             })
                 harmony.CreateClassProcessor(patch).Patch();
         }
