@@ -85,5 +85,32 @@ namespace TalmeVikUI.Tests
                 _game.Tick(25);
             }
         }
+
+        // Its status effects in the plug-in's list: its tree's carrier left out, its shield with the
+        // points it counts, its endurance cycle shown as lasting.
+        [Fact]
+        public void ItsLastingStatusEffectsShowWithoutTime()
+        {
+            _game.EnterWorld();
+            StatSet stats = Progress.Current.Stats;
+            TMPro.TMP_Text[] Rows() => HudRoot.Root.GetComponentsInChildren<Transform>().Where(t => t.name == "StatusEffects")
+                .SelectMany(t => t.GetComponentsInChildren<TMPro.TMP_Text>()).Where(x => x.name == "n").ToArray();
+            string TimeOf(string words) => Rows().First(x => x.text.Contains(words)).transform.parent.Find("t").GetComponent<TMPro.TMP_Text>().text;
+            try
+            {
+                stats.Set(Stat.EnergyShield, 40f);
+                stats.Set(Stat.Endurance, 15f);
+                _game.Tick(300);
+                Assert.DoesNotContain(Rows(), x => x.text.Contains("pt_tree"));
+                Assert.Equal("40", TimeOf("pt_energyshield"));
+                Assert.Equal("", TimeOf("pt_endurance"));
+            }
+            finally
+            {
+                stats.Set(Stat.EnergyShield, 0f);
+                stats.Set(Stat.Endurance, 0f);
+                _game.Tick(60);
+            }
+        }
     }
 }

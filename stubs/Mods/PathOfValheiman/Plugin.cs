@@ -1,7 +1,7 @@
 // Stand-in for Path of Valheiman's PassiveTree.Plugin (not the mod): the loader's plug-in class. Its
 // settings are static fields; Awake binds them and applies its own Harmony patches under its GUID;
-// Update runs its ticks (the shield's refill, its rune item, its HUD parts, the extra rows, its tidy
-// keys).
+// Update runs its ticks (the shield's refill, its rune item, its HUD parts, the extra rows, its status
+// effects, its tidy keys).
 using System;
 using BepInEx;
 using BepInEx.Configuration;
@@ -67,6 +67,7 @@ namespace PassiveTree
             if (!player) return;
             // Its rows follow its talents twice a second.
             if (Time.frameCount % 30 == 0) TradeMechanics.TickRows(player);
+            TimedStatus.Tick(player);
             QuickStack.Tick(player);
         }
     }
