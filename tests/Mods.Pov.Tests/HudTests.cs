@@ -145,5 +145,30 @@ namespace TalmeVikUI.Tests
                 _game.EnterWorld();
             }
         }
+
+        // Its rune reveal plate: the plug-in's message banner steps down clear of it while it shows.
+        [Fact]
+        public void TheBannerStepsClearOfItsRuneReveal()
+        {
+            Player me = _game.EnterWorld();
+            RectTransform banner = HudRoot.Root.GetComponentsInChildren<RectTransform>(true).First(t => t.name == "banner");
+            _game.Tick(2);
+            float y = banner.anchoredPosition.y;
+            ItemDrop.ItemData rune = me.GetInventory().AddItem("PT_RuneOfGuise", 1, 1, 0, 0, "");
+            try
+            {
+                _game.Tick(30);
+                Assert.True(RuneReveal.instance.gameObject.activeSelf);
+                Assert.True(banner.anchoredPosition.y < y);
+                _game.Tick(180);
+                Assert.False(RuneReveal.instance.gameObject.activeSelf);
+                Assert.Equal(y, banner.anchoredPosition.y);
+            }
+            finally
+            {
+                me.GetInventory().RemoveItem(rune);
+                _game.Tick(2);
+            }
+        }
     }
 }

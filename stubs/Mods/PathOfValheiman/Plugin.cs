@@ -1,7 +1,7 @@
 // Stand-in for Path of Valheiman's PassiveTree.Plugin (not the mod): the loader's plug-in class. Its
 // settings are static fields; Awake binds them and applies its own Harmony patches under its GUID;
 // Update runs its ticks (the shield's refill, its rune item, its HUD parts, the extra rows, its status
-// effects, its tidy keys).
+// effects, its rune reveal, its tidy keys).
 using System;
 using BepInEx;
 using BepInEx.Configuration;
@@ -26,6 +26,9 @@ namespace PassiveTree
         public static ConfigEntry<KeyboardShortcut> SortBagKey;
         public static ConfigEntry<KeyboardShortcut> ArrowKey;
         public static ConfigEntry<KeyboardShortcut>[] ToolKeys;
+
+        // The runes of guise last counted, to see one come in.
+        private int _runes = -1;
 
         private void Awake()
         {
@@ -68,6 +71,9 @@ namespace PassiveTree
             // Its rows follow its talents twice a second.
             if (Time.frameCount % 30 == 0) TradeMechanics.TickRows(player);
             TimedStatus.Tick(player);
+            int runes = Gear.State.Runes(player);
+            if (_runes >= 0 && runes > _runes) UI.RuneReveal.Show();
+            _runes = runes;
             QuickStack.Tick(player);
         }
     }
