@@ -1,5 +1,6 @@
 // Path of Valheiman's extra trinket seats, shown as custom slots of the doll as far as its seat talent
-// goes, each with the trinket that sits there; its loot filter window, opened from a character tab.
+// goes, each with the trinket that sits there (its own seats hidden); its loot filter window, opened
+// from a character tab.
 using System.Linq;
 using LanlaNia.Inv;
 using PassiveTree;
@@ -47,9 +48,16 @@ namespace TalmeVikUI.Tests
                 Assert.Same(more, seat.Source(me));
                 Assert.Null(CustomStore.Shown.First(d => d.Id == "trinket2").Source(me));
 
-                // The loot filter tab opens and closes its window and shows it open.
+                // Its own seats beside the game's player panel are hidden under the plug-in's inventory.
                 _game.Press(KeyCode.Tab);
                 _game.Tick(20);
+                Transform own = InventoryGui.instance.m_player.Find("PT_TrinketSeats");
+                Assert.Equal(2, own.Cast<Transform>().Count(t => t.gameObject.activeSelf));
+                CanvasGroup hidden = own.GetComponent<CanvasGroup>();
+                Assert.Equal(0f, hidden.alpha);
+                Assert.False(hidden.blocksRaycasts);
+
+                // The loot filter tab opens and closes its window and shows it open.
                 var tab = Object.FindObjectsByType(typeof(RectTransform), FindObjectsSortMode.None).Cast<RectTransform>()
                     .Where(r => r.name == "tabs").SelectMany(r => r.GetComponentsInChildren<TextMeshProUGUI>(true))
                     .Single(t => t.text == "Loot Filter").transform.parent;

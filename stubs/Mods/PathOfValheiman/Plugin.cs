@@ -1,7 +1,7 @@
 // Stand-in for Path of Valheiman's PassiveTree.Plugin (not the mod): the loader's plug-in class. Its
 // settings are static fields; Awake binds them and applies its own Harmony patches under its GUID;
-// Update runs its ticks (the shield's refill, its rune item, its HUD parts, the extra rows, its status
-// effects, its rune reveal, its tidy keys).
+// Update runs its ticks (the shield's refill, its rune item, its HUD parts, its trinket seats, the
+// extra rows, its status effects, its rune reveal, its tidy keys).
 using System;
 using BepInEx;
 using BepInEx.Configuration;
@@ -66,6 +66,7 @@ namespace PassiveTree
             UI.TreeWindow.Ensure();
             UI.MonolithGuardBar.Ensure();
             UI.AilmentHudBridge.Tick();
+            Trinkets.Draw();
             Player player = Player.m_localPlayer;
             if (!player) return;
             // Its rows follow its talents twice a second.

@@ -1,7 +1,8 @@
 // Stand-in for Path of Valheiman's PassiveTree.Trinkets (not the mod): its extra trinket seats. The
 // seat talent gives seats beside the game's own trinket (Slots counts them all, OrdinarySlots those
 // that are not hand seats, the first three); a trinket equipped while the game's seat is taken sits in
-// the next free extra seat (extra) and comes off from there.
+// the next free extra seat (extra) and comes off from there. Its seats are drawn on the game's
+// inventory, beside the player (PT_TrinketSeats, one Seat a seat).
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
@@ -22,6 +23,26 @@ namespace PassiveTree
         }
 
         public static int OrdinarySlots => Mathf.Min(Slots, 3);
+
+        // Its seats on the game's inventory, as many as the talent gives.
+        internal static void Draw()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            if (!gui || !gui.m_player) return;
+            Transform seats = gui.m_player.Find("PT_TrinketSeats");
+            if (!seats)
+            {
+                seats = new GameObject("PT_TrinketSeats", typeof(RectTransform)).transform;
+                seats.SetParent(gui.m_player, false);
+            }
+            int want = Slots - 1;
+            while (seats.childCount < want) new GameObject("Seat", typeof(RectTransform)).transform.SetParent(seats, false);
+            for (int i = 0; i < seats.childCount; i++)
+            {
+                GameObject seat = seats.GetChild(i).gameObject;
+                if (seat.activeSelf != i < want) seat.SetActive(i < want);
+            }
+        }
 
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Main = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_trinketItem");
 
