@@ -11,7 +11,7 @@ namespace PassiveTree
 
         public static bool Taken => Conveniences.Has(Stat.ChestRadius);
 
-        // The radius around the player or the station in use.
+        // The radius around the station in use (or the player without one); the same for every station.
         public static float Reach(CraftingStation station)
         {
             Progress p = Progress.Current;

@@ -24,15 +24,17 @@ namespace PassiveTree
             return n;
         }
 
-        // The chests within its reach of the player.
+        // The chests within its reach of the station in use, or of the player without one.
         internal static List<Container> Chests(Player p)
         {
             var near = new List<Container>();
-            float reach = ChestRadius.Reach(p.GetCurrentCraftingStation());
+            CraftingStation station = p.GetCurrentCraftingStation();
+            Vector3 at = station ? station.transform.position : p.transform.position;
+            float reach = ChestRadius.Reach(station);
             foreach (Object o in Object.FindObjectsByType(typeof(Container), FindObjectsSortMode.None))
             {
                 var c = (Container)o;
-                if (c && c.GetInventory() != null && Vector3.Distance(c.transform.position, p.transform.position) <= reach) near.Add(c);
+                if (c && c.GetInventory() != null && Vector3.Distance(c.transform.position, at) <= reach) near.Add(c);
             }
             return near;
         }
