@@ -109,7 +109,7 @@ public static class Supported
         new Addons.Addon {Guid = "Azumatt.AzuAutoStore", Dll = "AzuAutoStore", Name = "AzuAutoStore", Author = "Azumatt",
             Desc = () => Loc.ModDescAutoStore,
             Thunderstore = Ts + "Azumatt/AzuAutoStore/", Hexium = Hx + "Azumatt/AzuAutoStore"},
-        new Addons.Addon {Guid = "com.maxsch.valheim.MultiUserChest", Name = "MultiUserChest", Author = "MSchmoecker",
+        new Addons.Addon {Guid = "com.exampleauthor2.valheim.MultiUserChest", Name = "MultiUserChest", Author = "MSchmoecker",
             Desc = () => Loc.ModDescMuc,
             Thunderstore = Ts + "MSchmoecker/MultiUserChest/", Nexus = Nx + "1766",
             Hexium = Hx + "MSchmoecker/MultiUserChest"},
