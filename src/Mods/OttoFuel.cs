@@ -13,7 +13,7 @@ namespace LanlaNia.Mods
     //      OttoFuel.GameClasses.Smelters.Smelter_FixedUpdate_Patch.Postfix(Smelter)
     public static class OttoFuel
     {
-        public const string Guid = "exampleauthor3.OttoFuel";
+        public const string Guid = "potto007.OttoFuel";
         public static bool On;
 
         // Runic Crafting: its own fuel fetching from chests gets the same guard on its three
@@ -59,7 +59,7 @@ namespace LanlaNia.Mods
         private static void ProbeRunic(Harmony h)
         {
             BepInEx.PluginInfo info;
-            RunicOn = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("exampleauthor4.RunicCrafting",
+            RunicOn = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("chazman.RunicCrafting",
                 out info) && info.Instance != null;
             if (!RunicOn)
                 return;
@@ -109,14 +109,14 @@ namespace LanlaNia.Mods
         }
 
         // false skips Otto_Fuel's postfix for that building
-        private static bool FirePrefix(Fireplace __instance)
+        private static bool FirePrefix(Fireplace __0)
         {
-            return Allowed(__instance);
+            return Allowed(__0);
         }
 
-        private static bool SmelterPrefix(Smelter __instance)
+        private static bool SmelterPrefix(Smelter __0)
         {
-            return Allowed(__instance);
+            return Allowed(__0);
         }
     }
 }

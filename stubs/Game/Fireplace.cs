@@ -34,7 +34,10 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    private void Update()
+    private void Update() => UpdateFireplace();
+
+    // Burns fuel while the fire is on.
+    private void UpdateFireplace()
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || m_infiniteFuel || !IsOn()) return;
         float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);

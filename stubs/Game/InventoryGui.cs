@@ -559,6 +559,41 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    // The selected recipe's requirements, one on each element under the crafting panel's
+    // "Requirements" (made as needed), set up by SetupRequirement; the elements left over are hidden.
+    void SetupRequirementList(int quality, Player player, bool allowedQuality)
+    {
+        Piece.Requirement[] reqs = m_selectedRecipe.Recipe ? m_selectedRecipe.Recipe.m_resources : new Piece.Requirement[0];
+        Transform root = m_crafting.Find("Requirements") ?? GuiParts.Rect(m_crafting, "Requirements");
+        while (root.childCount < reqs.Length)
+        {
+            Transform element = GuiParts.Rect(root, "req" + root.childCount);
+            GuiParts.Add<Image>(element, "res_icon");
+            GuiParts.Text(element, "res_name");
+            GuiParts.Text(element, "res_amount");
+        }
+        for (int i = 0; i < root.childCount; i++)
+        {
+            Transform element = root.GetChild(i);
+            element.gameObject.SetActive(i < reqs.Length && allowedQuality && SetupRequirement(element, reqs[i], player, true, quality));
+        }
+    }
+
+    // A requirement on its element: the item's icon and name and the amount needed, red when the
+    // player has less; a requirement without an item or amount shows nothing.
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+        int need = req.m_resItem ? req.GetAmount(quality) * craftMultiplier : 0;
+        if (need <= 0) return false;
+        ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
+        elementRoot.Find("res_icon").GetComponent<Image>().sprite = req.m_resItem.m_itemData.GetIcon();
+        elementRoot.Find("res_name").GetComponent<TMP_Text>().text = Localization.instance.Localize(shared.m_name);
+        TMP_Text amount = elementRoot.Find("res_amount").GetComponent<TMP_Text>();
+        amount.text = need.ToString();
+        amount.color = player.GetInventory().CountItems(shared.m_name) < need ? Color.red : Color.white;
+        return true;
+    }
+
     void UpdateRecipeGamepadInput()
     {
         if (m_activeGroup != 3 || m_availableRecipes.Count == 0) return;

@@ -765,10 +765,11 @@ public class Player : Humanoid
     {
         if (!InPlaceMode() || !m_placementGhost) return;
         m_placementGhost.transform.position = transform.position + transform.forward * 2f;
-        if (takeInput && ZInput.GetButtonDown("Attack")) PlacePiece(m_buildPieces.GetSelectedPiece());
+        if (takeInput && ZInput.GetButtonDown("Attack")) TryPlacePiece(m_buildPieces.GetSelectedPiece());
     }
 
-    private bool PlacePiece(Piece piece)
+    // A piece the player lacks the requirements for says so; otherwise it is placed.
+    private bool TryPlacePiece(Piece piece)
     {
         if (!piece) return false;
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
@@ -776,6 +777,11 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
+        return PlacePiece(piece);
+    }
+
+    private bool PlacePiece(Piece piece)
+    {
         GameObject go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         // The builder is written on the new piece.
         ZNetView nview = go.GetComponent<ZNetView>();

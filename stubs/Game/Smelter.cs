@@ -39,7 +39,10 @@ public class Smelter : MonoBehaviour, Hoverable, Interactable
         if (!m_windmill) m_windmill = GetComponent<Windmill>();
     }
 
-    private void Update()
+    // The engine stand-in has no fixed step: each frame is one.
+    private void Update() => FixedUpdate();
+
+    private void FixedUpdate()
     {
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) UpdateSmelter(Time.deltaTime);
     }

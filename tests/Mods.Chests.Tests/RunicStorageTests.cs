@@ -100,6 +100,7 @@ namespace TalmeVikUI.Tests
         {
             var chest = Far();
             Own(chest.GetInventory(), "Wood", 1, 0, 0);
+            int had = Inv.CountItems("$item_wood");
             var quick = Own(Inv, "Wood", 2, 0, Slots.QuickRow(Inv));
             var locked = Own(Inv, "Wood", 3, 7, 2);
             var loose = Own(Inv, "Wood", 4, 6, 2);
@@ -121,6 +122,8 @@ namespace TalmeVikUI.Tests
                 Input.Release(KeyCode.LeftAlt);
                 Plugin.OverrideRunicStorage.Value = true;
                 Inv.RemoveItem(quick); Inv.RemoveItem(locked); Inv.RemoveItem(loose);
+                int lack = had - Inv.CountItems("$item_wood");
+                if (lack > 0) Inv.AddItem("Wood", lack, 1, 0, 0L, "");
                 Close(_g);
                 Remove(_g, chest);
             }
