@@ -144,8 +144,8 @@ namespace LanlaNia.Core
             All.Add(Craft = new Elem(cfg, "Crafting", false, true, "Crafting / station panel (size is relative to the inventory size)", false, true, true));
             All.Add(Tabs = new Elem(cfg, "CharacterTabs", false, true, "Character tabs panel (its own size, independent of the inventory and crafting sizes)", false, true, true));
             All.Add(HintBar = new Elem(cfg, "InventoryHints", false, true, "Key hints under the inventory", true, true, true));
-            // These two yield to an inventory mod that takes over the screen (see Active).
-            Inventory.Screen = HintBar.Screen = true;
+            // These yield to an inventory mod that takes over the screen (see Active).
+            Inventory.Screen = Container.Screen = Craft.Screen = Tabs.Screen = HintBar.Screen = true;
             All.Add(Dialogs = new Elem(cfg, "Dialogs", false, true, "Skills, texts, trophies and achievements windows"));
             All.Add(Map = new Elem(cfg, "WorldMap", false, true, "World map overlay"));
             All.Add(Tooltips = new Elem(cfg, "Tooltips", false, true, "Item and button tooltips"));

@@ -20,7 +20,7 @@ public static class Supported
     /// keep the constant and the entry's Guid string identical.
     /// </summary>
     public const string Cm = "com.bepis.bepinex.configurationmanager";
-    public const string Backpacks = "vapok.mods.adventurebackpacks";
+    public const string Backpacks = "someauthor.mods.adventurebackpacks";
     public const string Epi = "Azumatt.AzuExtendedPlayerInventory";
     public const string RunicCrafting = "chazman.RunicCrafting";
     public const string RunicStorage = "chazman.RunicStorage";
@@ -45,7 +45,7 @@ public static class Supported
             Desc = () => Loc.ModDescEpi,
             Thunderstore = Ts + "Azumatt/AzuExtendedPlayerInventory/",
             Hexium = Hx + "Azumatt/AzuExtendedPlayerInventory"},
-        new Addons.Addon {Guid = "randyknapp.mods.equipmentandquickslots", Name = "Equipment and Quick Slots", Author = "RandyKnapp",
+        new Addons.Addon {Guid = "exampleauthor.mods.equipmentandquickslots", Name = "Equipment and Quick Slots", Author = "RandyKnapp",
             Desc = () => Loc.ModDescEaqs,
             Thunderstore = Ts + "RandyKnapp/EquipmentAndQuickSlots/", Nexus = Nx + "92"},
         new Addons.Addon {Guid = Backpacks, Name = "Adventure Backpacks", Author = "Vapok",
@@ -76,7 +76,7 @@ public static class Supported
         new Addons.Addon {Guid = "org.bepinex.plugins.passivepowers", Name = "Passive Powers", Author = "Smoothbrain",
             Desc = () => Loc.ModDescPassivePowers,
             Thunderstore = Ts + "Smoothbrain/PassivePowers/", Hexium = Hx + "Smoothbrain/PassivePowers"},
-        new Addons.Addon {Guid = "Dreanegade.Magic_Supremacy", Name = "Magic Supremacy", Author = "Dreanegade",
+        new Addons.Addon {Guid = "exampleauthor1.Magic_Supremacy", Name = "Magic Supremacy", Author = "Dreanegade",
             Desc = () => Loc.ModDescMagic,
             Thunderstore = Ts + "Dreanegade/Magic_Supremacy/", Hexium = Hx + "Dreanegade/Magic_Supremacy"},
         new Addons.Addon {Guid = Pov, Name = "Path of Valheiman", Author = "treextr",

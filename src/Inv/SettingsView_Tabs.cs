@@ -324,7 +324,7 @@ public sealed partial class SettingsView
     // The rows an installed, supported mod gets on its card; null when it has none or its support is off.
     Rows ModRows(Addons.Addon a) => a.Guid switch
     {
-        "vapok.mods.adventurebackpacks" when Backpacks.On => new Rows(BackpackRows),
+        "someauthor.mods.adventurebackpacks" when Backpacks.On => new Rows(BackpackRows),
         "com.bepis.bepinex.configurationmanager" when ModsView.CmPresent => new Rows(ConfigManagerRow),
         "Azumatt.AzuExtendedPlayerInventory" when Epi.On => new Rows(EpiRow),
         "chazman.RunicCrafting" when RunicCrafting.On => new Rows(RunicCraftingRows),
@@ -342,7 +342,7 @@ public sealed partial class SettingsView
         "org.bepinex.plugins.jewelcrafting" when Jewels.On => new Rows(ss),
         "M2Valheim.SkillsReworked" when Sr.On => new Rows(su),
         "MidnightsFX.StarLevelSystem" when Sls.On => new Rows(sv),
-        "Dreanegade.Magic_Supremacy" when MagicSupremacy.On => new Rows(sx),
+        "exampleauthor1.Magic_Supremacy" when MagicSupremacy.On => new Rows(sx),
         "Azumatt.Recycle_N_Reclaim" when Rnr.On && Rnr.Rate != null => new Rows(sy),
         "org.lafchi.plugins.valheim_recycle" when Recycle.On && (Recycle.Share != null || Recycle.Equipped != null) => new Rows(sz),
         "kg.ValheimEnchantmentSystem" when Ves.On => new Rows(ta),
