@@ -19,6 +19,7 @@ namespace LanlaNia.Mods
         {
             Everything = Chainloader.PluginInfos.ContainsKey("advize.PlantEverything");
             Valharvest = Chainloader.PluginInfos.ContainsKey("com.frenvius.Valharvest");
+            Plugin.OverridePlantTimers.SettingChanged += delegate { Sync(); };
             Sync();
         }
 
