@@ -1,5 +1,6 @@
 // PlantEverything, Valharvest and PlantEasily loaded: the plug-in's plant and bush timers and its
 // area pickup in their place, theirs back when its override is off.
+using System.Linq;
 using LanlaNia;
 using UnityEngine;
 using Xunit;
@@ -39,5 +40,32 @@ namespace TalmeVikUI.Tests
             finally { Plugin.OverridePlantTimers.Value = true; }
             Assert.Equal("", bush.GetHoverText());
         }
-    }
+
+        [Fact]
+        public void WithTheOverrideOnItsBulkHarvestFindsNothingAndItsHintIsHiddenSoAreaPickupHarvests()
+        {
+            using var s = new Spot(_game, 3100);
+            var bushes = Enumerable.Range(0, 3).Select(i => s.Spawn<Pickable>("RaspberryBush", i * 2, 2)).ToArray();
+            s.Tick(2);
+            string hover = bushes[0].GetHoverText();
+            Assert.Contains(LanlaNia.Core.Loc.HintArea, hover);
+            Assert.DoesNotContain("Harvest within", hover);
+            s.Press(KeyCode.E, KeyCode.LeftShift);
+            // The plug-in's 3 m sweep: the bush 4 m off, inside PlantEasily's 5 m, stays.
+            Assert.Equal(new[] { false, false, true }, bushes.Select(b => b.CanBePicked()));
+
+            Plugin.OverridePlantEasily.Value = false;
+            try
+            {
+                foreach (var b in bushes) b.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_picked, false);
+                s.Tick(15);
+                hover = bushes[0].GetHoverText();
+                Assert.Contains("Harvest within 5 m", hover);
+                Assert.DoesNotContain(LanlaNia.Core.Loc.HintArea, hover);
+                s.Press(KeyCode.E, KeyCode.LeftShift);
+                Assert.Equal(new[] { false, false, false }, bushes.Select(b => b.CanBePicked()));
+            }
+            finally { Plugin.OverridePlantEasily.Value = true; }
+        }
+}
 }
