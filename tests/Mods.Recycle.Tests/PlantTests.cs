@@ -67,5 +67,5 @@ namespace TalmeVikUI.Tests
             }
             finally { Plugin.OverridePlantEasily.Value = true; }
         }
-}
+    }
 }
