@@ -145,6 +145,9 @@ public class Localization
     public string GetBoundKeyString(string bind, bool emptyIfNotFound = false)
         => ZInput.instance != null ? ZInput.instance.GetBoundKeyString(bind, emptyIfNotFound) : (emptyIfNotFound ? "" : bind);
 
+    // A word added for the selected language, as mods add theirs (key without the "$").
+    public void AddWord(string key, string text) => m_translations[key] = text;
+
     private string Translate(string token)
     {
         if (token.StartsWith("KEY_")) return GetBoundKeyString(token.Substring(4), true);

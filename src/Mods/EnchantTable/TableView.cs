@@ -253,6 +253,7 @@ namespace LanlaNia.Mods.EnchantTable
                     _anim = 0;
                     _root.gameObject.SetActive(true);
                     _active = -1;   // pick the page up afresh
+                    for (int k = 0; k < _pages.Count; k++) _pages[k].Close(false);
                     _hlInit = false;
                 }
             }

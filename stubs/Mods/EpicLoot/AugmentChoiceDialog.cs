@@ -1,0 +1,50 @@
+// Stand-in for Epic Loot's EpicLoot.Crafting.AugmentChoiceDialog (not the mod): offers a magic item
+// each other rarity, one button each; a pick gives the item that rarity and closes the dialog, as
+// does its close.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace EpicLoot.Crafting
+{
+    public class AugmentChoiceDialog : MonoBehaviour
+    {
+        public Text NameText;
+        public List<Button> EffectChoiceButtons = new List<Button>();
+
+        internal static AugmentChoiceDialog Create(Transform parent)
+        {
+            var go = Parts.Node(parent, "AugmentChoiceDialog");
+            go.AddComponent<Image>();
+            var group = go.AddComponent<CanvasGroup>();
+            group.alpha = 0f;
+            group.blocksRaycasts = false;
+            var d = go.AddComponent<AugmentChoiceDialog>();
+            d.NameText = Parts.Text(go.transform, "Name");
+            foreach (ItemRarity r in System.Enum.GetValues(typeof(ItemRarity)))
+                d.EffectChoiceButtons.Add(Parts.Button(go.transform, "Choice" + r, "", null));
+            return d;
+        }
+
+        public void Show(ItemDrop.ItemData fromItem)
+        {
+            NameText.text = Localization.instance.Localize(ItemDataExtensions.GetDisplayName(fromItem));
+            ItemRarity now = fromItem.GetRarity();
+            foreach (ItemRarity r in System.Enum.GetValues(typeof(ItemRarity)))
+            {
+                Button b = EffectChoiceButtons[(int)r];
+                b.gameObject.SetActive(r != now);
+                b.GetComponentInChildren<Text>(true).text = Localization.instance.Localize(EpicLoot.GetRarityDisplayName(r));
+                b.onClick.RemoveAllListeners();
+                ItemRarity pick = r;
+                b.onClick.AddListener(() => { ItemDataExtensions.SetRarity(fromItem, pick); OnClose(); });
+            }
+            var group = GetComponent<CanvasGroup>();
+            group.alpha = 1f;
+            group.blocksRaycasts = true;
+            gameObject.SetActive(true);
+        }
+
+        public void OnClose() => Destroy(gameObject);
+    }
+}

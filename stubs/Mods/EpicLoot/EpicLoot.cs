@@ -1,0 +1,53 @@
+// Stand-in for Epic Loot's plug-in class EpicLoot.EpicLoot (not the mod): registered under the mod's
+// GUID, it adds the mod's words and items to the game and hooks the game where the mod's windows
+// and tooltip text come in; it names each rarity and gives its colour.
+using System.Collections.Generic;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace EpicLoot
+{
+    [BepInPlugin(Guid, "Epic Loot", "0.10.0")]
+    public class EpicLoot : BaseUnityPlugin
+    {
+        public const string Guid = "randyknapp.mods.epicloot";
+
+        static readonly Dictionary<string, string> Words = new Dictionary<string, string>
+        {
+            { "mod_epicloot_Magic", "Magic" }, { "mod_epicloot_Rare", "Rare" }, { "mod_epicloot_Epic", "Epic" },
+            { "mod_epicloot_Legendary", "Legendary" }, { "mod_epicloot_Mythic", "Mythic" },
+            { "mod_epicloot_enchant", "Enchant" }, { "mod_epicloot_augment", "Augment" }, { "mod_epicloot_cost", "Cost" },
+            { "mod_epicloot_magiceffects", "Magic effects" },
+        };
+
+        static readonly Color[] Colors =
+        {
+            new Color(0.0f, 0.6f, 1.0f), new Color(1.0f, 0.9f, 0.2f), new Color(0.8f, 0.3f, 1.0f),
+            new Color(0.1f, 0.9f, 0.3f), new Color(1.0f, 0.4f, 0.3f),
+        };
+
+        void Awake()
+        {
+            foreach (KeyValuePair<string, string> w in Words) Localization.instance.AddWord(w.Key, w.Value);
+            var harmony = new Harmony(Guid);
+            harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip),
+                    new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) }),
+                postfix: new HarmonyMethod(typeof(EpicLoot), nameof(MagicTooltip)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"),
+                postfix: new HarmonyMethod(typeof(API), nameof(API.AfterGridUpdate)));
+        }
+
+        public static string GetRarityDisplayName(ItemRarity rarity) => "$mod_epicloot_" + rarity;
+
+        internal static Color GetRarityColor(ItemRarity rarity) => Colors[(int)rarity];
+
+        // A magic item's tooltip ends with its rarity, under the magic effects heading.
+        static void MagicTooltip(ItemDrop.ItemData item, ref string __result)
+        {
+            if (item == null || !item.IsMagic()) return;
+            __result += "\n\n<color=#" + ColorUtility.ToHtmlStringRGB(GetRarityColor(item.GetRarity())) + ">$mod_epicloot_magiceffects: "
+                + GetRarityDisplayName(item.GetRarity()) + "</color>";
+        }
+    }
+}

@@ -1,0 +1,310 @@
+// Epic Loot jobs, with its stand-in loaded before the plug-in: rarity on cells, tooltips and table
+// rows; locked cells kept out of its lists; its table fed from nearby chests; its enchanting window
+// redrawn, its dialogs replaced.
+using System.Linq;
+using EpicLoot;
+using EpicLoot_UnityLib;
+using LanlaNia;
+using LanlaNia.Inv;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class EpicLootTests
+    {
+        readonly GameFixture _g;
+        readonly Player _p;
+        Inventory Inv => _p.GetInventory();
+        static InventoryGui Gui => InventoryGui.instance;
+
+        public EpicLootTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
+
+        [Fact]
+        public void MagicItemsShowTheirRarityColourAndNameOnCellsTooltipsAndTableRowsAndTheSettingStripsTheWord()
+        {
+            var axe = Own("AxeStone");
+            Magic(axe, ItemRarity.Rare);
+            Color rare = ItemDataExtensions.GetRarityColor(axe);
+            string plain = Localization.instance.Localize(axe.m_shared.m_name);
+            var table = Table();
+            try
+            {
+                var tip = Tips.ForItem(axe);
+                Assert.Equal("Rare " + plain, tip.Title);
+                Assert.Equal(rare, tip.TitleColor);
+
+                OpenInventory();
+                var cell = LanlaNia.Patches.InventoryGuiPatches.View.CellSkin.Cells.First(c => c.X == axe.m_gridPos.x && c.Y == axe.m_gridPos.y);
+                var mark = cell.Slot.Root.GetComponentsInChildren<UnityEngine.UI.Image>(false).First(i => i.name == "rar" || i.name == "rarring");
+                Assert.Equal(Rgb(rare), Rgb(mark.color));
+                CloseInventory();
+
+                Use(table);
+                PageTab(1);
+                Assert.NotNull(Row("AugmentContent", "Rare " + plain));
+                Plugin.HideRarityNames.Value = true;
+                _g.Tick(3);
+                Assert.NotNull(Row("AugmentContent", plain));
+            }
+            finally
+            {
+                Plugin.HideRarityNames.Value = false;
+                Leave(table);
+                Inv.RemoveItem(axe);
+            }
+        }
+
+        [Fact]
+        public void ItemsInLockedCellsStayOutOfTheEnchantLists()
+        {
+            var shield = Own("ShieldWood");
+            var table = Table();
+            try
+            {
+                OpenInventory();
+                Lock(shield.m_gridPos);
+                CloseInventory();
+                Assert.Contains(shield, InventoryManagement.GetBoundItems());
+                Use(table);
+                Assert.DoesNotContain(shield, Listed(0));
+                Assert.Contains(Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axe_stone"), Listed(0));
+            }
+            finally
+            {
+                Leave(table);
+                OpenInventory();
+                Lock(shield.m_gridPos);
+                CloseInventory();
+                Inv.RemoveItem(shield);
+            }
+        }
+
+        [Fact]
+        public void TheEnchantingTableTakesFromNearbyChestsOnlyWhileItIsOpen()
+        {
+            var chest = Chest();
+            var axe = Own(chest.GetInventory(), "AxeStone");
+            chest.GetInventory().AddItem("Coal", 3, 1, 0, 0L, "");
+            var shield = Own("ShieldWood");
+            var table = Table();
+            try
+            {
+                Use(table);
+                Assert.Contains(axe, Listed(0));
+                Enchant(shield);
+                Assert.True(shield.IsMagic());
+                Assert.Equal(2, chest.GetInventory().CountItems("$item_coal"));
+                EnchantingTableUI.Hide();
+                _g.Tick(3);
+                // The mod asks its providers again, as its lists and costs do.
+                Assert.DoesNotContain(axe, HarmonyLib.AccessTools.Method(typeof(InventoryManagement), "GetItems")
+                    .Invoke(null, null) as System.Collections.Generic.List<ItemDrop.ItemData>);
+                Assert.Equal(0, HarmonyLib.AccessTools.Method(typeof(InventoryManagement), "Take").Invoke(null, new object[] { "$item_coal", 1 }));
+                Assert.Equal(2, chest.GetInventory().CountItems("$item_coal"));
+            }
+            finally
+            {
+                CloseDialogs();
+                Leave(table);
+                Inv.RemoveItem(shield);
+                ZNetScene.instance.Destroy(chest.gameObject);
+                _g.Tick();
+            }
+        }
+
+        [Fact]
+        public void TheEnchantingWindowIsRedrawnWithAPageATabAndItsCloseHidesIt()
+        {
+            var shield = Own("ShieldWood");
+            var table = Table();
+            try
+            {
+                Use(table);
+                var ui = EnchantingTableUI.instance;
+                var ours = ui.transform.Find("LanlaNia_Table");
+                Assert.True(ours && ours.gameObject.activeSelf);
+                Assert.Equal(0f, ui.transform.Find("Panel").GetComponent<CanvasGroup>().alpha);
+                Assert.True(Page("EnchantContent").gameObject.activeSelf);
+                Assert.False(Page("AugmentContent").gameObject.activeSelf);
+                Assert.NotNull(Row("EnchantContent", Localization.instance.Localize(shield.m_shared.m_name)));
+
+                PageTab(1);
+                Assert.True(Page("AugmentContent").gameObject.activeSelf);
+
+                ours.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == "close").OnPointerClick(Left());
+                _g.Tick(20);
+                Assert.False(EnchantingTableUI.IsVisible());
+                Assert.False(ours.gameObject.activeSelf);
+
+                // Opened again, it shows its first tab's page alone.
+                Use(table);
+                Assert.True(Page("EnchantContent").gameObject.activeSelf);
+                Assert.False(Page("AugmentContent").gameObject.activeSelf);
+            }
+            finally
+            {
+                Leave(table);
+                Inv.RemoveItem(shield);
+            }
+        }
+
+        [Fact]
+        public void ItsSuccessAndAugmentDialogsAreReplacedByTheSuccessView()
+        {
+            Inv.AddItem("Coal", 2, 1, 0, 0L, "");
+            var axe = Own("ShieldWood");
+            var table = Table();
+            var view = LanlaNia.Patches.InventoryGuiPatches.Success;
+            try
+            {
+                Use(table);
+                Enchant(axe);
+                var success = EnchantingTableUI.instance.GetComponentInChildren<EpicLoot.Crafting.CraftSuccessDialog>();
+                Assert.True(view.Shown);
+                Assert.Equal(0f, success.GetComponent<CanvasGroup>().alpha);
+                success.gameObject.SetActive(false);
+                _g.Tick(20);
+                Assert.False(view.Shown);
+
+                PageTab(1);
+                Select("AugmentContent", axe);
+                Act("AugmentContent");
+                var augment = EnchantingTableUI.instance.GetComponentInChildren<EpicLoot.Crafting.AugmentChoiceDialog>();
+                Assert.True(view.Shown);
+                Assert.Equal(0f, augment.GetComponent<CanvasGroup>().alpha);
+                ItemRarity first = (ItemRarity)augment.EffectChoiceButtons.FindIndex(b => b.gameObject.activeSelf);
+                // Keep, the footer of our view, answers through the dialog's first choice.
+                Object.FindObjectsByType(typeof(UIInputHandler), FindObjectsSortMode.None).Cast<UIInputHandler>()
+                    .First(h => h.name == "close" && h.gameObject.activeInHierarchy && h.transform.parent.parent.name == "enchanted").OnPointerClick(Left());
+                _g.Tick(20);
+                Assert.Equal(first, axe.GetRarity());
+                Assert.False(augment);
+                Assert.False(view.Shown);
+            }
+            finally
+            {
+                CloseDialogs();
+                Leave(table);
+                Inv.RemoveItem(axe);
+                Inv.RemoveItem("$item_coal", Inv.CountItems("$item_coal"));
+            }
+        }
+
+        // ---- helpers
+
+        ItemDrop.ItemData Own(string prefab) => Own(Inv, prefab);
+
+        static ItemDrop.ItemData Own(Inventory inv, string prefab)
+        {
+            var it = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            it.m_dropPrefab = ObjectDB.instance.GetItemPrefab(prefab);
+            Assert.True(inv.AddItem(it));
+            return it;
+        }
+
+        // A magic item as the mod saves one: its rarity in the item's custom data.
+        static void Magic(ItemDrop.ItemData it, ItemRarity r) => it.m_customData[ItemDataExtensions.RarityKey] = r.ToString();
+
+        static Vector3 Rgb(Color c) => new Vector3(c.r, c.g, c.b);
+
+        EnchantingTable Table()
+        {
+            var go = new GameObject("piece_enchantingtable");
+            go.transform.position = _p.transform.position + new Vector3(1.5f, 0f, 0f);
+            return go.AddComponent<EnchantingTable>();
+        }
+
+        Container Chest()
+        {
+            var go = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _p.transform.position + new Vector3(-1.5f, 0f, 0f), Quaternion.identity);
+            _g.Tick();
+            return go.GetComponent<Container>();
+        }
+
+        void Use(EnchantingTable t)
+        {
+            Assert.True(t.Interact(_p, false, false));
+            _g.Tick(10);
+            Assert.True(EnchantingTableUI.IsVisible());
+        }
+
+        void Leave(EnchantingTable t)
+        {
+            EnchantingTableUI.Hide();
+            Object.Destroy(t.gameObject);
+            _g.Tick(20);
+        }
+
+        // The original tab handler's tab, as our rail hands a click on to it.
+        void PageTab(int i)
+        {
+            EnchantingTableUI.instance.TabHandler.SetActiveTab(i, false, true);
+            _g.Tick(5);
+        }
+
+        static Transform Page(string key) => EnchantingTableUI.instance.transform.Find("LanlaNia_Table/win/content/" + key);
+
+        // Our row showing this name on the page, null when there is none.
+        static Transform Row(string page, string name) =>
+            Page(page).GetComponentsInChildren<UIInputHandler>(false).Where(h => h.name == "row")
+                .FirstOrDefault(h => h.GetComponentsInChildren<TMP_Text>(false).Any(t => t.text == name))?.transform;
+
+        // The items the mod lists on a page of its window.
+        static System.Collections.Generic.List<ItemDrop.ItemData> Listed(int page) =>
+            EnchantingTableUI.instance.TabHandler.m_tabs[page].m_page.GetComponent<EnchantingTableUIPanelBase>().AvailableItems.ListContainer
+                .GetComponentsInChildren<MultiSelectItemListElement>(false).Select(e => HarmonyLib.Traverse.Create(e).Method("GetItem").GetValue<ItemDrop.ItemData>()).ToList();
+
+        void Select(string page, ItemDrop.ItemData it)
+        {
+            var row = Row(page, Localization.instance.Localize(ItemDataExtensions.GetDisplayName(it)));
+            Assert.NotNull(row);
+            row.GetComponent<UIInputHandler>().OnPointerClick(Left());
+            _g.Tick(2);
+        }
+
+        // Our action button on the page, then the spin-up of the mod's own.
+        void Act(string page)
+        {
+            Page(page).GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == "act").OnPointerClick(Left());
+            _g.Tick(60);
+        }
+
+        void Enchant(ItemDrop.ItemData it)
+        {
+            Select("EnchantContent", it);
+            Act("EnchantContent");
+        }
+
+        void CloseDialogs()
+        {
+            foreach (var d in Object.FindObjectsByType(typeof(EpicLoot.Crafting.CraftSuccessDialog), FindObjectsSortMode.None)) Object.Destroy(((Component)d).gameObject);
+            foreach (var d in Object.FindObjectsByType(typeof(EpicLoot.Crafting.AugmentChoiceDialog), FindObjectsSortMode.None)) Object.Destroy(((Component)d).gameObject);
+            _g.Tick(2);
+        }
+
+        void OpenInventory()
+        {
+            if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab);
+            _g.Tick(3);
+            Assert.True(InventoryGui.IsVisible());
+        }
+
+        void CloseInventory() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Escape); _g.Tick(3); }
+
+        // Alt and a click on the cell, as the player locks or unlocks it.
+        void Lock(Vector2i cell)
+        {
+            Input.Press(KeyCode.LeftAlt);
+            Gui.m_playerGrid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == cell.x && e.Position.y == cell.y)
+                .GetComponent<UIInputHandler>().OnPointerDown(Left());
+            Input.Release(KeyCode.LeftAlt);
+            _g.Tick();
+        }
+
+        static PointerEventData Left() => new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+    }
+}
