@@ -194,6 +194,72 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        [Fact]
+        public void TheSetEffectBlockStaysAtTheEndOfAMagicItemsTooltip()
+        {
+            var set = ScriptableObject.CreateInstance<StatusEffect>();
+            set.m_name = "$se_leather";
+            set.m_tooltip = "$se_leather_tooltip";
+            var it = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = "$item_armor_leather_chest", m_itemType = ItemDrop.ItemData.ItemType.Chest, m_setName = "leather", m_setSize = 2, m_setStatusEffect = set,
+            } };
+            Magic(it, ItemRarity.Epic);
+            string tip = it.GetTooltip();
+            int magic = tip.IndexOf("$mod_epicloot_magiceffects", System.StringComparison.Ordinal);
+            int head = tip.IndexOf("\n\n$item_seteffect", System.StringComparison.Ordinal);
+            Assert.True(magic >= 0 && head > magic, tip);
+            Assert.EndsWith("\n$se_leather_tooltip", tip);
+        }
+
+        [Fact]
+        public void ItsSocketWindowShowsInTheChestViewAndGridCellsGetNoMagicBackground()
+        {
+            var shield = Own("ShieldWood");
+            Magic(shield, ItemRarity.Rare);
+            shield.m_customData[EpicLoot.ShardStones.SocketsUI.SocketsKey] = "2";
+            try
+            {
+                EpicLoot.ShardStones.SocketsUI.Open(shield);
+                _g.Tick(5);
+                var chest = LanlaNia.Patches.InventoryGuiPatches.Chest;
+                Assert.True(chest.Shown);
+                string title = "Sockets: " + Localization.instance.Localize(shield.m_shared.m_name);
+                Assert.Contains(chest.Panel.GetComponentsInChildren<TMP_Text>(false), t => t.text == title);
+                var cell = Gui.m_playerGrid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == shield.m_gridPos.x && e.Position.y == shield.m_gridPos.y);
+                Assert.Null(cell.transform.Find(API.MagicBackgroundName));
+            }
+            finally
+            {
+                CloseInventory();
+                Inv.RemoveItem(shield);
+            }
+        }
+
+        [Fact]
+        public void ASecondRingSlotTakesItsRings()
+        {
+            var a = Own("SilverRing");
+            var b = Own("SilverRing");
+            try
+            {
+                Assert.True(_p.EquipItem(a));
+                Assert.True(_p.EquipItem(b));
+                _g.Tick(3);
+                Assert.True(a.m_equipped && b.m_equipped);
+                Assert.Equal(new[] { Slots.SlotCell(Inv, Slots.Ring1), Slots.SlotCell(Inv, Slots.Ring2) }.OrderBy(c => c.x).ToArray(),
+                    new[] { a.m_gridPos, b.m_gridPos }.OrderBy(c => c.x).ToArray());
+            }
+            finally
+            {
+                _p.UnequipItem(a);
+                _p.UnequipItem(b);
+                Inv.RemoveItem(a);
+                Inv.RemoveItem(b);
+                _g.Tick();
+            }
+        }
+
         // ---- helpers
 
         ItemDrop.ItemData Own(string prefab) => Own(Inv, prefab);

@@ -1,5 +1,5 @@
 // Stand-in for Epic Loot's plug-in class EpicLoot.EpicLoot (not the mod): registered under the mod's
-// GUID, it adds the mod's words and items to the game and hooks the game where the mod's windows
+// GUID, it adds the mod's words and items (a ring) to the game and hooks the game where the mod's windows
 // and tooltip text come in; it names each rarity and gives its colour.
 using System.Collections.Generic;
 using BepInEx;
@@ -18,7 +18,8 @@ namespace EpicLoot
             { "mod_epicloot_Magic", "Magic" }, { "mod_epicloot_Rare", "Rare" }, { "mod_epicloot_Epic", "Epic" },
             { "mod_epicloot_Legendary", "Legendary" }, { "mod_epicloot_Mythic", "Mythic" },
             { "mod_epicloot_enchant", "Enchant" }, { "mod_epicloot_augment", "Augment" }, { "mod_epicloot_cost", "Cost" },
-            { "mod_epicloot_magiceffects", "Magic effects" },
+            { "mod_epicloot_magiceffects", "Magic effects" }, { "mod_epicloot_sockets", "Sockets" },
+            { "item_silverring", "Silver ring" },
         };
 
         static readonly Color[] Colors =
@@ -36,6 +37,40 @@ namespace EpicLoot
                 postfix: new HarmonyMethod(typeof(EpicLoot), nameof(MagicTooltip)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"),
                 postfix: new HarmonyMethod(typeof(API), nameof(API.AfterGridUpdate)));
+            harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), prefix: new HarmonyMethod(typeof(EpicLoot), nameof(AddItems)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Hide)),
+                postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
+        }
+
+        // The mod's own items, made once and added to the game's item list as it wakes.
+        static readonly List<GameObject> Items = new List<GameObject>();
+
+        static void AddItems(ObjectDB __instance)
+        {
+            if (Items.Count == 0)
+            {
+                var root = new GameObject("EpicLoot_Prefabs");
+                root.SetActive(false);
+                Object.DontDestroyOnLoad(root);
+                Items.Add(Item(root, "SilverRing", "$item_silverring", ItemDrop.ItemData.ItemType.Utility));
+            }
+            foreach (GameObject go in Items)
+                if (!__instance.m_items.Contains(go)) __instance.m_items.Add(go);
+        }
+
+        static GameObject Item(GameObject root, string name, string token, ItemDrop.ItemData.ItemType type)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform, false);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
+            s.m_name = token;
+            s.m_description = token + "_description";
+            s.m_itemType = type;
+            s.m_maxStackSize = 1;
+            s.m_icons = new[] { Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f)) };
+            drop.m_itemData.m_dropPrefab = go;
+            return go;
         }
 
         public static string GetRarityDisplayName(ItemRarity rarity) => "$mod_epicloot_" + rarity;
