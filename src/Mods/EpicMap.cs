@@ -151,6 +151,8 @@ namespace LanlaNia.Mods
 
             GameObject go = UnityEngine.Object.Instantiate(source, parent);
             go.name = name;
+            // The shared panel is hidden while no map is shared; its clone shows regardless.
+            go.SetActive(true);
 
             Toggle t = go.GetComponentInChildren<Toggle>();
             // The clone carries the shared panel's listeners; clearing them first stops a click

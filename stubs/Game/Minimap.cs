@@ -123,6 +123,11 @@ public class Minimap : MonoBehaviour
         m_largeShipMarker.gameObject.AddComponent<Image>();
         m_biomeNameLarge = GuiParts.Text(m_largeRoot.transform, "biome");
         m_sharedMapHint = GuiParts.Node(m_largeRoot.transform, "SharedPanel", false);
+        Toggle sharedToggle = GuiParts.Add<Toggle>(m_sharedMapHint.transform, "Toggle");
+        Image sharedBox = GuiParts.Add<Image>(sharedToggle.transform, "Background");
+        sharedToggle.targetGraphic = sharedBox;
+        sharedToggle.graphic = GuiParts.Add<Image>(sharedBox.transform, "Checkmark");
+        GuiParts.Text(m_sharedMapHint.transform, "Label", "$map_shared");
         m_nameInput = GuiParts.Add<TMP_InputField>(m_largeRoot.transform, "NameInput");
         m_nameInput.gameObject.SetActive(false);
         UIInputHandler clicks = m_mapImageLarge.gameObject.AddComponent<UIInputHandler>();

@@ -260,6 +260,54 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        [Fact]
+        public void ItsAbilityBarIsHiddenAndDrawnInOurHud()
+        {
+            var shield = Own("ShieldWood");
+            Magic(shield, ItemRarity.Epic);
+            shield.m_customData[EpicLoot.Abilities.AbilityBar.AbilityKey] = "90";
+            try
+            {
+                Assert.True(_p.EquipItem(shield));
+                _g.Tick(70);
+                var slot = LanlaNia.Mods.Abilities.Slots[0];
+                Assert.True(slot.On);
+                Assert.Equal("Z", slot.Key);
+                Assert.Equal(0, slot.Seconds);
+                var bar = Hud.instance.m_rootObject.GetComponentInChildren<EpicLoot.Abilities.AbilityBar>(true);
+                Assert.Equal(0f, bar.GetComponent<CanvasGroup>().alpha);
+                _g.Press(KeyCode.Z);
+                Assert.Equal(90, LanlaNia.Mods.Abilities.Slots[0].Seconds);
+                Assert.True(LanlaNia.Mods.Abilities.Slots[0].Left > 0.95f);
+            }
+            finally
+            {
+                _p.UnequipItem(shield);
+                Inv.RemoveItem(shield);
+                _g.Tick();
+            }
+        }
+
+        [Fact]
+        public void ItsMapBountyAndTreasureTogglesAreRebuilt()
+        {
+            Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+            _g.Tick(2);
+            Assert.DoesNotContain(_g.LogSince(0), l => l.Contains("EpicLoot map: building its toggles failed"));
+            Assert.True(LanlaNia.Mods.EpicMap.Enabled);
+            var bounty = LanlaNia.Mods.EpicMap.Toggle(0);
+            var treasure = LanlaNia.Mods.EpicMap.Toggle(1);
+            Assert.Equal("Bounties", bounty.transform.parent.Find("Label").GetComponent<TMP_Text>().text);
+            Assert.Equal("Treasure maps", treasure.transform.parent.Find("Label").GetComponent<TMP_Text>().text);
+            var shown = HarmonyLib.AccessTools.Property(typeof(EpicLoot.Adventure.MinimapController), "BountiesShown");
+            Assert.True((bool)shown.GetValue(null));
+            bounty.isOn = false;
+            Assert.False((bool)shown.GetValue(null));
+            bounty.isOn = true;
+            Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+            _g.Tick(2);
+        }
+
         // ---- helpers
 
         ItemDrop.ItemData Own(string prefab) => Own(Inv, prefab);

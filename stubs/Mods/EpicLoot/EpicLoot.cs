@@ -20,6 +20,7 @@ namespace EpicLoot
             { "mod_epicloot_enchant", "Enchant" }, { "mod_epicloot_augment", "Augment" }, { "mod_epicloot_cost", "Cost" },
             { "mod_epicloot_magiceffects", "Magic effects" }, { "mod_epicloot_sockets", "Sockets" },
             { "item_silverring", "Silver ring" },
+            { "mod_epicloot_merchant_bounties", "Bounties" }, { "mod_epicloot_merchant_treasuremaps", "Treasure maps" },
         };
 
         static readonly Color[] Colors =
@@ -38,6 +39,9 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"),
                 postfix: new HarmonyMethod(typeof(API), nameof(API.AfterGridUpdate)));
             harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), prefix: new HarmonyMethod(typeof(EpicLoot), nameof(AddItems)));
+            harmony.Patch(AccessTools.Method(typeof(Hud), "Awake"), postfix: new HarmonyMethod(typeof(Abilities.AbilityBar), nameof(Abilities.AbilityBar.AddTo)));
+            harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.Start)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AddTo)));
+            harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.SetMapMode)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AfterMapMode)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Hide)),
                 postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
         }
