@@ -1,0 +1,162 @@
+// Jewelcrafting, loaded before the plug-in: its neck and finger slots on the doll, the socket colour
+// on cells, its Socket tab inside the plug-in's crafting panel, its sockets window in the plug-in's
+// chest view and closed with it, and its gem fusing offered only for gems of one tier.
+using System.Linq;
+using HarmonyLib;
+using LanlaNia.Inv;
+using LanlaNia.Mods;
+using LanlaNia.Patches;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static TalmeVikUI.Tests.Drive;
+
+namespace TalmeVikUI.Tests
+{
+    [Collection("game")]
+    public class JewelTests
+    {
+        const string SocketKey = "Jewelcrafting.Sockets";
+        readonly GameFixture _g;
+        readonly Player _p;
+        Inventory Inv => _p.GetInventory();
+        static InventoryGui Gui => InventoryGui.instance;
+
+        public JewelTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
+
+        [Fact]
+        public void NeckAndFingerSlotsShowWhileItsSettingsAreOn()
+        {
+            Assert.True(Slots.Shown(Slots.Neck) && Slots.Shown(Slots.Finger));
+            var necklace = Inv.AddItem("JC_Necklace_Red", 1, 1, 0, 0L, "");
+            try
+            {
+                _p.UseItem(null, necklace, true);
+                _g.Tick(70);
+                Assert.True(necklace.m_equipped);
+                Assert.Equal(Slots.SlotCell(Inv, Slots.Neck), necklace.m_gridPos);
+
+                _p.UnequipItem(necklace);
+                Jewelcrafting.Jewelcrafting.ringSlot.Value = Jewelcrafting.Jewelcrafting.Toggle.Off;
+                _g.Tick(2);
+                Assert.False(Slots.Shown(Slots.Finger));
+                Assert.True(Slots.Shown(Slots.Neck));
+            }
+            finally
+            {
+                Jewelcrafting.Jewelcrafting.ringSlot.Value = Jewelcrafting.Jewelcrafting.Toggle.On;
+                if (necklace.m_equipped) _p.UnequipItem(necklace);
+                Inv.RemoveItem(necklace);
+                _g.Tick(2);
+            }
+        }
+
+        [Fact]
+        public void ASocketedGemColoursTheCell()
+        {
+            var shield = Own(Inv, "ShieldWood", 1, 5, 2);
+            shield.m_customData[SocketKey] = "$jc_gem_red";
+            try
+            {
+                Open(_g);
+                _g.Tick(40);
+                Image rar = Cell(Gui.m_playerGrid, shield.m_gridPos).GetComponentsInChildren<Image>(true).First(i => i.name == "rar");
+                Assert.True(rar.enabled);
+                Assert.Equal(0.9f, rar.color.r, 3);
+                Assert.Equal(0.2f, rar.color.g, 3);
+            }
+            finally { Close(_g); Inv.RemoveItem(shield); }
+        }
+
+        [Fact]
+        public void ItsSocketTabListsTheGearInTheCraftingPanelAndLeavingRestoresIt()
+        {
+            var shield = Own(Inv, "ShieldWood", 1, 5, 2);
+            GameObject bench = AtBench(_g, _p);
+            try
+            {
+                Transform tab = Tab();
+                ClickNamed(Gui.transform, "tab4");
+                _g.Tick(3);
+                Assert.False(tab.GetComponent<Button>().interactable);
+                var rows = RowNames();
+                Assert.Contains(rows, r => r.Contains("Wood shield"));
+                Assert.DoesNotContain(rows, r => r.Contains("Hammer"));
+
+                ClickNamed(Gui.transform, "tab0");
+                _g.Tick(3);
+                Assert.True(tab.GetComponent<Button>().interactable);
+                Assert.True(Gui.InCraftTab());
+                Assert.Contains(RowNames(), r => r.Contains("Hammer"));
+            }
+            finally { Close(_g); ZNetScene.instance.Destroy(bench); Inv.RemoveItem(shield); }
+        }
+
+        [Fact]
+        public void ItsSocketsOpenInTheChestViewAndItsCloseButtonPutsTheGemsIn()
+        {
+            var shield = Own(Inv, "ShieldWood", 1, 5, 2);
+            var gem = Inv.AddItem("JC_Blue_Gem_1", 1, 1, 0, 0L, "");
+            GameObject bench = AtBench(_g, _p);
+            try
+            {
+                Transform sockets = OpenSockets(shield);
+                Inventory inv = Gems.Sockets(out ItemDrop.ItemData on);
+                Assert.Same(shield, on);
+                Assert.True(sockets.gameObject.activeInHierarchy);
+                Assert.True(inv.MoveItemToThis(Inv, gem, 1, 0, 0));     // a gem dropped into the socket
+
+                ClickNamed(Gui.transform, "gemclose");
+                _g.Tick(3);
+                Assert.Null(Gems.Sockets(out _));
+                Assert.Equal("$jc_gem_blue", shield.m_customData[SocketKey]);
+            }
+            finally { Close(_g); ZNetScene.instance.Destroy(bench); Inv.RemoveItem(shield); Inv.RemoveItem("$jc_gem_blue", 1); }
+        }
+
+        [Fact]
+        public void FusingIsOfferedOnlyForTwoDifferentGemsOfOneTier()
+        {
+            var shield = Own(Inv, "ShieldWood", 1, 5, 2);
+            shield.m_customData[SocketKey] = "$jc_gem_red,$jc_gem_red_perfect";
+            GameObject bench = AtBench(_g, _p);
+            try
+            {
+                OpenSockets(shield);
+                _g.Tick(20);
+                Assert.NotNull(Why());
+                ClickNamed(Gui.transform, "gemclose");
+                _g.Tick(3);
+
+                shield.m_customData[SocketKey] = "$jc_gem_red,$jc_gem_blue";
+                OpenSockets(shield);
+                _g.Tick(20);
+                Assert.Null(Why());
+                ClickNamed(Gui.transform, "alien");
+                ClickNamed(Gui.transform, "gemclose");
+                _g.Tick(3);
+                Assert.Equal("$jc_gem_red_perfect,", shield.m_customData[SocketKey]);
+            }
+            finally { Close(_g); ZNetScene.instance.Destroy(bench); Inv.RemoveItem(shield); }
+        }
+
+        // Its tab, as the plug-in reads it.
+        static Transform Tab() => Gems.Tab.transform;
+
+        // Why the plug-in's mirror of its fuse button is off; null while it is on.
+        static string Why() => Traverse.Create(InventoryGuiPatches.Chest).Field<string>("_alienWhy").Value;
+
+        // In the Socket tab, the piece's row picked and the detail's socket button pressed.
+        Transform OpenSockets(ItemDrop.ItemData item)
+        {
+            ClickNamed(Gui.transform, "tab4");
+            _g.Tick(3);
+            var row = Rows().First(r => r.Find("n").GetComponent<TMPro.TMP_Text>().text.Contains(LanlaNia.Core.Loc.Item(item.m_shared.m_name)));
+            row.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            _g.Tick(3);
+            ClickNamed(Gui.transform, "sockbtn");
+            _g.Tick(3);
+            return All(Gui.transform).First(t => t.name == "gemclose");
+        }
+    }
+}
