@@ -114,7 +114,7 @@ public static class Supported
             Thunderstore = Ts + "MSchmoecker/MultiUserChest/", Nexus = Nx + "1766",
             Hexium = Hx + "MSchmoecker/MultiUserChest"},
 
-        new Addons.Addon {Guid = "com.riintouge.inputtweaks", Name = "InputTweaks", Author = "Riintouge",
+        new Addons.Addon {Guid = "com.exampleauthor.inputtweaks", Name = "InputTweaks", Author = "Riintouge",
             Desc = () => Loc.ModDescInputTweaks,
             Thunderstore = Ts + "Riintouge/InputTweaks/"},
         new Addons.Addon {Guid = PlantEasily, Name = "PlantEasily", Author = "Advize",
