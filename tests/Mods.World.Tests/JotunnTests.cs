@@ -3,7 +3,6 @@
 // HUD are built; the build-piece panel and the hover text name the mod that added a piece through it.
 using System.Linq;
 using BepInEx;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using LanlaNia.Core;
 using LanlaNia.Hud;

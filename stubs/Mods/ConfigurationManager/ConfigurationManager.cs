@@ -9,7 +9,7 @@ namespace ConfigurationManager
     [BepInPlugin("com.bepis.bepinex.configurationmanager", "Configuration Manager", "1.0.0")]
     public class ConfigurationManager : BaseUnityPlugin
     {
-        public ConfigEntry<KeyboardShortcut> Keybind;
+        private ConfigEntry<KeyboardShortcut> _keybind;
         private bool _displayingWindow;
 
         public bool DisplayingWindow
@@ -20,12 +20,12 @@ namespace ConfigurationManager
 
         private void Awake()
         {
-            Keybind = Config.Bind("General", "Show window", new KeyboardShortcut(KeyCode.F1), "The key that shows or hides the settings window.");
+            _keybind = Config.Bind("General", "Show window", new KeyboardShortcut(KeyCode.F1), "The key that shows or hides the settings window.");
         }
 
         private void Update()
         {
-            if (Keybind.Value.IsDown()) DisplayingWindow = !DisplayingWindow;
+            if (_keybind.Value.IsDown()) DisplayingWindow = !DisplayingWindow;
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Jotunn's Jotunn.Managers.PrefabManager (not the library): the prefabs other mods added
 // through it, by name, put into the game's network scene each time one wakes.
 using System.Collections.Generic;
-using Jotunn.Entities;
 
 namespace Jotunn.Managers
 {

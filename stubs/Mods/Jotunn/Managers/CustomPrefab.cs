@@ -1,9 +1,9 @@
-// Stand-in for Jotunn's Jotunn.Entities.CustomPrefab (not the library): a prefab another mod added,
+// Stand-in for a prefab entry of Jotunn's prefab manager (not the library): a prefab another mod added,
 // with the metadata of that mod.
 using BepInEx;
 using UnityEngine;
 
-namespace Jotunn.Entities
+namespace Jotunn.Managers
 {
     public class CustomPrefab
     {
