@@ -1,5 +1,6 @@
-// AzuCraftyBoxes: the crafting panel counts what it can pull from the chests in its range, and the
-// plug-in's own chest crafting stays off while it is loaded.
+// AzuCraftyBoxes: the crafting panel counts what it can pull from the chests in its range, the
+// plug-in's own chest crafting stays off while it is loaded, and Valheim Enchantment System's scrolls
+// are not counted from chests a second time.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,6 +87,16 @@ namespace TalmeVikUI.Tests
             Assert.True(LanlaNia.Plugin.FromChests.Value);
             Assert.False(LanlaNia.Net.Policy.FromChests || LanlaNia.Net.Policy.BuildFromChests);
             Assert.False(_p.HaveRequirements(ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_ShieldWood"), false, 1));
+        }
+
+        [Fact]
+        public void ValheimEnchantmentSystemsChestScrollCountingIsSkipped()
+        {
+            string scroll = kg.ValheimEnchantmentSystem.Items_Structures.ScrollRegistry.Scroll;
+            _chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(scroll), 2);
+            _g.Tick();
+            Assert.Equal(2, _chest.GetInventory().CountItems("$ves_scroll"));
+            Assert.Equal(0, kg.ValheimEnchantmentSystem.EnchantmentMaterialService.CountAvailable(_p, scroll));
         }
     }
 }
