@@ -308,6 +308,21 @@ namespace TalmeVikUI.Tests
             _g.Tick(2);
         }
 
+        [Fact]
+        public void ItsWelcomeBoxIsSkinnedOnTheMainMenu()
+        {
+            try
+            {
+                Game.instance.Logout();
+                _g.Tick(30);
+                var box = FejdStartup.instance.transform.Find("WelcomeMessage");
+                Assert.True(box && box.gameObject.activeSelf);
+                Assert.NotNull(box.Find("LanlaNia_skin"));
+                Assert.Equal(LanlaNia.Core.Palette.Gold, box.Find("Title").GetComponent<UnityEngine.UI.Text>().color);
+            }
+            finally { _g.EnterWorld(); _g.Tick(2); }
+        }
+
         // ---- helpers
 
         ItemDrop.ItemData Own(string prefab) => Own(Inv, prefab);

@@ -20,6 +20,7 @@ namespace EpicLoot
             { "mod_epicloot_enchant", "Enchant" }, { "mod_epicloot_augment", "Augment" }, { "mod_epicloot_cost", "Cost" },
             { "mod_epicloot_magiceffects", "Magic effects" }, { "mod_epicloot_sockets", "Sockets" },
             { "item_silverring", "Silver ring" },
+            { "mod_epicloot_welcome_title", "Welcome to Epic Loot" }, { "mod_epicloot_welcome_text", "Magic items drop from creatures and chests." },
             { "mod_epicloot_merchant_bounties", "Bounties" }, { "mod_epicloot_merchant_treasuremaps", "Treasure maps" },
         };
 
@@ -32,6 +33,7 @@ namespace EpicLoot
         void Awake()
         {
             foreach (KeyValuePair<string, string> w in Words) Localization.instance.AddWord(w.Key, w.Value);
+            WelcomeMessage.Seen = Config.Bind("Welcome", "Seen", false, "The welcome box on the main menu was closed.");
             var harmony = new Harmony(Guid);
             harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip),
                     new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) }),
@@ -42,6 +44,7 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(Hud), "Awake"), postfix: new HarmonyMethod(typeof(Abilities.AbilityBar), nameof(Abilities.AbilityBar.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.Start)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.SetMapMode)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AfterMapMode)));
+            harmony.Patch(AccessTools.Method(typeof(FejdStartup), "Start"), postfix: new HarmonyMethod(typeof(WelcomeMessage), nameof(WelcomeMessage.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Hide)),
                 postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
         }
