@@ -323,6 +323,52 @@ namespace TalmeVikUI.Tests
             finally { _g.EnterWorld(); _g.Tick(2); }
         }
 
+        [Fact]
+        public void ItsMerchantAndTemperPagesInTheStoreAreRedrawn()
+        {
+            var go = new GameObject("Haldor_Trader");
+            go.transform.position = _p.transform.position + Vector3.forward;
+            var trader = go.AddComponent<Trader>();
+            int coins = Inv.CountItems("$item_coins");
+            Inv.AddItem("Coins", 200, 1, 0, 0L, "");
+            string rareAxe = "Rare " + Localization.instance.Localize("$item_axe_stone");
+            ItemDrop.ItemData bought = null;
+            try
+            {
+                trader.Interact(_p, false, false);
+                _g.Tick(20);
+                Transform store = StoreGui.instance.transform, merchant = store.Find("LanlaNia_Merchant"), mp = store.Find("MerchantPanel");
+                Assert.True(merchant.gameObject.activeSelf);
+                Assert.All(Enumerable.Range(0, mp.childCount).Select(mp.GetChild), c => Assert.Equal(0f, c.GetComponent<CanvasGroup>().alpha));
+                var row = merchant.GetComponentsInChildren<TMP_Text>(false).First(t => t.name == "n" && t.text == rareAxe).transform.parent;
+                row.GetComponent<UIInputHandler>().OnPointerClick(Left());
+                _g.Tick(3);
+                merchant.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == "main").OnPointerClick(Left());
+                _g.Tick(3);
+                bought = Inv.GetAllItems().Single(i => i.IsMagic() && i.m_shared.m_name == "$item_axe_stone");
+                Assert.Equal(ItemRarity.Rare, bought.GetRarity());
+                Assert.Equal(coins + 100, Inv.CountItems("$item_coins"));
+                StoreGui.instance.Hide();
+                _g.Tick(10);
+
+                trader.Interact(_p, false, true);
+                _g.Tick(20);
+                Transform temper = store.Find("LanlaNia_Temper"), tp = store.Find("TemperPanel");
+                Assert.False(merchant.gameObject.activeSelf);
+                Assert.True(temper.gameObject.activeSelf);
+                Assert.All(Enumerable.Range(0, tp.childCount).Select(tp.GetChild), c => Assert.Equal(0f, c.GetComponent<CanvasGroup>().alpha));
+                Assert.Contains(temper.GetComponentsInChildren<TMP_Text>(false), t => t.text == rareAxe);
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                _g.Tick(10);
+                Object.Destroy(go);
+                if (bought != null) Inv.RemoveItem(bought);
+                Inv.RemoveItem("$item_coins", Inv.CountItems("$item_coins") - coins);
+            }
+        }
+
         // ---- helpers
 
         ItemDrop.ItemData Own(string prefab) => Own(Inv, prefab);

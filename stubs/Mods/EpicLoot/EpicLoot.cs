@@ -21,7 +21,8 @@ namespace EpicLoot
             { "mod_epicloot_magiceffects", "Magic effects" }, { "mod_epicloot_sockets", "Sockets" },
             { "item_silverring", "Silver ring" },
             { "mod_epicloot_welcome_title", "Welcome to Epic Loot" }, { "mod_epicloot_welcome_text", "Magic items drop from creatures and chests." },
-            { "mod_epicloot_merchant_bounties", "Bounties" }, { "mod_epicloot_merchant_treasuremaps", "Treasure maps" },
+            { "mod_epicloot_merchant_bounties", "Bounties" }, { "mod_epicloot_merchant_secretstash", "Secret stash" },
+            { "mod_epicloot_merchant_gamble", "Gamble" }, { "mod_epicloot_merchant_buy", "Buy" }, { "mod_epicloot_temper", "Temper" }, { "mod_epicloot_merchant_treasuremaps", "Treasure maps" },
         };
 
         static readonly Color[] Colors =
@@ -45,6 +46,10 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.Start)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.SetMapMode)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AfterMapMode)));
             harmony.Patch(AccessTools.Method(typeof(FejdStartup), "Start"), postfix: new HarmonyMethod(typeof(WelcomeMessage), nameof(WelcomeMessage.AddTo)));
+            harmony.Patch(AccessTools.Method(typeof(StoreGui), "Awake"), postfix: new HarmonyMethod(typeof(Adventure.MerchantPanel), nameof(Adventure.MerchantPanel.AddTo)));
+            harmony.Patch(AccessTools.Method(typeof(StoreGui), nameof(StoreGui.Show)), postfix: new HarmonyMethod(typeof(Adventure.MerchantPanel), nameof(Adventure.MerchantPanel.AfterStoreShow)));
+            harmony.Patch(AccessTools.Method(typeof(StoreGui), nameof(StoreGui.Hide)), postfix: new HarmonyMethod(typeof(Adventure.MerchantPanel), nameof(Adventure.MerchantPanel.AfterStoreHide)));
+            harmony.Patch(AccessTools.Method(typeof(Trader), nameof(Trader.Interact)), prefix: new HarmonyMethod(typeof(Adventure.MerchantPanel), nameof(Adventure.MerchantPanel.BeforeTraderInteract)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Hide)),
                 postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
         }
