@@ -9,7 +9,7 @@ namespace EpicLoot.Crafting
 {
     public class AugmentChoiceDialog : MonoBehaviour
     {
-        public Text NameText;
+        Text NameText;
         public List<Button> EffectChoiceButtons = new List<Button>();
 
         internal static AugmentChoiceDialog Create(Transform parent)

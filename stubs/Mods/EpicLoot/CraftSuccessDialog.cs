@@ -7,9 +7,8 @@ namespace EpicLoot.Crafting
 {
     public class CraftSuccessDialog : MonoBehaviour
     {
-        public Text NameText;
-        public Image Icon;
-        public Button CloseButton;
+        Text NameText;
+        Image Icon;
 
         public static CraftSuccessDialog Create(Transform parent)
         {
@@ -21,7 +20,7 @@ namespace EpicLoot.Crafting
             var d = go.AddComponent<CraftSuccessDialog>();
             d.NameText = Parts.Text(go.transform, "Name");
             d.Icon = Parts.Add<Image>(go.transform, "Icon");
-            d.CloseButton = Parts.Button(go.transform, "CloseButton", Localization.instance.Localize("$menu_close"), () => Destroy(go));
+            Parts.Button(go.transform, "CloseButton", Localization.instance.Localize("$menu_close"), () => Destroy(go));
             return d;
         }
 

@@ -16,9 +16,9 @@ namespace EpicLoot_UnityLib
         public GameObject TabScrim;
         public AudioSource Audio;
 
-        public const float UseDistance = 5f;
+        const float UseDistance = 5f;
 
-        public static void Show(EnchantingTable table)
+        internal static void Show(EnchantingTable table)
         {
             if (!instance) CreateUI();
             instance.SourceTable = table;

@@ -8,7 +8,7 @@ namespace EpicLoot_UnityLib
 {
     public abstract class EnchantingTableUIPanelBase : MonoBehaviour
     {
-        public const float SpinUp = 0.8f;
+        const float SpinUp = 0.8f;
 
         public Button MainButton;
         public MultiSelectItemList AvailableItems;

@@ -8,7 +8,7 @@ namespace EpicLoot_UnityLib
     public static class InventoryManagement
     {
         // The custom data key that marks an item the player has bound.
-        public const string BoundKey = EpicLoot.EpicLoot.Guid + "#bound";
+        internal const string BoundKey = EpicLoot.EpicLoot.Guid + "#bound";
 
         public static List<ItemDrop.ItemData> GetBoundItems()
         {
