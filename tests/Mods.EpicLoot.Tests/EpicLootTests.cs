@@ -1,6 +1,8 @@
 // Epic Loot jobs, with its stand-in loaded before the plug-in: rarity on cells, tooltips and table
 // rows; locked cells kept out of its lists; its table fed from nearby chests; its enchanting window
-// redrawn, its dialogs replaced.
+// redrawn, its dialogs replaced; its store pages, ability bar, map toggles and welcome box redrawn;
+// its rings in the second ring slot; the set-effect block last in its tooltips; its socket window
+// in the chest view.
 using System.Linq;
 using EpicLoot;
 using EpicLoot_UnityLib;
@@ -348,6 +350,10 @@ namespace TalmeVikUI.Tests
                 bought = Inv.GetAllItems().Single(i => i.IsMagic() && i.m_shared.m_name == "$item_axe_stone");
                 Assert.Equal(ItemRarity.Rare, bought.GetRarity());
                 Assert.Equal(coins + 100, Inv.CountItems("$item_coins"));
+                // Its success dialog gave way to our card.
+                var card = merchant.Find("result");
+                Assert.True(card && card.gameObject.activeSelf);
+                Assert.Contains(card.GetComponentsInChildren<TMP_Text>(false), t => t.name == "n" && t.text.Contains(rareAxe));
                 StoreGui.instance.Hide();
                 _g.Tick(10);
 
