@@ -1,5 +1,6 @@
 // Recycle_N_Reclaim loaded: reclaiming in the plug-in's Recycle tab from the mod's own analysis, its
-// rate in the settings window, its own tab kept out of the plug-in's panel.
+// rate in the settings window, its own tab kept out of the plug-in's panel; with Epic Loot, a magic
+// item's row in that tab wears its rarity name and colour.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -70,6 +71,33 @@ namespace TalmeVikUI.Tests
                 if (inv.ContainsItem(shield)) inv.RemoveItem(shield);
                 int extra = inv.CountItems("$item_wood") - wood;
                 if (extra > 0) inv.RemoveItem("$item_wood", extra);
+            }
+        }
+
+        [Fact]
+        public void AMagicItemsRowInTheRecycleTabWearsItsRarityNameAndColour()
+        {
+            using var s = new Spot(_game, 3700);
+            Inventory inv = s.Player.GetInventory();
+            s.Spawn<CraftingStation>("piece_workbench", 0, 2);
+            s.Tick(2);
+            ItemDrop.ItemData shield = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>().m_itemData.Clone();
+            shield.m_dropPrefab = ObjectDB.instance.GetItemPrefab("ShieldWood");
+            shield.m_customData[global::EpicLoot.ItemDataExtensions.RarityKey] = "Rare";
+            Assert.True(inv.AddItem(shield));
+            try
+            {
+                s.Press(KeyCode.E);
+                s.Tick(30);
+                Spot.Click(Spot.Find(Gui, "craft/tab2"));
+                s.Tick(5);
+                TMP_Text name = Row("Rare " + Loc.Item("$item_shield_wood")).Find("n").GetComponent<TMP_Text>();
+                Color rare = global::EpicLoot.ItemDataExtensions.GetRarityColor(shield);
+                Assert.Equal((rare.r, rare.g, rare.b), (name.color.r, name.color.g, name.color.b));
+            }
+            finally
+            {
+                if (inv.ContainsItem(shield)) inv.RemoveItem(shield);
             }
         }
 
