@@ -43,6 +43,10 @@ namespace TalmeVikUI.Tests
             Cell(grid, p).GetComponent<UIInputHandler>().OnPointerDown(new PointerEventData(EventSystem.current)
             { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left });
 
+        // A left click on an object's handler.
+        public static void ClickOn(Component c) =>
+            c.GetComponent<UIInputHandler>().OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+
         // A left click on the first active object of that name under root.
         public static void ClickNamed(Transform root, string name) =>
             root.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == name).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
@@ -60,6 +64,11 @@ namespace TalmeVikUI.Tests
             yield return t;
             for (int i = 0; i < t.childCount; i++) foreach (Transform c in All(t.GetChild(i))) yield return c;
         }
+
+        static string Path(Transform t) => t.parent ? Path(t.parent) + "/" + t.name : t.name;
+
+        // The first object under root whose path ends with the given names.
+        public static Transform Find(Transform root, string path) => All(root).FirstOrDefault(t => Path(t).EndsWith("/" + path));
 
         // The crafting panel's shown rows, by their names.
         public static List<Transform> Rows() => All(Gui.transform)

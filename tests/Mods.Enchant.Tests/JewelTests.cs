@@ -152,7 +152,7 @@ namespace TalmeVikUI.Tests
             ClickNamed(Gui.transform, "tab4");
             _g.Tick(3);
             var row = Rows().First(r => r.Find("n").GetComponent<TMPro.TMP_Text>().text.Contains(LanlaNia.Core.Loc.Item(item.m_shared.m_name)));
-            row.GetComponent<UIInputHandler>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            ClickOn(row);
             _g.Tick(3);
             ClickNamed(Gui.transform, "sockbtn");
             _g.Tick(3);

@@ -17,6 +17,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static TalmeVikUI.Tests.Drive;
 
 namespace TalmeVikUI.Tests
 {
@@ -34,15 +35,15 @@ namespace TalmeVikUI.Tests
         public void LevelShowsOnCellsTooltipsCraftRowsAndInSorting()
         {
             Assert.True(Ves.On && VesBridge.Ready);
-            var low = Own("ArmorLeatherChest", 1, 6, 3);
-            var high = Own("ArmorLeatherChest", 1, 7, 3);
+            var low = Own(Inv, "ArmorLeatherChest", 1, 6, 3);
+            var high = Own(Inv, "ArmorLeatherChest", 1, 7, 3);
             SetLevel(low, 1);
             SetLevel(high, 3);
-            var bench = Spawn("piece_workbench", 0f, 2f);
+            var bench = Spawn("piece_workbench", _p.transform.position + new Vector3(0f, 0f, 2f));
             ConfigEntry<KeyboardShortcut> sort = Plugin.SortKeys[0];
             try
             {
-                Open();
+                Open(_g);
                 GameObject cell = Cell(Gui.m_playerGrid, high.m_gridPos);
                 Assert.Equal("+3", Badge(cell));
                 // Its own "+N" label is not painted while the plug-in draws the cells; it is when handed back.
@@ -54,13 +55,13 @@ namespace TalmeVikUI.Tests
                 Ves.Sync();
                 Assert.False(cell.transform.Find("VES_Level").gameObject.activeSelf);
 
-                Assert.Contains("+3", Hover(Gui.m_playerGrid, high.m_gridPos).Find("t").GetComponent<TextMeshProUGUI>().text);
+                Assert.Contains("+3", Hover(_g, Gui.m_playerGrid, high.m_gridPos).Find("t").GetComponent<TextMeshProUGUI>().text);
 
                 sort.Value = new KeyboardShortcut(KeyCode.F4);
                 _g.Press(KeyCode.F4);
                 Assert.True(Index(high) < Index(low), high.m_gridPos + " " + low.m_gridPos);
 
-                Close();
+                Close(_g);
                 var hide = Inv.AddItem("DeerHide", 1, 1, 0, 0L, "");      // the tunic's recipe becomes known
                 _g.Tick(2);
                 Inv.RemoveItem(hide);
@@ -69,12 +70,12 @@ namespace TalmeVikUI.Tests
                 Assert.True(InventoryGui.IsVisible());
                 Gui.m_tabUpgrade.onClick.Invoke();
                 _g.Tick(3);
-                Assert.Contains(Rows(), r => r.Contains("Leather tunic") && r.Contains("+3"));
+                Assert.Contains(RowNames(), r => r.Contains("Leather tunic") && r.Contains("+3"));
             }
             finally
             {
                 sort.Value = (KeyboardShortcut)sort.DefaultValue;
-                Close();
+                Close(_g);
                 ZNetScene.instance.Destroy(bench);
                 Inv.RemoveItem(low);
                 Inv.RemoveItem(high);
@@ -84,12 +85,12 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void ItsWindowOpensThePanelThatPreviewsAndMakesTheAttemptThroughItsSideEffects()
         {
-            var shield = Own("ShieldWood", 1, 5, 3);
-            var scroll = Own(ScrollRegistry.Scroll, 1, 3, 3);
-            var blessed = Own(ScrollRegistry.Blessed, 1, 4, 3);
+            var shield = Own(Inv, "ShieldWood", 1, 5, 3);
+            var scroll = Own(Inv, ScrollRegistry.Scroll, 1, 3, 3);
+            var blessed = Own(Inv, ScrollRegistry.Blessed, 1, 4, 3);
             try
             {
-                Open();
+                Open(_g);
                 _g.Press(KeyCode.K);                                  // its key opens its window...
                 _g.Tick(3);
                 Assert.True(EnchantView.Instance.Shown);              // ...which is the plug-in's panel
@@ -117,16 +118,16 @@ namespace TalmeVikUI.Tests
                 _g.Tick(2);
                 Assert.Equal("90%", Text(panel, "cv"));
             }
-            finally { Close(); Inv.RemoveItem(shield); Inv.RemoveItem(scroll); Inv.RemoveItem(blessed); }
+            finally { Close(_g); Inv.RemoveItem(shield); Inv.RemoveItem(scroll); Inv.RemoveItem(blessed); }
         }
 
         [Fact]
         public void ItsGuideOpensInTheGuideViewOnTheSeatedItem()
         {
-            var shield = Own("ShieldWood", 1, 5, 3);
+            var shield = Own(Inv, "ShieldWood", 1, 5, 3);
             try
             {
-                Open();
+                Open(_g);
                 _g.Press(KeyCode.K);
                 Click(Gui.m_playerGrid, shield.m_gridPos);
                 _g.Tick(2);
@@ -138,7 +139,7 @@ namespace TalmeVikUI.Tests
                 Assert.Equal("Wood shield", Assert.Single(entries).Body);
                 Assert.Equal(3, entries[0].Icons.Count);              // the item and its two scrolls
             }
-            finally { GuideView.Instance.Hide(); _g.Tick(2); Close(); Inv.RemoveItem(shield); }
+            finally { GuideView.Instance.Hide(); _g.Tick(2); Close(_g); Inv.RemoveItem(shield); }
         }
 
         [Fact]
@@ -157,18 +158,18 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void RightClickCombinesScrollsOrOpensThePanelWhenTooFew()
         {
-            var three = Own(ScrollRegistry.Scroll, 3, 4, 3);
+            var three = Own(Inv, ScrollRegistry.Scroll, 3, 4, 3);
             try
             {
-                Open();
-                Assert.Contains(All(Hover(Gui.m_playerGrid, three.m_gridPos)), t => t.GetComponent<TextMeshProUGUI>()?.text == LanlaNia.Core.Loc.VesCombine);
+                Open(_g);
+                Assert.Contains(All(Hover(_g, Gui.m_playerGrid, three.m_gridPos)), t => t.GetComponent<TextMeshProUGUI>()?.text == LanlaNia.Core.Loc.VesCombine);
                 Click(Gui.m_playerGrid, three.m_gridPos, right: true);
                 _g.Tick(2);
                 Assert.Equal(0, Inv.CountItems("$ves_scroll"));
                 Assert.Equal(1, Inv.CountItems("$ves_scroll_blessed"));
                 Assert.False(EnchantView.Wanted);
 
-                var two = Own(ScrollRegistry.Scroll, 2, 4, 3);
+                var two = Own(Inv, ScrollRegistry.Scroll, 2, 4, 3);
                 Click(Gui.m_playerGrid, two.m_gridPos, right: true);
                 _g.Tick(3);
                 Assert.Equal(2, Inv.CountItems("$ves_scroll"));
@@ -176,7 +177,7 @@ namespace TalmeVikUI.Tests
             }
             finally
             {
-                Close();
+                Close(_g);
                 Inv.RemoveItem("$ves_scroll", Inv.CountItems("$ves_scroll"));
                 Inv.RemoveItem("$ves_scroll_blessed", Inv.CountItems("$ves_scroll_blessed"));
             }
@@ -185,13 +186,13 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void ScrollsInANearbyChestAreCountedAndSpent()
         {
-            var shield = Own("ShieldWood", 1, 5, 3);
-            var chest = Spawn("piece_chest_wood", 0f, -3f).GetComponent<Container>();
+            var shield = Own(Inv, "ShieldWood", 1, 5, 3);
+            var chest = Spawn("piece_chest_wood", _p.transform.position + new Vector3(0f, 0f, -3f)).GetComponent<Container>();
             _g.Tick(2);
             chest.GetInventory().AddItem(ScrollRegistry.Scroll, 1, 1, 0, 0L, "");
             try
             {
-                Open();
+                Open(_g);
                 _g.Press(KeyCode.K);
                 Click(Gui.m_playerGrid, shield.m_gridPos);
                 _g.Tick(2);
@@ -201,17 +202,7 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(1, Level(shield));
                 Assert.Equal(0, chest.GetInventory().CountItems("$ves_scroll"));
             }
-            finally { Close(); ZNetScene.instance.Destroy(chest.gameObject); Inv.RemoveItem(shield); }
-        }
-
-        // Test setup: an item of its own in that cell.
-        ItemDrop.ItemData Own(string prefab, int n, int x, int y)
-        {
-            var it = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            it.m_dropPrefab = ObjectDB.instance.GetItemPrefab(prefab);
-            it.m_stack = n;
-            Assert.True(Inv.AddItem(it, new Vector2i(x, y)));
-            return it;
+            finally { Close(_g); ZNetScene.instance.Destroy(chest.gameObject); Inv.RemoveItem(shield); }
         }
 
         // Test setup: the level written in the item's data, as the mod keeps it.
@@ -225,34 +216,11 @@ namespace TalmeVikUI.Tests
 
         static int Level(ItemDrop.ItemData item) => item.Data().Get<Enchantment_Core.Enchanted>("")?.level ?? 0;
 
-        GameObject Spawn(string prefab, float x, float z) =>
-            Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), _p.transform.position + new Vector3(x, 0f, z), Quaternion.identity);
-
         int Index(ItemDrop.ItemData it) => it.m_gridPos.y * Inv.GetWidth() + it.m_gridPos.x;
-
-        void Open()
-        {
-            if (!InventoryGui.IsVisible()) _g.Press(KeyCode.Tab);
-            _g.Tick(3);
-            Assert.True(InventoryGui.IsVisible());
-        }
-
-        void Close() { if (InventoryGui.IsVisible()) _g.Press(KeyCode.Escape); _g.Tick(3); }
-
-        static GameObject Cell(InventoryGrid grid, Vector2i p) =>
-            grid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == p.x && e.Position.y == p.y).gameObject;
 
         // The plug-in's level badge on a cell.
         static string Badge(GameObject cell) =>
             cell.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(t => t.transform.parent.name == "en" && t.gameObject.activeInHierarchy)?.text;
-
-        // The plug-in's tooltip after hovering a cell.
-        Transform Hover(InventoryGrid grid, Vector2i p)
-        {
-            Cell(grid, p).GetComponent<UIInputHandler>().OnPointerEnter(new PointerEventData(EventSystem.current));
-            _g.Tick(10);
-            return GameObject.Find("LanlaNia_Tooltip").transform.Find("tip");
-        }
 
         // The stand-in's own window of that name.
         static GameObject Window(string name) => BepInEx.Bootstrap.Chainloader.PluginInfos[EnchantPlugin.Guid].Instance.transform.Find(name).gameObject;
@@ -260,13 +228,6 @@ namespace TalmeVikUI.Tests
         static Transform Panel() => Traverse.Create(EnchantView.Instance).Field<RectTransform>("_panel").Value;
 
         static string Text(Transform root, string name) => root.Find(name).GetComponent<TextMeshProUGUI>().text;
-
-        static void ClickNamed(Transform root, string name) =>
-            root.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == name).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-
-        static void Click(InventoryGrid grid, Vector2i p, bool right = false) =>
-            Cell(grid, p).GetComponent<UIInputHandler>().OnPointerDown(new PointerEventData(EventSystem.current)
-            { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left });
 
         // A text shown on the HUD (not faded out) that holds the words.
         static bool Shows(string words)
@@ -281,16 +242,5 @@ namespace TalmeVikUI.Tests
             }
             return false;
         }
-
-        static IEnumerable<Transform> All(Transform t)
-        {
-            yield return t;
-            for (int i = 0; i < t.childCount; i++) foreach (Transform c in All(t.GetChild(i))) yield return c;
-        }
-
-        // The names of the crafting panel's shown rows.
-        static List<string> Rows() => All(Gui.transform)
-            .Where(t => t.name.StartsWith("row") && t.gameObject.activeInHierarchy && t.Find("n") && t.Find("n").gameObject.activeSelf)
-            .Select(t => t.Find("n").GetComponent<TMP_Text>().text).ToList();
     }
 }

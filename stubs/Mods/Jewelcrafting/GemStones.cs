@@ -122,7 +122,7 @@ namespace Jewelcrafting
         }
 
         // With the Socket tab selected the recipe list is the socketable gear in the bags.
-        [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList")]
+        [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList"), HarmonyPriority(Priority.Low)]
         static class AddItemsToRecipeList
         {
             static bool Prefix(InventoryGui __instance)
