@@ -8,12 +8,10 @@ namespace VNEI.UI
     public class BaseUI : MonoBehaviour
     {
         public Item currentItem;
-        public bool isPlayerView;
 
         public void ShowRecipe(Item item, bool playerView)
         {
             currentItem = item;
-            isPlayerView = playerView;
             gameObject.SetActive(true);
         }
     }

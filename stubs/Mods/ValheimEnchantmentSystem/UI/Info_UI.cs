@@ -1,5 +1,5 @@
 // Stand-in for Valheim Enchantment System's kg.ValheimEnchantmentSystem.UI.Info_UI (not the mod): its
-// guide window (a GameObject, no art) opened on a page with a search.
+// guide window (a GameObject, no art), opened on a page with a search.
 using UnityEngine;
 
 namespace kg.ValheimEnchantmentSystem.UI
@@ -7,8 +7,6 @@ namespace kg.ValheimEnchantmentSystem.UI
     public static class Info_UI
     {
         static GameObject _window;
-        internal static InfoPanelCategory Page;
-        internal static string Search;
 
         internal static void Init(Transform parent)
         {
@@ -17,12 +15,7 @@ namespace kg.ValheimEnchantmentSystem.UI
             _window.SetActive(false);
         }
 
-        public static void Show(InfoPanelCategory category, string search)
-        {
-            Page = category;
-            Search = search ?? "";
-            _window.SetActive(true);
-        }
+        public static void Show(InfoPanelCategory category, string search) => _window.SetActive(true);
 
         internal static void Hide() => _window.SetActive(false);
 

@@ -29,11 +29,7 @@ namespace kg.ValheimEnchantmentSystem.UI
             _click = new AudioClip();
         }
 
-        public static void Show()
-        {
-            _window.SetActive(true);
-            AUsrc.PlayOneShot(_click);
-        }
+        public static void Show() => _window.SetActive(true);
 
         public static void Hide() => _window.SetActive(false);
 
