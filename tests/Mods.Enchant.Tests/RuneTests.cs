@@ -84,9 +84,13 @@ namespace TalmeVikUI.Tests
                 ClickOn(row);
                 _g.Tick(3);
 
-                ClickOn(Find(Gui.transform, "craft/craft"));
+                Transform button = Find(Gui.transform, "craft/craft");
+                ClickOn(button);
                 _g.Tick(10);
                 Assert.True(ImproveUIState.IsImproving);
+                Assert.Contains(button.GetComponentsInChildren<TMP_Text>(), t => t.text == LanlaNia.Core.Loc.ImprovingNow);
+                var bar = (RectTransform)button.Find("prog");                               // its timer as progress
+                Assert.True(bar.gameObject.activeSelf && bar.anchorMax.x > 0f && bar.anchorMax.x < 1f);
                 Assert.Equal(0, chest.GetInventory().CountItems("$item_deerhide"));       // pulled into the bags
                 _g.Tick(150);
                 Assert.Equal("1", tunic.m_customData[Key]);
