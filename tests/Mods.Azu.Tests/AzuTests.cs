@@ -1,7 +1,8 @@
 // AzuExtendedPlayerInventory loaded: the owner setting picks who runs the inventory. The plug-in:
-// the mod's inventory patches are stripped, its API and commands kept. The mod: only its window
-// patches are stripped, and the plug-in draws the mod's slots from its API, each with the mod that
-// added it. A switch made in game waits for the world to be left, and the items move across.
+// the mod's inventory patches are stripped (a backpack stays on the shoulder), its API and commands
+// kept. The mod: only its window patches are stripped, and the plug-in draws the mod's slots from
+// its API, each with the mod that added it. A switch made in game waits for the world to be left,
+// and the items move across.
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -89,6 +90,28 @@ namespace TalmeVikUI.Tests
             Open();
             Assert.Null(InventoryGui.instance.m_player.Find("AzuEPI_SlotPanel"));
             Close();
+        }
+
+        [Fact]
+        public void WithThePlugInRunningABackpackStaysOnTheShoulderInThePlugInsBackpackCell()
+        {
+            Player p = Mode(true);
+            Inventory inv = p.GetInventory();
+            Assert.Empty(Owners(AccessTools.Method(typeof(Humanoid), "SetupEquipment")));   // its backpack patches are off
+            var go = new GameObject("BackpackMeadows");
+            go.AddComponent<ItemDrop>();
+            var pack = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_ab_backpack_meadows", m_itemType = ItemDrop.ItemData.ItemType.Shoulder, m_maxStackSize = 1, m_weight = 4f, m_equipDuration = 0f } };
+            pack.m_dropPrefab = go;
+            pack.m_shared.m_icons = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
+            Assert.True(inv.AddItem(pack));
+            try
+            {
+                p.UseItem(null, pack, true);
+                _g.Tick(5);
+                Assert.True(p.IsItemEquiped(pack));
+                Assert.Equal(Slots.SlotCell(inv, Slots.Backpack), pack.m_gridPos);
+            }
+            finally { p.UnequipItem(pack); inv.RemoveItem(pack); _g.Tick(3); }
         }
 
         [Fact]
