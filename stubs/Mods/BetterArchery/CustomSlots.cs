@@ -6,17 +6,17 @@ using HarmonyLib;
 
 namespace BetterArchery
 {
-    public static class CustomSlots
+    static class CustomSlots
     {
         static readonly Dictionary<Humanoid, Dictionary<string, ItemDrop.ItemData>> Slots = new Dictionary<Humanoid, Dictionary<string, ItemDrop.ItemData>>();
 
-        public static string SlotOf(ItemDrop.ItemData item)
+        internal static string SlotOf(ItemDrop.ItemData item)
         {
             CustomSlotItem c = item != null && item.m_dropPrefab ? item.m_dropPrefab.GetComponent<CustomSlotItem>() : null;
             return c ? c.m_slotName : null;
         }
 
-        public static ItemDrop.ItemData Worn(Humanoid h, string slot) =>
+        internal static ItemDrop.ItemData Worn(Humanoid h, string slot) =>
             Slots.TryGetValue(h, out var worn) && worn.TryGetValue(slot, out var item) && item.m_equipped && h.GetInventory().ContainsItem(item) ? item : null;
 
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]

@@ -7,12 +7,12 @@ using UnityEngine;
 namespace AdventureBackpacks.Patches
 {
     [HarmonyPatch(typeof(Player), "Update")]
-    public static class BackpackProxy
+    static class BackpackProxy
     {
         static Container _proxy;
         static readonly AccessTools.FieldRef<Container, Inventory> Contents = AccessTools.FieldRefAccess<Container, Inventory>("m_inventory");
 
-        public static bool Open => _proxy && InventoryGui.instance && InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen()
+        internal static bool Open => _proxy && InventoryGui.instance && InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen()
             && Contents(_proxy) == ABAPI.GetEquippedBackpackInventory(Player.m_localPlayer);
 
         static void Postfix(Player __instance)
