@@ -27,6 +27,7 @@ namespace TalmeVikUI.Tests
         }
 
         static readonly System.Reflection.MethodBase ItemsCheck = AccessTools.Method(typeof(Player), "HaveRequirementItems");
+        static readonly System.Reflection.MethodBase LineCheck = AccessTools.Method(typeof(InventoryGui), "SetupRequirement");
         static readonly System.Reflection.MethodBase PieceCheck = AccessTools.Method(typeof(Player), "HaveRequirements", new[] { typeof(Piece), typeof(Player.RequirementMode) });
 
         static void Click(Component c) => ExecuteEvents.Execute<IPointerClickHandler>(c.gameObject,
@@ -52,6 +53,7 @@ namespace TalmeVikUI.Tests
                 Assert.False(Policy.CanFromChests);
                 Assert.Equal(0, Stock.FromChests(me, "$item_wood"));
                 Assert.True(Patched(ItemsCheck, "Player_HaveRequirementItems"));
+                Assert.True(Patched(LineCheck, "InventoryGui_SetupRequirement_Chests"));
                 Assert.True(Patched(PieceCheck, "Player_HaveRequirements_Piece"));
 
                 // Taken: the plug-in's chest crafting and building take over and hold its checks; its
@@ -62,6 +64,7 @@ namespace TalmeVikUI.Tests
                 PovRarityTests.Reapply(_game);
                 Assert.True(Policy.CanFromChests);
                 Assert.False(Patched(ItemsCheck, "Player_HaveRequirementItems"));
+                Assert.False(Patched(LineCheck, "InventoryGui_SetupRequirement_Chests"));
                 Assert.False(Patched(PieceCheck, "Player_HaveRequirements_Piece"));
                 Assert.Equal(15f, Policy.MaxChestRange);
                 Assert.Equal(10, Stock.FromChests(me, "$item_wood"));
@@ -76,6 +79,7 @@ namespace TalmeVikUI.Tests
                 Plugin.OverridePovChests.Value = false;
                 PovRarityTests.Reapply(_game);
                 Assert.True(Patched(ItemsCheck, "Player_HaveRequirementItems"));
+                Assert.True(Patched(LineCheck, "InventoryGui_SetupRequirement_Chests"));
                 Assert.True(Patched(PieceCheck, "Player_HaveRequirements_Piece"));
                 Assert.Equal(10, Stock.FromChests(me, "$item_wood"));
                 _game.Press(KeyCode.E);

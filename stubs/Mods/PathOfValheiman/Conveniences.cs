@@ -1,7 +1,8 @@
 // Stand-in for Path of Valheiman's PassiveTree.Conveniences (not the mod): its conveniences that
 // talents unlock. Has tells a talent of the local player; StockOf counts an item carried and in the
 // chests within its chest radius once "From Nearby Chests" is taken; PortalOre lets ore through
-// portals; its patches let crafting and building take from those chests.
+// portals; its patches let crafting and building take from those chests and the game's requirement
+// lines count them.
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
@@ -65,6 +66,18 @@ namespace PassiveTree
                 if (discover || piece.m_requireOnlyOneIngredient || !Has(Stat.CraftFromChests)) return true;
                 __result = Covered(__instance, piece.m_resources, qualityLevel, amount);
                 return false;
+            }
+        }
+
+        // The game's requirement line counts the chests too: its amount is no longer red when they cover it.
+        [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetupRequirement))]
+        public static class InventoryGui_SetupRequirement_Chests
+        {
+            private static void Postfix(Transform elementRoot, Piece.Requirement req, Player player, int quality, int craftMultiplier, bool __result)
+            {
+                if (!__result || !Has(Stat.CraftFromChests)) return;
+                if (StockOf(player, req.m_resItem.m_itemData.m_shared.m_name) >= req.GetAmount(quality) * craftMultiplier)
+                    elementRoot.Find("res_amount").GetComponent<TMPro.TMP_Text>().color = Color.white;
             }
         }
 

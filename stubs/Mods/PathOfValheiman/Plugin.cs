@@ -50,7 +50,8 @@ namespace PassiveTree
             var harmony = new Harmony(Guid);
             foreach (Type patch in new[]
             {
-                typeof(Conveniences.Player_HaveRequirementItems), typeof(Conveniences.Player_HaveRequirements_Piece),
+                typeof(Conveniences.Player_HaveRequirementItems), typeof(Conveniences.InventoryGui_SetupRequirement_Chests),
+                typeof(Conveniences.Player_HaveRequirements_Piece),
                 typeof(Equipment.Humanoid_EquipItem), typeof(Equipment.Humanoid_UnequipItem),
                 typeof(Trinkets.Humanoid_EquipItem), typeof(Trinkets.Humanoid_UnequipItem),
                 typeof(FoodDouble.Hud_UpdateFood), typeof(UI.InventorySlotSkin), typeof(UI.CraftCategories), typeof(UI.GameLogo.FejdStartup_Start), typeof(Gear.Patches),
