@@ -543,12 +543,14 @@ public class InventoryGui : MonoBehaviour
             m_craftButton.interactable = player.HaveRequirements(recipe, false, quality, 1) || player.NoCostCheat();
             m_variantButton.gameObject.SetActive(recipe.m_item.m_itemData.m_shared.m_variants > 1 && m_selectedRecipe.ItemData == null);
             m_itemCraftType.text = Localization.instance.Localize(m_selectedRecipe.ItemData != null ? "$inventory_upgrade" : "$inventory_craft");
+            SetupRequirementList(quality, player, true);
         }
         else
         {
             m_craftButton.interactable = false;
             m_variantButton.gameObject.SetActive(false);
             m_itemCraftType.text = "";
+            SetupRequirementList(1, player, false);
         }
         if (m_craftTimer < 0f) return;
         m_craftTimer += dt;
