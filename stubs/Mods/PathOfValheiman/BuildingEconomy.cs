@@ -6,7 +6,7 @@ namespace PassiveTree
     {
         public static float Reduction(Player player)
         {
-            Progress p = player ? Progress.Of(player) : null;
+            Progress p = Progress.Of(player);
             return p == null ? 0f : p.Stats.Get(Stat.BuildCostReduction);
         }
     }

@@ -16,7 +16,7 @@ namespace PassiveTree
             get
             {
                 Progress p = Progress.Current;
-                if (p == null || Plugin.ShieldEnabled == null || !Plugin.ShieldEnabled.Value) return 0f;
+                if (p == null || !Plugin.ShieldEnabled.Value) return 0f;
                 return p.Stats.Get(Stat.EnergyShield);
             }
         }

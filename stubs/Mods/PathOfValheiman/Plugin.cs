@@ -2,7 +2,6 @@
 // settings are static fields; Awake binds them and applies its own Harmony patches under its GUID;
 // Update runs its ticks (the shield's refill, its rune item, its HUD parts, its trinket seats, the
 // extra rows, its status effects, its rune reveal, its tidy keys).
-using System;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -47,16 +46,7 @@ namespace PassiveTree
             for (int i = 0; i < ToolKeys.Length; i++)
                 ToolKeys[i] = Config.Bind("Keys", "Tool" + (i + 1), new KeyboardShortcut(KeyCode.F5 + i), "Uses tool cell " + (i + 1) + ".");
 
-            var harmony = new Harmony(Guid);
-            foreach (Type patch in new[]
-            {
-                typeof(Conveniences.Player_HaveRequirementItems), typeof(Conveniences.InventoryGui_SetupRequirement_Chests),
-                typeof(Conveniences.Player_HaveRequirements_Piece),
-                typeof(Equipment.Humanoid_EquipItem), typeof(Equipment.Humanoid_UnequipItem),
-                typeof(Trinkets.Humanoid_EquipItem), typeof(Trinkets.Humanoid_UnequipItem),
-                typeof(FoodDouble.Hud_UpdateFood), typeof(UI.InventorySlotSkin), typeof(UI.CraftCategories), typeof(UI.GameLogo.FejdStartup_Start), typeof(Gear.Patches),
-            })
-                harmony.CreateClassProcessor(patch).Patch();
+            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
         }
 
         private void Update()

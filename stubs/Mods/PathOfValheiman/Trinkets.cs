@@ -53,7 +53,7 @@ namespace PassiveTree
             {
                 if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Trinket || __instance != Player.m_localPlayer) return true;
                 if (extra.Contains(item)) { __result = true; return false; }
-                extra.RemoveAll(it => it == null || !__instance.GetInventory().ContainsItem(it));
+                extra.RemoveAll(it => !__instance.GetInventory().ContainsItem(it));
                 if (Main(__instance) == null || Main(__instance) == item || 1 + extra.Count >= Slots || !__instance.GetInventory().ContainsItem(item)) return true;
                 extra.Add(item);
                 item.m_equipped = true;

@@ -17,32 +17,24 @@ namespace PassiveTree.Gear
         internal const int Tools = 4;
         public const string LookKey = "pt.look";
         public const string RunePrefab = "PT_RuneOfGuise";
-        private const int PackRows = 4;
         private static readonly int Count = Enum.GetValues(typeof(Slot)).Length;
 
         // What a hidden piece looks like: nothing.
         public static ItemData Hidden = new ItemData { m_shared = new ItemData.SharedData { m_name = "$pt_hidden" } };
 
-        private static int MainRows(Player p)
-        {
-            Progress progress = Progress.Of(p);
-            return PackRows + TradeMechanics.Rows(progress?.Stats);
-        }
-
         private static int Rows(int width) => (Count + width - 1) / width;
 
         public static void TickRows(Player p)
         {
-            if (!p) return;
             Inventory inv = p.GetInventory();
-            int want = MainRows(p) + Rows(inv.GetWidth());
+            int want = TradeMechanics.PackRows(p) + Rows(inv.GetWidth());
             if (inv.GetHeight() != want) inv.SetHeight(want);
         }
 
         public static Vector2i Cell(Player p, Slot slot)
         {
             int w = p.GetInventory().GetWidth();
-            return new Vector2i((int)slot % w, MainRows(p) + (int)slot / w);
+            return new Vector2i((int)slot % w, TradeMechanics.PackRows(p) + (int)slot / w);
         }
 
         // A cell is open once the pack reaches it.
@@ -114,7 +106,7 @@ namespace PassiveTree.Gear
         private static Vector2i FreeMain(Player p)
         {
             Inventory inv = p.GetInventory();
-            int rows = Mathf.Min(MainRows(p), inv.GetHeight());
+            int rows = Mathf.Min(TradeMechanics.PackRows(p), inv.GetHeight());
             for (int y = 0; y < rows; y++)
                 for (int x = 0; x < inv.GetWidth(); x++)
                     if (inv.GetItemAt(x, y) == null) return new Vector2i(x, y);

@@ -9,7 +9,7 @@ namespace PassiveTree.UI
     {
         public static void Apply()
         {
-            FejdStartup menu = Object.FindAnyObjectByType<FejdStartup>();
+            FejdStartup menu = FejdStartup.instance;
             if (!menu || !menu.m_mainMenu) return;
             Transform logo = menu.m_mainMenu.transform.Find("PT_Logo");
             if (!logo) new GameObject("PT_Logo", typeof(RectTransform)).transform.SetParent(menu.m_mainMenu.transform, false);

@@ -29,7 +29,6 @@ namespace PassiveTree.UI
             rt.sizeDelta = Vector2.zero;
             var widget = go.AddComponent<HudWidget>();
             widget.panel = Node(rt, "Badges", new Vector2(160f, 40f));
-            widget.panel.anchorMin = widget.panel.anchorMax = widget.panel.pivot = Vector2.one;
             widget._dodge = Node(widget.panel, "PT_Dodge", new Vector2(36f, 36f)).gameObject;
             widget._dodge.AddComponent<Image>();
             Node(root, "PT_BuffStrip", new Vector2(300f, 32f));

@@ -26,7 +26,7 @@ namespace PassiveTree.UI
 
         public static void Disable(Button button)
         {
-            Transform t = button ? button.transform.Find(Name) : null;
+            Transform t = button.transform.Find(Name);
             if (t && t.gameObject.activeSelf) t.gameObject.SetActive(false);
         }
     }
