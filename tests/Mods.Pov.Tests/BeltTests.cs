@@ -14,12 +14,13 @@ namespace TalmeVikUI.Tests
         readonly GameFixture _game;
         public PovBeltTests(GameFixture game) { _game = game; }
 
-        static ItemDrop.ItemData Belt(Inventory inv, string name)
+        // A new item of a kind, carried in the pack.
+        internal static ItemDrop.ItemData Carried(Inventory inv, string name, ItemDrop.ItemData.ItemType type)
         {
             Sprite icon = inv.GetAllItems()[0].GetIcon();
-            var belt = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = ItemDrop.ItemData.ItemType.Utility, m_maxStackSize = 1, m_icons = new[] { icon } } };
-            Assert.True(inv.AddItem(belt));
-            return belt;
+            var item = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = type, m_maxStackSize = 1, m_icons = new[] { icon } } };
+            Assert.True(inv.AddItem(item));
+            return item;
         }
 
         [Fact]
@@ -28,7 +29,7 @@ namespace TalmeVikUI.Tests
             Player me = _game.EnterWorld();
             Inventory inv = me.GetInventory();
             StatSet stats = Progress.Current.Stats;
-            ItemDrop.ItemData first = Belt(inv, "$pt_test_belt_a"), second = Belt(inv, "$pt_test_belt_b");
+            ItemDrop.ItemData first = Carried(inv, "$pt_test_belt_a", ItemDrop.ItemData.ItemType.Utility), second = Carried(inv, "$pt_test_belt_b", ItemDrop.ItemData.ItemType.Utility);
             ItemDrop.ItemData axe = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axe_stone");
             try
             {
@@ -53,8 +54,7 @@ namespace TalmeVikUI.Tests
                 axe.m_customData[ThrownSlots.LockKey] = "1";
                 if (!InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
                 _game.Tick(3);
-                InventoryElement cell = InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>()
-                    .First(e => e.Position.x == axe.m_gridPos.x && e.Position.y == axe.m_gridPos.y);
+                InventoryElement cell = PovRarityTests.CellOf(axe);
                 Transform trash = InventoryGui.instance.transform.Find("LanlaNia_Dialogs/trash");
                 var hover = cell.GetComponentInChildren<UIInputHandler>();
                 hover.OnPointerEnter(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));

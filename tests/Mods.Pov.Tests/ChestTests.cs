@@ -125,8 +125,7 @@ namespace TalmeVikUI.Tests
             {
                 if (!InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
                 _game.Tick(3);
-                InventoryElement cell = InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>()
-                    .First(e => e.Position.x == ore.m_gridPos.x && e.Position.y == ore.m_gridPos.y);
+                InventoryElement cell = PovRarityTests.CellOf(ore);
                 UnityEngine.UI.Image NoPort() => cell.GetComponentsInChildren<UnityEngine.UI.Image>(true).First(i => i.name == "np" || i.transform.parent.name == "np");
                 Assert.True(NoPort().enabled);
                 stats.Set(Stat.PortalMetal, 1f);

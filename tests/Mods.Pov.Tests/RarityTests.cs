@@ -28,6 +28,11 @@ namespace TalmeVikUI.Tests
             game.Tick(2);
         }
 
+        // The cell of the player's grid that an item lies in.
+        internal static InventoryElement CellOf(ItemDrop.ItemData item) =>
+            InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>()
+                .First(e => e.Position.x == item.m_gridPos.x && e.Position.y == item.m_gridPos.y);
+
         static bool SkinPatched() =>
             Harmony.GetPatchInfo(AccessTools.Method(typeof(InventoryGrid), "UpdateGui")).Postfixes.Any(p => p.PatchMethod.DeclaringType == typeof(InventorySlotSkin));
 
@@ -44,8 +49,7 @@ namespace TalmeVikUI.Tests
             {
                 if (!InventoryGui.IsVisible()) _game.Press(KeyCode.Tab);
                 _game.Tick(5);
-                InventoryElement cell = InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>()
-                    .First(e => e.Position.x == axe.m_gridPos.x && e.Position.y == axe.m_gridPos.y);
+                InventoryElement cell = CellOf(axe);
 
                 // Its own slot skin is held while the plug-in draws rarity: its frame stays off and
                 // the cell carries the rarity in the plug-in's style.

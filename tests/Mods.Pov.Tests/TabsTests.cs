@@ -17,12 +17,7 @@ namespace TalmeVikUI.Tests
         readonly GameFixture _game;
         public PovTabsTests(GameFixture game) { _game = game; }
 
-        static ItemDrop.ItemData Trinket(Inventory inv, string name)
-        {
-            var t = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = ItemDrop.ItemData.ItemType.Trinket, m_maxStackSize = 1, m_icons = new[] { inv.GetAllItems()[0].GetIcon() } } };
-            Assert.True(inv.AddItem(t));
-            return t;
-        }
+        static ItemDrop.ItemData Trinket(Inventory inv, string name) => PovBeltTests.Carried(inv, name, ItemDrop.ItemData.ItemType.Trinket);
 
         [Fact]
         public void ItsTrinketSeatsAreCustomSlotsAndItsLootFilterACharacterTab()
