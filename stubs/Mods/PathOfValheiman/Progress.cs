@@ -14,7 +14,7 @@ namespace PassiveTree
 
         private Progress(Player owner) { Owner = owner; }
 
-        public static Progress Current => Player.m_localPlayer ? Of(Player.m_localPlayer) : null;
+        public static Progress Current => Of(Player.m_localPlayer);
 
         // One session a living player; those of destroyed players are let go.
         internal static Progress Of(Player player)
