@@ -38,7 +38,6 @@ namespace AzuEPI
 
         internal static void AddBuiltIn()
         {
-            if (Slots.Count > 0) return;
             string[] names = { "Helmet", "Chest", "Legs", "Shoulder", "Utility", "Trinket" };
             string[] fields = { "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem", "m_utilityItem", "m_trinketItem" };
             for (int i = 0; i < names.Length; i++)

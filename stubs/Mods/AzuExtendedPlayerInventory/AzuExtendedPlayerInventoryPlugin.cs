@@ -2,7 +2,6 @@
 // the plug-in checks, lays out its built-in slots and applies its patches under that GUID (the
 // Harmony id whose patches the plug-in strips).
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace AzuEPI
@@ -10,11 +9,8 @@ namespace AzuEPI
     [BepInPlugin("Azumatt.AzuExtendedPlayerInventory", "AzuExtendedPlayerInventory", "1.4.0")]
     public class AzuExtendedPlayerInventoryPlugin : BaseUnityPlugin
     {
-        internal static ConfigEntry<int> BaseRows;
-
         void Awake()
         {
-            BaseRows = Config.Bind("Inventory", "Rows", 4, "Rows of the bag above the mod's slot rows.");
             API.AddBuiltIn();
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(AzuExtendedPlayerInventoryPlugin).Assembly);
         }

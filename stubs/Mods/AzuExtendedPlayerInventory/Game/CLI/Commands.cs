@@ -9,7 +9,6 @@ namespace AzuEPI.Game.CLI
     {
         static void Postfix()
         {
-            if (Terminal.commands.ContainsKey("azuepi_slots")) return;
             new Terminal.ConsoleCommand("azuepi_slots", "Lists the slots of AzuExtendedPlayerInventory", args =>
                 args.Context.AddString(API.GetSlotCount() + " slots: " + string.Join(", ", API.GetSlots().OriginalSlotNames)));
         }

@@ -9,7 +9,7 @@ namespace AzuEPI.Game.Patches
     [HarmonyPatch(typeof(Player), "Awake")]
     static class PlayerAwakeRows
     {
-        static void Postfix(Player __instance) => __instance.GetInventory().SetHeight(AzuExtendedPlayerInventoryPlugin.BaseRows.Value + API.Rows);
+        static void Postfix(Player __instance) => __instance.GetInventory().SetHeight(__instance.GetInventory().GetHeight() + API.Rows);
     }
 
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
