@@ -12,8 +12,8 @@ namespace AdventureBackpacks.Patches
         static Container _proxy;
         static readonly AccessTools.FieldRef<Container, Inventory> Contents = AccessTools.FieldRefAccess<Container, Inventory>("m_inventory");
 
-        internal static bool Open => _proxy && InventoryGui.instance && InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen()
-            && Contents(_proxy) == ABAPI.GetEquippedBackpackInventory(Player.m_localPlayer);
+        // Its window is the container the inventory screen has open, and it shows the worn backpack.
+        internal static bool Open => _proxy && _proxy.IsInUse() && Contents(_proxy) == ABAPI.GetEquippedBackpackInventory(Player.m_localPlayer);
 
         static void Postfix(Player __instance)
         {
