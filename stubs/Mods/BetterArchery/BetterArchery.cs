@@ -36,7 +36,6 @@ namespace BetterArchery
         // The caption of quiver cell i: the held key and the cell's key.
         public static string GetBindingLabel(int index)
         {
-            if (KeyCodes == null || index < 0 || index >= KeyCodes.Length) return "";
             KeyCode held = HoldingKeyCode.Value.MainKey, key = KeyCodes[index].Value.MainKey;
             return held == KeyCode.None ? key.ToString() : held + "+" + key;
         }

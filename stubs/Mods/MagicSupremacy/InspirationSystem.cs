@@ -24,7 +24,6 @@ namespace Magic_Supremacy
 
             public bool IsActive()
             {
-                if (!_player) return false;
                 foreach (ItemDrop.ItemData item in _player.GetInventory().GetAllItems())
                     if (item.m_equipped && CustomSlotSystem.IsCustomSlotItem(item)) return true;
                 return false;
@@ -37,8 +36,8 @@ namespace Magic_Supremacy
             void Update()
             {
                 bool on = IsActive();
-                SEMan seman = _player ? _player.GetSEMan() : null;
-                if (seman != null && on != seman.HaveStatusEffect(GetVisualStatusEffectNameHash()))
+                SEMan seman = _player.GetSEMan();
+                if (on != seman.HaveStatusEffect(GetVisualStatusEffectNameHash()))
                 {
                     if (on)
                     {
