@@ -14,7 +14,7 @@ namespace AzuAutoStore
             foreach (Object o in Object.FindObjectsByType(typeof(Container), FindObjectsSortMode.None))
             {
                 var chest = (Container)o;
-                if (!chest.gameObject.activeInHierarchy || Vector3.Distance(chest.transform.position, player.transform.position) > Range) continue;
+                if (Vector3.Distance(chest.transform.position, player.transform.position) > Range) continue;
                 foreach (ItemDrop.ItemData item in bag.GetAllItems().ToArray())
                     if (!item.m_equipped && !Patches.Favoriting.UserConfig.IsItemNameOrSlotFavorited(item)
                         && chest.GetInventory().ContainsItemByName(item.m_shared.m_name))

@@ -1,5 +1,5 @@
 // Stand-in for AzuCraftyBoxes' AzuCraftyBoxes.API (not the mod): the chests within a range of a
-// player or object, and whether an item may be pulled from a kind of chest.
+// player, and whether an item may be pulled from a kind of chest.
 using System;
 using System.Collections.Generic;
 using AzuCraftyBoxes.IContainers;
@@ -11,12 +11,12 @@ namespace AzuCraftyBoxes
     {
         public static List<IContainer> GetNearbyContainers<T>(T gameObjectOrPlayer, float range)
         {
-            Vector3 at = gameObjectOrPlayer is GameObject go ? go.transform.position : ((Component)(object)gameObjectOrPlayer).transform.position;
+            Vector3 at = ((Component)(object)gameObjectOrPlayer).transform.position;
             var near = new List<IContainer>();
             foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsByType(typeof(Container), FindObjectsSortMode.None))
             {
                 var chest = (Container)o;
-                if (chest.gameObject.activeInHierarchy && chest.GetInventory() != null && Vector3.Distance(chest.transform.position, at) <= range)
+                if (Vector3.Distance(chest.transform.position, at) <= range)
                     near.Add(new VanillaContainer(chest));
             }
             return near;

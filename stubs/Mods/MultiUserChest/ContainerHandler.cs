@@ -24,11 +24,9 @@ namespace MultiUserChest
 
         static void Save(Container container)
         {
-            ZNetView nview = container.GetComponent<ZNetView>();
-            if (!nview || !nview.IsValid()) return;
             ZPackage pkg = new ZPackage();
             container.GetInventory().Save(pkg);
-            nview.GetZDO().Set(ZDOVars.s_items, pkg.GetBase64());
+            container.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, pkg.GetBase64());
         }
 
         static void Move(Inventory from, Inventory to, ItemDrop.ItemData item, Vector2i pos, int amount)

@@ -15,8 +15,7 @@ namespace QuickStackStore
             foreach (Object o in Object.FindObjectsByType(typeof(Container), FindObjectsSortMode.None))
             {
                 var chest = (Container)o;
-                if (chest.gameObject.activeInHierarchy && chest.GetInventory() != null
-                    && Vector3.Distance(chest.transform.position, player.transform.position) <= Range)
+                if (Vector3.Distance(chest.transform.position, player.transform.position) <= Range)
                     near.Add(chest);
             }
             return near;

@@ -7,7 +7,7 @@ namespace QuickStackStore
 {
     public static class QuickStackModule
     {
-        public static void DoQuickStack(Player player, bool onlyArea = false)
+        public static void DoQuickStack(Player player)
         {
             Inventory bag = player.GetInventory();
             foreach (Container chest in Nearby.Chests(player))

@@ -6,7 +6,7 @@ namespace QuickStackStore
 {
     public static class RestockModule
     {
-        public static void DoRestock(Player player, bool onlyArea = false)
+        public static void DoRestock(Player player)
         {
             Inventory bag = player.GetInventory();
             foreach (ItemDrop.ItemData stack in bag.GetAllItems().ToArray())

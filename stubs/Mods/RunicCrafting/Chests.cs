@@ -17,7 +17,7 @@ namespace RunicCrafting
             foreach (Object o in Object.FindObjectsByType(typeof(Container), FindObjectsSortMode.None))
             {
                 var chest = (Container)o;
-                if (chest.gameObject.activeInHierarchy && chest.GetInventory() != null && Vector3.Distance(chest.transform.position, at) <= Range)
+                if (Vector3.Distance(chest.transform.position, at) <= Range)
                     Near.Add(chest);
             }
         }
@@ -30,8 +30,8 @@ namespace RunicCrafting
             return n;
         }
 
-        // Moves up to amount of the item from the chests into the inventory; returns how many moved.
-        internal static int Take(string name, int amount, Inventory into)
+        // Moves up to amount of the item from the chests into the inventory.
+        internal static void Take(string name, int amount, Inventory into)
         {
             int moved = 0;
             foreach (Container chest in Near)
@@ -39,17 +39,16 @@ namespace RunicCrafting
                 if (!chest) continue;
                 foreach (ItemDrop.ItemData item in chest.GetInventory().GetAllItems().ToArray())
                 {
-                    if (moved >= amount) return moved;
+                    if (moved >= amount) return;
                     if (item.m_shared.m_name != name) continue;
                     int n = Mathf.Min(amount - moved, item.m_stack);
                     ItemDrop.ItemData part = item.Clone();
                     part.m_stack = n;
-                    if (!into.AddItem(part)) return moved;
+                    if (!into.AddItem(part)) return;
                     chest.GetInventory().RemoveItem(item, n);
                     moved += n;
                 }
             }
-            return moved;
         }
 
         // Whether the inventory and the chests together hold every requirement.
