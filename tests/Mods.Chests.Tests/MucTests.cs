@@ -81,9 +81,7 @@ namespace TalmeVikUI.Tests
             {
                 _g.Press(KeyCode.F4);
                 Assert.Equal("$item_coal", inv.GetItemAt(3, 0).m_shared.m_name);
-                Input.Press(KeyCode.LeftAlt);
-                Click(InventoryGui.instance.ContainerGrid, new Vector2i(0, 0));
-                Input.Release(KeyCode.LeftAlt);
+                AltClick(InventoryGui.instance.ContainerGrid, new Vector2i(0, 0));
                 Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString(Slots.LockKey));
             }
             finally { Unbind(Plugin.ChestSortKeys[0]); Close(_g); Remove(_g, chest); }

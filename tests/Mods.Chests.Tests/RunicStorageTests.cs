@@ -106,9 +106,7 @@ namespace TalmeVikUI.Tests
             var loose = Own(Inv, "Wood", 4, 6, 2);
             Plugin.OverrideRunicStorage.Value = false;
             Open(_g, _p);
-            Input.Press(KeyCode.LeftAlt);
-            Click(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
-            Input.Release(KeyCode.LeftAlt);
+            AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
             try
             {
                 ClickNamed(Buttons, "b0");
@@ -117,9 +115,7 @@ namespace TalmeVikUI.Tests
             }
             finally
             {
-                Input.Press(KeyCode.LeftAlt);
-                Click(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
-                Input.Release(KeyCode.LeftAlt);
+                AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
                 Plugin.OverrideRunicStorage.Value = true;
                 Inv.RemoveItem(quick); Inv.RemoveItem(locked); Inv.RemoveItem(loose);
                 int lack = had - Inv.CountItems("$item_wood");

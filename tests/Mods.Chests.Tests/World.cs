@@ -46,6 +46,14 @@ namespace TalmeVikUI.Tests
             grid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == p.x && e.Position.y == p.y)
                 .GetComponent<UIInputHandler>().OnPointerDown(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
 
+        // A click with Alt held, which locks or unlocks the cell.
+        public static void AltClick(InventoryGrid grid, Vector2i p)
+        {
+            Input.Press(KeyCode.LeftAlt);
+            Click(grid, p);
+            Input.Release(KeyCode.LeftAlt);
+        }
+
         // A left click on the first active object of that name under root.
         public static void ClickNamed(Transform root, string name) =>
             root.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == name).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });

@@ -38,13 +38,6 @@ namespace TalmeVikUI.Tests
             Inv.AddItem("Wood", _wood, 1, 0, 0L, "").m_gridPos = new Vector2i(0, 1);
         }
 
-        void LockCell(Vector2i cell)
-        {
-            Input.Press(KeyCode.LeftAlt);
-            Click(InventoryGui.instance.m_playerGrid, cell);
-            Input.Release(KeyCode.LeftAlt);
-        }
-
         [Fact]
         public void TheStackButtonsRunItsQuickStackAndRestock()
         {
@@ -68,7 +61,7 @@ namespace TalmeVikUI.Tests
             var locked = Own(Inv, "Wood", 3, 7, 2);
             var loose = Own(Inv, "Wood", 4, 6, 2);
             Open(_g, _p);
-            LockCell(locked.m_gridPos);
+            AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
             try
             {
                 ClickNamed(Buttons, "b0");
@@ -79,7 +72,7 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(2, worn.m_stack);
                 Assert.True(quick.m_stack > 2);
             }
-            finally { LockCell(locked.m_gridPos); }
+            finally { AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos); }
         }
 
         [Fact]
@@ -90,7 +83,7 @@ namespace TalmeVikUI.Tests
             var locked = Own(Inv, "Wood", 3, 7, 2);
             var loose = Own(Inv, "Wood", 4, 6, 2);
             Open(_g, _p);
-            LockCell(locked.m_gridPos);
+            AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos);
             Close(_g);
             try
             {
@@ -98,7 +91,7 @@ namespace TalmeVikUI.Tests
                 Assert.False(Inv.ContainsItem(loose));
                 Assert.True(Inv.ContainsItem(quick) && Inv.ContainsItem(locked));
             }
-            finally { Open(_g, _p); LockCell(locked.m_gridPos); }
+            finally { Open(_g, _p); AltClick(InventoryGui.instance.m_playerGrid, locked.m_gridPos); }
         }
 
         [Fact]
