@@ -30,9 +30,7 @@ namespace TalmeVikUI.Tests
                 s.Tick(30);
                 Assert.Equal(5 + 5, inv.GetHeight());
                 Assert.True(Slots.Dead(inv, 4, 4));
-                shield = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>().m_itemData.Clone();
-                shield.m_dropPrefab = ObjectDB.instance.GetItemPrefab("ShieldWood");
-                Assert.True(inv.AddItem(shield, new Vector2i(3, 4)));
+                shield = RecycleTests.Shield(inv, 3, 4);
                 s.Tick(2);
 
                 foreach (KeyCode k in new[] { KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow,

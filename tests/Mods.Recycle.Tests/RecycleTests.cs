@@ -22,7 +22,8 @@ namespace TalmeVikUI.Tests
 
         static Transform Row(string name) => Rows().First(t => t.Find("n").GetComponent<TMP_Text>().text.Contains(name));
 
-        static ItemDrop.ItemData Shield(Inventory inv, int x, int y)
+        // A wooden shield put into the inventory at that cell.
+        internal static ItemDrop.ItemData Shield(Inventory inv, int x, int y)
         {
             ItemDrop.ItemData it = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>().m_itemData.Clone();
             it.m_dropPrefab = ObjectDB.instance.GetItemPrefab("ShieldWood");

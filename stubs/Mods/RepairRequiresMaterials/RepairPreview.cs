@@ -13,13 +13,11 @@ namespace RepairRequiresMaterials
         public RepairPaymentKind PaymentKind { get; }
         public List<RepairMaterialCost> Costs { get; } = new List<RepairMaterialCost>();
 
-        public bool Affordable => Costs.TrueForAll(c => c.AvailableAmount >= c.RequiredAmount);
-
         internal RepairPreview(Player player, ItemDrop.ItemData item, Recipe recipe)
         {
             Item = item;
             float worn = 1f - item.m_durability / item.GetMaxDurability();
-            if (recipe && !player.NoCostCheat())
+            if (!player.NoCostCheat())
                 foreach (Piece.Requirement req in recipe.m_resources)
                 {
                     if (!req.m_resItem) continue;

@@ -24,7 +24,7 @@ namespace RepairRequiresMaterials
             if (items.Count == 0) return false;
             ItemDrop.ItemData item = items[Mathf.Clamp(s_selected, 0, items.Count - 1)];
             preview = new RepairPreview(player, item, ObjectDB.instance.GetRecipe(item));
-            return !requireAffordable || preview.Affordable;
+            return !requireAffordable || preview.Costs.TrueForAll(c => c.AvailableAmount >= c.RequiredAmount);
         }
 
         public static void SelectOffset(Player player, int offset)
