@@ -25,7 +25,7 @@ namespace EliteCreaturesReborn.Config
         // The trait's colour; white where the setting isn't a colour.
         public static Color Of(Trait trait)
         {
-            return Colours.TryGetValue(trait, out ConfigEntry<string> e) && ColorUtility.TryParseHtmlString(e.Value, out Color c) ? c : Color.white;
+            return ColorUtility.TryParseHtmlString(Colours[trait].Value, out Color c) ? c : Color.white;
         }
     }
 }

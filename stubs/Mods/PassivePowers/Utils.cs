@@ -8,7 +8,6 @@ namespace PassivePowers
     {
         public static bool ActivePowerEnabled(string name)
         {
-            if (string.IsNullOrEmpty(name) || PassivePowers.activeBossPowers == null) return false;
             foreach (string on in PassivePowers.activeBossPowers.Value.Split(','))
                 if (string.Equals(on.Trim(), name.Trim(), StringComparison.Ordinal)) return true;
             return false;

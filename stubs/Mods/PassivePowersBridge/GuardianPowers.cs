@@ -14,10 +14,10 @@ namespace PassivePowersBridge
         public static void Draw(Hud __instance, Player player)
         {
             RectTransform root = __instance.m_gpRoot;
-            string[] names = (Selected(player) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] names = Selected(player).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < names.Length; i++)
             {
-                StatusEffect se = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(names[i].Trim().GetStableHashCode()) : null;
+                StatusEffect se = ObjectDB.instance.GetStatusEffect(names[i].Trim().GetStableHashCode());
                 Transform icon = root.Find("PassivePower" + i);
                 if (!icon)
                 {
