@@ -9,8 +9,7 @@ namespace GrindstoneSkills
     public static class SkillPages
     {
         // Heading, then its lines (text key, term key or empty, tip key or empty).
-        static readonly Dictionary<Skills.SkillType, (string About, (string Heading, (string Text, string Term, string Tip)[] Lines)[] Sections, (string Name, float Level, string Tip)[] Perks)> Book =
-            new Dictionary<Skills.SkillType, (string, (string, (string, string, string)[])[], (string, float, string)[])>
+        static readonly Dictionary<Skills.SkillType, (string About, (string Heading, (string Text, string Term, string Tip)[] Lines)[] Sections, (string Name, float Level, string Tip)[] Perks)> Book = new()
             {
                 { Skills.SkillType.Axes, ("gs_axes_about",
                     new[]
@@ -39,8 +38,8 @@ namespace GrindstoneSkills
                         entries.Add(new PageEntry
                         {
                             Text = Lang.Get(line.Text),
-                            Term = line.Term.Length > 0 ? Lang.Get(line.Term) : "",
-                            Tip = line.Tip.Length > 0 ? Lang.Get(line.Tip) : "",
+                            Term = Lang.Get(line.Term),
+                            Tip = Lang.Get(line.Tip),
                         });
                 }
                 foreach (var perk in page.Perks)
