@@ -10,13 +10,8 @@ namespace ConfigurationManager
     public class ConfigurationManager : BaseUnityPlugin
     {
         private ConfigEntry<KeyboardShortcut> _keybind;
-        private bool _displayingWindow;
 
-        public bool DisplayingWindow
-        {
-            get => _displayingWindow;
-            set => _displayingWindow = value;
-        }
+        public bool DisplayingWindow { get; set; }
 
         private void Awake()
         {

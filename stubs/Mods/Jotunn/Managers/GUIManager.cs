@@ -16,6 +16,9 @@ namespace Jotunn.Managers
 
         private readonly Dictionary<string, Sprite> _sprites = new Dictionary<string, Sprite>();
 
+        // The game's orange of labels and marks.
+        private static readonly Color Orange = new Color(1f, 0.631f, 0.235f, 1f);
+
         internal void Init()
         {
             foreach (string name in new[] { "woodpanel_trophys", "button", "checkbox", "checkbox_marker", "text_field" })
@@ -55,7 +58,7 @@ namespace Jotunn.Managers
             Text t = Node(name, parent, 0f, 0f).AddComponent<Text>();
             t.text = text;
             t.fontSize = fontSize;
-            t.color = new Color(1f, 0.631f, 0.235f, 1f);
+            t.color = Orange;
             return t;
         }
 
@@ -81,7 +84,7 @@ namespace Jotunn.Managers
             foreach (Text t in button.GetComponentsInChildren<Text>(true))
             {
                 t.fontSize = fontSize;
-                t.color = new Color(1f, 0.631f, 0.235f, 1f);
+                t.color = Orange;
                 if (!t.GetComponent<Outline>()) t.gameObject.AddComponent<Outline>();
             }
         }
@@ -89,7 +92,7 @@ namespace Jotunn.Managers
         public void ApplyToogleStyle(Toggle toggle)
         {
             if (toggle.targetGraphic is Image box) { box.sprite = GetSprite("checkbox"); box.type = Image.Type.Sliced; }
-            if (toggle.graphic is Image mark) { mark.sprite = GetSprite("checkbox_marker"); mark.color = new Color(1f, 0.631f, 0.235f, 1f); }
+            if (toggle.graphic is Image mark) { mark.sprite = GetSprite("checkbox_marker"); mark.color = Orange; }
         }
 
         public void ApplyInputFieldStyle(InputField field, int fontSize = 16)
