@@ -27,10 +27,6 @@ namespace TalmeVikUI.Tests
             _cm = (Cm)Chainloader.PluginInfos["com.bepis.bepinex.configurationmanager"].Instance;
         }
 
-        static void Click(Transform t) =>
-            ExecuteEvents.Execute<IPointerClickHandler>(t.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left },
-                (h, d) => h.OnPointerClick((PointerEventData)d));
-
         // The plug-in's window is made a few seconds into the world, once nothing is open.
         void WindowReady()
         {
@@ -52,7 +48,7 @@ namespace TalmeVikUI.Tests
 
                 _game.Press(KeyCode.Escape);
                 _game.Tick(30);
-                Click(menu.transform.Find("LanlaNia_Menu/pause/col/mods"));
+                ValkyrTests.Click(menu.transform.Find("LanlaNia_Menu/pause/col/mods"));
                 _game.Tick(2);
                 Assert.True(_cm.DisplayingWindow);
                 Assert.False(ModsView.Open);
