@@ -14,7 +14,7 @@ namespace Recycle_N_Reclaim.GamePatches.UI
         static void Panel()
         {
             Player player = Player.m_localPlayer;
-            Recycle_N_ReclaimPlugin.RecyclingTabButtonHolder?.Show(player && player.GetCurrentCraftingStation());
+            Recycle_N_ReclaimPlugin.RecyclingTabButtonHolder.Show(player && player.GetCurrentCraftingStation());
         }
     }
 }
