@@ -15,7 +15,6 @@ namespace EpicLoot
             public Func<List<ItemDrop.ItemData>> Items;
             public Func<string, int> Count;
             public Func<string, int, int> Take;
-            public Func<ItemDrop.ItemData, int, int> TakeExact;
         }
 
         internal static readonly Dictionary<string, Provider> Providers = new Dictionary<string, Provider>();
@@ -24,8 +23,8 @@ namespace EpicLoot
         public static bool RegisterInventoryProvider(string id, Func<List<ItemDrop.ItemData>> items, Func<string, int> count,
             Func<string, int, int> take, Func<ItemDrop.ItemData, int, int> takeExact)
         {
-            if (string.IsNullOrEmpty(id) || items == null || Providers.ContainsKey(id)) return false;
-            Providers[id] = new Provider { Items = items, Count = count, Take = take, TakeExact = takeExact };
+            if (Providers.ContainsKey(id)) return false;
+            Providers[id] = new Provider { Items = items, Count = count, Take = take };
             return true;
         }
 

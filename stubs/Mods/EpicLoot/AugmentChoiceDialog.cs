@@ -14,11 +14,7 @@ namespace EpicLoot.Crafting
 
         internal static AugmentChoiceDialog Create(Transform parent)
         {
-            var go = Parts.Node(parent, "AugmentChoiceDialog");
-            go.AddComponent<Image>();
-            var group = go.AddComponent<CanvasGroup>();
-            group.alpha = 0f;
-            group.blocksRaycasts = false;
+            var go = Parts.Dialog(parent, "AugmentChoiceDialog");
             var d = go.AddComponent<AugmentChoiceDialog>();
             d.NameText = Parts.Text(go.transform, "Name");
             foreach (ItemRarity r in System.Enum.GetValues(typeof(ItemRarity)))
@@ -39,10 +35,7 @@ namespace EpicLoot.Crafting
                 ItemRarity pick = r;
                 b.onClick.AddListener(() => { ItemDataExtensions.SetRarity(fromItem, pick); OnClose(); });
             }
-            var group = GetComponent<CanvasGroup>();
-            group.alpha = 1f;
-            group.blocksRaycasts = true;
-            gameObject.SetActive(true);
+            Parts.Reveal(gameObject);
         }
 
         public void OnClose() => Destroy(gameObject);

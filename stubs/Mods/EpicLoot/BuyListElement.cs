@@ -29,9 +29,7 @@ namespace EpicLoot.Adventure
             e.Icon = Parts.Add<Image>(e.transform, "Icon");
             e.NameText = Parts.Text(e.transform, "Name");
             e.CoinsCostText = Parts.Text(e.transform, "Cost");
-            e.Button = e.gameObject.AddComponent<Button>();
-            e.Button.targetGraphic = e.gameObject.AddComponent<Image>();
-            e.Button.onClick.AddListener(() => pick(e));
+            e.Button = Parts.Clickable(e.gameObject, () => pick(e));
             return e;
         }
 
@@ -40,12 +38,22 @@ namespace EpicLoot.Adventure
             Prefab = prefab;
             Rarity = rarity;
             Price = price;
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
-            NameText.text = Localization.instance.Localize(EpicLoot.GetRarityDisplayName(rarity) + " " + item.m_shared.m_name);
-            NameText.color = EpicLoot.GetRarityColor(rarity);
+            ItemDrop.ItemData item = Item();
+            NameText.text = Localization.instance.Localize(ItemDataExtensions.GetDisplayName(item));
+            NameText.color = ItemDataExtensions.GetRarityColor(item);
             MagicBG.color = NameText.color;
             Icon.sprite = item.GetIcon();
             CoinsCostText.text = price.ToString();
+        }
+
+        // The ware as the buyer gets it: a copy of its prefab's item, magic of its rarity.
+        internal ItemDrop.ItemData Item()
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Prefab);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            ItemDataExtensions.SetRarity(item, Rarity);
+            return item;
         }
     }
 }

@@ -12,11 +12,7 @@ namespace EpicLoot.Crafting
 
         public static CraftSuccessDialog Create(Transform parent)
         {
-            var go = Parts.Node(parent, "CraftSuccessDialog");
-            go.AddComponent<Image>();
-            var group = go.AddComponent<CanvasGroup>();
-            group.alpha = 0f;
-            group.blocksRaycasts = false;
+            var go = Parts.Dialog(parent, "CraftSuccessDialog");
             var d = go.AddComponent<CraftSuccessDialog>();
             d.NameText = Parts.Text(go.transform, "Name");
             d.Icon = Parts.Add<Image>(go.transform, "Icon");
@@ -29,10 +25,7 @@ namespace EpicLoot.Crafting
             NameText.text = Localization.instance.Localize(ItemDataExtensions.GetDisplayName(item));
             NameText.color = ItemDataExtensions.GetRarityColor(item);
             Icon.sprite = item.GetIcon();
-            var group = GetComponent<CanvasGroup>();
-            group.alpha = 1f;
-            group.blocksRaycasts = true;
-            gameObject.SetActive(true);
+            Parts.Reveal(gameObject);
         }
     }
 }

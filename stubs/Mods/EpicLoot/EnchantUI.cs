@@ -40,13 +40,6 @@ namespace EpicLoot_UnityLib
         protected override bool Usable(ItemDrop.ItemData item) =>
             item.m_shared.m_maxStackSize == 1 && !EpicLoot.ItemDataExtensions.IsMagic(item);
 
-        protected override bool Cost(ItemDrop.ItemData item, out string name, out int amount)
-        {
-            name = "$item_coal";
-            amount = 1;
-            return true;
-        }
-
         protected override void DoMainAction(ItemDrop.ItemData item)
         {
             EpicLoot.ItemDataExtensions.SetRarity(item, Rarity());

@@ -10,6 +10,10 @@ namespace EpicLoot_UnityLib
     {
         const float SpinUp = 0.8f;
 
+        // What each page's operation costs: one coal.
+        const string CostItem = "$item_coal";
+        const int CostAmount = 1;
+
         public Button MainButton;
         public MultiSelectItemList AvailableItems;
         public MultiSelectItemList CostList;
@@ -35,9 +39,6 @@ namespace EpicLoot_UnityLib
         // The items this page may work on, from what the table may use.
         protected abstract bool Usable(ItemDrop.ItemData item);
 
-        // The cost of the operation on the selected item: an item name and an amount.
-        protected abstract bool Cost(ItemDrop.ItemData item, out string name, out int amount);
-
         protected abstract void DoMainAction(ItemDrop.ItemData item);
 
         protected virtual void OnEnable()
@@ -58,16 +59,16 @@ namespace EpicLoot_UnityLib
             ItemDrop.ItemData sel = AvailableItems.Selected;
             var cost = new System.Collections.Generic.List<ItemDrop.ItemData>();
             bool afford = false;
-            if (sel != null && Cost(sel, out string name, out int amount))
+            if (sel != null)
             {
-                GameObject prefab = FindPrefab(name);
+                GameObject prefab = FindPrefab(CostItem);
                 if (prefab)
                 {
                     ItemDrop.ItemData c = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                    c.m_stack = amount;
+                    c.m_stack = CostAmount;
                     cost.Add(c);
                 }
-                afford = InventoryManagement.Count(name) >= amount;
+                afford = InventoryManagement.Count(CostItem) >= CostAmount;
             }
             CostList.SetItems(cost);
             MainButton.interactable = sel != null && afford && !_inProgress;
@@ -99,7 +100,7 @@ namespace EpicLoot_UnityLib
             if (_countdown > 0f) return;
             _inProgress = false;
             ItemDrop.ItemData item = AvailableItems.Selected;
-            if (item != null && Cost(item, out string name, out int amount) && InventoryManagement.Take(name, amount) >= amount)
+            if (item != null && InventoryManagement.Take(CostItem, CostAmount) >= CostAmount)
                 DoMainAction(item);
             RefreshItems();
         }

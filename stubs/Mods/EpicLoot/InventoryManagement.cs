@@ -31,9 +31,7 @@ namespace EpicLoot_UnityLib
                 if (!bound.Contains(it)) all.Add(it);
             foreach (EpicLoot.API.Provider pr in EpicLoot.API.Providers.Values)
             {
-                List<ItemDrop.ItemData> more = pr.Items();
-                if (more == null) continue;
-                foreach (ItemDrop.ItemData it in more)
+                foreach (ItemDrop.ItemData it in pr.Items())
                     if (!bound.Contains(it) && !all.Contains(it)) all.Add(it);
             }
             return all;
@@ -46,7 +44,7 @@ namespace EpicLoot_UnityLib
             Player p = Player.m_localPlayer;
             if (p) n += p.GetInventory().CountItems(name);
             foreach (EpicLoot.API.Provider pr in EpicLoot.API.Providers.Values)
-                if (pr.Count != null) n += pr.Count(name);
+                n += pr.Count(name);
             return n;
         }
 
@@ -62,7 +60,7 @@ namespace EpicLoot_UnityLib
                 if (own > 0) { p.GetInventory().RemoveItem(name, own); taken += own; }
             }
             foreach (EpicLoot.API.Provider pr in EpicLoot.API.Providers.Values)
-                if (taken < amount && pr.Take != null) taken += pr.Take(name, amount - taken);
+                if (taken < amount) taken += pr.Take(name, amount - taken);
             return taken;
         }
     }

@@ -10,11 +10,15 @@ namespace EpicLoot
         // The custom data key under which a magic item keeps its rarity.
         public const string RarityKey = EpicLoot.Guid + "#rarity";
 
-        public static bool IsMagic(this ItemDrop.ItemData item) =>
-            item != null && item.m_customData.TryGetValue(RarityKey, out string r) && Enum.TryParse(r, out ItemRarity _);
+        public static bool IsMagic(this ItemDrop.ItemData item) => TryGetRarity(item, out _);
 
-        public static ItemRarity GetRarity(this ItemDrop.ItemData item) =>
-            item != null && item.m_customData.TryGetValue(RarityKey, out string r) && Enum.TryParse(r, out ItemRarity rarity) ? rarity : ItemRarity.Magic;
+        public static ItemRarity GetRarity(this ItemDrop.ItemData item) => TryGetRarity(item, out ItemRarity rarity) ? rarity : ItemRarity.Magic;
+
+        static bool TryGetRarity(ItemDrop.ItemData item, out ItemRarity rarity)
+        {
+            rarity = ItemRarity.Magic;
+            return item != null && item.m_customData.TryGetValue(RarityKey, out string r) && Enum.TryParse(r, out rarity);
+        }
 
         // White for an item that is not magic, the rarity's colour otherwise.
         public static Color GetRarityColor(ItemDrop.ItemData item) =>

@@ -21,9 +21,7 @@ namespace EpicLoot
             e.MagicBG = Parts.Add<Image>(e.transform, "MagicBG");
             e.icon = Parts.Add<Image>(e.transform, "Icon");
             e.label = Parts.Add<TextMeshProUGUI>(e.transform, "Label");
-            e.button = e.gameObject.AddComponent<Button>();
-            e.button.targetGraphic = e.gameObject.AddComponent<Image>();
-            e.button.onClick.AddListener(() => pick(e));
+            e.button = Parts.Clickable(e.gameObject, () => pick(e));
             return e;
         }
 

@@ -83,9 +83,7 @@ namespace EpicLoot.Adventure
             BuyListElement sel = _wares.Find(w => w.SelectedBackground.activeSelf);
             Player p = Player.m_localPlayer;
             if (sel == null || !p || Coins() < sel.Price) return;
-            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(sel.Prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(sel.Prefab);
-            ItemDataExtensions.SetRarity(item, sel.Rarity);
+            ItemDrop.ItemData item = sel.Item();
             if (!p.GetInventory().AddItem(item)) return;
             p.GetInventory().RemoveItem("$item_coins", sel.Price);
             Crafting.CraftSuccessDialog.Create(transform).Show(item);

@@ -29,9 +29,7 @@ namespace EpicLoot_UnityLib
             e.ItemIcon = EpicLoot.Parts.Add<Image>(e.transform, "Icon");
             e.ItemName = EpicLoot.Parts.Text(e.transform, "Name");
             e.ItemTotalQuantity = EpicLoot.Parts.Text(e.transform, "Amount");
-            e.MainButton = e.gameObject.AddComponent<Button>();
-            e.MainButton.targetGraphic = e.gameObject.AddComponent<Image>();
-            e.MainButton.onClick.AddListener(() => list.OnClicked(e));
+            e.MainButton = EpicLoot.Parts.Clickable(e.gameObject, () => list.OnClicked(e));
             e.MainButton.interactable = !list.ReadOnly;
             return e;
         }

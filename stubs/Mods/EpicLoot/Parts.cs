@@ -27,11 +27,37 @@ namespace EpicLoot
 
         public static Button Button(Transform parent, string name, string label, UnityEngine.Events.UnityAction onClick)
         {
-            var b = Add<Button>(parent, name);
-            b.targetGraphic = b.gameObject.AddComponent<Image>();
+            Button b = Clickable(Node(parent, name), onClick);
             Text(b.transform, "Text", label);
+            return b;
+        }
+
+        // Makes the object a button, drawn by an image of its own.
+        public static Button Clickable(GameObject go, UnityEngine.Events.UnityAction onClick)
+        {
+            var b = go.AddComponent<Button>();
+            b.targetGraphic = go.AddComponent<Image>();
             if (onClick != null) b.onClick.AddListener(onClick);
             return b;
+        }
+
+        // A dialog under its window, made hidden (see-through, letting clicks pass) until Reveal shows it.
+        public static GameObject Dialog(Transform parent, string name)
+        {
+            var go = Node(parent, name);
+            go.AddComponent<Image>();
+            var group = go.AddComponent<CanvasGroup>();
+            group.alpha = 0f;
+            group.blocksRaycasts = false;
+            return go;
+        }
+
+        public static void Reveal(GameObject dialog)
+        {
+            var group = dialog.GetComponent<CanvasGroup>();
+            group.alpha = 1f;
+            group.blocksRaycasts = true;
+            dialog.SetActive(true);
         }
 
         public static Toggle Toggle(Transform parent, string name, string label)

@@ -22,11 +22,9 @@ namespace EpicLoot
             if (!itemListRoot)
             {
                 itemListRoot = (RectTransform)Parts.Node(transform, "Items").transform;
-                temperButton = Parts.Add<Button>(transform, "TemperButton");
-                temperButton.targetGraphic = temperButton.gameObject.AddComponent<Image>();
+                temperButton = Parts.Clickable(Parts.Node(transform, "TemperButton"), Temper);
                 var label = Parts.Add<TextMeshProUGUI>(temperButton.transform, "Text");
                 label.text = Localization.instance.Localize("$mod_epicloot_temper");
-                temperButton.onClick.AddListener(Temper);
             }
             gameObject.SetActive(true);
             Fill();
