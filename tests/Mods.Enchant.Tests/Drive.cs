@@ -49,7 +49,7 @@ namespace TalmeVikUI.Tests
 
         // A left click on the first active object of that name under root.
         public static void ClickNamed(Transform root, string name) =>
-            root.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == name).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            ClickOn(root.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == name));
 
         // The plug-in's tooltip after hovering a cell.
         public static Transform Hover(GameFixture g, InventoryGrid grid, Vector2i p)

@@ -35,7 +35,7 @@ namespace kg.ValheimEnchantmentSystem
             p.CanAttempt = !p.IsMaxedOut && p.HasRequirementDefinition && p.HasRequiredItems;
             if (p.IsMaxedOut) { p.BlockedMessage = "$enchantment_maxedout"; return p; }
 
-            p.NextStatsTooltipText = "+" + (level + 1) + "\n$enchantment_damage +" + 5 * (level + 1) + "%";
+            p.NextStatsTooltipText = "+" + (level + 1) + "\n$enchantment_damage +" + SyncedData.GetDamageBonus(level + 1) + "%";
             double chance = SyncedData.GetChance(level);
             p.AttemptSummary = new EnchantmentAttemptSummary
             {

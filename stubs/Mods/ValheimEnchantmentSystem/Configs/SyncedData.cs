@@ -66,9 +66,14 @@ namespace kg.ValheimEnchantmentSystem.Configs
         }
 
         public static bool IsLevelEnchantable(string prefab, int level, bool isWeapon)
-            => GetReqs(prefab) != null && level < _maxLevel.Value;
+            => GetReqs(prefab) != null && level < MaxLevel;
+
+        internal static int MaxLevel => _maxLevel.Value;
 
         // The chance in percent of raising an item from this level.
         internal static double GetChance(int level) => Mathf.Max(10, 100 - 10 * level);
+
+        // The damage bonus in percent of an item at this level.
+        internal static int GetDamageBonus(int level) => 5 * level;
     }
 }

@@ -33,11 +33,9 @@ namespace kg.ValheimEnchantmentSystem.UI
             }
             else
             {
-                int max = 0;
-                while (SyncedData.IsLevelEnchantable(AnyItem(), max, false)) max++;
-                for (int level = 0; level < max; level++)
+                for (int level = 0; level < SyncedData.MaxLevel; level++)
                     all.Add(category == InfoPanelCategory.Stats
-                        ? new InfoPanelEntryModel { BodyText = "+" + (level + 1) + ": $enchantment_damage +" + 5 * (level + 1) + "%" }
+                        ? new InfoPanelEntryModel { BodyText = "+" + (level + 1) + ": $enchantment_damage +" + SyncedData.GetDamageBonus(level + 1) + "%" }
                         : new InfoPanelEntryModel { BodyText = "+" + level + " → +" + (level + 1) + ": " + SyncedData.GetChance(level) + "%", StartExpanded = level == 0 });
             }
             if (string.IsNullOrEmpty(search)) return all;
@@ -46,13 +44,5 @@ namespace kg.ValheimEnchantmentSystem.UI
 
         static InfoPanelIconModel Icon(ItemDrop.ItemData item, bool highlight)
             => new InfoPanelIconModel { Icon = item.GetIcon(), TooltipTopic = item.m_shared.m_name, TooltipText = item.m_shared.m_description, Highlight = highlight };
-
-        // Any enchantable item, to ask the rules how high levels go.
-        static string AnyItem()
-        {
-            foreach (GameObject go in ObjectDB.instance.m_items)
-                if (go && SyncedData.GetReqs(go.name) != null) return go.name;
-            return null;
-        }
     }
 }
