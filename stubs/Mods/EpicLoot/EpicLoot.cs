@@ -54,31 +54,27 @@ namespace EpicLoot
                 postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
         }
 
-        // The mod's own items, made once and added to the game's item list as it wakes.
-        static readonly List<GameObject> Items = new List<GameObject>();
+        // The mod's own item, a ring, made once and added to the game's item list as it wakes.
+        static GameObject _ring;
 
         static void AddItems(ObjectDB __instance)
         {
-            if (Items.Count == 0)
-            {
-                var root = new GameObject("EpicLoot_Prefabs");
-                root.SetActive(false);
-                Object.DontDestroyOnLoad(root);
-                Items.Add(Item(root, "SilverRing", "$item_silverring", ItemDrop.ItemData.ItemType.Utility));
-            }
-            foreach (GameObject go in Items)
-                if (!__instance.m_items.Contains(go)) __instance.m_items.Add(go);
+            if (!_ring) _ring = Ring();
+            if (!__instance.m_items.Contains(_ring)) __instance.m_items.Add(_ring);
         }
 
-        static GameObject Item(GameObject root, string name, string token, ItemDrop.ItemData.ItemType type)
+        static GameObject Ring()
         {
-            var go = new GameObject(name);
+            var root = new GameObject("EpicLoot_Prefabs");
+            root.SetActive(false);
+            Object.DontDestroyOnLoad(root);
+            var go = new GameObject("SilverRing");
             go.transform.SetParent(root.transform, false);
             ItemDrop drop = go.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
-            s.m_name = token;
-            s.m_description = token + "_description";
-            s.m_itemType = type;
+            s.m_name = "$item_silverring";
+            s.m_description = "$item_silverring_description";
+            s.m_itemType = ItemDrop.ItemData.ItemType.Utility;
             s.m_maxStackSize = 1;
             s.m_icons = new[] { Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f)) };
             drop.m_itemData.m_dropPrefab = go;

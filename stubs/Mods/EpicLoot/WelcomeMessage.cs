@@ -14,7 +14,7 @@ namespace EpicLoot
         // Added to the start screen as it starts, unless the player closed it before.
         internal static void AddTo(FejdStartup __instance)
         {
-            if (Seen == null || Seen.Value) return;
+            if (Seen.Value) return;
             var box = Parts.Add<WelcomeMessage>(__instance.transform, "WelcomeMessage");
             var rt = (RectTransform)box.transform;
             rt.sizeDelta = new Vector2(600f, 400f);
