@@ -59,19 +59,8 @@ namespace TalmeVikUI.Tests
             return GameObject.Find("LanlaNia_Tooltip").transform.Find("tip");
         }
 
-        public static IEnumerable<Transform> All(Transform t)
-        {
-            yield return t;
-            for (int i = 0; i < t.childCount; i++) foreach (Transform c in All(t.GetChild(i))) yield return c;
-        }
-
-        static string Path(Transform t) => t.parent ? Path(t.parent) + "/" + t.name : t.name;
-
-        // The first object under root whose path ends with the given names.
-        public static Transform Find(Transform root, string path) => All(root).FirstOrDefault(t => Path(t).EndsWith("/" + path));
-
         // The crafting panel's shown rows, by their names.
-        public static List<Transform> Rows() => All(Gui.transform)
+        public static List<Transform> Rows() => Spot.All(Gui.transform)
             .Where(t => t.name.StartsWith("row") && t.gameObject.activeInHierarchy && t.Find("n") && t.Find("n").gameObject.activeSelf).ToList();
 
         public static List<string> RowNames() => Rows().Select(t => t.Find("n").GetComponent<TMP_Text>().text).ToList();

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static TalmeVikUI.Tests.Drive;
+using static TalmeVikUI.Tests.Spot;
 
 namespace TalmeVikUI.Tests
 {

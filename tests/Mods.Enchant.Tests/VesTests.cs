@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 using static TalmeVikUI.Tests.Drive;
+using static TalmeVikUI.Tests.Spot;
 
 namespace TalmeVikUI.Tests
 {

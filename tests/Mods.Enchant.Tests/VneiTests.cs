@@ -16,6 +16,7 @@ using VNEI.Logic;
 using VNEI.UI;
 using Xunit;
 using static TalmeVikUI.Tests.Drive;
+using static TalmeVikUI.Tests.Spot;
 
 namespace TalmeVikUI.Tests
 {

@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 using static TalmeVikUI.Tests.Drive;
+using static TalmeVikUI.Tests.Spot;
 
 namespace TalmeVikUI.Tests
 {

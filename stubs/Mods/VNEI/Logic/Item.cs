@@ -50,7 +50,15 @@ namespace VNEI.Logic
 
         public string GetPrimaryName() => Localization.instance.Localize(preLocalizeName);
 
-        public string GetModName() => "Valheim";
+        // The mod whose plug-in assembly holds one of the prefab's components; the game's own otherwise.
+        public string GetModName()
+        {
+            if (prefab)
+                foreach (Component c in prefab.GetComponents<Component>())
+                    foreach (BepInEx.PluginInfo info in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                        if (info.Instance && info.Instance.GetType().Assembly == c.GetType().Assembly) return info.Metadata.Name;
+            return "Valheim";
+        }
 
         public void UpdateFavorite(bool on) => isFavorite = on;
 
