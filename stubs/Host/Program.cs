@@ -4,7 +4,8 @@
 // (or, with --world, enters a world), runs frames, writes the log to standard output and hands
 // each line typed on standard input to the game's console. --frames N stops after N frames;
 // otherwise it runs until standard input ends. --mods a,b loads those mod stand-ins (stubs/Mods/,
-// by their dll's name) before the plug-in, as the loader loads the plug-ins it finds.
+// by their dll's name) before the plug-in, as the loader loads the plug-ins it finds. --dump file
+// writes the compatibility self-check's table (VanillaCheck.Dump) to that file when the run ends.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -59,11 +60,13 @@ namespace Host
             bool world = false;
             int frames = -1;
             string[] mods = Array.Empty<string>();
+            string dump = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--world") world = true;
                 else if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
                 else if (args[i] == "--mods" && i + 1 < args.Length) mods = args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries);
+                else if (args[i] == "--dump" && i + 1 < args.Length) dump = Path.GetFullPath(args[++i]);
                 else root = Path.GetFullPath(args[i]);
             }
             BepInEx.Logging.Logger.Listeners.Add(BepInEx.Logging.Logger.Console);
@@ -92,6 +95,7 @@ namespace Host
                 if (ended && lines.IsEmpty && frames < 0) break;
                 Thread.Sleep(16);
             }
+            if (dump != null) File.WriteAllText(dump, LanlaNia.Core.VanillaCheck.Dump());
             return 0;
         }
 

@@ -175,8 +175,9 @@ namespace TalmeVikUI.Tests
             Assert.Contains(targets, t => t.Method == setup);
             Assert.DoesNotContain(targets, t => t.Method == AccessTools.Method(typeof(global::Hud), "Awake"));
             Assert.Equal(targets.Count, VanillaCheck.GameCount);
-            // No table is shipped, so every replaced method is listed as not recorded.
-            Assert.Contains(VanillaCheck.Key(setup), VanillaCheck.MissingKeys());
+            // The shipped table records every replaced method of this build, and none differs.
+            Assert.Empty(VanillaCheck.MissingKeys());
+            Assert.Empty(VanillaCheck.ChangedKeys());
             string dump = VanillaCheck.Dump();
             Assert.Contains(VanillaCheck.Key(setup) + "\t" + VanillaCheck.Hash(setup), dump);
             Assert.NotEqual(VanillaCheck.Hash(setup), VanillaCheck.Hash(AccessTools.Method(typeof(global::Hud), "Awake")));
