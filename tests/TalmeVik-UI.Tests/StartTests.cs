@@ -42,6 +42,31 @@ namespace TalmeVikUI.Tests
             Assert.Empty(declared.Where(t => !applied.Contains(t)).Select(t => t.FullName));
         }
 
+        // Every icon name the code asks for has its placeholder: none is missing at start, in the
+        // world, in the inventory, on the map, in the settings window or in the HUD editor.
+        [Fact]
+        public void NoIconTheScreensAskForIsMissing()
+        {
+            _game.EnterWorld();
+            _game.Press(UnityEngine.KeyCode.Tab);
+            _game.Tick(20);
+            _game.Press(UnityEngine.KeyCode.Escape);
+            _game.Tick(20);
+            _game.Press(UnityEngine.KeyCode.M);
+            _game.Tick(40);
+            _game.Press(UnityEngine.KeyCode.M);
+            _game.Tick(40);
+            _game.Press(UnityEngine.KeyCode.Escape);
+            _game.Tick(20);
+            Pointer.Click(Pointer.Find(global::Menu.instance.transform, "col/own"));
+            _game.Tick(20);
+            Pointer.Click(Pointer.Find(InventoryGui.instance.transform, "hudedit/btn"));
+            _game.Tick(20);
+            Assert.True(LanlaNia.Hud.HudEditor.Open);
+            for (int i = 0; i < 4 && LanlaNia.Hud.HudEditor.Open; i++) { _game.Press(UnityEngine.KeyCode.Escape); _game.Tick(3); }
+            Assert.DoesNotContain(_game.LogSince(0), l => l.Contains(" icon '") && l.Contains("' not found"));
+        }
+
         // A patch class whose Prepare answers false is left out by design (another mod absent).
         static bool Wanted(Type t)
         {
