@@ -34,6 +34,7 @@ namespace LanlaNia.Patches
         public static SettingsView Settings;
         public static TrashView Trash;
         public static QueueExitView QueueExit;
+        public static TextInputView Prompt;
         public static VariantView Variants;
         public static RecycleView Recycles;
         public static SplitView Split;
@@ -156,6 +157,7 @@ namespace LanlaNia.Patches
             Settings = null;
             Trash = null;
             QueueExit = null;
+            Prompt = null;
             Selection.Unload();
             Variants = null;
             Recycles = null;
@@ -441,6 +443,7 @@ namespace LanlaNia.Patches
                     Settings = new SettingsView(__instance, _dialogs);
                     Trash = new TrashView(_dialogs);
                     QueueExit = new QueueExitView(_dialogs);
+                    Prompt = new TextInputView(_dialogs);
                     Selection.Init(__instance.transform);
                     Variants = new VariantView(__instance, _dialogs);
                     Recycles = new RecycleView(__instance, _dialogs);
@@ -564,6 +567,7 @@ namespace LanlaNia.Patches
             TickTrashKey();
             Trash.Tick();
             QueueExit.Tick();
+            Prompt.Tick();
             // The drag item counts only while a drag object exists; the field can hold a value
             // without one.
             Selection.Tick(HudRoot.InventoryOpen, DragGo(__instance) ? DragItem(__instance) : null,

@@ -289,6 +289,7 @@ internal static class GameData
         "piece_firepit,Campfire,Lagerfeuer\n" +
         "piece_smelter,Smelter,Schmelzofen\n" +
         "piece_tombstone,Tombstone,Grabstein\n" +
+        "piece_portal_tag,Tag,Name\n" +
         "piece_use,Use,Benutzen\n" +
         "piece_container_open,Open,Öffnen\n" +
         "piece_container_empty,Empty,Leer\n" +

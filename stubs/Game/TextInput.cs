@@ -13,6 +13,18 @@ public class TextInput : MonoBehaviour
     public TMP_Text m_topic;
 
     bool m_visibleFrame;
+    TextReceiver m_queuedSign;
+
+    // Opens the prompt on what it edits, with its text, topic and limit.
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_panel.SetActive(true);
+        m_topic.text = Localization.instance.Localize(topic);
+        m_inputField.characterLimit = charLimit;
+        m_inputField.text = sign.GetText();
+        m_inputField.ActivateInputField();
+    }
 
     void Awake()
     {
@@ -37,7 +49,15 @@ public class TextInput : MonoBehaviour
         else if (ZInput.GetKeyDown(KeyCode.Escape)) OnCancel();
     }
 
-    public void OnEnter() => m_panel.SetActive(false);
+    public void OnEnter()
+    {
+        m_queuedSign?.SetText(m_inputField.text);
+        OnCancel();
+    }
 
-    public void OnCancel() => m_panel.SetActive(false);
+    public void OnCancel()
+    {
+        m_queuedSign = null;
+        m_panel.SetActive(false);
+    }
 }

@@ -1,6 +1,6 @@
 // The inventory's own windows: the character tabs and what they open (texts with the lifetime stats,
 // skills, achievements, trophies, the unlock journal), the key-hint bar, and the skinned cells with
-// their tooltips and numbers.
+// their tooltips and numbers; and the game's text prompt in a dialog of the plug-in.
 using System;
 using System.IO;
 using System.Linq;
@@ -237,6 +237,38 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(0x53545348, BitConverter.ToInt32(File.ReadAllBytes(file), 0));     // "STSH"
             }
             finally { CloseInventory(); }
+        }
+
+        [Fact]
+        public void TextPromptOfAPortalShowsInOurDialogWhichConfirmsOrCancels()
+        {
+            using (Spot spot = new Spot(_game, 4700f))
+            {
+                TeleportWorld portal = spot.Spawn<TeleportWorld>("portal_wood", 2f, 0f);
+                Transform dlg = Dialogs.Find("textinput");
+                // OK and Enter give the typed tag to the portal; Cancel and Escape leave it.
+                foreach ((string typed, Action close, string tag) in new (string, Action, string)[]
+                {
+                    ("home", () => Click(dlg.Find("panel/ok")), "home"),
+                    ("x", () => spot.Press(KeyCode.Escape), "home"),
+                    ("y", () => Click(dlg.Find("panel/close")), "home"),
+                    ("away", () => spot.Press(KeyCode.Return), "away"),
+                })
+                {
+                    spot.Player.Interact(portal.gameObject, false, false);
+                    spot.Tick(3);
+                    Assert.True(Shown("textinput"));
+                    Assert.Equal("Tag", dlg.Find("panel/orn/t").GetComponent<TextMeshProUGUI>().text);
+                    Assert.Equal(0f, TextInput.instance.m_panel.GetComponent<CanvasGroup>().alpha);
+                    Input.Type(typed);
+                    spot.Tick();
+                    close();
+                    spot.Tick(20);
+                    Assert.False(Shown("textinput"));
+                    Assert.False(TextInput.IsVisible());
+                    Assert.Equal(tag, portal.GetText());
+                }
+            }
         }
 
         [Fact]
