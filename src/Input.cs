@@ -161,7 +161,7 @@ public static class TypingPatches
 				|| LanlaNia.Inv.SettingsView.Capturing || LanlaNia.Inv.SmelterView.IsOpen
 				|| LanlaNia.Hud.NoticeModal.Open || LanlaNia.Hud.PopupView.Open
 				|| LanlaNia.Hud.ModsView.Open || LanlaNia.Hud.VneiView.Open
-				|| LanlaNia.Hud.HudEditor.Open;
+				|| LanlaNia.Hud.HudEditor.Open || LanlaNia.Inv.TextInputView.Typing;
 		}
 	}
 

@@ -266,6 +266,7 @@ namespace TalmeVikUI.Tests
                     spot.Tick(20);
                     Assert.False(Shown("textinput"));
                     Assert.False(TextInput.IsVisible());
+                    Assert.False(Menu.IsVisible());     // the prompt's own keys don't reach the game
                     Assert.Equal(tag, portal.GetText());
                 }
             }
