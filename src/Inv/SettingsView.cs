@@ -42,7 +42,14 @@ namespace LanlaNia.Inv
         private float _indent; private Func<bool> _gate;
         private static Sprite _linkOff, _linkOn;
         private static readonly WhatsNew.Entry[] NewThisVersion = new WhatsNew.Entry[0];
-        private static readonly Feat[] Feats = new Feat[0];
+        private static readonly Feat[] Feats =
+        {
+            new Feat { Title = () => Loc.SecFeatChestCraft, Sec = () => Loc.SecFeatChestCraft, Card = "ChestCraft", Get = () => Plugin.FromChests.Value, Set = v => Plugin.FromChests.Value = v, Enabled = () => Policy.CanFromChests, Why = WhyChests, Tab = TabChests },
+            new Feat { Title = () => Loc.SecFeatChestBuild, Sec = () => Loc.SecFeatChestBuild, Card = "ChestBuild", Get = () => Plugin.BuildFromChests.Value, Set = v => Plugin.BuildFromChests.Value = v, Enabled = () => Policy.CanBuildFromChests, Why = WhyChests, Tab = TabChests },
+            new Feat { Title = () => Loc.SecFeatQuickStack, Sec = () => Loc.SecFeatQuickStack, Card = "QuickStack", Get = () => Plugin.QuickStack.Value, Set = v => Plugin.QuickStack.Value = v, Enabled = () => Policy.CanQuickStack, Why = WhyStack, Tab = TabChests },
+            new Feat { Title = () => Loc.SecFeatSmelters, Sec = () => Loc.SecFeatSmelters, Card = "Smelters", Get = () => Plugin.Smelters.Value, Set = v => Plugin.Smelters.Value = v, Tab = TabAuto },
+            new Feat { Title = () => Loc.SecFeatArea, Sec = () => Loc.SecFeatArea, Card = "Area", Get = () => Plugin.AreaPickup.Value, Set = v => Plugin.AreaPickup.Value = v, Enabled = () => Policy.CanAreaPickup, Why = WhyPickup, Tab = TabAuto },
+        };
         private string _goSec;
 
         static LanlaNia.Theme.TextStyle HintStyle { get {

@@ -147,6 +147,39 @@ namespace TalmeVikUI.Tests
         static string[] HintKeys() => InventoryGuiPatches.Hints.Panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
 
         [Fact]
+        public void OverviewCardsSwitchTheirFeatureAndConfigureLeadsToItsSection()
+        {
+            OpenInInventory();
+            try
+            {
+                var feats = new (string sec, ConfigEntry<bool> entry)[] { (Loc.SecFeatChestCraft, Plugin.FromChests),
+                    (Loc.SecFeatChestBuild, Plugin.BuildFromChests), (Loc.SecFeatQuickStack, Plugin.QuickStack),
+                    (Loc.SecFeatSmelters, Plugin.Smelters), (Loc.SecFeatArea, Plugin.AreaPickup) };
+                Assert.Equal(feats.Length, List.Cast<Transform>().Count(c => c.name.StartsWith("fc") && c.gameObject.activeSelf));
+                for (int i = 0; i < feats.Length; i++)
+                {
+                    Tab(12);
+                    Transform card = List.Find("fc" + i);
+                    Assert.Equal(feats[i].sec, card.Find("t").GetComponent<TextMeshProUGUI>().text);
+                    Assert.DoesNotContain("Card.", card.Find("d").GetComponent<TextMeshProUGUI>().text);
+                    bool was = feats[i].entry.Value;
+                    Assert.True(Click(card.Find("sw")));
+                    _game.Tick(2);
+                    Assert.Equal(!was, feats[i].entry.Value);
+                    Click(card.Find("sw"));
+                    _game.Tick(2);
+                    Assert.Equal(was, feats[i].entry.Value);
+                    // Configure: the card's section is the one lit in the sidebar.
+                    Assert.True(Click(card.Find("hit")));
+                    _game.Tick(30);
+                    Transform lit = Panel.Find("sidelist/content").Cast<Transform>().Single(c => c.name.StartsWith("sub") && c.Find("on").gameObject.activeSelf);
+                    Assert.Equal(feats[i].sec, lit.Find("t").GetComponent<TextMeshProUGUI>().text);
+                }
+            }
+            finally { CloseAll(); }
+        }
+
+        [Fact]
         public void KeyCaptureCancelsOnEscapeUnbindsOnBackspaceAndTakesALoneModifier()
         {
             OpenInInventory();
