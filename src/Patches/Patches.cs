@@ -546,6 +546,8 @@ namespace LanlaNia.Patches
         [HarmonyPatch("SetLocalPlayer")]
         static void SetLocalPlayer(Player __instance)
         {
+            // A new character is never loaded from a save: its slot store is made here.
+            CustomStore.Forget();
             if (Slots.Bypass || PovGear.Chosen) return;
             Inventory inv = __instance.GetInventory();
             Quiver.Refresh();

@@ -121,6 +121,33 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void NewCharacterTakesAnItemInACustomSlot()
+        {
+            _game.EnterWorld();
+            CustomSlots.Add(Mod, new SlotDef("belt") { Title = "Belt", Accepts = it => it.m_shared.m_name == "$item_trophy_deer" });
+            try
+            {
+                // Two new characters in a row, neither loaded from a save: each has an empty store of its own.
+                foreach (string name in new[] { "Newcomer", "Newcomer2" })
+                {
+                    Game.instance.Logout();
+                    _game.Tick(3);
+                    FejdStartup.StartWorld(name);
+                    _game.Tick(5);
+                    var belt = Player.m_localPlayer.GetInventory().AddItem("TrophyDeer", 1, 1, 0, 0L, "");
+                    Assert.Null(CustomSlots.Get(Mod, "belt"));
+                    Assert.True(CustomSlots.Set(Mod, "belt", belt));
+                }
+            }
+            finally
+            {
+                CustomSlots.RemoveAll(Mod);
+                Game.instance.Logout();
+                _game.Tick(3);
+            }
+        }
+
+        [Fact]
         public void CharacterTabShowsInTheInventory()
         {
             _game.EnterWorld();
