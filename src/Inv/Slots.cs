@@ -599,9 +599,17 @@ public static class Slots {
     public static bool Locked(int x, int y) => Locks.Count > 0 && Locks.Contains(y * 128 + x);
     public static bool CLocked(int x, int y) => CLocks.Count > 0 && CLocks.Contains(y * 128 + x);
 
-    public static bool LockedIn(Inventory inv, int x, int y) => IsPlayer(inv) ? Locked(x, y) : IsContainer(inv) && CLocked(x, y);
+    public static bool LockedIn(Inventory inv, int x, int y) => IsPlayer(inv) ? Locked(x, y) : IsContainer(inv) ? CLocked(x, y) : LocksOf(inv)?.Contains(y * 128 + x) == true;
 
-    public static HashSet<int> LocksOf(Inventory inv) => IsPlayer(inv) ? Locks : IsContainer(inv) ? CLocks : null;
+    public static HashSet<int> LocksOf(Inventory inv) => IsPlayer(inv) ? Locks : IsContainer(inv) ? CLocks : ChestLocks(inv);
+
+    // A closed chest's locks, read from its own ZDO as OpenContainer does; null for no chest
+    static HashSet<int> ChestLocks(Inventory inv) {
+        var c = Core.Stock.All.Find(k => k && k.GetInventory() == inv);
+        var zdo = c && View(c) ? View(c).GetZDO() : null;
+        if (zdo == null) return null;
+        var set = new HashSet<int>(); Parse(set, zdo.GetString(LockKey, "")); return set;
+    }
 
     public static int LockedCount(Inventory inv) { var s = LocksOf(inv); return s == null ? 0 : s.Count; }
 

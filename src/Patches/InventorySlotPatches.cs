@@ -25,8 +25,7 @@ namespace LanlaNia.Patches
                 return false;
             }
 
-            if (!Slots.IsContainer(__instance)) return true;
-            if (Slots.LockedCount(__instance) == 0) return true; // unlocked bag -> vanilla slot find
+            if (Slots.LockedCount(__instance) == 0) return true; // unlocked bag or no chest -> vanilla slot find
             // Locked containers search only their unlocked cells, honouring the caller's
             // direction.
             __result = Slots.Find(__instance, topFirst, __instance.GetHeight(), Slots.LocksOf(__instance));

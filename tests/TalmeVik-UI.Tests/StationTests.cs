@@ -111,6 +111,26 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void LockedCellsOfAClosedChestGiveNoOreAndTakeNoQuickStack()
+        {
+            using var s = new Spot(_game, 1700);
+            var (smelter, zdo, chest) = Furnace(s);   // ore in cell 0.0, coal in 1.0
+            // Locked while the chest was open, kept on its ZDO: the ore's cell and the empty one after the coal.
+            chest.GetComponent<ZNetView>().GetZDO().Set(Slots.LockKey, "0.0,2.0");
+            zdo.Set("talmevik_smelter", "=+CopperOre");
+            s.Press(KeyCode.E);
+            Assert.Equal(0, zdo.GetInt(ZDOVars.s_queued));
+            Assert.Equal(5, Ore(chest));
+
+            s.Player.GetInventory().AddItem("Coal", 50, 1, 0, 0, "");
+            LanlaNia.Plugin.StackKeys[0].Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F6);
+            try { s.Press(KeyCode.F6); }
+            finally { LanlaNia.Plugin.StackKeys[0].Value = (BepInEx.Configuration.KeyboardShortcut)LanlaNia.Plugin.StackKeys[0].DefaultValue; }
+            Assert.Null(chest.GetInventory().GetItemAt(2, 0));
+            Assert.Equal("$item_coal", chest.GetInventory().GetItemAt(3, 0)?.m_shared.m_name);
+        }
+
+        [Fact]
         public void EjectDropsTheQueuedOreAsOneStack()
         {
             using var s = new Spot(_game, 1300);
