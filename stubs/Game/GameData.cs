@@ -2,7 +2,8 @@
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
-// bushes to pick, a boat, a cart and a portal, the player and its grave; and the words of the localization (English and German).
+// bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start; and the words of the
+// localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -37,6 +38,7 @@ internal static class GameData
         db.m_recipes.AddRange(s_recipes);
         game.m_playerPrefab = s_player;
         game.m_startItems.AddRange(StartItems);
+        game.GetComponent<RandEventSystem>().m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyrarmy_start", m_duration = 90f });
         // A few raspberry bushes stand around the spawn point.
         for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
     }
@@ -311,6 +313,7 @@ internal static class GameData
         "msg_fireadding,Adding $1,Füge $1 hinzu\n" +
         "hud_equipping,Equipping,Ausrüsten\n" +
         "hud_unequipping,Unequipping,Ablegen\n" +
+        "event_eikthyrarmy_start,The forest is moving,Der Wald bewegt sich\n" +
         "skill_axes,Axes,Äxte\n" +
         "skill_blocking,Blocking,Blocken\n" +
         "skill_crafting,Crafting,Handwerk\n" +

@@ -13,4 +13,5 @@ public class RandomEvent
 
     public float GetTime() => m_time;
     public string GetHudText() => m_startMessage;
+    public RandomEvent Clone() => (RandomEvent)MemberwiseClone();
 }

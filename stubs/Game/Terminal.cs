@@ -3,7 +3,7 @@
 // in its constructor); TryRunCommand splits a typed line into arguments, finds the command by its
 // first word, checks it may run (cheat commands need `devcommands`) and runs it. Output lines go to
 // the chat buffer (AddString) shown in m_output. The game's own commands built here: help,
-// devcommands, debugmode, nocost, fly, ghost, god, spawn.
+// devcommands, debugmode, nocost, fly, ghost, god, spawn, event, stopevent.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -207,6 +207,17 @@ public abstract class Terminal : MonoBehaviour
             Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
             args.Context.AddString("God mode " + Player.m_localPlayer.InGodMode());
         }, isCheat: true);
+        new ConsoleCommand("event", "[name] - start event", args =>
+        {
+            if (args.Length < 2 || !RandEventSystem.instance || !Player.m_localPlayer) return false;
+            if (!RandEventSystem.instance.HaveEvent(args[1])) args.Context.AddString("Random event not found:" + args[1]);
+            else RandEventSystem.instance.SetRandomEventByName(args[1], Player.m_localPlayer.transform.position);
+            return true;
+        }, isCheat: true, onlyServer: true);
+        new ConsoleCommand("stopevent", "stop current event", args =>
+        {
+            if (RandEventSystem.instance) RandEventSystem.instance.ResetRandomEvent();
+        }, isCheat: true, onlyServer: true);
         new ConsoleCommand("spawn", "[amount] [level] [radius] [p/e/i] - spawn something. (End word with a star (*) to create each object containing that word.) Add a 'p' after to try to pick up the spawned items, adding 'e' will try to use/equip, 'i' will only spawn and pickup if you don't have one in your inventory.",
             (ConsoleEventFailable)Spawn, isCheat: true, optionsFetcher: () => ZNetScene.instance ? new List<string>(ZNetScene.instance.GetPrefabNames()) : new List<string>());
     }

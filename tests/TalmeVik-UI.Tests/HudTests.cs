@@ -353,8 +353,10 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void RaidShowsItsBannerWithTheTimeLeft()
         {
-            var raid = new RandomEvent { m_name = "army_eikthyr", m_startMessage = "The forest is moving", m_duration = 100f, m_time = 0f };
-            Traverse.Create(RandEventSystem.instance).Field("m_activeEvent").SetValue(raid);
+            // The game's dev command starts the world's raid at the player.
+            Console.instance.RunLine("devcommands");
+            Console.instance.RunLine("event army_eikthyr");
+            RandomEvent raid = RandEventSystem.instance.GetActiveEvent();
             try
             {
                 _game.Tick(300);
@@ -362,11 +364,12 @@ namespace TalmeVikUI.Tests
                 var ev = HudRoot.Event;
                 Assert.True(ev.Shown);
                 float left = Field<float>(ev, "_left");
-                Assert.Equal(1f - raid.m_time / raid.m_duration, left, 2);
+                Assert.Equal(1f - raid.m_time / raid.m_duration, left, 0.002f);   // the card moves it on in steps of 0.001
             }
             finally
             {
-                Traverse.Create(RandEventSystem.instance).Field("m_activeEvent").SetValue(null);
+                Console.instance.RunLine("stopevent");
+                Console.instance.RunLine("devcommands");
                 _game.Tick(60);
             }
             Assert.False(HudRoot.Event.Shown);
