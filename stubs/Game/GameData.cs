@@ -2,8 +2,8 @@
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
-// bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start; and the words of the
-// localization (English and German).
+// bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
+// spawn point (a trader, a copper vein, a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -14,6 +14,7 @@ internal static class GameData
     private static readonly List<GameObject> s_pieces = new List<GameObject>();
     private static readonly List<Recipe> s_recipes = new List<Recipe>();
     private static readonly List<GameObject> s_world = new List<GameObject>();
+    private static readonly List<KeyValuePair<GameObject, Vector3>> s_near = new List<KeyValuePair<GameObject, Vector3>>();
     private static GameObject s_player;
     private static Sprite s_icon;
 
@@ -41,6 +42,7 @@ internal static class GameData
         game.GetComponent<RandEventSystem>().m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyrarmy_start", m_duration = 90f });
         // A few raspberry bushes stand around the spawn point.
         for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
+        game.m_worldObjects.AddRange(s_near);
     }
 
     // The player prefab, for the main menu's preview character.
@@ -143,6 +145,23 @@ internal static class GameData
             go.AddComponent<Piece>().m_name = token;
             go.AddComponent(kind);
             s_world.Add(go);
+        }
+
+        // Near the spawn point, as the game's world holds them: a trader a short walk away, and further out
+        // a copper vein and a crypt's entrance.
+        Trader haldor = Prefab("Haldor").AddComponent<Trader>();
+        haldor.m_name = "$npc_haldor";
+        haldor.m_items.Add(new Trader.TradeItem { m_prefab = shield, m_price = 30 });
+        haldor.m_items.Add(new Trader.TradeItem { m_prefab = arrow, m_stack = 20, m_price = 10 });
+        MineRock5 vein = Prefab("rock4_copper").AddComponent<MineRock5>();
+        vein.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore.gameObject });
+        Location crypt = Prefab("Crypt2").AddComponent<Location>();
+        crypt.m_hasInterior = true;
+        foreach ((Component c, Vector3 at) in new (Component, Vector3)[] { (haldor, new Vector3(0f, 0f, -12f)),
+            (vein, new Vector3(12f, 0f, 56f)), (crypt, new Vector3(-30f, 0f, 60f)) })
+        {
+            s_world.Add(c.gameObject);
+            s_near.Add(new KeyValuePair<GameObject, Vector3>(c.gameObject, at));
         }
 
         PieceTable tools = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
@@ -314,6 +333,7 @@ internal static class GameData
         "hud_equipping,Equipping,Ausrüsten\n" +
         "hud_unequipping,Unequipping,Ablegen\n" +
         "event_eikthyrarmy_start,The forest is moving,Der Wald bewegt sich\n" +
+        "npc_haldor,Haldor,Haldor\n" +
         "skill_axes,Axes,Äxte\n" +
         "skill_blocking,Blocking,Blocken\n" +
         "skill_crafting,Crafting,Handwerk\n" +

@@ -252,16 +252,11 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void OreScoutPinsAVeinInRangePingsItAndForgetsItOnAClick()
         {
+            // The player walks out from the start towards the world's copper vein and crypt.
+            Vector3 home = _player.transform.position;
             Plugin.OreDetect.Value = true;
-            GameObject rock = new GameObject("rock4_copper");
-            rock.transform.position = _player.transform.position + new Vector3(12f, 0f, 6f);
-            rock.AddComponent<ZNetView>();
-            rock.AddComponent<MineRock5>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("CopperOre") });
-            GameObject crypt = new GameObject("Crypt2");
-            crypt.SetActive(false);
-            crypt.transform.position = _player.transform.position + new Vector3(-30f, 0f, 10f);
-            crypt.AddComponent<Location>().m_hasInterior = true;
-            crypt.SetActive(true);
+            _player.transform.position = new Vector3(0f, 0f, 50f);
+            Transform crypt = ((Location)Object.FindObjectsByType(typeof(Location), FindObjectsSortMode.None).Single()).transform;
             try
             {
                 _game.Tick(120);
@@ -289,8 +284,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Plugin.OreDetect.Value = false;
-                ZNetScene.instance.Destroy(rock);
-                Object.Destroy(crypt);
+                _player.transform.position = home;
                 _player.m_customData.Remove("TalmeVik.Ores");
                 _player.m_customData.Remove("TalmeVik.Ores.World");
             }

@@ -155,22 +155,21 @@ namespace TalmeVikUI.Tests
         {
             Player player = _game.EnterWorld();
             Inventory inv = player.GetInventory();
-            var go = new GameObject("Haldor_Trader");
-            go.transform.position = player.transform.position + Vector3.forward;
-            Trader trader = go.AddComponent<Trader>();
-            trader.m_name = "";
-            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>(), m_stack = 20, m_price = 10 });
+            Vector3 home = player.transform.position;
             ItemDrop.ItemData trophy = inv.AddItem("TrophyDeer", 3, 1, 0, 0L, "");
             int coins = inv.CountItems("$item_coins"), arrows = inv.CountItems("$item_arrow_wood");
             try
             {
-                trader.Interact(player, false, false);
+                // The player walks up to the world's trader and uses it.
+                player.transform.position = ((Trader)Object.FindObjectsByType(typeof(Trader), FindObjectsSortMode.None).Single()).transform.position + Vector3.forward * 2f;
+                _game.Tick();
+                _game.Press(KeyCode.E);
                 _game.Tick(20);
                 Assert.True(StoreView.Open);
                 Transform root = StoreGui.instance.transform.Find("LanlaNia_Store");
-                Assert.Equal("Haldor Trader", root.Find("t").GetComponent<TextMeshProUGUI>().text);
+                Assert.Equal("Haldor", root.Find("t").GetComponent<TextMeshProUGUI>().text);
 
-                Pointer.Click(Pointer.Find(root, "r0"));
+                Pointer.Click(Pointer.Find(root, "r1"));
                 _game.Tick(2);
                 Pointer.Click(root.Find("qty/p").gameObject);
                 Pointer.Click(root.Find("qty/p").gameObject);
@@ -194,7 +193,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 StoreGui.instance.Hide();
-                Object.Destroy(go);
+                player.transform.position = home;
                 inv.RemoveItem("$item_arrow_wood", inv.CountItems("$item_arrow_wood") - arrows);
                 inv.RemoveItem("$item_coins", inv.CountItems("$item_coins"));
                 inv.AddItem("Coins", coins, 1, 0, 0L, "");
