@@ -3,7 +3,7 @@
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
 // bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
-// spawn point (a trader, a copper vein, a crypt's entrance); and the words of the localization (English and German).
+// spawn point (a trader, a barber station, a copper vein, a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -147,8 +147,8 @@ internal static class GameData
             s_world.Add(go);
         }
 
-        // Near the spawn point, as the game's world holds them: a trader a short walk away, and further out
-        // a copper vein and a crypt's entrance.
+        // Near the spawn point, as the game's world holds them: a trader and a barber station a short walk
+        // away, and further out a copper vein and a crypt's entrance.
         Trader haldor = Prefab("Haldor").AddComponent<Trader>();
         haldor.m_name = "$npc_haldor";
         haldor.m_items.Add(new Trader.TradeItem { m_prefab = shield, m_price = 30 });
@@ -158,7 +158,7 @@ internal static class GameData
         Location crypt = Prefab("Crypt2").AddComponent<Location>();
         crypt.m_hasInterior = true;
         foreach ((Component c, Vector3 at) in new (Component, Vector3)[] { (haldor, new Vector3(0f, 0f, -12f)),
-            (vein, new Vector3(12f, 0f, 56f)), (crypt, new Vector3(-30f, 0f, 60f)) })
+            (Prefab("piece_barber").AddComponent<Barber>(), new Vector3(-12f, 0f, 0f)), (vein, new Vector3(12f, 0f, 56f)), (crypt, new Vector3(-30f, 0f, 60f)) })
         {
             s_world.Add(c.gameObject);
             s_near.Add(new KeyValuePair<GameObject, Vector3>(c.gameObject, at));
@@ -334,6 +334,7 @@ internal static class GameData
         "hud_unequipping,Unequipping,Ablegen\n" +
         "event_eikthyrarmy_start,The forest is moving,Der Wald bewegt sich\n" +
         "npc_haldor,Haldor,Haldor\n" +
+        "piece_barber,Barber station,Barbierstuhl\n" +
         "skill_axes,Axes,Äxte\n" +
         "skill_blocking,Blocking,Blocken\n" +
         "skill_crafting,Crafting,Handwerk\n" +

@@ -625,12 +625,17 @@ namespace TalmeVikUI.Tests
             Player player = _game.EnterWorld();
             PlayerCustomizaton pc = PlayerCustomizaton.m_barberInstance;
             string hair = player.GetHair();
-            // The barber's chair shows the game's panel; the mod's card takes its place.
-            pc.m_rootPanel.SetActive(true);
+            Vector3 home = player.transform.position;
+            // The player walks up to the world's barber station and uses it: the game's panel shows,
+            // and the mod's card takes its place.
+            player.transform.position = ((Barber)Object.FindObjectsByType(typeof(Barber), FindObjectsSortMode.None).Single()).transform.position + new Vector3(2f, 0f, 0f);
+            _game.Tick();
+            _game.Press(KeyCode.E);
             _game.Tick(30);
             Transform view = pc.transform.Find("LanlaNia_Barber");
             try
             {
+                Assert.True(pc.m_rootPanel.activeSelf);
                 Assert.True(Screens.Alpha(view.gameObject) > 0.9f);
                 Assert.Equal(0f, Screens.Alpha(pc.m_rootPanel));
                 Transform grid = Screens.Deep(view, "grid/content");
@@ -649,6 +654,7 @@ namespace TalmeVikUI.Tests
             {
                 pc.m_rootPanel.SetActive(false);
                 player.SetHair(hair);
+                player.transform.position = home;
             }
         }
 
