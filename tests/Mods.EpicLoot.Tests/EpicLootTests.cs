@@ -328,9 +328,10 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void ItsMerchantAndTemperPagesInTheStoreAreRedrawn()
         {
-            var go = new GameObject("Haldor_Trader");
-            go.transform.position = _p.transform.position + Vector3.forward;
-            var trader = go.AddComponent<Trader>();
+            // The player stands at the world's trader.
+            var trader = (Trader)Object.FindObjectsByType(typeof(Trader), FindObjectsSortMode.None).Single();
+            Vector3 home = _p.transform.position;
+            _p.transform.position = trader.transform.position + Vector3.forward * 2f;
             int coins = Inv.CountItems("$item_coins");
             Inv.AddItem("Coins", 200, 1, 0, 0L, "");
             string rareAxe = "Rare " + Localization.instance.Localize("$item_axe_stone");
@@ -369,7 +370,7 @@ namespace TalmeVikUI.Tests
             {
                 StoreGui.instance.Hide();
                 _g.Tick(10);
-                Object.Destroy(go);
+                _p.transform.position = home;
                 if (bought != null) Inv.RemoveItem(bought);
                 Inv.RemoveItem("$item_coins", Inv.CountItems("$item_coins") - coins);
             }

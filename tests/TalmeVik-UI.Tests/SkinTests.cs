@@ -207,11 +207,10 @@ namespace TalmeVikUI.Tests
         {
             Player player = _game.EnterWorld();
             Inventory inv = player.GetInventory();
-            var go = new GameObject("Trader");
-            go.transform.position = player.transform.position + Vector3.forward;
-            Trader trader = go.AddComponent<Trader>();
-            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ShieldWood").GetComponent<ItemDrop>(), m_price = 30 });
-            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>(), m_stack = 20, m_price = 40 });
+            // The world's trader: a shield for 30, twenty arrows for 10.
+            Trader trader = (Trader)Object.FindObjectsByType(typeof(Trader), FindObjectsSortMode.None).Single();
+            Vector3 home = player.transform.position;
+            player.transform.position = trader.transform.position + Vector3.forward * 2f;
             int coins = inv.CountItems("$item_coins"), arrows = inv.CountItems("$item_arrow_wood");
             inv.RemoveItem("$item_coins", coins);
             inv.AddItem("Coins", 120, 1, 0, 0L, "");
@@ -233,15 +232,15 @@ namespace TalmeVikUI.Tests
                 Pointer.Click(root.Find("qty/x").gameObject);
                 Pointer.Click(root.Find("qty/p").gameObject);
                 _game.Tick(2);
-                Assert.Equal("2", root.Find("qty/plate/v").GetComponent<TextMeshProUGUI>().text);
+                Assert.Equal("9", root.Find("qty/plate/v").GetComponent<TextMeshProUGUI>().text);
                 Pointer.Click(root.Find("buy").gameObject);
                 _game.Tick(15);
-                Assert.Equal(10, inv.CountItems("$item_coins"));
-                Assert.Equal(arrows + 40, inv.CountItems("$item_arrow_wood"));
+                Assert.Equal(0, inv.CountItems("$item_coins"));
+                Assert.Equal(arrows + 180, inv.CountItems("$item_arrow_wood"));
                 Pointer.Click(Pointer.Find(root, "r1"));
                 Pointer.Click(root.Find("buy").gameObject); // not affordable any more
                 _game.Tick(15);
-                Assert.Equal(10, inv.CountItems("$item_coins"));
+                Assert.Equal(0, inv.CountItems("$item_coins"));
 
                 _game.Press(KeyCode.Tab);
                 _game.Tick(3);
@@ -251,7 +250,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 StoreGui.instance.Hide();
-                Object.Destroy(go);
+                player.transform.position = home;
                 inv.RemoveItem("$item_arrow_wood", inv.CountItems("$item_arrow_wood") - arrows);
                 inv.RemoveItem("$item_shield_wood", inv.CountItems("$item_shield_wood"));
                 inv.RemoveItem("$item_coins", inv.CountItems("$item_coins"));
