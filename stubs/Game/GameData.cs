@@ -148,7 +148,7 @@ internal static class GameData
         }
 
         // Near the spawn point, as the game's world holds them: a trader and a barber station a short walk
-        // away, and further out a copper vein and a crypt's entrance.
+        // away, a copper vein and a crypt's entrance in sight.
         Trader haldor = Prefab("Haldor").AddComponent<Trader>();
         haldor.m_name = "$npc_haldor";
         haldor.m_items.Add(new Trader.TradeItem { m_prefab = shield, m_price = 30 });
@@ -158,7 +158,7 @@ internal static class GameData
         Location crypt = Prefab("Crypt2").AddComponent<Location>();
         crypt.m_hasInterior = true;
         foreach ((Component c, Vector3 at) in new (Component, Vector3)[] { (haldor, new Vector3(0f, 0f, -12f)),
-            (Prefab("piece_barber").AddComponent<Barber>(), new Vector3(-12f, 0f, 0f)), (vein, new Vector3(12f, 0f, 56f)), (crypt, new Vector3(-30f, 0f, 60f)) })
+            (Prefab("piece_barber").AddComponent<Barber>(), new Vector3(-12f, 0f, 0f)), (vein, new Vector3(12f, 0f, 6f)), (crypt, new Vector3(-30f, 0f, 10f)) })
         {
             s_world.Add(c.gameObject);
             s_near.Add(new KeyValuePair<GameObject, Vector3>(c.gameObject, at));

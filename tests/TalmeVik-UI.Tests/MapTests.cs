@@ -21,8 +21,8 @@ namespace TalmeVikUI.Tests
     {
         readonly GameFixture _game;
         readonly int _log, _errors;
-        readonly Player _player;
-        readonly Minimap _mm;
+        Player _player;
+        Minimap _mm;
         readonly List<Minimap.PinData> _before;
 
         public MapTests(GameFixture game)
@@ -252,10 +252,15 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void OreScoutPinsAVeinInRangePingsItAndForgetsItOnAClick()
         {
-            // The player walks out from the start towards the world's copper vein and crypt.
-            Vector3 home = _player.transform.position;
+            // A character that has found nothing yet enters the world with the ore scout on: the
+            // world's copper vein and crypt entrance near the start are found from where it stands.
+            _player.m_customData.Remove("TalmeVik.Ores");
+            _player.m_customData.Remove("TalmeVik.Ores.World");
+            Game.instance.Logout();
+            _game.Tick(3);
             Plugin.OreDetect.Value = true;
-            _player.transform.position = new Vector3(0f, 0f, 50f);
+            _player = _game.EnterWorld();
+            _mm = Minimap.instance;
             Transform crypt = ((Location)Object.FindObjectsByType(typeof(Location), FindObjectsSortMode.None).Single()).transform;
             try
             {
@@ -284,7 +289,6 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Plugin.OreDetect.Value = false;
-                _player.transform.position = home;
                 _player.m_customData.Remove("TalmeVik.Ores");
                 _player.m_customData.Remove("TalmeVik.Ores.World");
             }
