@@ -21,8 +21,8 @@ namespace TalmeVikUI.Tests
     {
         readonly GameFixture _game;
         readonly int _log, _errors;
-        readonly Player _player;
-        readonly Minimap _mm;
+        Player _player;
+        Minimap _mm;
         readonly List<Minimap.PinData> _before;
 
         public MapTests(GameFixture game)
@@ -252,16 +252,16 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void OreScoutPinsAVeinInRangePingsItAndForgetsItOnAClick()
         {
+            // A character that has found nothing yet enters the world with the ore scout on: the
+            // world's copper vein and crypt entrance near the start are found from where it stands.
+            _player.m_customData.Remove("TalmeVik.Ores");
+            _player.m_customData.Remove("TalmeVik.Ores.World");
+            Game.instance.Logout();
+            _game.Tick(3);
             Plugin.OreDetect.Value = true;
-            GameObject rock = new GameObject("rock4_copper");
-            rock.transform.position = _player.transform.position + new Vector3(12f, 0f, 6f);
-            rock.AddComponent<ZNetView>();
-            rock.AddComponent<MineRock5>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("CopperOre") });
-            GameObject crypt = new GameObject("Crypt2");
-            crypt.SetActive(false);
-            crypt.transform.position = _player.transform.position + new Vector3(-30f, 0f, 10f);
-            crypt.AddComponent<Location>().m_hasInterior = true;
-            crypt.SetActive(true);
+            _player = _game.EnterWorld();
+            _mm = Minimap.instance;
+            Transform crypt = ((Location)Object.FindObjectsByType(typeof(Location), FindObjectsSortMode.None).Single()).transform;
             try
             {
                 _game.Tick(120);
@@ -289,8 +289,6 @@ namespace TalmeVikUI.Tests
             finally
             {
                 Plugin.OreDetect.Value = false;
-                ZNetScene.instance.Destroy(rock);
-                Object.Destroy(crypt);
                 _player.m_customData.Remove("TalmeVik.Ores");
                 _player.m_customData.Remove("TalmeVik.Ores.World");
             }
