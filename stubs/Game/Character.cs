@@ -1,5 +1,5 @@
 // Stand-in for the game's Character (not the game): a living thing in the world with health, a faction and
-// status effects. Not rebuilt: movement physics, animation, AI and combat.
+// status effects; hits build stagger and a full bar staggers it. Not rebuilt: movement physics, animation and AI.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -75,15 +75,51 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool InDodge() => false;
     public virtual bool IsBlocking() => false;
 
+    // ---- stamina, eitr, adrenaline and stagger (a creature has endless stamina and eitr) ----------
+    public float m_staggerDamageFactor = 0.4f;
+    protected float m_staggerDamage;
+    protected float m_staggerTimer;
+
+    public virtual bool HaveStamina(float amount = 0f) => true;
+    public virtual void UseStamina(float stamina) { }
+    public virtual bool HaveEitr(float amount = 0f) => true;
+    public virtual void UseEitr(float eitr) { }
+    public virtual void AddAdrenaline(float v) { }
+    protected virtual bool BlockAttack(HitData hit) => false;
+
+    public bool IsStaggering() => m_staggerTimer > 0f;
+    public float GetStaggerPercentage() => Mathf.Clamp01(m_staggerDamage / GetStaggerTreshold());
+    private float GetStaggerTreshold() => Mathf.Max(1f, GetMaxHealth() * m_staggerDamageFactor);
+
+    // Hit damage fills the stagger bar; once it is full the character staggers for a moment and the bar empties.
+    protected void AddStaggerDamage(float damage)
+    {
+        m_staggerDamage += damage;
+        if (m_staggerDamage < GetStaggerTreshold()) return;
+        m_staggerDamage = 0f;
+        m_staggerTimer = 1f;
+        if (this == Player.m_localPlayer && Hud.instance) Hud.instance.StaggerBarFlash();
+    }
+
+    // The bar drains by itself, a full bar in five seconds.
+    protected void UpdateStagger(float dt)
+    {
+        m_staggerTimer = Mathf.Max(0f, m_staggerTimer - dt);
+        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetStaggerTreshold() / 5f * dt);
+    }
+
     public virtual string GetHoverText() => Localization.instance.Localize(m_name);
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true) { }
 
-    // Takes hit damage off health and shows the number; at zero the character dies.
+    // Takes hit damage off health and shows the number; at zero the character dies. A blocked hit does
+    // neither, and every hit taken builds stagger.
     public void Damage(HitData hit)
     {
         if (IsDead()) return;
+        if (IsBlocking() && BlockAttack(hit)) return;
+        AddStaggerDamage(hit.GetTotalDamage());
         SetHealth(GetHealth() - hit.GetTotalDamage());
         // The number floats up over the one hit.
         if (DamageText.instance) DamageText.instance.ShowText(DamageText.TextType.Normal, GetCenterPoint(), hit.GetTotalDamage(), this == Player.m_localPlayer);

@@ -1,6 +1,6 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
-// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
+// (materials, food, weapons (an axe, a staff that casts with eitr), a shield, a trinket that holds adrenaline, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
 // bushes to pick, a boat, a cart and a portal, the player and its grave; and the words of the localization (English and German).
 using System.Collections.Generic;
@@ -87,6 +87,10 @@ internal static class GameData
         arrow.m_itemData.m_shared.m_ammoType = "$ammo_arrows";
         ItemDrop shield = Item("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1, 4f);
         Durable(shield, Skills.SkillType.Blocking);
+        shield.m_itemData.m_shared.m_blockAdrenaline = 10f;
+        ItemDrop staff = Item("StaffEmbers", "$item_staff_embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 3f);
+        staff.m_itemData.m_shared.m_attack = new Attack { m_attackStamina = 0f, m_attackEitr = 6f };
+        Item("TrinketBronze", "$item_trinket_bronze", ItemDrop.ItemData.ItemType.Trinket, 1, 0.5f).m_itemData.m_shared.m_maxAdrenaline = 25f;
         ItemDrop chest = Item("ArmorLeatherChest", "$item_chest_leather", ItemDrop.ItemData.ItemType.Chest, 1, 5f);
         Durable(chest, Skills.SkillType.None);
         chest.m_itemData.m_shared.m_armor = 4f;
@@ -280,6 +284,10 @@ internal static class GameData
         "item_shield_wood,Wood shield,Holzschild\n" +
         "item_chest_leather,Leather tunic,Lederwams\n" +
         "item_hammer,Hammer,Hammer\n" +
+        "item_staff_embers,Staff of embers,Glutstab\n" +
+        "item_staff_embers_description,A staff that burns eitr to cast fire.,\"Ein Stab, der Eitr verbrennt, um Feuer zu wirken.\"\n" +
+        "item_trinket_bronze,Bronze trinket,Bronzeanhänger\n" +
+        "item_trinket_bronze_description,Fills with adrenaline as you fight.,Füllt sich im Kampf mit Adrenalin.\n" +
         "item_honey,Honey,Honig\n" +
         "piece_beehive,Beehive,Bienenstock\n" +
         "piece_beehive_extract,Extract honey,Honig entnehmen\n" +

@@ -2,7 +2,7 @@
 // m_rootObject (health, stamina, eitr, adrenaline, action bar, guardian power, status effects,
 // crosshair and hover text, build panel with the piece selection, event bar, save icon, ship and
 // mount panels, piece author window, hotkey bar). Update feeds them from the local player each
-// frame through the Update* methods; Ctrl+F3 hides the HUD (IsUserHidden); the save icon pulses for a
+// frame through the Update* methods (the stealth bar and its hidden eye while the player crouches); Ctrl+F3 hides the HUD (IsUserHidden); the save icon pulses for a
 // moment after each save.
 using System.Collections.Generic;
 using TMPro;
@@ -144,6 +144,7 @@ public class Hud : MonoBehaviour
         UpdateEitr(player, dt);
         UpdateActionProgress(player);
         UpdateCrosshair(player);
+        UpdateStealth(player);
         UpdateEvent();
         TryShowBuildPieceAuthorInfo(player);
     }
@@ -219,6 +220,14 @@ public class Hud : MonoBehaviour
         m_eitrBar.SetMaxValue(player.GetMaxEitr());
         m_eitrBar.SetValue(player.GetEitr());
         m_eitrText.text = Mathf.CeilToInt(player.GetEitr()).ToString();
+    }
+
+    void UpdateStealth(Player player)
+    {
+        bool sneaking = player.IsCrouching();
+        m_stealthBar.gameObject.SetActive(sneaking);
+        m_hidden.SetActive(sneaking);
+        if (sneaking) m_stealthBar.SetValue(player.GetStealthFactor());
     }
 
     void UpdateActionProgress(Player player)

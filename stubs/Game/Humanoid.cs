@@ -1,6 +1,7 @@
 // Stand-in for the game's Humanoid (not the game): a character with an inventory and equipment slots.
 // Equipping sets the item's equipped flag, fills its slot (freeing the slots it displaces) and applies the
-// item's equip status effects; visuals only record what is worn.
+// item's equip status effects; visuals only record what is worn. An attack spends the weapon's stamina
+// and eitr; a blocked hit spends stamina and builds adrenaline and stagger.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -35,6 +36,43 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public ItemDrop.ItemData RightItem => m_rightItem;
+
+    // ---- attack and block -----------------------------------------------------------------------
+    public float m_blockStaminaDrain = 10f;
+    protected bool m_blocking;
+    protected float m_attackTimer;
+
+    public override bool InAttack() => m_attackTimer > 0f;
+    public override bool IsBlocking() => m_blocking;
+
+    // The weapon in hand: the right hand's, else a weapon held in the left (a bow).
+    public ItemDrop.ItemData GetCurrentWeapon() =>
+        m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : null;
+
+    // A swing costs the weapon's stamina and eitr; with too little of either it doesn't start.
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || InAttack() || IsStaggering()) return false;
+        Attack attack = weapon.m_shared.m_attack;
+        if (!HaveStamina(attack.m_attackStamina) || !HaveEitr(attack.m_attackEitr)) return false;
+        UseStamina(attack.m_attackStamina);
+        UseEitr(attack.m_attackEitr);
+        m_attackTimer = attack.m_attackDuration;
+        return true;
+    }
+
+    // The shield (else the weapon) takes the hit: it costs stamina and builds adrenaline and stagger
+    // instead of hurting. With too little stamina the guard fails and the hit goes through.
+    protected override bool BlockAttack(HitData hit)
+    {
+        ItemDrop.ItemData blocker = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
+        if (blocker == null || !HaveStamina(m_blockStaminaDrain)) return false;
+        UseStamina(m_blockStaminaDrain);
+        AddAdrenaline(blocker.m_shared.m_blockAdrenaline);
+        AddStaggerDamage(hit.GetTotalDamage());
+        return true;
+    }
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {

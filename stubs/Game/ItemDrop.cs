@@ -266,6 +266,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_ammoType = "";
             public bool m_appendToolTip;
             public float m_movementModifier;
+            public Attack m_attack = new Attack();
+            public float m_blockAdrenaline;
+            public float m_maxAdrenaline;
             public EffectList m_equipEffect = new EffectList();
             public EffectList m_unequipEffect = new EffectList();
         }

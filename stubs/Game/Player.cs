@@ -1,8 +1,9 @@
 // Stand-in for the game's Player (not the game): the player character. It holds the inventory and what
 // the player knows (recipes, pieces, stations, materials, biomes; what is new is announced), eats food, equips through a timed action
 // queue, crafts and builds (marking itself the builder) from requirements taken from the inventory, sets the sail of a
-// ship it took the helm of, and saves itself into a ZPackage.
-// Not rebuilt: movement physics, combat, animation and the placement ghost's look.
+// ship it took the helm of, and saves itself into a ZPackage. It moves, runs, jumps, crouches (sneaks),
+// attacks and blocks as its controller asks, spending stamina and eitr (the HUD flashes an empty bar).
+// Not rebuilt: movement physics, animation and the placement ghost's look.
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -64,7 +65,6 @@ public class Player : Humanoid
     private float m_stamina = 50f;
     private float m_eitr;
     private float m_adrenaline;
-    private float m_maxAdrenaline;
     private string m_hair = "";
     private string m_beard = "";
     private Vector3 m_hairColor = Vector3.one;
@@ -136,7 +136,9 @@ public class Player : Humanoid
         UpdateModifiers();
         m_seman.Update(dt);
         m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
-        m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + dt * 5f);
+        UpdateMotion(dt);
+        UpdateStats(dt);
+        UpdateStagger(dt);
     }
 
     // Input reaches the player only while no window or text field has it.
@@ -239,10 +241,8 @@ public class Player : Humanoid
     }
 
     public float GetAdrenaline() => m_adrenaline;
-    public float GetMaxAdrenaline() => m_maxAdrenaline;
+    public float GetMaxAdrenaline() => m_trinketItem != null ? m_trinketItem.m_shared.m_maxAdrenaline : 0f;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
-    public float GetStealthFactor() => 0f;
-    public float GetStaggerPercentage() => 0f;
     public bool InGhostMode() => m_ghostMode;
     public bool InGodMode() => m_godMode;
     public bool IsDebugFlying() => m_debugFly;
@@ -267,6 +267,99 @@ public class Player : Humanoid
     {
         se = m_guardianSE;
         cooldown = m_guardianPowerCooldown;
+    }
+
+    // ---- moving and fighting ---------------------------------------------------------------------
+    public float m_walkSpeed = 4f;
+    public float m_runSpeed = 7f;
+    public float m_crouchSpeed = 2f;
+    public float m_runStaminaDrain = 10f;
+    public float m_jumpStaminaUsage = 10f;
+    public float m_staminaRegen = 5f;
+    public float m_staminaRegenDelay = 1f;
+    public float m_eitrRegen = 2f;
+    private Vector3 m_moveDir;
+    private bool m_run;
+    private bool m_crouchToggled;
+    private float m_stealthFactor;
+    private float m_staminaRegenTimer;
+
+    // What the controller's buttons ask this frame: a direction to move in, an attack, holding the
+    // guard up, a jump, the crouch toggle and running. In place mode the attack button builds instead.
+    public void SetControls(Vector3 movedir, bool attack, bool blockHold, bool jump, bool crouch, bool run)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+        if (crouch) m_crouchToggled = !m_crouchToggled;
+        m_blocking = blockHold && !InPlaceMode() && !InAttack() && !IsStaggering() && (m_leftItem != null || GetCurrentWeapon() != null);
+        if (attack && !InPlaceMode() && !m_blocking) StartAttack(null, false);
+        if (jump && !IsStaggering() && HaveStamina(m_jumpStaminaUsage)) UseStamina(m_jumpStaminaUsage);
+    }
+
+    public bool IsCrouching() => m_crouchToggled;
+    public bool IsRunning() => m_run && m_moveDir != Vector3.zero;
+
+    // Running drains stamina (and ends a crouch); with none left the player walks.
+    private void UpdateMotion(float dt)
+    {
+        bool running = IsRunning() && HaveStamina();
+        if (running)
+        {
+            m_crouchToggled = false;
+            UseStamina(m_runStaminaDrain * dt);
+        }
+        m_currentVel = IsStaggering() ? Vector3.zero : m_moveDir * (running ? m_runSpeed : m_crouchToggled ? m_crouchSpeed : m_walkSpeed);
+        transform.position += m_currentVel * dt;
+    }
+
+    // A swing ends; stamina comes back a moment after it was last spent, eitr all the time; adrenaline ebbs. The stealth
+    // factor (how easily the player is noticed) follows the light, and movement, crouching lower it.
+    private void UpdateStats(float dt)
+    {
+        m_attackTimer = Mathf.Max(0f, m_attackTimer - dt);
+        m_staminaRegenTimer -= dt;
+        if (m_staminaRegenTimer <= 0f) m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + dt * m_staminaRegen);
+        m_eitr = Mathf.Min(GetMaxEitr(), m_eitr + dt * m_eitrRegen);
+        m_adrenaline = Mathf.Clamp(m_adrenaline - dt, 0f, GetMaxAdrenaline());
+        float light = EnvMan.IsDaylight() ? 1f : 0.4f;
+        float motion = Mathf.Clamp01(m_currentVel.magnitude / m_runSpeed);
+        m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, light * (m_crouchToggled ? 0.3f : 0.6f) + 0.4f * motion, dt);
+    }
+
+    public float GetStealthFactor() => m_stealthFactor;
+
+    // With too little stamina or eitr the local player's HUD flashes the empty bar.
+    public override bool HaveStamina(float amount = 0f)
+    {
+        bool have = m_stamina > amount;
+        if (!have && this == m_localPlayer && Hud.instance) Hud.instance.StaminaBarEmptyFlash();
+        return have;
+    }
+
+    public override void UseStamina(float stamina)
+    {
+        if (stamina <= 0f) return;
+        m_stamina = Mathf.Max(0f, m_stamina - stamina);
+        m_staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    public override bool HaveEitr(float amount = 0f)
+    {
+        bool have = amount <= 0f || m_eitr > amount;
+        if (!have && this == m_localPlayer && Hud.instance) Hud.instance.EitrBarEmptyFlash();
+        return have;
+    }
+
+    public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
+
+    // Adrenaline builds up to the worn trinket's pool; filling it flashes the bar.
+    public override void AddAdrenaline(float v)
+    {
+        float max = GetMaxAdrenaline();
+        if (max <= 0f || v <= 0f) return;
+        bool wasFull = m_adrenaline >= max;
+        m_adrenaline = Mathf.Min(max, m_adrenaline + v);
+        if (!wasFull && m_adrenaline >= max && this == m_localPlayer && Hud.instance) Hud.instance.AdrenalineBarFlash();
     }
 
     // ---- looks --------------------------------------------------------------------------------

@@ -1,11 +1,10 @@
-// Stand-in for the game's PlayerController (not the game): turns the movement buttons into the local
-// player's movement while the player takes input. Not rebuilt: physics; the player moves on a plane.
+// Stand-in for the game's PlayerController (not the game): turns the movement, attack, block, jump, crouch
+// and run buttons into the local player's controls while the player takes input (none while it doesn't).
+// Not rebuilt: physics; the player moves on a plane.
 using UnityEngine;
 
 public class PlayerController : MonoBehaviour
 {
-    public float m_speed = 4f;
-
     private Player m_character;
 
     private void Awake()
@@ -15,14 +14,20 @@ public class PlayerController : MonoBehaviour
 
     private void Update()
     {
-        if (!TakeInput()) return;
+        if (!m_character) return;
+        if (!TakeInput())
+        {
+            m_character.SetControls(Vector3.zero, false, false, false, false, false);
+            return;
+        }
         Vector3 move = Vector3.zero;
         Vector3 right = m_character.transform.rotation * new Vector3(1f, 0f, 0f);
         if (ZInput.GetButton("Forward")) move += m_character.transform.forward;
         if (ZInput.GetButton("Backward")) move -= m_character.transform.forward;
         if (ZInput.GetButton("Left")) move -= right;
         if (ZInput.GetButton("Right")) move += right;
-        if (move.sqrMagnitude > 0f) m_character.transform.position += move.normalized * m_speed * Time.deltaTime;
+        m_character.SetControls(move.normalized, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
+            ZInput.GetButtonDown("Crouch"), ZInput.GetButton("Run"));
     }
 
     private bool TakeInput()
