@@ -114,7 +114,7 @@ public class Character : MonoBehaviour, Hoverable
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = true) { }
 
     // Takes hit damage off health and shows the number; at zero the character dies. A blocked hit does
-    // neither, and every hit taken builds stagger.
+    // neither (the blocker takes it); every hit, blocked or not, builds stagger.
     public void Damage(HitData hit)
     {
         if (IsDead()) return;

@@ -313,7 +313,7 @@ public class Player : Humanoid
     }
 
     // A swing ends; stamina comes back a moment after it was last spent, eitr all the time; adrenaline ebbs. The stealth
-    // factor (how easily the player is noticed) follows the light, and movement, crouching lower it.
+    // factor (how easily the player is noticed) rises with daylight and movement and drops while crouching.
     private void UpdateStats(float dt)
     {
         m_attackTimer = Mathf.Max(0f, m_attackTimer - dt);
