@@ -1,6 +1,6 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
-// (materials, food, weapons (an axe, a staff that casts with eitr), a shield, a trinket that holds adrenaline, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
+// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
 // bushes to pick, a boat, a cart and a portal, the player and its grave; and the words of the localization (English and German).
 using System.Collections.Generic;
@@ -88,6 +88,7 @@ internal static class GameData
         ItemDrop shield = Item("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1, 4f);
         Durable(shield, Skills.SkillType.Blocking);
         shield.m_itemData.m_shared.m_blockAdrenaline = 10f;
+        // A staff that casts with eitr, and a trinket whose pool holds adrenaline.
         ItemDrop staff = Item("StaffEmbers", "$item_staff_embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 3f);
         staff.m_itemData.m_shared.m_attack = new Attack { m_attackStamina = 0f, m_attackEitr = 6f };
         Item("TrinketBronze", "$item_trinket_bronze", ItemDrop.ItemData.ItemType.Trinket, 1, 0.5f).m_itemData.m_shared.m_maxAdrenaline = 25f;

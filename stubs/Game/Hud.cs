@@ -2,7 +2,7 @@
 // m_rootObject (health, stamina, eitr, adrenaline, action bar, guardian power, status effects,
 // crosshair and hover text, build panel with the piece selection, event bar, save icon, ship and
 // mount panels, piece author window, hotkey bar). Update feeds them from the local player each
-// frame through the Update* methods (the stealth bar and its hidden eye while the player crouches); Ctrl+F3 hides the HUD (IsUserHidden); the save icon pulses for a
+// frame through the Update* methods; Ctrl+F3 hides the HUD (IsUserHidden); the save icon pulses for a
 // moment after each save.
 using System.Collections.Generic;
 using TMPro;
@@ -222,6 +222,7 @@ public class Hud : MonoBehaviour
         m_eitrText.text = Mathf.CeilToInt(player.GetEitr()).ToString();
     }
 
+    // While the player crouches the stealth bar shows its stealth factor, and the eye shows it hidden.
     void UpdateStealth(Player player)
     {
         bool sneaking = player.IsCrouching();
