@@ -41,10 +41,10 @@ namespace TalmeVikUI.Tests
             {
                 p.EquipItem(axe);
                 s.Tick(300);
-                float full = p.GetStamina();
+                float had = p.GetStamina();
                 _game.Press(KeyCode.Mouse0);
                 Assert.True(p.InAttack());
-                Assert.Equal(full - axe.m_shared.m_attack.m_attackStamina, p.GetStamina(), 2);
+                Assert.Equal(had - axe.m_shared.m_attack.m_attackStamina, p.GetStamina(), 2);
 
                 // Running drains it and carries the player further than a walk would.
                 float before = p.GetStamina();
