@@ -144,6 +144,7 @@ public class Hud : MonoBehaviour
         UpdateEitr(player, dt);
         UpdateActionProgress(player);
         UpdateCrosshair(player);
+        UpdateStealth(player);
         UpdateEvent();
         TryShowBuildPieceAuthorInfo(player);
     }
@@ -219,6 +220,15 @@ public class Hud : MonoBehaviour
         m_eitrBar.SetMaxValue(player.GetMaxEitr());
         m_eitrBar.SetValue(player.GetEitr());
         m_eitrText.text = Mathf.CeilToInt(player.GetEitr()).ToString();
+    }
+
+    // While the player crouches the stealth bar shows its stealth factor, and the eye shows it hidden.
+    void UpdateStealth(Player player)
+    {
+        bool sneaking = player.IsCrouching();
+        m_stealthBar.gameObject.SetActive(sneaking);
+        m_hidden.SetActive(sneaking);
+        if (sneaking) m_stealthBar.SetValue(player.GetStealthFactor());
     }
 
     void UpdateActionProgress(Player player)
