@@ -215,6 +215,26 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void EscapeFirstLeavesTheSearchThenClosesTheWindow()
+        {
+            OpenInInventory();
+            try
+            {
+                EventSystem.current.SetSelectedGameObject(Panel.Find("side/q").GetComponentInChildren<TMP_InputField>().gameObject);
+                Input.Type("food");
+                _game.Tick(20);
+                Assert.True(LanlaNia.Inv.SettingsView.Capturing);
+                _game.Press(KeyCode.Escape);
+                Assert.False(LanlaNia.Inv.SettingsView.Capturing);
+                Assert.True(InventoryGuiPatches.Settings.Wanted);
+                _game.Press(KeyCode.Escape);
+                Assert.False(InventoryGuiPatches.Settings.Wanted);
+                Assert.True(InventoryGui.IsVisible());
+            }
+            finally { CloseAll(); }
+        }
+
+        [Fact]
         public void SettingsKeyOpensTheWindowAloneAndHoldsThePause()
         {
             _game.EnterWorld();

@@ -2,7 +2,8 @@
 // Holds the text (cut to characterLimit) and shows it in its text component (masked for passwords, placeholder while
 // empty); a change invokes onValueChanged. ActivateInputField gives it focus, DeactivateInputField takes it away and
 // invokes onEndEdit; it is focused while selected in the EventSystem. While focused it takes the text typed each frame
-// (Input.inputString) at the caret.
+// (Input.inputString) at the caret. Escape, read in the event system's update of the selected object, ends the edit and
+// drops the selection.
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -10,7 +11,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler
+    public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler, IUpdateSelectedHandler
     {
         public enum ContentType { Standard = 0, Password = 7 }
         public enum CharacterValidation { None = 0, Digit = 1, Integer = 2, Name = 5 }
@@ -164,6 +165,13 @@ namespace TMPro
             string t = m_Text.Remove(from, to - from).Insert(from, with);
             m_StringPosition = m_StringSelectPosition = from + with.Length;
             SetText(t);
+        }
+
+        public void OnUpdateSelected(BaseEventData eventData)
+        {
+            if (!m_AllowInput || !Input.WasDown(KeyCode.Escape)) return;
+            DeactivateInputField();
+            EventSystem.current.SetSelectedGameObject(null);
         }
 
         public void OnSelect(BaseEventData eventData) { ActivateInputField(); }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine type UnityEngine.EventSystems.EventSystem (not the engine): only what the plug-in uses.
 // The first enabled one is current; it holds the selected object and tells the old one it is deselected and the new
-// one it is selected (no input module: pointer events reach handlers through ExecuteEvents).
+// one it is selected (no input module: pointer events reach handlers through ExecuteEvents). Each frame's Update sends
+// the selected object its update-selected event.
 namespace UnityEngine.EventSystems
 {
     public class EventSystem : UIBehaviour
@@ -24,6 +25,11 @@ namespace UnityEngine.EventSystems
             m_CurrentSelected = selected;
             ExecuteEvents.Execute<ISelectHandler>(m_CurrentSelected, data, (h, d) => h.OnSelect(d));
             m_SelectionGuard = false;
+        }
+
+        void Update()
+        {
+            ExecuteEvents.Execute<IUpdateSelectedHandler>(m_CurrentSelected, new BaseEventData(this), (h, d) => h.OnUpdateSelected(d));
         }
 
         protected override void OnEnable()
