@@ -62,7 +62,7 @@ internal static class GameData
         ItemDrop ore = Item("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
         ItemDrop copper = Item("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, 30, 12f);
         ItemDrop hide = Item("DeerHide", "$item_deerhide", ItemDrop.ItemData.ItemType.Material, 50, 1f);
-        ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.01f);
+        ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.1f);
         coins.m_itemData.m_shared.m_value = 1;
         ItemDrop trophy = Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 0.5f);
         // The looks the barber and the new character page offer.

@@ -173,11 +173,14 @@ namespace TalmeVikUI.Tests
         {
             var coins = Slots.WalletItem(Inv);
             float heavy = Inv.GetTotalWeight();
-            LanlaNia.Plugin.CoinWeight.Value = LanlaNia.Plugin.CoinMode.Light;
             try
             {
+                // The game's coins weigh 0.1 each; Light makes them 0.05 and Feather 0.01.
+                LanlaNia.Plugin.CoinWeight.Value = LanlaNia.Plugin.CoinMode.Light;
                 Assert.Equal(coins.m_stack * 0.05f, coins.GetWeight(), 3);
-                Assert.Equal(heavy - coins.m_stack * 0.01f + coins.m_stack * 0.05f, Inv.GetTotalWeight(), 2);
+                Assert.Equal(heavy - coins.m_stack * 0.05f, Inv.GetTotalWeight(), 2);
+                LanlaNia.Plugin.CoinWeight.Value = LanlaNia.Plugin.CoinMode.Feather;
+                Assert.Equal(heavy - coins.m_stack * 0.09f, Inv.GetTotalWeight(), 2);
             }
             finally { LanlaNia.Plugin.CoinWeight.Value = LanlaNia.Plugin.CoinMode.Vanilla; }
             Assert.Equal(heavy, Inv.GetTotalWeight(), 3);
