@@ -2,7 +2,8 @@
 // (map modes None/Small/Large), the explored area, and the pins (AddPin/RemovePin, one marker
 // object per visible pin under the pin root of the current mode, name labels on the large map,
 // icon filters, the pin name input). Map clicks come through a UIInputHandler on the large map
-// image: left toggles a pin's check mark, double left adds a named pin, right removes one.
+// image: left toggles a pin's check mark, double left adds a named pin, right removes one; with the pad, the left
+// stick pans the large map and A adds a named pin at its centre.
 // The map picture itself is not drawn.
 using System.Collections.Generic;
 using Splatform;
@@ -199,6 +200,14 @@ public class Minimap : MonoBehaviour
         {
             float scroll = Input.mouseScrollDelta.y;
             if (scroll != 0f) LargeZoom = m_largeZoom * (scroll > 0f ? 0.9f : 1.1f);
+            if (ZInput.IsGamepadActive())
+            {
+                // The pad has no pointer: the left stick pans half the shown map a second and A pins at the map's centre.
+                float step = m_largeZoom * m_textureSize * m_pixelSize * 0.5f * dt;
+                m_mapOffset.x += ((ZInput.GetButton("JoyLStickRight") ? 1f : 0f) - (ZInput.GetButton("JoyLStickLeft") ? 1f : 0f)) * step;
+                m_mapOffset.z += ((ZInput.GetButton("JoyLStickUp") ? 1f : 0f) - (ZInput.GetButton("JoyLStickDown") ? 1f : 0f)) * step;
+                if (ZInput.GetButtonDown("JoyButtonA")) ShowPinNameInput(player.transform.position + m_mapOffset);
+            }
         }
         CenterMap(player.transform.position + m_mapOffset);
         UpdatePlayerMarker(player, player.transform.rotation);

@@ -117,6 +117,37 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void PadPansTheMapAndAddsAndEditsAPinAtItsCentre()
+        {
+            const KeyCode A = KeyCode.JoystickButton0, B = KeyCode.JoystickButton1, StickRight = KeyCode.JoystickButton19;
+            MapView view = Open();
+            Transform dlg = Screens.Deep(view.Root, "pindlg");
+            try
+            {
+                // The left stick pans the map east; A opens the pin dialog at its centre, A again saves.
+                Input.Press(StickRight);
+                _game.Tick(20);
+                Input.Release(StickRight);
+                _game.Press(A);
+                Assert.True(dlg.gameObject.activeSelf);
+                Assert.Equal(LanlaNia.Core.Loc.NewPin, dlg.Find("t").GetComponent<TMP_Text>().text);
+                _game.Press(A);
+                _game.Tick(3);
+                Assert.False(dlg.gameObject.activeSelf);
+                Minimap.PinData pin = Pins().Except(_before).Single();
+                Assert.True(pin.m_pos.x > _player.transform.position.x + 100f);
+
+                // A on it again opens it to edit; B leaves it as it was.
+                _game.Tick(15);
+                _game.Press(A);
+                Assert.Equal(LanlaNia.Core.Loc.EditPin, dlg.Find("t").GetComponent<TMP_Text>().text);
+                _game.Press(B);
+                Assert.False(dlg.gameObject.activeSelf);
+            }
+            finally { _game.Press(KeyCode.RightShift); }
+        }
+
+        [Fact]
         public void PinDialogAddsAndEditsAPinWithItsIconColourAndCompassFlag()
         {
             MapView view = Open();
