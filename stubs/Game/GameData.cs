@@ -281,6 +281,126 @@ internal static class GameData
         "item_chest_leather,Leather tunic,Lederwams\n" +
         "item_hammer,Hammer,Hammer\n" +
         "item_honey,Honey,Honig\n" +
+        "biome_swamp,Swamp\n" +
+        "biome_mountain,Mountain\n" +
+        "biome_plains,Plains\n" +
+        "biome_ashlands,Ashlands\n" +
+        "biome_deepnorth,Deep North\n" +
+        "biome_ocean,Ocean\n" +
+        "biome_mistlands,Mistlands\n" +
+        "item_wood_description,Wood from a felled tree.\n" +
+        "item_stone_description,A plain stone.\n" +
+        "item_coal_description,Burnt wood that keeps a smelter going.\n" +
+        "item_copperore_description,Unrefined copper. Smelt it to get copper.\n" +
+        "item_copper_description,A bar of copper.\n" +
+        "item_deerhide_description,The hide of a deer.\n" +
+        "item_coins_description,Gold coins that traders take.\n" +
+        "item_trophy_deer_description,The head of a deer.\n" +
+        "item_trophy_deer_lore,A deer that roamed the meadows.\n" +
+        "item_raspberries_description,Sweet red berries.\n" +
+        "item_axe_stone_description,A crude axe for felling trees.\n" +
+        "item_arrow_wood_description,A sharpened stick with feathers.\n" +
+        "item_shield_wood_description,A round shield of planks.\n" +
+        "item_chest_leather_description,A tunic of tanned hide.\n" +
+        "item_hammer_description,Builds and repairs.\n" +
+        "item_honey_description,Sticky and sweet.\n" +
+        "item_cryptkey,Swamp key\n" +
+        "item_cryptkey_description,Opens the iron gates of the sunken crypts.\n" +
+        "item_tinore,Tin ore\n" +
+        "item_silverore,Silver ore\n" +
+        "item_ironscrap,Scrap iron\n" +
+        "item_flametalore,Flametal ore\n" +
+        "customization_hair1,Hair 1\n" +
+        "customization_hair2,Hair 2\n" +
+        "customization_beard1,Beard 1\n" +
+        "customization_beard2,Beard 2\n" +
+        "item_weight,Weight\n" +
+        "item_durability,Durability\n" +
+        "item_armor,Armor\n" +
+        "item_value,Value\n" +
+        "item_quality,Quality\n" +
+        "item_crafter,Crafted by\n" +
+        "item_food_health,Health\n" +
+        "item_food_stamina,Stamina\n" +
+        "item_food_eitr,Eitr\n" +
+        "item_food_duration,Duration\n" +
+        "item_noteleport,Can't be teleported\n" +
+        "item_seffect,Effect\n" +
+        "item_seteffect,Set effect\n" +
+        "item_parts,parts\n" +
+        "piece_workbench_description,A bench to craft and build at.\n" +
+        "piece_woodwall_description,A wall of wooden planks.\n" +
+        "piece_chestwood_description,A wooden chest to store items in.\n" +
+        "piece_firepit_description,A fire to warm up and cook at.\n" +
+        "piece_smelter_description,Smelts ore into metal with coal.\n" +
+        "piece_beehive_description,Bees make honey here.\n" +
+        "piece_smelter_add,Add\n" +
+        "piece_smelter_additem,Add ore\n" +
+        "piece_smelter_fuel,Fuel\n" +
+        "piece_fire_fuel,Fuel\n" +
+        "piece_cstand_cook,Cook\n" +
+        "piece_cstand_fuel,Fuel\n" +
+        "piece_fermenter_ready,Ready\n" +
+        "piece_beehive_notready,The bees are still busy\n" +
+        "piece_portal,Portal\n" +
+        "piece_portal_tag,Tag\n" +
+        "piece_portal_connected,Connected\n" +
+        "piece_portal_unconnected,Not connected\n" +
+        "piece_sapcollector,Sap extractor\n" +
+        "piece_plant_healthy,Healthy\n" +
+        "piece_plant_nosun,Needs sun\n" +
+        "piece_plant_nospace,Needs room\n" +
+        "piece_plant_wrongbiome,Wrong biome\n" +
+        "piece_plant_notcultivated,Needs cultivated ground\n" +
+        "ship_karve,Karve\n" +
+        "tool_cart,Cart\n" +
+        "raven_interact,Talk\n" +
+        "location_forestcrypt,Burial chambers\n" +
+        "buildmenu_all,All\n" +
+        "buildmenu_recent,Recent\n" +
+        "buildmenu_favorites,Favorites\n" +
+        "buildmenu_byusage,By use\n" +
+        "buildmenu_usage_crafting,Crafting\n" +
+        "buildmenu_usage_storage,Storage\n" +
+        "buildmenu_usage_light,Light\n" +
+        "buildmenu_usage_comfort,Comfort\n" +
+        "buildmenu_usage_defense,Defense\n" +
+        "buildmenu_usage_transport,Transport\n" +
+        "buildmenu_usage_decoration,Decoration\n" +
+        "hud_all,All\n" +
+        "hud_addfavoritecategory,Add category\n" +
+        "inventory_craft,Craft\n" +
+        "inventory_upgrade,Upgrade\n" +
+        "inventory_full,Your inventory is full\n" +
+        "inventory_logs,Log\n" +
+        "inventory_logs_new,new in the log\n" +
+        "inventory_activeeffects,Active effects\n" +
+        "inventory_stats,Statistics\n" +
+        "radial_main,Main\n" +
+        "menu_enterpassword,Enter password\n" +
+        "menu_manualsavetime,Saved at $1\n" +
+        "menu_removeworld,Remove this world?\n" +
+        "msg_outof,Out of\n" +
+        "msg_consumed,Consumed\n" +
+        "msg_skillup,Skill improved\n" +
+        "msg_sold,Sold $1 for $2 coins\n" +
+        "msg_noprocessableitems,You have nothing to put in\n" +
+        "msg_blocked,Blocked\n" +
+        "msg_immune,Immune\n" +
+        "msg_toohard,Too hard\n" +
+        "msg_cantcookthis,This can't be cooked\n" +
+        "msg_cantopen,It won't open\n" +
+        "msg_donthaveany,You have no\n" +
+        "msg_isfull,It's full\n" +
+        "msg_nocookitems,You have nothing to cook\n" +
+        "msg_nocookroom,There is no room to cook\n" +
+        "msg_nomore,No more\n" +
+        "msg_repaired,$1 repaired\n" +
+        "msg_wontwork,It won't work here\n" +
+        "msg_wrongitem,Wrong item\n" +
+        "skill_axes_description,Felling trees and fighting with axes.\n" +
+        "skill_shields_description,Blocking with a shield or weapon.\n" +
+        "skill_crafting_description,Making items at a station.\n" +
         "piece_beehive,Beehive,Bienenstock\n" +
         "piece_beehive_extract,Extract honey,Honig entnehmen\n" +
         "piece_workbench,Workbench,Werkbank\n" +

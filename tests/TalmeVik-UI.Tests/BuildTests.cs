@@ -208,6 +208,25 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void TheGamesWordsShowOnTheBuildPanelAndTheHoverCard()
+        {
+            using var s = new Spot(_game, 2600);
+            var (hammer, chest) = Builder(s, 8);
+            try
+            {
+                Pick(s, "workbench");
+                Assert.Equal("A bench to craft and build at.", Spot.Find(Hud.instance.transform, "build/desc").GetComponent<TMP_Text>().text);
+            }
+            finally { s.Player.UnequipItem(hammer); }
+            s.Spawn<Smelter>("smelter", 0, 2);
+            s.Tick(70);
+            Transform card = Spot.Find(Hud.instance.transform, "hudroot").GetComponentsInChildren<Transform>(true).First(t => t.name == "hover");
+            string text = string.Join("\n", card.GetComponentsInChildren<TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text));
+            Assert.Contains("Add ore", text);
+            Assert.DoesNotMatch(@"\[[a-z]+_[a-z_]+\]", text);
+        }
+
+        [Fact]
         public void HoverCardShowsTheSmeltersTimerAndAChestsContents()
         {
             using var s = new Spot(_game, 2500);
