@@ -745,7 +745,7 @@ namespace LanlaNia.Patches
                 Inventory from = grid.GetInventory();
                 // The game draws the backpack in both grids and moves it on its own.
                 if (me && !active && from != null && Mods.Backpacks.On
-                    && Plugin.BackpackCtrlClick.Value == Plugin.BackpackClick.Off
+                    && Plugin.BackpackCtrlClick.Value == Plugin.BackpackClick.Backpack
                     && !item.m_shared.m_questItem && !Mods.Backpacks.IsBackpack(item))
                 {
                     Inventory belt = Mods.Backpacks.Inventory(me);

@@ -56,14 +56,12 @@ namespace TalmeVikUI.Tests
         {
             Assert.True(LanlaNia.Core.Supported.All.Find(a => a.Name == "Adventure Backpacks").Installed);
             var pack = Shoulder("$item_ab_backpack_meadows", "BackpackMeadows");
-            var was = LanlaNia.Plugin.BackpackCtrlClick.Value;
             try
             {
                 _p.UseItem(null, pack, true);
                 _g.Tick(5);
                 Assert.Equal(Slots.SlotCell(Inv, Slots.Backpack), pack.m_gridPos);
                 Inventory contents = AdventureBackpacks.API.ABAPI.GetEquippedBackpackInventory(_p);
-                LanlaNia.Plugin.BackpackCtrlClick.Value = LanlaNia.Plugin.BackpackClick.Off;
                 _g.Press(KeyCode.Tab);
                 _g.Tick(5);
                 Assert.True(InventoryGuiPatches.Backpack.Shown);
@@ -76,7 +74,7 @@ namespace TalmeVikUI.Tests
                 Assert.Contains(wood, Inv.GetAllItems());
                 Assert.Empty(contents.GetAllItems());
             }
-            finally { LanlaNia.Plugin.BackpackCtrlClick.Value = was; Done(pack); }
+            finally { Done(pack); }
         }
 
         [Fact]
