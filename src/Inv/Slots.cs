@@ -387,7 +387,8 @@ public static class Slots {
         return player.TryGetUniqueKeyValue("invrows", out string s) && int.TryParse(s, out int r)
             ? Mathf.Clamp(r, 0, 9) : 4;
     }
-    public static void Apply(Player player) { if (player) player.SetInventorySize(VanillaRows(player)); }
+    // An inventory another mod owns is left to it; with our element off the game's rows are still set.
+    public static void Apply(Player player) { if (player && !(Mods.Foreign.Inventory || Mods.Epi.Owns || Mods.PovGear.Owns)) player.SetInventorySize(VanillaRows(player)); }
 
     // Another mod or the settings keep the inventory arrangement: ours stands aside.
     public static bool Bypass => Mods.Foreign.Inventory || Mods.Epi.Owns || Mods.PovGear.Owns || !Core.Prefs.Inventory.Active;

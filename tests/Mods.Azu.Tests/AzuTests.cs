@@ -142,6 +142,21 @@ namespace TalmeVikUI.Tests
             finally { Close(); p.UnequipItem(chest); }
         }
         [Fact]
+        public void TheModChosenAtTheMainMenuKeepsItsRowsInTheNextWorld()
+        {
+            Mode(true);
+            Leave();
+            LanlaNia.Plugin.OverrideEpi.Value = false;                           // chosen at the main menu
+            Inventory inv = _g.EnterWorld().GetInventory();
+            var wood = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
+            wood.m_gridPos = new Vector2i(0, 5);                                 // in the mod's quick slots
+            _g.Tick(60);                                                         // past the leave's delayed apply
+            Assert.True(Epi.Owns);
+            Assert.Equal(4 + 2, inv.GetHeight());
+            Assert.Contains(wood, inv.GetAllItems());
+        }
+
+        [Fact]
         public void ASwitchInGameWaitsForTheWorldToBeLeftThenTheItemsMoveAcrossAndWhatHasNoRoomIsKept()
         {
             Player p = Mode(false);
