@@ -2853,6 +2853,7 @@ namespace LanlaNia.Inv
                     if (Slots.Azu) {
                         return PovMode ? PovKey(c, show) : null;
                     }
+                    if (_quiverShown && Slots.Tail > 0 && c.Y == _h - 1 && c.X < 3) { return Quiver.Label(c.X); }
                     if (c.Y == quickRow && c.X < _quickN) {
                         return show ? Plugin.QuickKeyName(c.X) : "";
                     }

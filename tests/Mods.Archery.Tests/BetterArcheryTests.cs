@@ -82,6 +82,33 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void RebindingAQuiverKeyChangesItsCaptionInTheInventory()
+        {
+            var quiver = Quiver();
+            var slot1 = global::BetterArchery.BetterArchery.KeyCodes[0];
+            try
+            {
+                _p.EquipItem(quiver);
+                _g.Press(KeyCode.Tab);
+                _g.Tick(5);
+                Assert.Contains("LeftAlt+Z", InventoryGui.instance.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text));
+                slot1.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.V);   // rebound in the mod's settings
+                _g.Tick(5);
+                var texts = InventoryGui.instance.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+                Assert.Contains("LeftAlt+V", texts);
+                Assert.DoesNotContain("LeftAlt+Z", texts);
+            }
+            finally
+            {
+                slot1.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Z);
+                if (InventoryGui.IsVisible()) _g.Press(KeyCode.Tab);
+                _p.UnequipItem(quiver);
+                Inv.RemoveItem(quiver);
+                _g.Tick(5);
+            }
+        }
+
+        [Fact]
         public void TheQuiverRowsSpillIntoTheBagWhenNoQuiverIsWorn()
         {
             var wood = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
