@@ -64,6 +64,7 @@ internal static class GameData
         ItemDrop stone = Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         ItemDrop coal = Item("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         ItemDrop ore = Item("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
+        ore.m_itemData.m_shared.m_teleportable = false;
         ItemDrop copper = Item("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, 30, 12f);
         ItemDrop hide = Item("DeerHide", "$item_deerhide", ItemDrop.ItemData.ItemType.Material, 50, 1f);
         ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.1f);

@@ -118,8 +118,6 @@ namespace TalmeVikUI.Tests
             StatSet stats = Progress.Current.Stats;
             Inventory inv = me.GetInventory();
             ItemDrop.ItemData ore = inv.AddItem("CopperOre", 5, 1, 0, 0, "");
-            ItemDrop.ItemData.SharedData was = ore.m_shared;
-            ore.m_shared = new ItemDrop.ItemData.SharedData { m_name = was.m_name, m_itemType = was.m_itemType, m_maxStackSize = was.m_maxStackSize, m_icons = was.m_icons, m_teleportable = false };
             ItemDrop.ItemData hammer = inv.GetItem("$item_hammer");
             try
             {
