@@ -85,6 +85,12 @@ internal static class GameData
         honey.m_itemData.m_shared.m_food = 8f;
         honey.m_itemData.m_shared.m_foodStamina = 35f;
         honey.m_itemData.m_shared.m_foodBurnTime = 900f;
+        // A mushroom that gives eitr.
+        ItemDrop.ItemData.SharedData cap = Item("MushroomMagecap", "$item_magecap", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f).m_itemData.m_shared;
+        cap.m_food = 10f;
+        cap.m_foodStamina = 10f;
+        cap.m_foodEitr = 10f;
+        cap.m_foodBurnTime = 900f;
 
         ItemDrop axe = Item("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
         Durable(axe, Skills.SkillType.Axes);
@@ -312,6 +318,8 @@ internal static class GameData
         "item_trinket_bronze,Bronze trinket,Bronzeanhänger\n" +
         "item_trinket_bronze_description,Fills with adrenaline as you fight.,Füllt sich im Kampf mit Adrenalin.\n" +
         "item_honey,Honey,Honig\n" +
+        "item_magecap,Magecap\n" +
+        "item_magecap_description,A glowing mushroom that feeds eitr.\n" +
         "biome_swamp,Swamp\n" +
         "biome_mountain,Mountain\n" +
         "biome_plains,Plains\n" +

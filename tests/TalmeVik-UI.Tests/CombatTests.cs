@@ -34,8 +34,8 @@ namespace TalmeVikUI.Tests
         {
             using var s = new Spot(_game, 2600);
             Player p = s.Player;
-            ItemDrop.ItemData axe = p.GetInventory().GetItem("$item_axe_stone"), berries = p.GetInventory().GetItem("$item_raspberries");
-            ItemDrop.ItemData staff = p.PickupPrefab(ZNetScene.instance.GetPrefab("StaffEmbers"));
+            ItemDrop.ItemData axe = p.GetInventory().GetItem("$item_axe_stone");
+            ItemDrop.ItemData staff = p.PickupPrefab(ZNetScene.instance.GetPrefab("StaffEmbers")), cap = p.PickupPrefab(ZNetScene.instance.GetPrefab("MushroomMagecap"));
             object stamina = Row("_stamina"), eitr = Row("_eitr");
             try
             {
@@ -61,9 +61,7 @@ namespace TalmeVikUI.Tests
                 Assert.True(Field<float>(stamina, "Flash") < 0.7f);
 
                 // A staff casts with eitr, which food gives and which comes back over time.
-                berries.m_shared.m_foodEitr = 10f;
-                try { Assert.True(p.EatFood(berries)); }
-                finally { berries.m_shared.m_foodEitr = 0f; }
+                Assert.True(p.EatFood(cap));
                 p.EquipItem(staff);
                 s.Tick(300);
                 Assert.Equal(10f, p.GetEitr());

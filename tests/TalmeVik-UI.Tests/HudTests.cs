@@ -129,9 +129,8 @@ namespace TalmeVikUI.Tests
             _game.Tick();
             ItemDrop.ItemData berries = Berries();
             int had = berries.m_stack;
-            berries.m_shared.m_foodEitr = 12f;
-            try { Assert.True(_player.EatFood(berries)); }
-            finally { berries.m_shared.m_foodEitr = 0f; }
+            Assert.True(_player.EatFood(berries));
+            Assert.True(_player.EatFood(ObjectDB.instance.GetItemPrefab("MushroomMagecap").GetComponent<ItemDrop>().m_itemData));
             _game.Tick();
             object vitals = Static<object>("_vitals"), stamina = Field<object>(Static<object>("_stamina"), "_stamina"),
                 eitr = Field<object>(Static<object>("_stamina"), "_eitr");
