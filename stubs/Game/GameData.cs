@@ -1,8 +1,8 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
-// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
-// bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
+// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive, a cooking
+// station), raspberry bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
 // spawn point (a trader, a barber station, a copper vein, a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
@@ -131,6 +131,11 @@ internal static class GameData
         smelter.m_fuelItem = coal;
         smelter.m_fuelPerProduct = 1;
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = copper });
+        CookingStation cook = Piece("piece_cookingstation", "$piece_cookingstation", global::Piece.PieceCategory.Misc, null, (stone, 4), (wood, 2))
+            .gameObject.AddComponent<CookingStation>();
+        cook.m_name = "$piece_cookingstation";
+        cook.m_useFuel = true;
+        cook.m_fuelItem = coal;
 
         Beehive hive = Piece("piece_beehive", "$piece_beehive", global::Piece.PieceCategory.Misc, workbench, (wood, 10))
             .gameObject.AddComponent<Beehive>();
@@ -373,6 +378,8 @@ internal static class GameData
         "piece_firepit_description,A fire to warm up and cook at.\n" +
         "piece_smelter_description,Smelts ore into metal with coal.\n" +
         "piece_beehive_description,Bees make honey here.\n" +
+        "piece_cookingstation,Cooking station\n" +
+        "piece_cookingstation_description,A grill fed with coal.\n" +
         "piece_smelter_add,Add\n" +
         "piece_smelter_additem,Add ore\n" +
         "piece_smelter_fuel,Fuel\n" +

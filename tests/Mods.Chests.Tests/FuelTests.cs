@@ -71,25 +71,35 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void RunicCraftingFetchesFuelFromAChestOnlyOnceTheOverrideIsOffForAStationNotSwitchedOn()
+        public void RunicCraftingFetchesFuelFromAChestOnlyOnceTheOverrideIsOffForAFireAndACookingStationNotSwitchedOn()
         {
             var woods = _p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_wood").ToList();
             foreach (var w in woods) _p.GetInventory().RemoveItem(w);
             var fire = Spawn<Fireplace>("fire_pit", 2f);
             ZDO zdo = Empty(fire);
+            // A cooking station fed by hand (its fuel switch, Use with the alternative key) with no coal carried.
+            var cook = Spawn<CookingStation>("piece_cookingstation", 4f);
+            ZDO cookZdo = Empty(cook);
             var chest = Spawn<Container>("piece_chest_wood", -2f);
             World.Own(chest.GetInventory(), "Wood", 5, 0, 0);
+            World.Own(chest.GetInventory(), "Coal", 5, 1, 0);
             try
             {
                 fire.Interact(_p, false, false);
+                cook.Interact(_p, false, true);
                 _g.Tick();
                 Assert.Equal(0f, zdo.GetFloat(ZDOVars.s_fuel));
+                Assert.Equal(0f, cookZdo.GetFloat(ZDOVars.s_fuel));
                 Assert.Equal(5, chest.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(5, chest.GetInventory().CountItems("$item_coal"));
                 Plugin.OverrideOttoFuel.Value = false;
                 fire.Interact(_p, false, false);
+                cook.Interact(_p, false, true);
                 _g.Tick();
                 Assert.True(zdo.GetFloat(ZDOVars.s_fuel) > 0f);
+                Assert.Equal(1f, cookZdo.GetFloat(ZDOVars.s_fuel));
                 Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(4, chest.GetInventory().CountItems("$item_coal"));
             }
             finally
             {
