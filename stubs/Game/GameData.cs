@@ -1,9 +1,10 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
-// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive, a cooking
-// station), raspberry bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
-// spawn point (a trader, a barber station, a copper vein, a crypt's entrance); and the words of the localization (English and German).
+// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive, a cooking station),
+// raspberry bushes to pick and a sapling that grows into one, a boat, a cart and a portal, the player and its
+// grave, a raid the world can start, what stands near the spawn point (a trader, a barber station, a copper vein,
+// a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -40,8 +41,9 @@ internal static class GameData
         game.m_playerPrefab = s_player;
         game.m_startItems.AddRange(StartItems);
         game.GetComponent<RandEventSystem>().m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyrarmy_start", m_duration = 90f });
-        // A few raspberry bushes stand around the spawn point.
+        // A few raspberry bushes and a sapling stand around the spawn point.
         for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
+        game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[1], new Vector3(10f, 0f, 3f)));
         game.m_worldObjects.AddRange(s_near);
     }
 
@@ -153,6 +155,13 @@ internal static class GameData
         pick.m_respawnTimeMinutes = 300f;
         bush.AddComponent<Collider>();
         s_world.Add(bush);
+        // A sapling that grows into a bush.
+        Plant sapling = Prefab("sapling_raspberry").AddComponent<Plant>();
+        sapling.m_name = "$piece_sapling_raspberry";
+        sapling.m_growTime = 4000f;
+        sapling.m_growTimeMax = 5000f;
+        sapling.m_grownPrefabs = new[] { bush };
+        s_world.Add(sapling.gameObject);
         s_world.Add(gate);
         // A boat, a cart and a portal, as the world holds them once built.
         foreach ((string name, string token, System.Type kind) in new[]
@@ -380,6 +389,7 @@ internal static class GameData
         "piece_beehive_description,Bees make honey here.\n" +
         "piece_cookingstation,Cooking station\n" +
         "piece_cookingstation_description,A grill fed with coal.\n" +
+        "piece_sapling_raspberry,Raspberry sapling\n" +
         "piece_smelter_add,Add\n" +
         "piece_smelter_additem,Add ore\n" +
         "piece_smelter_fuel,Fuel\n" +

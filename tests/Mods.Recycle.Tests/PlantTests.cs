@@ -42,6 +42,29 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void TheSaplingByTheStartShowsOurGrowTimerInPlaceOfTheirsUntilTheOverrideIsOff()
+        {
+            // The player stands 3 m from the sapling, nearer to it than to the bushes.
+            using var s = new Spot(_game, 10);
+            Plant sapling = Object.FindObjectsByType(typeof(Plant), FindObjectsSortMode.None).Cast<Plant>().Single();
+            s.Tick(70);
+            Assert.Same(sapling.gameObject, s.Player.GetHoverObject());
+            Assert.Contains("Grown in", Card());
+            Assert.Equal("Raspberry sapling ( Healthy )", sapling.GetHoverText());
+
+            Plugin.OverridePlantTimers.Value = false;
+            try
+            {
+                s.Tick(70);
+                string theirs = sapling.GetHoverText();
+                Assert.Contains("Planted ", theirs);
+                Assert.Contains("(growing for ", theirs);
+                Assert.DoesNotContain("Grown in", Card());
+            }
+            finally { Plugin.OverridePlantTimers.Value = true; }
+        }
+
+        [Fact]
         public void WithTheOverrideOnItsBulkHarvestFindsNothingAndItsHintIsHiddenSoAreaPickupHarvests()
         {
             using var s = new Spot(_game, 3100);
