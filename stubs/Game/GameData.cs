@@ -1,9 +1,10 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
 // (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
-// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
-// bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
-// spawn point (a trader, a barber station, a copper vein, a crypt's entrance); and the words of the localization (English and German).
+// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive, a cooking station),
+// raspberry bushes to pick and a sapling that grows into one, a boat, a cart and a portal, the player and its
+// grave, a raid the world can start, what stands near the spawn point (a trader, a barber station, a copper vein,
+// a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -40,8 +41,9 @@ internal static class GameData
         game.m_playerPrefab = s_player;
         game.m_startItems.AddRange(StartItems);
         game.GetComponent<RandEventSystem>().m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyrarmy_start", m_duration = 90f });
-        // A few raspberry bushes stand around the spawn point.
+        // A few raspberry bushes and a sapling stand around the spawn point.
         for (int i = 0; i < 3; i++) game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[0], new Vector3(4f + i * 2f, 0f, 3f)));
+        game.m_worldObjects.Add(new KeyValuePair<GameObject, Vector3>(s_world[1], new Vector3(10f, 0f, 3f)));
         game.m_worldObjects.AddRange(s_near);
     }
 
@@ -64,6 +66,7 @@ internal static class GameData
         ItemDrop stone = Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         ItemDrop coal = Item("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         ItemDrop ore = Item("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
+        ore.m_itemData.m_shared.m_teleportable = false;
         ItemDrop copper = Item("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, 30, 12f);
         ItemDrop hide = Item("DeerHide", "$item_deerhide", ItemDrop.ItemData.ItemType.Material, 50, 1f);
         ItemDrop coins = Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0.1f);
@@ -84,6 +87,12 @@ internal static class GameData
         honey.m_itemData.m_shared.m_food = 8f;
         honey.m_itemData.m_shared.m_foodStamina = 35f;
         honey.m_itemData.m_shared.m_foodBurnTime = 900f;
+        // A mushroom that gives eitr.
+        ItemDrop.ItemData.SharedData cap = Item("MushroomMagecap", "$item_magecap", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f).m_itemData.m_shared;
+        cap.m_food = 10f;
+        cap.m_foodStamina = 10f;
+        cap.m_foodEitr = 10f;
+        cap.m_foodBurnTime = 900f;
 
         ItemDrop axe = Item("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
         Durable(axe, Skills.SkillType.Axes);
@@ -124,6 +133,11 @@ internal static class GameData
         smelter.m_fuelItem = coal;
         smelter.m_fuelPerProduct = 1;
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = copper });
+        CookingStation cook = Piece("piece_cookingstation", "$piece_cookingstation", global::Piece.PieceCategory.Misc, null, (stone, 4), (wood, 2))
+            .gameObject.AddComponent<CookingStation>();
+        cook.m_name = "$piece_cookingstation";
+        cook.m_useFuel = true;
+        cook.m_fuelItem = coal;
 
         Beehive hive = Piece("piece_beehive", "$piece_beehive", global::Piece.PieceCategory.Misc, workbench, (wood, 10))
             .gameObject.AddComponent<Beehive>();
@@ -141,6 +155,13 @@ internal static class GameData
         pick.m_respawnTimeMinutes = 300f;
         bush.AddComponent<Collider>();
         s_world.Add(bush);
+        // A sapling that grows into a bush.
+        Plant sapling = Prefab("sapling_raspberry").AddComponent<Plant>();
+        sapling.m_name = "$piece_sapling_raspberry";
+        sapling.m_growTime = 4000f;
+        sapling.m_growTimeMax = 5000f;
+        sapling.m_grownPrefabs = new[] { bush };
+        s_world.Add(sapling.gameObject);
         s_world.Add(gate);
         // A boat, a cart and a portal, as the world holds them once built.
         foreach ((string name, string token, System.Type kind) in new[]
@@ -311,6 +332,8 @@ internal static class GameData
         "item_trinket_bronze,Bronze trinket,Bronzeanhänger\n" +
         "item_trinket_bronze_description,Fills with adrenaline as you fight.,Füllt sich im Kampf mit Adrenalin.\n" +
         "item_honey,Honey,Honig\n" +
+        "item_magecap,Magecap\n" +
+        "item_magecap_description,A glowing mushroom that feeds eitr.\n" +
         "biome_swamp,Swamp\n" +
         "biome_mountain,Mountain\n" +
         "biome_plains,Plains\n" +
@@ -364,6 +387,9 @@ internal static class GameData
         "piece_firepit_description,A fire to warm up and cook at.\n" +
         "piece_smelter_description,Smelts ore into metal with coal.\n" +
         "piece_beehive_description,Bees make honey here.\n" +
+        "piece_cookingstation,Cooking station\n" +
+        "piece_cookingstation_description,A grill fed with coal.\n" +
+        "piece_sapling_raspberry,Raspberry sapling\n" +
         "piece_smelter_add,Add\n" +
         "piece_smelter_additem,Add ore\n" +
         "piece_smelter_fuel,Fuel\n" +
