@@ -1531,6 +1531,9 @@ namespace LanlaNia.Mods
             held.Clear();
         }
 
+        /// <summary>Whether its crafting checks are held, as the last Sync left them.</summary>
+        public static bool CraftHeldNow { get { return _craftStripped; } }
+
         public static void Sync()
         {
             if (!On) return;

@@ -341,6 +341,8 @@ namespace LanlaNia.Patches
         {
             if (!Pov.On) return;
             Pov.Warm();
+            // Its talents can turn this mod's chest crafting on or off, and its own checks follow.
+            if (Pov.Progression && Stock.CraftOn != Pov.CraftHeldNow) Pov.Sync();
             PovTrinkets.Ensure();
             PovLootTab.Ensure();
             Pov.FadeHud(Plugin.Active && HudRoot.Built ? HudRoot.Fade : 1f);

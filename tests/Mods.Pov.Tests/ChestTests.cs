@@ -109,6 +109,42 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        // Taking its chest talents in play hands chest crafting to the plug-in at once: its own checks
+        // are held, so a chest 16 m from the bench, within its reach of 20 m but past the plug-in's
+        // 15 m, gives nothing.
+        [Fact]
+        public void TakingItsChestTalentHoldsItsChecksAtOnce()
+        {
+            Player me = _game.EnterWorld();
+            Vector3 home = me.transform.position, at = new Vector3(3200f, 0f, 0f);
+            me.transform.position = at;
+            StatSet stats = Progress.Current.Stats;
+            GameObject bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), at + new Vector3(0, 0, 2), Quaternion.identity);
+            GameObject box = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(0, 0, 18), Quaternion.identity);
+            _game.Tick(2);
+            box.GetComponent<Container>().GetInventory().AddItem("DeerHide", 6, 1, 0, 0, "");
+            Recipe tunic = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_ArmorLeatherChest");
+            try
+            {
+                _game.Press(KeyCode.E);
+                _game.Tick(3);
+                stats.Set(Stat.ChestRadius, 10f);
+                stats.Set(Stat.CraftFromChests, 1f);
+                _game.Tick(3);
+                Assert.False(me.HaveRequirements(tunic, false, 1));
+            }
+            finally
+            {
+                stats.Set(Stat.CraftFromChests, 0f);
+                stats.Set(Stat.ChestRadius, 0f);
+                if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+                ZNetScene.instance.Destroy(bench);
+                ZNetScene.instance.Destroy(box);
+                me.transform.position = home;
+                _game.Tick(20);
+            }
+        }
+
         // Its portal talent lets ore through portals, so the cell's no-portal mark goes; its build
         // economy cuts the cost the build panel shows.
         [Fact]
