@@ -80,7 +80,7 @@ namespace LanlaNia.Mods
         private static ConfigEntry<float> _hudScale;
         private static RectTransform _placed;
         private static Vector3 _lastCorner;
-        private static Vector2 _lastSize, _lastOffset;
+        private static Vector2 _lastSize, _lastOffset, _lastPlace;
         private static float _lastScale;
         private static PropertyInfo _twReady;
         private const float BadgeGap = 10f;
@@ -388,9 +388,10 @@ namespace LanlaNia.Mods
             Vector2 offset = _offset != null ? _offset.Value : Vector2.zero;
             // A scale outside 0.5 through 2 is clamped before it enters the placement.
             float scale = _hudScale != null ? Mathf.Clamp(_hudScale.Value, 0.5f, 2f) : 1f;
-            // The panel is moved only when it, the minimap corner, the parent size, the offset or
-            // the scale has changed since the last placement.
-            if ((object)panel == _placed && corner == _lastCorner && size == _lastSize && offset == _lastOffset && scale == _lastScale) return;
+            // The panel is moved only when it, the minimap corner, the parent size, the offset,
+            // the scale or its own place (the tree's corner change moves it) has changed since the
+            // last placement.
+            if ((object)panel == _placed && corner == _lastCorner && size == _lastSize && offset == _lastOffset && scale == _lastScale && panel.anchoredPosition == _lastPlace) return;
             _placed = panel;
             _lastCorner = corner;
             _lastSize = size;
@@ -403,7 +404,7 @@ namespace LanlaNia.Mods
             // corner and raised by BadgeLift. Half the scaled panel width is used to centre it.
             // The anchored position is measured from the parent's top-right, so that corner is
             // subtracted out.
-            panel.anchoredPosition = new Vector2(local.x - area.xMax - BadgeGap - half, local.y - area.yMax - half + BadgeLift) + offset;
+            panel.anchoredPosition = _lastPlace = new Vector2(local.x - area.xMax - BadgeGap - half, local.y - area.yMax - half + BadgeLift) + offset;
         }
 
         public static float TasksHeight

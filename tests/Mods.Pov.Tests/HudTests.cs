@@ -45,12 +45,16 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(1f, group.alpha);
 
                 // Left of the minimap the plug-in places its badges; in the other corner they keep
-                // their own place.
+                // their own place, and back left of the minimap the plug-in places them again.
                 RectTransform badges = HudWidget.Instance.panel;
-                Assert.NotEqual(new Vector2(-250f, -20f), badges.anchoredPosition);
+                Vector2 placed = badges.anchoredPosition;
+                Assert.NotEqual(new Vector2(-250f, -20f), placed);
                 PassiveTree.Plugin.HudCorner.Value = PassiveTree.Plugin.Corner.TopLeft;
                 _game.Tick(2);
                 Assert.Equal(new Vector2(20f, -20f), badges.anchoredPosition);
+                PassiveTree.Plugin.HudCorner.Value = PassiveTree.Plugin.Corner.LeftOfMinimap;
+                _game.Tick(2);
+                Assert.Equal(placed, badges.anchoredPosition);
 
                 // Its badges, tasks, monolith bar and buff strip are movable HUD elements.
                 string[] ids = HudElements.Snapshot().Where(e => e.Owner == "talmeVik.valheim.ui").Select(e => e.Id).ToArray();
