@@ -327,6 +327,7 @@ namespace LanlaNia.Mods
                     }
                     GuardFoodMark();
                     HookRows();
+                    HookLogo();
                     ProbeRarity();
                     Type widget = TypeLookup.Find("PassiveTree.UI.HudWidget");
                     _hwInst = widget != null ? AccessTools.Field(widget, "Instance") : null;

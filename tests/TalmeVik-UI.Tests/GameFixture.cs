@@ -27,6 +27,11 @@ namespace TalmeVikUI.Tests
             BepInEx.Logging.Logger.Listeners.Add((level, source, text) => { lock (Log) Log.Add(level + ": " + text); });
             string mods = typeof(GameFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
                 .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "mods")?.Value ?? "";
+            // Its metadata "config" holds lines of the plug-in's settings file (split at '|'), as a
+            // player left them before the start.
+            string config = typeof(GameFixture).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+                .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "config")?.Value;
+            if (config != null) { Directory.CreateDirectory(Path.Combine(Root, "config")); File.WriteAllText(ConfigFile("talmeVik.valheim.ui.cfg"), config.Replace('|', '\n')); }
             Plugin = Host.Boot.Start(Root, mods.Split(',', StringSplitOptions.RemoveEmptyEntries));
             FejdStartup.CreateMainMenu();
             Host.Boot.Run(3);
