@@ -156,7 +156,7 @@ public static class CustomStore
         for (int i = 0; i < all.Length; i++)
         {
             TalmeVik.API.SlotDef d = all[i];
-            if (d.Mode == TalmeVik.API.SlotMode.Linked)
+            if (d.Mode == TalmeVik.API.SlotMode.Linked || d.Mode == TalmeVik.API.SlotMode.Show)
             {
                 // Such a slot stays out of LinkedAll, so it is never shown and never claims items.
                 if (d.Owner == "Azumatt.AzuExtendedPlayerInventory" && IsNative(native, d.Id)) continue;

@@ -1,5 +1,5 @@
 // Path of Valheiman's extra trinket seats, shown as custom slots of the doll as far as its seat talent
-// goes, each with the trinket that sits there (its own seats hidden); its loot filter window, opened
+// goes, each cell drawing the trinket that sits there (its own seats hidden); its loot filter window, opened
 // from a character tab.
 using System.Linq;
 using LanlaNia.Inv;
@@ -29,7 +29,7 @@ namespace TalmeVikUI.Tests
             try
             {
                 _game.Tick(2);
-                string[] Seats() => CustomStore.Shown.Where(d => d.Id.StartsWith("trinket")).Select(d => d.Id).ToArray();
+                string[] Seats() => CustomStore.LinkedShown.Where(d => d.Id.StartsWith("trinket")).Select(d => d.Id).ToArray();
                 Assert.Empty(Seats());
                 stats.Set(PassiveTree.Stat.TrinketSeats, 2f);
                 _game.Tick(2);
@@ -39,13 +39,17 @@ namespace TalmeVikUI.Tests
                 me.EquipItem(more);
                 _game.Tick(2);
                 Assert.Equal(new[] { more }, Trinkets.extra);
-                TalmeVik.API.SlotDef seat = CustomStore.Shown.First(d => d.Id == "trinket1");
-                Assert.Same(more, seat.Source(me));
-                Assert.Null(CustomStore.Shown.First(d => d.Id == "trinket2").Source(me));
 
-                // Its own seats beside the game's player panel are hidden under the plug-in's inventory.
+                // The first seat's cell draws the trinket worn there, the second stays empty.
                 _game.Press(KeyCode.Tab);
                 _game.Tick(20);
+                bool Drawn(string id) => InventoryGui.instance.GetComponentsInChildren<Transform>()
+                    .First(t => t.name == "LanlaNia_Link" + CustomStore.LinkedShown.FindIndex(d => d.Id == id))
+                    .GetComponentsInChildren<UnityEngine.UI.Image>().Any(i => i.name == "icon" && i.enabled);
+                Assert.True(Drawn("trinket1"));
+                Assert.False(Drawn("trinket2"));
+
+                // Its own seats beside the game's player panel are hidden under the plug-in's inventory.
                 Transform own = InventoryGui.instance.m_player.Find("PT_TrinketSeats");
                 Assert.Equal(2, own.Cast<Transform>().Count(t => t.gameObject.activeSelf));
                 CanvasGroup hidden = own.GetComponent<CanvasGroup>();
