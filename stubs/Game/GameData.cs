@@ -1,6 +1,6 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
-// (materials, food, a weapon, a tool with its build pieces, armour, ammo, coins, a trophy, hair and beard looks), their
+// (materials, food, a weapon, a tool with its build pieces, armour, a cape, a belt, ammo, coins, a trophy, hair and beard looks), their
 // recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive), raspberry
 // bushes to pick, a boat, a cart and a portal, the player and its grave, a raid the world can start, what stands near the
 // spawn point (a trader, a barber station, a copper vein, a crypt's entrance); and the words of the localization (English and German).
@@ -102,6 +102,8 @@ internal static class GameData
         chest.m_itemData.m_shared.m_maxQuality = 4;
         ItemDrop hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         Durable(hammer, Skills.SkillType.None);
+        Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f);
+        Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f);
 
         CraftingStation workbench = Piece("piece_workbench", "$piece_workbench", global::Piece.PieceCategory.Crafting, null, (wood, 10))
             .gameObject.AddComponent<CraftingStation>();
@@ -311,6 +313,8 @@ internal static class GameData
         "item_trinket_bronze,Bronze trinket,Bronzeanhänger\n" +
         "item_trinket_bronze_description,Fills with adrenaline as you fight.,Füllt sich im Kampf mit Adrenalin.\n" +
         "item_honey,Honey,Honig\n" +
+        "item_cape_deerhide,Deer hide cape,Hirschlederumhang\n" +
+        "item_beltstrength,Megingjord,Megingjord\n" +
         "biome_swamp,Swamp\n" +
         "biome_mountain,Mountain\n" +
         "biome_plains,Plains\n" +
