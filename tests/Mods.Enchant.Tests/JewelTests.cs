@@ -26,18 +26,23 @@ namespace TalmeVikUI.Tests
         public JewelTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
 
         [Fact]
-        public void NeckAndFingerSlotsShowWhileItsSettingsAreOn()
+        public void ANecklaceAndARingAreWornInTheirOwnSlotsWhileItsSettingsAreOn()
         {
             Assert.True(Slots.Shown(Slots.Neck) && Slots.Shown(Slots.Finger));
             var necklace = Inv.AddItem("JC_Necklace_Red", 1, 1, 0, 0L, "");
+            var ring = Inv.AddItem("JC_Ring_Blue", 1, 1, 0, 0L, "");
             try
             {
                 _p.UseItem(null, necklace, true);
                 _g.Tick(70);
-                Assert.True(necklace.m_equipped);
+                _p.UseItem(null, ring, true);
+                _g.Tick(70);
+                Assert.True(_p.IsItemEquiped(necklace) && _p.IsItemEquiped(ring));   // each in a slot of its own
                 Assert.Equal(Slots.SlotCell(Inv, Slots.Neck), necklace.m_gridPos);
+                Assert.Equal(Slots.SlotCell(Inv, Slots.Finger), ring.m_gridPos);
 
                 _p.UnequipItem(necklace);
+                _p.UnequipItem(ring);
                 Jewelcrafting.Jewelcrafting.ringSlot.Value = Jewelcrafting.Jewelcrafting.Toggle.Off;
                 _g.Tick(2);
                 Assert.False(Slots.Shown(Slots.Finger));
@@ -47,7 +52,9 @@ namespace TalmeVikUI.Tests
             {
                 Jewelcrafting.Jewelcrafting.ringSlot.Value = Jewelcrafting.Jewelcrafting.Toggle.On;
                 if (necklace.m_equipped) _p.UnequipItem(necklace);
+                if (ring.m_equipped) _p.UnequipItem(ring);
                 Inv.RemoveItem(necklace);
+                Inv.RemoveItem(ring);
                 _g.Tick(2);
             }
         }
