@@ -19,18 +19,8 @@ namespace TalmeVikUI.Tests
 
         public BetterArcheryTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
 
-        // A quiver: an item whose drop prefab carries the mod's slot component named "quiver".
-        ItemDrop.ItemData Quiver()
-        {
-            var prefab = new GameObject("BA_Quiver");
-            prefab.AddComponent<ItemDrop>();
-            prefab.AddComponent<Common.CustomSlotItem>().m_slotName = "quiver";
-            var it = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_quiver", m_itemType = ItemDrop.ItemData.ItemType.Misc, m_maxStackSize = 1, m_weight = 1f } };
-            it.m_dropPrefab = prefab;
-            it.m_shared.m_icons = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
-            Assert.True(Inv.AddItem(it));
-            return it;
-        }
+        // The mod's quiver, from the game's item list.
+        ItemDrop.ItemData Quiver() => Inv.AddItem("BA_Quiver", 1, 1, 0, 0L, "");
 
         [Fact]
         public void TwoQuiverRowsAreThePlugInsAndTheModsRowPatchesAreStripped()

@@ -1,4 +1,4 @@
-// Magic Supremacy loaded: its tome is worn in the second belt slot, and its Inspiration is drawn by
+// Magic Supremacy loaded: its tome is worn in the second belt slot beside a belt, and its Inspiration is drawn by
 // the plug-in's HUD while the mod's own panel is hidden.
 using System.Linq;
 using LanlaNia.Inv;
@@ -17,28 +17,34 @@ namespace TalmeVikUI.Tests
 
         public MagicSupremacyTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
 
+        // The mod's tome, from the console's spawn as the player gets one ("p" picks it up).
         ItemDrop.ItemData Tome()
         {
-            var it = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_ms_tome_inspiration", m_itemType = ItemDrop.ItemData.ItemType.Utility, m_maxStackSize = 1, m_weight = 1f, m_equipDuration = 0f } };
-            it.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Hammer");
-            it.m_shared.m_icons = it.m_dropPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
-            Assert.True(Inv.AddItem(it));
-            return it;
+            bool was = Terminal.m_cheat;
+            if (!was) global::Console.instance.RunLine("devcommands");
+            global::Console.instance.RunLine("spawn MS_Tome_Inspiration 1 1 0.5 p");
+            if (!was) global::Console.instance.RunLine("devcommands");
+            return Inv.GetAllItems().Last(i => i.m_shared.m_name == "$item_ms_tome_inspiration");
         }
 
         [Fact]
-        public void ATomeIsWornInTheSecondBeltSlot()
+        public void ATomeIsWornInTheSecondBeltSlotBesideTheBelt()
         {
             Assert.True(LanlaNia.Core.Supported.All.Find(a => a.Name == "Magic Supremacy").Installed);
+            var belt = Inv.AddItem("BeltStrength", 1, 1, 0, 0L, "");
             var tome = Tome();
             try
             {
+                _p.UseItem(null, belt, true);
                 _p.UseItem(null, tome, true);
                 _g.Tick(2);
-                Assert.True(tome.m_equipped);
+                Assert.True(_p.IsItemEquiped(tome) && _p.IsItemEquiped(belt));     // the tome keeps the belt on
                 Assert.Equal(new Vector2i(Slots.Belt2X, Slots.QuickRow(Inv)), tome.m_gridPos);
+                Vector2i at = Slots.SlotCell(Inv, Slots.Belt);
+                Assert.Equal(at, belt.m_gridPos);
+                Assert.Same(tome, Slots.PartnerOf(Inv, at.x, at.y));
             }
-            finally { _p.UnequipItem(tome); Inv.RemoveItem(tome); _g.Tick(2); }
+            finally { _p.UnequipItem(tome); _p.UnequipItem(belt); Inv.RemoveItem(tome); Inv.RemoveItem(belt); _g.Tick(2); }
         }
 
         [Fact]

@@ -98,12 +98,7 @@ namespace TalmeVikUI.Tests
             Player p = Mode(true);
             Inventory inv = p.GetInventory();
             Assert.Empty(Owners(AccessTools.Method(typeof(Humanoid), "SetupEquipment")));   // its backpack patches are off
-            var go = new GameObject("BackpackMeadows");
-            go.AddComponent<ItemDrop>();
-            var pack = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_ab_backpack_meadows", m_itemType = ItemDrop.ItemData.ItemType.Shoulder, m_maxStackSize = 1, m_weight = 4f, m_equipDuration = 0f } };
-            pack.m_dropPrefab = go;
-            pack.m_shared.m_icons = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
-            Assert.True(inv.AddItem(pack));
+            var pack = inv.AddItem("BackpackMeadows", 1, 1, 0, 0L, "");
             try
             {
                 p.UseItem(null, pack, true);

@@ -20,15 +20,14 @@ namespace TalmeVikUI.Tests
 
         public BackpacksTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
 
-        ItemDrop.ItemData Shoulder(string name, string prefab)
+        // An item of the mod's or the game's, from the console's spawn as the player gets one ("p" picks it up).
+        ItemDrop.ItemData Spawn(string prefab)
         {
-            var go = new GameObject(prefab);
-            go.AddComponent<ItemDrop>();
-            var it = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = ItemDrop.ItemData.ItemType.Shoulder, m_maxStackSize = 1, m_weight = 4f, m_equipDuration = 0f } };
-            it.m_dropPrefab = go;
-            it.m_shared.m_icons = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
-            Assert.True(Inv.AddItem(it));
-            return it;
+            bool was = Terminal.m_cheat;
+            if (!was) global::Console.instance.RunLine("devcommands");
+            global::Console.instance.RunLine("spawn " + prefab + " 1 1 0.5 p");
+            if (!was) global::Console.instance.RunLine("devcommands");
+            return Inv.GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
         }
 
         static InventoryGrid GridOf(Inventory inv) =>
@@ -55,7 +54,7 @@ namespace TalmeVikUI.Tests
         public void TheBackpackHasItsCellAndItsContentsARailAndCtrlClickMovesItemsBothWays()
         {
             Assert.True(LanlaNia.Core.Supported.All.Find(a => a.Name == "Adventure Backpacks").Installed);
-            var pack = Shoulder("$item_ab_backpack_meadows", "BackpackMeadows");
+            var pack = Spawn("BackpackMeadows");
             var was = LanlaNia.Plugin.BackpackCtrlClick.Value;
             try
             {
@@ -82,7 +81,7 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void TheBackpacksOwnWindowDocksBesideTheBag()
         {
-            var pack = Shoulder("$item_ab_backpack_iron", "BackpackIron");
+            var pack = Spawn("BackpackIron");
             try
             {
                 _p.UseItem(null, pack, true);
@@ -99,8 +98,8 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void ACapeWornWithTheBackpackHasItsOwnSlotAndItsLookGoesToTheZdo()
         {
-            var pack = Shoulder("$item_ab_backpack_meadows", "BackpackMeadows");
-            var cape = Shoulder("$item_cape_deerhide", "CapeDeerHide");
+            var pack = Spawn("BackpackMeadows");
+            var cape = Spawn("CapeDeerHide");
             try
             {
                 _p.UseItem(null, pack, true);

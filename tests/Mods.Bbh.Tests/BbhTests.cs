@@ -23,17 +23,14 @@ namespace TalmeVikUI.Tests
 
         public BbhTests(GameFixture g) { _g = g; _p = g.EnterWorld(); g.Tick(2); }
 
-        // A quiver: a utility item whose drop prefab carries the mod's quiver component.
+        // The mod's quiver, from the console's spawn as the player gets one ("p" picks it up).
         ItemDrop.ItemData NewQuiver()
         {
-            var prefab = new GameObject("BBH_Quiver");
-            prefab.AddComponent<ItemDrop>();
-            prefab.AddComponent<BowsBeforeHoes.Util.QuiverSlot>();
-            var it = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_bbh_quiver", m_itemType = ItemDrop.ItemData.ItemType.Utility, m_maxStackSize = 1, m_weight = 1f, m_equipDuration = 0f } };
-            it.m_dropPrefab = prefab;
-            it.m_shared.m_icons = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
-            Assert.True(Inv.AddItem(it));
-            return it;
+            bool was = Terminal.m_cheat;
+            if (!was) global::Console.instance.RunLine("devcommands");
+            global::Console.instance.RunLine("spawn BBH_Quiver 1 1 0.5 p");
+            if (!was) global::Console.instance.RunLine("devcommands");
+            return Inv.GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == "BBH_Quiver");
         }
 
         // The plug-in's cells of the worn quiver's contents.

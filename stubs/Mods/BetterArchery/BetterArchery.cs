@@ -1,6 +1,6 @@
 // Stand-in for BetterArchery's plug-in class (not the mod): its quiver switch, the row its quiver
 // lives on, whether the local player wears a quiver, its quiver keys (a held key plus one key per
-// quiver cell) and their captions. Awake binds them and applies its patches.
+// quiver cell) and their captions. Awake binds them, makes its quiver and applies its patches.
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -23,6 +23,7 @@ namespace BetterArchery
             KeyCodes = new ConfigEntry<KeyboardShortcut>[3];
             for (int i = 0; i < KeyCodes.Length; i++)
                 KeyCodes[i] = Config.Bind("Quiver", "Slot" + (i + 1), new KeyboardShortcut(KeyCode.Z + i), "Key of quiver cell " + (i + 1) + ".");
+            QuiverItem.Init();
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(BetterArchery).Assembly);
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for BowsBeforeHoes' plug-in class (not the mod): its quiver keys' modifier and quiver
-// size; Awake applies its patches under its GUID.
+// size; Awake makes its quiver and applies its patches under its GUID.
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -17,6 +17,7 @@ namespace BowsBeforeHoes
         {
             configHotkeysModifier = Config.Bind("Quiver", "HotkeysModifier", new KeyboardShortcut(KeyCode.LeftShift), "Held with a digit to pick a quiver cell.");
             QuiverSlots = Config.Bind("Quiver", "Slots", 3, "Cells in a quiver.");
+            Util.QuiverItems.Init();
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(BowsBeforeHoesPlugin).Assembly);
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for Magic Supremacy's plug-in class (not the mod): registers under the GUID the plug-in
-// checks and applies its own patches (the Inspiration controller on players, its panel on the HUD).
+// checks, makes its tomes and applies its own patches (the Inspiration controller on players, its
+// panel on the HUD, its tome slot).
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -18,6 +19,7 @@ namespace Magic_Supremacy
             ProgressPerPoint = Config.Bind("Inspiration", "ProgressPerPoint", 120f, "Progress one Inspiration point takes.");
             MaxPoints = Config.Bind("Inspiration", "MaxPoints", 3, "Inspiration points a tome holds.");
             ProgressPerSecond = Config.Bind("Inspiration", "ProgressPerSecond", 60f, "Progress gained each second while a tome is worn.");
+            TomeItems.Init();
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(MagicSupremacyPlugin).Assembly);
         }
     }
