@@ -1,6 +1,6 @@
 // Jewelcrafting, loaded before the plug-in: its neck and finger slots on the doll, the socket colour
 // on cells, its Socket tab inside the plug-in's crafting panel, its sockets window in the plug-in's
-// chest view and closed with it, and its gem fusing offered only for gems of one tier.
+// chest view with a gem dragged in and closed with it, and its gem fusing offered only for gems of one tier.
 using System.Linq;
 using HarmonyLib;
 using LanlaNia.Inv;
@@ -94,7 +94,7 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void ItsSocketsOpenInTheChestViewAndItsCloseButtonPutsTheGemsIn()
+        public void ItsSocketsOpenInTheChestViewAndAGemDraggedInIsPutInByItsCloseButton()
         {
             var shield = Own(Inv, "ShieldWood", 1, 5, 2);
             var gem = Inv.AddItem("JC_Blue_Gem_1", 1, 1, 0, 0L, "");
@@ -105,7 +105,11 @@ namespace TalmeVikUI.Tests
                 Inventory inv = Gems.Sockets(out ItemDrop.ItemData on);
                 Assert.Same(shield, on);
                 Assert.True(sockets.gameObject.activeInHierarchy);
-                Assert.True(inv.MoveItemToThis(Inv, gem, 1, 0, 0));     // a gem dropped into the socket
+                Click(Gui.m_playerGrid, gem.m_gridPos);
+                _g.Tick(2);
+                Click(Gui.ContainerGrid, new Vector2i(0, 0));
+                _g.Tick(2);
+                Assert.Equal("$jc_gem_blue", inv.GetItemAt(0, 0)?.m_shared.m_name);     // the gem dragged into the socket
 
                 ClickNamed(Gui.transform, "gemclose");
                 _g.Tick(3);

@@ -2,7 +2,7 @@
 // rows; locked cells kept out of its lists; its table fed from nearby chests; its enchanting window
 // redrawn, its dialogs replaced; its store pages, ability bar, map toggles and welcome box redrawn;
 // its rings in the second ring slot; the set-effect block last in its tooltips; its socket window
-// in the chest view.
+// in the chest view, a gem dragged into it kept on the item.
 using System.Linq;
 using EpicLoot;
 using EpicLoot_UnityLib;
@@ -215,9 +215,10 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void ItsSocketWindowShowsInTheChestViewAndGridCellsGetNoMagicBackground()
+        public void ItsSocketWindowShowsInTheChestViewAGemDraggedInIsSavedOnTheItemAndGridCellsGetNoMagicBackground()
         {
             var shield = Own("ShieldWood");
+            var gem = Own("TrinketBronze");
             Magic(shield, ItemRarity.Rare);
             shield.m_customData[EpicLoot.ShardStones.SocketsUI.SocketsKey] = "2";
             try
@@ -228,13 +229,22 @@ namespace TalmeVikUI.Tests
                 Assert.True(chest.Shown);
                 string title = "Sockets: " + Localization.instance.Localize(shield.m_shared.m_name);
                 Assert.Contains(chest.Panel.GetComponentsInChildren<TMP_Text>(false), t => t.text == title);
-                var cell = Gui.m_playerGrid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == shield.m_gridPos.x && e.Position.y == shield.m_gridPos.y);
+                var cell = Cell(Gui.m_playerGrid, shield.m_gridPos);
                 Assert.Null(cell.transform.Find(API.MagicBackgroundName));
+
+                Cell(Gui.m_playerGrid, gem.m_gridPos).GetComponent<UIInputHandler>().OnPointerDown(Left());
+                _g.Tick(2);
+                Cell(Gui.ContainerGrid, new Vector2i(1, 0)).GetComponent<UIInputHandler>().OnPointerDown(Left());
+                _g.Tick(2);
+                Assert.False(Inv.ContainsItem(gem));
+                CloseInventory();
+                Assert.Equal("TrinketBronze", shield.m_customData[EpicLoot.ShardStones.SocketsUI.GemsKey]);
             }
             finally
             {
                 CloseInventory();
                 Inv.RemoveItem(shield);
+                Inv.RemoveItem(gem);
             }
         }
 
@@ -481,11 +491,13 @@ namespace TalmeVikUI.Tests
         void Lock(Vector2i cell)
         {
             Input.Press(KeyCode.LeftAlt);
-            Gui.m_playerGrid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == cell.x && e.Position.y == cell.y)
-                .GetComponent<UIInputHandler>().OnPointerDown(Left());
+            Cell(Gui.m_playerGrid, cell).GetComponent<UIInputHandler>().OnPointerDown(Left());
             Input.Release(KeyCode.LeftAlt);
             _g.Tick();
         }
+
+        static InventoryElement Cell(InventoryGrid grid, Vector2i p) =>
+            grid.GetComponentsInChildren<InventoryElement>(true).First(e => e.Position.x == p.x && e.Position.y == p.y);
 
         static PointerEventData Left() => new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
     }

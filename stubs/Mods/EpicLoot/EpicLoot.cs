@@ -52,6 +52,8 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(Trader), nameof(Trader.Interact)), prefix: new HarmonyMethod(typeof(Adventure.MerchantPanel), nameof(Adventure.MerchantPanel.BeforeTraderInteract)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Hide)),
                 postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterInventoryHide)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "UpdateContainer"),
+                postfix: new HarmonyMethod(typeof(ShardStones.SocketsUI), nameof(ShardStones.SocketsUI.AfterUpdateContainer)));
         }
 
         // The mod's own item, a ring, made once and added to the game's item list as it wakes.

@@ -1,6 +1,7 @@
 // Stand-in for Epic Loot's EpicLoot.ShardStones.SocketsUI (not the mod): the socket window of an item:
-// while open, the item and an inventory of its sockets, shown beside the player's inventory. The
-// gems put in the sockets are kept in the item's custom data when the inventory closes.
+// while open, the item and an inventory of its sockets, shown in the game's container grid beside the
+// player's inventory. The gems put in the sockets are kept in the item's custom data when the
+// inventory closes.
 using System.Linq;
 
 namespace EpicLoot.ShardStones
@@ -25,6 +26,14 @@ namespace EpicLoot.ShardStones
             OpenEquipment = item;
             OpenInventory = inv;
             InventoryGui.instance.Show(null);
+        }
+
+        // While open, the game's container grid shows the sockets, as it shows an open chest.
+        internal static void AfterUpdateContainer(InventoryGui __instance, ItemDrop.ItemData ___m_dragItem)
+        {
+            if (OpenInventory == null || !InventoryGui.IsVisible()) return;
+            __instance.m_container.gameObject.SetActive(true);
+            __instance.ContainerGrid.UpdateInventory(OpenInventory, null, ___m_dragItem);
         }
 
         // When the inventory closes: the gems back into the item.

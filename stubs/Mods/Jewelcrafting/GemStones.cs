@@ -1,8 +1,8 @@
 // Stand-in for Jewelcrafting's Jewelcrafting.GemStones (not the mod): the sockets of gear (gem names
 // kept in the item's custom data; gear has one socket until it holds more) and its parts of the
 // inventory window: a Socket tab beside the crafting tabs that lists the gear in the bags, the selected
-// piece's socket icons and a button that opens its sockets as a container of gems, and a button there
-// that fuses two different gems of one tier into a gem of the next tier.
+// piece's socket icons and a button that opens its sockets as a container of gems, shown in the game's
+// container grid, and a button there that fuses two different gems of one tier into a gem of the next tier.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -228,6 +228,19 @@ namespace Jewelcrafting
                 AddFakeSocketsContainer.openEquipment = new SocketEquipment(item);
                 FuseButton.Button.gameObject.SetActive(true);
                 return false;
+            }
+        }
+
+        // While a piece's sockets are open, the game's container grid shows them, as it shows an open chest.
+        [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
+        static class ShowFakeSocketsContainer
+        {
+            static void Postfix(InventoryGui __instance, ItemDrop.ItemData ___m_dragItem)
+            {
+                Inventory inv = AddFakeSocketsContainer.openInventory;
+                if (inv == null || !InventoryGui.IsVisible()) return;
+                __instance.m_container.gameObject.SetActive(true);
+                __instance.ContainerGrid.UpdateInventory(inv, null, ___m_dragItem);
             }
         }
 
