@@ -1,8 +1,9 @@
 // Epic Loot jobs, with its stand-in loaded before the plug-in: rarity on cells, tooltips and table
 // rows; locked cells kept out of its lists; its table fed from nearby chests; its enchanting window
 // redrawn, its dialogs replaced; its store pages, ability bar, map toggles and welcome box redrawn;
-// its rings in the second ring slot; the set-effect block last in its tooltips; its socket window
-// in the chest view, a gem dragged into it kept on the item.
+// its table built with the hammer and used with the use key; its rings in the second ring slot; the
+// set-effect block last in its tooltips; its socket window in the chest view, a gem dragged into it
+// kept on the item.
 using System.Linq;
 using EpicLoot;
 using EpicLoot_UnityLib;
@@ -119,6 +120,40 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void ItsEnchantingTableIsBuiltWithTheHammerAndOpenedWithTheUseKey()
+        {
+            using var s = new Spot(_g, 3000);
+            ItemDrop.ItemData hammer = Inv.GetItem("$item_hammer");
+            EnchantingTable built = null;
+            try
+            {
+                s.Player.EquipItem(hammer);
+                s.Tick(2);
+                s.Press(KeyCode.Mouse1);
+                s.Press(KeyCode.F, KeyCode.LeftControl);
+                Input.Type("enchanting");
+                s.Tick(3);
+                Spot.Click(Spot.All(Spot.Find(Hud.instance.transform, "LanlaNia_BuildMenu")).Single(t => t.parent && t.parent.name == "content"
+                    && t.name.StartsWith("p") && t.GetComponent<UIInputHandler>() && t.gameObject.activeInHierarchy));
+                s.Tick(2);
+                s.Press(KeyCode.Mouse0);
+                built = (EnchantingTable)Object.FindObjectsByType(typeof(EnchantingTable), FindObjectsSortMode.None).Single(t => ((EnchantingTable)t).GetComponent<ZNetView>());
+                s.Player.UnequipItem(hammer);
+                s.Tick(2);
+                Assert.Same(built.gameObject, s.Player.GetHoverObject());
+                s.Press(KeyCode.E);
+                Assert.True(EnchantingTableUI.IsVisible());
+                Assert.Same(built, EnchantingTableUI.instance.SourceTable);
+            }
+            finally
+            {
+                s.Player.UnequipItem(hammer);
+                EnchantingTableUI.Hide();
+                if (built) ZNetScene.instance.Destroy(built.gameObject);
+            }
+        }
+
+        [Fact]
         public void TheEnchantingWindowIsRedrawnWithAPageATabAndItsCloseHidesIt()
         {
             var shield = Own("ShieldWood");
@@ -184,6 +219,8 @@ namespace TalmeVikUI.Tests
                     .First(h => h.name == "close" && h.gameObject.activeInHierarchy && h.transform.parent.parent.name == "enchanted").OnPointerClick(Left());
                 _g.Tick(20);
                 Assert.Equal(first, axe.GetRarity());
+                // Its augment list shows the new rarity, and so does our row.
+                Assert.NotNull(Row("AugmentContent", Localization.instance.Localize(ItemDataExtensions.GetDisplayName(axe))));
                 Assert.False(augment);
                 Assert.False(view.Shown);
             }
@@ -343,7 +380,7 @@ namespace TalmeVikUI.Tests
             Vector3 home = _p.transform.position;
             _p.transform.position = trader.transform.position + Vector3.forward * 2f;
             int coins = Inv.CountItems("$item_coins");
-            Inv.AddItem("Coins", 200, 1, 0, 0L, "");
+            Inv.RemoveItem("$item_coins", coins);
             string rareAxe = "Rare " + Localization.instance.Localize("$item_axe_stone");
             ItemDrop.ItemData bought = null;
             try
@@ -353,14 +390,20 @@ namespace TalmeVikUI.Tests
                 Transform store = StoreGui.instance.transform, merchant = store.Find("LanlaNia_Merchant"), mp = store.Find("MerchantPanel");
                 Assert.True(merchant.gameObject.activeSelf);
                 Assert.All(Enumerable.Range(0, mp.childCount).Select(mp.GetChild), c => Assert.Equal(0f, c.GetComponent<CanvasGroup>().alpha));
-                var row = merchant.GetComponentsInChildren<TMP_Text>(false).First(t => t.name == "n" && t.text == rareAxe).transform.parent;
+                // With no coins its wares are out of reach, and our rows say so; with coins they are not.
+                TMP_Text name = merchant.GetComponentsInChildren<TMP_Text>(false).First(t => t.name == "n" && t.text == rareAxe);
+                Assert.NotEqual(LanlaNia.Core.Palette.Parchment, name.color);
+                Inv.AddItem("Coins", 200, 1, 0, 0L, "");
+                _g.Tick(5);
+                Assert.Equal(LanlaNia.Core.Palette.Parchment, name.color);
+                var row = name.transform.parent;
                 row.GetComponent<UIInputHandler>().OnPointerClick(Left());
                 _g.Tick(3);
                 merchant.GetComponentsInChildren<UIInputHandler>(false).First(h => h.name == "main").OnPointerClick(Left());
                 _g.Tick(3);
                 bought = Inv.GetAllItems().Single(i => i.IsMagic() && i.m_shared.m_name == "$item_axe_stone");
                 Assert.Equal(ItemRarity.Rare, bought.GetRarity());
-                Assert.Equal(coins + 100, Inv.CountItems("$item_coins"));
+                Assert.Equal(100, Inv.CountItems("$item_coins"));
                 // Its success dialog gave way to our card.
                 var card = merchant.Find("result");
                 Assert.True(card && card.gameObject.activeSelf);
@@ -382,7 +425,8 @@ namespace TalmeVikUI.Tests
                 _g.Tick(10);
                 _p.transform.position = home;
                 if (bought != null) Inv.RemoveItem(bought);
-                Inv.RemoveItem("$item_coins", Inv.CountItems("$item_coins") - coins);
+                Inv.RemoveItem("$item_coins", Inv.CountItems("$item_coins"));
+                Inv.AddItem("Coins", coins, 1, 0, 0L, "");
             }
         }
 

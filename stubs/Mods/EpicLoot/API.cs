@@ -15,6 +15,7 @@ namespace EpicLoot
             public Func<List<ItemDrop.ItemData>> Items;
             public Func<string, int> Count;
             public Func<string, int, int> Take;
+            public Func<ItemDrop.ItemData, int, int> TakeExact;
         }
 
         internal static readonly Dictionary<string, Provider> Providers = new Dictionary<string, Provider>();
@@ -24,7 +25,7 @@ namespace EpicLoot
             Func<string, int, int> take, Func<ItemDrop.ItemData, int, int> takeExact)
         {
             if (Providers.ContainsKey(id)) return false;
-            Providers[id] = new Provider { Items = items, Count = count, Take = take };
+            Providers[id] = new Provider { Items = items, Count = count, Take = take, TakeExact = takeExact };
             return true;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for Epic Loot's EpicLoot.Crafting.AugmentChoiceDialog (not the mod): offers a magic item
-// each other rarity, one button each; a pick gives the item that rarity and closes the dialog, as
-// does its close.
+// each other rarity, one button each; a pick gives the item that rarity, refreshes the augment page's
+// list and closes the dialog, as does its close.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -33,7 +33,12 @@ namespace EpicLoot.Crafting
                 b.GetComponentInChildren<Text>(true).text = Localization.instance.Localize(EpicLoot.GetRarityDisplayName(r));
                 b.onClick.RemoveAllListeners();
                 ItemRarity pick = r;
-                b.onClick.AddListener(() => { ItemDataExtensions.SetRarity(fromItem, pick); OnClose(); });
+                b.onClick.AddListener(() =>
+                {
+                    ItemDataExtensions.SetRarity(fromItem, pick);
+                    GetComponentInParent<EpicLoot_UnityLib.EnchantingTableUI>()?.GetComponentInChildren<EpicLoot_UnityLib.AugmentUI>(true)?.RefreshItems();
+                    OnClose();
+                });
             }
             Parts.Reveal(gameObject);
         }

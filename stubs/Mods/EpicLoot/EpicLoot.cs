@@ -1,6 +1,7 @@
 // Stand-in for Epic Loot's plug-in class EpicLoot.EpicLoot (not the mod): registered under the mod's
-// GUID, it adds the mod's words and items (a ring) to the game and hooks the game where the mod's windows
-// and tooltip text come in; it names each rarity and gives its colour.
+// GUID, it adds the mod's words, items (a ring) and its enchanting table, a piece the hammer builds, to
+// the game and hooks the game where the mod's windows and tooltip text come in; it names each rarity
+// and gives its colour.
 using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
@@ -20,6 +21,7 @@ namespace EpicLoot
             { "mod_epicloot_enchant", "Enchant" }, { "mod_epicloot_augment", "Augment" }, { "mod_epicloot_cost", "Cost" },
             { "mod_epicloot_magiceffects", "Magic effects" }, { "mod_epicloot_sockets", "Sockets" },
             { "item_silverring", "Silver ring" },
+            { "piece_enchantingtable", "Enchanting table" }, { "piece_enchantingtable_description", "Enchants and augments magic items." },
             { "mod_epicloot_welcome_title", "Welcome to Epic Loot" }, { "mod_epicloot_welcome_text", "Magic items drop from creatures and chests." },
             { "mod_epicloot_merchant_bounties", "Bounties" }, { "mod_epicloot_merchant_secretstash", "Secret stash" },
             { "mod_epicloot_merchant_gamble", "Gamble" }, { "mod_epicloot_merchant_buy", "Buy" }, { "mod_epicloot_temper", "Temper" }, { "mod_epicloot_merchant_treasuremaps", "Treasure maps" },
@@ -42,6 +44,7 @@ namespace EpicLoot
             harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"),
                 postfix: new HarmonyMethod(typeof(API), nameof(API.AfterGridUpdate)));
             harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), prefix: new HarmonyMethod(typeof(EpicLoot), nameof(AddItems)));
+            harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), prefix: new HarmonyMethod(typeof(EpicLoot), nameof(AddTable)));
             harmony.Patch(AccessTools.Method(typeof(Hud), "Awake"), postfix: new HarmonyMethod(typeof(Abilities.AbilityBar), nameof(Abilities.AbilityBar.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.Start)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AddTo)));
             harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.SetMapMode)), postfix: new HarmonyMethod(typeof(Adventure.MinimapController), nameof(Adventure.MinimapController.AfterMapMode)));
@@ -57,7 +60,16 @@ namespace EpicLoot
         }
 
         // The mod's own item, a ring, made once and added to the game's item list as it wakes.
-        static GameObject _ring;
+        static GameObject _root, _ring, _table;
+
+        static Transform Root()
+        {
+            if (_root) return _root.transform;
+            _root = new GameObject("EpicLoot_Prefabs");
+            _root.SetActive(false);
+            Object.DontDestroyOnLoad(_root);
+            return _root.transform;
+        }
 
         static void AddItems(ObjectDB __instance)
         {
@@ -67,11 +79,8 @@ namespace EpicLoot
 
         static GameObject Ring()
         {
-            var root = new GameObject("EpicLoot_Prefabs");
-            root.SetActive(false);
-            Object.DontDestroyOnLoad(root);
             var go = new GameObject("SilverRing");
-            go.transform.SetParent(root.transform, false);
+            go.transform.SetParent(Root(), false);
             ItemDrop drop = go.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
             s.m_name = "$item_silverring";
@@ -81,6 +90,29 @@ namespace EpicLoot
             s.m_icons = new[] { Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f)) };
             drop.m_itemData.m_dropPrefab = go;
             return go;
+        }
+
+        // Its enchanting table, made once: a crafting piece of wood, in the game's network prefabs and
+        // among the hammer's pieces.
+        static void AddTable(ZNetScene __instance)
+        {
+            GameObject wood = __instance.m_prefabs.Find(p => p && p.name == "Wood"), hammer = __instance.m_prefabs.Find(p => p && p.name == "Hammer");
+            if (!_table)
+            {
+                _table = new GameObject("piece_enchantingtable");
+                _table.transform.SetParent(Root(), false);
+                _table.AddComponent<ZNetView>();
+                Piece piece = _table.AddComponent<Piece>();
+                piece.m_name = "$piece_enchantingtable";
+                piece.m_description = "$piece_enchantingtable_description";
+                piece.m_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+                piece.m_category = Piece.PieceCategory.Crafting;
+                if (wood) piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 10 } };
+                _table.AddComponent<EpicLoot_UnityLib.EnchantingTable>();
+            }
+            if (!__instance.m_prefabs.Contains(_table)) __instance.m_prefabs.Add(_table);
+            PieceTable tools = hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
+            if (tools && !tools.m_pieces.Contains(_table)) tools.m_pieces.Add(_table);
         }
 
         public static string GetRarityDisplayName(ItemRarity rarity) => "$mod_epicloot_" + rarity;

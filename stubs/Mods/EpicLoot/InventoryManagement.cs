@@ -48,8 +48,8 @@ namespace EpicLoot_UnityLib
             return n;
         }
 
-        // Takes this many items of this name, from the player first, then from the providers;
-        // the number taken.
+        // Takes this many items of this name, from the player first, then from the items each provider
+        // lists, item by item; the number taken.
         internal static int Take(string name, int amount)
         {
             int taken = 0;
@@ -60,7 +60,8 @@ namespace EpicLoot_UnityLib
                 if (own > 0) { p.GetInventory().RemoveItem(name, own); taken += own; }
             }
             foreach (EpicLoot.API.Provider pr in EpicLoot.API.Providers.Values)
-                if (taken < amount) taken += pr.Take(name, amount - taken);
+                foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(pr.Items()))
+                    if (taken < amount && it.m_shared.m_name == name) taken += pr.TakeExact(it, amount - taken);
             return taken;
         }
     }

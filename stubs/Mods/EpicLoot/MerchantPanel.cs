@@ -72,7 +72,7 @@ namespace EpicLoot.Adventure
             foreach (BuyListElement w in _wares)
             {
                 w.CanAfford = coins >= w.Price;
-                w.CoinsCostText.color = w.CanAfford ? Color.white : Color.red;
+                w.CoinsCostText.color = w.CanAfford ? Color.white : Color.grey;
                 if (w.SelectedBackground.activeSelf) sel = w;
             }
             Panels[0].MainButton.interactable = sel != null && sel.CanAfford;
