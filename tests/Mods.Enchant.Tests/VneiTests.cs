@@ -93,6 +93,15 @@ namespace TalmeVikUI.Tests
                 Assert.Contains(shown, v => v.Internal == "AxeStone");
                 Assert.DoesNotContain(shown, v => v.Internal == "CryptKey");      // never seen
 
+                // Its items, weapons and pieces filed as the type chips read them: the Items chip hides the wood alone.
+                Assert.Equal(new[] { 3, 6, 2 }, new[] { "Wood", "AxeStone", "piece_workbench" }.Select(n => VneiData.All.First(v => v.Internal == n).Type));
+                Transform types = Browser().GetComponentsInChildren<Transform>().First(t => t.name == "types");
+                ClickNamed(types, "c2");
+                _g.Tick(2);
+                Assert.DoesNotContain(Field<List<VItem>>("_shown"), v => v.Internal == "Wood");
+                Assert.Contains(Field<List<VItem>>("_shown"), v => v.Internal == "AxeStone");
+                ClickNamed(types, "c2");
+
                 VNEI.Plugin.GetMainUI().GetBaseUI().ShowRecipe(Indexing.GetItem("AxeStone"), true);
                 _g.Tick(3);
                 Assert.Equal("Stone axe", Selected().Name);

@@ -1,6 +1,7 @@
-// Stand-in for VNEI's VNEI.Logic.Indexing (not the mod): the index of a world's items and build pieces
-// with their recipes, made once the world's item database exists; looked up by prefab or item name; it
-// tells when the local player learns something new.
+// Stand-in for VNEI's VNEI.Logic.Indexing (not the mod): the index of a world's items (filed as food,
+// armour, weapons or other items), build pieces and creatures with their recipes, made once the world's
+// item database exists; looked up by prefab or item name; it tells when the local player learns
+// something new.
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
@@ -35,8 +36,10 @@ namespace VNEI.Logic
                 if (!go) continue;
                 ItemDrop drop = go.GetComponent<ItemDrop>();
                 Piece piece = go.GetComponent<Piece>();
-                if (drop) Add(new Item(go.name, drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_description, go, ItemType.Item));
+                Character creature = go.GetComponent<Character>();
+                if (drop) Add(new Item(go.name, drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_description, go, KindOf(drop.m_itemData.m_shared.m_itemType)));
                 else if (piece) Add(new Item(go.name, piece.m_name, piece.m_description, go, ItemType.Piece));
+                else if (creature && !(creature is Player)) Add(new Item(go.name, creature.m_name, "", go, ItemType.Creature));
             }
             foreach (Recipe r in ObjectDB.instance.m_recipes)
             {
@@ -53,6 +56,22 @@ namespace VNEI.Logic
             }
             FavouritesSave.Load();
             _indexed = ObjectDB.instance;
+        }
+
+        // An item is filed as food, armour or a weapon by its kind, as any other item otherwise.
+        static ItemType KindOf(ItemDrop.ItemData.ItemType t)
+        {
+            switch (t)
+            {
+                case ItemDrop.ItemData.ItemType.Consumable: return ItemType.Food;
+                case ItemDrop.ItemData.ItemType.Helmet: case ItemDrop.ItemData.ItemType.Chest: case ItemDrop.ItemData.ItemType.Legs:
+                case ItemDrop.ItemData.ItemType.Shoulder: case ItemDrop.ItemData.ItemType.Hands: case ItemDrop.ItemData.ItemType.Shield:
+                case ItemDrop.ItemData.ItemType.Utility: case ItemDrop.ItemData.ItemType.Trinket: return ItemType.Armor;
+                case ItemDrop.ItemData.ItemType.OneHandedWeapon: case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
+                case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: case ItemDrop.ItemData.ItemType.Bow:
+                case ItemDrop.ItemData.ItemType.Attach_Atgeir: return ItemType.Weapon;
+                default: return ItemType.Item;
+            }
         }
 
         static void Add(Item it)
