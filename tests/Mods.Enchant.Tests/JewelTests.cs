@@ -79,6 +79,7 @@ namespace TalmeVikUI.Tests
                 Transform tab = Tab();
                 ClickNamed(Gui.transform, "tab4");
                 _g.Tick(3);
+                Assert.Equal("Socket", Text(All(Gui.transform).First(t => t.name == "tab4")));     // its word
                 Assert.False(tab.GetComponent<Button>().interactable);
                 var rows = RowNames();
                 Assert.Contains(rows, r => r.Contains("Wood shield"));
@@ -133,6 +134,9 @@ namespace TalmeVikUI.Tests
                 OpenSockets(shield);
                 _g.Tick(20);
                 Assert.Null(Why());
+                // Its words on the window's title and its button.
+                Assert.Contains("Sockets of Wood shield", Text(Gui.transform));
+                Assert.Equal("Fuse", Text(All(Gui.transform).First(t => t.name == "alien")));
                 ClickNamed(Gui.transform, "alien");
                 ClickNamed(Gui.transform, "gemclose");
                 _g.Tick(3);

@@ -113,7 +113,7 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(1, Level(shield));
                 Assert.Equal(0, Inv.CountItems("$ves_scroll_blessed"));
                 Assert.Equal(1, Inv.CountItems("$ves_scroll"));
-                Assert.Equal(Localization.instance.Localize("$enchantment_success"), Text(panel, "res"));
+                Assert.Equal("Enchantment succeeded", Text(panel, "res"));
                 Assert.False(Notifications_UI.UI.activeSelf);             // its notice of this attempt closed
 
                 _g.Press(KeyCode.Space);                              // again, on the same item

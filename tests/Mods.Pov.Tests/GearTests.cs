@@ -86,6 +86,7 @@ namespace TalmeVikUI.Tests
                 Transform dlg = InventoryGui.instance.GetComponentsInChildren<Transform>().First(t => t.name == "povlooks");
                 Assert.Contains(dlg.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Leather tunic" || t.text.Contains(LanlaNia.Core.Loc.Item(chest.m_shared.m_name)));
                 Assert.NotNull(dlg.GetComponentsInChildren<RawImage>().First(r => r.name == "shot").texture);
+                Assert.Contains(dlg.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Select a look");     // its word, no look picked yet
                 _game.Press(KeyCode.Tab);
                 _game.Tick(20);
                 Assert.False(PovLooksView.Open);

@@ -62,7 +62,7 @@ namespace Jewelcrafting
             b.onClick.AddListener(click);
             var text = new GameObject("Text");
             text.transform.SetParent(go.transform, false);
-            text.AddComponent<TextMeshProUGUI>().text = label;
+            text.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(label);
             return b;
         }
 

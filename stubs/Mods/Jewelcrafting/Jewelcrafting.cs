@@ -1,5 +1,5 @@
 // Stand-in for Jewelcrafting's plug-in class Jewelcrafting.Jewelcrafting (not the mod): its two slot
-// settings, its gem and jewellery items, and its patches applied under its GUID.
+// settings, its gem and jewellery items, its words, and its patches applied under its GUID.
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -20,7 +20,10 @@ namespace Jewelcrafting
             ringSlot = Config.Bind("General", "Ring slot", Toggle.On, "A slot of its own for rings.");
             necklaceSlot = Config.Bind("General", "Necklace slot", Toggle.On, "A slot of its own for necklaces.");
             GemStoneSetup.Init();
-            new Harmony(Guid).PatchAll(typeof(Jewelcrafting).Assembly);
+            var harmony = new Harmony(Guid);
+            harmony.PatchAll(typeof(Jewelcrafting).Assembly);
+            harmony.Patch(AccessTools.Method(typeof(Localization), "SetupLanguage"), postfix: new HarmonyMethod(typeof(Words), nameof(Words.Add)));
+            Words.Add(Localization.instance);
         }
     }
 }

@@ -17,6 +17,7 @@ namespace PassiveTree
             { "hiddenTip", "Worn but not shown" }, { "lockedTip", "Not yet unlocked" }, { "reset", "Own look" },
             { "choose", "Choose a piece" }, { "transmogDone", "New looks applied" }, { "invalid", "That does not fit here" },
             { "noRunes", "Not enough runes of guise" }, { "cannotHide", "This piece cannot be hidden" }, { "locked", "That look is locked" },
+            { "selectLook", "Select a look" }, { "noRune", "Not enough runes of guise" },
         };
 
         public static string T(string s) => s != null && Words.TryGetValue(s, out string t) ? t : s;

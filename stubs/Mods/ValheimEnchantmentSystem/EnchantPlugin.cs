@@ -1,6 +1,6 @@
 // Stand-in for Valheim Enchantment System's plug-in class (not the mod): binds its settings, makes its
-// scroll items and its windows, applies its patches under its GUID, opens its window on its key and
-// shows its queued result notices one a frame.
+// scroll items and its windows, applies its patches under its GUID, adds its words, opens its window on
+// its key and shows its queued result notices one a frame.
 using BepInEx;
 using HarmonyLib;
 using kg.ValheimEnchantmentSystem.Configs;
@@ -21,7 +21,10 @@ namespace kg.ValheimEnchantmentSystem
             Info_UI.Init(transform);
             Notifications_UI.Init(transform);
             ScrollRegistry.Init();
-            new Harmony(Guid).PatchAll(typeof(EnchantPlugin).Assembly);
+            var harmony = new Harmony(Guid);
+            harmony.PatchAll(typeof(EnchantPlugin).Assembly);
+            harmony.Patch(AccessTools.Method(typeof(Localization), "SetupLanguage"), postfix: new HarmonyMethod(typeof(Words), nameof(Words.Add)));
+            Words.Add(Localization.instance);
         }
 
         private void Update()
