@@ -1,6 +1,7 @@
 // Path of Valheiman's chest talents: crafting from chests locked until its talent is taken, its chest
 // radius bounding the plug-in's reach, its own chest checks held while the plug-in's are on and its
-// radius view offered while they are not; its portal ore check on the cells.
+// radius view offered while they are not, its own chest crafting taking from its chests; its portal
+// ore check on the cells.
 using System.Linq;
 using HarmonyLib;
 using LanlaNia.Core;
@@ -106,6 +107,44 @@ namespace TalmeVikUI.Tests
                 ZNetScene.instance.Destroy(box);
                 me.transform.position = home;
                 _game.Tick(20);
+            }
+        }
+
+        // With its chests left to it, a craft at the workbench takes the carried wood first, then the wood
+        // of a chest within its radius.
+        [Fact]
+        public void ItsChestCraftingTakesTheMaterialsFromItsChests()
+        {
+            using var s = new Spot(_game, 3200f);
+            s.Spawn<CraftingStation>("piece_workbench", 0, 2);
+            Container chest = s.Spawn<Container>("piece_chest_wood", 0, -6);
+            s.Tick(2);
+            Inventory inv = s.Player.GetInventory();
+            foreach (var wood in inv.GetAllItems().Where(i => i.m_shared.m_name == "$item_wood").ToList())
+                chest.GetInventory().MoveItemToThis(inv, wood);
+            inv.AddItem("Wood", 4, 1, 0, 0, "");
+            int stored = chest.GetInventory().CountItems("$item_wood");
+            StatSet stats = Progress.Current.Stats;
+            stats.Set(Stat.CraftFromChests, 1f);
+            Plugin.OverridePovChests.Value = false;
+            PovRarityTests.Reapply(_game);
+            try
+            {
+                s.Press(KeyCode.E);
+                Transform row = Spot.All(InventoryGui.instance.transform).First(t => t.name.StartsWith("row") && t.gameObject.activeInHierarchy
+                    && t.Find("n") && t.Find("n").GetComponent<TMPro.TMP_Text>().text.Contains("Wood shield"));
+                Spot.Click(row);
+                Spot.Click(Spot.Find(InventoryGui.instance.transform, "craft/craft"));
+                s.Tick(150);
+                Assert.Equal(1, inv.CountItems("$item_shield_wood"));
+                Assert.Equal(0, inv.CountItems("$item_wood"));
+                Assert.Equal(stored - 6, chest.GetInventory().CountItems("$item_wood"));
+            }
+            finally
+            {
+                Plugin.OverridePovChests.Value = true;
+                stats.Set(Stat.CraftFromChests, 0f);
+                PovRarityTests.Reapply(_game);
             }
         }
 

@@ -69,6 +69,37 @@ namespace PassiveTree
             }
         }
 
+        // Crafting and building take what is carried first, the rest from the chests it admits; it steps
+        // aside when another patch has already taken the materials.
+        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
+        [HarmonyPriority(Priority.Low)]
+        public static class Player_ConsumeResources
+        {
+            private static bool Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier, bool __runOriginal)
+            {
+                if (!__runOriginal || !Has(Stat.CraftFromChests)) return __runOriginal;
+                Inventory inv = __instance.GetInventory();
+                List<Container> chests = Chests(__instance);
+                foreach (Piece.Requirement req in requirements)
+                {
+                    if (!req.m_resItem) continue;
+                    string name = req.m_resItem.m_itemData.m_shared.m_name;
+                    int left = req.GetAmount(qualityLevel) * multiplier;
+                    int carried = Mathf.Min(left, inv.CountItems(name, itemQuality));
+                    if (carried > 0) inv.RemoveItem(name, carried, itemQuality);
+                    left -= carried;
+                    foreach (Container c in chests)
+                    {
+                        if (left <= 0) break;
+                        int n = Mathf.Min(left, c.GetInventory().CountItems(name, itemQuality));
+                        if (n > 0) c.GetInventory().RemoveItem(name, n, itemQuality);
+                        left -= n;
+                    }
+                }
+                return false;
+            }
+        }
+
         // The game's requirement line counts the chests too: its amount is no longer red when they cover it.
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetupRequirement))]
         public static class InventoryGui_SetupRequirement_Chests
