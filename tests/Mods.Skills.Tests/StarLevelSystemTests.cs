@@ -27,9 +27,9 @@ namespace TalmeVikUI.Tests
                 _game.Tick(5);
                 Transform card = EnemyHud.instance.m_hudRoot.transform.Cast<Transform>()
                     .First(t => t.GetComponentsInChildren<TMP_Text>(true).Any(x => x.text == "Neck"));
-                // Its own star row on the creature's plate, as it draws one for a level-3 creature.
-                var row = new GameObject("SLS_level_3", typeof(RectTransform));
-                row.transform.SetParent(card, false);
+                // Its own star row on the creature's plate: two stars for a level-3 creature.
+                Transform row = card.Find("SLS_level_3");
+                Assert.Equal(2, row.GetComponentsInChildren<UnityEngine.UI.Image>().Length);
                 Transform ours = card.GetComponentsInChildren<Transform>(true).First(t => t.name == "sstars");
 
                 _game.Tick(40);

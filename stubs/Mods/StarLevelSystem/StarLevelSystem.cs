@@ -1,6 +1,7 @@
 // Stand-in for Star Level System's plug-in class (not the mod). Its raids run as RaidRunner objects
 // in the world; while the local player stands in one, the mod hands the game's event bar the raid's
-// name (its patch on the game's event display, under its GUID as Harmony id).
+// name (its patch on the game's event display, under its GUID as Harmony id). Its star rows go on the
+// game's enemy name plates after each of the game's updates of them.
 using BepInEx;
 using HarmonyLib;
 using StarLevelSystem.modules.Raids;
@@ -12,8 +13,9 @@ namespace StarLevelSystem
     {
         void Awake()
         {
-            new Harmony("MidnightsFX.StarLevelSystem").Patch(AccessTools.Method(typeof(Hud), "UpdateEvent"),
-                postfix: new HarmonyMethod(typeof(RaidBar), nameof(RaidBar.Show)));
+            var harmony = new Harmony("MidnightsFX.StarLevelSystem");
+            harmony.Patch(AccessTools.Method(typeof(Hud), "UpdateEvent"), postfix: new HarmonyMethod(typeof(RaidBar), nameof(RaidBar.Show)));
+            harmony.Patch(AccessTools.Method(typeof(EnemyHud), "LateUpdate"), postfix: new HarmonyMethod(typeof(LevelStars), nameof(LevelStars.Draw)));
         }
     }
 }
