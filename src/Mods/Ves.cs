@@ -130,6 +130,7 @@ namespace LanlaNia.Mods
                 On = true;
                 Plugin.Log.LogInfo("Valheim Enchantment System detected: enchant levels on slots, tooltips, crafting and sorting.");
                 Sync();
+                Plugin.OverrideVesCells.SettingChanged += delegate { Sync(); };
             }
             catch (Exception ex)
             {

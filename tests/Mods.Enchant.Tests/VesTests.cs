@@ -47,13 +47,13 @@ namespace TalmeVikUI.Tests
                 Open(_g);
                 GameObject cell = Cell(Gui.m_playerGrid, high.m_gridPos);
                 Assert.Equal("+3", Badge(cell));
-                // Its own "+N" label is not painted while the plug-in draws the cells; it is when handed back.
+                // Its own "+N" label is not painted while the plug-in draws the cells; it is when handed
+                // back on the settings window's mods tab, and hidden again when taken back there.
                 Assert.Null(cell.transform.Find("VES_Level"));
-                Plugin.OverrideVesCells.Value = false;
-                Ves.Sync();
+                CellsOwner(1);
+                Assert.False(Plugin.OverrideVesCells.Value);
                 Assert.Equal("+3", cell.transform.Find("VES_Level").GetComponent<UnityEngine.UI.Text>().text);
-                Plugin.OverrideVesCells.Value = true;
-                Ves.Sync();
+                CellsOwner(0);
                 Assert.False(cell.transform.Find("VES_Level").gameObject.activeSelf);
 
                 Assert.Contains("+3", Hover(_g, Gui.m_playerGrid, high.m_gridPos).Find("t").GetComponent<TextMeshProUGUI>().text);
@@ -205,6 +205,23 @@ namespace TalmeVikUI.Tests
                 Assert.Equal(0, chest.GetInventory().CountItems("$ves_scroll"));
             }
             finally { Close(_g); ZNetScene.instance.Destroy(chest.gameObject); Inv.RemoveItem(shield); }
+        }
+
+        // The settings window opened from the inventory's gear, a click on the cells row's owner
+        // (0 the plug-in, 1 the mod) on the mods tab, and the window closed.
+        void CellsOwner(int i)
+        {
+            Transform win = Gui.transform.Find("LanlaNia_Dialogs/settings/panel");
+            ClickOn(LanlaNia.Patches.InventoryGuiPatches.Tabs.Panel.Find("gear"));
+            _g.Tick(3);
+            ClickOn(win.Find("sidelist/content/tab8"));
+            _g.Tick(2);
+            Transform row = win.Find("list/content").Cast<Transform>().First(r => r.gameObject.activeSelf && r.Find("l")
+                && r.Find("l").GetComponent<TextMeshProUGUI>().text == LanlaNia.Core.Loc.OptOverrideVesCells);
+            ClickOn(row.Find("ow/t" + i));
+            _g.Tick(2);
+            ClickOn(win.Find("close"));
+            _g.Tick(20);
         }
 
         // Test setup: the level written in the item's data, as the mod keeps it.
