@@ -773,7 +773,9 @@ namespace LanlaNia.Hud
       {
         return;
       }
+      CraftView.Probe = true;
       bool drop = ZInput.GetKey(KeyCode.LeftShift, false) || ZInput.GetKey(KeyCode.RightShift, false);
+      CraftView.Probe = false;
       VneiData.Spawn(v, drop);
     }
 

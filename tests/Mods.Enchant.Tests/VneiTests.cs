@@ -105,7 +105,7 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void TheBrowserKeepsItsFavouritesAndSpawnsWhereCheatsAreAllowed()
         {
-            int axes = Inv.CountItems("$item_axe_stone");
+            int axes = Inv.CountItems("$item_axe_stone"), wood = Inv.CountItems("$item_wood");
             try
             {
                 VNEI.Plugin.GetMainUI().GetBaseUI().ShowRecipe(Indexing.GetItem("AxeStone"), true);
@@ -119,13 +119,18 @@ namespace TalmeVikUI.Tests
                 Console.instance.RunLine("devcommands");
                 RightClickCell("AxeStone");
                 Assert.Equal(axes + 1, Inv.CountItems("$item_axe_stone"));
+                Input.Press(KeyCode.LeftShift);
+                RightClickCell("Wood");
+                Assert.Equal(wood + 50, Inv.CountItems("$item_wood"));          // with shift, a whole stack
             }
             finally
             {
+                Input.Release(KeyCode.LeftShift);
                 if (Terminal.m_cheat) Console.instance.RunLine("devcommands");
                 Indexing.GetItem("AxeStone").isFavorite = false;
                 CloseBrowser();
                 while (Inv.CountItems("$item_axe_stone") > axes) Inv.RemoveItem("$item_axe_stone", 1);
+                Inv.RemoveItem("$item_wood", Inv.CountItems("$item_wood") - wood);
             }
         }
 
