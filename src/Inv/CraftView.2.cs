@@ -65,7 +65,7 @@ namespace LanlaNia.Inv
         readonly Tip[] _segTips = { new Tip(), new Tip() };
         readonly Tip _lockTip = new Tip();
         readonly Tip _pipsTip = new Tip();
-        readonly Tip _repairTip = new Tip();
+        readonly Tip _repairTip = new Tip { Version = int.MinValue };
         readonly Tip _variantTip = new Tip();
         readonly Tip _pinTip = new Tip();
         readonly List<int> _pinned = new List<int>(16);

@@ -553,7 +553,7 @@ namespace LanlaNia.Inv
                 for (int i = 0; i < Repair.Costs.Count; i++)
                 {
                     Repair.Cost c = Repair.Costs[i];
-                    t.AddRow(c.Name, "×" + c.Need, string.Format(Loc.HaveN, c.Have));
+                    t.Rows.Add(new Tip.Row { Label = c.Name, Value = "×" + c.Need, Small = string.Format(Loc.HaveN, c.Have), Icon = c.Icon });
                 }
             }
             bool padMode = Pad.On;
