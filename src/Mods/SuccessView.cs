@@ -184,7 +184,7 @@ namespace LanlaNia.Mods
             _lang = null;
             Relocalize(); // title + close caption for this open
 
-            _dlg.Title.color = EpicLoot.Rarity(item, out Color rarity) ? rarity : TextStyles.DialogTitle.Color;
+            _dlg.Title.color = EpicLoot.Rarity(item, out Color rarity, true) ? rarity : TextStyles.DialogTitle.Color;
             _slot.Set(item);
             _sub.text = Tips.Category(item);
 

@@ -468,11 +468,12 @@ namespace LanlaNia.Mods {
       } catch { return null; }
     }
 
-    public static bool Rarity(ItemDrop.ItemData item, out Color color) {
+    public static bool Rarity(ItemDrop.ItemData item, out Color color, bool now = false) {
       color = Color.white;
       if (!On || item == null) return false;
-      // Memo cleared every 90 frames so items on screen don't re-invoke per frame.
+      // Memo cleared every 90 frames so items on screen don't re-invoke per frame; now reads this item afresh.
       if (Time.frameCount - _cacheFrame > 90) { Cache.Clear(); _cacheFrame = Time.frameCount; }
+      if (now) Cache.Remove(item);
       if (!Cache.TryGetValue(item, out color)) {
         // A throwing lookup is cached as white, so it is not retried until the next clear.
         try { color = _rarity(item); }

@@ -164,9 +164,16 @@ namespace TalmeVikUI.Tests
             try
             {
                 Use(table);
+                Page("EnchantContent").GetComponentsInChildren<UIInputHandler>(false)
+                    .Where(h => h.name == "t" && h.transform.parent.name == "toggles").ElementAt((int)ItemRarity.Epic).OnPointerClick(Left());
                 Enchant(axe);
                 var success = EnchantingTableUI.instance.GetComponentInChildren<EpicLoot.Crafting.CraftSuccessDialog>();
                 Assert.True(view.Shown);
+                // Its title in the colour of the rarity the enchant just gave.
+                Assert.Equal(ItemRarity.Epic, axe.GetRarity());
+                var title = Object.FindObjectsByType(typeof(TMP_Text), FindObjectsSortMode.None).Cast<TMP_Text>()
+                    .Single(t => t.gameObject.activeInHierarchy && t.text == LanlaNia.Core.Loc.Enchanted);
+                Assert.Equal(Rgb(ItemDataExtensions.GetRarityColor(axe)), Rgb(title.color));
                 Assert.Equal(0f, success.GetComponent<CanvasGroup>().alpha);
                 success.gameObject.SetActive(false);
                 _g.Tick(20);
