@@ -11,8 +11,8 @@ namespace LanlaNia.Mods
     {
         const string SetHead = "\n\n$item_seteffect";
 
-        // After Valheim Enchantment System and EpicLoot.
-        [HarmonyPostfix, HarmonyPriority(Priority.Last), HarmonyAfter("kg.ValheimEnchantmentSystem", "randyknapp.mods.epicloot")]
+        // After Valheim Enchantment System, before EpicLoot.
+        [HarmonyPostfix, HarmonyPriority(Priority.Last), HarmonyAfter("kg.ValheimEnchantmentSystem"), HarmonyBefore("randyknapp.mods.epicloot")]
         static void Postfix(ItemDrop.ItemData item, ref string __result)
         {
             if (!EpicLoot.On || __result == null) return;

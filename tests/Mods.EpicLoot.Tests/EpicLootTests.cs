@@ -1,11 +1,13 @@
 // Epic Loot jobs, with its stand-in loaded before the plug-in: rarity on cells, tooltips and table
 // rows; locked cells kept out of its lists; its table fed from nearby chests; its enchanting window
 // redrawn, its dialogs replaced; its store pages, ability bar, map toggles and welcome box redrawn;
-// its rings in the second ring slot; the set-effect block last in its tooltips; its socket window
-// in the chest view.
+// its rings in the second ring slot; the set-effect block after Valheim Enchantment System's tooltip
+// lines and before its own; its socket window in the chest view.
 using System.Linq;
 using EpicLoot;
 using EpicLoot_UnityLib;
+using ItemDataManager;
+using kg.ValheimEnchantmentSystem;
 using LanlaNia;
 using LanlaNia.Inv;
 using TMPro;
@@ -204,7 +206,7 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void TheSetEffectBlockStaysAtTheEndOfAMagicItemsTooltip()
+        public void TheSetEffectBlockFollowsTheEnchantLevelAndPrecedesTheMagicEffects()
         {
             var set = ScriptableObject.CreateInstance<StatusEffect>();
             set.m_name = "$se_leather";
@@ -214,11 +216,15 @@ namespace TalmeVikUI.Tests
                 m_name = "$item_armor_leather_chest", m_itemType = ItemDrop.ItemData.ItemType.Chest, m_setName = "leather", m_setSize = 2, m_setStatusEffect = set,
             } };
             Magic(it, ItemRarity.Epic);
+            var level = it.Data().GetOrCreate<Enchantment_Core.Enchanted>("");
+            level.level = 2;
+            level.Save();
             string tip = it.GetTooltip();
-            int magic = tip.IndexOf("$mod_epicloot_magiceffects", System.StringComparison.Ordinal);
+            int ves = tip.IndexOf("\n\n$enchantment_level: +2", System.StringComparison.Ordinal);
             int head = tip.IndexOf("\n\n$item_seteffect", System.StringComparison.Ordinal);
-            Assert.True(magic >= 0 && head > magic, tip);
-            Assert.EndsWith("\n$se_leather_tooltip", tip);
+            int own = tip.IndexOf("\n$se_leather_tooltip", System.StringComparison.Ordinal);
+            int magic = tip.IndexOf("$mod_epicloot_magiceffects", System.StringComparison.Ordinal);
+            Assert.True(ves >= 0 && head > ves && own > head && magic > own, tip);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 // Stand-in for Valheim Enchantment System's kg.ValheimEnchantmentSystem.Enchantment_Core (not the mod):
-// the enchant level of an item (Enchanted, kept in the item's data) and one attempt to raise it.
+// the enchant level of an item (Enchanted, kept in the item's data) and one attempt to raise it; the
+// level's line added to the item's tooltip.
+using HarmonyLib;
 using ItemDataManager;
 using kg.ValheimEnchantmentSystem.Configs;
 
@@ -55,6 +57,17 @@ namespace kg.ValheimEnchantmentSystem
                 result.Level = level;
                 Save();
                 return result;
+            }
+        }
+
+        [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip),
+            typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool))]
+        static class LevelTooltip
+        {
+            static void Postfix(ItemDrop.ItemData item, ref string __result)
+            {
+                int level = item != null ? item.Data().Get<Enchanted>()?.level ?? 0 : 0;
+                if (level > 0) __result += "\n\n$enchantment_level: +" + level;
             }
         }
     }
