@@ -28,6 +28,7 @@ public class Game : MonoBehaviour
     private static PlayerProfile s_profile;
     private static readonly Dictionary<string, PlayerProfile> s_profiles = new Dictionary<string, PlayerProfile>();
     private PlayerProfile m_playerProfile;
+    private bool m_toStartScene;
 
     public static Game StartWorld(string playerName = "Player", string worldName = "World", bool openServer = false, string password = "",
         Action<GameObject> addToScene = null)
@@ -86,6 +87,7 @@ public class Game : MonoBehaviour
     {
         if (instance == this) instance = null;
         WorldGenerator.Deinitialize();
+        if (m_toStartScene) FejdStartup.CreateMainMenu();
     }
 
     // Makes the local player; a new character gets the starting items.
@@ -117,13 +119,13 @@ public class Game : MonoBehaviour
     }
 
     // Leaves the world: saves, ends the network session, removes the world's objects and, as the
-    // game loads its start scene, brings the main menu back.
+    // game loads its start scene, brings the main menu back once the world is gone.
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save) SavePlayerProfile(true);
         if (ZNet.instance) ZNet.instance.Shutdown();
+        m_toStartScene = changeToStartScene;
         Destroy(transform.root.gameObject);
-        if (changeToStartScene) FejdStartup.CreateMainMenu();
     }
 
     public static bool IsPaused() => Time.timeScale == 0f;

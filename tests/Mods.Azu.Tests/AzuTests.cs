@@ -54,14 +54,20 @@ namespace TalmeVikUI.Tests
             return p;
         }
 
-        // Leaves the world as the game does: the world is gone before the start scene starts.
+        // Leaves the world through the pause menu's Logout, for the main menu.
         void Leave()
         {
-            Game.instance.Logout(true, false);
-            _g.Tick();
-            FejdStartup.CreateMainMenu();
+            _g.Press(KeyCode.Escape);
+            _g.Tick(30);
+            Transform view = global::Menu.instance.transform.Find("LanlaNia_Menu/pause");
+            Click(view.Find("col/logout"));
+            _g.Tick(20);
+            Click(view.Find("ask/yes"));
             _g.Tick(3);
         }
+
+        static void Click(Transform t) => ExecuteEvents.Execute<IPointerClickHandler>(t.gameObject, new PointerEventData(EventSystem.current),
+            (h, d) => h.OnPointerClick((PointerEventData)d));
 
         static string[] Owners(System.Reflection.MethodBase m)
         {
