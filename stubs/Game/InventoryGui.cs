@@ -111,8 +111,10 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(false);
 
         m_crafting = GuiParts.Rect(m_inventoryRoot, "Crafting");
-        m_tabCraft = GuiParts.Button(m_crafting, "TabCraft", OnTabCraftPressed);
-        m_tabUpgrade = GuiParts.Button(m_crafting, "TabUpgrade", OnTabUpgradePressed);
+        // The tabs have a bar of their own, apart from the craft, repair and variant buttons.
+        RectTransform tabs = GuiParts.Rect(m_crafting, "TabsButtons");
+        m_tabCraft = GuiParts.Button(tabs, "TabCraft", OnTabCraftPressed);
+        m_tabUpgrade = GuiParts.Button(tabs, "TabUpgrade", OnTabUpgradePressed);
         m_tabCraft.gameObject.AddComponent<ButtonSfx>().m_sfxPrefab = GuiParts.Prefab("sfx_gui_button");
         m_tabCraft.interactable = false;
         m_recipeListRoot = GuiParts.Rect(m_crafting, "RecipeList");

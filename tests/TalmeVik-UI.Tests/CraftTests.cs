@@ -57,6 +57,8 @@ namespace TalmeVikUI.Tests
             Spot.Click(Spot.Find(InventoryGui.instance.transform, "craft/craft"));
             Assert.Single(CraftQueue.Items);
             s.Tick(150);
+            // The game's craft and repair buttons are no other mod's tabs: no foreign tab shows.
+            Assert.False(Spot.Find(InventoryGui.instance.transform, "craft/tab5").gameObject.activeSelf);
 
             Assert.Empty(CraftQueue.Items);
             Assert.Equal(1, p.GetInventory().CountItems("$item_shield_wood"));
