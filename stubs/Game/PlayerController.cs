@@ -33,6 +33,7 @@ public class PlayerController : MonoBehaviour
     private bool TakeInput()
     {
         return m_character && m_character == Player.m_localPlayer && !InventoryGui.IsVisible() && !Menu.IsVisible() &&
-               !Console.IsVisible() && !TextInput.IsVisible() && (!Chat.instance || !Chat.instance.HasFocus()) && !Minimap.IsOpen();
+               !Console.IsVisible() && !TextInput.IsVisible() && (!Chat.instance || !Chat.instance.HasFocus()) && !Minimap.IsOpen() &&
+               !StoreGui.IsVisible() && !PlayerCustomizaton.IsBarberGuiVisible();
     }
 }

@@ -626,6 +626,9 @@ namespace TalmeVikUI.Tests
             PlayerCustomizaton pc = PlayerCustomizaton.m_barberInstance;
             string hair = player.GetHair();
             Vector3 home = player.transform.position;
+            ItemDrop.ItemData axe = player.GetInventory().GetItem("$item_axe_stone");
+            player.EquipItem(axe);
+            bool crouched = player.IsCrouching();
             // The player walks up to the world's barber station and uses it: the game's panel shows,
             // and the mod's card takes its place.
             player.transform.position = ((Barber)Object.FindObjectsByType(typeof(Barber), FindObjectsSortMode.None).Single()).transform.position + new Vector3(2f, 0f, 0f);
@@ -638,6 +641,11 @@ namespace TalmeVikUI.Tests
                 Assert.True(pc.m_rootPanel.activeSelf);
                 Assert.True(Screens.Alpha(view.gameObject) > 0.9f);
                 Assert.Equal(0f, Screens.Alpha(pc.m_rootPanel));
+                // While it is open, a click doesn't swing the axe and Ctrl doesn't crouch.
+                _game.Press(KeyCode.Mouse0);
+                _game.Press(KeyCode.LeftControl);
+                Assert.False(player.InAttack());
+                Assert.Equal(crouched, player.IsCrouching());
                 Transform grid = Screens.Deep(view, "grid/content");
                 Assert.True(grid.Find("t1").gameObject.activeSelf);
                 Screens.Click(grid.Find("t1"));
@@ -653,6 +661,7 @@ namespace TalmeVikUI.Tests
             finally
             {
                 pc.m_rootPanel.SetActive(false);
+                player.UnequipItem(axe);
                 player.SetHair(hair);
                 player.transform.position = home;
             }
