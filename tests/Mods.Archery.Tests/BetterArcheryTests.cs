@@ -41,7 +41,7 @@ namespace TalmeVikUI.Tests
         static string[] Owners(System.Reflection.MethodBase m)
         {
             var info = Harmony.GetPatchInfo(m);
-            return info == null ? new string[0] : info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers).Select(p => p.PatchMethod.DeclaringType.Namespace ?? "").ToArray();
+            return info == null ? new string[0] : info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers).Select(p => p.PatchMethod.DeclaringType.Assembly.GetName().Name).ToArray();
         }
 
         [Fact]

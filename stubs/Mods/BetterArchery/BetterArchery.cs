@@ -24,6 +24,7 @@ namespace BetterArchery
             for (int i = 0; i < KeyCodes.Length; i++)
                 KeyCodes[i] = Config.Bind("Quiver", "Slot" + (i + 1), new KeyboardShortcut(KeyCode.Z + i), "Key of quiver cell " + (i + 1) + ".");
             QuiverItem.Init();
+            OwnSlots.SlotOf = CustomSlots.SlotOf;
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(BetterArchery).Assembly);
         }
 
@@ -31,7 +32,7 @@ namespace BetterArchery
         public static bool IsQuiverEquipped()
         {
             Player p = Player.m_localPlayer;
-            return p && CustomSlots.Worn(p, "quiver") != null;
+            return p && OwnSlots.Worn(p, "quiver") != null;
         }
 
         // The caption of quiver cell i: the held key and the cell's key.

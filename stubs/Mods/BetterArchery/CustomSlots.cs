@@ -1,62 +1,15 @@
 // Stand-in for BetterArchery's custom slots (not the mod): an item whose drop prefab carries a
-// CustomSlotItem is worn in that named slot, beside the game's own equipment (one item a slot).
-using System.Collections.Generic;
+// CustomSlotItem is worn in that named slot (OwnSlots), beside the game's own equipment (one item a slot).
 using Common;
-using HarmonyLib;
 
 namespace BetterArchery
 {
     static class CustomSlots
     {
-        static readonly Dictionary<Humanoid, Dictionary<string, ItemDrop.ItemData>> Slots = new Dictionary<Humanoid, Dictionary<string, ItemDrop.ItemData>>();
-
         internal static string SlotOf(ItemDrop.ItemData item)
         {
             CustomSlotItem c = item != null && item.m_dropPrefab ? item.m_dropPrefab.GetComponent<CustomSlotItem>() : null;
             return c ? c.m_slotName : null;
-        }
-
-        internal static ItemDrop.ItemData Worn(Humanoid h, string slot) =>
-            Slots.TryGetValue(h, out var worn) && worn.TryGetValue(slot, out var item) && item.m_equipped && h.GetInventory().ContainsItem(item) ? item : null;
-
-        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
-        static class Equip
-        {
-            static bool Prefix(Humanoid __instance, ItemDrop.ItemData item, ref bool __result)
-            {
-                string slot = SlotOf(item);
-                if (slot == null) return true;
-                __result = __instance.GetInventory().ContainsItem(item);
-                if (!__result) return false;
-                if (!Slots.TryGetValue(__instance, out var worn)) Slots[__instance] = worn = new Dictionary<string, ItemDrop.ItemData>();
-                if (worn.TryGetValue(slot, out var old) && old != item) old.m_equipped = false;
-                worn[slot] = item;
-                item.m_equipped = true;
-                return false;
-            }
-        }
-
-        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UnequipItem))]
-        static class Unequip
-        {
-            static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
-            {
-                string slot = SlotOf(item);
-                if (slot == null) return true;
-                if (Slots.TryGetValue(__instance, out var worn) && worn.TryGetValue(slot, out var on) && on == item) worn.Remove(slot);
-                item.m_equipped = false;
-                return false;
-            }
-        }
-
-        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.IsItemEquiped))]
-        static class Equipped
-        {
-            static void Postfix(Humanoid __instance, ItemDrop.ItemData item, ref bool __result)
-            {
-                string slot = SlotOf(item);
-                if (slot != null) __result = Worn(__instance, slot) == item;
-            }
         }
     }
 }

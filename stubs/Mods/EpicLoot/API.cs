@@ -14,7 +14,6 @@ namespace EpicLoot
         {
             public Func<List<ItemDrop.ItemData>> Items;
             public Func<string, int> Count;
-            public Func<string, int, int> Take;
             public Func<ItemDrop.ItemData, int, int> TakeExact;
         }
 
@@ -25,7 +24,7 @@ namespace EpicLoot
             Func<string, int, int> take, Func<ItemDrop.ItemData, int, int> takeExact)
         {
             if (Providers.ContainsKey(id)) return false;
-            Providers[id] = new Provider { Items = items, Count = count, Take = take, TakeExact = takeExact };
+            Providers[id] = new Provider { Items = items, Count = count, TakeExact = takeExact };
             return true;
         }
 

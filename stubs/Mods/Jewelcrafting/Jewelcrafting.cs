@@ -20,6 +20,7 @@ namespace Jewelcrafting
             ringSlot = Config.Bind("General", "Ring slot", Toggle.On, "A slot of its own for rings.");
             necklaceSlot = Config.Bind("General", "Necklace slot", Toggle.On, "A slot of its own for necklaces.");
             GemStoneSetup.Init();
+            OwnSlots.SlotOf = JewelrySlots.SlotOf;
             var harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Jewelcrafting).Assembly);
             harmony.Patch(AccessTools.Method(typeof(Localization), "SetupLanguage"), postfix: new HarmonyMethod(typeof(Words), nameof(Words.Add)));

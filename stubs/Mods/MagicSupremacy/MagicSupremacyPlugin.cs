@@ -20,6 +20,7 @@ namespace Magic_Supremacy
             MaxPoints = Config.Bind("Inspiration", "MaxPoints", 3, "Inspiration points a tome holds.");
             ProgressPerSecond = Config.Bind("Inspiration", "ProgressPerSecond", 60f, "Progress gained each second while a tome is worn.");
             TomeItems.Init();
+            OwnSlots.SlotOf = i => CustomSlotSystem.IsCustomSlotItem(i) ? "tome" : null;
             new Harmony(Info.Metadata.GUID).PatchAll(typeof(MagicSupremacyPlugin).Assembly);
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for VNEI's VNEI.Logic.Indexing (not the mod): the index of a world's items (filed as food,
-// armour, weapons or other items), build pieces and creatures with their recipes, made once the world's
+// armour, weapons or other items) and build pieces with their recipes, made once the world's
 // item database exists; looked up by prefab or item name; it tells when the local player learns
 // something new.
 using System;
@@ -36,10 +36,8 @@ namespace VNEI.Logic
                 if (!go) continue;
                 ItemDrop drop = go.GetComponent<ItemDrop>();
                 Piece piece = go.GetComponent<Piece>();
-                Character creature = go.GetComponent<Character>();
                 if (drop) Add(new Item(go.name, drop.m_itemData.m_shared.m_name, drop.m_itemData.m_shared.m_description, go, KindOf(drop.m_itemData.m_shared.m_itemType)));
                 else if (piece) Add(new Item(go.name, piece.m_name, piece.m_description, go, ItemType.Piece));
-                else if (creature && !(creature is Player)) Add(new Item(go.name, creature.m_name, "", go, ItemType.Creature));
             }
             foreach (Recipe r in ObjectDB.instance.m_recipes)
             {
