@@ -1,6 +1,7 @@
 // Jewelcrafting, loaded before the plug-in: its neck and finger slots on the doll, the socket colour
 // on cells, its Socket tab inside the plug-in's crafting panel, its sockets window in the plug-in's
-// chest view with a gem dragged in and closed with it, and its gem fusing offered only for gems of one tier.
+// chest view with one gem of a dragged stack put in and closed with it, and its gem fusing offered
+// only for gems of one tier.
 using System.Linq;
 using HarmonyLib;
 using LanlaNia.Inv;
@@ -102,10 +103,10 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
-        public void ItsSocketsOpenInTheChestViewAndAGemDraggedInIsPutInByItsCloseButton()
+        public void ItsSocketsOpenInTheChestViewAndOneGemOfADraggedStackIsPutInByItsCloseButton()
         {
             var shield = Own(Inv, "ShieldWood", 1, 5, 2);
-            var gem = Inv.AddItem("JC_Blue_Gem_1", 1, 1, 0, 0L, "");
+            var gem = Inv.AddItem("JC_Blue_Gem_1", 2, 1, 0, 0L, "");
             GameObject bench = AtBench(_g, _p);
             try
             {
@@ -117,14 +118,16 @@ namespace TalmeVikUI.Tests
                 _g.Tick(2);
                 Click(Gui.ContainerGrid, new Vector2i(0, 0));
                 _g.Tick(2);
-                Assert.Equal("$jc_gem_blue", inv.GetItemAt(0, 0)?.m_shared.m_name);     // the gem dragged into the socket
+                Assert.Equal("$jc_gem_blue", inv.GetItemAt(0, 0)?.m_shared.m_name);     // one gem of the stack into the socket...
+                Assert.Equal(1, inv.GetItemAt(0, 0).m_stack);
+                Assert.Equal(1, Inv.CountItems("$jc_gem_blue"));                         // ...the other stays in the bags
 
                 ClickNamed(Gui.transform, "gemclose");
                 _g.Tick(3);
                 Assert.Null(Gems.Sockets(out _));
                 Assert.Equal("$jc_gem_blue", shield.m_customData[SocketKey]);
             }
-            finally { Close(_g); ZNetScene.instance.Destroy(bench); Inv.RemoveItem(shield); Inv.RemoveItem("$jc_gem_blue", 1); }
+            finally { Close(_g); ZNetScene.instance.Destroy(bench); Inv.RemoveItem(shield); Inv.RemoveItem("$jc_gem_blue", Inv.CountItems("$jc_gem_blue")); }
         }
 
         [Fact]

@@ -56,7 +56,9 @@ namespace TalmeVikUI.Tests
                 CellsOwner(0);
                 Assert.False(cell.transform.Find("VES_Level").gameObject.activeSelf);
 
-                Assert.Contains("+3", Hover(_g, Gui.m_playerGrid, high.m_gridPos).Find("t").GetComponent<TextMeshProUGUI>().text);
+                Transform tip = Hover(_g, Gui.m_playerGrid, high.m_gridPos);
+                Assert.Contains("+3", tip.Find("t").GetComponent<TextMeshProUGUI>().text);
+                Assert.Contains(All(tip), t => t.GetComponent<TextMeshProUGUI>()?.text == "Enchantment level");   // its line's word, not the raw key
 
                 sort.Value = new KeyboardShortcut(KeyCode.F4);
                 _g.Press(KeyCode.F4);

@@ -1,8 +1,8 @@
 // Stand-in for Jewelcrafting's Jewelcrafting.GemStones (not the mod): the sockets of gear (gem names
 // kept in the item's custom data; gear has one socket until it holds more) and its parts of the
 // inventory window: a Socket tab beside the crafting tabs that lists the gear in the bags, the selected
-// piece's socket icons and a button that opens its sockets as a container of gems, shown in the game's
-// container grid, and a button there that fuses two different gems of one tier into a gem of the next tier.
+// piece's socket icons and a button that opens its sockets as a container of gems, one a socket, shown in
+// the game's container grid, and a button there that fuses two different gems of one tier into a gem of the next tier.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -241,6 +241,17 @@ namespace Jewelcrafting
                 if (inv == null || !InventoryGui.IsVisible()) return;
                 __instance.m_container.gameObject.SetActive(true);
                 __instance.ContainerGrid.UpdateInventory(inv, null, ___m_dragItem);
+            }
+        }
+
+        // A socket holds one gem: of a stack moved onto an empty socket one gem goes in, the rest stays
+        // where it was; a socket that holds a gem takes no more.
+        [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int))]
+        static class OneGemASocket
+        {
+            static void Prefix(Inventory __instance, ref int amount, int x, int y)
+            {
+                if (__instance == AddFakeSocketsContainer.openInventory) amount = Math.Min(amount, __instance.GetItemAt(x, y) == null ? 1 : 0);
             }
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for Valheim Enchantment System's words (not the mod): its English texts (its scrolls, the
-// attempt's messages, its guide's categories and its status lines), added to the game's language each
-// time the game sets one up.
+// attempt's messages, its guide's categories and its status lines, the level line of an item's
+// tooltip and the damage of its stats), added to the game's language each time the game sets one up.
 using System.Collections.Generic;
 
 namespace kg.ValheimEnchantmentSystem
@@ -17,6 +17,7 @@ namespace kg.ValheimEnchantmentSystem
             { "enchantment_maxedout", "Enchantment is at its highest level" }, { "enchantment_noscroll", "No scroll to enchant with" },
             { "enchantment_basechance", "Base chance" }, { "enchantment_canbeenchantedwith", "Can be enchanted with" },
             { "enchantment_info_reqs", "Requirements" }, { "enchantment_info_stats", "Stats" }, { "enchantment_info_chances", "Chances" },
+            { "enchantment_level", "Enchantment level" }, { "enchantment_damage", "Damage" },
         };
 
         public static void Add(Localization __instance)
