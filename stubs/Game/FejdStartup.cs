@@ -153,6 +153,13 @@ public class FejdStartup : MonoBehaviour
         m_mainCamera = GuiParts.Node(t, "Main Camera");
         m_mainCamera.AddComponent<Camera>();
         m_playerPrefab = GameData.PlayerPrefab();
+        // The start scene's item database (the new character's hairs and beards come from it),
+        // filled from the game data before it wakes.
+        GameObject db = new GameObject("ObjectDB");
+        db.SetActive(false);
+        db.transform.SetParent(t.root, false);
+        GameData.Fill(db.AddComponent<ObjectDB>());
+        db.SetActive(true);
         m_characterPreviewPoint = GuiParts.Node(t, "CharacterPreviewPoint").transform;
         m_versionLabel = GuiParts.Text(t, "Version", "stand-in");
         m_ndaPanel = GuiParts.Node(t, "NDA", false);

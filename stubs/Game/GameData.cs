@@ -36,8 +36,7 @@ internal static class GameData
         scene.m_prefabs.AddRange(s_world);
         scene.m_prefabs.Add(s_player);
         scene.m_prefabs.Add(s_player.GetComponent<Player>().m_tombstone);
-        db.m_items.AddRange(s_items);
-        db.m_recipes.AddRange(s_recipes);
+        Fill(db);
         game.m_playerPrefab = s_player;
         game.m_startItems.AddRange(StartItems);
         game.GetComponent<RandEventSystem>().m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyrarmy_start", m_duration = 90f });
@@ -52,6 +51,14 @@ internal static class GameData
     {
         Build();
         return s_player;
+    }
+
+    // An item database (the world's, and the main menu's): the item prefabs and their recipes.
+    internal static void Fill(ObjectDB db)
+    {
+        Build();
+        db.m_items.AddRange(s_items);
+        db.m_recipes.AddRange(s_recipes);
     }
 
     private static void Build()
@@ -171,7 +178,13 @@ internal static class GameData
         {
             GameObject go = Prefab(name);
             go.AddComponent<Piece>().m_name = token;
-            go.AddComponent(kind);
+            // The ship's helm point, where its steering shows.
+            if (go.AddComponent(kind) is Ship ship)
+            {
+                ship.m_controlGuiPos = new GameObject("ControlGui").transform;
+                ship.m_controlGuiPos.SetParent(go.transform, false);
+                ship.m_controlGuiPos.localPosition = new Vector3(0f, 1.5f, -3f);
+            }
             s_world.Add(go);
         }
 

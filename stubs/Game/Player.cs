@@ -579,7 +579,7 @@ public class Player : Humanoid
     {
         ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
         if (!drop || IsDead()) return false;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        ItemDrop.ItemData item = drop.m_itemData;
         if (!item.m_dropPrefab && ObjectDB.instance) item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go));
         item.m_pickedUp = true;
         int stack = item.m_stack;

@@ -557,13 +557,17 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void ShipControlShowsTheSailSetting()
         {
-            Ship ship = Place<Ship>("Karve", _player.transform.position + new Vector3(1.5f, 0f, 0f));
-            ship.m_controlGuiPos = ship.transform;
+            Ship ship = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), _player.transform.position + new Vector3(1.5f, 0f, 0f), Quaternion.identity).GetComponent<Ship>();
             try
             {
                 _game.Tick();
                 _game.Press(KeyCode.E);
                 Assert.Same(ship, _player.GetControlledShip());
+                // The helm disc sits on the ship's own helm point.
+                Assert.True(ShipView.HelmAt(out Vector2 helm));
+                Vector3 at = Utils.WorldToScreenPointScaled(Utils.GetMainCamera(), ship.m_controlGuiPos.position);
+                Assert.Equal(at.x, helm.x, 2);
+                Assert.Equal(at.y, helm.y, 2);
                 _game.Press(KeyCode.W);
                 _game.Press(KeyCode.W);
                 Assert.Equal(Ship.Speed.Half, ship.GetSpeedSetting());

@@ -250,6 +250,23 @@ namespace TalmeVikUI.Tests
             Assert.Equal("Sigrid", f.m_csName.text);
         }
 
+        [Fact]
+        public void NewCharacterPageTilesPickHairAndBeardFromTheMenusItemDatabase()
+        {
+            FejdStartup f = Menu();
+            Screens.Click(Screens.Deep(f.transform, "LanlaNia_MainMenu/stack/r0"));
+            _game.Tick(20);
+            Transform page = Screens.Deep(f.m_newCharacterPanel.transform, "LanlaNia_NewChar");
+            Player preview = f.GetPreviewPlayer();
+            Assert.Equal(0, preview.GetPlayerModel());
+            Screens.Click(Screens.Deep(page, "grid/content/t1"));
+            Assert.Equal("Hair2", preview.GetHair());
+            Screens.Click(Screens.Deep(page, "beard"));
+            _game.Tick(2);
+            Screens.Click(Screens.Deep(page, "grid/content/t1"));
+            Assert.Equal("Beard2", preview.GetBeard());
+        }
+
         // From a fresh main menu to the start panel with one character.
         FejdStartup StartPanel()
         {

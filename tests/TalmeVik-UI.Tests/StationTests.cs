@@ -1,5 +1,5 @@
 // Stations and automation: the station window (smelter key + Use), fuel and ore from nearby chests
-// on Use, auto-fill, the no-cost cheat, area pickup, and the stacked spawn console command.
+// on Use, auto-fill, the no-cost cheat, area pickup, and the spawn console command (stacked, and equipping with e).
 using System;
 using System.Linq;
 using LanlaNia.Inv;
@@ -245,6 +245,19 @@ namespace TalmeVikUI.Tests
                 s.Tick(2);
                 Assert.Equal(carried + 60, s.Player.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(4, Drops(s, "$item_wood").Length);
+            }
+        }
+
+        [Fact]
+        public void SpawnWithEEquipsTheItemPutInTheBag()
+        {
+            using var s = new Spot(_game, 1800);
+            using (Cheats(true))
+            {
+                global::Console.instance.RunLine("spawn StaffEmbers 1 e");
+                ItemDrop.ItemData staff = s.Player.GetInventory().GetItem("$item_staff_embers");
+                Assert.True(s.Player.IsItemEquiped(staff));
+                s.Player.UnequipItem(staff);
             }
         }
 
