@@ -109,10 +109,32 @@ internal static class GameData
         Durable(chest, Skills.SkillType.None);
         chest.m_itemData.m_shared.m_armor = 4f;
         chest.m_itemData.m_shared.m_maxQuality = 4;
+        // The leather set: the tunic and the leather pants, whose effect holds while both are worn.
+        ItemDrop legs = Item("ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 1, 5f);
+        Durable(legs, Skills.SkillType.None);
+        legs.m_itemData.m_shared.m_armor = 4f;
+        legs.m_itemData.m_shared.m_maxQuality = 4;
+        StatusEffect leatherSet = ScriptableObject.CreateInstance<StatusEffect>();
+        leatherSet.name = "SetEffect_LeatherArmor";
+        leatherSet.m_name = "$se_leatherset";
+        leatherSet.m_tooltip = "$se_leatherset_tooltip";
+        leatherSet.m_icon = s_icon;
+        foreach (ItemDrop piece in new[] { chest, legs })
+        {
+            piece.m_itemData.m_shared.m_setName = "leather";
+            piece.m_itemData.m_shared.m_setSize = 2;
+            piece.m_itemData.m_shared.m_setStatusEffect = leatherSet;
+        }
+        ItemDrop rags = Item("ArmorRagsChest", "$item_chest_rags", ItemDrop.ItemData.ItemType.Chest, 1, 5f);
+        Durable(rags, Skills.SkillType.None);
+        rags.m_itemData.m_shared.m_armor = 2f;
         ItemDrop hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         Durable(hammer, Skills.SkillType.None);
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 1f);
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1f);
+        // The charms: a wishbone and a wisp.
+        Item("Wishbone", "$item_wishbone", ItemDrop.ItemData.ItemType.Utility, 1, 0.1f);
+        Item("Demister", "$item_demister", ItemDrop.ItemData.ItemType.Utility, 1, 0.1f);
 
         CraftingStation workbench = Piece("piece_workbench", "$piece_workbench", global::Piece.PieceCategory.Crafting, null, (wood, 10))
             .gameObject.AddComponent<CraftingStation>();
@@ -201,6 +223,7 @@ internal static class GameData
         Recipe("Recipe_Hammer", hammer, 1, null, (wood, 3), (stone, 2));
         Recipe("Recipe_ShieldWood", shield, 1, workbench, (wood, 10));
         Recipe("Recipe_ArmorLeatherChest", chest, 1, workbench, (hide, 6));
+        Recipe("Recipe_ArmorLeatherLegs", legs, 1, workbench, (hide, 6));
         Recipe("Recipe_ArrowWood", arrow, 20, workbench, (wood, 8));
 
         s_player = Prefab("Player");
@@ -328,6 +351,10 @@ internal static class GameData
         "item_arrow_wood,Wood arrow,Holzpfeil\n" +
         "item_shield_wood,Wood shield,Holzschild\n" +
         "item_chest_leather,Leather tunic,Lederwams\n" +
+        "item_legs_leather,Leather pants,Lederhose\n" +
+        "item_chest_rags,Rag tunic,Lumpenhemd\n" +
+        "se_leatherset,Leather,Leder\n" +
+        "se_leatherset_tooltip,Running +15,Laufen +15\n" +
         "item_hammer,Hammer,Hammer\n" +
         "item_staff_embers,Staff of embers,Glutstab\n" +
         "item_staff_embers_description,A staff that burns eitr to cast fire.,\"Ein Stab, der Eitr verbrennt, um Feuer zu wirken.\"\n" +
@@ -338,6 +365,8 @@ internal static class GameData
         "item_magecap_description,A glowing mushroom that feeds eitr.\n" +
         "item_cape_deerhide,Deer hide cape,Hirschlederumhang\n" +
         "item_beltstrength,Megingjord,Megingjord\n" +
+        "item_wishbone,Wishbone,Wunschknochen\n" +
+        "item_demister,Wisplight,Irrlicht\n" +
         "biome_swamp,Swamp\n" +
         "biome_mountain,Mountain\n" +
         "biome_plains,Plains\n" +
@@ -359,6 +388,10 @@ internal static class GameData
         "item_arrow_wood_description,A sharpened stick with feathers.\n" +
         "item_shield_wood_description,A round shield of planks.\n" +
         "item_chest_leather_description,A tunic of tanned hide.\n" +
+        "item_legs_leather_description,Pants of tanned hide.\n" +
+        "item_chest_rags_description,A tunic of old rags.\n" +
+        "item_wishbone_description,It twitches near buried treasure.\n" +
+        "item_demister_description,A wisp that keeps the mist away.\n" +
         "item_hammer_description,Builds and repairs.\n" +
         "item_honey_description,Sticky and sweet.\n" +
         "item_cryptkey,Swamp key\n" +

@@ -222,7 +222,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (armor > 0f) sb.AppendFormat("\n$item_armor: <color=orange>{0}</color>", armor);
             if (s.m_equipStatusEffect) sb.AppendFormat("\n\n$item_seffect: <color=orange>{0}</color>", s.m_equipStatusEffect.m_name);
             if (!string.IsNullOrEmpty(s.m_setName) && s.m_setStatusEffect)
-                sb.AppendFormat("\n\n$item_seteffect (<color=orange>{0}</color> $item_parts):\n{1}", s.m_setSize, s.m_setStatusEffect.GetTooltipString());
+                sb.AppendFormat("\n\n$item_seteffect (<color=orange>{0}</color> $item_parts): <color=orange>{1}</color>\n{2}",
+                    s.m_setSize, s.m_setStatusEffect.m_name, s.m_setStatusEffect.GetTooltipString());
             return sb.ToString();
         }
 

@@ -125,6 +125,26 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void TheGamesWishboneAndWispAreWornTogetherOnTheCharmSeats()
+        {
+            Open();
+            Hover(Gui.m_playerGrid, new Vector2i(Slots.Wisp, Slots.EqRow(Inv)));
+            _g.Tick(10);
+            string empty = GameObject.Find("LanlaNia_Tooltip").transform.Find("tip/s").GetComponent<TMPro.TextMeshProUGUI>().text;
+            Assert.Contains("Wisplight", empty);
+            Assert.Contains("Wishbone", empty);
+            var wisp = Add("Demister");
+            var bone = Add("Wishbone");
+            Click(Gui.m_playerGrid, wisp.m_gridPos, right: true);
+            Click(Gui.m_playerGrid, bone.m_gridPos, right: true);
+            Assert.True(_p.IsItemEquiped(wisp) && _p.IsItemEquiped(bone));
+            Assert.Equal(new Vector2i(Slots.Wisp, Slots.EqRow(Inv)), wisp.m_gridPos);
+            Assert.Equal(new Vector2i(Slots.Wisp2X, Slots.ActionRow(Inv)), bone.m_gridPos);
+            Close();
+            foreach (var it in new[] { wisp, bone }) { _p.UnequipItem(it); Inv.RemoveItem(it); }
+        }
+
+        [Fact]
         public void LockKeyClickTogglesALockThatPlacementSkips()
         {
             Open();

@@ -343,5 +343,33 @@ namespace TalmeVikUI.Tests
             }
             finally { Plugin.CellNumbers.Value = false; Plugin.StackMax.Value = true; CloseInventory(); }
         }
+
+        [Fact]
+        public void AWornSetPiecesTooltipShowsItsSetCard()
+        {
+            Player me = OpenInventory();
+            ItemDrop.ItemData tunic = me.GetInventory().GetItem("$item_chest_leather");
+            me.UseItem(null, tunic, true);
+            _game.Tick(70);
+            var h = InventoryTests.Cell(InventoryGui.instance.m_playerGrid, tunic.m_gridPos).GetComponent<UIInputHandler>();
+            try
+            {
+                h.OnPointerEnter(new PointerEventData(EventSystem.current));
+                _game.Tick(10);
+                Transform tip = GameObject.Find("LanlaNia_Tooltip").transform.Find("tip");
+                string Row(string part, int i) => tip.Find(part + i).GetComponent<TextMeshProUGUI>().text;
+                int set = int.Parse(tip.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.name.StartsWith("rl") && t.text == Loc.SetTitle).name.Substring(2));
+                Assert.Equal("Leather", Row("rv", set));
+                Assert.Equal("(1/2)", Row("rs", set));
+                Assert.Equal("Running +15", Row("rl", set + 2));       // under the bonus head
+            }
+            finally
+            {
+                h.OnPointerExit(new PointerEventData(EventSystem.current));
+                me.UseItem(null, tunic, true);
+                _game.Tick(70);
+                CloseInventory();
+            }
+        }
     }
 }
