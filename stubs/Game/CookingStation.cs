@@ -87,7 +87,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
                                               ")\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + m_fuelItem.m_itemData.m_shared.m_name);
     }
 
-    // Use takes a done item off; with the alternative key it adds fuel; else it puts raw food on.
+    // Use takes a done or burnt item off; with the alternative key it adds fuel; else it puts raw food on.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold) return false;
@@ -97,7 +97,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         {
             string item = zdo.GetString("slot" + i);
             ItemConversion c = GetItemConversion(item);
-            if (c != null && c.m_to.gameObject.name == item)
+            if ((c != null && c.m_to.gameObject.name == item) || (m_overCookedItem && m_overCookedItem.gameObject.name == item))
             {
                 m_nview.InvokeRPC("RPC_RemoveDoneItem", i);
                 return true;

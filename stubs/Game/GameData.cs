@@ -140,6 +140,18 @@ internal static class GameData
         cook.m_name = "$piece_cookingstation";
         cook.m_useFuel = true;
         cook.m_fuelItem = coal;
+        // Three slots on the grill; raw meat cooks into a meal and a dough bakes into bread, and either burns if left.
+        cook.m_slots = new Transform[3];
+        for (int i = 0; i < cook.m_slots.Length; i++)
+        {
+            cook.m_slots[i] = new GameObject("slot" + i).transform;
+            cook.m_slots[i].SetParent(cook.transform, false);
+        }
+        ItemDrop meat = Item("RawMeat", "$item_meat_raw", ItemDrop.ItemData.ItemType.Material, 20, 1f);
+        ItemDrop dough = Item("BreadDough", "$item_breaddough", ItemDrop.ItemData.ItemType.Material, 20, 1f);
+        cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = meat, m_to = Meal("CookedMeat", "$item_meat_cooked", 30f, 10f, 1200f), m_cookTime = 25f });
+        cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = dough, m_to = Meal("Bread", "$item_bread", 15f, 40f, 1500f), m_cookTime = 50f });
+        cook.m_overCookedItem = Item("BurntFood", "$item_burntfood", ItemDrop.ItemData.ItemType.Material, 20, 1f);
 
         Beehive hive = Piece("piece_beehive", "$piece_beehive", global::Piece.PieceCategory.Misc, workbench, (wood, 10))
             .gameObject.AddComponent<Beehive>();
@@ -202,6 +214,7 @@ internal static class GameData
         Recipe("Recipe_ShieldWood", shield, 1, workbench, (wood, 10));
         Recipe("Recipe_ArmorLeatherChest", chest, 1, workbench, (hide, 6));
         Recipe("Recipe_ArrowWood", arrow, 20, workbench, (wood, 8));
+        Recipe("Recipe_BreadDough", dough, 1, workbench, (berry, 4));
 
         s_player = Prefab("Player");
         s_player.AddComponent<Skills>().m_skills.AddRange(new[]
@@ -259,6 +272,15 @@ internal static class GameData
         s.m_equipDuration = type == ItemDrop.ItemData.ItemType.Chest ? 1f : 0f;
         drop.m_itemData.m_dropPrefab = go;
         s_items.Add(go);
+        return drop;
+    }
+
+    private static ItemDrop Meal(string name, string token, float health, float stamina, float burnTime)
+    {
+        ItemDrop drop = Item(name, token, ItemDrop.ItemData.ItemType.Consumable, 20, 1f);
+        drop.m_itemData.m_shared.m_food = health;
+        drop.m_itemData.m_shared.m_foodStamina = stamina;
+        drop.m_itemData.m_shared.m_foodBurnTime = burnTime;
         return drop;
     }
 
@@ -361,6 +383,16 @@ internal static class GameData
         "item_chest_leather_description,A tunic of tanned hide.\n" +
         "item_hammer_description,Builds and repairs.\n" +
         "item_honey_description,Sticky and sweet.\n" +
+        "item_meat_raw,Raw meat,Rohes Fleisch\n" +
+        "item_meat_raw_description,Cook it on a cooking station.,Auf einer Kochstelle garen.\n" +
+        "item_meat_cooked,Cooked meat,Gebratenes Fleisch\n" +
+        "item_meat_cooked_description,Grilled and filling.,Gegrillt und sättigend.\n" +
+        "item_breaddough,Bread dough,Brotteig\n" +
+        "item_breaddough_description,Bake it on a cooking station.,Auf einer Kochstelle backen.\n" +
+        "item_bread,Bread,Brot\n" +
+        "item_bread_description,A fresh loaf.,Ein frischer Laib.\n" +
+        "item_burntfood,Burnt food,Verbranntes Essen\n" +
+        "item_burntfood_description,Left too long on the fire.,Zu lange auf dem Feuer gelassen.\n" +
         "item_cryptkey,Swamp key\n" +
         "item_cryptkey_description,Opens the iron gates of the sunken crypts.\n" +
         "item_tinore,Tin ore\n" +

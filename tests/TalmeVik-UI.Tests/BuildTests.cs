@@ -252,5 +252,18 @@ namespace TalmeVikUI.Tests
             Assert.Contains(prev.GetComponentsInChildren<TMP_Text>(), t => t.gameObject.activeInHierarchy && t.text == "7");
             Assert.DoesNotContain("queued", Text());
         }
+
+        [Fact]
+        public void HoverCardShowsWhenRawMeatOnTheCookingStationIsCooked()
+        {
+            using var s = new Spot(_game, 2750);
+            s.Spawn<CookingStation>("piece_cookingstation", 0, 2);
+            s.Tick(2);
+            s.Player.GetInventory().AddItem("RawMeat", 1, 1, 0, 0, "");
+            s.Press(KeyCode.E);   // Use puts the raw meat on the grill
+            s.Tick(70);
+            Transform card = Spot.Find(Hud.instance.transform, "hudroot").GetComponentsInChildren<Transform>(true).First(t => t.name == "hover");
+            Assert.Contains("Cooked meat ready in", Spot.Text(card));
+        }
     }
 }

@@ -222,6 +222,22 @@ namespace TalmeVikUI.Tests
             }
         }
 
+        [Fact]
+        public void ARawRecipeIsListedInTheFoodGroupByTheFoodItBecomes()
+        {
+            using var s = new Spot(_game, 600);
+            Workshop(s);
+            s.Press(KeyCode.E);
+            Transform cats = Spot.Find(InventoryGui.instance.transform, "cats");
+            Spot.Click(Spot.Find(cats, "c4"));   // the food chip
+            try
+            {
+                s.Tick(2);
+                Assert.Contains("Bread dough", Assert.Single(Rows()).Find("n").GetComponent<TMP_Text>().text);
+            }
+            finally { Spot.Click(Spot.Find(cats, "c0")); }   // back to all, for the next test at the bench
+        }
+
         static InventoryElement Cell(InventoryGrid grid, Vector2i pos) => grid.m_gridRoot.GetComponentsInChildren<InventoryElement>()
             .First(e => e.Position.x == pos.x && e.Position.y == pos.y);
 
