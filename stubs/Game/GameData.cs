@@ -1,8 +1,9 @@
 // Stand-in only (no game type of this name): the stand-in's small data set, in place of the game's
 // content. It makes the prefabs once, as templates under an inactive object: items of several kinds
-// (materials, food, a weapon, a tool with its build pieces, armour, a cape, a belt, ammo, coins, a trophy, hair and beard looks), their
-// recipes, the build pieces (a workbench, a wall, a chest, a fire pit, a smelter, a beehive, a cooking station),
-// raspberry bushes to pick and a sapling that grows into one, a boat, a cart and a portal, the player and its
+// (materials, food raw and cooked, a weapon, a tool with its build pieces, armour with a two-piece set, a cape, a belt, two
+// charms, ammo, coins, a trophy, hair and beard looks), their recipes, the build pieces (a workbench, a wall, a chest,
+// a fire pit, a smelter, a beehive, a cooking station that cooks), raspberry bushes to pick and a sapling that grows
+// into one, a boat with its helm point, a cart and a portal, the player and its
 // grave, a raid the world can start, what stands near the spawn point (a trader, a barber station, a copper vein,
 // a crypt's entrance); and the words of the localization (English and German).
 using System.Collections.Generic;
