@@ -226,6 +226,15 @@ namespace TalmeVikUI.Tests
             Assert.True(Screens.Alpha(page.gameObject) > 0.9f);
             Assert.Equal(0f, Screens.Alpha(f.m_csNewCharacterDone.gameObject));
 
+            // The hair and beard tiles list the looks of the menu's item database.
+            Player preview = f.GetPreviewPlayer();
+            Screens.Click(Screens.Deep(page, "grid/content/t1"));
+            Assert.Equal("Hair2", preview.GetHair());
+            Screens.Click(Screens.Deep(page, "beard"));
+            _game.Tick(2);
+            Screens.Click(Screens.Deep(page, "grid/content/t1"));
+            Assert.Equal("Beard2", preview.GetBeard());
+
             Screens.Click(Screens.Deep(page, "gender/female"));
             _game.Tick();
             Assert.Equal(1, f.GetPreviewPlayer().GetPlayerModel());
@@ -248,23 +257,6 @@ namespace TalmeVikUI.Tests
             _game.Tick(20);
             Assert.False(f.m_newCharacterPanel.activeSelf);
             Assert.Equal("Sigrid", f.m_csName.text);
-        }
-
-        [Fact]
-        public void NewCharacterPageTilesPickHairAndBeardFromTheMenusItemDatabase()
-        {
-            FejdStartup f = Menu();
-            Screens.Click(Screens.Deep(f.transform, "LanlaNia_MainMenu/stack/r0"));
-            _game.Tick(20);
-            Transform page = Screens.Deep(f.m_newCharacterPanel.transform, "LanlaNia_NewChar");
-            Player preview = f.GetPreviewPlayer();
-            Assert.Equal(0, preview.GetPlayerModel());
-            Screens.Click(Screens.Deep(page, "grid/content/t1"));
-            Assert.Equal("Hair2", preview.GetHair());
-            Screens.Click(Screens.Deep(page, "beard"));
-            _game.Tick(2);
-            Screens.Click(Screens.Deep(page, "grid/content/t1"));
-            Assert.Equal("Beard2", preview.GetBeard());
         }
 
         // From a fresh main menu to the start panel with one character.
