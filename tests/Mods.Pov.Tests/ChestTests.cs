@@ -116,14 +116,12 @@ namespace TalmeVikUI.Tests
         [Fact]
         public void TakingItsChestTalentHoldsItsChecksAtOnce()
         {
-            Player me = _game.EnterWorld();
-            Vector3 home = me.transform.position, at = new Vector3(3200f, 0f, 0f);
-            me.transform.position = at;
+            using var s = new Spot(_game, 3200f);
             StatSet stats = Progress.Current.Stats;
-            GameObject bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), at + new Vector3(0, 0, 2), Quaternion.identity);
-            GameObject box = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(0, 0, 18), Quaternion.identity);
-            _game.Tick(2);
-            box.GetComponent<Container>().GetInventory().AddItem("DeerHide", 6, 1, 0, 0, "");
+            s.Spawn<CraftingStation>("piece_workbench", 0, 2);
+            Container box = s.Spawn<Container>("piece_chest_wood", 0, 18);
+            s.Tick(2);
+            box.GetInventory().AddItem("DeerHide", 6, 1, 0, 0, "");
             Recipe tunic = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_ArmorLeatherChest");
             try
             {
@@ -132,17 +130,12 @@ namespace TalmeVikUI.Tests
                 stats.Set(Stat.ChestRadius, 10f);
                 stats.Set(Stat.CraftFromChests, 1f);
                 _game.Tick(3);
-                Assert.False(me.HaveRequirements(tunic, false, 1));
+                Assert.False(s.Player.HaveRequirements(tunic, false, 1));
             }
             finally
             {
                 stats.Set(Stat.CraftFromChests, 0f);
                 stats.Set(Stat.ChestRadius, 0f);
-                if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-                ZNetScene.instance.Destroy(bench);
-                ZNetScene.instance.Destroy(box);
-                me.transform.position = home;
-                _game.Tick(20);
             }
         }
 
