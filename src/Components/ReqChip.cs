@@ -72,9 +72,9 @@ public sealed class ReqChip
         Ui.Skinned(_slot, Theme.Skin.Box((int)_slotSize, (int)_slotSize, Theme.Styles.ReqSlot), Theme.Styles.ReqSlot.Pad, sliced: false);
         _icon = Ui.Icon(_slot, "icon", null, Color.white, .5f, .5f, 0, 0, _iconSize);
         _icon.preserveAspect = true;
-        var nameStyle  = compact ? Theme.TextStyles.ReqNameSmall  : Theme.TextStyles.ReqName;
-        var countStyle = compact ? Theme.TextStyles.ReqCountSmall : Theme.TextStyles.ReqCount;
-        var haveStyle  = compact ? Theme.TextStyles.ReqHaveSmall  : Theme.TextStyles.ReqHave;
+        var nameStyle  = _compact ? Theme.TextStyles.ReqNameSmall  : Theme.TextStyles.ReqName;
+        var countStyle = _compact ? Theme.TextStyles.ReqCountSmall : Theme.TextStyles.ReqCount;
+        var haveStyle  = _compact ? Theme.TextStyles.ReqHaveSmall  : Theme.TextStyles.ReqHave;
         _name  = Ui.Label(Root, "name", nameStyle, 0, _textX, (H - nameStyle.Size * 1.3f) * .5f + nameStyle.Baseline(), 300, TextAlignmentOptions.TopLeft);
         _name.overflowMode = TextOverflowModes.Ellipsis;   // the hard stop; Limit grows the width first
         var rowY = (H - countStyle.Size * 1.3f) * .5f + countStyle.Baseline();
@@ -122,7 +122,7 @@ public sealed class ReqChip
         if (_station || _lastName == null) return;
         _name.gameObject.SetActive(!on);
         // A tight chip shows the bare "/N" have.
-        if (_lastNeed >= 0) _have.text = HaveText();
+        if (_lastNeed >= 0 && _lastHave != int.MinValue) _have.text = HaveText();
         Layout(_textX);
     }
 
