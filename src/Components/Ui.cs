@@ -198,7 +198,7 @@ namespace LanlaNia.Components
         }
 
         public static void Retint(Bg bg)
-            { if (_transparency >= 0f) ApplyBg(bg, _transparency); }
+            { if (_transparency >= 0f) ApplyBg(bg, bg.Over >= 0f ? bg.Over : _transparency); }
 
         // One chrome frame: a sliced skin, registered as a backplate unless
         // it is `solid`.
@@ -242,7 +242,7 @@ namespace LanlaNia.Components
                 }
 
                 if (_transparency >= 0f)
-                    ApplyBg(bg, _transparency);
+                    ApplyBg(bg, bg.Over >= 0f ? bg.Over : _transparency);
             }
         }
 
@@ -257,7 +257,7 @@ namespace LanlaNia.Components
 
                 Bgs[i].Hidden = hidden;
                 if (_transparency >= 0f)
-                    ApplyBg(Bgs[i], _transparency);
+                    ApplyBg(Bgs[i], Bgs[i].Over >= 0f ? Bgs[i].Over : _transparency);
                 // Stops at the newest match, so only one entry per image is affected here.
                 return;
             }
