@@ -188,12 +188,12 @@ namespace LanlaNia.Core
                     e.TimeShow.Value = true; e.TimeGap.Value = 6f;
                     e.TintS.Value = ""; e.AccentS.Value = "";
                     e.Variant.Value = 0;
-                    e.GlueTo.Value = "";
+                    e.GlueTo.Value = (string)e.GlueTo.DefaultValue;
                     e.GlueSide.Value = Side.Free;
                     e.GlueAlign.Value = Pin.Start;
                     e.GlueGap.Value = 8f;
                     e.HideEmptyK.Value = false;
-                    e.GlueX.Value = 0f; e.GlueY.Value = 0f;
+                    e.GlueX.Value = (float)e.GlueX.DefaultValue; e.GlueY.Value = (float)e.GlueY.DefaultValue;
                 }
             }
             Plugin.HoverPanel.Value = true;
