@@ -308,9 +308,13 @@ namespace LanlaNia.Core
             // becomes "Raid 2" if "Raid" is taken.
             name = Safe(name); if (name.Length == 0) name = "Interface";
             List<string> taken = Saved(); string result = name; int n = 2;
-            // Contains here is case-sensitive while file names may not be, and the suffixed name
-            // is not re-cut to 40 characters.
-            while (taken.Contains(result)) { result = name + " " + n.ToString(CultureInfo.InvariantCulture); n++; }
+            // Names are compared ignoring case, as file names may be, and the base is cut so the
+            // suffixed name stays within 40 characters.
+            while (taken.Exists(t => string.Equals(t, result, System.StringComparison.OrdinalIgnoreCase)))
+            {
+                string suffix = " " + n.ToString(CultureInfo.InvariantCulture);
+                result = (name.Length + suffix.Length > 40 ? name.Substring(0, 40 - suffix.Length).Trim() : name) + suffix; n++;
+            }
             return result;
         }
         public const string Prefix = "SLUI1-";

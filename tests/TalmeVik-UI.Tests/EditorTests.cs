@@ -311,6 +311,33 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void ImportingALayoutUnderAFullLengthSavedNameKeepsTheSavedOne()
+        {
+            OpenEditor();
+            string active = Prefs.ActiveProfile.Value, name = new string('L', 40);
+            try
+            {
+                Pointer.Click(Host.Find("bar/prof").gameObject);
+                _game.Tick(10);
+                Transform pop = Host.Find("profiles");
+                pop.Find("name").GetComponentInChildren<TMP_InputField>().text = name;
+                Pointer.Click(pop.Find("save").gameObject);
+                _game.Tick(2);
+                Pointer.Click(pop.Find("export").gameObject);
+                int saved = Profiles.Saved().Count;
+                Pointer.Click(pop.Find("import").gameObject);
+                _game.Tick(2);
+                Assert.Equal(saved + 1, Profiles.Saved().Count);
+            }
+            finally
+            {
+                foreach (string n in Profiles.Saved().Where(n => n.StartsWith("LLLL"))) Profiles.Delete(n);
+                Prefs.ActiveProfile.Value = active;
+                CloseEditor();
+            }
+        }
+
+        [Fact]
         public void ModSettingsOpenOnTheirKeyAndEditAnotherSetting()
         {
             // The window is made by its prewarm, six seconds into the world.
