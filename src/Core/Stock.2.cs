@@ -200,7 +200,8 @@ public static class Stock {
 	}
 	public static bool Have(Player p, string name) {
 		if (((Humanoid)p).GetInventory().HaveItem(name, true)) return true;
-		if (!On) return CraftyWins && Mods.CraftyBoxes.Count(p, name) > 0;
+		if (Pack(p) is { } bag && Own(bag, name) > 0) return true;
+		if (!On) return CraftyWins ? Mods.CraftyBoxes.Count(p, name) > 0 : PovWins && PovChests(p, name) > 0;
 		Total(p); return Totals.TryGetValue(name, out int[] held) && held[0] > 0;
 	}
 	// The nearby chests' items themselves (not summed)

@@ -382,7 +382,9 @@ public static class Stock
     public static bool Have(Player p, string name)
     {
         if (p.GetInventory().HaveItem(name, true)) return true;
-        if (!On) return CraftyWins && Mods.CraftyBoxes.Count(p, name) > 0;
+        var pack = Pack(p);
+        if (pack != null && Own(pack, name) > 0) return true;
+        if (!On) return CraftyWins ? Mods.CraftyBoxes.Count(p, name) > 0 : PovWins && PovChests(p, name) > 0;
         Total(p);
         return Totals.TryGetValue(name, out var counts) && counts[0] > 0;
     }
