@@ -835,7 +835,11 @@ public sealed class WindowFx
         {
             // Reuses an existing group on the root before adding one; the lookup happens once and
             // is then cached.
-            _cg = rt.GetComponent<CanvasGroup>() ?? rt.gameObject.AddComponent<CanvasGroup>();
+            _cg = rt.GetComponent<CanvasGroup>();
+            if (!_cg)
+            {
+                _cg = rt.gameObject.AddComponent<CanvasGroup>();
+            }
         }
         float want = HudEditor.HidesWindow(e) ? 0f : e.Alpha;
         if (_cg.alpha != want)
