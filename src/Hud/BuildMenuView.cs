@@ -757,7 +757,7 @@ namespace LanlaNia.Hud
                 _stripH = stripH;
                 // Height is never below one chip row, so the band keeps a valid rect while empty.
                 _subRoot.sizeDelta = new Vector2(StripW, Mathf.Max(SubH, bandH));
-                PlaceGrid(false);   // moves the grid under the band
+                PlaceGrid(_hideAdvanced);   // moves the grid under the band
             }
         }
 
