@@ -235,6 +235,7 @@ namespace LanlaNia.Hud
                     // re-measure only a link idle long enough to have faded out
                     if (!l.Active && l.Fade <= 0f) Measure(l, c);
                     l.Active = true;
+                    if (l.From != from) l.Painted = -1f;
                     l.From = from;
                 }
             }
@@ -254,7 +255,7 @@ namespace LanlaNia.Hud
                 l.Fade = Mathf.MoveTowards(l.Fade, target, dt * (l.Active ? FadeIn : FadeOut));
                 // Ease-out reveal.
                 float t = 1f - (1f - l.Fade) * (1f - l.Fade);
-                // Arc geometry and gradients are rebuilt only while the reveal value changes. Once
+                // Arc geometry and gradients are rebuilt only while the reveal value or the arc's start changes. Once
                 // fully faded in, only the ring and widths update each tick.
                 bool repaint = t != l.Painted;
                 if (repaint)
