@@ -224,7 +224,7 @@ public sealed class CompassView {
         if (_mates == 0 && !float.IsNaN(_yaw) && Mathf.Abs(Mathf.DeltaAngle(yaw, _yaw)) < .05f && _pinFrame != Time.frameCount) return;
         _yaw = yaw;
 
-        for (int i = 0; i < Ticks; i++) Slide(_ticks[i], _tickG[i], i * 15f, yaw, 1f);
+        if (_look != 3) for (int i = 0; i < Ticks; i++) Slide(_ticks[i], _tickG[i], i * 15f, yaw, 1f);
         for (int i = 0; i < 4; i++) Slide(_letters[i].rectTransform, _letterG[i], i * 90f, yaw, 1f);
         for (int i = 0; i < MaxPins; i++) {
             var d = _pinData[i];
