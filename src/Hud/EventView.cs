@@ -53,8 +53,8 @@ namespace LanlaNia.Hud
         /// </summary>
         private float _a, _barW;
         /// <summary>
-        /// Last clock fraction drawn. -1 matches the "no clock" value, and Layout resets it so the
-        /// next Tick always redraws the bar at the new width.
+        /// Last clock fraction drawn. -1 is the "no clock" value; Layout resets it to -2, which no
+        /// fraction matches, so the next Tick always redraws the bar at the new width.
         /// </summary>
         private float _left = -1;
         private bool _applied;
@@ -295,7 +295,7 @@ namespace LanlaNia.Hud
             _barW = width - BarInset * 2;
             _bar.sizeDelta = new Vector2(_barW, 2f);
 
-            _left = -1;
+            _left = -2;
         }
 
         private static void SetX(RectTransform rt, float x)
