@@ -110,6 +110,7 @@ namespace LanlaNia.Hud
                 }
             }
             Size(s);
+            Mark(s);
         }
 
         public static void Size(Sheet s)
@@ -539,6 +540,17 @@ namespace LanlaNia.Hud
             {
                 // If the preferred sheet is clean, the other one is tried.
                 s = s == Hair ? Beard : Hair;
+            }
+            if (s.Dirty && s.Names.Count == 0)
+            {
+                // An empty sheet has no cells to draw, so it is counted as finished.
+                s.Dirty = false;
+                if (_busy == s)
+                {
+                    _busy = null;
+                    _cursor = 0;
+                }
+                return;
             }
             if (!s.Dirty || s.Rt == null || s.Names.Count == 0)
             {
