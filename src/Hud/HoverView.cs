@@ -1045,6 +1045,7 @@ namespace LanlaNia.Hud
                 if (c != _cont)
                 {
                     _cont = c;
+                    if (want) Build(target);   // "Contents:" lines depend on _cont
                     if (c != null) { long pt2 = Perf.Begin(); Layout(c); FillPreview(c); Perf.End(27, pt2); _prevTop = PreviewTop; }
                 }
             }
