@@ -417,7 +417,7 @@ public sealed class HudInspector {
 					if (v != b.F) {
 						b.F = v;
 						b.Slider.Set(v);
-						b.Val.text = o.Fmt(v);
+						b.Val.text = o.Fmt != null ? o.Fmt(v) : v.ToString("0.##", CultureInfo.InvariantCulture);
 					}
 				}
 			}

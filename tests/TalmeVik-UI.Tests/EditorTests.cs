@@ -228,6 +228,21 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void InspectorShowsTheValueOfAModSliderGivenNoFormat()
+        {
+            var rect = new GameObject("mod gauge", typeof(RectTransform)).GetComponent<RectTransform>();
+            var e = TalmeVik.API.HudElements.Add("other.mod", "gauge", "Mod gauge", rect);
+            e.AddSlider("width", () => "Width", 0f, 2f, 0.1f, 0.5f, null);
+            OpenEditor();
+            try
+            {
+                Pick(System.Array.FindIndex(HudEditor.Targets, t => t.Name.Contains("Mod gauge")));
+                Assert.Contains(Host.Find("inspector").GetComponentsInChildren<TextMeshProUGUI>(), t => t.name == "v" && t.text == "0.5");
+            }
+            finally { CloseEditor(); TalmeVik.API.HudElements.Remove(e); Object.Destroy(rect.gameObject); }
+        }
+
+        [Fact]
         public void ProfileImportAsksBeforeLiftingLimitsAndRefusesWhatIsNoCode()
         {
             OpenEditor();
