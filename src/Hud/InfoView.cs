@@ -117,7 +117,7 @@ namespace LanlaNia.Hud
         private float _windAngle = float.NaN, _strength = -1;
         private int _realKey = -1, _day = -1;
         private float _realAt, _seasonAt;
-        private bool _busy, _daylight;
+        private bool _busy, _daylight = true;
         private string _dayWord, _lang;
         private readonly Sprite _sun, _moon;
 
