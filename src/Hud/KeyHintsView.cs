@@ -71,7 +71,7 @@ namespace LanlaNia.Hud
         {
             if (_applied == on) return;
             _applied = on;
-            if (on) _root.gameObject.SetActive(true);
+            if (on) _root.gameObject.SetActive(!_alone);
             else
             {
                 _root.gameObject.SetActive(false);
@@ -116,8 +116,8 @@ namespace LanlaNia.Hud
             {
                 _alone = standalone;
                 // The root is shown only while the view is applied and not in standalone mode.
-                // Apply(true) itself turns the root on regardless of standalone, and this line
-                // corrects that only when the standalone flag flips.
+                // Apply(true) turns the root on only when standalone was off at the last check, and
+                // this line keeps it in step whenever the standalone flag flips.
                 _root.gameObject.SetActive(_applied && !standalone);
             }
             if (standalone) return;
