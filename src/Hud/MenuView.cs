@@ -608,7 +608,8 @@ namespace LanlaNia.Hud
             bool vis = m.m_root && m.m_root.gameObject.activeSelf;
             // Any of these open means another panel owns the screen, so this layer must not take
             // input or navigate.
-            bool foreign = SettingsInstance(m) || PlayersInstance(m) || Feedback.IsVisible() || UnifiedPopup.IsVisible();
+            GameObject list = PlayersInstance(m);
+            bool foreign = SettingsInstance(m) || (list && list.activeSelf) || Feedback.IsVisible() || UnifiedPopup.IsVisible();
             bool mine = ours && vis && !foreign;
 
             // Settings and players count as sub-panels: the layer stays visible behind them
