@@ -462,7 +462,7 @@ namespace LanlaNia.Hud
                 _small.localScale = Vector3.one;
             }
             // At full opacity the live map returns and the snapshot is dropped.
-            if (a >= 0.999f) { SnapOff(); return; }
+            if (a >= 0.999f) { SnapOff(); if (!_mapVis) { _mapVis = true; _mm.m_mapImageSmall.enabled = true; } return; }
             // Once a snapshot is showing, it is kept for the rest of the close rather than
             // recaptured.
             if (_snapOn) return;
