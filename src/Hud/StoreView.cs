@@ -428,6 +428,7 @@ namespace LanlaNia.Hud
 			if (Selected(_gui) != null && !_picked) SelectItem(_gui, -1, false);
 			Trader.TradeItem sel = Selected(_gui);
 			_buy.SetLabel(sel != null ? Loc.StoreBuy + "  ·  " + sel.m_price : Loc.StoreBuy);
+			_lastQty = -1; // the next Update writes the label for the current quantity
 
 			BuildSell();
 		}
@@ -520,6 +521,7 @@ namespace LanlaNia.Hud
 			_picked = true;
 			SelectItem(_gui, r.Index, false);
 			_buy.SetLabel(Loc.StoreBuy + "  ·  " + r.Item.m_price);
+			_lastQty = -1; // the next Update writes the label for the current quantity
 
 			// Double-click buys — the habit from every inventory slot.
 			float now = Time.unscaledTime;
