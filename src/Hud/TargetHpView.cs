@@ -419,7 +419,10 @@ namespace LanlaNia.Hud
                 string stored = view.GetZDO().GetString(ZDOVars.s_health, "");
                 if (stored.Length == 0)
                 {
-                    return false;
+                    // Nothing saved yet: every area is still at full health.
+                    int count = (AccessTools.Field(typeof(MineRock5), "m_hitAreas")?.GetValue(rock) as System.Collections.ICollection)?.Count ?? 0;
+                    max = hp = Mathf.CeilToInt(Scaled(RockHealth(rock)) * count);
+                    return max > 0;
                 }
 
                 try
