@@ -265,8 +265,9 @@ public static class Pouch
         if (Slots.IsWalletCell(inv, x, y))
         {
             ItemDrop.ItemData dest = inv.GetItemAt(x, y);
-            // An empty wallet cell, or a drop onto itself, is left to the normal merge.
-            if (dest == null || dest == item)
+            // An empty wallet cell, a drop onto itself, or a cell holding anything but coin is left
+            // to the normal merge.
+            if (dest == null || dest == item || !Slots.IsCoin(dest))
             {
                 return true;
             }
