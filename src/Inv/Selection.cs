@@ -1316,7 +1316,11 @@ namespace LanlaNia.Inv
                         // Taken stops two entries in the same pass from claiming one cell. Free
                         // cannot see this because grid positions are only written after every
                         // target is chosen.
-                        if (!Free(to, x, y) || Taken(x, y, i))
+                        // A cell held by another selected item is usable only once that item has
+                        // been given a target of its own, since otherwise it stays where it is.
+                        ItemDrop.ItemData held = to.GetItemAt(x, y);
+                        int hi = held != null && held != e.Item ? Order.FindIndex(q => q.Item == held) : -1;
+                        if (!Free(to, x, y) || Taken(x, y, i) || hi >= 0 && (hi > i || Targets[hi].x < 0))
                         {
                             continue;
                         }

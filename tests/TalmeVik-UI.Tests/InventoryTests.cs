@@ -507,6 +507,28 @@ namespace TalmeVikUI.Tests
         }
 
         [Fact]
+        public void AGroupDroppedOnAFullInventoryLeavesNoTwoItemsInOneCell()
+        {
+            var filler = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            for (int y = 0; y < Slots.MainRows(Inv); y++)
+                for (int x = 0; x < 8; x++)
+                    if (Inv.GetItemAt(x, y) == null) filler.Add(Own(Inv, "ShieldWood", 1, x, y));
+            var a = Inv.GetItemAt(0, 0);
+            var b = Inv.GetItemAt(1, 1);
+            Open();
+            try
+            {
+                Mark(_g, a); Mark(_g, b);
+                Click(Gui.m_playerGrid, a.m_gridPos);                // picks the group up by the hotbar item
+                Click(Gui.m_playerGrid, new Vector2i(4, 2));         // onto a full row: no room for it
+                _g.Tick(30);
+                Assert.Equal(new Vector2i(0, 0), a.m_gridPos);
+                Assert.Equal(new Vector2i(1, 1), b.m_gridPos);
+            }
+            finally { a.m_gridPos = new Vector2i(0, 0); foreach (var it in filler) Inv.RemoveItem(it); Close(); }
+        }
+
+        [Fact]
         public void PickupsGoUnderTheHotbarOrFromTheTopAsSetAndWeaponsToTheTop()
         {
             var coal = Add("Coal");
