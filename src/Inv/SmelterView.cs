@@ -259,9 +259,15 @@ namespace LanlaNia.Inv
         Row GetRow(string key, bool fuel)
         {
             Row r;
-            // Rows are pooled by prefab name and reused across openings; the Fuel flag and the
-            // buttons are fixed when first made.
-            if (_pool.TryGetValue(key, out r)) return r;
+            // Rows are pooled by prefab name and reused across openings; a pooled row whose Fuel
+            // role differs is rebuilt, since its buttons are fixed when first made.
+            if (_pool.TryGetValue(key, out r))
+            {
+                if (r.Fuel == fuel) return r;
+                r.Root.gameObject.SetActive(false);
+                UnityEngine.Object.Destroy(r.Root.gameObject);
+                _pool.Remove(key);
+            }
 
             r = new Row { Fuel = fuel, Item = key };
             // The name uses the pool size so each pooled row gets a distinct object name.
