@@ -143,6 +143,7 @@ public sealed class TrophiesView
             _lang = lang;
             _dlg.SetTitle(Loc.Trophies, Loc.CloseBtn);
             _count = -1;                                         // rebuild the cards in the new language
+            for (int k = 0; k < _cards.Count; k++) _cards[k].Key = null;
         }
 
         // The grid is rebuilt only when the trophy count changes or the language changes, which
