@@ -376,7 +376,8 @@ namespace LanlaNia.Map
 
             // All off, and the last scan already saw to putting them away.
             if (!Ships && !Carts && !Portals && Tracks.Count == 0
-                && _wasShips == Ships && _wasCarts == Carts && _wasPortals == Portals) return;
+                && _wasShips == Plugin.MapShips.Value && _wasCarts == Plugin.MapCarts.Value
+                && _wasPortals == Plugin.MapPortals.Value) return;
 
             // A different character has been through here: their hidden set, and whatever pins
             // were left from the last one shown.
@@ -386,9 +387,9 @@ namespace LanlaNia.Map
                 LoadHidden(player);
             }
 
-            Toggled(player, Ships, ref _wasShips, 's');
-            Toggled(player, Carts, ref _wasCarts, 'c');
-            Toggled(player, Portals, ref _wasPortals, 'p');
+            Toggled(player, Plugin.MapShips.Value, ref _wasShips, 's');
+            Toggled(player, Plugin.MapCarts.Value, ref _wasCarts, 'c');
+            Toggled(player, Plugin.MapPortals.Value, ref _wasPortals, 'p');
 
             float now = Time.unscaledTime;
             if (now >= _nextCheck) { _nextCheck = now + CheckGap; Check(mm, player); }
