@@ -1030,7 +1030,7 @@ public sealed class MapView
             int sv = ShowShared(_mm) ? 1 : 0;
             // The first paint snaps the shared knob. Later changes move it at 140 units a second
             // between x 3 and x 21.
-            if (sv != _sharedState) { bool first = _sharedState < 0; _sharedState = sv; _sharedTarget = sv == 1 ? 21 : 3; if (first) _sharedX = _sharedTarget; }
+            if (sv != _sharedState) { bool first = _sharedState < 0; _sharedState = sv; _sharedTarget = sv == 1 ? 21 : 3; if (first) _sharedX = _sharedTarget + 1; }
             if (_sharedX != _sharedTarget)
             {
                 _sharedX = Mathf.Abs(_sharedX - _sharedTarget) <= 1 ? _sharedTarget : Mathf.MoveTowards(_sharedX, _sharedTarget, Time.unscaledDeltaTime * 140f);
