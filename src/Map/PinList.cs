@@ -165,9 +165,8 @@ namespace LanlaNia.Map
             _source = source;
             _remove = remove;
             Reload();
-            // Reload skips Fill on an empty list, and returning here leaves the panel closed and
-            // _open unchanged.
-            if (_pins.Count == 0) return;
+            // Reload skips Fill on an empty list, so an empty list closes any list still open.
+            if (_pins.Count == 0) { Close(); return; }
 
             _box.ScrollTop();
             _open = true;
