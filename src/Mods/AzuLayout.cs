@@ -321,19 +321,23 @@ namespace LanlaNia.Mods
                     continue;
                 }
                 object s = refs[2];
-                object desc = _sDesc.GetValue(s, null);
+                object desc = _sDesc?.GetValue(s, null);
+                if (desc == null)
+                {
+                    continue;
+                }
                 var slot = new AzuSlot
                 {
                     Index = (int)_dIndex.GetValue(desc, null),
-                    Name = (string)_dName.GetValue(desc, null),
-                    Original = (string)_dOrig.GetValue(desc, null),
-                    Quick = (bool)_dQuick.GetValue(desc, null),
-                    Equip = (bool)_dEquip.GetValue(desc, null),
-                    Custom = (bool)_dCustom.GetValue(desc, null),
-                    Ui = (Vector2)_dUi.GetValue(desc, null),
-                    Occupied = (bool)_sOcc.GetValue(s, null),
+                    Name = (string)_dName?.GetValue(desc, null),
+                    Original = (string)_dOrig?.GetValue(desc, null),
+                    Quick = (bool)(_dQuick?.GetValue(desc, null) ?? false),
+                    Equip = (bool)(_dEquip?.GetValue(desc, null) ?? true),
+                    Custom = (bool)(_dCustom?.GetValue(desc, null) ?? false),
+                    Ui = (Vector2)(_dUi?.GetValue(desc, null) ?? Vector2.zero),
+                    Occupied = (bool)(_sOcc?.GetValue(s, null) ?? false),
                     Grid = (Vector2i)_sGrid.GetValue(s, null),
-                    Linear = (int)_sLinear.GetValue(s, null),
+                    Linear = (int)(_sLinear?.GetValue(s, null) ?? 0),
                 };
                 // A negative grid coordinate means the slot has no cell in the inventory, so it
                 // holds no item.
