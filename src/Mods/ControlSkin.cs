@@ -177,6 +177,7 @@ namespace LanlaNia.Mods
         private Sprite _normal, _hover, _on;
         private bool _hover2, _ready;
         private int _state = -1;
+        private static bool _adding;   // true while Add is creating the component
 
         /// <summary>
         /// seen collects the instance IDs of Images this skin takes over. Unlike ButtonSkin, Add
@@ -184,12 +185,14 @@ namespace LanlaNia.Mods
         /// </summary>
         public static void Add(Toggle tg, Image img, System.Collections.Generic.HashSet<int> seen)
         {
+            _adding = true;
             ToggleSkin s = tg.GetComponent<ToggleSkin>() ?? tg.gameObject.AddComponent<ToggleSkin>();
+            _adding = false;
             if (!s._ready) s.Init(seen);
         }
 
         // Add() may run before Awake; Init is idempotent (same pattern as ButtonSkin).
-        private void Awake() { if (!_ready) Init(null); }
+        private void Awake() { if (!_ready && !_adding) Init(null); }
 
         private void Init(System.Collections.Generic.HashSet<int> seen)
         {
