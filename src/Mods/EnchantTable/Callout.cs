@@ -27,6 +27,7 @@ namespace LanlaNia.Mods.EnchantTable
             _w = w;
             Root = Ui.TL(parent, "warn", x, y, w, 40);
             Kit.Plate(Root, Kit.Warn);
+            Root.gameObject.SetActive(false);
 
             _text = Ui.Text(Ui.TL(Root, "t", 12, 8, w - 24, 24),
                 TextStyle.Medium(12.5f, Palette.Hex(0xE8998C, 1f)),
