@@ -126,6 +126,7 @@ namespace LanlaNia.Mods.EnchantTable
 
         private readonly List<RowView> _rows = new List<RowView>(32);
         private readonly List<bool> _vis = new List<bool>(32);
+        private readonly List<Transform> _bound = new List<Transform>(32);
         private int _children = -1, _visible = -1, _sortShown = -1;
 
         public ListView(Transform parent, string title, Component src, float x, float y, float w, float h, bool feature = false, Transform cont = null)
@@ -248,10 +249,12 @@ namespace LanlaNia.Mods.EnchantTable
         {
             if (!_cont) return;
 
-            // The child count is the only change signal for rebinding: rows are rebound just when
-            // it differs from the last seen value, and -1 forces the first pass.
+            // Rows are rebound when the child count differs from the last seen value or when a
+            // child no longer matches the one its row was bound to; -1 forces the first pass.
             int children = _cont.childCount;
-            if (children != _children)
+            bool moved = false;
+            for (int i = 0; i < children && i < _bound.Count && !moved; i++) moved = _bound[i] != _cont.GetChild(i);
+            if (children != _children || moved)
             {
                 _children = children;
                 // Rows are only ever added, never destroyed; when the container shrinks the extra
@@ -260,13 +263,18 @@ namespace LanlaNia.Mods.EnchantTable
                 {
                     _rows.Add(new RowView(_scroll.Content, _w - 24f, _feature));
                     _vis.Add(false);
+                    _bound.Add(null);
                 }
+                // Every row lets go first, so a row taking an element another row held keeps its
+                // ByElement entry when that row rebinds.
+                for (int i = 0; i < _rows.Count; i++) _rows[i].Release();
                 for (int i = 0; i < _rows.Count; i++)
                 {
                     if (i < children)
                     {
                         var c = _cont.GetChild(i).GetComponent(El.Element);
                         _rows[i].Bind(c);
+                        _bound[i] = _cont.GetChild(i);
                     }
                     else { _rows[i].Release(); _rows[i].SetShown(false); _vis[i] = false; }
                 }
