@@ -421,6 +421,11 @@ namespace TalmeVikUI.Tests
                 var card = merchant.Find("result");
                 Assert.True(card && card.gameObject.activeSelf);
                 Assert.Contains(card.GetComponentsInChildren<TMP_Text>(false), t => t.name == "n" && t.text.Contains(rareAxe));
+                // A gamepad hands the trader back to its own panel.
+                _g.Press(KeyCode.JoystickButton8);
+                _g.Tick(10);
+                Assert.All(Enumerable.Range(0, mp.childCount).Select(mp.GetChild), c => Assert.Equal(1f, c.GetComponent<CanvasGroup>().alpha));
+                _g.Press(KeyCode.RightShift);
                 StoreGui.instance.Hide();
                 _g.Tick(10);
 
@@ -434,6 +439,7 @@ namespace TalmeVikUI.Tests
             }
             finally
             {
+                _g.Press(KeyCode.RightShift);
                 StoreGui.instance.Hide();
                 _g.Tick(10);
                 _p.transform.position = home;

@@ -266,7 +266,7 @@ namespace LanlaNia.Mods.EpicMerchant
 		{
 			// A gamepad leaves the panel visible, matching Tick, which never shows the window
 			// while a gamepad is active.
-			if (Plugin.Active && Plugin.OverrideEpicMerchant.Value && !ZInput.IsGamepadActive()) Mer.Hide(__instance, true);
+			if (!_failed && Plugin.Active && Plugin.OverrideEpicMerchant.Value && !ZInput.IsGamepadActive()) Mer.Hide(__instance, true);
 		}
 
 		// Per frame from the store: keyboard takes the window, a gamepad hands it back to the stock screen. Returns the window's
@@ -289,6 +289,7 @@ namespace LanlaNia.Mods.EpicMerchant
 					// stock panel stays.
 					_failed = true;
 					Plugin.Log.LogWarning("LanlaNia: the Epic Loot trader window could not be built, the original panel stays: " + ex);
+					if (mp) Mer.Hide(mp.GetComponent(Mer.PanelT), false);
 					return null;
 				}
 			}
@@ -466,6 +467,7 @@ namespace LanlaNia.Mods.EpicMerchant
 					for (int i = 0; i < 4; i++) _tabs[i].Hover = false;
 					Tooltip.Attach(_gui.transform);
 				}
+				else if (_mp) Mer.Hide(_mp, false);
 			}
 
 			// The frame step is capped at 0.05 s so a hitch does not skip the open or close
