@@ -271,7 +271,7 @@ namespace LanlaNia.Mods
         }
 
         /// <summary>
-        /// Each candidate in order fills to its max stack from later and earlier matching items;
+        /// Each candidate in order fills to its max stack from later matching items;
         /// emptied sources are removed and nulled so they are skipped. Two stacks of 30 and 40 with
         /// a cap of 50 become 50 and 20.
         /// </summary>
@@ -305,7 +305,7 @@ namespace LanlaNia.Mods
                 int cap = dest.m_shared.m_maxStackSize;
 
                 // Stops pulling once dest reaches cap.
-                for (int j = 0; j < n && dest.m_stack < cap; j++)
+                for (int j = i + 1; j < n && dest.m_stack < cap; j++)
                 {
                     if (i == j)
                     {
