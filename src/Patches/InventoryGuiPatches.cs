@@ -459,6 +459,7 @@ namespace LanlaNia.Patches
                 {
                     Plugin.Log.LogError("Inventory build failed: " + ex);
                     _failed = true;
+                    View = null;
                     return;
                 }
             }
