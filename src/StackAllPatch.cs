@@ -87,9 +87,9 @@ public static class StackAllPatch
 			? Pool.Pop()
 			: new List<ItemDrop.ItemData>(64);
 		copy.AddRange(src);
-		// Counting is skipped when no message is shown, since only the message and result use the
+		// Counted before moving, since both the message and the result use the
 		// difference.
-		var before = message ? __instance.CountItems(null, -1, true) : 0;
+		var before = __instance.CountItems(null, -1, true);
 		for (var i = 0; i < copy.Count; i++)
 		{
 			var item = copy[i];
@@ -108,8 +108,7 @@ public static class StackAllPatch
 		}
 		copy.Clear();
 		Pool.Push(copy);
-		// Net growth of the container, e.g. 40 items before and 55 after gives 15; when message is
-		// false before is 0, so this is the full count.
+		// Net growth of the container, e.g. 40 items before and 55 after gives 15.
 		var moved = __instance.CountItems(null, -1, true) - before;
 		if (message)
 		{
