@@ -42,9 +42,9 @@ namespace LanlaNia.Theme
         public BoxStyle Scaled(float k)
         {
             // Scaled drops the square sides and shadows and keeps Stripe unscaled as it is an
-            // alpha; Hatch is scaled though Hatched sets it as an alpha.
+            // alpha; Hatch is kept unscaled too, as Hatched sets it as an alpha.
             return new BoxStyle(Radius * k, FillTop, FillBottom, Border, BorderW * k)
-            { BorderBottomW = BorderBottomW * k, Stripe = Stripe, Dash = Dash * k, DashGap = DashGap * k, Hatch = Hatch * k };
+            { BorderBottomW = BorderBottomW * k, Stripe = Stripe, Dash = Dash * k, DashGap = DashGap * k, Hatch = Hatch };
         }
 
         /// <summary>Same box, different rounding.</summary>
