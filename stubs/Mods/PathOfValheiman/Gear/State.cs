@@ -208,14 +208,14 @@ namespace PassiveTree.Gear
 
         public static string ApplyAll(Player p, List<(ItemData, ItemData, bool)> looks)
         {
-            foreach ((ItemData item, ItemData skin, bool hide) in looks)
+            foreach ((ItemData item, ItemData skin, bool canHide) in looks)
             {
-                string why = RefusalFor(p, item, hide ? Hidden : skin, hide);
+                string why = RefusalFor(p, item, skin, canHide);
                 if (why != null) return why;
             }
             if (Runes(p) < looks.Count) return "noRunes";
-            foreach ((ItemData item, ItemData skin, bool hide) in looks)
-                item.m_customData[LookKey] = hide ? "hidden" : skin.m_dropPrefab.name;
+            foreach ((ItemData item, ItemData skin, bool _) in looks)
+                item.m_customData[LookKey] = skin == Hidden ? "hidden" : skin.m_dropPrefab.name;
             if (looks.Count > 0) p.GetInventory().RemoveItem(RuneName, looks.Count);
             return null;
         }
