@@ -418,7 +418,7 @@ namespace LanlaNia.Inv
             return true;
         }
 
-        /// Shows the vanilla panel when a chest is shown and otherwise keeps it pinned
+        /// Hides the vanilla panel while a chest is shown and otherwise shows it, pinned
         /// under ours.
         void Fallback(bool open, bool chestShown)
         {
