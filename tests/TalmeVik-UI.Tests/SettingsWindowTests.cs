@@ -1,4 +1,4 @@
-// The settings window (issue 7): opened from the gear on the character tabs or with its key, it lists
+// The settings window: opened from the gear on the character tabs or with its key, it lists
 // every tab; each kind of row (switch, slider, choice, key, language chip) writes the entry its feature
 // reads; the server tab, shown while hosting, changes the rules the host pushes to its players.
 using System;
