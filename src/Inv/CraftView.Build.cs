@@ -10,7 +10,6 @@ using LanlaNia.Components;
 using LanlaNia.Theme;
 using LanlaNia.Core;
 using static LanlaNia.Mods.Runeforging;
-using Ta = TMPro.TextAlignmentOptions;
 
 namespace LanlaNia.Inv
 {
@@ -100,7 +99,7 @@ namespace LanlaNia.Inv
             var t = TextStyles.CraftTitle;
             // Centres one title line of 1.1 spacing in the 28-pixel ornament strip, then adds the
             // baseline offset so the text's top edge lands where the glyphs look centred.
-            _title = Ui.Label(_ornament, "t", t, 0.5f, 0, (28 - t.Size * 1.1f) * 0.5f + t.Baseline(1.1f), 300, Ta.Top);
+            _title = Ui.Label(_ornament, "t", t, 0.5f, 0, (28 - t.Size * 1.1f) * 0.5f + t.Baseline(1.1f), 300, TextAlignmentOptions.Top);
 
             _stationHost = Ui.TL(_panel, "station", 22f, PadTop, 100, 42);
             _stationSlot = Ui.TL(_stationHost, "slot", 0, 0, 42, 42);
@@ -112,10 +111,10 @@ namespace LanlaNia.Inv
             // line, each at 1.3 line spacing; y0 centres that block inside the 42-pixel slot
             // height.
             float block = h.Size * 1.3f + 2 + leg.Size * 1.3f, y0 = (42 - block) * 0.5f;
-            _stationName = Ui.Label(_stationHost, "n", h, 0, 54, y0 + h.Baseline(1.3f), 400, Ta.TopLeft);
+            _stationName = Ui.Label(_stationHost, "n", h, 0, 54, y0 + h.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
             // The legend sits below the heading's full line height and the 2-pixel gap, so
             // changing either style's size shifts both labels consistently.
-            _stationSub = Ui.Label(_stationHost, "s", leg, 0, 54, y0 + h.Size * 1.3f + 2 + leg.Baseline(1.3f), 400, Ta.TopLeft);
+            _stationSub = Ui.Label(_stationHost, "s", leg, 0, 54, y0 + h.Size * 1.3f + 2 + leg.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
             _stationSub.overflowMode = TextOverflowModes.Overflow;
             _stationSub.textWrappingMode = TextWrappingModes.Normal;
             _stationPips = new Pips(_stationHost, "pips");
@@ -145,7 +144,7 @@ namespace LanlaNia.Inv
                 h2.m_onPointerExit = _ => _tabHover[idx].enabled = false;
                 h2.m_onLeftClick = _ => OnTab(idx);
                 TextStyle tabStyle = TextStyles.Tab;
-                _tabTexts[i] = Ui.Label(t2, "t", tabStyle, 0, PadTop, (TabsH - tabStyle.Size * 1.3f) * 0.5f + tabStyle.Baseline(1.3f), 200, Ta.TopLeft);
+                _tabTexts[i] = Ui.Label(t2, "t", tabStyle, 0, PadTop, (TabsH - tabStyle.Size * 1.3f) * 0.5f + tabStyle.Baseline(1.3f), 200, TextAlignmentOptions.TopLeft);
                 _tabUnder[i] = Ui.BL(t2, "u", 0, 0, 100, 2);
                 Ui.Img(_tabUnder[i], null, Palette.Brass);
                 _tabs[i] = t2;
@@ -238,14 +237,14 @@ namespace LanlaNia.Inv
                 _dTip == null ? null : Tips.ForItem(_dTip, 4, false));
             var nameStyle = TextStyles.DetailName;
             var subStyle = TextStyles.DetailSub;
-            _dName = Ui.Label(_detailContent, "name", nameStyle, 0, 74, 0, 300, Ta.TopLeft);
+            _dName = Ui.Label(_detailContent, "name", nameStyle, 0, 74, 0, 300, TextAlignmentOptions.TopLeft);
             _dName.richText = true;
             _dName.overflowMode = TextOverflowModes.Ellipsis;
             _dName.textWrappingMode = TextWrappingModes.Normal;
-            _dSub = Ui.Label(_detailContent, "sub", subStyle, 0, 74, 0, 300, Ta.TopLeft);
+            _dSub = Ui.Label(_detailContent, "sub", subStyle, 0, 74, 0, 300, TextAlignmentOptions.TopLeft);
             _dSub.overflowMode = TextOverflowModes.Ellipsis;
             _dPips = new Pips(_detailContent, "dpips");
-            _dLevel = Ui.Label(_detailContent, "lvl", subStyle, 0, 74, 0, 300, Ta.TopLeft);
+            _dLevel = Ui.Label(_detailContent, "lvl", subStyle, 0, 74, 0, 300, TextAlignmentOptions.TopLeft);
             _dLevel.richText = true;
             _variant = new Tb(_detailContent, "variant", "cat", OnVariant, VariantTip);
             _variant.Flat();
@@ -253,14 +252,14 @@ namespace LanlaNia.Inv
             _pin.Flat();
             _pin.SetLabel(null);
             _pin.Root.gameObject.SetActive(false);
-            _dDesc = Ui.Label(_detailContent, "desc", TextStyles.Desc, 0, 0, 0, 300, Ta.TopLeft);
+            _dDesc = Ui.Label(_detailContent, "desc", TextStyles.Desc, 0, 0, 0, 300, TextAlignmentOptions.TopLeft);
             _dDesc.textWrappingMode = TextWrappingModes.Normal;
             var cardStyle = TextStyles.CardLabel;
-            _colA = Ui.Label(_detailContent, "ca", cardStyle, 0, 0, 0, 150, Ta.TopLeft);
-            _colB = Ui.Label(_detailContent, "cb", cardStyle, 0, 0, 0, 150, Ta.TopLeft);
-            _setHead = Ui.Label(_detailContent, "sh", cardStyle, 0, 0, 0, 200, Ta.TopLeft);
-            _setCount = Ui.Label(_detailContent, "sc", TextStyle.SemiBold(13, Palette.Brass, 0), 0, 0, 0, 120, Ta.TopRight);
-            _setBody = Ui.Label(_detailContent, "sb", TextStyle.Body(14, Palette.Linen), 0, 0, 0, 300, Ta.TopLeft);
+            _colA = Ui.Label(_detailContent, "ca", cardStyle, 0, 0, 0, 150, TextAlignmentOptions.TopLeft);
+            _colB = Ui.Label(_detailContent, "cb", cardStyle, 0, 0, 0, 150, TextAlignmentOptions.TopLeft);
+            _setHead = Ui.Label(_detailContent, "sh", cardStyle, 0, 0, 0, 200, TextAlignmentOptions.TopLeft);
+            _setCount = Ui.Label(_detailContent, "sc", TextStyle.SemiBold(13, Palette.Brass, 0), 0, 0, 0, 120, TextAlignmentOptions.TopRight);
+            _setBody = Ui.Label(_detailContent, "sb", TextStyle.Body(14, Palette.Linen), 0, 0, 0, 300, TextAlignmentOptions.TopLeft);
             _setBody.textWrappingMode = TextWrappingModes.Normal;
             _setBody.richText = true;
             _setBody.raycastTarget = true;
@@ -271,14 +270,14 @@ namespace LanlaNia.Inv
             _setBody.gameObject.SetActive(false);
             _cmpHead = Ui.TL(_detailContent, "cmphead", 0, 0, 300, 22);
             var cmpStyle = TextStyles.CmpHead;
-            _cmpStat = Ui.Label(_cmpHead, "s", cmpStyle, 0, 0, cmpStyle.Baseline(1.3f), 200, Ta.TopLeft);
-            _cmpNow = Ui.Label(_cmpHead, "n", cmpStyle, 1, 0, cmpStyle.Baseline(1.3f), 100, Ta.TopRight);
-            _cmpAfter = Ui.Label(_cmpHead, "a", cmpStyle, 1, 0, cmpStyle.Baseline(1.3f), 100, Ta.TopRight);
+            _cmpStat = Ui.Label(_cmpHead, "s", cmpStyle, 0, 0, cmpStyle.Baseline(1.3f), 200, TextAlignmentOptions.TopLeft);
+            _cmpNow = Ui.Label(_cmpHead, "n", cmpStyle, 1, 0, cmpStyle.Baseline(1.3f), 100, TextAlignmentOptions.TopRight);
+            _cmpAfter = Ui.Label(_cmpHead, "a", cmpStyle, 1, 0, cmpStyle.Baseline(1.3f), 100, TextAlignmentOptions.TopRight);
             _cmpHeadLine = Ui.BL(_cmpHead, "l", 0, 0, 300, 1);
             Ui.Img(_cmpHeadLine, null, Palette.Rgba(214, 178, 110, 0.2f));
 
-            _reqLabel = Ui.Label(_panel, "reql", cardStyle, 0, 0, 0, 300, Ta.TopLeft);
-            _note = Ui.Label(_panel, "note", TextStyles.Legend, 0, 0, 0, 300, Ta.TopLeft);
+            _reqLabel = Ui.Label(_panel, "reql", cardStyle, 0, 0, 0, 300, TextAlignmentOptions.TopLeft);
+            _note = Ui.Label(_panel, "note", TextStyles.Legend, 0, 0, 0, 300, TextAlignmentOptions.TopLeft);
             _note.textWrappingMode = TextWrappingModes.Normal;
             _button = new GoldButton(_panel, "craft", 200, OnCraft);
             _step = new Stepper(_panel, "qty", OnStep, OnStepMax, OnStepReset);
@@ -292,14 +291,14 @@ namespace LanlaNia.Inv
             float qb = TextStyle.SemiBold(13, Palette.Gold).Baseline(1.3f);
             // Centres one 13-point line of 1.3 spacing in the 40-pixel queue row, the same
             // centring formula used for the empty-queue label below.
-            _qMore = Ui.Label(_qRow, "more", TextStyle.SemiBold(13, Palette.Gold), 0, 0, (40f - 13 * 1.3f) * 0.5f + qb, 60, Ta.Top);
-            _qEmpty = Ui.Label(_qRow, "empty", TextStyles.Legend, 0, 0, (40f - TextStyles.Legend.Size * 1.3f) * 0.5f + TextStyles.Legend.Baseline(1.3f), 300, Ta.TopLeft);
+            _qMore = Ui.Label(_qRow, "more", TextStyle.SemiBold(13, Palette.Gold), 0, 0, (40f - 13 * 1.3f) * 0.5f + qb, 60, TextAlignmentOptions.Top);
+            _qEmpty = Ui.Label(_qRow, "empty", TextStyles.Legend, 0, 0, (40f - TextStyles.Legend.Size * 1.3f) * 0.5f + TextStyles.Legend.Baseline(1.3f), 300, TextAlignmentOptions.TopLeft);
             _qEmpty.overflowMode = TextOverflowModes.Ellipsis;
             _qRow.gameObject.SetActive(false);
 
             var et = TextStyles.EmptyTitle;
-            _emptyTitle = Ui.Label(_panel, "et", et, 0, 0, 0, 400, Ta.Top);
-            _emptyHint = Ui.Label(_panel, "eh", TextStyles.Legend, 0, 0, 0, 400, Ta.Top);
+            _emptyTitle = Ui.Label(_panel, "et", et, 0, 0, 0, 400, TextAlignmentOptions.Top);
+            _emptyHint = Ui.Label(_panel, "eh", TextStyles.Legend, 0, 0, 0, 400, TextAlignmentOptions.Top);
             _emptyHint.textWrappingMode = TextWrappingModes.Normal;
 
             // The panel is built fully but starts hidden, so nothing shows until it is opened.
