@@ -29,8 +29,6 @@ namespace LanlaNia.Hud
         /// </summary>
         private static readonly Dictionary<Sprite, Sprite> Halves = new Dictionary<Sprite, Sprite>(4);
 
-        private delegate bool Func2();
-
         private RectTransform _root;
         private RectTransform _parent;
         private RectTransform _body;
@@ -271,8 +269,8 @@ namespace LanlaNia.Hud
                 el.AddSkin(IdOf(k), () => NameOf(k));
             }
             bool single = G.Shapes.Length == 1;
-            Func2 lineOn = () => IsLine(el);
-            Func2 roundOn = () => !IsLine(el);
+            Func<bool> lineOn = () => IsLine(el);
+            Func<bool> roundOn = () => !IsLine(el);
             _read = el.AddChoice("readout", () => Loc.HudSecReadout,
                 () => new[] { Loc.HudReadNone, Loc.GaugeReadNumber, Loc.HudReadValue, Loc.HudReadPercent }, (int)G.Readout);
             _read.Tab = HudTab.Options;
