@@ -164,13 +164,13 @@ namespace LanlaNia.Inv
                 Runeforging.ResetImprove();
                 Gems.Select();
             }
-            else if (i >= 5 && _fbtn[i - 5] && Vnei.Native && _fbtn[i - 5].name == "VNEI") { VneiView.Show(null); }
-            else if (i >= 5 && _fbtn[i - 5])
+            else if (i >= FirstForeign && _fbtn[i - FirstForeign] && Vnei.Native && _fbtn[i - FirstForeign].name == "VNEI") { VneiView.Show(null); }
+            else if (i >= FirstForeign && _fbtn[i - FirstForeign])
             {
                 if (Recycle.Active) { _gui.OnTabCraftPressed(); }
                 Runeforging.ResetImprove();
                 Pov.HoldCraftUi(false);
-                _fbtn[i - 5].onClick.Invoke();
+                _fbtn[i - FirstForeign].onClick.Invoke();
                 // Marks that another panel now owns the crafting area, and clears any pending
                 // fallback hide.
                 _foreign = true;

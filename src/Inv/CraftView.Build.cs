@@ -25,10 +25,10 @@ namespace LanlaNia.Inv
         /// Starts at -1 so the first comparison with any real version number counts as changed.
         /// </summary>
         int _grayVer = -1;
-        readonly RectTransform[] _tabs = new RectTransform[8];
-        readonly TextMeshProUGUI[] _tabTexts = new TextMeshProUGUI[8];
-        readonly RectTransform[] _tabUnder = new RectTransform[8];
-        readonly Image[] _tabHover = new Image[8];
+        readonly RectTransform[] _tabs = new RectTransform[TabCount];
+        readonly TextMeshProUGUI[] _tabTexts = new TextMeshProUGUI[TabCount];
+        readonly RectTransform[] _tabUnder = new RectTransform[TabCount];
+        readonly Image[] _tabHover = new Image[TabCount];
         readonly Tip _viewTip = new Tip(), _cellTip = new Tip();
         readonly List<CellUi> _cellUis = new List<CellUi>(48);
         readonly List<float> _gx = new List<float>(128), _gy = new List<float>(128);
@@ -128,7 +128,7 @@ namespace LanlaNia.Inv
 
             _tabLine = Ui.TL(_panel, "tabline", 22f, 0, 100, 1);
             Ui.Img(_tabLine, null, Palette.Rgba(214, 178, 110, 0.18f));
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < TabCount; i++)
             {
                 // Copies the loop index so each handler below captures its own tab number rather
                 // than the shared loop variable, which would read 8 for every tab by the time any
@@ -157,7 +157,7 @@ namespace LanlaNia.Inv
             _tabs[2].gameObject.SetActive(false);
             _tabs[3].gameObject.SetActive(false);
             _tabs[4].gameObject.SetActive(false);
-            for (int i = 5; i < 8; i++) _tabs[i].gameObject.SetActive(false);
+            for (int i = FirstForeign; i < TabCount; i++) _tabs[i].gameObject.SetActive(false);
             _tabLock = Ui.Icon(_tabs[1], "lock", Icons.Get("lock"), Palette.Ash, 0, 0.5f, 0, 0, 14);
             _tabLock.preserveAspect = true;
 

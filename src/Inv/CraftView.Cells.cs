@@ -292,9 +292,9 @@ public sealed partial class CraftView
         // Maps the tab flags to a tab index; the flags are checked in priority order.
         int cur = _sock ? 4 : _imp ? 3 : (_rec ? 2 : (!_tab ? 1 : 0));
         int last = cur;
-        for (int n = 0; n < 8; n++)
+        for (int n = 0; n < TabCount; n++)
         {
-            last = (last + dir + 8) % 8;
+            last = (last + dir + TabCount) % TabCount;
             // Wrapping back to the current tab means no other visible tab was found.
             if (last == cur) break;
             if (!_tabs[last].gameObject.activeSelf) continue;

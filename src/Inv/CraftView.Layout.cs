@@ -90,7 +90,7 @@ namespace LanlaNia.Inv
             float x = 22f;
             // Eight tabs: five built-in and up to three mirrored. Every tab is sized, but only
             // active tabs advance x, so hidden ones take no room.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < TabCount; i++)
             {
                 var t = _tabs[i]; float ww = Ui.Measure(_tabTexts[i], _tabTexts[i].text).x + TabsH;
                 // The locked upgrade tab widens by 20 to make room for the lock icon.
@@ -345,7 +345,7 @@ namespace LanlaNia.Inv
             for (int i = 0; i < _fbtn.Length; i++)
             {
                 // Foreign button i maps to tab 5 + i, after the five built-in tabs.
-                if (_fbtn[i] && _fbtn[i].name == name) { OnTab(5 + i); return true; }
+                if (_fbtn[i] && _fbtn[i].name == name) { OnTab(FirstForeign + i); return true; }
             }
             return false;
         }
@@ -400,7 +400,7 @@ namespace LanlaNia.Inv
                     string text = label ? Localization.instance.Localize(label.text) : t.name;
                     if (Vnei.Native && t.name == "VNEI") { text = Loc.TabVnei; }
                     _fbtn[n] = btn;
-                    _tabTexts[5 + n].text = text;
+                    _tabTexts[FirstForeign + n].text = text;
                     // An order-sensitive hash of the labels. An empty bar gives 0, so the result
                     // only changes when the labels change.
                     sig = sig * 31 + text.GetHashCode();
@@ -411,7 +411,7 @@ namespace LanlaNia.Inv
             {
                 bool on = _fbtn[i] != null;
                 // Foreign tab i shows only while slot i holds a button; unused slots are hidden.
-                if (_tabs[5 + i].gameObject.activeSelf != on) { _tabs[5 + i].gameObject.SetActive(on); }
+                if (_tabs[FirstForeign + i].gameObject.activeSelf != on) { _tabs[FirstForeign + i].gameObject.SetActive(on); }
             }
             if (sig == _fSig) { return false; }
             _fSig = sig;
