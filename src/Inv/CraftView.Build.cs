@@ -91,7 +91,7 @@ namespace LanlaNia.Inv
             _rowOn = Skin.Sliced(44, Theme.Styles.RowOn);
             _rowHover = Skin.Sliced(44, Theme.Styles.RowHover);
             _dash = Skin.DashLine(3, 3, Palette.Rgba(214, 178, 110, 0.07f));
-            _ornament = Ui.TL(_panel, "orn", 22f, PadTop, 100, 28);
+            _ornament = Ui.TL(_panel, "orn", PadX, PadTop, 100, 28);
             _ruleL = Ui.Img(Ui.TL(_ornament, "rl", 0, 13.5f, 10, 1), Skin.HGradient(64, Palette.Clear, Palette.Brass55));
             _ruleR = Ui.Img(Ui.TR(_ornament, "rr", 0, 13.5f, 10, 1), Skin.HGradient(64, Palette.Brass55, Palette.Clear));
             _diaL = Diamond(_ornament, "dl");
@@ -101,7 +101,7 @@ namespace LanlaNia.Inv
             // baseline offset so the text's top edge lands where the glyphs look centred.
             _title = Ui.Label(_ornament, "t", t, 0.5f, 0, (28 - t.Size * 1.1f) * 0.5f + t.Baseline(1.1f), 300, TextAlignmentOptions.Top);
 
-            _stationHost = Ui.TL(_panel, "station", 22f, PadTop, 100, 42);
+            _stationHost = Ui.TL(_panel, "station", PadX, PadTop, 100, 42);
             _stationSlot = Ui.TL(_stationHost, "slot", 0, 0, 42, 42);
             Ui.Skinned(_stationSlot, Skin.Box(42, 42, Theme.Styles.SlotHas), Theme.Styles.SlotHas.Pad);
             _stationIcon = Ui.Icon(_stationSlot, "i", null, Color.white, 0.5f, 0.5f, 0, 0, 26);
@@ -126,7 +126,7 @@ namespace LanlaNia.Inv
             _radius = new Tb(_stationHost, "radius", "chest", OnRadius, RadiusTip);
             _radius.Root.gameObject.SetActive(false);
 
-            _tabLine = Ui.TL(_panel, "tabline", 22f, 0, 100, 1);
+            _tabLine = Ui.TL(_panel, "tabline", PadX, 0, 100, 1);
             Ui.Img(_tabLine, null, Palette.Rgba(214, 178, 110, 0.18f));
             for (int i = 0; i < TabCount; i++)
             {
@@ -134,7 +134,7 @@ namespace LanlaNia.Inv
                 // than the shared loop variable, which would read 8 for every tab by the time any
                 // is clicked.
                 int idx = i;
-                var t2 = Ui.TL(_panel, "tab" + i, 22f, 0, 100, TabsH);
+                var t2 = Ui.TL(_panel, "tab" + i, PadX, 0, 100, TabsH);
                 var hv = Ui.Img(Ui.Stretch(t2, "hv", 0), null, Palette.Rgba(217, 183, 109, 0.06f));
                 hv.enabled = false;
                 _tabHover[i] = hv;
@@ -211,7 +211,7 @@ namespace LanlaNia.Inv
             for (int i = 0; i < _bioSt.Length; i++) _bioSt[i] = new List<int>(16);
             _locSort = new ChipBar(_panel, "locsort", new[] { "sortname" }, OnLocSort);
 
-            _listView = Ui.TL(_panel, "list", 22f, 0, _listW, 100);
+            _listView = Ui.TL(_panel, "list", PadX, 0, _listW, 100);
             _listView.gameObject.AddComponent<RectMask2D>();
             Ui.Img(_listView, null, Palette.Clear).raycastTarget = true;
             _listContent = Ui.TL(_listView, "content", 0, 0, _listW, 100);

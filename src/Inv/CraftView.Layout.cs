@@ -85,9 +85,9 @@ namespace LanlaNia.Inv
             }
             else { _stationHost.sizeDelta = new Vector2(wi, 42f + _stationExtra); }
             float y = PadTop + oh + 12f;
-            _tabLine.anchoredPosition = new Vector2(22f, -(y + TabsH - 1f));
+            _tabLine.anchoredPosition = new Vector2(PadX, -(y + TabsH - 1f));
             _tabLine.sizeDelta = new Vector2(wi, 1f);
-            float x = 22f;
+            float x = PadX;
             // Eight tabs: five built-in and up to three mirrored. Every tab is sized, but only
             // active tabs advance x, so hidden ones take no room.
             for (int i = 0; i < TabCount; i++)
@@ -102,21 +102,21 @@ namespace LanlaNia.Inv
                 if (t.gameObject.activeSelf) { x += ww + 4f; }
             }
             y += RowStep;
-            _seg.Root.anchoredPosition = new Vector2(-22f, -y);
+            _seg.Root.anchoredPosition = new Vector2(-PadX, -y);
 
-            _search.Root.anchoredPosition = new Vector2(22f, -y);
-            _view.Root.anchoredPosition = new Vector2(-22f, -y);
+            _search.Root.anchoredPosition = new Vector2(PadX, -y);
+            _view.Root.anchoredPosition = new Vector2(-PadX, -y);
             _search.SetWidth(SearchW);
             y += RowH;
 
             if (_cats.Root.gameObject.activeSelf != _catsOn) { _cats.Root.gameObject.SetActive(_catsOn); }
-            if (_catsOn) { _cats.Root.anchoredPosition = new Vector2(22f, -y); y += 40f; }
+            if (_catsOn) { _cats.Root.anchoredPosition = new Vector2(PadX, -y); y += 40f; }
             var sub = SubBar;
             if (sub != null && sub.Root.gameObject.activeSelf)
             {
                 sub.MaxWidth = wi;
                 SubLabels(sub, Slots.Kinds[_cat]);
-                sub.Root.anchoredPosition = new Vector2(22f, -(y - 12f + 6f));
+                sub.Root.anchoredPosition = new Vector2(PadX, -(y - 12f + 6f));
                 y += sub.Height + 6f;
             }
             // The list order row: the food sort toggle shows only on the food category;
@@ -129,24 +129,24 @@ namespace LanlaNia.Inv
             _locSort.SetIcon(0, byBiome ? "marker" : "sortname");
             _locSort.SetLabels(new[] { byBiome ? Loc.SortBiome : Loc.SortStatus });
             _locSort.SetOn(byBiome ? 0 : -1);   // a lit toggle = the alternate order
-            _locSort.Root.anchoredPosition = new Vector2(22f, sortY);
+            _locSort.Root.anchoredPosition = new Vector2(PadX, sortY);
             if (foodCat)
             {
                 _foodSort.MaxWidth = wi;
                 _foodSort.SetIcon(0, _foodOrder == 1 ? "down" : _foodOrder == 2 ? "up" : "sortname");
                 _foodSort.SetLabels(new[] { _foodOrder == 1 ? Loc.FoodSortDesc : _foodOrder == 2 ? Loc.FoodSortAsc : Loc.FoodSortOff });
                 _foodSort.SetOn(_foodOrder == 0 ? -1 : 0);
-                _foodSort.Root.anchoredPosition = new Vector2(22f + _locSort.Width + 6f, sortY);
+                _foodSort.Root.anchoredPosition = new Vector2(PadX + _locSort.Width + 6f, sortY);
             }
             y += _locSort.Height + 6f;
 
             _bodyTop = y;
-            _detailX = 22f + _listW + PadTop + 1f + PadTop;   // left margin + list width + gap each side of the divider
+            _detailX = PadX + _listW + PadTop + 1f + PadTop;   // left margin + list width + gap each side of the divider
             // The right margin matches the 22-unit left margin.
-            _detailW = _w - 22f - _detailX;
-            _listView.anchoredPosition = new Vector2(22f, -y);
-            ((RectTransform)_listBar.transform).anchoredPosition = new Vector2(22f + _listW + 7f, -y);
-            _divider.anchoredPosition = new Vector2(22f + _listW + PadTop, -y);
+            _detailW = _w - PadX - _detailX;
+            _listView.anchoredPosition = new Vector2(PadX, -y);
+            ((RectTransform)_listBar.transform).anchoredPosition = new Vector2(PadX + _listW + 7f, -y);
+            _divider.anchoredPosition = new Vector2(PadX + _listW + PadTop, -y);
             _detailView.anchoredPosition = new Vector2(_detailX, -y);
             ((RectTransform)_detailBar.transform).anchoredPosition = new Vector2(_detailX + _detailW + 8f, -y);
             _detailView.sizeDelta = new Vector2(_detailW, 100f);
@@ -194,7 +194,7 @@ namespace LanlaNia.Inv
             // Height is in unscaled units: the screen space below the top is divided by the scale,
             // then held within MinH..MaxH.
             _h = Mathf.Clamp(Mathf.Floor((InventoryView.ScreenH - TopNow - 40f) / sc), MinH, MaxH);
-            _bodyBottom = _h - 22f;
+            _bodyBottom = _h - PadBottom;
             float bodyH = _bodyBottom - _bodyTop;
             _panel.sizeDelta = new Vector2(_w, _h);
             _panel.anchoredPosition = InventoryView.RightAt(1, TopNow);

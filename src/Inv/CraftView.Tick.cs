@@ -296,7 +296,7 @@ namespace LanlaNia.Inv
                 // station.
                 if (repair && _repair.Root.parent != _panel) _repair.Root.SetParent(_panel, false);
                 _repair.Root.gameObject.SetActive(repair);
-                if (repair) _repair.Root.anchoredPosition = new Vector2(_w - 22f - _repair.Width, -52f);
+                if (repair) _repair.Root.anchoredPosition = new Vector2(_w - PadX - _repair.Width, -52f);
             }
             if (!repair) return;
             // Disabled repair is shown at 45 % alpha rather than hidden.
