@@ -66,7 +66,7 @@ namespace LanlaNia.Inv
             // With a station the panel is wider: 760 with 5 grid columns, versus 700 with 4.
             _w = sta ? 760f : 700f; _gridCols = sta ? 5 : 4;   // grid cells per row — five with a station
             // In grid mode the list width drops the trailing 6-unit cell gap.
-            _listW = grid ? _gridCols * CellStep - 6f : (sta ? 232f : 176f);
+            _listW = grid ? _gridCols * CellStep - CellGap : (sta ? 232f : 176f);
             float wi = _w - RowH;
             float oh = sta ? 42f + _stationExtra : 28f;
             _ornament.gameObject.SetActive(!sta); _stationHost.gameObject.SetActive(sta);
@@ -238,7 +238,7 @@ namespace LanlaNia.Inv
                 c.Root.anchoredPosition = new Vector2(cx, -y);
                 // A positive _colW gives every chip the same column width; otherwise each chip
                 // advances by its own width.
-                cx += (col > 0f ? col : c.Width) + 6f;
+                cx += (col > 0f ? col : c.Width) + ChipGap;
             }
             if (_chipCount > 0) { y += TabsH; }
             y += 14f;

@@ -78,7 +78,7 @@ namespace LanlaNia.Inv
 
         float PlaceStat(StatUi u, Stat s, float x, float w, float y)
         {
-            if (s.Sub) { x += 12f; w -= 12f; }
+            if (s.Sub) { x += SubIndent; w -= SubIndent; }
             bool acc = !s.Head && !s.Sub;
             if (u.Line.enabled != acc) u.Line.enabled = acc;
             u.Label.color = s.Head ? Core.Palette.Brass
@@ -399,7 +399,7 @@ namespace LanlaNia.Inv
                 for (int i = 0; i < shown; i++)
                 {
                     wide = Mathf.Max(wide, _chips[i].Natural);
-                    fitW += _chips[i].Natural + (i > 0 ? 6f : 0f);
+                    fitW += _chips[i].Natural + (i > 0 ? ChipGap : 0f);
                 }
                 // Any width left over is shared out evenly; e.g. 300 wide with chips totalling 270
                 // gives each of 3 chips 10 more.
@@ -409,10 +409,10 @@ namespace LanlaNia.Inv
                     // Columns are sized by the widest chip plus the 6 gap; rows are then balanced,
                     // e.g. 7 chips at 3 per row gives 3 rows and cols = 3, not 3+3+1 packed
                     // unevenly.
-                    int perRow = Mathf.Max(tight ? 1 : 2, Mathf.FloorToInt((_detailW + 6f) / (wide + 6f)));
+                    int perRow = Mathf.Max(tight ? 1 : 2, Mathf.FloorToInt((_detailW + ChipGap) / (wide + ChipGap)));
                     int rows = (shown + perRow - 1) / perRow;
                     cols = (shown + rows - 1) / rows;
-                    even = Mathf.Floor((_detailW - (cols - 1) * 6f) / cols);
+                    even = Mathf.Floor((_detailW - (cols - 1) * ChipGap) / cols);
                 }
             }
             // Any change in the column split must trigger the height recompute below.
@@ -426,7 +426,7 @@ namespace LanlaNia.Inv
                 float w = even > 0f ? even
                     : i == shown - 1 ? _detailW - left
                     : Mathf.Floor(o.Natural + fit);
-                left += w + 6f;
+                left += w + ChipGap;
                 o.Limit(0f);
                 o.Stretch(w);
                 if (o.Width != w0) grew = true;

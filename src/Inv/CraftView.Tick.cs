@@ -763,7 +763,7 @@ namespace LanlaNia.Inv
             }
             if (col > 0) y += CellStep;
             // The 6 px trims the trailing gap after the last line.
-            return y - 6f;
+            return y - CellGap;
         }
 
         private void GridVirtualize()
