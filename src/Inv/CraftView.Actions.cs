@@ -396,7 +396,7 @@ namespace LanlaNia.Inv
         }
         private void LayoutQueue()
         {
-            _qRow.sizeDelta = new Vector2(_detailW, 40f);
+            _qRow.sizeDelta = new Vector2(_detailW, QueueH);
             float rm = 78f, px = 0f;
             float avail = _detailW - px - rm - 8f;
             // Chips are spaced 50 apart. The +4 lets the last chip skip its trailing gap. Example:

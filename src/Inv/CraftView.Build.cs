@@ -284,15 +284,15 @@ namespace LanlaNia.Inv
             _step.Root.gameObject.SetActive(false);
 
             // QUEUE
-            _qRow = Ui.TL(_panel, "queue", 0, 0, 200, 40f);
+            _qRow = Ui.TL(_panel, "queue", 0, 0, 200, QueueH);
             _qPause = QButton("qp", "pause", () => CraftQueue.TogglePause(),
                 () => Tips.Text(_qTip, CraftQueue.Paused ? Loc.QueueResumeTip : Loc.QueuePauseTip));
             _qClear = QButton("qc", "trash", () => CraftQueue.Clear(), () => Tips.Text(_qTip, Loc.QueueClearTip));
             float qb = TextStyle.SemiBold(13, Palette.Gold).Baseline(1.3f);
             // Centres one 13-point line of 1.3 spacing in the 40-pixel queue row, the same
             // centring formula used for the empty-queue label below.
-            _qMore = Ui.Label(_qRow, "more", TextStyle.SemiBold(13, Palette.Gold), 0, 0, (40f - 13 * 1.3f) * 0.5f + qb, 60, TextAlignmentOptions.Top);
-            _qEmpty = Ui.Label(_qRow, "empty", TextStyles.Legend, 0, 0, (40f - TextStyles.Legend.Size * 1.3f) * 0.5f + TextStyles.Legend.Baseline(1.3f), 300, TextAlignmentOptions.TopLeft);
+            _qMore = Ui.Label(_qRow, "more", TextStyle.SemiBold(13, Palette.Gold), 0, 0, (QueueH - 13 * 1.3f) * 0.5f + qb, 60, TextAlignmentOptions.Top);
+            _qEmpty = Ui.Label(_qRow, "empty", TextStyles.Legend, 0, 0, (QueueH - TextStyles.Legend.Size * 1.3f) * 0.5f + TextStyles.Legend.Baseline(1.3f), 300, TextAlignmentOptions.TopLeft);
             _qEmpty.overflowMode = TextOverflowModes.Ellipsis;
             _qRow.gameObject.SetActive(false);
 
