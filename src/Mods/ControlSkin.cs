@@ -175,7 +175,7 @@ namespace LanlaNia.Mods
         private Toggle _tg;
         private Image _img, _box, _check;
         private Sprite _normal, _hover, _on;
-        private bool _hover2, _ready;
+        private bool _hovered, _ready;
         private int _state = -1;
         private static bool _adding;   // true while Add is creating the component
 
@@ -251,12 +251,12 @@ namespace LanlaNia.Mods
                 }
             }
             UIInputHandler input = tg.gameObject.GetComponent<UIInputHandler>() ?? tg.gameObject.AddComponent<UIInputHandler>();
-            input.m_onPointerEnter = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerEnter, (Action<UIInputHandler>)(_ => _hover2 = true));
-            input.m_onPointerExit = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerExit, (Action<UIInputHandler>)(_ => _hover2 = false));
+            input.m_onPointerEnter = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerEnter, (Action<UIInputHandler>)(_ => _hovered = true));
+            input.m_onPointerExit = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerExit, (Action<UIInputHandler>)(_ => _hovered = false));
             Apply();
         }
 
-        private void OnDisable() { _hover2 = false; }
+        private void OnDisable() { _hovered = false; }
 
         private void LateUpdate()
         {
@@ -271,7 +271,7 @@ namespace LanlaNia.Mods
             if (!_img) return;
             // On takes priority over hover, and inert adds 4. Example: on and not interactable
             // gives 6; its low bits (2) pick _on, and 6 >= 4 dims it.
-            int s = (_tg.isOn ? 2 : _hover2 ? 1 : 0) + (_tg.interactable ? 0 : 4);
+            int s = (_tg.isOn ? 2 : _hovered ? 1 : 0) + (_tg.interactable ? 0 : 4);
             if (s == _state) return;
             _state = s;
             _img.sprite = (s & 3) == 2 ? _on : (s & 3) == 1 ? _hover : _normal;
