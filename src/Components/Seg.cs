@@ -47,7 +47,7 @@ namespace LanlaNia.Components
             public TextMeshProUGUI Text;
             public Image Icon;
             public float Width;
-            public bool On, Hover2, Off;
+            public bool On, Hovered, Off;
         }
 
 
@@ -90,8 +90,8 @@ namespace LanlaNia.Components
 
                 UIInputHandler h = it.Root.gameObject.AddComponent<UIInputHandler>();
                 // Disabled tabs never show hover.
-                h.m_onPointerEnter = delegate { it.Hover2 = !it.Off; Paint(it); };
-                h.m_onPointerExit = delegate { it.Hover2 = false; Paint(it); };
+                h.m_onPointerEnter = delegate { it.Hovered = !it.Off; Paint(it); };
+                h.m_onPointerExit = delegate { it.Hovered = false; Paint(it); };
                 h.m_onLeftClick = delegate { if (!it.Off) { Click.Play(); onClick(i); } };
 
                 if (tips != null) Tooltip.Bind(h, it.Root, delegate { return tips(i); }, false);
@@ -111,13 +111,13 @@ namespace LanlaNia.Components
 
         private static void Paint(Item b)
         {
-            b.Hover.enabled = !b.Off && (b.On || b.Hover2);
+            b.Hover.enabled = !b.Off && (b.On || b.Hovered);
             Sprite want = b.On ? b.OnSp : b.HoverSp;
             if (b.Hover.sprite != want) b.Hover.sprite = want;
-            Color tn = b.On || b.Hover2 ? TextStyles.SegBtnHover.Color : TextStyles.SegBtn.Color;
+            Color tn = b.On || b.Hovered ? TextStyles.SegBtnHover.Color : TextStyles.SegBtn.Color;
             if (b.Off) tn.a *= Dim;
             b.Text.color = tn;
-            Color g = b.On || b.Hover2 ? Palette.Gold : Palette.Brass;
+            Color g = b.On || b.Hovered ? Palette.Gold : Palette.Brass;
             if (b.Off) g.a *= Dim;
             b.Icon.color = g;
         }
@@ -136,7 +136,7 @@ namespace LanlaNia.Components
             Item item = _items[index];
             if (item.Off == !on) return;
             item.Off = !on;
-            if (item.Off) item.Hover2 = false;
+            if (item.Off) item.Hovered = false;
             Paint(item);
         }
 
