@@ -77,7 +77,7 @@ namespace LanlaNia.Hud
             public Image[] Stars;
             public Character Who;
             public string NameText;
-            public float A, Target, Value, Ghost2, Hold, FlashA, Intro, Dead, Seed;
+            public float A, Target, Value, GhostValue, Hold, FlashA, Intro, Dead, Seed;
             public int PctShown = -1, HpShown = -1, MaxShown = -1, ModeShown = -1;
             public bool Live, FlashNew;
             // Offset in the stack; NaN until the card is placed.
@@ -485,7 +485,7 @@ namespace LanlaNia.Hud
             c.Dead = 0f;
             c.Intro = 0f;
             c.Value = who.GetHealthPercentage();
-            c.Ghost2 = c.Value;
+            c.GhostValue = c.Value;
             c.Hold = 0f;
             c.FlashA = 0f;
             c.PctShown = c.HpShown = c.MaxShown = c.ModeShown = -1;
@@ -623,7 +623,7 @@ namespace LanlaNia.Hud
             {
                 // On a new hit, the trail jumps to the health before the hit. During an ongoing
                 // hold it keeps the higher earlier mark, so a combo drains as one trail.
-                if (c.Hold <= 0f) c.Ghost2 = Mathf.Max(c.Ghost2, c.Value);
+                if (c.Hold <= 0f) c.GhostValue = Mathf.Max(c.GhostValue, c.Value);
                 // Each hit restarts the 0.4 s hold, so the trail waits until hits stop.
                 c.Hold = GhostDelay;
                 c.FlashA = 1f;
@@ -631,13 +631,13 @@ namespace LanlaNia.Hud
             }
             else if (v > c.Value)
             {
-                c.Ghost2 = Mathf.Max(c.Ghost2, v);
+                c.GhostValue = Mathf.Max(c.GhostValue, v);
             }
             c.Value = v;
 
             c.Intro = Mathf.Min(1f, c.Intro + dt * 1.6f);
             if (c.Hold > 0f) c.Hold -= dt;
-            else c.Ghost2 = Mathf.MoveTowards(c.Ghost2, c.Value, dt * (0.25f + (c.Ghost2 - c.Value) * 2f));
+            else c.GhostValue = Mathf.MoveTowards(c.GhostValue, c.Value, dt * (0.25f + (c.GhostValue - c.Value) * 2f));
 
             // Ease-out count-up on entry.
             float f = 1f - c.Intro;
@@ -645,7 +645,7 @@ namespace LanlaNia.Hud
             // During the entry count-up the bar is capped by the intro curve, so it fills from
             // empty to the current health over about 0.6 s.
             float fill = Mathf.Min(v, intro);
-            float g = Mathf.Min(Mathf.Max(c.Ghost2, fill), intro);
+            float g = Mathf.Min(Mathf.Max(c.GhostValue, fill), intro);
             // Snapped to half pixels so tiny health changes do not resize the bar each frame. For
             // example, 500 * 0.3333 gives 166.5.
             float fillW = Mathf.Round(_areaW * fill * 2f) * 0.5f;
