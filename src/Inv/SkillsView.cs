@@ -86,7 +86,7 @@ namespace LanlaNia.Inv
       /// with a stepper and arrow, and 3 is a child indented under its attribute.
       /// </summary>
       public int Kind = -1;           // what this row was set up as; the same row can serve either
-      public RectTransform Fill2, Minus, Plus, Arrow;
+      public RectTransform PlannedFill, Minus, Plus, Arrow;
       public CanvasGroup MinusGroup, PlusGroup;
       public TextMeshProUGUI Count;
       /// Where it is and where it is going. Eased each frame, so an allocation glides instead of jumping.
@@ -434,9 +434,9 @@ namespace LanlaNia.Inv
 
       RectTransform bar = Ui.TL(r.Root, "bar", 0f, BtnGap + ns.Size * 1.2f + 7f, 300f, 8f);
       Ui.Img(Ui.Stretch(bar, "t", 0f), Skin.Sliced(8, Styles.WeightTrack), Color.white).type = Image.Type.Sliced;
-      // Fill2 is created before Fill so the gold band draws over the planned one where they meet.
-      r.Fill2 = Ui.TL(bar, "f2", 1f, 1f, 0f, 6f);
-      Ui.Fill(r.Fill2, 3f, Palette.Hex(0x5A8FC4), Planned);
+      // PlannedFill is created before Fill so the gold band draws over the planned one where they meet.
+      r.PlannedFill = Ui.TL(bar, "f2", 1f, 1f, 0f, 6f);
+      Ui.Fill(r.PlannedFill, 3f, Palette.Hex(0x5A8FC4), Planned);
       r.Fill = Ui.TL(bar, "f", 1f, 1f, 0f, 6f);
       Ui.Fill(r.Fill, 3f, Palette.Hex(0xC99A2A), Palette.Gold);
 
@@ -725,16 +725,16 @@ namespace LanlaNia.Inv
         }
         if (r.FW != r.FT)   { r.FW  = Ease(r.FW,  r.FT,  12f, dt); r.Fill.sizeDelta  = new Vector2(r.FW,  6f); }
         // Also runs when the gold band moved, because the planned band starts where gold ends.
-        if (r.F2W != r.F2T || r.Fill2.anchoredPosition.x != 1f + r.FW)
+        if (r.F2W != r.F2T || r.PlannedFill.anchoredPosition.x != 1f + r.FW)
         {
           r.F2W = Ease(r.F2W, r.F2T, 12f, dt);
-          r.Fill2.sizeDelta = new Vector2(r.F2W, 6f);
+          r.PlannedFill.sizeDelta = new Vector2(r.F2W, 6f);
           // The lighter band is measured from where the darker one ends, so when the mark moves the band
           // has to follow in the same frame; animating one and not the other draws a sliver.
-          r.Fill2.anchoredPosition = new Vector2(1f + r.FW, r.Fill2.anchoredPosition.y);
+          r.PlannedFill.anchoredPosition = new Vector2(1f + r.FW, r.PlannedFill.anchoredPosition.y);
           // Hidden under half a pixel, so a zero plan draws no stub.
           bool plan = r.F2W > 0.5f;
-          if (r.Fill2.gameObject.activeSelf != plan) r.Fill2.gameObject.SetActive(plan);
+          if (r.PlannedFill.gameObject.activeSelf != plan) r.PlannedFill.gameObject.SetActive(plan);
         }
         // Only attribute rows have an arrow: 0 degrees folded, -90 open.
         if (r.Kind == 2 && r.ArrowCur != r.ArrowTo)
