@@ -82,7 +82,7 @@ namespace LanlaNia.Mods.EnchantTable
                 if (r.On == tg) continue;
 
                 r.On = Kit.Ease(r.On, tg, 16, dt);
-                r.Dot2.rectTransform.localScale = Vector3.one * r.On;
+                r.Pip.rectTransform.localScale = Vector3.one * r.On;
                 // The sprite swaps at the half-way point of the ease, not at the start.
                 r.Bg.sprite = r.On > 0.5f ? _on : _off;
                 r.Label.color = Color.Lerp(Palette.Parchment, Palette.Gold, r.On);
@@ -104,11 +104,11 @@ namespace LanlaNia.Mods.EnchantTable
                     Palette.Rgba(214, 178, 110, 0.55f), 1.2f)), Color.white);
             ring.raycastTarget = false;
 
-            r.Dot2 = Ui.Img(Ui.TL(r.Root, "d2", 18, (_rowH - 6) * 0.5f, 6, 6),
+            r.Pip = Ui.Img(Ui.TL(r.Root, "d2", 18, (_rowH - 6) * 0.5f, 6, 6),
                 Skin.Circle(6, new BoxStyle(3, Palette.Gold, Palette.Clear, 0)), Color.white);
-            r.Dot2.raycastTarget = false;
+            r.Pip.raycastTarget = false;
             // Starts hidden; Tick scales it up when the row becomes the value.
-            r.Dot2.rectTransform.localScale = Vector3.zero;
+            r.Pip.rectTransform.localScale = Vector3.zero;
 
             r.Label = Kit.Label(r.Root, "l", Kit.Chip, 38, 0, _w - 50, _rowH,
                 TMPro.TextAlignmentOptions.MidlineLeft);
@@ -127,7 +127,7 @@ namespace LanlaNia.Mods.EnchantTable
         sealed class Row
         {
             public RectTransform Root;
-            public Image Bg, Dot2;
+            public Image Bg, Pip;
             public TextMeshProUGUI Label;
             public float On;
         }

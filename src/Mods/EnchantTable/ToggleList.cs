@@ -75,10 +75,10 @@ internal sealed class ToggleList
         it.Dot   = Ui.Img(Ui.TL(it.Root, "d", 14, (_rowH - 14) * 0.5f, 14, 14),
             Skin.Circle(14, new BoxStyle(7, new Color(0, 0, 0, 0.4f), Palette.Rgba(214, 178, 110, 0.55f), 1.2f)));
         it.Dot.raycastTarget = false;
-        it.Dot2  = Ui.Img(Ui.TL(it.Root, "d2", 18, (_rowH - 6) * 0.5f, 6, 6),
+        it.Pip  = Ui.Img(Ui.TL(it.Root, "d2", 18, (_rowH - 6) * 0.5f, 6, 6),
             Skin.Circle(6, new BoxStyle(3, Palette.Gold, Palette.Clear, 0)));
-        it.Dot2.raycastTarget = false;
-        it.Dot2.rectTransform.localScale = Vector3.zero;
+        it.Pip.raycastTarget = false;
+        it.Pip.rectTransform.localScale = Vector3.zero;
         it.Label = Kit.Label(it.Root, "l", Kit.Chip, 38, 0, _w - 38 - 12, _rowH, TextAlignmentOptions.Left);
         it.Label.richText = true;
         it.Label.textWrappingMode = TextWrappingModes.Normal;
@@ -135,13 +135,13 @@ internal sealed class ToggleList
             if (it.On != on)
             {
                 it.On = Kit.Ease(it.On, on, 16, dt);
-                it.Dot2.rectTransform.localScale = Vector3.one * it.On;
+                it.Pip.rectTransform.localScale = Vector3.one * it.On;
             }
             if (it.Hover != hv) it.Hover = Kit.Ease(it.Hover, hv, 16, dt);
             // The pill switches sprite halfway through the on/off ease.
             Sprite sp = it.On > 0.5f ? _on : _off;
             if (it.Bg.sprite != sp) it.Bg.sprite = sp;
-            if (_color && it.Dot2.color != dot) it.Dot2.color = dot;
+            if (_color && it.Pip.color != dot) it.Pip.color = dot;
             // Without source colour, a selected label turns gold. Otherwise hover moves the colour
             // up to halfway toward parchment.
             Color c = t.isOn && !_color ? Palette.Gold : Color.Lerp(dot, Palette.Parchment, it.Hover * 0.5f);
@@ -158,7 +158,7 @@ internal sealed class ToggleList
 
     private sealed class Item
     {
-        public RectTransform Root; public Image Bg, Dot, Dot2; public TextMeshProUGUI Label; public CanvasGroup Group;
+        public RectTransform Root; public Image Bg, Dot, Pip; public TextMeshProUGUI Label; public CanvasGroup Group;
         public Toggle Toggle; public Lbl Src; public float On, Hover, Appear = 1, Delay; public bool Hovered; public string Last;
     }
 }
