@@ -64,7 +64,7 @@ namespace LanlaNia.Mods.EnchantTable
             return Mathf.Abs(target - next) < 0.002f ? target : next;
         }
 
-        public static Color Name2(Color c)
+        public static Color NameColor(Color c)
         {
             // A near-gray tint carries no rarity colour: a light gray reads as
             // parchment and a mid gray as ash. Anything with chroma, or near

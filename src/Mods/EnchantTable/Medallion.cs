@@ -152,7 +152,7 @@ namespace LanlaNia.Mods.EnchantTable
                 }
                 // The colour is set on every frame so a rarity change with the same name and count
                 // still shows.
-                _name.color = n > 1 ? Palette.Gold : Kit.Name2(_sel[0].Rarity);
+                _name.color = n > 1 ? Palette.Gold : Kit.NameColor(_sel[0].Rarity);
             }
             else if (_lastName != "")
             {

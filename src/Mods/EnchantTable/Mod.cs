@@ -353,7 +353,7 @@ namespace LanlaNia.Mods.EnchantTable
             if (Element == null) return;  // an empty slot: nothing behind it
             string n = _eName ? EpicLoot.StripRarity(Kit.Plain(_eName.Text)) : "";
             if (n != _lastName) { _lastName = n; _name.text = n; }
-            Color nc = _eName ? Kit.Name2(_eName.Color) : Palette.Parchment;
+            Color nc = _eName ? Kit.NameColor(_eName.Color) : Palette.Parchment;
             if (nc != _lastNameColor) { _lastNameColor = nc; _name.color = nc; }
             // A disabled vanilla icon counts as no icon, so the copy hides too.
             Sprite spr = (_eIcon && _eIcon.enabled) ? _eIcon.sprite : null;

@@ -129,7 +129,7 @@ internal sealed class ToggleList
             }
             string text = it.Src ? Kit.Plain(it.Src.Text) : "";
             if (text != it.Last) { it.Last = text; it.Label.text = text; }
-            Color dot = _color && it.Src ? Kit.Name2(it.Src.Color) : Palette.Parchment;
+            Color dot = _color && it.Src ? Kit.NameColor(it.Src.Color) : Palette.Parchment;
             float on = t.isOn ? 1f : 0f;
             float hv = it.Hovered && t.interactable ? 1f : 0;
             if (it.On != on)
