@@ -112,7 +112,7 @@ namespace LanlaNia.Hud
         private Piece _padPiece;
         private TagRow _padTag;
         private SubChip _padSub;
-        private Cell2 _padCell;
+        private PieceCell _padCell;
         private FocusRing _padRing;
         private PadScope _dlgPad;
         private bool _padOn;
@@ -120,12 +120,12 @@ namespace LanlaNia.Hud
         private bool _warmed;
         private bool _tintDirty;
         private string _selectedName;
-        private Cell2 _hoverCell;
+        private PieceCell _hoverCell;
         private Piece _hoverPiece;
 
         private float _dy = DY;
         private int _markMode = -1;
-        private readonly List<Chip2> _chips = new List<Chip2>(16);
+        private readonly List<TagChip> _chips = new List<TagChip>(16);
         private readonly List<Station> _stations = new List<Station>(12);
         private readonly Dictionary<string, Station> _stationMap = new Dictionary<string, Station>(12);
         private readonly List<Piece> _tagTemp = new List<Piece>(256);
@@ -135,7 +135,7 @@ namespace LanlaNia.Hud
         private int _stationSig = int.MinValue;
         private int _countFrame = -1000;
         private readonly List<TagRow> _tags = new List<TagRow>(16);
-        private readonly List<Cell2> _cells = new List<Cell2>(128);
+        private readonly List<PieceCell> _cells = new List<PieceCell>(128);
         private int _tagSig = int.MinValue;
         private int _pieceSig = int.MinValue;
         private int _favSig = -1;
@@ -940,7 +940,7 @@ namespace LanlaNia.Hud
             t.Count.color = cc;
         }
 
-        private Chip2 GetChip(int i)
+        private TagChip GetChip(int i)
         {
             if (i < _chips.Count)
             {
@@ -949,7 +949,7 @@ namespace LanlaNia.Hud
                     r.Root.gameObject.SetActive(true);
                 return r;
             }
-            var c = new Chip2();
+            var c = new TagChip();
             c.Root = TL(_stripContent, "c" + i, 0, 0, 100, ChipH);
             Img(c.Root, null, Palette.Clear).raycastTarget = true;
 
@@ -974,7 +974,7 @@ namespace LanlaNia.Hud
             return c;
         }
 
-        private void OnChip(Chip2 c)
+        private void OnChip(TagChip c)
         {
             var bui = Ui;
             if (!Plugin.Active || !bui)
@@ -993,7 +993,7 @@ namespace LanlaNia.Hud
         }
 
         // Middle-click deletes a custom category, after a confirmation.
-        private void AskDelete(Chip2 c)
+        private void AskDelete(TagChip c)
         {
             int id = c.TagId;
             _dlg.ShowDelete(c.Text.text, () =>
@@ -1016,7 +1016,7 @@ namespace LanlaNia.Hud
             });
         }
 
-        private void PaintChip(Chip2 c)
+        private void PaintChip(TagChip c)
         {
             c.Text.color = c.On ? Palette.Gold : c.Hover ? Palette.Parchment : Palette.Linen;
             c.Count.color = c.On ? Palette.Brass : Palette.Ash;
@@ -1031,7 +1031,7 @@ namespace LanlaNia.Hud
             c.Under.GetComponent<Image>().color = gc;
         }
 
-        private Cell2 GetCell(int i)
+        private PieceCell GetCell(int i)
         {
             if (i < _cells.Count)
             {
@@ -1040,7 +1040,7 @@ namespace LanlaNia.Hud
                     r.Slot.Root.gameObject.SetActive(true);
                 return r;
             }
-            var c = new Cell2();
+            var c = new PieceCell();
             c.Slot = new Slot(_grid.Content, "p" + i, 0, 0, Cell, 58, null, false);
 
             // Full-cell hit target.
@@ -1618,7 +1618,7 @@ namespace LanlaNia.Hud
             {
                 _padRing = new FocusRing(_panel, "padfocus");
             }
-            Cell2 piece = null;
+            PieceCell piece = null;
             if (on && _padKind == PadKind.Piece)
             {
                 for (int i = 0; i < _cells.Count; i++)
@@ -1721,7 +1721,7 @@ namespace LanlaNia.Hud
             if (!_strip.gameObject.activeSelf) { _strip.gameObject.SetActive(true); }
             int n = 0;
             float x = 0;
-            Chip2 sel = null;
+            TagChip sel = null;
             Place(GetChip(n++), -1, Localization.instance.Localize("$hud_all"), cur == -1, false,
                 CountTag(ui, -1), ref x);
             for (int i = 0; i < buttons.Count; i++)
@@ -1771,7 +1771,7 @@ namespace LanlaNia.Hud
         }
 
         // Lays out one category chip at x and advances x past it.
-        private void Place(Chip2 c, int tagId, string text,
+        private void Place(TagChip c, int tagId, string text,
             bool on, bool custom, int count, ref float x)
         {
             c.TagId = tagId;
@@ -2073,7 +2073,7 @@ namespace LanlaNia.Hud
             var canvas = CanvasCam();
             var pointer = ZInput.pointerPosition;
 
-            Cell2 cell = null;
+            PieceCell cell = null;
             if (!_dlg.Open && RectTransformUtility.RectangleContainsScreenPoint(_grid.Root, pointer, canvas))
             {
                 for (int i = 0; i < _cells.Count; i++)
@@ -2367,7 +2367,7 @@ namespace LanlaNia.Hud
         }
 
         // One chip of the category strip.
-        private sealed class Chip2
+        private sealed class TagChip
         {
             public RectTransform Root;
             public RectTransform Under;
@@ -2410,7 +2410,7 @@ namespace LanlaNia.Hud
             public bool Hover;
         }
 
-        private sealed class Cell2
+        private sealed class PieceCell
         {
             public Slot Slot;
             public RectTransform Star;
