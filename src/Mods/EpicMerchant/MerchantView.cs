@@ -31,7 +31,7 @@ namespace LanlaNia.Mods.EpicMerchant
 		// Sorting order that lifts Epic Loot's abandon box above the window.
 		private const int DialogOrder = 30000;
 
-		private static class Kit2
+		private static class MerchantKit
 		{
 			public static readonly BoxStyle Abandon = new BoxStyle(10f, Palette.Rgba(0x5c, 0x18, 0x14, 0.35f), Palette.Rgba(0xd0, 0x6a, 0x5a, 0.5f), 1f);
 		}
@@ -200,7 +200,7 @@ namespace LanlaNia.Mods.EpicMerchant
 			_main.Root.anchoredPosition = new Vector2(rx + 16f, -500f);
 			// The abandon control: a trash mark, shown on the bounty tab only.
 			_abandon = Ui.TL(_root, "ab", rx + DetW - 16f - 48f, 500f, 48f, 48f);
-			Image ab = Ui.Img(_abandon, Skin.Sliced(48, Kit2.Abandon, -1), Color.white);
+			Image ab = Ui.Img(_abandon, Skin.Sliced(48, MerchantKit.Abandon, -1), Color.white);
 			ab.type = Image.Type.Sliced;
 			ab.raycastTarget = true;
 			_abandonIcon = Ui.Icon(_abandon, "i", Icons.Get("trash"), Palette.Hex(0xe2675c), 0.5f, 0.5f, 0f, 0f, 22);
