@@ -26,7 +26,7 @@ public static class Stock {
 	private static Container       _blockCont; // Blocked() frame cache
 	private static bool            _blockCache;
 	public static int Version;	// bumped from every Inventory.Changed
-	private static Inventory _mineInv; // Mine1 cache key, together with Version and the world level
+	private static Inventory _mineInv; // CachedOwn cache key, together with Version and the world level
 	public static bool RunicCraftingWins => Mods.RunicCrafting.On && !Plugin.OverrideRunicCrafting.Value;
 	public static bool PovWins           => Mods.Pov.On && !Plugin.OverridePovChests.Value;
 	public static bool CraftyWins        => Mods.CraftyBoxes.On;
@@ -136,7 +136,7 @@ public static class Stock {
 		return n;
 	}
 	// Own() for any quality, memoized per inventory, Version and world level.
-	private static int Mine1(Inventory inv, string name) {
+	private static int CachedOwn(Inventory inv, string name) {
 		int wl = Game.m_worldLevel;
 		// Version rises on every Inventory.Changed, so any change to any inventory rebuilds the
 		// map.
@@ -153,7 +153,7 @@ public static class Stock {
 	public static Inventory Pack(Player p) => Mods.Backpacks.On && Plugin.BackpackCraft.Value && Plugin.Active && !(Build && !BuildOn) && Mods.Backpacks.Inventory(p) is { } bag && bag.GetAllItems().Count > 0 ? bag : null!;
 	// Player (+ pack) + chests summed per exact item
 	public static int Count(Player p, string name, int quality = -1) {
-		int n = quality < 0 ? Mine1(((Humanoid)p).GetInventory(), name) : Own(((Humanoid)p).GetInventory(), name, quality);
+		int n = quality < 0 ? CachedOwn(((Humanoid)p).GetInventory(), name) : Own(((Humanoid)p).GetInventory(), name, quality);
 		if (Pack(p) is { } bag) n += Own(bag, name, quality);
 		// With this mod's sweep off, another chest mod's count is added: CraftyBoxes for any
 		// quality, Pov only when quality is negative.

@@ -263,7 +263,7 @@ public static class Stock
     /// One cached tally for a single inventory. Any inventory change anywhere bumps Version and
     /// empties it, as does a world-level change.
     /// </summary>
-    private static int Mine1(Inventory inv, string name)
+    private static int CachedOwn(Inventory inv, string name)
     {
         int level = Game.m_worldLevel;
         if (!ReferenceEquals(inv, _mineInv) || _mineVersion != Version || _mineLevel != level)
@@ -298,7 +298,7 @@ public static class Stock
     {
         // Only the any-quality path uses the cached tally; a specific quality rescans the
         // inventory.
-        int have = quality < 0 ? Mine1(p.GetInventory(), name) : Own(p.GetInventory(), name, quality);
+        int have = quality < 0 ? CachedOwn(p.GetInventory(), name) : Own(p.GetInventory(), name, quality);
         var pack = Pack(p);
         if (pack != null) have += Own(pack, name, quality);
         // When this add-on's chest stock is off, CraftyBoxes, or else Pov for any-quality
