@@ -316,9 +316,9 @@ namespace LanlaNia.Inv
         private int _footKey = -1;
         private int _qEq = -1;
         private int _qKeys = -1;
-        private readonly Tip _rsTip1 = new Tip();
-        private readonly Tip _rsTip2 = new Tip();
-        private readonly Tip _rsTip3 = new Tip();
+        private readonly Tip _quickStackTip = new Tip();
+        private readonly Tip _restockTip = new Tip();
+        private readonly Tip _consolidateTip = new Tip();
         private readonly List<LinkCell> _links = new List<LinkCell>(4);
         private int _cLayout = -1;
         private int _cVersion = -1;
@@ -2068,9 +2068,9 @@ namespace LanlaNia.Inv
 
         private Tip RsTipFor(int i) {
             switch (i) {
-                case 0: return RsTip(_rsTip1, Loc.RsQuickStack, Loc.RsQuickStackTip, "QuickStack", true);
-                case 1: return RsTip(_rsTip2, Loc.RsRestock, Loc.RsRestockTip, "Restock", true);
-                default: return RsTip(_rsTip3, Loc.RsConsolidate, Loc.RsConsolidateTip, "Consolidate", false);
+                case 0: return RsTip(_quickStackTip, Loc.RsQuickStack, Loc.RsQuickStackTip, "QuickStack", true);
+                case 1: return RsTip(_restockTip, Loc.RsRestock, Loc.RsRestockTip, "Restock", true);
+                default: return RsTip(_consolidateTip, Loc.RsConsolidate, Loc.RsConsolidateTip, "Consolidate", false);
             }
         }
 
