@@ -25,7 +25,7 @@ namespace LanlaNia.Mods.EnchantTable
         Lbl _eQty;
         Image _eIcon, _eMagic;
         Lbl _eName;
-        Component _eTip1, _eTip2;
+        Component _tooltip, _itemTooltip;
 
         string _lastQty;
         float _appear = 1, _delay;
@@ -67,7 +67,7 @@ namespace LanlaNia.Mods.EnchantTable
         // tooltip.
         Tip TipFor()
         {
-            var t = (_eTip1 ? _eTip1 : _eTip2) as UITooltip;
+            var t = (_tooltip ? _tooltip : _itemTooltip) as UITooltip;
             if (t && !string.IsNullOrEmpty(t.m_text))
                 return Inv.Tips.FromText(_tip, t.m_topic, t.m_text);
             var item = El.ItemOf(_el);
@@ -88,8 +88,8 @@ namespace LanlaNia.Mods.EnchantTable
                 _eIcon = El.Get<Image>(el, "ItemIcon");
                 _eMagic = El.Get<Image>(el, "MagicBG");
                 _eName = Lbl.Field(el, "ItemName");
-                _eTip1 = El.Get<Component>(el, "Tooltip");
-                _eTip2 = El.Get<Component>(el, "ItemTooltip");
+                _tooltip = El.Get<Component>(el, "Tooltip");
+                _itemTooltip = El.Get<Component>(el, "ItemTooltip");
                 _lastQty = null;
                 dirty = true;
             }

@@ -46,7 +46,7 @@ namespace LanlaNia.Mods.EnchantTable
         private Image _eIcon, _eMagic;
         private GameObject _eSelBg;
         private Button _eMain, _eUp, _eDown;
-        private Component _eTip1, _eTip2;
+        private Component _tooltip, _itemTooltip;
         private bool _readOnly;
 
         private bool _hovered;
@@ -311,8 +311,8 @@ namespace LanlaNia.Mods.EnchantTable
             _eMain = El.Get<Button>(el, "MainButton");
             _eUp = El.Get<Button>(el, "QuantityUpButton");
             _eDown = El.Get<Button>(el, "QuantityDownButton");
-            _eTip1 = El.Get<Component>(el, "Tooltip");
-            _eTip2 = El.Get<Component>(el, "ItemTooltip");
+            _tooltip = El.Get<Component>(el, "Tooltip");
+            _itemTooltip = El.Get<Component>(el, "ItemTooltip");
             _readOnly = El.Flag(el, "ReadOnly");
             // These caches are cleared so the next Sync rewrites the name, total and count for the
             // new element, even when the texts happen to match the old one.
@@ -329,7 +329,7 @@ namespace LanlaNia.Mods.EnchantTable
         {
             // The plain Tooltip is preferred over ItemTooltip. Text from either one wins over the
             // item's own tooltip, and a row with neither text nor item shows no tooltip.
-            var tt = (_eTip1 ? _eTip1 : _eTip2) as UITooltip;
+            var tt = (_tooltip ? _tooltip : _itemTooltip) as UITooltip;
             if (tt && !string.IsNullOrEmpty(tt.m_text)) return Inv.Tips.FromText(_tip, tt.m_topic, tt.m_text);
             ItemDrop.ItemData item = El.ItemOf(Element);
             return item == null ? null : Inv.Tips.ForItem(item);
