@@ -50,7 +50,7 @@ namespace LanlaNia.Mods.EnchantTable
         private bool _readOnly;
 
         private bool _hovered;
-        private float _on2, _hov2;       // 0..1
+        private float _onEased, _hoverEased;       // 0..1
         private string _lastName, _lastTotal, _lastCount;
         /// <summary>
         /// The red channel of -1 matches no real colour, so the first Sync after construction
@@ -468,17 +468,17 @@ namespace LanlaNia.Mods.EnchantTable
             bool changed = false;
             // Each value eases toward its target and stops once it arrives. When both are settled,
             // the sprite, colour and scale writes below are skipped.
-            if (_hov2 != hv) { _hov2 = Kit.Ease(_hov2, hv, 16f, dt); changed = true; }
-            if (_on2 != on) { _on2 = Kit.Ease(_on2, on, 14f, dt); changed = true; }
+            if (_hoverEased != hv) { _hoverEased = Kit.Ease(_hoverEased, hv, 16f, dt); changed = true; }
+            if (_onEased != on) { _onEased = Kit.Ease(_onEased, on, 14f, dt); changed = true; }
             if (!changed) return;
 
             // Selection wins over hover. Each sprite switches when its eased value passes the
             // halfway point.
-            Sprite want = _on2 > 0.5f ? _on : (_hov2 > 0.5f ? _hover : _idle);
+            Sprite want = _onEased > 0.5f ? _on : (_hoverEased > 0.5f ? _hover : _idle);
             if (_bg.sprite != want) _bg.sprite = want;
             // The frame is lit, the icon scaled.
-            _frame.color = Color.Lerp(Color.white, new Color(1.10f, 1.05f, 0.90f, 1), _hov2);
-            _icon.rectTransform.localScale = Vector3.one * (1f + 0.08f * _hov2 + 0.05f * _on2);
+            _frame.color = Color.Lerp(Color.white, new Color(1.10f, 1.05f, 0.90f, 1), _hoverEased);
+            _icon.rectTransform.localScale = Vector3.one * (1f + 0.08f * _hoverEased + 0.05f * _onEased);
         }
 
         /// <summary>Places the row at offset y from the top.</summary>
