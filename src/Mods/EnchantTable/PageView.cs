@@ -290,7 +290,7 @@ namespace LanlaNia.Mods.EnchantTable
             _shardCap.fontStyle = FontStyles.UpperCase;
             _shardCapSrc = shards != null ? Find(shards.transform, "CostLabel") : null;
             if (shards != null)
-                _cost2 = new CostView(cardR, shards, (Lbl)null, 18f, 44f, WR - 36f, 5, true, true);
+                _shardCost = new CostView(cardR, shards, (Lbl)null, 18f, 44f, WR - 36f, 5, true, true);
 
             const float capY = 360f;
             _stashCap = Kit.Label(cardR, "capacity", TextStyle.SemiBold(14f, Palette.Gold, 0f), 18f, capY,
@@ -367,7 +367,7 @@ namespace LanlaNia.Mods.EnchantTable
         }
 
         private bool _stash;
-        private CostView _cost2;
+        private CostView _shardCost;
         private TextMeshProUGUI _stashCap, _stashHint, _matCap, _shardCap;
         private Lbl _stashCapSrc, _stashHintSrc, _matCapSrc, _shardCapSrc;
 
@@ -392,7 +392,7 @@ namespace LanlaNia.Mods.EnchantTable
             _features?.Tick(dt, owner);
             _info?.Tick(owner);
             _cost?.Tick(dt, owner);
-            _cost2?.Tick(dt, owner);
+            _shardCost?.Tick(dt, owner);
             if (_stash)
             {
                 Mirror(_matCap, _matCapSrc);
