@@ -59,7 +59,7 @@ namespace LanlaNia.Hud
     private TextMeshProUGUI _desc;
     private TextMeshProUGUI _count;
     private TextMeshProUGUI _empty;
-    private TextMeshProUGUI _empty2;
+    private TextMeshProUGUI _noRecipes;
     private TextMeshProUGUI _wait;
     private TextMeshProUGUI _hint;
 
@@ -296,13 +296,13 @@ namespace LanlaNia.Hud
       _hint.textWrappingMode = TextWrappingModes.NoWrap;
       _hint.color = Palette.Rgba(169, 156, 134, 0.6f);
 
-      // The recipe list is created inside RebuildStations, so this must run before _empty2 is
+      // The recipe list is created inside RebuildStations, so this must run before _noRecipes is
       // parented to _list.Content.
       RebuildStations();
 
-      _empty2 = Ui.Label(_list.Content, "empty2", st, 0f, 8f, 16f + st.Baseline(1.3f), _rightW - 24f, TextAlignmentOptions.TopLeft);
-      _empty2.color = Palette.Rgba(169, 156, 134, 0.75f);
-      _empty2.gameObject.SetActive(false);
+      _noRecipes = Ui.Label(_list.Content, "empty2", st, 0f, 8f, 16f + st.Baseline(1.3f), _rightW - 24f, TextAlignmentOptions.TopLeft);
+      _noRecipes.color = Palette.Rgba(169, 156, 134, 0.75f);
+      _noRecipes.gameObject.SetActive(false);
 
       _host.gameObject.SetActive(false);
     }
@@ -378,7 +378,7 @@ namespace LanlaNia.Hud
       _views.SetOn(_view);
       _hint.text = Loc.VneiHint;
       _empty.text = Loc.VneiEmpty;
-      _empty2.text = Loc.VneiNoRecipes;
+      _noRecipes.text = Loc.VneiNoRecipes;
       _wait.text = Loc.VneiWait;
 
       // The type chips are few and cheap to remake.
@@ -1077,7 +1077,7 @@ namespace LanlaNia.Hud
       // The height is set to zero here and grown back by GrowRecipes as rows are laid out.
       _list.SetContentHeight(0f);
       _list.ScrollTop();
-      _empty2.gameObject.SetActive(_sel != null && _recipes.Count == 0);
+      _noRecipes.gameObject.SetActive(_sel != null && _recipes.Count == 0);
     }
 
     // Rows are built until the budget is spent, then carried over to the next frame,
