@@ -41,7 +41,7 @@ namespace LanlaNia.Hud {
 		const int Bars = 5;
 
 		int _lit = -1;
-		bool _day2 = true;
+		bool _isDay = true;
 		// Texts held until the next layout.
 		string _dayText = "", _hourText = "", _windText = "";
 		int _stamp = int.MinValue;
@@ -139,7 +139,7 @@ namespace LanlaNia.Hud {
 
 		public void SetDaylight(Sprite sprite, bool day) {
 			if (_dayIcon.sprite != sprite) _dayIcon.sprite = sprite;
-			_day2 = day;
+			_isDay = day;
 			// The day icon takes gold, or the accent when one is set. The night icon takes linen.
 			// Accent repeats this choice using the flag kept here.
 			_dayIcon.color = day ? (_accOn ? _acc : Palette.Gold) : Palette.Linen;
@@ -150,7 +150,7 @@ namespace LanlaNia.Hud {
 			_accOn = on; _acc = c;
 			_hour.color = on ? c : Palette.Gold;
 			_arrowImg.color = on ? c : Palette.Teal;
-			_dayIcon.color = _day2 ? (on ? c : Palette.Gold) : Palette.Linen;
+			_dayIcon.color = _isDay ? (on ? c : Palette.Gold) : Palette.Linen;
 			// -1 never equals a fill count of 0 to 5, so the next SetStrength repaints every bar.
 			_lit = -1; // the bars repaint in the new colour
 		}
