@@ -24,7 +24,7 @@ public sealed class ReqChip
     private readonly RectTransform _slot;
     private readonly Image _chest;
 
-    private float _max, _fix, _textX2;
+    private float _max, _fix, _lastTextX;
     private bool _short;
     private readonly Sprite _solid;
     private Sprite _dashed;
@@ -92,7 +92,7 @@ public sealed class ReqChip
         if (max == _max) return;
         _max = max;
         // Re-lays out at the last text offset, which differs between the station and normal looks.
-        if (_lastName != null) Layout(_textX2);
+        if (_lastName != null) Layout(_lastTextX);
     }
 
     /// <summary>An exact outer width the caller has settled on. It also caps the name before it
@@ -101,7 +101,7 @@ public sealed class ReqChip
     {
         if (w == _fix) return;
         _fix = w;
-        if (_lastName != null) Layout(_textX2);
+        if (_lastName != null) Layout(_lastTextX);
     }
 
     /// <summary>Forces the short "/N" have readout while on.</summary>
@@ -109,7 +109,7 @@ public sealed class ReqChip
     {
         if (on == _short) return;
         _short = on;
-        if (_lastName != null) Layout(_textX2);
+        if (_lastName != null) Layout(_lastTextX);
     }
 
     /// <summary>Hides the name and packs the chip down to slot, count and have. Re-lays out in place.</summary>
@@ -276,7 +276,7 @@ public sealed class ReqChip
 
     private void Layout(float textX)
     {
-        _textX2 = textX;
+        _lastTextX = textX;
         _name.rectTransform.anchoredPosition = new Vector2(textX, _name.rectTransform.anchoredPosition.y);
 
         var name = _name.text;
