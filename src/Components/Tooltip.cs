@@ -418,14 +418,14 @@ namespace LanlaNia.Components
             r.Label.color = row.LabelColor ?? (row.Muted ? sm.Color : st.Color);
             r.Value.color = row.ValueColor ?? va.Color;
             float indent = IndentOf(row);
-            var rowStyle2 = row.Muted ? sm : st;
+            var rowStyle = row.Muted ? sm : st;
             // The baseline is taken from the label's style. Value and small are positioned so
             // their own baselines land on it, even in a smaller or larger font.
-            float labelBase = y + rowStyle2.Baseline(1.3f);   // every slot sits on the label's baseline
+            float labelBase = y + rowStyle.Baseline(1.3f);   // every slot sits on the label's baseline
 
             r.Label.gameObject.SetActive(true);
             r.Label.text = row.Label;
-            r.Label.rectTransform.anchoredPosition = new Vector2(colX + indent, -(labelBase - rowStyle2.Asc * rowStyle2.Size));
+            r.Label.rectTransform.anchoredPosition = new Vector2(colX + indent, -(labelBase - rowStyle.Asc * rowStyle.Size));
 
             float lw = Ui.Measure(r.Label, row.Label).x;
             bool hasValue = !string.IsNullOrEmpty(row.Value);
@@ -437,7 +437,7 @@ namespace LanlaNia.Components
                 r.Label.textWrappingMode = TextWrappingModes.Normal;
                 float lh = Ui.Measure(r.Label, row.Label, colW - indent, 0f).y;
                 r.Label.rectTransform.sizeDelta = new Vector2(colW - indent, lh + 4f);
-                return y + Mathf.Max(lh, rowStyle2.Size * 1.3f);
+                return y + Mathf.Max(lh, rowStyle.Size * 1.3f);
             }
             r.Value.text = row.Value;
             float vw = Ui.Measure(r.Value, row.Value).x;
@@ -460,7 +460,7 @@ namespace LanlaNia.Components
                     r.Small.rectTransform.anchoredPosition = new Vector2(right, -(labelBase - sm.Asc * sm.Size));
                 }
                 // Side-by-side rows are one line high by construction, so no measure is needed.
-                return y + rowStyle2.Size * 1.3f;
+                return y + rowStyle.Size * 1.3f;
             }
             if (vw + sw <= colW * ValueShare)   // the label wraps into what is left
             {
@@ -478,7 +478,7 @@ namespace LanlaNia.Components
                     r.Small.rectTransform.sizeDelta = new Vector2(colW, sm.Size * 2f);
                     r.Small.rectTransform.anchoredPosition = new Vector2(right, -(labelBase - sm.Asc * sm.Size));
                 }
-                return y + Mathf.Max(lhWrap, rowStyle2.Size * 1.3f);
+                return y + Mathf.Max(lhWrap, rowStyle.Size * 1.3f);
             }
 
             // Too long for either: the label takes the full width on line one and the value goes on line two, its
@@ -487,7 +487,7 @@ namespace LanlaNia.Components
             r.Label.textWrappingMode = TextWrappingModes.Normal;
             float lh2 = Ui.Measure(r.Label, row.Label, colW - indent, 0f).y;
             r.Label.rectTransform.sizeDelta = new Vector2(colW - indent, lh2 + 4f);
-            y += Mathf.Max(lh2, rowStyle2.Size * 1.3f) + 2f;
+            y += Mathf.Max(lh2, rowStyle.Size * 1.3f) + 2f;
             var joined = hasSmall ? Combined(row.Value, row.Small) : row.Value;
             // Rich text is switched on only when the small unit is joined in with size and colour
             // tags. Otherwise a plain value is shown verbatim.
