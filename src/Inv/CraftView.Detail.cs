@@ -151,14 +151,14 @@ namespace LanlaNia.Inv
             text = CraftData.Unrepeat(text);
             if (recipe && recipe.m_requireOnlyOneIngredient) text += "\n" + Loc.Ingredient;
 
-            TextStyle desc2 = TextStyles.Desc;
+            TextStyle descStyle = TextStyles.Desc;
             // The upgrade layout shows a comparison instead of the description.
             bool show = text.Trim().Length > 0 && !upg;
             _dDesc.gameObject.SetActive(show);
             if (show)
             {
                 _dDesc.text = text;
-                _dDesc.rectTransform.anchoredPosition = new Vector2(0f, -(parts + desc2.Baseline(1.4f) - desc2.Asc * desc2.Size));
+                _dDesc.rectTransform.anchoredPosition = new Vector2(0f, -(parts + descStyle.Baseline(1.4f) - descStyle.Asc * descStyle.Size));
                 float h = Ui.Measure(_dDesc, text, _detailW, 0f).y;
                 _dDesc.rectTransform.sizeDelta = new Vector2(_detailW, h + 6f);
                 parts += h + 14f;
