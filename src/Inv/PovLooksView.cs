@@ -425,15 +425,15 @@ namespace LanlaNia.Inv
           c.Root.gameObject.SetActive(has);
         if (!has)
           continue;
-        var look2 = _shown[at];
-        var hidden = look2 == PovLooks.Hidden;
+        var cellLook = _shown[at];
+        var hidden = cellLook == PovLooks.Hidden;
         // A queued look takes precedence over the worn one for the highlight; the hidden marker
         // only matches itself and is never passed to Same.
         var selected = tried != null
-          ? tried == look2 || (!hidden && tried != PovLooks.Hidden && PovLooks.Same(tried, look2))
-          : look != null && (look == look2 || (!hidden && look != PovLooks.Hidden && PovLooks.Same(look, look2)));
-        c.SetIcon(hidden ? Phosphor.Get("eye-slash") : look2.GetIcon(), selected);
-        c.SetTint(look2 == PovLooks.Hidden || PovLooks.Unlocked(look2) ? Color.white : new Color(0.6f, 0.6f, 0.6f, 0.55f));
+          ? tried == cellLook || (!hidden && tried != PovLooks.Hidden && PovLooks.Same(tried, cellLook))
+          : look != null && (look == cellLook || (!hidden && look != PovLooks.Hidden && PovLooks.Same(look, cellLook)));
+        c.SetIcon(hidden ? Phosphor.Get("eye-slash") : cellLook.GetIcon(), selected);
+        c.SetTint(cellLook == PovLooks.Hidden || PovLooks.Unlocked(cellLook) ? Color.white : new Color(0.6f, 0.6f, 0.6f, 0.55f));
       }
       _page.text = (_pageAt + 1) + " / " + _pageN;
       _prev.SetEnabled(_pageAt > 0);
