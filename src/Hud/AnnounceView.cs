@@ -211,14 +211,14 @@ namespace LanlaNia.Hud
             if (_root.anchoredPosition != anc) _root.anchoredPosition = anc;
             // Total is 5.5 s. The view fades in over the first 0.2 s and fades out over the last
             // 0.5 s, and _vis scales the whole result.
-            float appear = Mathf.Clamp01(_t / .20f), issue = Mathf.Clamp01((total - _t) / .5f);
-            _group.alpha = appear * issue * _vis;
+            float appear = Mathf.Clamp01(_t / .20f), fadeOut = Mathf.Clamp01((total - _t) / .5f);
+            _group.alpha = appear * fadeOut * _vis;
 
             // Entree a la Back(Out): le sceau arrive sur l'ecran.
-            float earn = Mathf.Clamp01(_t / .5f);
-            // Back with k = 1.9 takes the seal from 1.7x at earn 0 down to 1x at earn 1,
+            float entry = Mathf.Clamp01(_t / .5f);
+            // Back with k = 1.9 takes the seal from 1.7x at entry 0 down to 1x at entry 1,
             // overshooting slightly below 1 on the way. At 0.5 s the entry ends at exactly 1.
-            float press = Mathf.LerpUnclamped(1.7f, 1f, Back(earn, 1.9f));
+            float press = Mathf.LerpUnclamped(1.7f, 1f, Back(entry, 1.9f));
             _seal.localScale = new Vector3(press, press, 1f);
 
             _runeRt.localRotation = Quaternion.Euler(0f, 0f, -_t * _spin);
@@ -232,7 +232,7 @@ namespace LanlaNia.Hud
                 : 0f;
             float breath = .20f + .06f * Mathf.Sin(_t * 2.4f);
             // An extra 0.6 of halo fades out during the 0.5 s entry.
-            float wind = Mathf.Clamp01(1f - earn) * .6f;
+            float wind = Mathf.Clamp01(1f - entry) * .6f;
             float haloA = _failed
                 ? Mathf.Lerp(breath + wind, .08f, fall) + flash * .35f
                 : breath + wind + flash * .75f;
