@@ -9,8 +9,8 @@ using LanlaNia.Hud;
 using LanlaNia.Mods;
 using LanlaNia.Patches;
 using LanlaNia.Theme;
-using A = LanlaNia.Components.Ui;
-using Gui = LanlaNia.Components.Dialog;
+using Ui = LanlaNia.Components.Ui;
+using Dialog = LanlaNia.Components.Dialog;
 using Slot = LanlaNia.Components.Slot;
 using Tb = LanlaNia.Components.Tb;
 using GoldButton = LanlaNia.Components.GoldButton;
@@ -59,7 +59,7 @@ namespace LanlaNia.Inv
     /// </summary>
     private static PovLooksView _i;
 
-    private readonly Gui _dlg;
+    private readonly Dialog _dlg;
 
     private readonly Slot[] _gear = new Slot[GearSlots.Length];
     private readonly Slot[] _weap = new Slot[8];
@@ -108,35 +108,35 @@ namespace LanlaNia.Inv
     {
       // Registered before any widget is built, so Toggle works as soon as construction returns.
       _i = this;
-      _dlg = new Gui(parent, "povlooks", W, H, Close);
+      _dlg = new Dialog(parent, "povlooks", W, H, Close);
       var root = _dlg.Panel;
       var top = _dlg.ContentTop;
 
-      var frame = A.TL(root, "portframe", Gui.PadX, top, PortW, PortH);
-      var bg = A.Stretch(frame, "bg");
-      A.Img(bg, Skin.Sliced(48, Styles.PanelInner, -1), Color.white).type = Image.Type.Sliced;
-      var shotRect = A.Stretch(frame, "shot", 3f);
+      var frame = Ui.TL(root, "portframe", Dialog.PadX, top, PortW, PortH);
+      var bg = Ui.Stretch(frame, "bg");
+      Ui.Img(bg, Skin.Sliced(48, Styles.PanelInner, -1), Color.white).type = Image.Type.Sliced;
+      var shotRect = Ui.Stretch(frame, "shot", 3f);
       _shot = shotRect.gameObject.AddComponent<RawImage>();
       _shot.color = Color.white;
       _shot.raycastTarget = true;
       var name = TextStyles.CardLabel;
       var small = TextStyles.Legend;
-      _hint = A.Label(root, "hint", small, 0, Gui.PadX, top + PortH + 10f + small.Baseline(), PortW, TextAlignmentOptions.Top);
+      _hint = Ui.Label(root, "hint", small, 0, Dialog.PadX, top + PortH + 10f + small.Baseline(), PortW, TextAlignmentOptions.Top);
       _hint.textWrappingMode = TextWrappingModes.Normal;
 
-      _gearLabel = A.Label(root, "gl", name, 0, RightX, top + name.Baseline(), RightW, TextAlignmentOptions.TopLeft);
+      _gearLabel = Ui.Label(root, "gl", name, 0, RightX, top + name.Baseline(), RightW, TextAlignmentOptions.TopLeft);
       for (var i = 0; i < _gear.Length; i++)
         _gear[i] = Cellv(root, "g" + i, RightX + i * Step, top + 22, i, GearGhosts[i]);
-      _weapLabel = A.Label(root, "wl", name, 0, RightX, top + 22 + Cell + 14 + name.Baseline(), RightW, TextAlignmentOptions.TopLeft);
+      _weapLabel = Ui.Label(root, "wl", name, 0, RightX, top + 22 + Cell + 14 + name.Baseline(), RightW, TextAlignmentOptions.TopLeft);
       for (var i = 0; i < _weap.Length; i++)
         _weap[i] = Cellv(root, "w" + i, RightX + i * Step, top + 44 + Cell + 14, Hotbar + i, "swords");
 
       var y = top + 44 + Cell * 2 + 32f;
       var head = TextStyles.CardTitle;
-      _title = A.Label(root, "title", head, 0, RightX, y + head.Baseline(), 276f, TextAlignmentOptions.TopLeft);
+      _title = Ui.Label(root, "title", head, 0, RightX, y + head.Baseline(), 276f, TextAlignmentOptions.TopLeft);
       _title.textWrappingMode = TextWrappingModes.NoWrap;
       _title.overflowMode = TextOverflowModes.Ellipsis;
-      _now = A.Label(root, "now", small, 0, RightX, y + 26f + small.Baseline(), 276f, TextAlignmentOptions.TopLeft);
+      _now = Ui.Label(root, "now", small, 0, RightX, y + 26f + small.Baseline(), 276f, TextAlignmentOptions.TopLeft);
       _now.textWrappingMode = TextWrappingModes.NoWrap;
       _now.overflowMode = TextOverflowModes.Ellipsis;
       _reset = new GoldButton(root, "reset", 170f, ResetTarget, 36, true, TextStyles.BtnDarkText);
@@ -146,8 +146,8 @@ namespace LanlaNia.Inv
       _next = new Tb(root, "next", "chevr", () => Page(1));
       _prev.Root.anchoredPosition = new Vector2(840f, -y);
       _next.Root.anchoredPosition = new Vector2(
-        W - Gui.PadX - _next.Root.sizeDelta.x, -y);
-      _page = A.Label(root, "page", name, 0, 840f + _prev.Root.sizeDelta.x, y + (36f - name.Size * 1.3f) * 0.5f + name.Baseline(),
+        W - Dialog.PadX - _next.Root.sizeDelta.x, -y);
+      _page = Ui.Label(root, "page", name, 0, 840f + _prev.Root.sizeDelta.x, y + (36f - name.Size * 1.3f) * 0.5f + name.Baseline(),
         132f - _prev.Root.sizeDelta.x - _next.Root.sizeDelta.x, TextAlignmentOptions.Top);
 
       var gy = y + 52f;
@@ -159,7 +159,7 @@ namespace LanlaNia.Inv
         // than the loop variable.
         var idx = i;
         var c = new Slot(root, "s" + i, RightX + (i % Cols) * Step, gy + (i / Cols) * Step, Cell, 40, number: null);
-        var hit = A.Img(c.Root, null, Palette.Clear);
+        var hit = Ui.Img(c.Root, null, Palette.Clear);
         hit.raycastTarget = true;
         var h = c.Root.gameObject.AddComponent<UIInputHandler>();
         h.m_onPointerEnter = _ => c.SetHover(true);
@@ -169,7 +169,7 @@ namespace LanlaNia.Inv
         _cells.Add(c);
       }
 
-      _status = A.Label(root, "status", small, 0, RightX, 592 + small.Baseline(), RightW, TextAlignmentOptions.TopLeft);
+      _status = Ui.Label(root, "status", small, 0, RightX, 592 + small.Baseline(), RightW, TextAlignmentOptions.TopLeft);
       _status.textWrappingMode = TextWrappingModes.NoWrap;
       _status.overflowMode = TextOverflowModes.Ellipsis;
       _apply = new GoldButton(root, "apply", 260f, Apply);
@@ -180,7 +180,7 @@ namespace LanlaNia.Inv
     {
       var c = new Slot(p, name, x, y, Cell, 40, number: null);
       c.SetGhost(Icons.Get(ghost), 24f, Palette.Brass30);
-      var hit = A.Img(c.Root, null, Palette.Clear);
+      var hit = Ui.Img(c.Root, null, Palette.Clear);
       hit.raycastTarget = true;
       var h = c.Root.gameObject.AddComponent<UIInputHandler>();
       h.m_onPointerEnter = _ => c.SetHover(true);

@@ -7,8 +7,8 @@ using LanlaNia.Hud;
 using LanlaNia.Mods;
 using LanlaNia.Patches;
 using LanlaNia.Theme;
-using A = LanlaNia.Components.Ui;
-using Gui = LanlaNia.Components.Dialog;
+using Ui = LanlaNia.Components.Ui;
+using Dialog = LanlaNia.Components.Dialog;
 using SwitchBox = LanlaNia.Components.SwitchBox;
 using GoldButton = LanlaNia.Components.GoldButton;
 
@@ -26,7 +26,7 @@ namespace LanlaNia.Inv
     /// </summary>
     public static bool Allow;
 
-    private readonly Gui _dlg;
+    private readonly Dialog _dlg;
     private readonly TextMeshProUGUI _body;
     private readonly TextMeshProUGUI _askLabel;
     private readonly SwitchBox _ask;
@@ -40,9 +40,9 @@ namespace LanlaNia.Inv
 
     public QueueExitView(Transform parent)
     {
-      _dlg = new Gui(parent, "qexit", W, H, Cancel);
+      _dlg = new Dialog(parent, "qexit", W, H, Cancel);
       var body = TextStyle.Body(16f, Palette.Linen);
-      _body = A.Label(_dlg.Panel, "body", body, 0, Gui.PadX, _dlg.ContentTop + body.Baseline(1.4f), _dlg.InnerW,
+      _body = Ui.Label(_dlg.Panel, "body", body, 0, Dialog.PadX, _dlg.ContentTop + body.Baseline(1.4f), _dlg.InnerW,
         TextAlignmentOptions.TopLeft);
       _body.textWrappingMode = TextWrappingModes.Normal;
       _body.rectTransform.sizeDelta = new Vector2(_dlg.InnerW, 80f);
@@ -50,9 +50,9 @@ namespace LanlaNia.Inv
       var ay = _dlg.ContentTop + 88f;
       // The switch shows "don't ask", so it stores the inverse of the setting.
       _ask = new LanlaNia.Components.SwitchBox(_dlg.Panel, "ask", v => Plugin.ConfirmQueueExit.Value = !v);
-      A.Place(_ask.Root, 0, 1, Gui.PadX, -ay, 40, 22);
+      Ui.Place(_ask.Root, 0, 1, Dialog.PadX, -ay, 40, 22);
       var askStyle = TextStyles.SkillName;
-      _askLabel = A.Label(_dlg.Panel, "askl", askStyle, 0, Gui.PadX + 40 + 12, ay + (22 - askStyle.Size * 1.3f) * 0.5f + askStyle.Baseline(),
+      _askLabel = Ui.Label(_dlg.Panel, "askl", askStyle, 0, Dialog.PadX + 40 + 12, ay + (22 - askStyle.Size * 1.3f) * 0.5f + askStyle.Baseline(),
         _dlg.InnerW - 40 - 12, TextAlignmentOptions.TopLeft);
       _reset = new GoldButton(_dlg.Panel, "reset", 200, Confirm);
       _dlg.PadDefault = _reset.Root;
@@ -110,7 +110,7 @@ namespace LanlaNia.Inv
       _dlg.SetTitle(Loc.QueueExitTitle, Loc.Cancel);
       _askLabel.text = Loc.QueueExitAsk;
       _reset.SetLabel(Loc.QueueExitReset);
-      _reset.SetWidth(A.Measure(_reset.Text, Loc.QueueExitReset).x + 72f);
+      _reset.SetWidth(Ui.Measure(_reset.Text, Loc.QueueExitReset).x + 72f);
       _dlg.LayoutFooter(_reset, 16f);
       // Forces the body text to be reformatted in the new language on the same frame.
       _shownTotal = -1;
