@@ -8,7 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Pad = LanlaNia.Core.Pad;
-using Slots8 = LanlaNia.Inv.Slots;
+using InvSlots = LanlaNia.Inv.Slots;
 
 namespace LanlaNia.Hud;
 
@@ -263,8 +263,8 @@ public sealed class HotbarView
             Fade(i, _slots[i], !_used[i], _heS);
         }
 
-        bool gridQs = Slots8.Draw(inv), nativeQs = gridQs && Plugin.HudQuickSlots.Value;
-        int shown = gridQs ? (nativeQs ? 1 : 2) : 0, count = Slots8.QuickCount;
+        bool gridQs = InvSlots.Draw(inv), nativeQs = gridQs && Plugin.HudQuickSlots.Value;
+        int shown = gridQs ? (nativeQs ? 1 : 2) : 0, count = InvSlots.QuickCount;
         if (count == 0) shown = 0;
         if (shown != _shown || count != _count)
         {
@@ -282,7 +282,7 @@ public sealed class HotbarView
         }
         if (pov) _heA = true;                      // the gear says where the tools are
         int actions = pov                        ? (PovTools(player, dead) ? Slots : 0)
-                    : gridQs && Plugin.HudActionSlots.Value ? Mathf.Min(Slots8.ActionCount, 6) : 0;
+                    : gridQs && Plugin.HudActionSlots.Value ? Mathf.Min(InvSlots.ActionCount, 6) : 0;
         if (actions != _actN)
         {
             _actN = actions;
@@ -293,7 +293,7 @@ public sealed class HotbarView
         {
             for (int i = 0; i < actions; i++)
             {
-                ItemDrop.ItemData it = dead ? null : pov ? PovGear.ToolItem(inv, i) : Slots8.ActionItem(inv, i);
+                ItemDrop.ItemData it = dead ? null : pov ? PovGear.ToolItem(inv, i) : InvSlots.ActionItem(inv, i);
                 if (it != null) _act[i].Set(it); else _act[i].Clear();
                 _actEmpty[i] = it == null;
                 actionBusy |= it != null;
@@ -329,7 +329,7 @@ public sealed class HotbarView
         {
             for (int i = 0; i < count; i++)
             {
-                ItemDrop.ItemData it = dead ? null : Slots8.QuickItem(inv, i);
+                ItemDrop.ItemData it = dead ? null : InvSlots.QuickItem(inv, i);
                 if (it != null) _quick[i].Set(it); else _quick[i].Clear();
                 _quickEmpty[i] = it == null;
                 foodBusy |= it != null;
@@ -342,7 +342,7 @@ public sealed class HotbarView
         int ammoN = ammoInv != null ? Mathf.Min(AmmoMax, ammoInv.GetWidth()) : 0, ammoRow = 0;
         bool quiverBelt = false;
         if (Bbh.On) Bbh.HideBar(true);
-        if (ammoInv == null && !dead && Plugin.HudQuiver.Value && Quiver.EquippedNow() && Slots8.Ready(inv))
+        if (ammoInv == null && !dead && Plugin.HudQuiver.Value && Quiver.EquippedNow() && InvSlots.Ready(inv))
         {
             ammoInv = inv; ammoRow = inv.GetHeight() - 1; ammoN = 3; quiverBelt = true;
         }
