@@ -157,10 +157,10 @@ namespace LanlaNia.Components
         /// <param name="left">Panel to the anchor's left instead of above or below it</param>
         public static void Bind(UIInputHandler ih, RectTransform anchor, Func<Tip> provider, bool left = false)
         {
-            // Delegate.Combine appends to any handlers already set, so other enter and exit
+            // += appends to any handlers already set, so other enter and exit
             // listeners keep running.
-            ih.m_onPointerEnter = (Action<UIInputHandler>)Delegate.Combine(ih.m_onPointerEnter, new Action<UIInputHandler>(h => Show(anchor, provider, left)));
-            ih.m_onPointerExit = (Action<UIInputHandler>)Delegate.Combine(ih.m_onPointerExit, new Action<UIInputHandler>(h => Exit(anchor)));
+            ih.m_onPointerEnter += h => Show(anchor, provider, left);
+            ih.m_onPointerExit += h => Exit(anchor);
         }
 
         /// <summary>Hide only if the panel is still showing what this hover was. Enter and exit of neighbouring

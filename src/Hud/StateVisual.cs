@@ -20,10 +20,10 @@ namespace LanlaNia.Hud
         {
             _s = GetComponent<Selectable>();
             var ih = GetComponent<UIInputHandler>() ?? gameObject.AddComponent<UIInputHandler>();
-            // Delegate.Combine adds to any handlers already on the shared UIInputHandler instead
+            // += adds to any handlers already on the shared UIInputHandler instead
             // of replacing them.
-            ih.m_onPointerEnter = (System.Action<UIInputHandler>)System.Delegate.Combine(ih.m_onPointerEnter, (System.Action<UIInputHandler>)(_ => _h = true));
-            ih.m_onPointerExit = (System.Action<UIInputHandler>)System.Delegate.Combine(ih.m_onPointerExit, (System.Action<UIInputHandler>)(_ => _h = false));
+            ih.m_onPointerEnter += _ => _h = true;
+            ih.m_onPointerExit += _ => _h = false;
         }
         void OnDisable() { _h = false; }           // saiu do mouse ao fechar; estado ressincroniza
         private int _st = -1;
@@ -84,8 +84,8 @@ namespace LanlaNia.Hud
         {
             _d = GetComponent<TMPro.TMP_Dropdown>();
             var ih = GetComponent<UIInputHandler>() ?? gameObject.AddComponent<UIInputHandler>();
-            ih.m_onPointerEnter = (System.Action<UIInputHandler>)System.Delegate.Combine(ih.m_onPointerEnter, (System.Action<UIInputHandler>)(_ => _h = true));
-            ih.m_onPointerExit = (System.Action<UIInputHandler>)System.Delegate.Combine(ih.m_onPointerExit, (System.Action<UIInputHandler>)(_ => _h = false));
+            ih.m_onPointerEnter += _ => _h = true;
+            ih.m_onPointerExit += _ => _h = false;
         }
         void OnDisable() { _h = false; }
         private int _st = -1;

@@ -115,8 +115,8 @@ namespace LanlaNia.Mods
                     break;
             }
             UIInputHandler input = b.gameObject.GetComponent<UIInputHandler>() ?? b.gameObject.AddComponent<UIInputHandler>();
-            input.m_onPointerEnter = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerEnter, (Action<UIInputHandler>)(_ => _hover = true));
-            input.m_onPointerExit = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerExit, (Action<UIInputHandler>)(_ => _hover = false));
+            input.m_onPointerEnter += _ => _hover = true;
+            input.m_onPointerExit += _ => _hover = false;
             // Each Init adds another pair of pointer handlers.
             Apply();   // show it now; LateUpdate keeps it current and covers interactable flips
         }
@@ -251,8 +251,8 @@ namespace LanlaNia.Mods
                 }
             }
             UIInputHandler input = tg.gameObject.GetComponent<UIInputHandler>() ?? tg.gameObject.AddComponent<UIInputHandler>();
-            input.m_onPointerEnter = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerEnter, (Action<UIInputHandler>)(_ => _hovered = true));
-            input.m_onPointerExit = (Action<UIInputHandler>)System.Delegate.Combine(input.m_onPointerExit, (Action<UIInputHandler>)(_ => _hovered = false));
+            input.m_onPointerEnter += _ => _hovered = true;
+            input.m_onPointerExit += _ => _hovered = false;
             Apply();
         }
 
