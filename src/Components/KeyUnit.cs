@@ -265,7 +265,7 @@ namespace LanlaNia.Components
             else if (pct > 1f) pct = 1f;
             // Equal values return early, so repeated calls each frame don't touch the layout;
             // _last starts at -1 so the first call always applies.
-            if (pct == (float)_last) return;
+            if (pct == _last) return;
             _last = pct;
             _fill.sizeDelta =
                 _vertical
