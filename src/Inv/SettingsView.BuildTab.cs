@@ -211,7 +211,7 @@ namespace LanlaNia.Inv
                 // notices and chat.
                 case 2:
                     Head(Loc.SecHudLayout, ref y);
-                    ButtonRow(Loc.OptHudEdit, Loc.HudEditBtn, ref y, td);
+                    ButtonRow(Loc.OptHudEdit, Loc.HudEditBtn, ref y, OpenHudEditor);
                     Head(Loc.SecHudSlots, ref y);
                     // Quick slots depend on Free(), the same gate used by many inventory rows.
                     // WhyEaqs supplies the matching note.

@@ -12,14 +12,14 @@ namespace LanlaNia.Inv
 {
     public sealed partial class SettingsView
     {
-        private void sj(ref float y)
+        private void PlantEasilyRow(ref float y)
         {
             OwnerRow(Loc.OptOverridePlantEasily, ref y,
                 () => Plugin.OverridePlantEasily.Value, v => Plugin.OverridePlantEasily.Value = v,
                 "PlantEasily", Loc.OptOverridePlantEasily, Loc.OptOverridePlantEasilyOn, Loc.OptOverridePlantEasilyOff);
         }
 
-        private void sk(ref float y)
+        private void PovRows(ref float y)
         {
             OwnerRow(Loc.OptOverridePovChests, ref y,
                 () => Plugin.OverridePovChests.Value, v => Plugin.OverridePovChests.Value = v,
@@ -59,7 +59,7 @@ namespace LanlaNia.Inv
                     Loc.OptPovOwnSlots, Loc.OptPovOwnSlotsOn, Loc.OptPovOwnSlotsOff);
         }
 
-        private void sl(ref float y)
+        private void SeasonRow(ref float y)
         {
             // Index order must follow the SeasonSpot enum values, since the index is cast
             // directly.
@@ -68,7 +68,7 @@ namespace LanlaNia.Inv
                 i => Plugin.SeasonPlace.Value = (Plugin.SeasonSpot)i);
         }
 
-        private void sm(ref float y)
+        private void BetterArcheryRows(ref float y)
         {
             ModRow(Loc.OptSlotQuiver, ref y, () => Plugin.SlotQuiver.Value, v => Plugin.SlotQuiver.Value = v,
                 Loc.OptSlotQuiver, Loc.OptSlotOn, Loc.OptSlotOff);
@@ -76,9 +76,9 @@ namespace LanlaNia.Inv
                 Loc.OptHudQuiver, Loc.OptHudQuiverOn, Loc.OptHudQuiverOff);
         }
 
-        private void sn(ref float y)
+        private void BowsBeforeHoesRows(ref float y)
         {
-            // Same slot row as in sm, but the HUD row here is bound to the separate BBH quiver
+            // Same slot row as in BetterArcheryRows, but the HUD row here is bound to the separate BBH quiver
             // setting.
             ModRow(Loc.OptSlotQuiver, ref y, () => Plugin.SlotQuiver.Value, v => Plugin.SlotQuiver.Value = v,
                 Loc.OptSlotQuiver, Loc.OptSlotOn, Loc.OptSlotOff);
@@ -86,14 +86,14 @@ namespace LanlaNia.Inv
                 Loc.OptHudQuiver, Loc.OptHudQuiverOn, Loc.OptHudQuiverOff);
         }
 
-        private void so(ref float y)
+        private void GrindstoneRow(ref float y)
         {
             OwnerRow(Loc.OptGrindSkills, ref y,
                 () => Plugin.GrindstoneSkillsWindow.Value, v => Plugin.GrindstoneSkillsWindow.Value = v,
                 "GrindstoneSkills", Loc.OptGrindSkills, Loc.OptGrindSkillsOn, Loc.OptGrindSkillsOff);
         }
 
-        private void sq(ref float y)
+        private void EpicLootRows(ref float y)
         {
             OwnerRow(Loc.OptOverrideEpicTable, ref y,
                 () => Plugin.OverrideEpicTable.Value, v => Plugin.OverrideEpicTable.Value = v,
@@ -107,7 +107,7 @@ namespace LanlaNia.Inv
                     Loc.OptSlotRings, Loc.OptSlotOn, Loc.OptSlotOff);
         }
 
-        private void ss(ref float y)
+        private void JewelcraftingRows(ref float y)
         {
             ModRow(Loc.OptSlotNeck, ref y, () => Plugin.SlotNeck.Value, v => Plugin.SlotNeck.Value = v,
                 Loc.OptSlotNeck, Loc.OptSlotOn, Loc.OptSlotOff);
@@ -115,7 +115,7 @@ namespace LanlaNia.Inv
                 Loc.OptSlotFinger, Loc.OptSlotOn, Loc.OptSlotOff);
         }
 
-        private void su(ref float y)
+        private void SkillsReworkedRows(ref float y)
         {
             ModRow(Loc.OptSrWindow, ref y, () => Plugin.SrWindow.Value, v => Plugin.SrWindow.Value = v,
                 Loc.OptSrWindow, Loc.OptSrWindowOn, Loc.OptSrWindowOff);
@@ -123,7 +123,7 @@ namespace LanlaNia.Inv
                 Loc.OptSrXpBar, Loc.OptSrXpBarOn, Loc.OptSrXpBarOff);
         }
 
-        private void sv(ref float y)
+        private void StarLevelRow(ref float y)
         {
             // Index 0 maps to false and 1 to true, so the first label is the mod's own stars and
             // the second is the other add-on's.
@@ -131,14 +131,14 @@ namespace LanlaNia.Inv
                 () => Plugin.SlsStars.Value ? 1 : 0, v => Plugin.SlsStars.Value = v == 1);
         }
 
-        private void sx(ref float y)
+        private void MagicSupremacyRow(ref float y)
         {
             OwnerRow(Loc.OptOverrideMagicInspiration, ref y,
                 () => Plugin.OverrideMagicInspiration.Value, v => Plugin.OverrideMagicInspiration.Value = v,
                 "Magic Supremacy", Loc.OptOverrideMagicInspiration, Loc.OptOverrideMagicInspirationOn, Loc.OptOverrideMagicInspirationOff);
         }
 
-        private void sy(ref float y)
+        private void RecycleNReclaimRow(ref float y)
         {
             var rate = LanlaNia.Mods.Rnr.Rate;
             // The label shows the raw slider position as a whole percent, e.g. 0.437 shows "44%",
@@ -161,7 +161,7 @@ namespace LanlaNia.Inv
                 });
         }
 
-        private void sz(ref float y)
+        private void ValheimRecycleRows(ref float y)
         {
             var share = LanlaNia.Mods.Recycle.Share;
             var worn = LanlaNia.Mods.Recycle.Equipped;
@@ -190,7 +190,7 @@ namespace LanlaNia.Inv
                 }, Loc.OptRecycleWorn, Loc.OptRecycleWornOn, Loc.OptRecycleWornOff);
         }
 
-        private void ta(ref float y)
+        private void VesRows(ref float y)
         {
             OwnerRow(Loc.OptOverrideVesCells, ref y,
                 () => Plugin.OverrideVesCells.Value, v => Plugin.OverrideVesCells.Value = v,
@@ -216,7 +216,7 @@ namespace LanlaNia.Inv
             Why(() => Need(Loc.OptOverrideVesNotices));
         }
 
-        private void td()
+        private void OpenHudEditor()
         {
             // The panel closes only when the HUD editor reports that it opened.
             if (HudEditor.Show()) Close();
