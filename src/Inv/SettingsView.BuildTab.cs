@@ -35,7 +35,7 @@ namespace LanlaNia.Inv
             switch (id)
             {
                 // Tab 0: look, scale, opacity, cursor, rarity display and window layout.
-                case 0:
+                case TabGeneral:
                     Head(Loc.SecLook, ref y);
                     SliderRow(
                         Loc.OptScale,
@@ -157,7 +157,7 @@ namespace LanlaNia.Inv
                     Why(b.WindowGapWhy);
                     break;
                 // Tab 11: debug switches, with no gates or notes.
-                case 11:
+                case TabDebug:
                     Head(Loc.SecDebug, ref y);
                     SwitchRow(Loc.OptProfile, ref y, b.GetProfile, b.SetProfile, null, null);
                     SwitchRow(Loc.OptCellNumbers, ref y, b.GetCellNumbers, b.SetCellNumbers, null, null);
@@ -173,7 +173,7 @@ namespace LanlaNia.Inv
                     break;
                 // Tab 1: a chip bar with one chip per language plus Auto, and a rich-text info
                 // label underneath.
-                case 1:
+                case TabLanguage:
                     Head(Loc.SecLanguage, ref y);
                     var langs = Loc.Langs;
                     // Both arrays are one longer than the language list. Slot 0 is the automatic
@@ -209,7 +209,7 @@ namespace LanlaNia.Inv
                     break;
                 // Tab 2: HUD layout, slots, status icons, text edges, panels, bosses, enemies,
                 // notices and chat.
-                case 2:
+                case TabHud:
                     Head(Loc.SecHudLayout, ref y);
                     ButtonRow(Loc.OptHudEdit, Loc.HudEditBtn, ref y, OpenHudEditor);
                     Head(Loc.SecHudSlots, ref y);
@@ -409,7 +409,7 @@ namespace LanlaNia.Inv
                     }
                     break;
                 // Tab 3: window options plus every pref not marked Hud.
-                case 3:
+                case TabWindows:
                     Head(Loc.SecWindows, ref y);
                     SwitchRow(Loc.OptTabHideHud, ref y, b.GetTabHideHud, b.SetTabHideHud, null, null);
                     SwitchRow(Loc.OptChestWithTab, ref y, b.GetChestWithTab, b.SetChestWithTab, null, null);
@@ -422,7 +422,7 @@ namespace LanlaNia.Inv
                     }
                     break;
                 // Tab 4: map, pins, ore scouting, coordinates, minimap and compass.
-                case 4:
+                case TabMap:
                     Head(Loc.SecMapPart, ref y);
                     ChoiceRow(Loc.OptMapZoom, ref y, new[] { Loc.ZoomSmooth, Loc.ZoomFast, Loc.ZoomInstant }, b.GetMapZoom, b.SetMapZoom);
                     // Zoom is snapped to halves before storing. 1.7 becomes 3.4, rounds to 3,
@@ -513,12 +513,12 @@ namespace LanlaNia.Inv
                     SwitchRow(Loc.OptCompassPinGrow, ref y, () => Plugin.CompassPinGrow.Value, v => Plugin.CompassPinGrow.Value = v, null, null);
                     break;
                 // Tab 12 is the overview, built entirely by OverviewTab.
-                case 12:
+                case TabOverview:
                     OverviewTab(ref y);
                     break;
                 // Tab 5: inventory. PolicyNote goes first so the server policy summary sits at the
                 // top.
-                case 5:
+                case TabInventory:
                     PolicyNote(ref y);
                     Head(Loc.SecInvSlots, ref y);
                     // The main inventory's slot count, 32..64, up to the server's limit, adjustable
@@ -627,7 +627,7 @@ namespace LanlaNia.Inv
                     SliderRow(Loc.OptPadGroupGlow, ref y, 0f, 1f, v => Mathf.RoundToInt(v * 100f) + "%", () => Mathf.Clamp(Plugin.PadGroupGlow.Value, 0f, 1f), v => Plugin.PadGroupGlow.Value = Mathf.Clamp(v, 0f, 1f), null, null, false);
                     break;
                 // Tab 13: building and crafting from chests, and quick stacking.
-                case 13:
+                case TabChests:
                     PolicyNote(ref y);
                     Head(Loc.SecFeatChestCraft, ref y);
                     // Crafting from chests needs the server's consent and no other mod owning it.
@@ -657,7 +657,7 @@ namespace LanlaNia.Inv
                     Why(WhyStack);
                     break;
                 // Tab 14: smelters and area pickup.
-                case 14:
+                case TabAuto:
                     PolicyNote(ref y);
                     Head(Loc.SecFeatSmelters, ref y);
                     SwitchRow(Loc.OptSmelters, ref y, () => Plugin.Smelters.Value, v => Plugin.Smelters.Value = v, null, null);
@@ -685,7 +685,7 @@ namespace LanlaNia.Inv
                     Why(() => Need(Loc.OptAreaPickup));
                     break;
                 // Tab 6: crafting view and queue options and building highlight.
-                case 6:
+                case TabCraft:
                     PolicyNote(ref y);
                     Head(Loc.SecCrafting, ref y);
                     SwitchRow(Loc.OptShowAll, ref y, () => Plugin.ShowAllRecipes.Value, v => Plugin.ShowAllRecipes.Value = v, null, () => Policy.CanShowAll);
@@ -699,7 +699,7 @@ namespace LanlaNia.Inv
                     break;
                 // Tab 7: key bindings. Six quick and six action rows are always built, and rows
                 // past the configured key count are shown inactive.
-                case 7:
+                case TabKeys:
                     Head(Loc.KeysQuick, ref y);
                     for (int i = 0; i < 6; i++)
                     {
@@ -812,10 +812,10 @@ namespace LanlaNia.Inv
                     KeyRow(Loc.KeyPing, ref y, Plugin.PingKey, null, false);
                     break;
                 // Tabs 9 and 10 are each built by their own method.
-                case 9:
+                case TabAddons:
                     AddonsTab(ref y);
                     break;
-                case 10:
+                case TabServer:
                     ServerTab(ref y);
                     break;
                 default:

@@ -510,20 +510,20 @@ namespace LanlaNia.Inv
         {
             switch (id)
             {
-                case 12: return Loc.TabOverview;
-                case 13: return Loc.SecChests;
-                case 14: return Loc.SecAutomation;
-                case 2: return Loc.TabHud;
-                case 3: return Loc.SecWindows;
-                case 4: return Loc.SecMap;
-                case 5: return Loc.SecInventory;
-                case 6: return Loc.SecCraftBuild;
-                case 7: return Loc.SecKeys;
-                case 9: return Loc.TabAddons;
-                case 10: return Loc.TabServer;
-                case 11: return Loc.TabDebug;
-                case 0: return Loc.SecGeneral;
-                case 1: return Loc.SecLanguage;
+                case TabOverview: return Loc.TabOverview;
+                case TabChests: return Loc.SecChests;
+                case TabAuto: return Loc.SecAutomation;
+                case TabHud: return Loc.TabHud;
+                case TabWindows: return Loc.SecWindows;
+                case TabMap: return Loc.SecMap;
+                case TabInventory: return Loc.SecInventory;
+                case TabCraft: return Loc.SecCraftBuild;
+                case TabKeys: return Loc.SecKeys;
+                case TabAddons: return Loc.TabAddons;
+                case TabServer: return Loc.TabServer;
+                case TabDebug: return Loc.TabDebug;
+                case TabGeneral: return Loc.SecGeneral;
+                case TabLanguage: return Loc.SecLanguage;
                 // Unknown ids fall back to the add-ons section name.
                 default: return Loc.SecMods;
             }

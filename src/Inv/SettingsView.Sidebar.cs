@@ -24,20 +24,20 @@ namespace LanlaNia.Inv
         {
             switch (id)
             {
-                case 12:          return "setoverview";
-                case 13:          return "chest";
-                case 14:          return "setauto";
-                case 0:           return "setgen";
-                case 1:           return "setlang";
-                case 2:           return "sethud";
-                case 3:           return "setwin";
-                case 4:           return "setmap";
-                case 5:           return "setinv";
-                case 6:           return "setcraft";
-                case 7:           return "setkeys";
-                case 10:          return "setsrv";
-                case 9:           return "setaddons";
-                case 11:          return "bug";
+                case TabOverview:   return "setoverview";
+                case TabChests:     return "chest";
+                case TabAuto:       return "setauto";
+                case TabGeneral:    return "setgen";
+                case TabLanguage:   return "setlang";
+                case TabHud:        return "sethud";
+                case TabWindows:    return "setwin";
+                case TabMap:        return "setmap";
+                case TabInventory:  return "setinv";
+                case TabCraft:      return "setcraft";
+                case TabKeys:       return "setkeys";
+                case TabServer:     return "setsrv";
+                case TabAddons:     return "setaddons";
+                case TabDebug:      return "bug";
                 default:          return "setmods";
             }
         }
@@ -297,7 +297,7 @@ namespace LanlaNia.Inv
             // headings that have rows. The overview and search produce no sections.
             if (!_all && _tab != TabOverview)
             {
-                bool numbered = _tab == 8 || _tab == 9;
+                bool numbered = _tab == TabMods || _tab == TabAddons;
                 for (int i = 0; i < _items.Count; i++)
                 {
                     if (numbered ? _items[i].Kind != Kind.Card : (_items[i].Kind != Kind.Head || _items[i].Rows == 0)) continue;
@@ -328,7 +328,7 @@ namespace LanlaNia.Inv
 
             if (!_all && _tab != TabOverview)
                 for (int i = 0; i < _items.Count; i++)
-                    if (_tab == 8 || _tab == 9 ? _items[i].Kind == Kind.Card : (_items[i].Kind == Kind.Head && _items[i].Rows > 0)) _sections.Add(_items[i]);
+                    if (_tab == TabMods || _tab == TabAddons ? _items[i].Kind == Kind.Card : (_items[i].Kind == Kind.Head && _items[i].Rows > 0)) _sections.Add(_items[i]);
             // A single section gets no sub-navigation.
             if (_sections.Count < 2) { _sections.Clear(); return; }
 
