@@ -84,7 +84,7 @@ namespace LanlaNia.Inv
                     if (!first)
                     {
                         first = true;
-                        var hdr = Ui.TL(_sideList.Content, "g" + g, 0f, 0f, 220f, GroupH);
+                        var hdr = Ui.TL(_sideList.Content, "g" + g, 0f, 0f, SideW, GroupH);
                         var t = Ui.Label(hdr, "t", hdrTs, 0f, 6f, (GroupH - hdrTs.Size * 1.3f) * 0.5f + hdrTs.Baseline(1.3f), 214f, TextAlignmentOptions.TopLeft);
                         t.fontStyle = FontStyles.UpperCase;
                         t.text = GroupName(g);
@@ -96,7 +96,7 @@ namespace LanlaNia.Inv
 
                     var tab = new TabRow();
                     _tabIds.Add(id);
-                    tab.Root = Ui.TL(_sideList.Content, "tab" + id, 0f, 0f, 220f, TabH);
+                    tab.Root = Ui.TL(_sideList.Content, "tab" + id, 0f, 0f, SideW, TabH);
 
                     tab.Band = Ui.Img(tab.Root, null, Palette.Clear);
                     tab.Band.raycastTarget = true;
@@ -189,7 +189,7 @@ namespace LanlaNia.Inv
                     // New sub-rows start at the bottom edge of their parent tab, so they ease
                     // downward out of it.
                     if (!r.Init) { r.Init = true; r.Cur = e.Cur - e.H; r.Root.anchoredPosition = new Vector2(0f, r.Cur); }
-                    y += 28f;
+                    y += SubH;
                 }
                 // Extra 4 of space below the last sub-row before the next tab.
                 y += 4f;
@@ -333,19 +333,19 @@ namespace LanlaNia.Inv
             if (_sections.Count < 2) { _sections.Clear(); return; }
 
             var ts = TextStyle.Medium(CardGap, Palette.Ash);
-            float tc = (28f - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f);
+            float tc = (SubH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f);
             for (int i = 0; i < _sections.Count; i++)
             {
                 var r = new SubRow();
                 int idx = i;
-                r.Root = Ui.TL(_sideList.Content, "sub" + i, 0f, 0f, 220f, 28f);
+                r.Root = Ui.TL(_sideList.Content, "sub" + i, 0f, 0f, SideW, SubH);
                 r.Group = r.Root.gameObject.AddComponent<CanvasGroup>();
                 r.Group.alpha = 0f;
                 r.Band = Ui.Img(r.Root, null, Palette.Clear);
                 r.Band.raycastTarget = true;
                 // The guide line on the last row is shorter (ChipH instead of 28), so the line
                 // does not run past the final entry.
-                Ui.Img(Ui.TL(r.Root, "ln", 25f, 0f, 1f, i == _sections.Count - 1 ? ChipH : 28f), null, Palette.BrassLine14);
+                Ui.Img(Ui.TL(r.Root, "ln", 25f, 0f, 1f, i == _sections.Count - 1 ? ChipH : SubH), null, Palette.BrassLine14);
 
                 r.Mark = Ui.TL(r.Root, "on", LegendH, 6f, 3f, 16f);
                 r.Mark.pivot = new Vector2(0.5f, 0.5f);
@@ -392,7 +392,7 @@ namespace LanlaNia.Inv
             if (i >= 0 && i < _subs.Count)
             {
                 float top = -_subs[i].Tgt;
-                _sideList.Reveal(top, top + 28f, RowPad);
+                _sideList.Reveal(top, top + SubH, RowPad);
             }
         }
 
