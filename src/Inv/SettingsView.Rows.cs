@@ -127,7 +127,7 @@ namespace LanlaNia.Inv
             // The search text covers the hint too
             if (r.HintText.Length > 0 && _cur != null) _cur.Text += " " + r.HintText;
             r.Label = Ui.Label(r.Root, "l", st, 0, 0, (RowH - st.Size * 1.3f) * 0.5f + st.Baseline(1.3f),
-                RowW - 220 - ValueW - 30, TextAlignmentOptions.TopLeft);
+                RowW - SliderW - ValueW - 30, TextAlignmentOptions.TopLeft);
             r.Label.richText = true;
             r.Label.text = label;
             r.Label.overflowMode = TextOverflowModes.Overflow;
@@ -138,7 +138,7 @@ namespace LanlaNia.Inv
                 // "new" badge anchored right after the title
                 const float BadgeH = 16f;
                 var spec2 = TextStyle.Bold(10, Palette.Hex(0x241B12, 1));
-                float colW = RowW - 220 - ValueW - 30;
+                float colW = RowW - SliderW - ValueW - 30;
                 // Anchored on the rendered title width, clamped to the column
                 float titleW = r.Label.GetPreferredValues(label).x;
                 r.NewChip = Ui.TL(r.Root, "new", Mathf.Min(Mathf.Ceil(titleW), colW) + RowPad, 13f, 52, BadgeH);
@@ -243,8 +243,8 @@ namespace LanlaNia.Inv
             r.Min = min;
             r.Max = max;
             r.Fmt = fmt;
-            r.Slider = new SliderBar(r.Root, "sl", 220, min, max, set);
-            Ui.Place(r.Slider.Root, 1, 0.5f, -106, 0, 220, ChipH);
+            r.Slider = new SliderBar(r.Root, "sl", SliderW, min, max, set);
+            Ui.Place(r.Slider.Root, 1, 0.5f, -106, 0, SliderW, ChipH);
             var vspec = TextStyles.StatValue;
             r.Value = Ui.Label(r.Root, "v", vspec, 1, 0, (RowH - vspec.Size * 1.3f) * 0.5f + vspec.Baseline(1.3f), ValueW,
                 TextAlignmentOptions.TopRight);
