@@ -113,7 +113,7 @@ namespace LanlaNia.Inv
                     tab.Mark = Ui.Place(Ui.Node(tab.Root, "mark"), 0f, 0.5f, 0f, 0f, 3f, 20f);
                     // Hidden until PaintNew shows it; it takes no raycasts so clicks fall through
                     // to the tab band.
-                    tab.NewDot = Ui.Img(Ui.Place(Ui.Node(tab.Root, "new"), 0f, 0.5f, 30f, 7f, 7f, 7f), Skin.Circle(TabAuto, new BoxStyle(7f, Palette.Hex(0xE0B53F), Palette.Clear, 0f)), Color.white);
+                    tab.NewDot = Ui.Img(Ui.Place(Ui.Node(tab.Root, "new"), 0f, 0.5f, 30f, 7f, 7f, 7f), Skin.Circle(14, new BoxStyle(7f, Palette.Hex(0xE0B53F), Palette.Clear, 0f)), Color.white);
                     tab.NewDot.raycastTarget = false;
                     tab.NewDot.gameObject.SetActive(false);
 
