@@ -1020,14 +1020,14 @@ namespace LanlaNia.Hud
             r.Setting = true;
             switch (r.Kind)
             {
-                case 0:
+                case KBool:
                     r.Switch.Set(v is bool && (bool)v, false);
                     break;
-                case 1:
+                case KChoice:
                     if (r.Seg != null) r.Seg.SetIdx(ChoiceIndex(r, v), false);
                     else r.Value.text = Show(r.Entry.E, v);
                     break;
-                case 2:
+                case KRange:
                 {
                     float f = 0f;
                     try { f = Convert.ToSingle(v, CultureInfo.InvariantCulture); } catch { }
@@ -1036,7 +1036,7 @@ namespace LanlaNia.Hud
                         : f.ToString(r.Max - r.Min <= 2f ? "0.00" : "0.#", CultureInfo.InvariantCulture);
                     break;
                 }
-                case 3:
+                case KKey:
                     r.KeyText.text = Show(r.Entry.E, v);
                     r.KeyText.color = Palette.Parchment;
                     break;
@@ -1063,7 +1063,7 @@ namespace LanlaNia.Hud
             if (r.Setting || r.Entry.ReadOnly) return;
             var t = r.Entry.E.SettingType;
             object o = v;
-            if (r.Kind == 2)
+            if (r.Kind == KRange)
             {
                 float f = (float)v;
                 // Whole types round to integers, others to hundredths, before converting to the
@@ -1230,9 +1230,9 @@ namespace LanlaNia.Hud
             if (r == null) return false;
             switch (r.Kind)
             {
-                case 0: r.Switch.Set((bool)value, true); break;
-                case 2: Set(r, Convert.ToSingle(value, CultureInfo.InvariantCulture)); break;
-                case 1: Apply(r, value); Sync(r, true); break;
+                case KBool: r.Switch.Set((bool)value, true); break;
+                case KRange: Set(r, Convert.ToSingle(value, CultureInfo.InvariantCulture)); break;
+                case KChoice: Apply(r, value); Sync(r, true); break;
                 default: Commit(r, Convert.ToString(value, CultureInfo.InvariantCulture)); break;
             }
             return true;
