@@ -118,10 +118,10 @@ namespace LanlaNia.Hud
         {
             switch (t)
             {
-                case HudTab.Extra: return 2;
-                case HudTab.Color: return 5;
-                case HudTab.Function: return 1;
-                default: return 0;
+                case HudTab.Extra: return EditOption.TabBehavior;
+                case HudTab.Color: return EditOption.TabColors;
+                case HudTab.Function: return EditOption.TabContent;
+                default: return EditOption.TabLook;
             }
         }
 

@@ -214,7 +214,7 @@ public sealed class HudInspector {
 		static TextMeshProUGUI Text(RectTransform parent, string name, TextStyle st, float ax, float x, float band, float width, TextAlignmentOptions align) => Ui.Label(parent, name, st, ax, x, (band - st.Size * 1.3f) * 0.5f + st.Baseline(1.3f), width, align);
 
 		// tab id -> its label on the tab strip.
-		static string TabName(int tab) { switch (tab) { case 5: return Loc.HudSecColors; case 4: return Loc.HudSecCaption; case 1: return Loc.HudTabContent; case 0: return Loc.HudTabLook; case 2: return Loc.HudTabBehavior; default: return Loc.HudTabAttach; } }
+		static string TabName(int tab) { switch (tab) { case EditOption.TabColors: return Loc.HudSecColors; case EditOption.TabCaption: return Loc.HudSecCaption; case EditOption.TabContent: return Loc.HudTabContent; case EditOption.TabLook: return Loc.HudTabLook; case EditOption.TabBehavior: return Loc.HudTabBehavior; default: return Loc.HudTabAttach; } }
 		// one block per option of the active tab, stacked.
 		void Blocks() {
 			// Selects are disposed before their block is destroyed.

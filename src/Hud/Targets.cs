@@ -73,35 +73,35 @@ namespace LanlaNia.Hud
 				// Ext pieces only get the text-size options when E.Wants(16).
 				if (!(this is ExtTarget) || E.Wants(16))
 				{
-					list.Add(Sec(0, () => G.HudSecText, null, null));
-					list.Add(Sl(0, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
+					list.Add(Sec(EditOption.TabLook, () => G.HudSecText, null, null));
+					list.Add(Sl(EditOption.TabLook, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
 						(float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 				}
 			}
 			if (HasCaption)
 			{
-				list.Add(Txt(4, null, () => E.CapS.Value, (string v) => E.CapS.Value = v));
-				list.Add(Sg(4, null, () => new[] { G.HudCapAbove, G.HudCapBelow, G.HudCapLeft, G.HudCapRight },
+				list.Add(Txt(EditOption.TabCaption, null, () => E.CapS.Value, (string v) => E.CapS.Value = v));
+				list.Add(Sg(EditOption.TabCaption, null, () => new[] { G.HudCapAbove, G.HudCapBelow, G.HudCapLeft, G.HudCapRight },
 					() => E.CapSide.Value, (int i) => E.CapSide.Value = i, () => E.CapS.Value.Length > 0));
-				list.Add(Sg(4, null, () => new[] { G.HudCapStyleText, G.HudCapStyleTitle, G.HudCapStyleBold,
+				list.Add(Sg(EditOption.TabCaption, null, () => new[] { G.HudCapStyleText, G.HudCapStyleTitle, G.HudCapStyleBold,
 					G.HudCapStyleTag }, () => E.CapStyle.Value, (int i) => E.CapStyle.Value = i,
 						() => E.CapS.Value.Length > 0));
-				list.Add(Col(4, () => G.HudCapColor, () => E.CapColor.Value, (string v) => E.CapColor.Value = v));
-				list.Add(Sl(4, () => G.HudCapSize, 0.6f, 2.5f, 0.1f, () => E.CapSize.Value, (float v)
+				list.Add(Col(EditOption.TabCaption, () => G.HudCapColor, () => E.CapColor.Value, (string v) => E.CapColor.Value = v));
+				list.Add(Sl(EditOption.TabCaption, () => G.HudCapSize, 0.6f, 2.5f, 0.1f, () => E.CapSize.Value, (float v)
 					=> E.CapSize.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%", () =>
 						E.CapS.Value.Length > 0));
 			}
 			if (HasColors)
 			{
-				if (E.Wants(1)) list.Add(Col(5, () => G.HudEditTint, () => E.TintS.Value,
+				if (E.Wants(1)) list.Add(Col(EditOption.TabColors, () => G.HudEditTint, () => E.TintS.Value,
 										 (string v) => E.TintS.Value = v));
-				if (HasAccent) list.Add(Col(5, () => G.HudEditAccent, () => E.AccentS.Value,
+				if (HasAccent) list.Add(Col(EditOption.TabColors, () => G.HudEditAccent, () => E.AccentS.Value,
 											(string v) => E.AccentS.Value = v));
-				if (E.Wants(4)) list.Add(Sl(5, () => G.HudEditBackground, 0f, 1f, 0.05f, () => E.BackK.Value,
+				if (E.Wants(4)) list.Add(Sl(EditOption.TabColors, () => G.HudEditBackground, 0f, 1f, 0.05f, () => E.BackK.Value,
 											(float v) => E.BackK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 				// A value below 0 means the global transparency is used. The slider stops at -0.05
 				// and shows "global" there; any negative value is stored as -1.
-				if (E.Wants(8)) list.Add(Sl(5, () => G.HudEditTransp + (E.Transp.Value >= 0
+				if (E.Wants(8)) list.Add(Sl(EditOption.TabColors, () => G.HudEditTransp + (E.Transp.Value >= 0
 											 ? " · " + G.HudOwnNote : ""), -0.05f, 0.6f, 0.05f, () => E.Transp.Value < 0 ? -0.05f : E.Transp.Value, (float v) =>
 										 E.Transp.Value = v < 0 ? -1f : v, (float v) => v < 0 ? G.HudGlobal : Mathf.RoundToInt(v * 100) + "%"));
 			}
@@ -109,19 +109,19 @@ namespace LanlaNia.Hud
 
 			if (HasRotation)
 			{
-				list.Add(Sec(0, () => G.HudSecRotation, null, null));
+				list.Add(Sec(EditOption.TabLook, () => G.HudSecRotation, null, null));
 				// The segments map to 0, 90, 180 and -90 degrees in that order. RotIndex reads 180
 				// and -180 as the same segment, and any other angle shows as 0°.
-				list.Add(Sg(0, null, () => new[] { "0°", "90°", "180°", "-90°" },
+				list.Add(Sg(EditOption.TabLook, null, () => new[] { "0°", "90°", "180°", "-90°" },
 						 () => RotIndex(), (int i) => E.Angle.Value = i == 3 ? -90 : i == 2 ? 180 : i == 1 ? 90 : 0, null));
-				list.Add(Sl(0, () => G.HudRotAngle, -180f, 180f, 1f, () => E.Angle.Value,
+				list.Add(Sl(EditOption.TabLook, () => G.HudRotAngle, -180f, 180f, 1f, () => E.Angle.Value,
 					(float v) => E.Angle.Value = v, (float v) => Mathf.RoundToInt(v) + "°"));
 			}
 
 			if (HasOpacity)
 			{
-				list.Add(Sec(0, () => G.HudSecLook, null, null));
-				list.Add(Sl(0, () => G.HudEditOpacity, 0.1f, 1f, 0.05f, () => E.AlphaK.Value,
+				list.Add(Sec(EditOption.TabLook, () => G.HudSecLook, null, null));
+				list.Add(Sl(EditOption.TabLook, () => G.HudEditOpacity, 0.1f, 1f, 0.05f, () => E.AlphaK.Value,
 					(float v) => E.AlphaK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 			}
 
@@ -129,41 +129,41 @@ namespace LanlaNia.Hud
 			// attach options.
 			if (Plain)
 			{
-				list.Add(Sec(2, () => G.HudSecShow, null, null));
-				list.Add(Tgs(2, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
+				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecShow, null, null));
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
 				return list;
 			}
 
 			if (HasBehavior)
 			{
-				list.Add(Sec(2, () => G.HudSecShow, null, null));
-				list.Add(Tgs(2, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
-				list.Add(Sg(2, () => G.HudEditAnim, AnimNames, () => Anim, (int i) => Anim = i));
-				list.Add(Sec(2, () => G.HudSecAuto, null, null));
-				list.Add(Tgs(2, Tg(() => IdleLabel, () => E.IdleHide.Value, (bool v) => E.IdleHide.Value = v)));
-				list.Add(Sl(2, () => G.HudEditAfter, 2f, 60f, 1f, () => E.IdleSecs.Value,
+				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecShow, null, null));
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
+				list.Add(Sg(EditOption.TabBehavior, () => G.HudEditAnim, AnimNames, () => Anim, (int i) => Anim = i));
+				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecAuto, null, null));
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => IdleLabel, () => E.IdleHide.Value, (bool v) => E.IdleHide.Value = v)));
+				list.Add(Sl(EditOption.TabBehavior, () => G.HudEditAfter, 2f, 60f, 1f, () => E.IdleSecs.Value,
 					(float v) => E.IdleSecs.Value = v, Secs, () => E.IdleHide.Value));
-				list.Add(Tgs(2, Tg(() => G.HudEditAfk, () => E.AfkHide.Value, (bool v) => E.AfkHide.Value = v)));
-				list.Add(Sl(2, () => G.HudEditAfter, 5f, 300f, 5f, () => E.AfkSecs.Value,
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditAfk, () => E.AfkHide.Value, (bool v) => E.AfkHide.Value = v)));
+				list.Add(Sl(EditOption.TabBehavior, () => G.HudEditAfter, 5f, 300f, 5f, () => E.AfkSecs.Value,
 					(float v) => E.AfkSecs.Value = v, Secs, () => E.AfkHide.Value));
 			}
 
 			if (HasPlace)
 			{
-				list.Add(Sec(3, () => G.HudSecPlace, null, null));
-				list.Add(Sg(3, null, () => new[] { G.HudGrowAnchor, G.HudGrowCenter, G.HudGrowRight,
+				list.Add(Sec(EditOption.TabAttach, () => G.HudSecPlace, null, null));
+				list.Add(Sg(EditOption.TabAttach, null, () => new[] { G.HudGrowAnchor, G.HudGrowCenter, G.HudGrowRight,
 					G.HudGrowLeft, G.HudGrowUp, G.HudGrowDown }, () => E.Grow.Value, (int i) => E.Grow.Value = i));
 			}
 
-			list.Add(Sec(3, () => G.HudEditAttach, null, null));
-			list.Add(new EditOption { Tab = 3, Kind = EditKind.Select, Names = AttachNames, GetI = AttachIndex, SetI = AttachPick });
-			list.Add(Sec(3, () => G.HudAttachSide, null, null));
-			list.Add(Sg(3, null, () => new[] { G.HudSideFree, G.HudSideRight, G.HudSideLeft, G.HudSideBelow,
+			list.Add(Sec(EditOption.TabAttach, () => G.HudEditAttach, null, null));
+			list.Add(new EditOption { Tab = EditOption.TabAttach, Kind = EditKind.Select, Names = AttachNames, GetI = AttachIndex, SetI = AttachPick });
+			list.Add(Sec(EditOption.TabAttach, () => G.HudAttachSide, null, null));
+			list.Add(Sg(EditOption.TabAttach, null, () => new[] { G.HudSideFree, G.HudSideRight, G.HudSideLeft, G.HudSideBelow,
 					G.HudSideAbove }, () => (int)E.GlueSide.Value, (int i) => E.GlueSide.Value = (P.Side)i, () => E.Glued));
-			list.Add(Sg(3, () => G.HudAttachAlign, () => new[] { G.HudAlignStart,
+			list.Add(Sg(EditOption.TabAttach, () => G.HudAttachAlign, () => new[] { G.HudAlignStart,
 				G.HudAlignCenter, G.HudAlignEnd }, () => (int)E.GlueAlign.Value, (int i) => E.GlueAlign.Value = (P.Pin)i,
 							() => E.Glued && E.GlueSide.Value != P.Side.Free));
-			list.Add(Sl(3, () => G.HudAttachGap, 0f, 64f, 1f, () => E.GlueGap.Value,
+			list.Add(Sl(EditOption.TabAttach, () => G.HudAttachGap, 0f, 64f, 1f, () => E.GlueGap.Value,
 					(float v) => E.GlueGap.Value = v, (float v) => Mathf.RoundToInt(v) + " px", () => E.Glued && E.GlueSide.Value != P.Side.Free));
 
 			return list;
@@ -521,20 +521,20 @@ namespace LanlaNia.Hud
 
 		protected override void Specific(List<EditOption> list)
 		{
-			list.Add(Sec(0, () => G.HudEditShape, null, null));
-			list.Add(Sg(0, null, () => new[]
+			list.Add(Sec(EditOption.TabLook, () => G.HudEditShape, null, null));
+			list.Add(Sg(EditOption.TabLook, null, () => new[]
 				{
 					G.ShapeRound,
 					G.ShapeSquare,
 					G.ShapeSoft,
 					G.ShapeSharp
 				}, () => (int)Plugin.MinimapShape.Value, (int i) => Plugin.MinimapShape.Value = (Plugin.MinimapLook)i));
-			list.Add(Sec(0, () => G.HudSecText, null, null));
+			list.Add(Sec(EditOption.TabLook, () => G.HudSecText, null, null));
 			// The minimap adds its own text-size slider here. Keep this in mind together with the
 			// shared one, which Options adds whenever E.HasTextSize is set.
-			list.Add(Sl(0, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value, (float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
-			list.Add(Sec(1, () => G.HudSecInfo, null, null));
-			list.Add(Tgs(1, Tg(() => G.HudEditCoords, () => Plugin.MinimapCoords.Value, (bool v) => Plugin.MinimapCoords.Value = v)));
+			list.Add(Sl(EditOption.TabLook, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value, (float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
+			list.Add(Sec(EditOption.TabContent, () => G.HudSecInfo, null, null));
+			list.Add(Tgs(EditOption.TabContent, Tg(() => G.HudEditCoords, () => Plugin.MinimapCoords.Value, (bool v) => Plugin.MinimapCoords.Value = v)));
 		}
 
 		/// <summary>Per-piece reset hook.</summary>
