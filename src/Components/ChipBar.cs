@@ -4,7 +4,6 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using C = LanlaNia.Core.Palette;
 
 namespace LanlaNia.Components
 {
@@ -87,7 +86,7 @@ namespace LanlaNia.Components
 
                 // Invisible, but it has to catch the pointer: without a graphic
                 // nothing raycasts here at all.
-                Ui.Img(chip.Root, null, C.Clear).raycastTarget = true;
+                Ui.Img(chip.Root, null, Palette.Clear).raycastTarget = true;
                 var h = chip.Root.gameObject.AddComponent<UIInputHandler>();
                 h.m_onPointerEnter = _ => { chip.Hover = true; Paint(chip); };
                 h.m_onPointerExit = _ => { chip.Hover = false; Paint(chip); };
@@ -106,7 +105,7 @@ namespace LanlaNia.Components
                 {
                     if (tint)
                     {
-                        chip.Icon = Ui.Icon(chip.Root, "i", icons[i], C.Brass, 0f, 0.5f, 8f, 0f, 14f);
+                        chip.Icon = Ui.Icon(chip.Root, "i", icons[i], Palette.Brass, 0f, 0.5f, 8f, 0f, 14f);
                         chip.Icon.preserveAspect = true;
                     }
                     else
@@ -128,7 +127,7 @@ namespace LanlaNia.Components
         {
             // Hover takes precedence over both on and off.
             c.Bg.sprite = c.On ? (c.Hover ? _hover : _on) : (c.Hover ? _hover : _off);
-            c.Text.color = c.On || c.Hover ? C.Parchment : C.Hex(0x8C8070);
+            c.Text.color = c.On || c.Hover ? Palette.Parchment : Palette.Hex(0x8C8070);
 
             if (c.Icon != null && c.Tint != null)
             {
@@ -140,7 +139,7 @@ namespace LanlaNia.Components
 
             if (c.Icon != null)
             {
-                c.Icon.color = _tint ? (c.On || c.Hover ? C.Brass : C.Hex(0x8C8070)) : (c.On || c.Hover ? Color.white : new Color(1f, 1f, 1f, 0.55f));
+                c.Icon.color = _tint ? (c.On || c.Hover ? Palette.Brass : Palette.Hex(0x8C8070)) : (c.On || c.Hover ? Color.white : new Color(1f, 1f, 1f, 0.55f));
             }
         }
 

@@ -4,7 +4,6 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using PS = LanlaNia.Core.Prefs;
 
 namespace LanlaNia.Hud
 {
@@ -46,7 +45,7 @@ namespace LanlaNia.Hud
         }
 
         // Warning colours over the limit and close to it, otherwise the accent.
-        private static Color State(PS.Elem e, float ratio, bool warn, bool flash)
+        private static Color State(Prefs.Elem e, float ratio, bool warn, bool flash)
         {
             // Over the limit the colour alternates between blood and a lightened blood with the
             // flash phase; from 85% up to the limit it is amber.
@@ -58,7 +57,7 @@ namespace LanlaNia.Hud
         // True while the load is heavy or changed in the last three seconds.
         public bool Tick(Player player)
         {
-            PS.Elem e = PS.Weight;
+            Prefs.Elem e = Prefs.Weight;
             Inventory inv = player ? player.GetInventory() : null;
             if (inv == null)
             {
@@ -106,7 +105,7 @@ namespace LanlaNia.Hud
             return ratio >= 0.85f || Time.unscaledTime - _changedAt < 3f;
         }
 
-        private void Layout(PS.Elem e, int w, int max, int look, int read, bool icon, bool warn, int thick, int fixedLen, bool flash)
+        private void Layout(Prefs.Elem e, int w, int max, int look, int read, bool icon, bool warn, int thick, int fixedLen, bool flash)
         {
             bool ring = look == 2, card = look == 1, none = look == 3;
             TextStyle lbl = TextStyles.ChipValue;
