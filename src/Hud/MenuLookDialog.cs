@@ -3,7 +3,6 @@ using LanlaNia.Core;
 using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
-using UI = LanlaNia.Components.Ui;
 
 namespace LanlaNia.Hud;
 
@@ -35,29 +34,29 @@ public sealed class MenuLookDialog
         var secStyle = TextStyles.CardLabel;
         // Centers the label in the 32-high segment row, then shifts by the style's baseline at 1.3
         // line height.
-        _layoutLabel = UI.Label(p, "lay", secStyle, 0, egdeOffset, r + (32 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 220, TextAlignmentOptions.TopLeft);
+        _layoutLabel = Ui.Label(p, "lay", secStyle, 0, egdeOffset, r + (32 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 220, TextAlignmentOptions.TopLeft);
         _layout = new Seg(p, "seg", new[] { "target", "layers", "valknut" }, Pick);
         _layout.Root.anchoredPosition = new Vector2(-egdeOffset, -r);
         r += 54;
 
-        _logoRow = UI.TL(p, "logo", egdeOffset, r, W - egdeOffset * 2, 22);
+        _logoRow = Ui.TL(p, "logo", egdeOffset, r, W - egdeOffset * 2, 22);
         // Same centering as the layout label, against the 22-high row.
-        _logoLabel = UI.Label(_logoRow, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 360, TextAlignmentOptions.TopLeft);
+        _logoLabel = Ui.Label(_logoRow, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 360, TextAlignmentOptions.TopLeft);
         _logo = new SwitchBox(_logoRow, "sw", v => Plugin.MenuLogo.Value = v);
         // Right-middle anchor and pivot pin the switch to the row's right edge at zero offset.
         _logo.Root.pivot = _logo.Root.anchorMin = _logo.Root.anchorMax = new Vector2(1, .5f);
         _logo.Root.anchoredPosition = Vector2.zero;
         r += 44;
 
-        var mid = UI.TL(p, "mid", egdeOffset, r, W - egdeOffset * 2, 22);
-        _midLabel = UI.Label(mid, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
+        var mid = Ui.TL(p, "mid", egdeOffset, r, W - egdeOffset * 2, 22);
+        _midLabel = Ui.Label(mid, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
         _mid = new SwitchBox(mid, "sw", v => Plugin.MenuMiddle.Value = v);
         _mid.Root.pivot = _mid.Root.anchorMin = _mid.Root.anchorMax = new Vector2(1, .5f);
         _mid.Root.anchoredPosition = Vector2.zero;
         r += 44;
 
-        var extras = UI.TL(p, "extras", egdeOffset, r, W - egdeOffset * 2, 22);
-        _extrasLabel = UI.Label(extras, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
+        var extras = Ui.TL(p, "extras", egdeOffset, r, W - egdeOffset * 2, 22);
+        _extrasLabel = Ui.Label(extras, "t", secStyle, 0, 0, (22 - secStyle.Size * 1.3f) * .5f + secStyle.Baseline(1.3f), 400, TextAlignmentOptions.TopLeft);
         _extras = new SwitchBox(extras, "sw", v => Plugin.MenuModExtras.Value = v);
         _extras.Root.pivot = _extras.Root.anchorMin = _extras.Root.anchorMax = new Vector2(1, .5f);
         _extras.Root.anchoredPosition = Vector2.zero;

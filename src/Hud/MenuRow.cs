@@ -5,7 +5,6 @@ using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UI = LanlaNia.Components.Ui;
 
 namespace LanlaNia.Hud;
 
@@ -38,21 +37,21 @@ public sealed class MenuRow
     public MenuRow(Transform parent, string name, Action click, bool line = true)
     {
         _click = click;
-        Root = UI.Node(parent, name);
+        Root = Ui.Node(parent, name);
         Root.anchorMin = Root.anchorMax = Root.pivot = new Vector2(.5f, 0);
         // The clear image catches the pointer over the whole row; the label and rule don't, so
         // hover events come from Root alone.
-        UI.Img(Root, color: Palette.Clear).raycastTarget = true;
+        Ui.Img(Root, color: Palette.Clear).raycastTarget = true;
         var style = TextStyle.Display(20, Palette.Parchment, 6f);
-        Label = UI.Text(UI.Stretch(Root, "t", 0), style, TextAlignmentOptions.Center);
+        Label = Ui.Text(Ui.Stretch(Root, "t", 0), style, TextAlignmentOptions.Center);
         Label.textWrappingMode = TextWrappingModes.NoWrap;
         Label.overflowMode = TextOverflowModes.Overflow;
         Label.raycastTarget = false;
         Label.richText = true;
         if (line)
         {
-            _line = UI.Place(UI.Node(Root, "line"), .5f, 0, 0, 2, 0, 1.5f);
-            UI.Img(_line, color: Palette.Gold).raycastTarget = false;
+            _line = Ui.Place(Ui.Node(Root, "line"), .5f, 0, 0, 2, 0, 1.5f);
+            Ui.Img(_line, color: Palette.Gold).raycastTarget = false;
         }
         var h = Root.gameObject.AddComponent<UIInputHandler>();
         h.m_onPointerEnter = _ => Hover = true;
@@ -94,13 +93,13 @@ public sealed class MenuRow
         if (string.IsNullOrEmpty(text)) { if (_tag && _tag.gameObject.activeSelf) _tag.gameObject.SetActive(false); return; }
         if (!_tag)
         {
-            var tag = UI.Node(Root, "tag");
+            var tag = Ui.Node(Root, "tag");
             // A tag built after SetLeft copies the current side here, since SetLeft only moves an
             // existing tag.
             tag.anchorMin = tag.anchorMax = tag.pivot = new Vector2(Left ? 0 : .5f, 0);
             tag.anchoredPosition = new Vector2(0, 1);
             tag.sizeDelta = new Vector2(320, 14);
-            _tag = UI.Text(tag, TextStyle.Medium(10.5f, Palette.Rgba(169, 156, 134, .8f)), Left ? TextAlignmentOptions.Left : TextAlignmentOptions.Center);
+            _tag = Ui.Text(tag, TextStyle.Medium(10.5f, Palette.Rgba(169, 156, 134, .8f)), Left ? TextAlignmentOptions.Left : TextAlignmentOptions.Center);
             _tag.characterSpacing = 2;
             _tag.fontStyle = FontStyles.UpperCase;
             _tag.raycastTarget = false;
