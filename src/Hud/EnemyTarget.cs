@@ -33,18 +33,18 @@ namespace LanlaNia.Hud
 
         protected override void Specific(List<EditOption> list)
         {
-            list.Add(Sec(0, () => Loc.HudSecSize));
+            list.Add(Sec(EditOption.TabLook, () => Loc.HudSecSize));
             // The " · " note is appended only when E.OwnSize is set. The label is a lambda, so it
             // is re-read each time the row is drawn.
-            list.Add(Sl(0, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
+            list.Add(Sl(EditOption.TabLook, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
                 0.5f, 2f, 0.05f, () => E.Size.Value, v => E.Size.Value = v,
                 v => Mathf.RoundToInt(v * 100) + "%"));
-            list.Add(Sl(0, () => Loc.OptEnemyNameScale, 0.6f, 2f, 0.05f,
+            list.Add(Sl(EditOption.TabLook, () => Loc.OptEnemyNameScale, 0.6f, 2f, 0.05f,
                 () => Plugin.EnemyNameScale.Value, v => Plugin.EnemyNameScale.Value = v,
                 v => Mathf.RoundToInt(v * 100) + "%"));
 
-            list.Add(Sec(0, () => Loc.HudSecPlate));
-            list.Add(Tgs(0,
+            list.Add(Sec(EditOption.TabLook, () => Loc.HudSecPlate));
+            list.Add(Tgs(EditOption.TabLook,
                 Tg(() => Loc.OptEnemyCompact, () => Plugin.EnemyCompact.Value,
                     v => Plugin.EnemyCompact.Value = v),
                 Tg(() => Loc.OptEnemyNameBack, () => Plugin.EnemyNameBack.Value,
@@ -52,28 +52,28 @@ namespace LanlaNia.Hud
                 Tg(() => Loc.OptEnemyNameDecor, () => Plugin.EnemyNameDecor.Value,
                     v => Plugin.EnemyNameDecor.Value = v, () => !Plugin.EnemyCompact.Value)));
 
-            list.Add(Sec(1, () => Loc.HudSecInfo));
-            list.Add(Tgs(1,
+            list.Add(Sec(EditOption.TabContent, () => Loc.HudSecInfo));
+            list.Add(Tgs(EditOption.TabContent,
                 Tg(() => Loc.OptEnemyNames, () => Plugin.EnemyNames.Value,
                     v => Plugin.EnemyNames.Value = v),
                 Tg(() => Loc.OptHealthInside, () => Plugin.HealthInside.Value,
                     v => Plugin.HealthInside.Value = v)));
             // The choice is disabled when Net.Policy.CanHealthNumbers is false, but the stored
             // mode is left as it is.
-            list.Add(Sg(1, () => Loc.OptEnemyHealth,
+            list.Add(Sg(EditOption.TabContent, () => Loc.OptEnemyHealth,
                 () => new[] { Loc.BossHpHidden, Loc.BossHpValues, Loc.BossHpPercent },
                 () => (int)Plugin.EnemyHealth.Value,
                 i => Plugin.EnemyHealth.Value = (Plugin.BossHpMode)i,
                 () => Net.Policy.CanHealthNumbers));
             // The slider moves in whole steps from 1 to 8. The value is rounded before it is
             // stored, so a drag to 3.4 saves 3.
-            list.Add(Sl(1, () => Loc.OptMaxStars, 1, 8, 1,
+            list.Add(Sl(EditOption.TabContent, () => Loc.OptMaxStars, 1, 8, 1,
                 () => Plugin.MaxStars.Value,
                 v => Plugin.MaxStars.Value = Mathf.RoundToInt(v),
                 v => Mathf.RoundToInt(v).ToString()));
             // Index 0 maps to Left, 1 to Center, and any other value to Right, so both directions
             // stay in step without relying on the enum's numeric order.
-            list.Add(Sg(1, () => Loc.OptStarAlign,
+            list.Add(Sg(EditOption.TabContent, () => Loc.OptStarAlign,
                 () => new[] { Loc.AlignLeft, Loc.AlignCenter, Loc.AlignRight },
                 () => Plugin.EnemyStarAlign.Value == Plugin.StarAlign.Left ? 0
                     : Plugin.EnemyStarAlign.Value == Plugin.StarAlign.Center ? 1 : 2,

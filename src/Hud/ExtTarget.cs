@@ -45,8 +45,8 @@ namespace LanlaNia.Hud
 
         protected override void Specific(List<EditOption> list)
         {
-            list.Add(Sec(0, () => Loc.HudSecSize));
-            list.Add(Sl(0, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
+            list.Add(Sec(EditOption.TabLook, () => Loc.HudSecSize));
+            list.Add(Sl(EditOption.TabLook, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
                 0.5f, 2f, 0.05f, () => E.Size.Value, v => E.Size.Value = v,
                 v => Mathf.RoundToInt(v * 100) + "%"));
 
@@ -72,9 +72,9 @@ namespace LanlaNia.Hud
                 // Out-of-range indices are ignored, so a stale selection after the skin list
                 // shrinks does nothing.
                 System.Action<int> sset = i => { if (i >= 0 && i < skins.Count) src.SetSkin(skins[i].Id); };
-                list.Add(Sec(0, () => Loc.HudEditStyle));
-                list.Add(skins.Count <= 4 ? Sg(0, null, names, sin, sset)
-                    : new EditOption { Tab = 0, Kind = EditKind.Select, Names = names, GetI = sin, SetI = sset });
+                list.Add(Sec(EditOption.TabLook, () => Loc.HudEditStyle));
+                list.Add(skins.Count <= 4 ? Sg(EditOption.TabLook, null, names, sin, sset)
+                    : new EditOption { Tab = EditOption.TabLook, Kind = EditKind.Select, Names = names, GetI = sin, SetI = sset });
             }
 
             Mine(list, colors: false);
@@ -94,7 +94,7 @@ namespace LanlaNia.Hud
                 var tab = TabOf(o.Tab);
                 // Each pass keeps only one side of the colour split. The pass with colors false
                 // skips tab 5, and the Late pass takes only tab 5.
-                if ((tab == 5) != colors) continue;
+                if ((tab == EditOption.TabColors) != colors) continue;
                 // Section titles come from the other mod, so they go through Safe. A null section
                 // falls back to the shared "mod options" heading.
                 var sec = o.Section == null ? Loc.HudSecModOptions : Safe(o.Section);

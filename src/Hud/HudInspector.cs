@@ -43,7 +43,7 @@ public sealed class HudInspector {
 		bool _placed;
 		readonly CanvasGroup _cg;
 		// look, content, caption, colors, behavior, attach
-		static readonly int[] TabOrder = { 0, 1, 4, 5, 2, 3 };
+		static readonly int[] TabOrder = { EditOption.TabLook, EditOption.TabContent, EditOption.TabCaption, EditOption.TabColors, EditOption.TabBehavior, EditOption.TabAttach };
 		public HudInspector(RectTransform host) {
 			// The two text styles are static, so the first inspector builds them and every later
 			// one reuses them.

@@ -53,36 +53,36 @@ namespace LanlaNia.Hud
 
     protected override void Specific(List<EditOption> list)
     {
-      list.Add(Sec(0, () => HudSecText));
-      list.Add(Sl(0, () => HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
+      list.Add(Sec(EditOption.TabLook, () => HudSecText));
+      list.Add(Sl(EditOption.TabLook, () => HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
         v => E.TextK.Value = v, v => Mathf.RoundToInt(v * 100) + "%"));
 
-      list.Add(Sg(0, () => HudEditStyle, () => new[] { HudInfoCard, HudInfoStrip },
+      list.Add(Sg(EditOption.TabLook, () => HudEditStyle, () => new[] { HudInfoCard, HudInfoStrip },
         () => E.Variant.Value, i => E.Variant.Value = i));
-      list.Add(Sg(0, () => HudEditShape, () => new[] { HudShapeRounded, HudCompassPill, HudShapeSharp },
+      list.Add(Sg(EditOption.TabLook, () => HudEditShape, () => new[] { HudShapeRounded, HudCompassPill, HudShapeSharp },
         () => InfoShape.Value, i => InfoShape.Value = i));
-      list.Add(Sg(0, () => HudEditAlign, () => new[] { HudAlignSides, HudAlignCenter },
+      list.Add(Sg(EditOption.TabLook, () => HudEditAlign, () => new[] { HudAlignSides, HudAlignCenter },
         () => (int)InfoAlign.Value, i => InfoAlign.Value = (Align)i));
 
       // Each caption is independent, so the wind field can be cut down (icon only) or
       // built up (icon+caption+bar).
-      list.Add(Sec(1, () => HudInfoWind, () => InfoWind.Value, v => InfoWind.Value = v));
-      list.Add(Tgs(1,
+      list.Add(Sec(EditOption.TabContent, () => HudInfoWind, () => InfoWind.Value, v => InfoWind.Value = v));
+      list.Add(Tgs(EditOption.TabContent,
         Tg(() => HudInfoWindIcon, () => InfoWindIcon.Value, v => InfoWindIcon.Value = v, () => InfoWind.Value),
         Tg(() => HudInfoCaption, () => InfoWindLabel.Value, v => InfoWindLabel.Value = v, () => InfoWind.Value),
         Tg(() => HudInfoBars, () => InfoWindBars.Value, v => InfoWindBars.Value = v, () => InfoWind.Value)));
 
-      list.Add(Sec(1, () => HudSecDay));
-      list.Add(Tgs(1,
+      list.Add(Sec(EditOption.TabContent, () => HudSecDay));
+      list.Add(Tgs(EditOption.TabContent,
         Tg(() => HudInfoDay, () => InfoDay.Value, v => InfoDay.Value = v),
         Tg(() => HudInfoGameTime, () => InfoGameTime.Value, v => InfoGameTime.Value = v),
         Tg(() => HudInfoDayIcon, () => InfoDayIcon.Value, v => InfoDayIcon.Value = v)));
 
-      list.Add(Sec(1, () => HudInfoReal));
-      list.Add(Sg(1, null, () => new[] { ClockOff, Clock24, Clock12 },
+      list.Add(Sec(EditOption.TabContent, () => HudInfoReal));
+      list.Add(Sg(EditOption.TabContent, null, () => new[] { ClockOff, Clock24, Clock12 },
         () => (int)Plugin.RealClock.Value, i => Plugin.RealClock.Value = (Plugin.ClockMode)i));
       // These toggles are active only while the real-world clock is not Off.
-      list.Add(Tgs(1,
+      list.Add(Tgs(EditOption.TabContent,
         Tg(() => HudInfoDate, () => InfoDate.Value, v => InfoDate.Value = v, Real),
         Tg(() => HudInfoClock, () => InfoClock.Value, v => InfoClock.Value = v, Real),
         Tg(() => HudInfoRealIcon, () => InfoRealIcon.Value, v => InfoRealIcon.Value = v, Real)));

@@ -34,32 +34,32 @@ namespace LanlaNia.Hud {
                 : base(e) { _needs = needs; _rig = rig; _idle = idle; _extra = extra; }
 
         /// <summary>Bar or ring choice of an element. sg 0.</summary>
-        public static EditOption Style(Elem e) => Sg(0, () => Loc.HudEditStyle,
+        public static EditOption Style(Elem e) => Sg(EditOption.TabLook, () => Loc.HudEditStyle,
             () => new[] { Loc.HudStyleBar, Loc.HudStyleRing },
             () => (int)e.Style.Value, i => e.Style.Value = (Look)i);
 
         /// <summary>Icon and layout options of the status readout.
         /// Sec 0 text, sec 1 info.</summary>
         public static void StatusOptions(List<EditOption> l) {
-            l.Add(Sec(0, () => Loc.HudSecText));
-            l.Add(Tgs(0, new[] { Tg(() => Loc.OptStatusIcons,
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecText));
+            l.Add(Tgs(EditOption.TabLook, new[] { Tg(() => Loc.OptStatusIcons,
                 () => Plugin.StatusIcons.Value,
                 v => Plugin.StatusIcons.Value = v) }));
             // Slider is 20 to 72 px in steps of 1; the stored value is rounded to a whole pixel,
             // e.g. 33.6 is stored as 34.
-            l.Add(Sl(0, () => Loc.OptStatusIconSize, 20f, 72f, 1f,
+            l.Add(Sl(EditOption.TabLook, () => Loc.OptStatusIconSize, 20f, 72f, 1f,
                 () => Plugin.StatusIconSize.Value,
                 v => Plugin.StatusIconSize.Value = Mathf.RoundToInt(v),
                 v => Mathf.RoundToInt(v) + " px",
                 () => Plugin.StatusIcons.Value));
-            l.Add(Sg(0, () => Loc.OptStatusIconDir, () => new[] {
+            l.Add(Sg(EditOption.TabLook, () => Loc.OptStatusIconDir, () => new[] {
                     Loc.DirColumn, Loc.DirRow },
                 () => Plugin.StatusIconsWide.Value ? 1 : 0,
                 i => Plugin.StatusIconsWide.Value = i == 1,
                 () => Plugin.StatusIcons.Value));
 
-            l.Add(Sec(1, () => Loc.HudSecInfo));
-            l.Add(Tgs(1, new[] {
+            l.Add(Sec(EditOption.TabContent, () => Loc.HudSecInfo));
+            l.Add(Tgs(EditOption.TabContent, new[] {
                 Tg(() => Loc.OptStatusSplit, () => Plugin.StatusSplit.Value,
                     v => Plugin.StatusSplit.Value = v),
                 Tg(() => Loc.OptStatusRight, () => Plugin.StatusRight.Value,
@@ -67,19 +67,19 @@ namespace LanlaNia.Hud {
             }));
             // The timer order is stored as the enum cast of the index, so the three names must
             // stay in the order of TimerOrder.
-            l.Add(Sg(1, () => Loc.OptStatusTimers,
+            l.Add(Sg(EditOption.TabContent, () => Loc.OptStatusTimers,
                 () => new[] { Loc.TimersMixed, Loc.TimersTop, Loc.TimersBottom },
                 () => (int)Plugin.StatusTimers.Value,
                 i => Plugin.StatusTimers.Value = (Plugin.TimerOrder)i));
         }
 
         public static EditOption Option(string label, Func<bool> get, Action<bool> set)
-            => Tgs(1, new[] { Tg(() => label, get, set) });
+            => Tgs(EditOption.TabContent, new[] { Tg(() => label, get, set) });
 
         /// <summary>A picture variant of the element. The index is
         /// the value, so old config keeps the value it had.</summary>
         public static EditOption Variant(Elem e, params Func<string>[] names)
-            => Sg(0, () => Loc.HudEditStyle,
+            => Sg(EditOption.TabLook, () => Loc.HudEditStyle,
                 () => Array.ConvertAll(names, n => n()),
                 () => e.Variant.Value, i => e.Variant.Value = i);
 
@@ -95,14 +95,14 @@ namespace LanlaNia.Hud {
 
         /// <summary>Demo toggle of the element in the editor.
         /// Tgs 1.</summary>
-        public static EditOption DemoOption(Elem e) => Tgs(1, new[] { new EditToggle {
+        public static EditOption DemoOption(Elem e) => Tgs(EditOption.TabContent, new[] { new EditToggle {
             Label = () => Loc.HudEdDemo,
             Get = () => HudEditor.Demo(e),
             Set = v => HudEditor.SetDemo(e, v) } });
 
         /// <summary>Per-element hide-when-empty toggle, grayed while
         /// the global one is on. Tgs 1.</summary>
-        public static EditOption HideEmpty(Elem e) => Tgs(1, new[] { new EditToggle {
+        public static EditOption HideEmpty(Elem e) => Tgs(EditOption.TabContent, new[] { new EditToggle {
             Label = () => Loc.OptHideEmpty,
             Get = () => e.HideEmpty,
             Set = v => e.HideEmptyK.Value = v,
@@ -117,43 +117,43 @@ namespace LanlaNia.Hud {
             // element is drawn as a ring.
             var bar = new Func<bool>(() => e.Style.Value != Look.Ring);
 
-            l.Add(Sec(1, () => Loc.HudSecReadout));
+            l.Add(Sec(EditOption.TabContent, () => Loc.HudSecReadout));
             // The index stored in Readout follows this list order: 0 badge, 1 value, 2 percent, 3
             // none.
-            l.Add(Sg(1, null, () => new[] { Loc.HudReadBadge, Loc.HudReadValue,
+            l.Add(Sg(EditOption.TabContent, null, () => new[] { Loc.HudReadBadge, Loc.HudReadValue,
                     Loc.HudReadPercent, Loc.HudReadNone },
                 () => e.Readout.Value, i => e.Readout.Value = i));
-            l.Add(Sg(1, () => Loc.HudSecReadPos, () => new[] { Loc.HudReadStart,
+            l.Add(Sg(EditOption.TabContent, () => Loc.HudSecReadPos, () => new[] { Loc.HudReadStart,
                     Loc.HudReadMiddle, Loc.HudReadEnd },
                 () => (int)e.ReadAt.Value, i => e.ReadAt.Value = (Pin)i,
                 () => bar() && (e.Readout.Value == 1 || e.Readout.Value == 2)));
-            l.Add(Tgs(1, new[] { Tg(() => Loc.HudShowMax, () => e.ShowMax.Value,
+            l.Add(Tgs(EditOption.TabContent, new[] { Tg(() => Loc.HudShowMax, () => e.ShowMax.Value,
                 v => e.ShowMax.Value = v, () => e.Readout.Value == 1) }));
-            l.Add(Tgs(1, new[] { Tg(() => Loc.HudTicks, () => e.Ticks.Value,
+            l.Add(Tgs(EditOption.TabContent, new[] { Tg(() => Loc.HudTicks, () => e.Ticks.Value,
                 v => e.Ticks.Value = v, bar) }));
             // Health and the adrenaline element get no lack-warning section.
             if (!health && e != Prefs.Adrenaline) {
-                l.Add(Sec(1, () => Loc.HudSecLack));
-                l.Add(Sg(1, null, () => new[] { Loc.HudLackShake,
+                l.Add(Sec(EditOption.TabContent, () => Loc.HudSecLack));
+                l.Add(Sg(EditOption.TabContent, null, () => new[] { Loc.HudLackShake,
                         Loc.HudLackFlash, Loc.HudLackNone },
                     () => e.Lack.Value, i => e.Lack.Value = i));
             }
 
-            l.Add(Sec(0, () => Loc.HudSecBarShape));
-            l.Add(Sg(0, null, () => new[] { Loc.HudBarSoft, Loc.HudBarPill,
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecBarShape));
+            l.Add(Sg(EditOption.TabLook, null, () => new[] { Loc.HudBarSoft, Loc.HudBarPill,
                     Loc.HudBarSharp, Loc.HudBarMedium },
                 () => Mathf.Clamp(e.Variant.Value, 0, 3),
                 i => e.Variant.Value = i, bar));
 
-            l.Add(Sec(0, () => Loc.HudSecFill));
-            l.Add(Sg(0, null, () => new[] { Loc.HudDirRight, Loc.HudDirLeft,
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecFill));
+            l.Add(Sg(EditOption.TabLook, null, () => new[] { Loc.HudDirRight, Loc.HudDirLeft,
                     Loc.HudDirUp, Loc.HudDirDown },
                 () => FillDir(e, health), i => e.Angle.Value = FillAngle(i, health), bar));
 
-            l.Add(Sec(0, () => Loc.HudSecLength));
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecLength));
             // Health uses height and a 460 px cap, the others length and a 700 px cap; 0 or less
             // means automatic sizing.
-            l.Add(Sl(0, () => health ? Loc.HudFixedHeight : Loc.HudFixedLength,
+            l.Add(Sl(EditOption.TabLook, () => health ? Loc.HudFixedHeight : Loc.HudFixedLength,
                 0f, health ? 460f : 700f, 10f,
                 () => e.Fixed.Value, v => e.Fixed.Value = v,
                 v => v <= 0f ? Loc.HudAuto : Mathf.RoundToInt(v) + " px", bar));
@@ -163,16 +163,16 @@ namespace LanlaNia.Hud {
                 Func<bool> sized = () => bar() && capacity() && e.Fixed.Value <= 0f;
                 var px = new Func<float, string>(v => v <= 0f
                     ? Loc.HudAuto : Mathf.RoundToInt(v) + " px");
-                l.Add(Sl(0, () => Loc.HudLenMin, 0f, health ? 460f : 700f, 10f,
+                l.Add(Sl(EditOption.TabLook, () => Loc.HudLenMin, 0f, health ? 460f : 700f, 10f,
                     () => e.LenLo.Value, v => e.LenLo.Value = v, px, sized));
-                l.Add(Sl(0, () => Loc.HudLenMax, 0f, health ? 460f : 700f, 10f,
+                l.Add(Sl(EditOption.TabLook, () => Loc.HudLenMax, 0f, health ? 460f : 700f, 10f,
                     () => e.LenHi.Value, v => e.LenHi.Value = v, px, sized));
                 // Shown without a px suffix, unlike the length sliders.
-                l.Add(Sl(0, () => Loc.HudLenAt, 0f, 400f, 5f,
+                l.Add(Sl(EditOption.TabLook, () => Loc.HudLenAt, 0f, 400f, 5f,
                     () => e.LenAt.Value, v => e.LenAt.Value = v,
                     v => v <= 0f ? Loc.HudAuto : Mathf.RoundToInt(v).ToString(), sized));
             }
-            l.Add(Sl(0, () => Loc.HudThickness, 0f, health ? 40f : 24f, 1f,
+            l.Add(Sl(EditOption.TabLook, () => Loc.HudThickness, 0f, health ? 40f : 24f, 1f,
                 () => e.Thick.Value, v => e.Thick.Value = v,
                 v => v <= 0f ? Loc.HudAuto : Mathf.RoundToInt(v) + " px", bar));
         }
@@ -207,19 +207,19 @@ namespace LanlaNia.Hud {
         /// <summary>Layout switch and show-always toggles of an
         /// element that hides itself while it has nothing. Sec 1.</summary>
         public static void CenterOptions(List<EditOption> l, ConfigEntry<bool> always) {
-            l.Add(Sec(1, () => Loc.HudSecLayout));
-            l.Add(Tgs(1, new[] { Tg(() => Loc.OptCenterSplit,
+            l.Add(Sec(EditOption.TabContent, () => Loc.HudSecLayout));
+            l.Add(Tgs(EditOption.TabContent, new[] { Tg(() => Loc.OptCenterSplit,
                 () => Plugin.CenterSplit.Value,
                 v => Plugin.CenterSplit.Value = v) }));
 
-            l.Add(Sec(1, () => Loc.HudSecShow));
+            l.Add(Sec(EditOption.TabContent, () => Loc.HudSecShow));
             // A null entry means the shared center group, whose three indicators each get their
             // own show-always toggle.
             if (always != null)
-                l.Add(Tgs(1, new[] { Tg(() => Loc.OptShowAlways,
+                l.Add(Tgs(EditOption.TabContent, new[] { Tg(() => Loc.OptShowAlways,
                     () => always.Value, v => always.Value = v) }));
             else
-                l.Add(Tgs(1, new[] {
+                l.Add(Tgs(EditOption.TabContent, new[] {
                     Tg(() => Loc.Elem("StealthIndicator") + " · " + Loc.OptShowAlways,
                         () => Plugin.StealthAlways.Value,
                         v => Plugin.StealthAlways.Value = v),
@@ -241,22 +241,22 @@ namespace LanlaNia.Hud {
             l.Add(Variant(e, () => Loc.HudWeightCapsule, () => Loc.HudWeightBar,
                 () => Loc.HudWeightRing, () => Loc.HudWeightText));
 
-            l.Add(Sec(1, () => Loc.HudSecReadout));
-            l.Add(Sg(1, null, () => new[] { Loc.HudWeightReadBoth, Loc.HudWeightReadCur,
+            l.Add(Sec(EditOption.TabContent, () => Loc.HudSecReadout));
+            l.Add(Sg(EditOption.TabContent, null, () => new[] { Loc.HudWeightReadBoth, Loc.HudWeightReadCur,
                     Loc.HudReadPercent, Loc.HudReadNone },
                 () => e.Readout.Value, i => e.Readout.Value = i));
-            l.Add(Tgs(1, new[] {
+            l.Add(Tgs(EditOption.TabContent, new[] {
                 Tg(() => Loc.OptWeightIcon, () => e.KeyShow.Value,
                     v => e.KeyShow.Value = v),
                 Tg(() => Loc.OptWeightWarn, () => e.Ticks.Value,
                     v => e.Ticks.Value = v)
             }));
 
-            l.Add(Sec(0, () => Loc.HudSecLength));
-            l.Add(Sl(0, () => Loc.HudFixedLength, 0f, 500f, 10f,
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecLength));
+            l.Add(Sl(EditOption.TabLook, () => Loc.HudFixedLength, 0f, 500f, 10f,
                 () => e.Fixed.Value, v => e.Fixed.Value = v,
                 v => v <= 0f ? Loc.HudAuto : Mathf.RoundToInt(v) + " px", bar));
-            l.Add(Sl(0, () => Loc.HudThickness, 0f, 24f, 1f,
+            l.Add(Sl(EditOption.TabLook, () => Loc.HudThickness, 0f, 24f, 1f,
                 () => e.Thick.Value, v => e.Thick.Value = v,
                 v => v <= 0f ? Loc.HudAuto : Mathf.RoundToInt(v) + " px", bar));
         }
@@ -264,36 +264,36 @@ namespace LanlaNia.Hud {
         /// <summary>Row or column and the running order of the new
         /// cells. Sec 0.</summary>
         public static void Cells(List<EditOption> l, Elem e) {
-            l.Add(Sec(0, () => Loc.HudSecLayout));
-            l.Add(Sg(0, null, () => new[] { Loc.HudLayRow, Loc.HudLayColumn },
+            l.Add(Sec(EditOption.TabLook, () => Loc.HudSecLayout));
+            l.Add(Sg(EditOption.TabLook, null, () => new[] { Loc.HudLayRow, Loc.HudLayColumn },
                 () => e.Vertical ? 1 : 0, i => e.VerticalE.Value = i == 1));
-            l.Add(Tgs(0, new[] { Tg(() => Loc.HudLayReverse, () => e.Reverse,
+            l.Add(Tgs(EditOption.TabLook, new[] { Tg(() => Loc.HudLayReverse, () => e.Reverse,
                 v => e.ReverseE.Value = v) }));
         }
 
         /// <summary>Capacity toggle of a bar. Tgs 0.</summary>
         public static EditOption Capacity(Func<bool> get, Action<bool> set) =>
-            Tgs(0, new[] { Tg(() => Loc.HudCapacity, get, set) });
+            Tgs(EditOption.TabLook, new[] { Tg(() => Loc.HudCapacity, get, set) });
 
         /// <summary>Keep-space toggle of the health bar, enabled only
         /// while the health capacity setting is on.</summary>
-        public static EditOption KeepSpace() => Tgs(0, new[] { Tg(() => Loc.HudKeepSpace,
+        public static EditOption KeepSpace() => Tgs(EditOption.TabLook, new[] { Tg(() => Loc.HudKeepSpace,
             () => Plugin.HealthKeepSpace.Value, v => Plugin.HealthKeepSpace.Value = v,
             () => Plugin.HealthCapacity.Value) });
 
         /// <summary>The countdown of an eating buff, shared by
         /// food, supernova and brawler. Sec 1.</summary>
         public static void TimeOptions(List<EditOption> l, Elem e) {
-            l.Add(Tgs(1, new[] { Tg(() => Loc.HudFoodTime, () => e.TimeShow.Value,
+            l.Add(Tgs(EditOption.TabContent, new[] { Tg(() => Loc.HudFoodTime, () => e.TimeShow.Value,
                 v => e.TimeShow.Value = v) }));
-            l.Add(Sl(1, () => Loc.HudFoodTimeGap, 0f, 40f, 1f,
+            l.Add(Sl(EditOption.TabContent, () => Loc.HudFoodTimeGap, 0f, 40f, 1f,
                 () => e.TimeGap.Value, v => e.TimeGap.Value = v,
                 v => Mathf.RoundToInt(v) + " px",
                 () => e.TimeShow.Value));
         }
 
         public static EditOption KeyOption(Elem e) =>
-            Tgs(1, new[] { Tg(() => Loc.HudShowKey, () => e.KeyShow.Value,
+            Tgs(EditOption.TabContent, new[] { Tg(() => Loc.HudShowKey, () => e.KeyShow.Value,
                 v => e.KeyShow.Value = v) });
 
         protected override bool HasRotation => true;

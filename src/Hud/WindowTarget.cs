@@ -108,25 +108,25 @@ namespace LanlaNia.Hud
         {
             if (_group == HintsGroup)
             {
-                list.Add(Sec(2, () => Loc.HudSecShow));
-                list.Add(Tgs(2, Tg(() => Loc.HudEditShow, () => Shown, v => Shown = v)));
-                list.Add(Sec(0, () => Loc.HudSecLook));
-                list.Add(Sg(0, null, () => new[] { Loc.HudKeysCaps, Loc.HudKeysPlain },
+                list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecShow));
+                list.Add(Tgs(EditOption.TabBehavior, Tg(() => Loc.HudEditShow, () => Shown, v => Shown = v)));
+                list.Add(Sec(EditOption.TabLook, () => Loc.HudSecLook));
+                list.Add(Sg(EditOption.TabLook, null, () => new[] { Loc.HudKeysCaps, Loc.HudKeysPlain },
                     () => E.Variant.Value, i => E.Variant.Value = i));
             }
             // Some panels carry a display option of their own.
             if (_group == 2)
             {
-                list.Add(Sec(2, () => Loc.HudSecShow));
-                list.Add(Tgs(2,
+                list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecShow));
+                list.Add(Tgs(EditOption.TabBehavior,
                     Tg(() => Loc.OptChestWithTab, () => Plugin.ChestWithTab.Value,
                         v => Plugin.ChestWithTab.Value = v)));
             }
             // Group -1 is the main inventory window.
             if (_group == -1)
             {
-                list.Add(Sec(2, () => Loc.HudSecShow));
-                list.Add(Tgs(2,
+                list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecShow));
+                list.Add(Tgs(EditOption.TabBehavior,
                     Tg(() => Loc.OptTabHideHud, () => Plugin.TabHideHud.Value,
                         v => Plugin.TabHideHud.Value = v)));
             }
@@ -134,11 +134,11 @@ namespace LanlaNia.Hud
             // line with Sizable.
             if (E.Size == null)
             {
-                list.Add(Sec(0, () => Loc.HudWinPosition));
+                list.Add(Sec(EditOption.TabLook, () => Loc.HudWinPosition));
                 return;
             }
-            list.Add(Sec(0, () => Loc.HudSecSize));
-            list.Add(Sl(0, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
+            list.Add(Sec(EditOption.TabLook, () => Loc.HudSecSize));
+            list.Add(Sl(EditOption.TabLook, () => Loc.HudEditSize + (E.OwnSize ? " · " + Loc.HudOwnNote : ""),
                 0.5f, 2f, 0.05f, () => E.Size.Value, v => E.Size.Value = v,
                 v => Mathf.RoundToInt(v * 100) + "%"));
         }
