@@ -246,9 +246,9 @@ namespace LanlaNia.Inv
             internal string FormatCursorSize(float v)
             {
                 // This label has to match the setter's rule, so the text shows what will actually
-                // be stored. Under ChipH it reads as the system cursor; otherwise it shows the
+                // be stored. Under 22 it reads as the system cursor; otherwise it shows the
                 // same multiple of 4.
-                return v < SettingsView.ChipH ? Loc.CursorSystem : Mathf.RoundToInt(v / 4f) * 4 + " px";
+                return v < 22f ? Loc.CursorSystem : Mathf.RoundToInt(v / 4f) * 4 + " px";
             }
 
             internal float GetCursorSize()
@@ -260,11 +260,11 @@ namespace LanlaNia.Inv
 
             internal void SetCursorSize(float v)
             {
-                // Slider values under ChipH are stored as 0, which is the system cursor. Other
+                // Slider values under 22 are stored as 0, which is the system cursor. Other
                 // values snap to a multiple of 4. For example 22 / 4 = 5.5, which rounds to 6 and
                 // gives 24. Mathf.RoundToInt sends halves to the even integer, so 18 / 4 = 4.5
                 // gives 4, which is 16.
-                Plugin.CursorSize.Value = v < SettingsView.ChipH ? 0 : Mathf.RoundToInt(v / 4f) * 4;
+                Plugin.CursorSize.Value = v < 22f ? 0 : Mathf.RoundToInt(v / 4f) * 4;
             }
 
             internal bool CursorSizeUsable()

@@ -73,7 +73,7 @@ namespace LanlaNia.Inv
                     // The cursor size slider is only live while the mod cursor switch is on. The
                     // note below it says why when it is off.
                     SwitchRow(Loc.OptModCursor, ref y, b.GetModCursor, b.SetModCursor, null, null);
-                    // A size under ChipH is stored as 0, the system cursor; others snap to a
+                    // A size under 22 is stored as 0, the system cursor; others snap to a
                     // multiple of 4.
                     SliderRow(
                         Loc.OptCursorSize,
@@ -359,7 +359,7 @@ namespace LanlaNia.Inv
                         Loc.OptNoticeMax,
                         ref y,
                         1f,
-                        LinkGap,
+                        10f,
                         b.FormatNoticeMax,
                         b.GetNoticeMax,
                         b.SetNoticeMax,
@@ -371,7 +371,7 @@ namespace LanlaNia.Inv
                         Loc.OptNoticeHold,
                         ref y,
                         1f,
-                        LinkGap,
+                        10f,
                         b.FormatNoticeHold,
                         b.GetNoticeHold,
                         b.SetNoticeHold,
@@ -464,7 +464,7 @@ namespace LanlaNia.Inv
                     // policy are both on.
                     Func<bool> fPingOn = b.OreRadiusUsable;
                     // The radius is stored in whole metres, up to the server's ore range.
-                    SliderRow(Loc.OptOreRadius, ref y, LinkGap, 60f, b.FormatOreRadius, b.GetOreRadius, b.SetOreRadius, fPingOn, b.OreRadiusMax, false);
+                    SliderRow(Loc.OptOreRadius, ref y, 10f, 60f, b.FormatOreRadius, b.GetOreRadius, b.SetOreRadius, fPingOn, b.OreRadiusMax, false);
                     Why(b.OreRadiusWhy);
                     foreach (string[] kv in OreScout.Types)
                     {
@@ -677,7 +677,7 @@ namespace LanlaNia.Inv
                     Why(WhyPickup);
                     Sub(() => Plugin.AreaPickup.Value);
                     // The radius is stored as whole metres clamped to 1..100.
-                    SliderRow(Loc.OptAreaRadius, ref y, 1f, LinkGap, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.AreaRadius.Value, 1f, 100f), v => Plugin.AreaRadius.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 100), () => Policy.CanAreaPickup, () => LinkGap, false);
+                    SliderRow(Loc.OptAreaRadius, ref y, 1f, 10f, v => Mathf.RoundToInt(v) + " m", () => Mathf.Clamp(Plugin.AreaRadius.Value, 1f, 100f), v => Plugin.AreaRadius.Value = Mathf.Clamp(Mathf.RoundToInt(v), 1, 100), () => Policy.CanAreaPickup, () => 10f, false);
                     Why(WhyPickup);
                     SwitchRow(Loc.OptAreaSame, ref y, () => Plugin.AreaSame.Value, v => Plugin.AreaSame.Value = v, null, () => Policy.CanAreaPickup);
                     Why(WhyPickup);

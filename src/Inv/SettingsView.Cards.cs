@@ -26,7 +26,7 @@ namespace LanlaNia.Inv
             // in that case.
             string ver = on ? a.Package : null;
             // The surface first, so the head, chips and rows all sit on it; sized once the rows land.
-            RectTransform card = Deco(Ui.TL(_list.Content, "card" + i, 0f, y, _innerW, LinkGap));
+            RectTransform card = Deco(Ui.TL(_list.Content, "card" + i, 0f, y, _innerW, 10f));
             Ui.Skinned(card, Skin.Sliced(32, Styles.SkillRow), Styles.SkillRow.Pad, true);
             float hh = _innerW - TabH;
             RectTransform head = Deco(Ui.TL(_list.Content, "head" + i, CardPad, y + CardPad, hh, 30f));
@@ -90,7 +90,7 @@ namespace LanlaNia.Inv
                 // The description is added to the card's search text, so searching matches it as
                 // well as the name and author.
                 _cur.Text += " " + desc;  // Folded into the card's search text
-                RectTransform dr = Deco(Ui.TL(_list.Content, "desc" + i, CardPad, y, hh, LinkGap));
+                RectTransform dr = Deco(Ui.TL(_list.Content, "desc" + i, CardPad, y, hh, 10f));
                 Para(dr, "t", desc,
                      TextStyle.Body(15f, on || !mod ? Palette.Linen : Palette.Ash),
                      0f, 0f, hh, out float h2);
@@ -104,11 +104,11 @@ namespace LanlaNia.Inv
             string note = on && a.Note != null ? a.Note() : null;
             if (!string.IsNullOrEmpty(note))
             {
-                RectTransform nr = Deco(Ui.TL(_list.Content, "note" + i, CardPad, y, hh, LinkGap));
+                RectTransform nr = Deco(Ui.TL(_list.Content, "note" + i, CardPad, y, hh, 10f));
                 Color brass = Palette.Hex(0xE0B53F, 1f);
-                Ui.Icon(nr, "i", Icons.Get("lock"), brass, 0f, 1f, 0f, -2f, CardGap).preserveAspect = true;
-                Para(nr, "t", note, TextStyle.Body(CardGap, brass),
-                     ChipH, 0f, hh - ChipH, out float nh);
+                Ui.Icon(nr, "i", Icons.Get("lock"), brass, 0f, 1f, 0f, -2f, 14f).preserveAspect = true;
+                Para(nr, "t", note, TextStyle.Body(14f, brass),
+                     22f, 0f, hh - 22f, out float nh);
                 nr.sizeDelta = new Vector2(hh, nh);
                 y += nh + RowPad;
             }
@@ -121,7 +121,7 @@ namespace LanlaNia.Inv
                    null, Palette.BrassLine14);
                 y += 8f;
 
-                _indent = LinkGap;  // Control labels sit in under the card
+                _indent = 10f;  // Control labels sit in under the card
                 // The gate is cleared per card, so an option gate from a previous card cannot
                 // disable this card's options.
                 _gate = null; _gateLabel = null;
@@ -145,14 +145,14 @@ namespace LanlaNia.Inv
         void Legend(Addon a, int idx, float cw, ref float y)
         {
             RectTransform lr = Deco(Ui.TL(_list.Content, "legend" + idx, CardPad, y, cw, LegendH));
-            var st = TextStyle.Body(CardGap, Palette.Ash);
+            var st = TextStyle.Body(14f, Palette.Ash);
             float lx = 0f;
             int row = 0;
             for (int i = 0; i < a.Legend.Count; i++)
             {
                 Addons.Mark m = a.Legend[i];
                 string lt = m.Label != null ? m.Label() : "";
-                RectTransform h = Ui.TL(lr, "m" + i, 0f, 0f, LinkGap, LegendH);  // Item width set once measured
+                RectTransform h = Ui.TL(lr, "m" + i, 0f, 0f, 10f, LegendH);  // Item width set once measured
                 RectTransform sw = Ui.Place(Ui.Node(h, "mk"), 0f, .5f, 0f, 0f, ChipH, ChipH);
                 // A mark's size is capped at ChipH, and a size of zero or less falls back to 16.
                 float sz = Mathf.Min(ChipH, m.Size > 0f ? m.Size : 16f);
@@ -174,7 +174,7 @@ namespace LanlaNia.Inv
                 if (lx > 0f && lx + iw > cw) { lx = 0f; row++; }  // across, then down
                 h.sizeDelta = new Vector2(iw, LegendH);
                 h.anchoredPosition = new Vector2(lx, -row * (LegendH + 4f));
-                lx += iw + ChipH;
+                lx += iw + 22f;
             }
             // With row 1, meaning two rows, the height is 2 * LegendH + 4; the 4 is the gap
             // between rows.
@@ -258,7 +258,7 @@ namespace LanlaNia.Inv
             TextMeshProUGUI t = Ui.Label(row, "t", pt, 0f, px, 16f + pt.Baseline(1.3f), w,
                                          TextAlignmentOptions.TopLeft);
             t.text = title;
-            var ps = TextStyle.Body(CardGap, Palette.Linen);
+            var ps = TextStyle.Body(14f, Palette.Linen);
             TextMeshProUGUI s = Ui.Label(row, "d", ps, 0f, px, 48f + ps.Baseline(1.4f), w,
                                          TextAlignmentOptions.TopLeft);
             s.text = sub;
@@ -270,7 +270,7 @@ namespace LanlaNia.Inv
             var btn = new GoldButton(row, "btn", bw, () => { if (HudEditor.Show()) Close(); },
                                      44, true, TextStyles.Key);
             btn.SetLabel(Loc.HudEditBtn);
-            Ui.Place(btn.Root, 1f, .5f, -px, 0f, bw, HeadH);
+            Ui.Place(btn.Root, 1f, .5f, -px, 0f, bw, 44f);
             // The fixed step of 110 is the height of this card plus the space below it.
             y += 110f;
         }
@@ -292,7 +292,7 @@ namespace LanlaNia.Inv
             t.text = title;
             t.overflowMode = TextOverflowModes.Ellipsis;
             t.textWrappingMode = TextWrappingModes.NoWrap;
-            var bt = TextStyle.Body(CardGap, Palette.Linen);
+            var bt = TextStyle.Body(14f, Palette.Linen);
             TextMeshProUGUI b = Ui.Label(card, "d", bt, 0f, px, 48f + bt.Baseline(1.4f), cw - px * 2f,
                                          TextAlignmentOptions.TopLeft);
             b.text = blurb;
@@ -305,7 +305,7 @@ namespace LanlaNia.Inv
             Ui.Place(sw.Root, 1f, 1f, -px, -14f, 40f, ChipH);
 
             // The 'Configure' link under the blurb, gold, hovering parchment.
-            var gt = TextStyle.SemiBold(CardGap, Palette.Gold, 1f);
+            var gt = TextStyle.SemiBold(14f, Palette.Gold, 1f);
             TextMeshProUGUI link = Ui.Label(card, "go", gt, 0f, px, ch - CardGap - gt.Size * 1.3f + gt.Baseline(1.3f), 220f,
                                             TextAlignmentOptions.TopLeft);
             link.text = Loc.OverviewConfigure + "  ›";
@@ -363,7 +363,7 @@ namespace LanlaNia.Inv
             if (!Policy.On) return;
 
             Begin(Kind.Static, "", y);
-            var lt = TextStyle.Body(CardGap, Palette.Linen);
+            var lt = TextStyle.Body(14f, Palette.Linen);
             _policyInfo = Ui.Label(_list.Content, "policy",
                                    lt,
                                    0f, 0f, y + lt.Baseline(1.35f),

@@ -278,7 +278,7 @@ namespace LanlaNia.Inv
                 // Ease-out: at _fade 0.5, e = 0.75, so the list slides in fast and then settles.
                 float e = 1f - (1f - _fade) * (1f - _fade);
                 _listGroup.alpha = e;
-                _list.Root.anchoredPosition = new Vector2(ListX, -(_dlg.ContentTop + (1f - e) * LinkGap));
+                _list.Root.anchoredPosition = new Vector2(ListX, -(_dlg.ContentTop + (1f - e) * 10f));
             }
         }
 

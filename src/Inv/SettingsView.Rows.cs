@@ -63,7 +63,7 @@ namespace LanlaNia.Inv
             // The gate label is read from the last row added before Sub is called. It is null when
             // the list is still empty, and then Reason falls through to the row's own explanation.
             _gateLabel = _rows.Count > 0 ? _rows[_rows.Count - 1].Raw : null;
-            _indent = ChipH;
+            _indent = 22f;
         }
 
         // A child that is off because of its opener says "required: <parent>".

@@ -101,10 +101,10 @@ namespace LanlaNia.Inv
                     tab.Band = Ui.Img(tab.Root, null, Palette.Clear);
                     tab.Band.raycastTarget = true;
 
-                    tab.Icon = Ui.Icon(tab.Root, "ic", Icons.Get(TabIcon(id)), Palette.Linen, 0f, 0.5f, CardGap, 0f, CardPad);
+                    tab.Icon = Ui.Icon(tab.Root, "ic", Icons.Get(TabIcon(id)), Palette.Linen, 0f, 0.5f, 14f, 0f, CardPad);
                     tab.Icon.preserveAspect = true;
 
-                    tab.Label = Ui.Label(tab.Root, "t", navTs, 0f, HeadH, tc, 168f, TextAlignmentOptions.TopLeft);
+                    tab.Label = Ui.Label(tab.Root, "t", navTs, 0f, 44f, tc, 168f, TextAlignmentOptions.TopLeft);
                     tab.Label.text = TabName(id);
                     tab.Label.overflowMode = TextOverflowModes.Ellipsis;
 
@@ -257,7 +257,7 @@ namespace LanlaNia.Inv
             // = 1 - e^(-16 dt), about 0.41 at the cap.
             float dt = Mathf.Min(Time.unscaledDeltaTime, 0.033f);
             float k = 1f - Mathf.Exp(-dt * 16f);
-            float kx = 1f - Mathf.Exp(-dt * ChipH);
+            float kx = 1f - Mathf.Exp(-dt * 22f);
             bool busy = false;
             for (int i = 0; i < _sideSeq.Count; i++)
             {
@@ -332,7 +332,7 @@ namespace LanlaNia.Inv
             // A single section gets no sub-navigation.
             if (_sections.Count < 2) { _sections.Clear(); return; }
 
-            var ts = TextStyle.Medium(CardGap, Palette.Ash);
+            var ts = TextStyle.Medium(14f, Palette.Ash);
             float tc = (SubH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f);
             for (int i = 0; i < _sections.Count; i++)
             {
@@ -343,17 +343,17 @@ namespace LanlaNia.Inv
                 r.Group.alpha = 0f;
                 r.Band = Ui.Img(r.Root, null, Palette.Clear);
                 r.Band.raycastTarget = true;
-                // The guide line on the last row is shorter (ChipH instead of 28), so the line
+                // The guide line on the last row is shorter (22 instead of 28), so the line
                 // does not run past the final entry.
-                Ui.Img(Ui.TL(r.Root, "ln", 25f, 0f, 1f, i == _sections.Count - 1 ? ChipH : SubH), null, Palette.BrassLine14);
+                Ui.Img(Ui.TL(r.Root, "ln", 25f, 0f, 1f, i == _sections.Count - 1 ? 22f : SubH), null, Palette.BrassLine14);
 
-                r.Mark = Ui.TL(r.Root, "on", LegendH, 6f, 3f, 16f);
+                r.Mark = Ui.TL(r.Root, "on", 24f, 6f, 3f, 16f);
                 r.Mark.pivot = new Vector2(0.5f, 0.5f);
                 r.Mark.anchoredPosition = new Vector2(25.5f, -14f);
                 Ui.Img(r.Mark, null, Palette.Gold);
                 r.Mark.gameObject.SetActive(false);
 
-                r.Label = Ui.Label(r.Root, "t", ts, 0f, HeadH, tc, 168f, TextAlignmentOptions.TopLeft);
+                r.Label = Ui.Label(r.Root, "t", ts, 0f, 44f, tc, 168f, TextAlignmentOptions.TopLeft);
                 r.Label.text = _sections[i].Title ?? _sections[i].Text;
                 r.Label.overflowMode = TextOverflowModes.Ellipsis;
                 r.Label.color = Palette.Ash;
@@ -665,10 +665,10 @@ namespace LanlaNia.Inv
 
         private static float Chip(RectTransform parent, string name, string text, Color color, float x, float top)
         {
-            var ts = TextStyle.SemiBold(RowPad, color, 0.5f);
+            var ts = TextStyle.SemiBold(12f, color, 0.5f);
             var link = Ui.TL(parent, name, x, top, 40f, ChipH);
             Ui.Skinned(link, Skin.Sliced(22, Styles.ChipOff), Styles.ChipOff.Pad);
-            var t = Ui.Label(link, "t", ts, 0f, LinkGap, (ChipH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f), LinkW, TextAlignmentOptions.TopLeft);
+            var t = Ui.Label(link, "t", ts, 0f, 10f, (ChipH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f), LinkW, TextAlignmentOptions.TopLeft);
             t.text = text;
             // Chip width is the text width plus 20 of padding, rounded up.
             float w = Mathf.Ceil(Ui.Measure(t, text).x) + 20f;
@@ -679,9 +679,9 @@ namespace LanlaNia.Inv
         private void Intro(string text, ref float y)
         {
             Begin(Kind.Static, "", y, 0f);
-            var wrap = Deco(Ui.TL(_list.Content, "intro", RowPad, y, RowW, LinkGap));
+            var wrap = Deco(Ui.TL(_list.Content, "intro", RowPad, y, RowW, 10f));
             Ui.Icon(wrap, "i", Icons.Get("alert"), Palette.Brass, 0f, 1f, 0f, -3f, 16f).preserveAspect = true;
-            Para(wrap, "t", text, TextStyle.Body(CardGap, Palette.Ash), GroupH, 0f, RowW - GroupH, out float ph);
+            Para(wrap, "t", text, TextStyle.Body(14f, Palette.Ash), 26f, 0f, RowW - 26f, out float ph);
             wrap.sizeDelta = new Vector2(RowW, ph);
             y += ph + CardGap;
         }

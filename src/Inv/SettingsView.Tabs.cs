@@ -18,7 +18,7 @@ public sealed partial class SettingsView
     void Section(string name, string title, string note, ref float y)
     {
         Begin(Kind.Head, title, y, 0);
-        var f = TextStyle.SemiBold(RowPad, Palette.Brass, 3);
+        var f = TextStyle.SemiBold(12f, Palette.Brass, 3);
         // The head sits 6 above y and the note starts a full RowH below y, so a head without a
         // note advances y by RowH only.
         var g = Deco(Ui.TL(_list.Content, name, RowPad, y + 6f, RowW, 30));

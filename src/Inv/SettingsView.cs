@@ -154,7 +154,7 @@ namespace LanlaNia.Inv
             r.Root = Ui.TL(_dlg.Panel, "link" + i, x, y, LinkW, LinkH);
             r.Bg = Ui.Img(Ui.Stretch(r.Root, "bg", 0f), _linkOff, Color.white); r.Bg.type = Image.Type.Sliced; r.Bg.raycastTarget = true;
             var ic = Ui.Img(Ui.Place(Ui.Node(r.Root, "ic"), 0f, 0.5f, 8f, 0f, TabH, TabH), LanlaNia.Theme.Icons.Get(icon), Color.white); ic.raycastTarget = false; ic.preserveAspect = true;
-            LanlaNia.Theme.TextStyle titleStyle = LanlaNia.Theme.TextStyle.Medium(CardGap, Palette.Linen), subStyle = LanlaNia.Theme.TextStyle.Body(RowPad, Palette.Ash);
+            LanlaNia.Theme.TextStyle titleStyle = LanlaNia.Theme.TextStyle.Medium(14f, Palette.Linen), subStyle = LanlaNia.Theme.TextStyle.Body(12f, Palette.Ash);
             r.Title = Ui.Label(r.Root, "t", titleStyle, 0f, 8f + TabH + LinkGap, 8f + titleStyle.Baseline(1.3f), LinkW - TabH - LinkGap - 16f, TextAlignmentOptions.TopLeft);
             r.Sub = Ui.Label(r.Root, "s", subStyle, 0f, 8f + TabH + LinkGap, 27f + subStyle.Baseline(1.3f), LinkW - TabH - LinkGap - 16f, TextAlignmentOptions.TopLeft);
             r.Title.overflowMode = TextOverflowModes.Ellipsis; r.Sub.overflowMode = TextOverflowModes.Ellipsis;
@@ -427,7 +427,7 @@ namespace LanlaNia.Inv
             Begin(Kind.Head, text, y, lead);
             y += lead;
             RectTransform root = Ui.TL(_list.Content, "h" + _heads.Count, RowPad, y, RowW, HeadH);
-            LanlaNia.Theme.TextStyle heading = LanlaNia.Theme.TextStyle.SemiBold(RowPad, Palette.Brass, 3f);
+            LanlaNia.Theme.TextStyle heading = LanlaNia.Theme.TextStyle.SemiBold(12f, Palette.Brass, 3f);
             TextMeshProUGUI head = Ui.Label(root, "t", heading, 0f, 0f, 30f - heading.Size * 1.3f + heading.Baseline(1.3f), RowW, TextAlignmentOptions.TopLeft);
             head.fontStyle = FontStyles.UpperCase;
             head.text = text;
@@ -480,7 +480,7 @@ namespace LanlaNia.Inv
         {
             // Banners use a larger gap than section headings, except the first banner, which sits
             // at the top with no gap.
-            float lead = y > 0f ? ChipH : 0f;
+            float lead = y > 0f ? 22f : 0f;
             Begin(Kind.TabHead, TabName(id), y, lead);
             y += lead;
             RectTransform root = Ui.TL(_list.Content, "tb" + id, RowPad, y, RowW, 40f);
@@ -528,9 +528,9 @@ namespace LanlaNia.Inv
         /// </summary>
         static readonly Regex ShortWord = new Regex(@"^[a-zа-яё]{1,2}$", RegexOptions.Compiled);
         /// <summary>
-        /// Row width is reduced by the legend column and by the current indent on both sides.
+        /// Row width is reduced by 24 and by the current indent on both sides.
         /// </summary>
-        private float RowW { get { return _innerW - LegendH - _indent * 2f; } }
+        private float RowW { get { return _innerW - 24f - _indent * 2f; } }
         private static readonly RadarMode[] RadarOrder = { RadarMode.On, RadarMode.MinimapOnly, RadarMode.Off };
     }
 }
