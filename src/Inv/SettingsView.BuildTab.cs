@@ -147,7 +147,7 @@ namespace LanlaNia.Inv
                         Loc.OptWindowGap,
                         ref y,
                         0f,
-                        LinkW,
+                        200f,
                         b.FormatWindowGap,
                         b.GetWindowGap,
                         b.SetWindowGap,
@@ -482,7 +482,7 @@ namespace LanlaNia.Inv
                     SwitchRow(Loc.OptOrePing, ref y, b.GetOrePing, b.SetOrePing, null, fPingOn);
                     SwitchRow(Loc.OptOreUpdate, ref y, b.GetOreUpdate, b.SetOreUpdate, null, fPingOn);
                     // The threshold is a whole percentage, live while ore updates are on.
-                    SliderRow(Loc.OptOreThreshold, ref y, 0f, LinkH, b.FormatOreThreshold, b.GetOreThreshold, b.SetOreThreshold, b.OreThresholdUsable, null, false);
+                    SliderRow(Loc.OptOreThreshold, ref y, 0f, 50f, b.FormatOreThreshold, b.GetOreThreshold, b.SetOreThreshold, b.OreThresholdUsable, null, false);
                     Why(b.OreThresholdWhy);
                     Head(Loc.SecMapCoords, ref y);
                     SwitchRow(Loc.OptMapCoords, ref y, b.GetMapCoords, b.SetMapCoords, null, b.MapCoordsUsable);

@@ -28,7 +28,7 @@ namespace LanlaNia.Inv
             // The surface first, so the head, chips and rows all sit on it; sized once the rows land.
             RectTransform card = Deco(Ui.TL(_list.Content, "card" + i, 0f, y, _innerW, 10f));
             Ui.Skinned(card, Skin.Sliced(32, Styles.SkillRow), Styles.SkillRow.Pad, true);
-            float hh = _innerW - TabH;
+            float hh = _innerW - 36f;
             RectTransform head = Deco(Ui.TL(_list.Content, "head" + i, CardPad, y + CardPad, hh, 30f));
 
             // The name: parchment when on, linen for a missing mod.
@@ -67,7 +67,7 @@ namespace LanlaNia.Inv
             name.overflowMode = TextOverflowModes.Ellipsis;
 
             // The chips wrap onto rows under the name instead of running off the card.
-            float rx = 0f, ry = TabH;
+            float rx = 0f, ry = 36f;
             for (int j = 0; j < _chips.Count; j++)
             {
                 RectTransform ch = _chips[j];
@@ -79,7 +79,7 @@ namespace LanlaNia.Inv
                 rx += ch.sizeDelta.x + 6f;
             }
             // The head's height is the last chip row's top plus one chip. With one wrap that is
-            // TabH + 28 + ChipH.
+            // 36 + 28 + ChipH.
             float headRows = ry + ChipH;
             y += CardPad + headRows + CardGap;
 
@@ -251,7 +251,7 @@ namespace LanlaNia.Inv
         {
             string title = Loc.OverviewHudTitle, sub = Loc.OverviewHudHint;
             Begin(Kind.Card, title + " " + sub, y);
-            RectTransform row = Deco(Ui.TL(_list.Content, "hudedit", 0f, y, _innerW, ValueW));
+            RectTransform row = Deco(Ui.TL(_list.Content, "hudedit", 0f, y, _innerW, 96f));
             Ui.Skinned(row, Skin.Sliced(32, Styles.SkillRow), Styles.SkillRow.Pad, true); // The list's common card look
             float px = 20f, bw = 260f, w = _innerW - px * 3f - bw;
             var pt = TextStyle.SemiBold(20f, Palette.Parchment);
@@ -286,7 +286,7 @@ namespace LanlaNia.Inv
             Ui.Skinned(card, Skin.Sliced(32, Styles.SkillRow), Styles.SkillRow.Pad, true); // The list's common card look
 
             float px = CardPad;
-            var ht = TextStyle.SemiBold(CardPad, Palette.Parchment);
+            var ht = TextStyle.SemiBold(18f, Palette.Parchment);
             TextMeshProUGUI t = Ui.Label(card, "t", ht, 0f, px, CardGap + ht.Baseline(1.3f), cw - px * 2f - 40f - RowPad,
                                          TextAlignmentOptions.TopLeft);
             t.text = title;

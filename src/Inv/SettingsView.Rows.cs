@@ -301,7 +301,7 @@ namespace LanlaNia.Inv
             {
             // Key-clash warning sign, hidden by default
             r.Clash = Ui.Place(Ui.Node(r.Root, "clash"), 1, 0.5f, 0, 0, ChipH, ChipH);
-            Ui.Icon(r.Clash, "i", Icons.Get("alert"), Palette.Hex(0xE0B53F, 1), 0.5f, 0.5f, 0, 0, CardPad).preserveAspect = true;
+            Ui.Icon(r.Clash, "i", Icons.Get("alert"), Palette.Hex(0xE0B53F, 1), 0.5f, 0.5f, 0, 0, 18f).preserveAspect = true;
             Ui.Img(r.Clash, null, Palette.Clear).raycastTarget = true; // the sign owns its hover
             Tooltip.Bind(r.Clash.gameObject.AddComponent<UIInputHandler>(), r.Clash,
                 () =>

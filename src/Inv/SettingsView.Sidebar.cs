@@ -101,7 +101,7 @@ namespace LanlaNia.Inv
                     tab.Band = Ui.Img(tab.Root, null, Palette.Clear);
                     tab.Band.raycastTarget = true;
 
-                    tab.Icon = Ui.Icon(tab.Root, "ic", Icons.Get(TabIcon(id)), Palette.Linen, 0f, 0.5f, 14f, 0f, CardPad);
+                    tab.Icon = Ui.Icon(tab.Root, "ic", Icons.Get(TabIcon(id)), Palette.Linen, 0f, 0.5f, 14f, 0f, 18f);
                     tab.Icon.preserveAspect = true;
 
                     tab.Label = Ui.Label(tab.Root, "t", navTs, 0f, 44f, tc, 168f, TextAlignmentOptions.TopLeft);
@@ -668,7 +668,7 @@ namespace LanlaNia.Inv
             var ts = TextStyle.SemiBold(12f, color, 0.5f);
             var link = Ui.TL(parent, name, x, top, 40f, ChipH);
             Ui.Skinned(link, Skin.Sliced(22, Styles.ChipOff), Styles.ChipOff.Pad);
-            var t = Ui.Label(link, "t", ts, 0f, 10f, (ChipH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f), LinkW, TextAlignmentOptions.TopLeft);
+            var t = Ui.Label(link, "t", ts, 0f, 10f, (ChipH - ts.Size * 1.3f) * 0.5f + ts.Baseline(1.3f), 200f, TextAlignmentOptions.TopLeft);
             t.text = text;
             // Chip width is the text width plus 20 of padding, rounded up.
             float w = Mathf.Ceil(Ui.Measure(t, text).x) + 20f;

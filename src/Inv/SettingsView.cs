@@ -153,10 +153,10 @@ namespace LanlaNia.Inv
             LinkRow r = new LinkRow();
             r.Root = Ui.TL(_dlg.Panel, "link" + i, x, y, LinkW, LinkH);
             r.Bg = Ui.Img(Ui.Stretch(r.Root, "bg", 0f), _linkOff, Color.white); r.Bg.type = Image.Type.Sliced; r.Bg.raycastTarget = true;
-            var ic = Ui.Img(Ui.Place(Ui.Node(r.Root, "ic"), 0f, 0.5f, 8f, 0f, TabH, TabH), LanlaNia.Theme.Icons.Get(icon), Color.white); ic.raycastTarget = false; ic.preserveAspect = true;
+            var ic = Ui.Img(Ui.Place(Ui.Node(r.Root, "ic"), 0f, 0.5f, 8f, 0f, 36f, 36f), LanlaNia.Theme.Icons.Get(icon), Color.white); ic.raycastTarget = false; ic.preserveAspect = true;
             LanlaNia.Theme.TextStyle titleStyle = LanlaNia.Theme.TextStyle.Medium(14f, Palette.Linen), subStyle = LanlaNia.Theme.TextStyle.Body(12f, Palette.Ash);
-            r.Title = Ui.Label(r.Root, "t", titleStyle, 0f, 8f + TabH + LinkGap, 8f + titleStyle.Baseline(1.3f), LinkW - TabH - LinkGap - 16f, TextAlignmentOptions.TopLeft);
-            r.Sub = Ui.Label(r.Root, "s", subStyle, 0f, 8f + TabH + LinkGap, 27f + subStyle.Baseline(1.3f), LinkW - TabH - LinkGap - 16f, TextAlignmentOptions.TopLeft);
+            r.Title = Ui.Label(r.Root, "t", titleStyle, 0f, 8f + 36f + LinkGap, 8f + titleStyle.Baseline(1.3f), LinkW - 36f - LinkGap - 16f, TextAlignmentOptions.TopLeft);
+            r.Sub = Ui.Label(r.Root, "s", subStyle, 0f, 8f + 36f + LinkGap, 27f + subStyle.Baseline(1.3f), LinkW - 36f - LinkGap - 16f, TextAlignmentOptions.TopLeft);
             r.Title.overflowMode = TextOverflowModes.Ellipsis; r.Sub.overflowMode = TextOverflowModes.Ellipsis;
             var h = r.Root.gameObject.AddComponent<UIInputHandler>();
             h.m_onPointerEnter = delegate { r.Hover = true; PaintLink(r); };
