@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
-using G = LanlaNia.Core.Loc;
-using P = LanlaNia.Core.Prefs;
+using Loc = LanlaNia.Core.Loc;
+using Prefs = LanlaNia.Core.Prefs;
 
 namespace LanlaNia.Hud
 {
@@ -73,55 +73,55 @@ namespace LanlaNia.Hud
 				// Ext pieces only get the text-size options when E.Wants(16).
 				if (!(this is ExtTarget) || E.Wants(16))
 				{
-					list.Add(Sec(EditOption.TabLook, () => G.HudSecText, null, null));
-					list.Add(Sl(EditOption.TabLook, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
+					list.Add(Sec(EditOption.TabLook, () => Loc.HudSecText, null, null));
+					list.Add(Sl(EditOption.TabLook, () => Loc.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value,
 						(float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 				}
 			}
 			if (HasCaption)
 			{
 				list.Add(Txt(EditOption.TabCaption, null, () => E.CapS.Value, (string v) => E.CapS.Value = v));
-				list.Add(Sg(EditOption.TabCaption, null, () => new[] { G.HudCapAbove, G.HudCapBelow, G.HudCapLeft, G.HudCapRight },
+				list.Add(Sg(EditOption.TabCaption, null, () => new[] { Loc.HudCapAbove, Loc.HudCapBelow, Loc.HudCapLeft, Loc.HudCapRight },
 					() => E.CapSide.Value, (int i) => E.CapSide.Value = i, () => E.CapS.Value.Length > 0));
-				list.Add(Sg(EditOption.TabCaption, null, () => new[] { G.HudCapStyleText, G.HudCapStyleTitle, G.HudCapStyleBold,
-					G.HudCapStyleTag }, () => E.CapStyle.Value, (int i) => E.CapStyle.Value = i,
+				list.Add(Sg(EditOption.TabCaption, null, () => new[] { Loc.HudCapStyleText, Loc.HudCapStyleTitle, Loc.HudCapStyleBold,
+					Loc.HudCapStyleTag }, () => E.CapStyle.Value, (int i) => E.CapStyle.Value = i,
 						() => E.CapS.Value.Length > 0));
-				list.Add(Col(EditOption.TabCaption, () => G.HudCapColor, () => E.CapColor.Value, (string v) => E.CapColor.Value = v));
-				list.Add(Sl(EditOption.TabCaption, () => G.HudCapSize, 0.6f, 2.5f, 0.1f, () => E.CapSize.Value, (float v)
+				list.Add(Col(EditOption.TabCaption, () => Loc.HudCapColor, () => E.CapColor.Value, (string v) => E.CapColor.Value = v));
+				list.Add(Sl(EditOption.TabCaption, () => Loc.HudCapSize, 0.6f, 2.5f, 0.1f, () => E.CapSize.Value, (float v)
 					=> E.CapSize.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%", () =>
 						E.CapS.Value.Length > 0));
 			}
 			if (HasColors)
 			{
-				if (E.Wants(1)) list.Add(Col(EditOption.TabColors, () => G.HudEditTint, () => E.TintS.Value,
+				if (E.Wants(1)) list.Add(Col(EditOption.TabColors, () => Loc.HudEditTint, () => E.TintS.Value,
 										 (string v) => E.TintS.Value = v));
-				if (HasAccent) list.Add(Col(EditOption.TabColors, () => G.HudEditAccent, () => E.AccentS.Value,
+				if (HasAccent) list.Add(Col(EditOption.TabColors, () => Loc.HudEditAccent, () => E.AccentS.Value,
 											(string v) => E.AccentS.Value = v));
-				if (E.Wants(4)) list.Add(Sl(EditOption.TabColors, () => G.HudEditBackground, 0f, 1f, 0.05f, () => E.BackK.Value,
+				if (E.Wants(4)) list.Add(Sl(EditOption.TabColors, () => Loc.HudEditBackground, 0f, 1f, 0.05f, () => E.BackK.Value,
 											(float v) => E.BackK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 				// A value below 0 means the global transparency is used. The slider stops at -0.05
 				// and shows "global" there; any negative value is stored as -1.
-				if (E.Wants(8)) list.Add(Sl(EditOption.TabColors, () => G.HudEditTransp + (E.Transp.Value >= 0
-											 ? " · " + G.HudOwnNote : ""), -0.05f, 0.6f, 0.05f, () => E.Transp.Value < 0 ? -0.05f : E.Transp.Value, (float v) =>
-										 E.Transp.Value = v < 0 ? -1f : v, (float v) => v < 0 ? G.HudGlobal : Mathf.RoundToInt(v * 100) + "%"));
+				if (E.Wants(8)) list.Add(Sl(EditOption.TabColors, () => Loc.HudEditTransp + (E.Transp.Value >= 0
+											 ? " · " + Loc.HudOwnNote : ""), -0.05f, 0.6f, 0.05f, () => E.Transp.Value < 0 ? -0.05f : E.Transp.Value, (float v) =>
+										 E.Transp.Value = v < 0 ? -1f : v, (float v) => v < 0 ? Loc.HudGlobal : Mathf.RoundToInt(v * 100) + "%"));
 			}
 			Late(list);
 
 			if (HasRotation)
 			{
-				list.Add(Sec(EditOption.TabLook, () => G.HudSecRotation, null, null));
+				list.Add(Sec(EditOption.TabLook, () => Loc.HudSecRotation, null, null));
 				// The segments map to 0, 90, 180 and -90 degrees in that order. RotIndex reads 180
 				// and -180 as the same segment, and any other angle shows as 0°.
 				list.Add(Sg(EditOption.TabLook, null, () => new[] { "0°", "90°", "180°", "-90°" },
 						 () => RotIndex(), (int i) => E.Angle.Value = i == 3 ? -90 : i == 2 ? 180 : i == 1 ? 90 : 0, null));
-				list.Add(Sl(EditOption.TabLook, () => G.HudRotAngle, -180f, 180f, 1f, () => E.Angle.Value,
+				list.Add(Sl(EditOption.TabLook, () => Loc.HudRotAngle, -180f, 180f, 1f, () => E.Angle.Value,
 					(float v) => E.Angle.Value = v, (float v) => Mathf.RoundToInt(v) + "°"));
 			}
 
 			if (HasOpacity)
 			{
-				list.Add(Sec(EditOption.TabLook, () => G.HudSecLook, null, null));
-				list.Add(Sl(EditOption.TabLook, () => G.HudEditOpacity, 0.1f, 1f, 0.05f, () => E.AlphaK.Value,
+				list.Add(Sec(EditOption.TabLook, () => Loc.HudSecLook, null, null));
+				list.Add(Sl(EditOption.TabLook, () => Loc.HudEditOpacity, 0.1f, 1f, 0.05f, () => E.AlphaK.Value,
 					(float v) => E.AlphaK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
 			}
 
@@ -129,42 +129,42 @@ namespace LanlaNia.Hud
 			// attach options.
 			if (Plain)
 			{
-				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecShow, null, null));
-				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
+				list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecShow, null, null));
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => Loc.HudEditShow, () => Shown, (bool v) => Shown = v)));
 				return list;
 			}
 
 			if (HasBehavior)
 			{
-				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecShow, null, null));
-				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditShow, () => Shown, (bool v) => Shown = v)));
-				list.Add(Sg(EditOption.TabBehavior, () => G.HudEditAnim, AnimNames, () => Anim, (int i) => Anim = i));
-				list.Add(Sec(EditOption.TabBehavior, () => G.HudSecAuto, null, null));
+				list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecShow, null, null));
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => Loc.HudEditShow, () => Shown, (bool v) => Shown = v)));
+				list.Add(Sg(EditOption.TabBehavior, () => Loc.HudEditAnim, AnimNames, () => Anim, (int i) => Anim = i));
+				list.Add(Sec(EditOption.TabBehavior, () => Loc.HudSecAuto, null, null));
 				list.Add(Tgs(EditOption.TabBehavior, Tg(() => IdleLabel, () => E.IdleHide.Value, (bool v) => E.IdleHide.Value = v)));
-				list.Add(Sl(EditOption.TabBehavior, () => G.HudEditAfter, 2f, 60f, 1f, () => E.IdleSecs.Value,
+				list.Add(Sl(EditOption.TabBehavior, () => Loc.HudEditAfter, 2f, 60f, 1f, () => E.IdleSecs.Value,
 					(float v) => E.IdleSecs.Value = v, Secs, () => E.IdleHide.Value));
-				list.Add(Tgs(EditOption.TabBehavior, Tg(() => G.HudEditAfk, () => E.AfkHide.Value, (bool v) => E.AfkHide.Value = v)));
-				list.Add(Sl(EditOption.TabBehavior, () => G.HudEditAfter, 5f, 300f, 5f, () => E.AfkSecs.Value,
+				list.Add(Tgs(EditOption.TabBehavior, Tg(() => Loc.HudEditAfk, () => E.AfkHide.Value, (bool v) => E.AfkHide.Value = v)));
+				list.Add(Sl(EditOption.TabBehavior, () => Loc.HudEditAfter, 5f, 300f, 5f, () => E.AfkSecs.Value,
 					(float v) => E.AfkSecs.Value = v, Secs, () => E.AfkHide.Value));
 			}
 
 			if (HasPlace)
 			{
-				list.Add(Sec(EditOption.TabAttach, () => G.HudSecPlace, null, null));
-				list.Add(Sg(EditOption.TabAttach, null, () => new[] { G.HudGrowAnchor, G.HudGrowCenter, G.HudGrowRight,
-					G.HudGrowLeft, G.HudGrowUp, G.HudGrowDown }, () => E.Grow.Value, (int i) => E.Grow.Value = i));
+				list.Add(Sec(EditOption.TabAttach, () => Loc.HudSecPlace, null, null));
+				list.Add(Sg(EditOption.TabAttach, null, () => new[] { Loc.HudGrowAnchor, Loc.HudGrowCenter, Loc.HudGrowRight,
+					Loc.HudGrowLeft, Loc.HudGrowUp, Loc.HudGrowDown }, () => E.Grow.Value, (int i) => E.Grow.Value = i));
 			}
 
-			list.Add(Sec(EditOption.TabAttach, () => G.HudEditAttach, null, null));
+			list.Add(Sec(EditOption.TabAttach, () => Loc.HudEditAttach, null, null));
 			list.Add(new EditOption { Tab = EditOption.TabAttach, Kind = EditKind.Select, Names = AttachNames, GetI = AttachIndex, SetI = AttachPick });
-			list.Add(Sec(EditOption.TabAttach, () => G.HudAttachSide, null, null));
-			list.Add(Sg(EditOption.TabAttach, null, () => new[] { G.HudSideFree, G.HudSideRight, G.HudSideLeft, G.HudSideBelow,
-					G.HudSideAbove }, () => (int)E.GlueSide.Value, (int i) => E.GlueSide.Value = (P.Side)i, () => E.Glued));
-			list.Add(Sg(EditOption.TabAttach, () => G.HudAttachAlign, () => new[] { G.HudAlignStart,
-				G.HudAlignCenter, G.HudAlignEnd }, () => (int)E.GlueAlign.Value, (int i) => E.GlueAlign.Value = (P.Pin)i,
-							() => E.Glued && E.GlueSide.Value != P.Side.Free));
-			list.Add(Sl(EditOption.TabAttach, () => G.HudAttachGap, 0f, 64f, 1f, () => E.GlueGap.Value,
-					(float v) => E.GlueGap.Value = v, (float v) => Mathf.RoundToInt(v) + " px", () => E.Glued && E.GlueSide.Value != P.Side.Free));
+			list.Add(Sec(EditOption.TabAttach, () => Loc.HudAttachSide, null, null));
+			list.Add(Sg(EditOption.TabAttach, null, () => new[] { Loc.HudSideFree, Loc.HudSideRight, Loc.HudSideLeft, Loc.HudSideBelow,
+					Loc.HudSideAbove }, () => (int)E.GlueSide.Value, (int i) => E.GlueSide.Value = (Prefs.Side)i, () => E.Glued));
+			list.Add(Sg(EditOption.TabAttach, () => Loc.HudAttachAlign, () => new[] { Loc.HudAlignStart,
+				Loc.HudAlignCenter, Loc.HudAlignEnd }, () => (int)E.GlueAlign.Value, (int i) => E.GlueAlign.Value = (Prefs.Pin)i,
+							() => E.Glued && E.GlueSide.Value != Prefs.Side.Free));
+			list.Add(Sl(EditOption.TabAttach, () => Loc.HudAttachGap, 0f, 64f, 1f, () => E.GlueGap.Value,
+					(float v) => E.GlueGap.Value = v, (float v) => Mathf.RoundToInt(v) + " px", () => E.Glued && E.GlueSide.Value != Prefs.Side.Free));
 
 			return list;
 		}
@@ -222,7 +222,7 @@ namespace LanlaNia.Hud
 				Enabled = enabled
 			};
 		}
-		private static string Secs(float v) { return string.Format(G.NoticeSec, Mathf.RoundToInt(v)); }
+		private static string Secs(float v) { return string.Format(Loc.NoticeSec, Mathf.RoundToInt(v)); }
 
 		private int RotIndex()
 		{
@@ -244,7 +244,7 @@ namespace LanlaNia.Hud
 			if (E.CenterKid)
 			{
 				E.GlueTo.Value = "Crosshair";
-				E.GlueSide.Value = P.Side.Free;
+				E.GlueSide.Value = Prefs.Side.Free;
 				E.GlueX.Value = (float)E.GlueX.DefaultValue;
 				E.GlueY.Value = (float)E.GlueY.DefaultValue;
 			}
@@ -263,7 +263,7 @@ namespace LanlaNia.Hud
 			E.IdleSecs.Value = (float)E.IdleSecs.DefaultValue;
 			E.AfkHide.Value = false;
 			E.AfkSecs.Value = 30f;
-			E.Anim.Value = P.Fx.Fade;
+			E.Anim.Value = Prefs.Fx.Fade;
 			E.TextK.Value = 1f;
 			E.Readout.Value = 0;
 			E.ShowMax.Value = true;
@@ -299,19 +299,19 @@ namespace LanlaNia.Hud
 			Gather();
 			// The ship and centre-kid pieces get one extra fixed entry after "none": the helm or
 			// the crosshair. AttachIndex and AttachPick must use the same offset as this method.
-			int extra = E != P.Ship && !E.CenterKid ? 0 : 1;
+			int extra = E != Prefs.Ship && !E.CenterKid ? 0 : 1;
 			string[] n = new string[Candidates.Count + 1 + extra];
-			n[0] = G.HudAttachNone;
-			if (extra > 0) n[1] = E.CenterKid ? G.HudAttachCross : G.HudAttachHelm;
+			n[0] = Loc.HudAttachNone;
+			if (extra > 0) n[1] = E.CenterKid ? Loc.HudAttachCross : Loc.HudAttachHelm;
 			for (int i = 0; i < Candidates.Count; i++)
 				n[i + 1 + extra] = Candidates[i].NeedMod == null ? Candidates[i].Name
-					: Candidates[i].Name + " · " + G.HudModTag;
+					: Candidates[i].Name + " · " + Loc.HudModTag;
 			return n;
 		}
 
 		private int AttachIndex()
 		{
-			int extra = E != P.Ship && !E.CenterKid ? 0 : 1;
+			int extra = E != Prefs.Ship && !E.CenterKid ? 0 : 1;
 			// An extra entry is only shown as selected while the piece is actually on the helm or
 			// the crosshair.
 			if (extra > 0 && (E.OnHelm || E.OnCross)) return 1;
@@ -331,7 +331,7 @@ namespace LanlaNia.Hud
 				if (i == 1)
 				{
 					E.GlueTo.Value = "Crosshair";
-					E.GlueSide.Value = P.Side.Free;
+					E.GlueSide.Value = Prefs.Side.Free;
 					E.GlueX.Value = (float)E.GlueX.DefaultValue;
 					E.GlueY.Value = (float)E.GlueY.DefaultValue;
 					E.PosX.Value = -1f; E.PosY.Value = -1f;
@@ -341,11 +341,11 @@ namespace LanlaNia.Hud
 				// line up with Candidates, which begin at index 1.
 				if (i > 1) i--;
 			}
-			if (E == P.Ship)
+			if (E == Prefs.Ship)
 			{
 				if (i == 1)
 				{
-					E.GlueTo.Value = "@helm"; E.GlueSide.Value = P.Side.Free; E.GlueX.Value = 0f; E.GlueY.Value = 0f;
+					E.GlueTo.Value = "@helm"; E.GlueSide.Value = Prefs.Side.Free; E.GlueX.Value = 0f; E.GlueY.Value = 0f;
 					E.PosX.Value = -1f; E.PosY.Value = -1f;
 					return;
 				}
@@ -371,7 +371,7 @@ namespace LanlaNia.Hud
 			E.GlueTo.Value = o.E.Key;
 			// If either frame has zero width there is no geometry to measure from. The piece is
 			// still glued, but left Free with a zero offset.
-			if (ro.width <= 0f || rs.width <= 0f) { E.GlueSide.Value = P.Side.Free; E.GlueX.Value = 0f; E.GlueY.Value = 0f; return; }
+			if (ro.width <= 0f || rs.width <= 0f) { E.GlueSide.Value = Prefs.Side.Free; E.GlueX.Value = 0f; E.GlueY.Value = 0f; return; }
 
 			// Placing above/below or left/right? Also calculate relative values from the pieces' centers and edges
 			float dx = rs.center.x - ro.center.x, dy = rs.center.y - ro.center.y;
@@ -382,11 +382,11 @@ namespace LanlaNia.Hud
 			// the Right.
 			bool horiz = Mathf.Abs(dx / (ro.width * 0.5f + rs.width * 0.5f))
 					>= Mathf.Abs(dy / (ro.height * 0.5f + rs.height * 0.5f));
-			P.Side side = horiz ? (dx >= 0 ? P.Side.Right : P.Side.Left) : (dy >= 0 ? P.Side.Above : P.Side.Below);
+			Prefs.Side side = horiz ? (dx >= 0 ? Prefs.Side.Right : Prefs.Side.Left) : (dy >= 0 ? Prefs.Side.Above : Prefs.Side.Below);
 			// The gap runs from the near edge of the other piece to the near edge of this piece.
 			// It is negative when the two frames overlap, and the clamp below turns that into 0.
-			float gap = side == P.Side.Above ? rs.yMin - ro.yMax : side == P.Side.Below ? ro.yMin - rs.yMax
-				: side == P.Side.Right ? rs.xMin - ro.xMax : ro.xMin - rs.xMax;
+			float gap = side == Prefs.Side.Above ? rs.yMin - ro.yMax : side == Prefs.Side.Below ? ro.yMin - rs.yMax
+				: side == Prefs.Side.Right ? rs.xMin - ro.xMax : ro.xMin - rs.xMax;
 			// e1, e2 and e3 measure how far apart the start edges, the centres and the end edges
 			// are. Whichever is smallest decides the alignment, and a tie goes to Start, then
 			// Center.
@@ -398,7 +398,7 @@ namespace LanlaNia.Hud
 			// 0..64 so it fits the gap slider's range. For example, a 40 px gap on a 2160 px
 			// screen is stored as 20.
 			E.GlueGap.Value = Mathf.Clamp(Mathf.Round(gap * 1080f / Screen.height), 0f, 64f);
-			E.GlueAlign.Value = e1 <= e2 && e1 <= e3 ? P.Pin.Start : (e2 <= e3 ? P.Pin.Center : P.Pin.End);
+			E.GlueAlign.Value = e1 <= e2 && e1 <= e3 ? Prefs.Pin.Start : (e2 <= e3 ? Prefs.Pin.Center : Prefs.Pin.End);
 		}
 
 		/// <summary>Converts a glued piece's placement into fully free placement.</summary>
@@ -408,7 +408,7 @@ namespace LanlaNia.Hud
 			// If the position cannot be resolved, the previous PosX/PosY is kept.
 			if (E.Resolve(out Vector2 p)) { E.PosX.Value = Mathf.Clamp01(p.x / Screen.width); E.PosY.Value = Mathf.Clamp01(p.y / Screen.height); }
 			E.GlueTo.Value = "";
-			E.GlueSide.Value = P.Side.Free;
+			E.GlueSide.Value = Prefs.Side.Free;
 		}
 
 		/// <summary>Per-piece reset hook.</summary>
@@ -427,7 +427,7 @@ namespace LanlaNia.Hud
 	/// <summary>Stock minimap.</summary>
 	public sealed class MinimapTarget : EditTarget
 	{
-		public MinimapTarget() : base(P.Minimap)
+		public MinimapTarget() : base(Prefs.Minimap)
 		{
 			HasAccent = true;
 		}
@@ -441,7 +441,7 @@ namespace LanlaNia.Hud
 		{
 			get
 			{
-				return G.Elem("Minimap");
+				return Loc.Elem("Minimap");
 			}
 		}
 
@@ -467,7 +467,7 @@ namespace LanlaNia.Hud
 		{
 			get
 			{
-				return G.HudIdleMove;
+				return Loc.HudIdleMove;
 			}
 		}
 
@@ -487,9 +487,9 @@ namespace LanlaNia.Hud
 		{
 			return new[]
 			{
-				G.HudAnimIris,
-				G.HudAnimFade,
-				G.HudAnimSlide
+				Loc.HudAnimIris,
+				Loc.HudAnimFade,
+				Loc.HudAnimSlide
 			};
 		}
 
@@ -521,20 +521,20 @@ namespace LanlaNia.Hud
 
 		protected override void Specific(List<EditOption> list)
 		{
-			list.Add(Sec(EditOption.TabLook, () => G.HudEditShape, null, null));
+			list.Add(Sec(EditOption.TabLook, () => Loc.HudEditShape, null, null));
 			list.Add(Sg(EditOption.TabLook, null, () => new[]
 				{
-					G.ShapeRound,
-					G.ShapeSquare,
-					G.ShapeSoft,
-					G.ShapeSharp
+					Loc.ShapeRound,
+					Loc.ShapeSquare,
+					Loc.ShapeSoft,
+					Loc.ShapeSharp
 				}, () => (int)Plugin.MinimapShape.Value, (int i) => Plugin.MinimapShape.Value = (Plugin.MinimapLook)i));
-			list.Add(Sec(EditOption.TabLook, () => G.HudSecText, null, null));
+			list.Add(Sec(EditOption.TabLook, () => Loc.HudSecText, null, null));
 			// The minimap adds its own text-size slider here. Keep this in mind together with the
 			// shared one, which Options adds whenever E.HasTextSize is set.
-			list.Add(Sl(EditOption.TabLook, () => G.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value, (float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
-			list.Add(Sec(EditOption.TabContent, () => G.HudSecInfo, null, null));
-			list.Add(Tgs(EditOption.TabContent, Tg(() => G.HudEditCoords, () => Plugin.MinimapCoords.Value, (bool v) => Plugin.MinimapCoords.Value = v)));
+			list.Add(Sl(EditOption.TabLook, () => Loc.HudEditText, 0.6f, 2f, 0.05f, () => E.TextK.Value, (float v) => E.TextK.Value = v, (float v) => Mathf.RoundToInt(v * 100) + "%"));
+			list.Add(Sec(EditOption.TabContent, () => Loc.HudSecInfo, null, null));
+			list.Add(Tgs(EditOption.TabContent, Tg(() => Loc.HudEditCoords, () => Plugin.MinimapCoords.Value, (bool v) => Plugin.MinimapCoords.Value = v)));
 		}
 
 		/// <summary>Per-piece reset hook.</summary>
