@@ -332,6 +332,8 @@ namespace LanlaNia.Hud
 
         static readonly AccessTools.FieldRef<MineRock, Collider[]> OldRockAreas = AccessTools.FieldRefAccess<MineRock, Collider[]>("m_hitAreas");
 
+        static readonly System.Reflection.FieldInfo RockAreas = AccessTools.Field(typeof(MineRock5), "m_hitAreas");
+
         /// <summary>
         /// Any exception is logged only once per session and reads as no health, so a broken object
         /// cannot spam the log or stop the probe.
@@ -420,7 +422,7 @@ namespace LanlaNia.Hud
                 if (stored.Length == 0)
                 {
                     // Nothing saved yet: every area is still at full health.
-                    int count = (AccessTools.Field(typeof(MineRock5), "m_hitAreas")?.GetValue(rock) as System.Collections.ICollection)?.Count ?? 0;
+                    int count = (RockAreas?.GetValue(rock) as System.Collections.ICollection)?.Count ?? 0;
                     max = hp = Mathf.CeilToInt(Scaled(RockHealth(rock)) * count);
                     return max > 0;
                 }

@@ -289,7 +289,7 @@ namespace LanlaNia.Mods.EpicMerchant
 					// stock panel stays.
 					_failed = true;
 					Plugin.Log.LogWarning("LanlaNia: the Epic Loot trader window could not be built, the original panel stays: " + ex);
-					if (mp) Mer.Hide(mp.GetComponent(Mer.PanelT), false);
+					Mer.Hide(mp.GetComponent(Mer.PanelT), false);
 					return null;
 				}
 			}
