@@ -80,7 +80,7 @@ namespace LanlaNia.Inv
         private void Confirm()
         {
             // Reads the item before clearing it; the provider then works from the list's current
-            // selection, not from the stored item.
+            // selection, which Tick keeps on the stored item.
             if (!Plugin.Active || _item == null) return;
             _want = false;
             _item = null;
@@ -127,9 +127,11 @@ namespace LanlaNia.Inv
 
         public void Tick()
         {
-            // Drops a pending request once the inventory closes, recycling stops, or the mod is
-            // switched off, so the panel never stays up on a stale item.
-            if (_want && (!Plugin.Active || !HudRoot.InventoryOpen || !Recycling.Active || _item == null))
+            // Drops a pending request once the inventory closes, recycling stops, the mod is
+            // switched off, or the list's selection is no longer the item shown, so the panel
+            // never stays up on a stale item.
+            if (_want && (!Plugin.Active || !HudRoot.InventoryOpen || !Recycling.Active || _item == null
+                || CraftState.ItemOf(CraftState.Selected(_gui)) != _item))
                 Cancel();
 
             _dlg.Show(_want);

@@ -80,6 +80,27 @@ namespace TalmeVikUI.Tests
                 Assert.False(inv.ContainsItem(inBag));
                 Assert.False(ask.gameObject.activeInHierarchy);
                 Assert.Equal(wood + 10, inv.CountItems("$item_wood"));
+
+                // The list rebuilt under the dialog with the asked-for item gone: the dialog
+                // drops, and the row the list falls back to is not broken down unasked.
+                ItemDrop.ItemData gone = Shield(inv, top, 0);
+                Spot.Click(tab);
+                s.Tick(5);
+                Spot.Click(Row(Loc.Item("$item_shield_wood")));
+                s.Tick(5);
+                Spot.Click(Spot.Find(Gui, "craft/craft"));
+                s.Tick(3);
+                Assert.True(ask.gameObject.activeInHierarchy);
+                Shield(inv, 0, 2);
+                inv.RemoveItem(gone);
+                LanlaNia.Mods.Recycle.Refresh();
+                s.Tick(30);
+                Assert.False(ask.gameObject.activeInHierarchy);
+                List<ItemDrop.ItemData> held = inv.GetAllItems().ToList();
+                Spot.Click(Spot.Find(ask, "go"));
+                s.Tick(3);
+                Assert.All(held, it => Assert.True(inv.ContainsItem(it)));
+                Assert.Equal(wood + 10, inv.CountItems("$item_wood"));
             }
             finally
             {
